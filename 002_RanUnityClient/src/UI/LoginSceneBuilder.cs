@@ -290,7 +290,7 @@ namespace RanUnityClient.UI
         /// Builds the login canvas once. When the canvas already exists, only its background is
         /// refreshed and the method returns, so autoLogin is not acted on for that call.
         /// </summary>
-        public static void BuildLoginUI(bool autoLogin = false)
+        public static void BuildLoginUI(bool autoLogin = false, bool playBackground = true, bool fadeIn = true)
         {
             RanUnityClient.Ep1.Ep1GmEffects.ClearWorldWeather();
             bool thai = RanUnityClient.World.RanLanguage.IsThai;

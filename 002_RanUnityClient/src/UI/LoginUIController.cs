@@ -2310,10 +2310,11 @@ namespace RanUnityClient.UI
                       $"level={level} map={mapID} gate={gateID} " +
                       $"HP={hp}/{maxHp} MP={mp}/{maxMp} SP={sp}/{maxSp} exp={exp}");
             GameSession.SetVitals(hp, maxHp, mp, maxMp, sp, maxSp,
-                power, strength, stamina, vitality, spirit, statPoint, money, tALiving,
-                exp,
-                maxExp,
-                maxCp);
+                str: strength, sta: stamina, dex: 0, intel: vitality, spirit: spirit, power: power,
+                statPoint: statPoint, skillPoint: tALiving,
+                exp: exp,
+                money: money,
+                bright: maxCp);
             EnterWorld(chaNum, classIndex, level, mapID, gateID, weaponMid, weaponSid,
                 upperMid, lowerMid, footMid, school, upperSid, lowerSid, footSid, headMid, headSid,
                 savedPosition);
@@ -2478,22 +2479,22 @@ namespace RanUnityClient.UI
                     chaNum,
                     presentedName,
                     classIndex,
-                    level,
-                    school,
                     sex,
                     face,
-                    weaponMid,
-                    weaponSid,
-                    upperMid,
-                    upperSid,
                     hair,
+                    level,
+                    upperMid,
+                    lowerMid,
+                    footMid,
+                    weaponMid,
+                    hairColor,
+                    upperSid,
+                    lowerSid,
+                    footSid,
+                    weaponSid,
                     headMid,
                     headSid,
-                    lowerMid,
-                    lowerSid,
-                    footMid,
-                    footSid,
-                    hairColor);
+                    school);
                 row.BeltMid = beltMid;
                 row.BeltSid = beltSid;
 
@@ -2546,7 +2547,7 @@ namespace RanUnityClient.UI
         {
             // The name is checked locally first. An invalid name never reaches the server.
             var nameError = RanUnityClient.Network.CharacterNameValidator.Validate(characterName, false);
-            if (nameError != RanUnityClient.Network.CharacterNameValidator.NameError.Valid)
+            if (nameError != RanUnityClient.Network.CharacterNameValidator.NameError.Ok)
             {
                 Fail(Tr.T("สร้างตัวละคร"), RanUnityClient.Network.CharacterNameValidator.DescribeError(nameError));
                 return;

@@ -16,17 +16,11 @@ namespace RanUnityClient.World
         private const int MobRecordSize = 44;
 
 
-        private Transform player;
-
-
         /// <summary>
         /// This value also serves as the byte offset of face in the player spawn record, so
         /// changing it moves that read.
         /// </summary>
         private const int MoveRecordSize = 28;
-
-
-        private const float NameSightCheckEvery = 0.25f;
 
         public List<string> VisibleCrowNames()
         {
@@ -368,9 +362,9 @@ namespace RanUnityClient.World
             // This runs even when the tail is short. A player respawned without grade data gets
             // the default pack and loses the old one.
             RanGradeGlow.Remember(gaeaId, grade);
-            RemotePlayerManager.SpawnOrQueue(gaeaId, name, playChaNum, playChaNumW, chaNum,
-                sex, school, hair, face, level, runSpeed,
-                new Vector3(x, y, z), rotY, hp, maxHp, mp, partySlot, partySlotW, partySlotWS, hairS, faceS,
+            RemotePlayerManager.SpawnOrQueue(gaeaId, name, playChaNum, school,
+                sex, face, hair, upperMid: 0, lowerMid: 0, footMid: 0, weaponMid: runSpeed,
+                new Vector3(x, y, z), rotY, hp, maxHp, level, partySlot, partySlotW, partySlotWS, hairS, faceS,
                 bSchPoint, bSchAttend, karmaPoint, karmaTotal, carrierClass, carrierSetID, pk, cc);
         }
 

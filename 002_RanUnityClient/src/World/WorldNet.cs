@@ -17,7 +17,6 @@ namespace RanUnityClient.World
         public static WorldNet Instance { get; private set; }
         const bool Verbose = false;
 
-        const int MobRecordSize = 44;
         const int MobFlagNpc      = 1;
         const int MobFlagSummon   = 2;
         const int MobFlagHideName = 4;
@@ -48,11 +47,6 @@ namespace RanUnityClient.World
         // which would turn a long burst into quadratic shifting.
         int pendingSpawnHead;
         const int SpawnsPerFrame = 4;
-
-        // Long encodings of the shared POD wire structs (field order = struct
-        // declaration order). Never hand-slice: a silent offset slip would move
-        // mobs to garbage coordinates with no exception to flag it.
-        const int MoveRecordSize = 28;
 
         const float MobSnapDistance = 60f;
         const float MobCorrectionRate = 0.35f;

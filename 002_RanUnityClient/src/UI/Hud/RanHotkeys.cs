@@ -96,9 +96,9 @@ namespace RanUnityClient.UI.Hud
             // Item slot shortcuts (rebindable).
             for (int w = 0; w < 3; w++)
             {
-                // This assumes WeaponSlot1 is followed by the other two slot actions in the Action
+                // This assumes Potion0 is followed by the other two slot actions in the Action
                 // enum, so w = 1 gives the second slot.
-                if (RanKeyBindings.Pressed(RanKeyBindings.Action.WeaponSlot1 + w))
+                if (RanKeyBindings.Pressed(RanKeyBindings.Action.Potion0 + w))
                 {
                     hud.FireItemSlot(w);
                 }
