@@ -515,6 +515,7 @@ namespace RanUnityClient.UI.Hud
             // RanVehicleClient.Changed is static, so it must be unsubscribed, or it would call
             // into this destroyed HUD.
             RanVehicleClient.Changed -= RefreshVehicleButton;
+            RanPvpClient.PkModeChanged -= PaintPk;
             UnhookPortrait();
             // Instance is cleared only if it still points here, so a newer HUD created meanwhile
             // keeps its registration.
