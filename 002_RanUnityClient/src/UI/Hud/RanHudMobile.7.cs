@@ -178,11 +178,11 @@ namespace RanUnityClient.UI.Hud
         /// <summary>The top-right menu bar and the PK and ride buttons; each raises its event.</summary>
         private void BuildSystemButtons(RectTransform root)
         {
-            RanHudButton Bar(string id, string caption, Vector2 pos, Vector2 size) => RanMenuIcons.Get(id) != null
+            RanHudButton MenuButton(string id, string caption, Vector2 pos, Vector2 size) => RanMenuIcons.Get(id) != null
                 ? AtlasIconButton(root, id, null, TopRight, pos, size, id) : PlateButton(root, id, caption, TopRight, pos, size, false);
-            Bar("menu", Tr.T("เมนู"), Layout.MenuPos, Layout.MenuSize).Pressed += () => MenuPressed?.Invoke();
-            Bar("quest", Tr.T("เควส"), Layout.QuestPos, Layout.QuestSize).Pressed += () => QuestPressed?.Invoke();
-            Bar("bag", Tr.T("กระเป๋า"), Layout.BagPos, Layout.BagSize).Pressed += () => BagPressed?.Invoke();
+            MenuButton("menu", Tr.T("เมนู"), Layout.MenuPos, Layout.MenuSize).Pressed += () => MenuPressed?.Invoke();
+            MenuButton("quest", Tr.T("เควส"), Layout.QuestPos, Layout.QuestSize).Pressed += () => QuestPressed?.Invoke();
+            MenuButton("bag", Tr.T("กระเป๋า"), Layout.BagPos, Layout.BagSize).Pressed += () => BagPressed?.Invoke();
             pkButton = RoundButton(root, "pk", TopRight, Layout.ClubPos, Layout.SocialSize.x, null, "PK");
             pkButton.Pressed += () => RanPvpClient.SendPkMode(!RanPvpClient.PkMode);
             RanPvpClient.PkModeChanged += PaintPk;
