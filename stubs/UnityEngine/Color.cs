@@ -99,4 +99,48 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
         public override string ToString() => string.Format("RGBA({0}, {1}, {2}, {3})", r, g, b, a);
     }
+
+    /// <summary>Colours as HTML strings: "#RGB", "#RRGGBB", "#RGBA", "#RRGGBBAA" or a colour name.</summary>
+    public static class ColorUtility
+    {
+        static readonly System.Collections.Generic.Dictionary<string, string> s_names = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["red"] = "FF0000", ["cyan"] = "00FFFF", ["blue"] = "0000FF", ["darkblue"] = "0000A0", ["lightblue"] = "ADD8E6",
+            ["purple"] = "800080", ["yellow"] = "FFFF00", ["lime"] = "00FF00", ["fuchsia"] = "FF00FF", ["white"] = "FFFFFF",
+            ["silver"] = "C0C0C0", ["grey"] = "808080", ["gray"] = "808080", ["black"] = "000000", ["orange"] = "FFA500",
+            ["brown"] = "A52A2A", ["maroon"] = "800000", ["green"] = "008000", ["olive"] = "808000", ["navy"] = "000080",
+            ["teal"] = "008080", ["aqua"] = "00FFFF", ["magenta"] = "FF00FF",
+        };
+
+        /// <summary>False (and a clear colour) when the string is not a colour.</summary>
+        public static bool TryParseHtmlString(string htmlString, out Color color)
+        {
+            color = new Color(0, 0, 0, 0);
+            if (string.IsNullOrEmpty(htmlString)) return false;
+            string hex;
+            if (htmlString[0] == '#') hex = htmlString.Substring(1);
+            else if (!s_names.TryGetValue(htmlString, out hex)) return false;
+            if (hex.Length == 3 || hex.Length == 4)
+            {
+                var wide = new System.Text.StringBuilder();
+                foreach (var ch in hex) wide.Append(ch).Append(ch);
+                hex = wide.ToString();
+            }
+            if (hex.Length == 6) hex += "FF";
+            if (hex.Length != 8 || !uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
+            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
+            return true;
+        }
+
+        public static string ToHtmlStringRGB(Color color)
+        {
+            Color32 c = color;
+            return string.Format("{0:X2}{1:X2}{2:X2}", c.r, c.g, c.b);
+        }
+        public static string ToHtmlStringRGBA(Color color)
+        {
+            Color32 c = color;
+            return string.Format("{0:X2}{1:X2}{2:X2}{3:X2}", c.r, c.g, c.b, c.a);
+        }
+    }
 }
