@@ -11,6 +11,7 @@ namespace UnityEngine
         internal Transform m_transform;
         internal bool m_activeSelf = true;
         internal bool m_dontDestroy;
+        internal bool m_isAsset;
         string m_tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
@@ -25,6 +26,16 @@ namespace UnityEngine
             foreach (var t in components) AddComponent(t);
         }
 
+        /// <summary>A prefab as loaded from Resources: outside the scene (no search finds it) and never active in the
+        /// hierarchy, though active itself, so that Instantiate makes an active copy in the scene.</summary>
+        internal static GameObject CreateAsset(string name)
+        {
+            var go = new GameObject(name);
+            EngineHost.Unregister(go);
+            go.m_isAsset = true;
+            return go;
+        }
+
         public Transform transform => m_transform;
         public GameObject gameObject => this;
         public int layer { get; set; }
@@ -36,7 +47,7 @@ namespace UnityEngine
         {
             get
             {
-                if (m_destroyed || !m_activeSelf) return false;
+                if (m_destroyed || !m_activeSelf || m_isAsset) return false;
                 var p = m_transform.m_parent;
                 return p == null || p.gameObject.activeInHierarchy;
             }
