@@ -3,7 +3,7 @@ namespace UnityPlayer
 {
     static class SceneStart
     {
-        /// <summary>The first scene is empty: the client builds everything in code.</summary>
-        public static void LoadFirstScene() { }
+        /// <summary>The first scene is empty (the client builds everything in code); its load is announced.</summary>
+        public static void LoadFirstScene() => UnityEngine.SceneManagement.SceneManager.RaiseFirstSceneLoaded();
     }
 }
