@@ -16,6 +16,7 @@ namespace UnityEngine
         static readonly List<Invocation> s_invokes = new List<Invocation>();
         static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
         static readonly object s_lock = new object();
+        static readonly List<AsyncOperation> s_operations = new List<AsyncOperation>();
 
         sealed class Invocation { public MonoBehaviour target; public string method; public double at; public float repeat; }
 
@@ -240,6 +241,21 @@ namespace UnityEngine
             }
         }
 
+        // ---- operations (web requests) that end on another thread ----
+        /// <summary>Watches an operation; its `completed` is raised on the main thread in the first frame that sees it done.</summary>
+        internal static void Track(AsyncOperation op) { lock (s_lock) s_operations.Add(op); }
+        static void StepOperations()
+        {
+            AsyncOperation[] ops;
+            lock (s_lock) ops = s_operations.ToArray();
+            foreach (var op in ops)
+            {
+                if (!op.isDone) continue;
+                lock (s_lock) s_operations.Remove(op);
+                try { op.RaiseCompleted(); } catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+
         // ---- the frame ----
         static void CallEach(string message, bool startFirst)
         {
@@ -256,11 +272,12 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Runs one frame: Start, Update, Invoke, coroutines, LateUpdate, OnGUI, end of frame, Destroy.</summary>
+        /// <summary>Runs one frame: finished operations' completed, Start, Update, Invoke, coroutines, LateUpdate, OnGUI, end of frame, Destroy.</summary>
         public static void RunFrame()
         {
             Time.BeginFrame();
             try { FrameStarting?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
+            StepOperations();
             CallEach("Start", true);
             CallEach("Update", false);
             StepInvokes();
@@ -283,11 +300,13 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Sends OnApplicationQuit to every behaviour; Application.Quit asks for it.</summary>
+        /// <summary>Sends OnApplicationQuit to every behaviour and raises Application.quitting, once; Application.Quit asks for it.</summary>
         public static void Quit()
         {
+            if (QuitRequested) return;
             QuitRequested = true;
             Broadcast("OnApplicationQuit");
+            try { Application.RaiseQuitting(); } catch (Exception e) { Debug.LogException(e); }
         }
     }
 }
