@@ -17,7 +17,7 @@ namespace UnityEngine
 
         public bool hasChanged { get; set; } = true;
 
-        internal void CopyLocal(Transform other)
+        internal virtual void CopyLocal(Transform other)
         {
             m_localPosition = other.m_localPosition;
             m_localRotation = other.m_localRotation;
@@ -35,6 +35,8 @@ namespace UnityEngine
             other.m_parent = null;
         }
         protected virtual void OnHierarchyChanged() { }
+        /// <summary>Called after the local position was set (a RectTransform derives its anchored position from it).</summary>
+        internal virtual void LocalPositionSet() { }
 
         // ---- hierarchy ----
         public Transform parent { get => m_parent; set => SetParent(value, true); }
@@ -101,7 +103,7 @@ namespace UnityEngine
         public Transform FindChild(string n) => Find(n);
 
         // ---- local values ----
-        public Vector3 localPosition { get => m_localPosition; set { m_localPosition = value; hasChanged = true; } }
+        public Vector3 localPosition { get => m_localPosition; set { m_localPosition = value; hasChanged = true; LocalPositionSet(); } }
         public Quaternion localRotation { get => m_localRotation; set { m_localRotation = value.normalized; hasChanged = true; } }
         public Vector3 localScale { get => m_localScale; set { m_localScale = value; hasChanged = true; } }
         public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
