@@ -1,0 +1,201 @@
+// Stand-in for the engine's player (not Unity): the screen, pointer and keyboard commands: dump, click, type, submit, key, hold.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Text;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
+namespace UnityPlayer
+{
+    static class UiCommands
+    {
+        static GameObject s_Hovered;
+
+        /// <summary>Runs a UI command; rest is the line after the command word. Prints "ok ..." or an error line.</summary>
+        public static void Run(string command, string rest)
+        {
+            string error = command switch
+            {
+                "dump" => Dump(rest.Trim()),
+                "click" => Click(TakeName(ref rest)),
+                "type" => Type(TakeName(ref rest), Unquote(rest)),
+                "submit" => Submit(TakeName(ref rest)),
+                "key" => PressKey(TakeName(ref rest), "0"),
+                "hold" => PressKey(TakeName(ref rest), rest.Trim()),
+                _ => "unknown command " + command,
+            };
+            Console.WriteLine(error == null ? "ok " + command : "player: " + command + ": " + error);
+        }
+
+        /// <summary>The first word of rest, or a "quoted name" holding spaces.</summary>
+        static string TakeName(ref string rest)
+        {
+            rest = rest.TrimStart();
+            int end;
+            string name;
+            if (rest.StartsWith("\"") && (end = rest.IndexOf('"', 1)) > 0) { name = rest.Substring(1, end - 1); rest = rest.Substring(end + 1); }
+            else { end = rest.IndexOf(' '); name = end < 0 ? rest : rest.Substring(0, end); rest = end < 0 ? "" : rest.Substring(end + 1); }
+            return name;
+        }
+        static string Unquote(string s) => s.Length >= 2 && s.StartsWith("\"") && s.EndsWith("\"") ? s.Substring(1, s.Length - 2) : s;
+
+        /// <summary>The active object of that name, or at the path A/B/C (A anywhere); UI objects first, then in creation order.</summary>
+        static GameObject Find(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            var parts = name.Split(new[] { '/' }, 2);
+            GameObject found = null;
+            foreach (var go in EngineHost.AllGameObjects())
+            {
+                if (!go.activeInHierarchy || go.name != parts[0]) continue;
+                var t = parts.Length > 1 ? go.transform.Find(parts[1]) : go.transform;
+                if (t == null || !t.gameObject.activeInHierarchy) continue;
+                if (t is RectTransform) return t.gameObject;
+                found ??= t.gameObject;
+            }
+            return found;
+        }
+
+        // ---- dump ----
+        static string Dump(string name)
+        {
+            var sb = new StringBuilder();
+            if (name.Length > 0)
+            {
+                var go = Find(name);
+                if (go == null) return "no active object " + name;
+                DumpTree(go.transform, 0, sb);
+            }
+            else
+                foreach (var c in UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsSortMode.InstanceID))
+                    if (c.isRootCanvas) DumpTree(c.transform, 0, sb);
+            Console.Write(sb.ToString());
+            return null;
+        }
+
+        static void DumpTree(Transform t, int depth, StringBuilder sb)
+        {
+            if (!t.gameObject.activeInHierarchy) return;
+            sb.Append(' ', depth * 2).Append(t.name);
+            foreach (var c in t.GetComponents<Component>())
+            {
+                switch (c)
+                {
+                    case Text x when x.enabled: sb.Append("  text=").Append(Quote(x.text)); break;
+                    case InputField f when f.enabled: sb.Append("  input=").Append(Quote(f.text)).Append(f.isFocused ? " focused" : "").Append(f.IsInteractable() ? "" : " disabled"); break;
+                    case Button b when b.enabled: sb.Append("  button ").Append(b.IsInteractable() ? "interactable" : "disabled"); break;
+                    case Toggle g when g.enabled: sb.Append("  toggle ").Append(g.isOn ? "on" : "off").Append(g.IsInteractable() ? "" : " disabled"); break;
+                }
+            }
+            sb.Append('\n');
+            foreach (Transform child in t) DumpTree(child, depth + 1, sb);
+        }
+        static string Quote(string s) => "\"" + (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n") + "\"";
+
+        // ---- pointer ----
+        /// <summary>A left click as the event system gives it: enter, down (up the hierarchy to the first handler), up, click.</summary>
+        static string Click(string name)
+        {
+            var go = Find(name);
+            if (go == null) return "no active object " + name;
+            var es = EventSystem.current;
+            if (es == null) return "no EventSystem";
+            foreach (var g in go.GetComponentsInParent<CanvasGroup>())
+            {
+                if (g.isActiveAndEnabled && !g.blocksRaycasts) return name + " is under a CanvasGroup that blocks no raycasts";
+                if (g.isActiveAndEnabled && g.ignoreParentGroups) break;
+            }
+            Vector2 pos = ScreenPoint(go);
+            InputFeed.MovePointer(pos);
+            var canvas = go.GetComponentInParent<Canvas>();
+            var hit = new RaycastResult { gameObject = go, module = canvas != null ? canvas.rootCanvas.GetComponent<GraphicRaycaster>() : null, screenPosition = pos };
+            var data = new PointerEventData(es)
+            {
+                button = PointerEventData.InputButton.Left, position = pos, pressPosition = pos, delta = Vector2.zero, clickCount = 1, clickTime = Time.unscaledTime,
+                eligibleForClick = true, useDragThreshold = true, pointerCurrentRaycast = hit, pointerPressRaycast = hit, pointerEnter = go,
+            };
+            Hover(go, data);
+
+            if (ExecuteEvents.GetEventHandler<ISelectHandler>(go) != es.currentSelectedGameObject) es.SetSelectedGameObject(null, data);
+            var pressed = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler);
+            if (pressed == null) pressed = ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
+            data.pointerPress = pressed;
+            data.rawPointerPress = go;
+
+            bool handled = pressed != null;
+            ExecuteEvents.Execute(pressed, data, ExecuteEvents.pointerUpHandler);
+            if (pressed != null && pressed == ExecuteEvents.GetEventHandler<IPointerClickHandler>(go) && data.eligibleForClick)
+                ExecuteEvents.Execute(pressed, data, ExecuteEvents.pointerClickHandler);
+            data.eligibleForClick = false;
+            data.pointerPress = data.rawPointerPress = null;
+            return handled ? null : "nothing on or above " + name + " takes pointer events";
+        }
+
+        /// <summary>The pointer leaves the objects it was over that are not above the new one, and enters the new ones.</summary>
+        static void Hover(GameObject go, PointerEventData data)
+        {
+            var before = Chain(s_Hovered);
+            var after = Chain(go);
+            foreach (var o in before) if (!after.Contains(o)) ExecuteEvents.Execute(o, data, ExecuteEvents.pointerExitHandler);
+            foreach (var o in after) if (!before.Contains(o)) { data.hovered.Add(o); ExecuteEvents.Execute(o, data, ExecuteEvents.pointerEnterHandler); }
+            s_Hovered = go;
+        }
+        static List<GameObject> Chain(GameObject go)
+        {
+            var l = new List<GameObject>();
+            for (var t = go != null ? go.transform : null; t != null; t = t.parent) l.Add(t.gameObject);
+            return l;
+        }
+
+        /// <summary>The centre of the object's rectangle on the screen (overlay canvases: screen = world xy).</summary>
+        static Vector2 ScreenPoint(GameObject go)
+        {
+            var canvas = go.GetComponentInParent<Canvas>();
+            var cam = canvas != null && canvas.rootCanvas.renderMode == RenderMode.WorldSpace ? canvas.rootCanvas.worldCamera : null;
+            if (!(go.transform is RectTransform rt)) return RectTransformUtility.WorldToScreenPoint(cam, go.transform.position);
+            var corners = new Vector3[4];
+            rt.GetWorldCorners(corners);
+            return RectTransformUtility.WorldToScreenPoint(cam, (corners[0] + corners[2]) * 0.5f);
+        }
+
+        // ---- input fields ----
+        static InputField Field(string name, out string error)
+        {
+            var go = Find(name);
+            error = go == null ? "no active object " + name : null;
+            var f = go != null ? go.GetComponentInParent<InputField>() : null;
+            if (go != null && f == null) error = name + " is no InputField";
+            else if (f != null && !f.IsInteractable()) error = name + " is not interactable";
+            return error == null ? f : null;
+        }
+
+        static string Type(string name, string text)
+        {
+            var f = Field(name, out var error);
+            if (f == null) return error;
+            EventSystem.current?.SetSelectedGameObject(f.gameObject);
+            f.Type(text);
+            return null;
+        }
+
+        static string Submit(string name)
+        {
+            var f = Field(name, out var error);
+            if (f == null) return error;
+            f.Submit();
+            return null;
+        }
+
+        // ---- keyboard ----
+        static string PressKey(string name, string seconds)
+        {
+            if (name.Length == 0 || char.IsDigit(name[0]) || !Enum.TryParse(name, true, out Key key) || key == Key.None) return "unknown key " + name;
+            if (!float.TryParse(seconds, NumberStyles.Float, CultureInfo.InvariantCulture, out float s) || s < 0f) return "bad SECONDS " + seconds;
+            InputFeed.PressKey(key, s);
+            return null;
+        }
+    }
+}
