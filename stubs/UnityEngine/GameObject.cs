@@ -208,6 +208,8 @@ namespace UnityEngine
             foreach (var child in m_transform.m_children.ToArray()) child.gameObject.BroadcastMessage(methodName, value);
         }
 
+        public static GameObject CreatePrimitive(PrimitiveType type) => Mesh.CreatePrimitive(type);
+
         // ---- search ----
         public static GameObject Find(string name)
         {
