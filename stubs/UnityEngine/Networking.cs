@@ -70,7 +70,7 @@ namespace UnityEngine.Networking
         {
             if (!complete || request.responseCode >= 400) return;
             var name = Path.GetFileName(new Uri(request.url).AbsolutePath);
-            var dir = Path.Combine(Caching.currentCacheForWriting.path, name, m_hash.ToString());
+            var dir = Path.Combine(Caching.currentCacheForWriting.m_path, name, m_hash.ToString());
             Directory.CreateDirectory(dir);
             File.WriteAllBytes(Path.Combine(dir, "__data"), m_data.ToArray());
         }
@@ -245,31 +245,5 @@ namespace UnityEngine.Networking
     {
         public static UnityWebRequest GetAssetBundle(string uri, Hash128 hash) =>
             new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET) { downloadHandler = new DownloadHandlerAssetBundle(hash) };
-    }
-}
-
-namespace UnityEngine
-{
-    /// <summary>A folder where downloaded asset bundles are kept, by name and hash.</summary>
-    public struct Cache
-    {
-        public string path { get; internal set; }
-        public bool ready => path != null;
-        public long spaceOccupied
-        {
-            get
-            {
-                long n = 0;
-                if (Directory.Exists(path)) foreach (var f in Directory.GetFiles(path, "*", SearchOption.AllDirectories)) n += new FileInfo(f).Length;
-                return n;
-            }
-        }
-        /// <summary>The free space of the cache's disk.</summary>
-        public long maximumAvailableStorageSpace => new DriveInfo(Path.GetFullPath(path)).AvailableFreeSpace;
-    }
-
-    public static class Caching
-    {
-        public static Cache currentCacheForWriting => new Cache { path = Path.Combine(Application.persistentDataPath, "UnityCache") };
     }
 }
