@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using RanUnityClient.UI.Hud;
-using RanOnline.UGUI;
 using UnityEngine;
 using UnityEngine.UI;
 

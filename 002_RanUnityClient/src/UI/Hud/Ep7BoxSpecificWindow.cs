@@ -106,7 +106,7 @@ namespace RanUnityClient.UI.Hud {
 
         void Take() {
             var def = RanItemTable.Get(box.MainId, box.SubId);
-            if (def == null || def.TypeId != RanItemType.Box) {
+            if (def == null || def.TypeId != RanItemTable.TypeBoxSpecific) {
                 Refuse("EMREQ_ITEM_BOX_SPECIFIC_BAD_ITEM", Tr.T("กล่องไอเทมไม่ถูกต้อง"));
                 return;
             }

@@ -251,7 +251,7 @@ namespace RanUnityClient.UI.Hud
             // Uses item 0/0 if it has a random option table. Otherwise it takes the first
             // left-hand weapon that has one, and stays on 0/0 if none is found.
             if (!Ep7MaxRvPreviewNet.HasTable(RanItemTable.Get(0, 0)))
-                foreach (var item in RanItemTable.All) if (Ep7MaxRvPreviewNet.HasTable(item) && item.SuitSlot == PutOnSlot.WeaponLeft) { mid = item.MainId; sid = item.SubId; break; }
+                foreach (var item in RanItemTable.All) if (Ep7MaxRvPreviewNet.HasTable(item) && item.SuitSlot == RanItemTable.SuitHandheld) { mid = item.MainId; sid = item.SubId; break; }
             var mob = new Ep7MaxRvPreviewNet.Option[] { new Ep7MaxRvPreviewNet.Option(1, 2f, 12f), new Ep7MaxRvPreviewNet.Option(3, 1f, 6f), new Ep7MaxRvPreviewNet.Option(5, 20f, 150f), new Ep7MaxRvPreviewNet.Option(8, 0.002f, 0.015f), new Ep7MaxRvPreviewNet.Option(16, 1f, 4f), new Ep7MaxRvPreviewNet.Option(36, 0.5f, 3f) };
             var rebuild = new Ep7MaxRvPreviewNet.Option[] { new Ep7MaxRvPreviewNet.Option(2, 4f, 7f), new Ep7MaxRvPreviewNet.Option(16, 1f, 1f), new Ep7MaxRvPreviewNet.Option(22, 1f, 5f) };
             Ep7MaxRvPreviewNet.SetSample(mid, sid, mob, rebuild);

@@ -17,7 +17,7 @@ namespace RanUnityClient.UI.Hud
             /// A default chip has HasItem false, Start and Len zero and a null Label.
             /// </summary>
             public bool HasItem;
-            public GameSession.OwnedItem Item;
+            public Network.GameSession.OwnedItem Item;
             public string Label; // ข้อความที่มองเห็นในบรรทัด
         }
 

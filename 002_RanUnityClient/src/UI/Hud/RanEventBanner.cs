@@ -1,4 +1,3 @@
-using RanBus;
 using RanUnityClient.Combat;
 using RanUnityClient.Game;
 using RanUnityClient.Rxx;

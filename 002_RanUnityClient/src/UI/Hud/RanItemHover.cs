@@ -1,7 +1,7 @@
 #region
 
 using System.Runtime.InteropServices;
-using RanUnityClient.Network.GameSession;
+using static RanUnityClient.Network.GameSession;
 using RanUnityClient.World;
 using RanUnityClient.World.CharEffects;
 using UnityEngine;

@@ -7,7 +7,7 @@ using RanUnityClient.Network;
 using RanUnityClient.World;
 using UnityEngine;
 using UnityEngine.UI;
-using static RanUnityClient.UI.Hud.Ep1Theme;
+using static RanUnityClient.UI.Ep1Theme;
 
 namespace RanUnityClient.UI.Hud
 {
