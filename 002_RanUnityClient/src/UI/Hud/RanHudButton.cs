@@ -8,8 +8,8 @@ namespace RanUnityClient.UI.Hud
 {
     /// <summary>
     /// The HUD's press button: a face, an optional icon and an optional caption. Pressed fires on
-    /// the pointer going down, Released on it coming up over the button, so a skill slot can aim
-    /// between the two. A disabled button swallows the press and says why.
+    /// the pointer going down, Released on it coming up, so a skill slot can aim between the two.
+    /// A disabled button swallows the press and says why.
     /// </summary>
     public sealed class RanHudButton : MonoBehaviour, IPointerDownHandler, IPointerUpHandler,
         IPointerExitHandler, IPointerEnterHandler
