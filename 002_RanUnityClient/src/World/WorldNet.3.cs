@@ -35,7 +35,7 @@ namespace RanUnityClient.World
 
             // No war, or no bar pivot to hang from: an existing badge is hidden and nothing is
             // built.
-            if (RanCtfWarClient.State == CtfWarState.None || view.BarPivot == null)
+            if (RanCtfWarClient.State == RanCtfWarClient.CtfState.Stop || view.BarPivot == null)
             {
                 if (view.PillarBadge != null) { view.PillarBadge.gameObject.SetActive(false); }
                 return;

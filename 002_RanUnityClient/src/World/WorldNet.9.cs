@@ -494,7 +494,7 @@ namespace RanUnityClient.World
         /// The first byte is the pair count. On a failed read this returns false, but the pairs
         /// already read stay in into.
         /// </summary>
-        internal static bool ReadMeterPairs(byte[] p, ref int at, List<(string, string)> into)
+        internal static bool ReadSourceRows(byte[] p, ref int at, List<(string, string)> into)
         {
             if (p.Length < at + 1) return false;
             // The count is one byte, so there are at most 255 pairs.
@@ -509,7 +509,7 @@ namespace RanUnityClient.World
             return true;
         }
 
-        internal static (int ActionIdx, int AniSub) ActionForSlot(int slot)
+        internal static (int Mid, int Sid) WornLookColor(int slot)
         {
             return GameSession.LookAt(slot);
         }

@@ -177,7 +177,7 @@ namespace RanUnityClient.World
             return label.Name;
         }
 
-        static bool CheckIsNpc(int crowId, int flags)
+        static bool CheckIsNpc(int crowId, int flags = 0)
         {
             // The server's NPC bit is enough on its own. Without it, a catalogue kind of NPC or
             // scenery still counts as NPC.
