@@ -37,7 +37,6 @@ namespace RanUnityClient.UI.Hud
         private string shownName = string.Empty;
         private int shownLevel = 1, identityMaxFont, identityMinFont;
         private int targetPctShown = int.MinValue;
-        private float cardDownAt;
 
         // Design units (the 1920-wide reference) to canvas units.
         private float Px(float v) => v * scale;
@@ -230,9 +229,10 @@ namespace RanUnityClient.UI.Hud
                 int slot = i;
                 var b = RoundButton(root, "card" + i, BottomRight, new Vector2(cards[i].x, cards[i].y), cards[i].z, RanHudSkin.Card);
                 if (b.Icon != null) b.Icon.color = Ep1Theme.GlyphTint(b.Icon.sprite, CardSlotGlyph);
-                // A hold of LongPressSeconds or more picks the card instead of using it.
-                b.Pressed += () => cardDownAt = Time.unscaledTime;
-                b.Released += () => (Time.unscaledTime - cardDownAt >= LongPressSeconds ? CardLongPressed : CardPressed)?.Invoke(slot);
+                // A hold of LongPressSeconds picks the card instead of using it.
+                b.LongPressSeconds = LongPressSeconds;
+                b.LongPressed += () => CardLongPressed?.Invoke(slot);
+                b.Released += () => CardPressed?.Invoke(slot);
                 cardButtons.Add(b);
                 cardCounts.Add(CountLabel(b));
             }
