@@ -1,7 +1,6 @@
 using UnityEngine;
 using RanUnityClient.Network;
 using RanUnityClient.Data;
-using RanUnityClient.ScriptableObjects;
 using System.Collections.Generic;
 
 namespace RanUnityClient

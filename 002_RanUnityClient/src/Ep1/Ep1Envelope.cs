@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using RanUnityClient.Network;
-using RanUnityClient.Protocol;
 using RanUnityClient.UI.Hud;
 using RanUnityClient.World;
 using UnityEngine;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using RanUnityClient.Network;
-using RanUnityClient.Systems;
 using RanUnityClient.UI.Hud;
 using UnityEngine;
 using UnityEngine.UI;

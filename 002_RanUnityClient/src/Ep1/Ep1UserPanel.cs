@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using RanUnityClient.Ep7;
 using RanUnityClient.UI;
 using RanUnityClient.UI.Hud;
 

@@ -1,7 +1,6 @@
 using RanUnityClient.Boot;
 using RanUnityClient.UI;
 using RanUnityClient.UI.Hud;
-using RanUnityClient.UI.Text;
 using RanUnityClient.World;
 using UnityEngine;
 using UnityEngine.Events;

@@ -1,4 +1,3 @@
-using RanUnityClient.Client;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -9,7 +9,6 @@ using RanUnityClient.Assets;
 using RanUnityClient.CharacterCreation;
 using RanUnityClient.Network;
 using RanUnityClient.UI.Hud;
-using RanUnityClient.UI.Login;
 
 namespace RanUnityClient.World
 {

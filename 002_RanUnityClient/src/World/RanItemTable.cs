@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using RanUnityClient.World.Ep7;
 using RanUnityClient.Ep1;
 using RanUnityClient.Network;
-using RanUnityClient.Ui;
 
 namespace RanUnityClient.World
 {

@@ -1,4 +1,3 @@
-using RanUnityClient.UI.Chat;
 using UnityEngine;
 
 namespace RanUnityClient.World

@@ -1,5 +1,4 @@
 using RanUnityClient.Network;
-using RanUnityClient.Ui;
 
 namespace RanUnityClient.World
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
 using RanUnityClient.Network;
-using RanUnityClient.Audio;
 using RanUnityClient.UI.Hud;
 using RanUnityClient.Ep1;
 namespace RanUnityClient.World

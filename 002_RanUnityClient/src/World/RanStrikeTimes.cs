@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
-using RanUnityClient.Animation;
 namespace RanUnityClient.World
 {
     /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using RanBoot;
 using RanUnityClient.Network;
 using RanUnityClient.UI.Hud;
 using UnityEngine;

@@ -2,13 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
-using RanUnityClient.RanBoot;
-using RanUnityClient.Security;
-using RanUnityClient.Models;
 using RanUnityClient.Network;
-using RanUnityClient.MapMeta;
-using RanUnityClient.Animation;
-using RanUnityClient.Race;
 using RanUnityClient.UI.Hud;
 
 namespace RanUnityClient.World

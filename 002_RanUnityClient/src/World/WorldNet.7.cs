@@ -2,12 +2,9 @@ using UnityEngine;
 
 using System;
 using System.Collections.Generic;
-using RanNetwork;
 using RanUnityClient.Network;
-using RanUnityClient.Player;
 using RanUnityClient.UI;
 using RanUnityClient.UI.Hud;
-using RanUnityClient.World.Interactable;
 
 namespace RanUnityClient.World
 {

@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
 using RanUnityClient.Network;
-using RanUnityClient.Character;
-using RanUnityClient.UI.Target;
-using RanUnityClient.UI.Item;
-using RanUnityClient.UI.Social;
-using RanUnityClient.UI.Popup;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using RanUnityClient.Ep1;
 using RanUnityClient.Network;
-using RanUnityClient.Network.Proto;
-using RanUnityClient.UI.Hud.Inventory;
 using RanUnityClient.World;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,5 +1,4 @@
 using RanUnityClient.World;
-using RanUnityClient.World.Menus;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -3,7 +3,6 @@ using RanUnityClient.Network;
 using RanUnityClient.World;
 using UnityEngine;
 using UnityEngine.UI;
-using Tr = RanUnityClient.UI.Localization.RanLocalization;
 using GameItem = RanUnityClient.World.RanItemTable.Item;
 
 namespace RanUnityClient.UI.Hud

@@ -2,7 +2,6 @@ using System.Text;
 using RanUnityClient.World;
 using UnityEngine;
 using UnityEngine.UI;
-using Tr = RanUnityClient.UI.Localization.RanLocalization;
 using Gw = RanUnityClient.World.RanGameWord;
 
 namespace RanUnityClient.UI.Hud

@@ -1,5 +1,4 @@
 using System;
-using RanUnityClient.UI.Icons;
 using RanUnityClient.World;
 using UnityEngine;
 using UnityEngine.UI;

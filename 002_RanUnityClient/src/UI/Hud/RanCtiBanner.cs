@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using RanBoot;
 using RanUnityClient.Network;
 using RanUnityClient.World;
 using UnityEngine;

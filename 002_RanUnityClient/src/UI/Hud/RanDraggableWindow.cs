@@ -1,4 +1,3 @@
-using RanBoot;
 using RanUnityClient.Network;
 using UnityEngine;
 using UnityEngine.UI;

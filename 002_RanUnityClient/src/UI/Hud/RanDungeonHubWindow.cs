@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using RanUnityClient.Network;
-using RanUnityClient.UI.Hud.Atlas;
 using UnityEngine;
 using UnityEngine.UI;
 

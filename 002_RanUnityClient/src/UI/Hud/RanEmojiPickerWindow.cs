@@ -1,4 +1,3 @@
-using RanUnityClient.UI.Hud.Atlas;
 using RanUnityClient.World;
 using UnityEngine;
 using UnityEngine.UI;

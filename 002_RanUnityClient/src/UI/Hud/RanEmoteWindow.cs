@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using RanUnityClient.UI.Hud.Atlas;
 using RanUnityClient.World;
 using UnityEngine;
 using UnityEngine.UI;

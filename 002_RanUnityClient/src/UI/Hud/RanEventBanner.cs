@@ -1,11 +1,4 @@
-using RanBus;
-using RanUnityClient.Combat;
-using RanUnityClient.Game;
-using RanUnityClient.Rxx;
-using RanUnityClient.Simulation;
 using RanUnityClient.UI;
-using RanUnityClient.UI.Char;
-using RanUnityClient.Util;
 using RanUnityClient.World;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,5 +1,4 @@
 using System;
-using RanBoot;
 using RanUnityClient.World;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using RanUnityClient.Network;
-using RanUnityClient.UI.Localization;
 using RanUnityClient.World;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using RanUnityClient.Network;
-using RanUnityClient.Network.Generated;
-using RanUnityClient.Persistence;
 using RanUnityClient.UI.Hud;
 using RanUnityClient.World;
 using UnityEngine;

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RanBoot;
-using RanUnityClient.UI.Shell;
 using RanUnityClient.World;
 using UnityEngine;
 using UnityEngine.UI;

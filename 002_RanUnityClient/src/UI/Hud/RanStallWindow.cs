@@ -5,7 +5,6 @@ using RanUnityClient.World;
 using UnityEngine;
 using UnityEngine.UI;
 using RanUnityClient.Ep1;
-using RanUnityClient.Runtime;
 
 namespace RanUnityClient.UI.Hud
 {

@@ -3,7 +3,6 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
-using RanClient.Login.Ui;
 using RanUnityClient.World;
 
 namespace RanUnityClient.UI.Hud

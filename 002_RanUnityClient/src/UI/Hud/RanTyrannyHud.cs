@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RanUnityClient.Common;
 using RanUnityClient.Network;
 using RanUnityClient.World;
 using UnityEngine;
