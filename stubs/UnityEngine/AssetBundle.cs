@@ -111,8 +111,20 @@ namespace UnityEngine
         public long maximumAvailableStorageSpace { get; set; }
     }
 
+    /// <summary>The bundle list a manifest bundle carries; made only from such a bundle, which cannot be made here.</summary>
+    public sealed class AssetBundleManifest : Object
+    {
+        readonly Dictionary<string, Hash128> m_hashes = new Dictionary<string, Hash128>();
+        AssetBundleManifest() { }
+        public string[] GetAllAssetBundles() { var a = new string[m_hashes.Count]; m_hashes.Keys.CopyTo(a, 0); return a; }
+        public Hash128 GetAssetBundleHash(string assetBundleName) => assetBundleName != null && m_hashes.TryGetValue(assetBundleName, out var h) ? h : default;
+    }
+
     public static class Caching
     {
+        /// <summary>This version of the bundle at that address lies in the cache (as the bundle download keeps it).</summary>
+        public static bool IsVersionCached(string url, Hash128 hash) =>
+            !string.IsNullOrEmpty(url) && File.Exists(Path.Combine(currentCacheForWriting.m_path, Path.GetFileName(new Uri(url).AbsolutePath), hash.ToString(), "__data"));
         static Cache s_cache;
         public static Cache currentCacheForWriting
         {

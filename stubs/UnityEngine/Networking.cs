@@ -62,13 +62,17 @@ namespace UnityEngine.Networking
     /// <summary>Keeps a downloaded bundle's bytes in the cache (Caching) under its name and hash.</summary>
     public sealed class DownloadHandlerAssetBundle : DownloadHandler
     {
+        /// <summary>The bundle received; bundles cannot be made here, so a received one fails to open (null).</summary>
+        public static AssetBundle GetContent(UnityWebRequest www) =>
+            www?.downloadHandler is DownloadHandlerAssetBundle h && h.m_data.Length > 0 ? AssetBundle.LoadFromMemory(h.m_data.ToArray()) : null;
         readonly MemoryStream m_data = new MemoryStream();
         readonly Hash128 m_hash;
         internal DownloadHandlerAssetBundle(Hash128 hash) { m_hash = hash; }
         internal override void Receive(byte[] buffer, int count) => m_data.Write(buffer, 0, count);
         internal override void End(bool complete, UnityWebRequest request)
         {
-            if (!complete || request.responseCode >= 400) return;
+            // Without a version nothing is kept, as the engine keeps no unversioned bundle.
+            if (!complete || request.responseCode >= 400 || m_hash == default) return;
             var name = Path.GetFileName(new Uri(request.url).AbsolutePath);
             var dir = Path.Combine(Caching.currentCacheForWriting.m_path, name, m_hash.ToString());
             Directory.CreateDirectory(dir);
@@ -243,6 +247,7 @@ namespace UnityEngine.Networking
 
     public static class UnityWebRequestAssetBundle
     {
+        public static UnityWebRequest GetAssetBundle(string uri) => GetAssetBundle(uri, default(Hash128));
         public static UnityWebRequest GetAssetBundle(string uri, Hash128 hash) =>
             new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET) { downloadHandler = new DownloadHandlerAssetBundle(hash) };
     }

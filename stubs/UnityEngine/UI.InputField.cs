@@ -7,6 +7,13 @@ using UnityEngine.InputSystem;
 
 namespace UnityEngine
 {
+    /// <summary>The on-screen keyboard: the player has none, so it never shows and covers nothing.</summary>
+    public static class TouchScreenKeyboard
+    {
+        public static bool visible => false;
+        public static Rect area => default;
+    }
+
     public enum TouchScreenKeyboardType { Default = 0, ASCIICapable = 1, NumbersAndPunctuation = 2, URL = 3, NumberPad = 4, PhonePad = 5, NamePhonePad = 6, EmailAddress = 7, Social = 8, Search = 9, DecimalPad = 10, OneTimeCode = 11 }
 }
 
