@@ -245,13 +245,15 @@ namespace RanUnityClient.World
         Vector3 StepToward(float distance)
         {
             Vector3 here = transform.position;
-            float done = Mathf.Max(stopAt, ArrivalRadius);
+            // A hundredth of slack: the last step ends on the stop distance itself.
+            float done = Mathf.Max(stopAt, ArrivalRadius) + 0.01f;
             if (Flat(destination - here) <= done) { HoldPosition(); return Vector3.zero; }
             Vector3 target = destination;
             if (path.Count > 0)
             {
-                // Past the last waypoint the destination itself is the target.
-                while (waypoint < path.Count && Flat(path[waypoint].Position - here) <= ArrivalRadius)
+                // A waypoint counts once stood on (each step ends on it), so the next one is
+                // sought from where the route says; past the last one the destination is the target.
+                while (waypoint < path.Count && Flat(path[waypoint].Position - here) <= 0.05f)
                 {
                     vantage = waypoint;
                     waypoint = path.GetFurthestVisibleWayPoint(vantage);
