@@ -138,19 +138,20 @@ namespace RanUnityClient.World
 
             var effects = RanSkillEffects.Instance;
             bool canCast = effects != null && (!effects.IsCasting || effects.CanChainSkill) && Time.time >= nextCast;
-            // "Party first": revive and heal come before buffs and the fight.
-            if (canCast && RanBotSettings.PartyFirst && Support(effects)) return;
+            // "Party first": revive and heal come before buffs and the fight; otherwise the party
+            // is seen to when there is nothing to fight.
+            if (canCast && RanBotSettings.PartyFirst && HelpParty(effects)) return;
+            if (canCast && RenewBuffs(effects)) return;
 
             int target = PickTarget();
             if (target == 0)
             {
-                if (canCast && Support(effects)) return;
+                if (canCast && !RanBotSettings.PartyFirst && HelpParty(effects)) return;
                 Idle();
                 return;
             }
             if (QuestHunting) LastQuestTargetTime = Time.time;
             if (combat.TargetIsPlayer || combat.TargetGaeaId != target) combat.SelectTarget(target);
-            if (canCast && !RanBotSettings.PartyFirst && Support(effects)) return;
             if (canCast && CastAttackSkill(effects, target)) return;
             combat.OnAttackButton();
         }
@@ -214,9 +215,9 @@ namespace RanUnityClient.World
 
         // ---------------- skills ----------------
 
-        /// <summary>Revive a fallen party member, heal whoever is under the threshold, renew a
-        /// missing buff. True when a cast went out.</summary>
-        bool Support(RanSkillEffects effects)
+        /// <summary>Revive a fallen party member, else heal whoever is under the threshold
+        /// (the character too, with "heal self"). True when a cast went out.</summary>
+        bool HelpParty(RanSkillEffects effects)
         {
             if (RanBotSettings.AutoRevive)
             {
@@ -225,14 +226,18 @@ namespace RanUnityClient.World
                 if (corpse != 0 && Cast(effects, revive, corpse, true)) return true;
             }
             var heal = RanSkillTable.Get(RanBotSettings.HealMid, RanBotSettings.HealSid);
-            if (heal != null)
-            {
-                if (RanBotSettings.HealSelf && AtOrUnder(GameSession.Hp, GameSession.MaxHp, RanBotSettings.HealPercent)
-                    && Cast(effects, heal, GameSession.ChaNum, true)) return true;
-                foreach (var m in RanPartyClient.Members)
-                    if (m.ChaNum != GameSession.ChaNum && !m.Offline && m.IsSameMap && m.Hp > 0
-                        && AtOrUnder(m.Hp, m.MaxHp, RanBotSettings.HealPercent) && Cast(effects, heal, m.ChaNum, true)) return true;
-            }
+            if (heal == null) return false;
+            if (RanBotSettings.HealSelf && AtOrUnder(GameSession.Hp, GameSession.MaxHp, RanBotSettings.HealPercent)
+                && Cast(effects, heal, GameSession.ChaNum, true)) return true;
+            foreach (var m in RanPartyClient.Members)
+                if (m.ChaNum != GameSession.ChaNum && !m.Offline && m.IsSameMap && m.Hp > 0
+                    && AtOrUnder(m.Hp, m.MaxHp, RanBotSettings.HealPercent) && Cast(effects, heal, m.ChaNum, true)) return true;
+            return false;
+        }
+
+        /// <summary>Casts a buff of the slots whose effect is not on the character.</summary>
+        bool RenewBuffs(RanSkillEffects effects)
+        {
             if (!RanBotSettings.AutoBuff) return false;
             foreach (var (mid, sid) in RanBotSettings.Buffs)
             {
