@@ -342,7 +342,7 @@ namespace RanUnityClient.World
 
         void OnRemoteMounted(int chaNum)
         {
-            Transform t = Character.RemotePlayerManager.Instance?.GetPlayer(chaNum)?.transform;
+            Transform t = RemotePlayerManager.Instance?.GetPlayer(chaNum)?.transform;
             if (t == null) return;
             // Remote mount effects are subject to the effect budget, while the local one always
             // plays.
@@ -353,7 +353,7 @@ namespace RanUnityClient.World
         void OnRemoteVehicleChanged(int chaNum)
         {
             // An unknown character number is ignored silently.
-            Character.RemotePlayerManager.Instance?.GetPlayer(chaNum)?.RefreshRide();
+            RemotePlayerManager.Instance?.GetPlayer(chaNum)?.RefreshRide();
         }
     }
 }

@@ -336,7 +336,7 @@ namespace RanUnityClient.UI.Hud
                     {
                         if (RanItemTable.Get(sp.Chip.Item.MainId, sp.Chip.Item.SubId) != null)
                         {
-                            windows.ItemInfo.Display(sp.Chip.Item);
+                            windows.ItemInfo.Display(sp.Chip.Item, false, readOnly: true);
                         }
                     }
                     else if (sp.Chip.ShareId > 0)
