@@ -2,6 +2,9 @@ using System;
 using RanUnityClient.Network;
 using Xunit;
 
+// The engine stand-in's frame loop and PlayerPrefs are process-wide, as the engine's are: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RanUnityClient.Tests
 {
     public class NetworkCryptoTests
