@@ -1161,8 +1161,8 @@ namespace RanUnityClient.World
             // the projectile's own effect parameters, keyed by the prefab's name
             string giverName = projectilePrefab.name;
             RanProjectile.Fire(projectilePrefab, ShotOrigin(), null, muzzle.Value,
-                flightTime: RanEffectParams.Float(giverName, "flightTime", 0.2f),
-                arcHeight: 15f,
+                lifeTime: RanEffectParams.Float(giverName, "flightTime", 0.2f),
+                targetHeightOffset: 15f,
                 colorStart: RanEffectParams.Colour(giverName, "colorStart", Color.white),
                 colorEnd: RanEffectParams.Colour(giverName, "colorEnd", new Color(1f, 1f, 1f, 0f)));
             // the strike effect plays on arrival, after the projectile's flight time

@@ -517,7 +517,7 @@ namespace RanUnityClient.World
         public static string Printf(string format, params object[] args) => RanItemCustom.Printf(format, args);
 
         /// <summary>Message and chat output through Ep1Protocol.</summary>
-        public static void Say(string text, bool ok) => Ep1Protocol.Say(text, ok);
+        public static void Say(string text, bool ok = false) => Ep1Protocol.Say(text, ok);
         public static void Line(string text) => Ep1Protocol.Line(text);
 
         /// <summary>Test seam: inject contribution totals, exchange points and lock states.</summary>

@@ -361,7 +361,7 @@ namespace RanUnityClient.World
             else
             {
                 Color tone = mate ? RanChatColor.Guild : Color.white;
-                ulong zid = GameSession.MapId;
+                int zid = GameSession.MapId;
                 // Only in club battle zones, and only for other clubs, is the war colour used when
                 // one is known.
                 if (!mate && RanClubBattleClient.IsClubBattleZone(zid))

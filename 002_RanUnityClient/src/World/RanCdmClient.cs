@@ -524,7 +524,7 @@ namespace RanUnityClient.World
                         break;
                     }
                     // ชาแนลนี้จัดกิจกรรมอยู่แล้ว — กดเข้ากิจกรรมทันที
-                    RanEventWindow.RunAction(ev, retry: false);
+                    RanEventWindow.RunAction(ev, quiet: false);
                     return;
                 case DenyStopped:
                     RanChatManager.PrintSystem(IsSwitch(ev)
@@ -798,7 +798,7 @@ namespace RanUnityClient.World
                 // From t=16 an attempt runs with retry false, and the pending action is cleared
                 // whether it worked or not.
                 retryAt = Time.unscaledTime + 0.75f;
-                bool shown = RanEventWindow.RunAction(ev, retry: Time.unscaledTime - armedAt < PendingRetryWindowSec);
+                bool shown = RanEventWindow.RunAction(ev, quiet: Time.unscaledTime - armedAt < PendingRetryWindowSec);
                 if (shown || Time.unscaledTime - armedAt >= PendingRetryWindowSec)
                 {
                     GameSession.PendingEventAction = null;

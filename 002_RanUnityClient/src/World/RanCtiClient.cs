@@ -108,7 +108,7 @@ namespace RanUnityClient.World
         public static void RequestJoin()
         {
             if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)NetMsgType.NET_MSG_CTI_JOIN, Array.Empty<byte>()));
+            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)NetMsgType.NET_MSG_CTI_JOIN_REQ, Array.Empty<byte>()));
             // The notice shows as soon as the request is sent, before any reply.
             RanHudMobile.Instance?.ShowNotice(Tr.T("กำลังเข้าสงครามชิงเกาะ..."));
         }
@@ -119,13 +119,13 @@ namespace RanUnityClient.World
             if (NetworkManager.Instance == null) return;
             // The index is sent as 4 bytes in the platform's byte order, using the values
             // NearbyObjective returns (0 or 100 + i).
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)NetMsgType.NET_MSG_CTI_CERTIFY, BitConverter.GetBytes(index)));
+            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)NetMsgType.NET_MSG_CTI_CERTIFY_REQ, BitConverter.GetBytes(index)));
         }
 
         public static void RequestExit()
         {
             if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)NetMsgType.NET_MSG_CTI_REQP, Array.Empty<byte>()));
+            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)NetMsgType.NET_MSG_CTI_EXIT_REQ, Array.Empty<byte>()));
         }
 
         /// <summary>จุดที่ยืนกดปุ่มได้ - 0 = เครื่อง, 100 + i = accelerator ตัวที่ i, -1 = ไม่มี.</summary>

@@ -16,6 +16,9 @@ namespace RanUnityClient.World
         /// type and comes back as the feedback type.
         /// </summary>
         public const int Nomal = 1, Special = 2, SpecialItem = 4, Skill = 8, Forced = 16;
+        /// <summary>The same types by what the rebirth dialog's buttons buy: the checkpoint, the
+        /// lost experience back, the necklace (cur) and a skill's revive.</summary>
+        public const int FbCheckBuy = Nomal, FbReExpBuy = Special, FbCurBuy = SpecialItem, FbSkillRevive = Skill;
         public const int NomalFbEntryFail = 0, NomalFbOk = 1;
         public const int ItemFbFail = 0, ItemFbOk = 1, ItemFbNoItem = 2, ItemFbNotUse = 3, ItemFbCoolTime = 4;
         public const int SpecialFbFail = 0, SpecialFbOk = 1, SpecialFbNoMoney = 2, SpecialFbNoExp = 3, SpecialFbNotUse = 4;

@@ -111,7 +111,7 @@ namespace RanUnityClient.World
             Buffer.BlockCopy(BitConverter.GetBytes(point.z),    0, payload, 16, 4);
             // The throttle advances even when no network manager exists to send through.
             if (NetworkManager.Instance != null)
-                NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)NetMsgType.NET_MSG_DOMINATE_WALK_FB, payload));
+                NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)NetMsgType.NET_MSG_DOMINATE_MOVE_REQ, payload));
             return true;
         }
 

@@ -45,8 +45,8 @@ namespace RanUnityClient.World
             var foot    = RanUnityClient.Network.GameSession.LookAt(4);
             var lhand   = RanUnityClient.Network.GameSession.LookAt(
                 RanUnityClient.Network.GameSession.HandSlot(6));
-            Attach(player, weap.MId, weap.SId, upper.MId, upper.SId, lower.MId, lower.SId, head.MId, head.SId,
-                hand.MId, hand.SId, foot.MId, foot.SId, lhand.MId, lhand.SId,
+            Attach(player, weap.Mid, weap.Sid, upper.Mid, upper.Sid, lower.Mid, lower.Sid, head.Mid, head.Sid,
+                hand.Mid, hand.Sid, foot.Mid, foot.Sid, lhand.Mid, lhand.Sid,
                 RanUnityClient.Network.GameSession.Sex,
                 RanUnityClient.Network.GameSession.HairColor);
         }

@@ -340,6 +340,27 @@ namespace RanUnityClient.World
         static readonly HashSet<string> missingLogged = new HashSet<string>();
 
         /// <summary>
+        /// The drop's ground model (money by its amount, an item by its Field file), lifted by
+        /// <see cref="MeshLift"/> and dimmed. A model not in the content is logged once and skipped.
+        /// </summary>
+        void SpawnFieldEffect(Drop drop, Transform parent)
+        {
+            string key = drop.Money > 0
+                ? DropModelKey(MoneyMeshes[drop.Money < 1000 ? 0 : drop.Money < 100000 ? 1 : 2])
+                : DropModelKey(RanItemTable.Get(drop.MainId, drop.SubId)?.FieldFile);
+            if (key == null) return;
+            GameObject prefab = RanMapBundles.Load<GameObject>(DropModelFolder + "/" + key);
+            if (prefab == null)
+            {
+                if (missingLogged.Add(key)) Debug.LogWarning("[drops] no drop model " + DropModelFolder + "/" + key);
+                return;
+            }
+            GameObject fx = Instantiate(prefab, parent, false);
+            fx.transform.localPosition = new Vector3(0f, MeshLift, 0f);
+            DimFieldEffect(fx);
+        }
+
+        /// <summary>
         /// Darkens a field effect's particle start colours and material colours by <see cref="DropGlow"/>.
         /// </summary>
         static void DimFieldEffect(GameObject fx)

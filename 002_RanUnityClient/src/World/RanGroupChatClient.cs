@@ -73,6 +73,14 @@ namespace RanUnityClient.World
 
         public static Room Get(int key) => Rooms.TryGetValue(key, out var r) ? r : null;
 
+        /// <summary>Makes a room the active one; a key that is not a room changes nothing.</summary>
+        public static void Select(int key)
+        {
+            if (!Rooms.ContainsKey(key)) return;
+            ActiveKey = key;
+            Changed?.Invoke();
+        }
+
         /// <summary>
         /// <para>On every world (re)attach: forget all rooms.</para>
         /// </summary>

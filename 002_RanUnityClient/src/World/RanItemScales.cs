@@ -63,6 +63,9 @@ namespace RanUnityClient.World
         public static float BlowVar1(int type) { return Get("BLOW_VAR1_SCALE", type); }
         public static float BlowVar2(int type) { return Get("BLOW_VAR2_SCALE", type); }
         public static float RandomOpt(int type) { return Get("ITEM_RANDOM_OPT_SCALE", type); }
+        public static float SpecVar1(int type) { return Get("SPEC_ADDON_VAR1_SCALE", type); }
+        public static float SpecVar2(int type) { return Get("SPEC_ADDON_VAR2_SCALE", type); }
+        public static float ImpactAddon(int type) { return Get("IMPACT_ADDON_SCALE", type); }
 
         /// <summary>
         /// Returns -1 when the table or index is missing, unlike the other lookups.

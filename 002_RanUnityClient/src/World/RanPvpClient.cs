@@ -240,12 +240,11 @@ namespace RanUnityClient.World
             // From here down a party mate is never attackable.
             if (RanPartyClient.IsPartyMate(other.ChaNum)) return false;
             if (RanCtfWarClient.InBattleField) return other.School != GameSession.School;
-            // On a CDM-kind war any other school is an enemy. Other war kinds ask the field
-            // itself.
+            // A war field asks the field itself (its kinds are Tyranny, School Wars and CTF; a CDM
+            // arena is not one of them).
             Ep1War.War war = Ep1War.Field;
             if (war != null)
-                return war.Kind == Ep1War.WarKind.Cdm ? other.School != GameSession.School
-                                                      : Ep1War.IsEnemyOnField(other.School, (uint)other.ChaNum);
+                return Ep1War.IsEnemyOnField(other.School, (uint)other.ChaNum);
             if (RanXWarClient.TryIsEnemy(other.ChaNum, out bool xWarEnemy)) return xWarEnemy;
             if (RanClubWarClient.LandIsClubMap && RanClubWarClient.LandBattle)
                 return !RanClubClient.IsClubMate(other.ChaNum) && !RanClubClient.IsAllianceMate(other.ChaNum);
@@ -577,7 +576,7 @@ namespace RanUnityClient.World
                     bool isMod = dotStyle == 1 || dotStyle == 3;
                     // The number spawns 20 units above the target's position.
                     WorldNet.Instance?.SpawnPvpDamageNumber(rp.transform.position + Vector3.up * 20f,
-                        dmg, headLine: !isMod, red: ffc && !isMod, crushingBlow: crushing && !isMod);
+                        dmg, dealt: !isMod, critical: ffc && !isMod, crushing: crushing && !isMod);
                     // Zero HP counts as down only when max HP is known. Otherwise, any positive
                     // hit plays the hurt reaction.
                     if (hp <= 0 && maxHp > 0) rp.SetDown(true);

@@ -23,8 +23,8 @@ namespace RanUnityClient.World
             int parts = item.VehiclePartsType < 0 ? 0 : item.VehiclePartsType;
             switch (item.VehicleType)
             {
-                // Bikes take BAF_S offset by the parts type, clamped to 0–3.
-                case RanVehicleClient.TypeBike:    return RanAniSubType.BAF_S + Mathf.Clamp(parts, 0, 3);
+                // Bikes take BikeA offset by the parts type, clamped to 0–3.
+                case RanVehicleClient.TypeBike:    return RanAniSubType.BikeA + Mathf.Clamp(parts, 0, 3);
                 case RanVehicleClient.TypeCar:     return RanAniSubType.CarA;
                 case RanVehicleClient.TypeRearCar: return RanAniSubType.RearCarA;
                 default:                           return RanAniSubType.HoverBoard;

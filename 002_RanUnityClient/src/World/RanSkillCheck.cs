@@ -90,7 +90,7 @@ namespace RanUnityClient.World
         public static Result HandsAndCost(RanSkillTable.Skill skill, int level)
         {
             if (skill == null) return Result.Failed;
-            if (RanSkillWeaponRule.CheckLocal(skill) != RanSkillWeaponRule.Result.Ok)
+            if (RanSkillWeaponRule.CheckLocal(skill) != RanSkillWeaponRule.Hand.None)
                 return Result.NotItem;
             var ammo = AmmoLocal(skill, level);
             if (ammo != Result.Ok) return ammo;
@@ -169,7 +169,7 @@ namespace RanUnityClient.World
                 return Result.DelayTime;
 
             // see `RanSkillWeaponRule.CheckLocal'
-            if (RanSkillWeaponRule.CheckLocal(skill) != RanSkillWeaponRule.Result.Ok)
+            if (RanSkillWeaponRule.CheckLocal(skill) != RanSkillWeaponRule.Hand.None)
                 return Result.NotItem;
 
             var ammo = AmmoLocal(skill, level);

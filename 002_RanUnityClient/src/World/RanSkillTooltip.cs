@@ -199,7 +199,7 @@ namespace RanUnityClient.World
                     weapons += SkillAttName(skill.UseRightItem);
                 }
                 // Red for the wrong weapon, the standard body colour otherwise.
-                bool wrongWeapon = RanSkillWeaponRule.CheckLocal(skill) != RanSkillWeaponRule.Result.OK;
+                bool wrongWeapon = RanSkillWeaponRule.CheckLocal(skill) != RanSkillWeaponRule.Hand.None;
                 lines.Add(new Line(
                     RanGameWord.Get("SKILL_BASIC_INFO", 9) + " : " + weapons,
                     wrongWeapon ? Kind.Unmet : Kind.Normal));

@@ -173,19 +173,19 @@ namespace RanUnityClient.World
                     // The value is indexed by the slot's flags, clamped into the array. With three
                     // values, flags 5 reads Value[2] and negative flags read Value[0]. An empty or
                     // missing array gives 0.
-                    float v = s.Value != null && s.Value.Length > 0
-                        ? s.Value[Mathf.Clamp(flags, 0, s.Value.Length - 1)] : 0f;
+                    float v = s.v1 != null && s.v1.Length > 0
+                        ? s.v1[Mathf.Clamp(flags, 0, s.v1.Length - 1)] : 0f;
                     // A later invisible spec overrides an earlier one, and a value of 0 turns
                     // invisibility off again. A hallucinate spec whose flag bit 0 is clear sets
                     // the index back to -1, undoing an earlier slot's transform.
-                    if (s.Type == SpecInvisible)
+                    if (s.type == SpecInvisible)
                     {
                         inv = (int)v != 0;
                         invLv = (int)v;
                     }
-                    else if (s.Type == SpecHallucinate && s.Value != null && s.Value.Length > 0)
+                    else if (s.type == SpecHallucinate && s.v1 != null && s.v1.Length > 0)
                         tf = (sk.SpecFlagAt(i, flags) & 1) != 0 ? (int)v : -1;
-                    else if (s.Type == SpecClone)
+                    else if (s.type == SpecClone)
                         cl = Mathf.Max(cl, (int)v);
                 }
             }

@@ -278,14 +278,14 @@ namespace RanUnityClient.World
             RequestMove(0);
         }
 
-        // NET_MSG_GATE_MOVE: [gateId:i32][exitIndex:i32]
+        // NET_MSG_GATE_ENTER: [gateId:i32][exitIndex:i32]
         private void RequestMove(int exitIndex)
         {
             if (gateId < 0 || NetworkManager.Instance == null) return;
             byte[] b = new byte[8];
             Buffer.BlockCopy(BitConverter.GetBytes(gateId), 0, b, 0, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(exitIndex), 0, b, 4, 4);
-            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)NetMsgType.NET_MSG_GATE_MOVE, b));
+            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)NetMsgType.NET_MSG_GATE_ENTER, b));
             // Hidden as soon as the request is sent, without waiting for the server's reply.
             if (panel != null) panel.SetActive(false);
         }

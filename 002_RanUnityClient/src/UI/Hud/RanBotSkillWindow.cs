@@ -146,7 +146,7 @@ namespace RanUnityClient.UI.Hud
 
                 // Can it ever be cast with what we're holding?
                 var cantUse = def != null &&
-                              RanSkillWeaponRule.CheckLocal(def) != RanSkillWeaponRule.Verdict.Ok;
+                              RanSkillWeaponRule.CheckLocal(def) != RanSkillWeaponRule.Hand.None;
                 var label = def != null ? def.Name
                                         : (main == 0 && sub == 0 ? Tr.T("ว่าง") : "(" + main + "," + sub + ")");
                 var sub2 = cantUse ? RanSkillWeaponRule.RefusalMessage(def)
@@ -191,7 +191,7 @@ namespace RanUnityClient.UI.Hud
                 bool armedRow = armed == i && armedIsBuff;
                 // Same gate as the attack slots.
                 var cantUse = def != null &&
-                              RanSkillWeaponRule.CheckLocal(def) != RanSkillWeaponRule.Verdict.Ok;
+                              RanSkillWeaponRule.CheckLocal(def) != RanSkillWeaponRule.Hand.None;
                 var label = def != null ? def.Name
                                         : (main == 0 && sub == 0 ? Tr.T("ว่าง") : "(" + main + "," + sub + ")");
                 var sub2 = cantUse ? RanSkillWeaponRule.RefusalMessage(def)
@@ -289,7 +289,7 @@ namespace RanUnityClient.UI.Hud
             var def = (main == 0 && sub == 0) ? null : RanSkillTable.Get(main, sub);
             bool armedRow = armed == slotId;
             var cantUse = def != null &&
-                          RanSkillWeaponRule.CheckLocal(def) != RanSkillWeaponRule.Verdict.Ok;
+                          RanSkillWeaponRule.CheckLocal(def) != RanSkillWeaponRule.Hand.None;
             var label = def != null ? def.Name : Tr.T("ว่าง");
             var sub2 = cantUse ? RanSkillWeaponRule.RefusalMessage(def)
                      : armedRow ? Tr.T("← เลือกสกิลทางขวา")
@@ -356,7 +356,7 @@ namespace RanUnityClient.UI.Hud
                     var def = RanSkillTable.Get(k.MainId, k.SubId);
                     int captured_m = k.MainId, captured_s = k.SubId;
                     bool cantUse = def != null &&
-                                   RanSkillWeaponRule.CheckLocal(def) != RanSkillWeaponRule.Verdict.Ok;
+                                   RanSkillWeaponRule.CheckLocal(def) != RanSkillWeaponRule.Hand.None;
                     // Refused skills are counted but still listed, greyed, with the refusal as
                     // their second line.
                     if (cantUse) hidden++;

@@ -651,8 +651,7 @@ namespace RanUnityClient.UI.Hud
                     case RanMapMarks.Kind.Mob:
                         // หมุดมอนสเตอร์มีจำนวนมาก — เลื่อนไปสร้างตอนเปิดสวิตช์ (EnsureMobPins)
                         break;
-                    case RanMapMarks.Kind.StartPoint:
-                    case RanMapMarks.Kind.StartFactionland:
+                    case RanMapMarks.Kind.ZoneName:
                         AddLabelPin(uv, crow.Name, Layer.Place);
                         break;
                 }

@@ -437,7 +437,7 @@ namespace RanUnityClient.UI.Hud
             {
                 int mid = learned.Item1, sid = learned.Item2;
                 // A skill already in the other slot is still listed and selectable, only marked.
-                bool elsewhere = RanPetClient.CheckSkillChange(slot, mid, sid) == RanPetClient.SkillChange.AlreadyEquippedElsewhere;
+                bool elsewhere = RanPetClient.CheckSkillChange(slot, mid, sid) == RanPetClient.SkillChangeFbDuplicated;
                 string effect = EffectOfLearned(mid, sid);
                 string shown = SkillName(mid, sid) + " Lv" + (learned.Item3 + 1) + (string.IsNullOrEmpty(effect) ? string.Empty : "  -  " + effect)
                     + (elsewhere ? Tr.T("  (อยู่อีกช่องแล้ว)") : string.Empty);

@@ -251,7 +251,7 @@ namespace RanUnityClient.UI.Hud
 
                 // A skill for the wrong weapon stays pressable. The press is refused by the check
                 // with NotItem.
-                bool wrongWeapon = RanSkillWeaponRule.CheckLocal(skill) != RanSkillWeaponRule.Result.Ok;
+                bool wrongWeapon = RanSkillWeaponRule.CheckLocal(skill) != RanSkillWeaponRule.Hand.None;
 
                 if (button.Icon != null)
                 {

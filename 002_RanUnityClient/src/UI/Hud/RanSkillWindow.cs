@@ -409,7 +409,7 @@ namespace RanUnityClient.UI.Hud
         /// a skill without a kind shows nothing.
         static void AttachKindTag(RectTransform icon, RanSkillTable.Skill skill, bool learned)
         {
-            if (icon == null || skill == null || skill.Kind == RanSkillTable.Skill.SkillKind.None) return;
+            if (icon == null || skill == null || skill.Kind == RanSkillTable.Skill.SkillKind.Attack) return;
             string text;
             switch (skill.Kind)
             {

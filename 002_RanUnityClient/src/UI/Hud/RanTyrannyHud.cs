@@ -970,7 +970,7 @@ namespace RanUnityClient.UI.Hud
                 // The join dialog is refreshed every frame while open and closes itself once the
                 // war returns to Idle.
                 RepaintJoin();
-                if (RanCtfWarClient.State == RanCtfWarClient.CtfState.Idle)
+                if (RanCtfWarClient.State == RanCtfWarClient.CtfState.Stop)
                     joinPanel.gameObject.SetActive(false);
             }
         }

@@ -423,12 +423,12 @@ namespace RanUnityClient.World.CharEffects
             return fallback;
         }
 
-        public static float F(Dictionary<string, object> d, string key, float fallback = 0f)
+        public static float F(this Dictionary<string, object> d, string key, float fallback = 0f)
         {
             return d != null && d.TryGetValue(key, out var o) ? (float)Num(o, fallback) : fallback;
         }
 
-        public static int I(Dictionary<string, object> d, string key, int fallback = 0)
+        public static int I(this Dictionary<string, object> d, string key, int fallback = 0)
         {
             // The cast truncates toward zero: 2.9 reads as 2.
             return d != null && d.TryGetValue(key, out var o) ? (int)Num(o, fallback) : fallback;
@@ -439,13 +439,13 @@ namespace RanUnityClient.World.CharEffects
             return d != null && d.TryGetValue(key, out var o) ? (uint)Num(o, fallback) : fallback;
         }
 
-        public static string S(Dictionary<string, object> d, string key, string fallback = "")
+        public static string S(this Dictionary<string, object> d, string key, string fallback = "")
         {
             // Also returns the fallback when the value exists but isn't a string.
             return d != null && d.TryGetValue(key, out var o) && o is string str ? str : fallback;
         }
 
-        public static List<object> L(Dictionary<string, object> d, string key)
+        public static List<object> L(this Dictionary<string, object> d, string key)
         {
             return d != null && d.TryGetValue(key, out var o) ? o as List<object> : null;
         }
@@ -454,7 +454,7 @@ namespace RanUnityClient.World.CharEffects
         /// Always returns a full-length array. Missing or non-numeric entries hold the fallback, so
         /// callers test d[0] against it rather than null.
         /// </summary>
-        public static float[] Floats(Dictionary<string, object> d, string key, int count, float fallback = 0f)
+        public static float[] Floats(this Dictionary<string, object> d, string key, int count, float fallback = 0f)
         {
             var a = new float[count];
             for (int i = 0; i < count; i++) a[i] = fallback;
