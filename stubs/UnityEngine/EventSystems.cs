@@ -55,6 +55,12 @@ namespace UnityEngine.EventSystems
         public Camera pressEventCamera => pointerPressRaycast.module != null ? pointerPressRaycast.module.eventCamera : null;
     }
 
+    /// <summary>Pointer ids as the input modules give them: the left mouse button is -1.</summary>
+    public abstract class PointerInputModule : UIBehaviour
+    {
+        public const int kMouseLeftId = -1;
+    }
+
     public struct RaycastResult
     {
         public GameObject gameObject { get; set; }

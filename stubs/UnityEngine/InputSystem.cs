@@ -52,11 +52,19 @@ namespace UnityEngine.InputSystem
         public KeyControl qKey => this[Key.Q];
     }
 
-    public class Mouse
+    /// <summary>The pointing device: on this desktop player, the mouse (its press is the left button).</summary>
+    public abstract class Pointer
     {
-        public static Mouse current { get; } = new Mouse();
+        public static Pointer current => Mouse.current;
         public Vector2Control position { get; } = new Vector2Control();
         public Vector2Control delta { get; } = new Vector2Control();
+        public abstract ButtonControl press { get; }
+    }
+
+    public class Mouse : Pointer
+    {
+        public static new Mouse current { get; } = new Mouse();
+        public override ButtonControl press => leftButton;
         public Vector2Control scroll { get; } = new Vector2Control();
         public ButtonControl leftButton { get; } = new ButtonControl();
         public ButtonControl rightButton { get; } = new ButtonControl();

@@ -410,7 +410,7 @@ namespace RanUnityClient.World
             foreach (var a in Alliance) if (a.ClubId == cid) return true;
             return false;
         }
-        public static (int, string, string) TagOf(int chaNum) { return tags.TryGetValue(chaNum, out var t) ? t : (0, string.Empty, string.Empty); }
+        public static (int clubId, string name, string nick) TagOf(int chaNum) { return tags.TryGetValue(chaNum, out var t) ? t : (0, string.Empty, string.Empty); }
         public static void SetTag(int chaNum, int clubId, string clubName, string nick)
         {
             // Club 0 removes the entry, so TagOf returns (0, "", "").

@@ -184,7 +184,7 @@ namespace RanUnityClient.UI.Hud
 
                 var panel = AddRow(54f, out _);
                 ItemIcon(panel, 6, 8, 38, row.Mid, row.Sid);
-                var (name, col) = ItemTitle(row.Mid, row.Sid);
+                var (name, col) = ItemTitle(row.Mid, row.Sid, Ep1ListWindow.TextOn);
                 var title = Label(panel, 50, 3, textW - 150, 24, name, col, 12, TextAnchor.MiddleLeft);
                 title.fontStyle = FontStyle.Bold;
 
@@ -205,7 +205,7 @@ namespace RanUnityClient.UI.Hud
 
         private void AskBuy(Row row)
         {
-            string item = ItemTitle(row.Mid, row.Sid).name;
+            string item = ItemTitle(row.Mid, row.Sid, Ep1ListWindow.TextOn).name;
             string q = Ep7Net.Text("NPC_CONTRIBUTION_SHOP_PURCHASE_QUESTION", Tr.T("ซื้อไอเทม %s หรือไม่?"));
             // The NPC id is taken when the dialog opens, so a list for another NPC arriving before
             // confirmation does not change the target.

@@ -109,7 +109,7 @@ namespace RanUnityClient.UI.Hud
         }
 
         /// <summary>ctor name color</summary>
-        protected static (string, Color) ItemTitle(int mid, int sid, Color fallback)
+        protected static (string name, Color color) ItemTitle(int mid, int sid, Color fallback)
         {
             var d = RanItemTable.Get(mid, sid);
             // Unknown or unnamed items show their ids, such as "(3/17)". Colour comes from the

@@ -87,11 +87,11 @@ namespace RanUnityClient.UI.Hud
 
         /// <summary>Skins a plate for the copper chrome: the ground stays see-through, panels and rows take their
         /// own plate art, and any other colour becomes a solid plate in its remapped tint.</summary>
-        private static void CopperPlate(Image image, Color colour, float scale)
+        private static void CopperPlate(Image image, Color colour, float scale, bool solidSurface = false)
         {
             // The ground drops its sprite and goes fully transparent, so the copper window behind
-            // shows through.
-            if (colour == Ground)
+            // shows through, unless the caller asks for a solid surface.
+            if (colour == Ground && !solidSurface)
             {
                 image.sprite = null;
                 image.color = new Color(0f, 0f, 0f, 0f);
@@ -113,7 +113,7 @@ namespace RanUnityClient.UI.Hud
         /// to stay readable. Under the copper chrome the plate is skinned by <see cref="CopperPlate"/> instead.
         /// </summary>
         public static Image Plate(RectTransform parent, string name, Vector4 win, float scale, Color colour,
-            bool raycast = false)
+            bool raycast = false, bool withShadow = false, bool solidSurface = false)
         {
             GameObject go = new GameObject(name, typeof(RectTransform), typeof(Image));
             go.transform.SetParent(parent, false);
@@ -126,9 +126,15 @@ namespace RanUnityClient.UI.Hud
 
             Image img = go.GetComponent<Image>();
             img.raycastTarget = raycast;
+            if (withShadow)
+            {
+                Shadow drop = go.AddComponent<Shadow>();
+                drop.effectColor = new Color(0f, 0f, 0f, 0.35f);
+                drop.effectDistance = new Vector2(0f, -2f);
+            }
             if (Copper(parent))
             {
-                CopperPlate(img, colour, scale);
+                CopperPlate(img, colour, scale, solidSurface);
                 return img;
             }
 
@@ -267,7 +273,7 @@ namespace RanUnityClient.UI.Hud
         /// </summary>
         public static float Check(RectTransform parent, Font font, Vector4 win, float scale, string title,
             System.Func<bool> get, System.Action<bool> set, string hint = null, bool enabled = true,
-            bool fitText = false)
+            bool fitText = false, bool solidInk = false, bool smallLabel = false)
         {
             UnityEngine.UI.Image bar = Plate(parent, "Check " + title, win, scale, Row, raycast: true);
 
@@ -347,8 +353,8 @@ namespace RanUnityClient.UI.Hud
             // With a hint the title rides a little higher so the Wrap hint can share the bar's height below it.
             if (!string.IsNullOrEmpty(hint))
             {
-                Label(bar.rectTransform, font, "Title", new Vector4(10f, 3f, textWidth, 14f), scale, title, 11,
-                    TextAnchor.MiddleLeft, enabled ? Ink : InkSoft).fontStyle = FontStyle.Bold;
+                Label(bar.rectTransform, font, "Title", new Vector4(10f, 3f, textWidth, 14f), scale, title, smallLabel ? 10 : 11,
+                    TextAnchor.MiddleLeft, enabled || solidInk ? Ink : InkSoft).fontStyle = FontStyle.Bold;
                 Text hintText = Label(bar.rectTransform, font, "Hint", new Vector4(10f, 17f, textWidth,
                     fitText ? win.w - 21f : 11f), scale, hint, 9, fitText ? TextAnchor.UpperLeft : TextAnchor.MiddleLeft,
                     InkSoft);
@@ -356,8 +362,8 @@ namespace RanUnityClient.UI.Hud
             }
             else
             {
-                Label(bar.rectTransform, font, "Title", new Vector4(10f, 0f, textWidth, win.w), scale, title, 11,
-                    TextAnchor.MiddleLeft, enabled ? Ink : InkSoft).fontStyle = FontStyle.Bold;
+                Label(bar.rectTransform, font, "Title", new Vector4(10f, 0f, textWidth, win.w), scale, title, smallLabel ? 10 : 11,
+                    TextAnchor.MiddleLeft, enabled || solidInk ? Ink : InkSoft).fontStyle = FontStyle.Bold;
             }
 
             // When the theme ships toggle art, the knob is resized to that art and its travel reset to match.

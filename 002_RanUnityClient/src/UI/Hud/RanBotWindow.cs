@@ -135,7 +135,7 @@ namespace RanUnityClient.UI.Hud
             if (RanBotWidgets.Copper(runFace.transform))
             {
                 Ep1Theme.Kind kind = running ? Ep1Theme.Kind.Danger : Ep1Theme.Kind.Primary;
-                Ep1Theme.SkinButton(runFace, kind, hover: false);
+                Ep1Theme.SkinButton(runFace, kind);
                 runLabel.color = Ep1Theme.Ink(kind);
             }
             else
@@ -263,10 +263,10 @@ namespace RanUnityClient.UI.Hud
                 new Vector4(0f, y, inner, 30f), Scale, RanBotWidgets.RowHot, false);
             RanBotWidgets.Label(summary.rectTransform, Font, "Caption",
                 new Vector4(10f, 0f, inner * 0.45f, 30f), Scale, Tr.Pick("ล่า", "Hunting"),
-                fontSize: 11, align: TextAnchor.MiddleLeft, color: RanBotWidgets.InkSoft);
+                pixels: 11, align: TextAnchor.MiddleLeft, colour: RanBotWidgets.InkSoft);
             Text val = RanBotWidgets.Label(summary.rectTransform, Font, "Value",
                 new Vector4(inner * 0.35f, 0f, inner * 0.65f - 10f, 30f), Scale, TargetSummary(),
-                fontSize: 11, align: TextAnchor.MiddleRight, color: RanBotWidgets.Accent);
+                pixels: 11, align: TextAnchor.MiddleRight, colour: RanBotWidgets.Accent);
             val.fontStyle = FontStyle.Bold;
             y += 35f;
 
@@ -310,8 +310,8 @@ namespace RanUnityClient.UI.Hud
             if (listed.Count == 0)
             {
                 RanBotWidgets.Label(rightContent, Font, "Empty", new Vector4(6f, y, inner - 6f, RowH), Scale,
-                    Tr.T("ไม่มีมอนสเตอร์ในระยะที่มองเห็น"), fontSize: 10,
-                    align: TextAnchor.MiddleLeft, color: RanBotWidgets.InkSoft);
+                    Tr.T("ไม่มีมอนสเตอร์ในระยะที่มองเห็น"), pixels: 10,
+                    align: TextAnchor.MiddleLeft, colour: RanBotWidgets.InkSoft);
                 // The same 47 (RowH + RowGap) as one list row.
                 y += 47f;
             }

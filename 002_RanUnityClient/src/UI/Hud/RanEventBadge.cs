@@ -184,7 +184,7 @@ namespace RanUnityClient.UI.Hud
                     // The cast truncates, so 125.7 s shows as 2:05. The clamp keeps it from going
                     // negative.
                     int g = Mathf.Max(0, (int)(e.StartRealtime - now));
-                    lines[i].text = "<color=#" + ColorUtility.ToHtmlStringRGB(NameInk) + ">" + RanUnityClient.UI.Tr.Server(e.Name) + "</color>"
+                    lines[i].text = "<color=#" + ColorUtility.ToHtmlStringRGB(NameInk) + ">" + Tr.Server(e.Name) + "</color>"
                         + Tr.F("  เริ่มใน {0}:{1:00}", g / 60, g % 60);
                     lines[i].color = TimeInk;
                 }
@@ -192,7 +192,7 @@ namespace RanUnityClient.UI.Hud
                 {
                     int r = Mathf.Max(0, (int)(e.EndRealtime - now));
                     lines[i].text = "<color=#" + ColorUtility.ToHtmlStringRGB(LiveInk) + ">\u25cf</color>"
-                        + " <color=#" + ColorUtility.ToHtmlStringRGB(NameInk) + ">" + RanUnityClient.UI.Tr.Server(e.Name) + "</color>"
+                        + " <color=#" + ColorUtility.ToHtmlStringRGB(NameInk) + ">" + Tr.Server(e.Name) + "</color>"
                         + Tr.F("  เหลือ {0}:{1:00}", r / 60, r % 60);
                     lines[i].color = TimeInk;
                 }

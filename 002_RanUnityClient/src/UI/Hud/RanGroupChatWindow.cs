@@ -25,7 +25,7 @@ namespace RanUnityClient.UI.Hud
         public static void Toggle(Transform canvas)
         {
             // The first call creates the window and later calls only toggle it.
-            if (instance != null) { instance.ToggleOpen(); return; }
+            if (instance != null) { instance.Toggle(); return; }
             instance = Create<RanGroupChatWindow>(canvas);
         }
 

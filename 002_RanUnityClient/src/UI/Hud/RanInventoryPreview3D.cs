@@ -385,7 +385,7 @@ namespace RanUnityClient.UI.Hud
             // rebuilds once the missing parts are ready.
             bool lazyScope = RanLazyContent.Enabled;
             List<RanLazyContent.MissKey> misses = null;
-            using (RanLazyContent.MissScope scope = RanLazyContent.BeginScope("invprev"))
+            using (RanLazyContent.MissScope scope = RanLazyContent.BeginScope("invprev", RanLazyContent.Prio.Self))
             {
                 model = CharacterCreation.CharacterAssembler.Assemble(
                     sex,
@@ -448,7 +448,7 @@ namespace RanUnityClient.UI.Hud
                             weaponMid, upperMid, lowerMid, footMid, hairColor,
                             upperSid, lowerSid, footSid, weaponSid,
                             headMid, headSid, handMid, handSid);
-                    });
+                    }, RanLazyContent.Prio.Self);
                 }
             }
             if (model == null)

@@ -718,8 +718,8 @@ namespace RanUnityClient.UI.Hud
             label.horizontalOverflow = HorizontalWrapMode.Wrap;
             label.verticalOverflow = VerticalWrapMode.Truncate;
             // The button skin comes from the theme; the tint is not applied.
-            Ep1Theme.Kind kind = name == "Use" || name == "Wear" ? Ep1Theme.Kind.Positive
-                                 : name == "Drop" ? Ep1Theme.Kind.Delete
+            Ep1Theme.Kind kind = name == "Use" || name == "Wear" ? Ep1Theme.Kind.Primary
+                                 : name == "Drop" ? Ep1Theme.Kind.Danger
                                  : Ep1Theme.Kind.Secondary;
             // The skin is picked from the button's name, so renaming Use, Wear or Drop changes its
             // look.

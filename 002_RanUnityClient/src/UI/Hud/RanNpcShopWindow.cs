@@ -192,7 +192,7 @@ namespace RanUnityClient.UI.Hud
             emptyLabel = TextAt(Body, "Empty",
                 new Vector4(inner, gridTop + gridH * 0.45f, gridW, 16f),
                 string.Empty, align: TextAnchor.MiddleCenter,
-                color: new Color(1f, 1f, 1f, 0.6f));
+                colour: new Color(1f, 1f, 1f, 0.6f));
 
             // Filter toggle row below the grid.
             filterRowGo = new GameObject("FilterRow", typeof(RectTransform));
@@ -287,9 +287,9 @@ namespace RanUnityClient.UI.Hud
             detailName.fontStyle = FontStyle.Bold;
             WrapInside(detailName, 2);
             detailPrice = TextAt(pane, "Price", new Vector4(6f, 110f, paneW - 12f, 14f),
-                string.Empty, align: TextAnchor.MiddleCenter, color: ColorGold);
+                string.Empty, align: TextAnchor.MiddleCenter, colour: ColorGold);
             detailTotal = TextAt(pane, "Total", new Vector4(6f, 126f, paneW - 12f, 14f),
-                string.Empty, align: TextAnchor.MiddleCenter, color: new Color(0.9f, 0.9f, 0.9f));
+                string.Empty, align: TextAnchor.MiddleCenter, colour: new Color(0.9f, 0.9f, 0.9f));
             WrapInside(detailTotal, 1);
 
             // − / amount / + step controls.
@@ -311,7 +311,7 @@ namespace RanUnityClient.UI.Hud
 
             // Wallet money line under the amount row.
             moneyLabel = TextAt(pane, "Money", new Vector4(6f, 178f, paneW - 12f, 16f),
-                string.Empty, align: TextAnchor.MiddleCenter, color: ColorGold);
+                string.Empty, align: TextAnchor.MiddleCenter, colour: ColorGold);
             moneyLabel.fontStyle = FontStyle.Bold;
 
             // Bottom buttons, bottom-up — close @ pane bottom, info above it, action topmost.
@@ -355,7 +355,7 @@ namespace RanUnityClient.UI.Hud
             face.color = ColorTabInactive;
             face.raycastTarget = true;
             label = TextAt(tabGo, "Label", new Vector4(0f, 0f, win.z, win.w),
-                caption, align: TextAnchor.MiddleCenter, color: Color.white);
+                caption, align: TextAnchor.MiddleCenter, colour: Color.white);
             label.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(11f * Scale));
             label.fontStyle = FontStyle.Bold;
             var btn = tabGo.gameObject.AddComponent<RanHudButton>();
@@ -377,7 +377,7 @@ namespace RanUnityClient.UI.Hud
             face.color = bgColor;
             face.raycastTarget = true;
             label = TextAt(btnGo, "Label", new Vector4(0f, 0f, win.z, win.w),
-                caption, align: TextAnchor.MiddleCenter, color: Color.white);
+                caption, align: TextAnchor.MiddleCenter, colour: Color.white);
             label.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(12f * Scale));
             label.fontStyle = FontStyle.Bold;
             var btn = btnGo.gameObject.AddComponent<RanHudButton>();
@@ -399,7 +399,7 @@ namespace RanUnityClient.UI.Hud
             face.color = bgColor;
             face.raycastTarget = true;
             label = TextAt(btnGo, "Label", new Vector4(0f, 0f, win.z, win.w),
-                caption, align: TextAnchor.MiddleCenter, color: Color.white);
+                caption, align: TextAnchor.MiddleCenter, colour: Color.white);
             label.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(12f * Scale));
             label.fontStyle = FontStyle.Bold;
             var btn = btnGo.gameObject.AddComponent<RanHudButton>();
@@ -421,7 +421,7 @@ namespace RanUnityClient.UI.Hud
             img.color = Color.white;
             img.raycastTarget = true;
             var text = TextAt(btnGo, "Label", new Vector4(0f, 0f, win.z, win.w),
-                caption, align: TextAnchor.MiddleCenter, color: Color.white);
+                caption, align: TextAnchor.MiddleCenter, colour: Color.white);
             text.fontStyle = FontStyle.Bold;
             text.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(12f * Scale));
             var btn = btnGo.gameObject.AddComponent<RanHudButton>();
@@ -442,7 +442,7 @@ namespace RanUnityClient.UI.Hud
             img.color = Color.white;
             img.raycastTarget = true;
             label = TextAt(btnGo, "Label", new Vector4(0f, 0f, win.z, win.w),
-                caption, align: TextAnchor.MiddleCenter, color: Color.white);
+                caption, align: TextAnchor.MiddleCenter, colour: Color.white);
             label.fontStyle = FontStyle.Bold;
             label.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(12f * Scale));
             var btn = btnGo.gameObject.AddComponent<RanHudButton>();
@@ -469,7 +469,7 @@ namespace RanUnityClient.UI.Hud
             img.color = Ep1Theme.A(Ep1Theme.Raised, 0.90f);
             img.raycastTarget = true;
             label = TextAt(rect, "Label", new Vector4(0f, 0f, win.z, win.w),
-                caption, align: TextAnchor.MiddleCenter, color: Color.white);
+                caption, align: TextAnchor.MiddleCenter, colour: Color.white);
             label.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(11f * Scale));
             var btn = go.AddComponent<RanHudButton>();
             btn.Id = $"npcshop_pill_{name.ToLowerInvariant()}";
@@ -727,7 +727,7 @@ namespace RanUnityClient.UI.Hud
             {
                 var mark = TextAt(cellGo.GetComponent<RectTransform>(), "Ex",
                     new Vector4(1f, 1f, 48f, 12f), Tr.Pick("แลก", "Trade"), align: TextAnchor.UpperLeft,
-                    color: HasNeeds(it, 1) ? ColorGreen : ColorRed);
+                    colour: HasNeeds(it, 1) ? ColorGreen : ColorRed);
                 mark.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(9f * Scale));
                 mark.fontStyle = FontStyle.Bold;
             }
@@ -738,7 +738,7 @@ namespace RanUnityClient.UI.Hud
             {
                 var badge = TextAt(cellGo.GetComponent<RectTransform>(), "Grade",
                     new Vector4(2f, 1f, 46f, 14f), $"+{grade}", align: TextAnchor.UpperRight,
-                    color: new Color(0.55f, 0.95f, 1f));
+                    colour: new Color(0.55f, 0.95f, 1f));
                 badge.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(11f * Scale));
                 badge.fontStyle = FontStyle.Bold;
                 var shadow = badge.gameObject.AddComponent<Outline>();
@@ -805,7 +805,7 @@ namespace RanUnityClient.UI.Hud
             {
                 var count = TextAt(cellGo.GetComponent<RectTransform>(), "Count",
                     new Vector4(0f, 36f, 48f, 12f), it.Count.ToString(),
-                    align: TextAnchor.LowerRight, color: ColorGold);
+                    align: TextAnchor.LowerRight, colour: ColorGold);
                 count.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(10f * Scale));
                 count.fontStyle = FontStyle.Bold;
             }
@@ -815,7 +815,7 @@ namespace RanUnityClient.UI.Hud
             var priceBadge = TextAt(cellGo.GetComponent<RectTransform>(), "Price",
                 new Vector4(1f, 1f, 48f, 12f), priceStr,
                 align: TextAnchor.UpperLeft,
-                color: GameSession.Money >= entry.Price ? ColorGold : ColorRed);
+                colour: GameSession.Money >= entry.Price ? ColorGold : ColorRed);
             priceBadge.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(9f * Scale));
             priceBadge.fontStyle = FontStyle.Bold;
 
@@ -943,7 +943,7 @@ namespace RanUnityClient.UI.Hud
             {
                 var count = TextAt(cellGo.GetComponent<RectTransform>(), "Count",
                     new Vector4(0f, 36f, 48f, 12f), owned.Count.ToString(),
-                    align: TextAnchor.LowerRight, color: ColorGold);
+                    align: TextAnchor.LowerRight, colour: ColorGold);
                 count.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(10f * Scale));
                 count.fontStyle = FontStyle.Bold;
             }
@@ -953,7 +953,7 @@ namespace RanUnityClient.UI.Hud
             if (grade > 0)
             {
                 var badge = TextAt(cellGo.GetComponent<RectTransform>(), "Grade",  // top-right
-                    new Vector4(2f, 1f, 46f, 14f), $"+{grade}", align: TextAnchor.UpperRight, color: new Color(0.55f, 0.95f, 1f));
+                    new Vector4(2f, 1f, 46f, 14f), $"+{grade}", align: TextAnchor.UpperRight, colour: new Color(0.55f, 0.95f, 1f));
                 badge.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(11f * Scale));
                 badge.fontStyle = FontStyle.Bold;
                 var shadow = badge.gameObject.AddComponent<Outline>();
@@ -966,7 +966,7 @@ namespace RanUnityClient.UI.Hud
             var check = TextAt(cellGo.GetComponent<RectTransform>(),
                 "CheckMark",
                 new Vector4(2f, 2f, 14f, 14f), isChecked ? "✓" : "",
-                align: TextAnchor.UpperLeft, color: ColorGreen);
+                align: TextAnchor.UpperLeft, colour: ColorGreen);
             check.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(11f * Scale));
             check.fontStyle = FontStyle.Bold;
 

@@ -266,10 +266,10 @@ namespace RanUnityClient.UI.Hud
                                  ?? UnityEngine.Object.FindAnyObjectByType<RanHudWindows>();
             // The HUD's own item info panel is preferred. A standalone info window is used or
             // created only when no HUD is found.
-            if (hud != null) { hud.ItemInfo.Display(mid, sid, hasId: true); return; }
+            if (hud != null) { hud.ItemInfo.Display(mid, sid, true); return; }
             RanItemInfoWindow info = UnityEngine.Object.FindAnyObjectByType<RanItemInfoWindow>()
                                      ?? Create<RanItemInfoWindow>(transform.parent);
-            info.Display(mid, sid, hasId: true);
+            info.Display(mid, sid, true);
         }
 
         private static string ItemName(int mid, int sid)

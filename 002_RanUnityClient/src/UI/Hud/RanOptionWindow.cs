@@ -1484,7 +1484,7 @@ namespace RanUnityClient.UI.Hud
         private static void Paint(Image image, bool on)
         {
             if (image == null) return;
-            if (!RanHudSkin.SkinButton(image, on, ambient: 0.55f))
+            if (!RanHudSkin.SkinButton(image, on, multiplier: 0.55f))
                 image.color = on ? TabOn : TabOff;
         }
 

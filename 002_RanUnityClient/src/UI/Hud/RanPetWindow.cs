@@ -72,7 +72,7 @@ namespace RanUnityClient.UI.Hud
             RanPartyWindowParts.Outline(back, PanelEdge);
 
             emptyText = TextAt(Body, "Empty", new Vector4(10f, H * 0.5f - 12f, W - 20f, 24f), Tr.T("ไม่มีสัตว์เลี้ยงออกมา — ใช้บัตรสัตว์เลี้ยงจากกระเป๋า"), TextAnchor.MiddleCenter, TextOff);
-            emptyText.fontSize = Mathf.Max(RanAtlasWindow.MinFont, Mathf.RoundToInt(13f * Scale));
+            emptyText.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(13f * Scale));
             emptyText.horizontalOverflow = HorizontalWrapMode.Wrap;
             pane  = Place(Body, "Pane", new Vector4(10f, 10f, W - 20f, H - 20f));
             Refresh();

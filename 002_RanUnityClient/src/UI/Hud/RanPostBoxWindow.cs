@@ -693,7 +693,7 @@ namespace RanUnityClient.UI.Hud {
             if (cell < 0 || cell >= bagCells.Length || !bagCells[cell].HasValue) { return; }
             // The parent chain is searched first, and the scene only as a fallback.
             RanHudWindows hud = GetComponentInParent<RanHudWindows>() ?? FindAnyObjectByType<RanHudWindows>();
-            hud?.ItemInfo.Display(bagCells[cell].Value);
+            hud?.ItemInfo.Display(bagCells[cell].Value, false);
         }
 
         private void UpdateComposeLabels() {

@@ -136,7 +136,7 @@ namespace RanUnityClient.UI.Hud
         private void OpenResultInfo()
         {
             if (selected == null) return;
-            RanHudWindows.Instance?.ItemInfo?.Display(selected.Result.MainId, selected.Result.SubId, detailsOpen: true);
+            RanHudWindows.Instance?.ItemInfo?.Display(selected.Result.MainId, selected.Result.SubId, true);
         }
 
         /// <summary>Open recipe ingredient item window without changing MIX selection.</summary>
@@ -144,7 +144,7 @@ namespace RanUnityClient.UI.Hud
         {
             if (selected == null || index < 0 || index >= selected.Materials.Count) return;
             var mat = selected.Materials[index];
-            RanHudWindows.Instance?.ItemInfo?.Display(mat.MainId, mat.SubId, detailsOpen: true);
+            RanHudWindows.Instance?.ItemInfo?.Display(mat.MainId, mat.SubId, true);
         }
 
         // --- static lifecycle ---

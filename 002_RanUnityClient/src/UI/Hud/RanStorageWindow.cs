@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using RanUnityClient.Network;
 using RanUnityClient.World;
 using UnityEngine;
@@ -463,7 +464,7 @@ namespace RanUnityClient.UI.Hud
             int channel = shownChannel;
             // One deposit request per selected item, sent from a copy of the selection.
             foreach (long guid in new List<long>(selBag))
-                RanStorageClient.Deposit(channel, guid);
+                RanStorageClient.Deposit(channel, guid, GameSession.Bag.FirstOrDefault(o => o.Guid == guid).Count);
             // The selection is cleared as soon as the requests are sent. The moved items show up
             // only when the server's update raises the change events.
             selBag.Clear();
@@ -520,7 +521,7 @@ namespace RanUnityClient.UI.Hud
             int channel = shownChannel;
             // Same per-item withdraw path as OnDepositSelected above.
             foreach (long guid in new List<long>(selStore))
-                RanStorageClient.Withdraw(channel, guid);
+                RanStorageClient.Withdraw(channel, guid, RanStorageClient.Items[channel].Find(o => o.Guid == guid).Count);
             selStore.Clear();
             Redraw();
         }

@@ -168,7 +168,7 @@ namespace RanUnityClient.UI.Hud
             var closeBtn = close.gameObject.AddComponent<Button>();
             closeBtn.transition = Selectable.Transition.None;
             // Closing through the dock keeps the dock's mode in step with the panel's visibility.
-            closeBtn.onClick.AddListener(() => { if (RanHudPanelDock.Instance != null) RanHudPanelDock.Instance.SetMode(DockMode.None); else SetShown(false); });
+            closeBtn.onClick.AddListener(() => { if (RanHudPanelDock.Instance != null) RanHudPanelDock.Instance.SetMode(RanHudPanelDock.ModeFolded); else SetShown(false); });
 
             // The rows, clipped.
             var vp = new GameObject("Viewport", typeof(RectTransform), typeof(Image), typeof(RectMask2D));
@@ -413,7 +413,7 @@ namespace RanUnityClient.UI.Hud
                 CollectPlayers(from, range, cam);
                 if (WorldNetIO.Instance != null)
                     // Visible enemies only.
-                    WorldNetIO.Instance.CollectAliveMobsSorted(from, range, visibleOnly: true, mobs, enemyOnly: true);
+                    WorldNetIO.Instance.CollectAliveMobsSorted(from, range, true, mobs);
             }
 
             int tab = Tab;
@@ -471,7 +471,7 @@ namespace RanUnityClient.UI.Hud
                 if (!RanPvpClient.CanAttack(rp)) continue;     // the panel is an enemy list
                 if (rp.IsDown) continue;
                 var hp = RanPvpClient.RemoteHpOf(rp.ChaNum);
-                if (hp.HasValue && hp.Value.cur <= 0) continue;
+                if (hp.HasValue && hp.Value.hp <= 0) continue;
                 var pos = rp.transform.position;
                 if (cam != null)
                 {
@@ -501,7 +501,7 @@ namespace RanUnityClient.UI.Hud
 
             var hp = RanPvpClient.RemoteHpOf(rp.ChaNum);
             // With no PvP HP and no known MaxHp, both fall back to 1, so the bar shows full.
-            int cur = hp != null ? hp.Value.cur : (rp.MaxHp > 0 ? rp.Hp : 1);
+            int cur = hp != null ? hp.Value.hp : (rp.MaxHp > 0 ? rp.Hp : 1);
             int max = hp != null ? hp.Value.max : (rp.MaxHp > 0 ? rp.MaxHp : 1);
             SetHp(row, cur, max);
 

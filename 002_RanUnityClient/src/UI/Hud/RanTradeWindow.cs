@@ -364,7 +364,7 @@ namespace RanUnityClient.UI.Hud
             {
                 return;
             }
-            hud.ItemInfo.Display(owned);
+            hud.ItemInfo.Display(owned, false);
         }
 
         private void OnMoneyPressed()

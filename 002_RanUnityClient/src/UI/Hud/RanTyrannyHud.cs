@@ -671,7 +671,7 @@ namespace RanUnityClient.UI.Hud
                 if (my.Contribution > 0)
                     itemLine += "  ·  contribution +" + my.Contribution;
                 var buffLine = my.Buffs.Count > 0
-                    ? Tr.T("บัฟชัยชนะถึงรอบหน้า: ") + string.Join(", ", my.Buffs.ConvertAll(b => RanSkillTable.Get(b.mid, b.sid)?.Name ?? (b.mid + "/" + b.sid)))
+                    ? Tr.T("บัฟชัยชนะถึงรอบหน้า: ") + string.Join(", ", my.Buffs.ConvertAll(b => RanSkillTable.Get(b.Item1, b.Item2)?.Name ?? (b.Item1 + "/" + b.Item2)))
                     : (school >= 0 ? Tr.T("ฝ่ายแพ้ไม่ได้บัฟ - รอบหน้าเอาคืน") : "");
                 resultMine.text = itemLine + "\n" + buffLine;
             }

@@ -68,7 +68,7 @@ namespace RanUnityClient.UI.Hud
             plate.transform.SetParent(host, false);
             var p = (RectTransform)plate.transform;
             root = p;
-            RanGlass.Panel(plate).raycastTarget = true;
+            RanGlass.Panel(plate, 10f).raycastTarget = true;
             // The board is anchored and pivoted at its top-right corner, so a saved position is an
             // offset from the parent's top-right.
             p.anchorMax = p.anchorMin = new Vector2(1, 1); p.pivot = new Vector2(1, 1);
