@@ -276,7 +276,7 @@ namespace RanUnityClient.Ep1
             Button(Footer, "check", 0f, 2f, 160f, 34f, Tr.Pick("เช็คชื่อ", "Check in"), canCheck ? BtnGreen : BtnGrey,
                 () =>
                 {
-                    if (Ep1Progress.Attendance.TodayDone) { Ep1Protocol.Say(Tr.Pick("วันนี้เช็คชื่อไปแล้ว", "Already checked in today"), error: false); return; }
+                    if (Ep1Progress.Attendance.TodayDone) { Ep1Protocol.Say(Tr.Pick("วันนี้เช็คชื่อไปแล้ว", "Already checked in today"), true); return; }
                     Ep1Progress.Attendance.SendCheck();
                 });
             Button(Footer, "close", RowWidth - 100f, 2f, 100f, 34f, Tr.Pick("ปิด", "Close"), BtnGrey, Hide);
@@ -330,7 +330,7 @@ namespace RanUnityClient.Ep1
                 () =>
                 {
                     if (next > 0) Ep1Progress.DailyLogin.SendClaim(next);
-                    else Ep1Protocol.Say(Tr.Pick("ยังไม่มีรางวัลที่รับได้", "Nothing to claim yet"), error: false);
+                    else Ep1Protocol.Say(Tr.Pick("ยังไม่มีรางวัลที่รับได้", "Nothing to claim yet"), true);
                 });
             Button(Footer, "close", RowWidth - 100f, 2f, 100f, 34f, Tr.Pick("ปิด", "Close"), BtnGrey, Hide);
         }

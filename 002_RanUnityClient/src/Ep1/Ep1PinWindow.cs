@@ -18,7 +18,7 @@ namespace RanUnityClient.Ep1
         /// </summary>
         protected override float HeaderH => 0f;
         protected override void BuildExtra()
-            => pad = new RanNumpadModal(Body, Client, Scale, Font, tint: BtnGreen);
+            => pad = new RanNumpadModal(Body, Client, Scale, Font, okTint: BtnGreen);
 
         public static void OpenPin(string header, Action<string> confirm)
         {

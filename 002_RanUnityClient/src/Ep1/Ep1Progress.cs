@@ -98,7 +98,7 @@ namespace RanUnityClient.Ep1
             }
 
             public static void SendOpen()   => Ep1Wire.Send(NetMsgType.NET_MSG_ATTENDANCE_OPEN_REQ);
-            public static void SendCheck()  => Ep1Wire.Send(NetMsgType.NET_MSG_ATTENDANCE_TAKE_REWARD_REQ, 1);
+            public static void SendCheck()  => Ep1Wire.Send(NetMsgType.NET_MSG_ATTENDANCE_TAKE_REWARD_REQ, Ep1Wire.W().I32(1));
 
             static readonly string[] FbKeys = { "EMREQ_ATTEND_FB_OK", "EMREQ_ATTEND_FB_FAIL", "EMREQ_ATTEND_FB_ALREADY", "EMREQ_ATTEND_FB_ATTENTIME" };
 

@@ -84,9 +84,9 @@ namespace RanUnityClient.Ep1
         }
 
         // Global / server ranking switch (EP7).
-        static bool GlobalOn { get { return RanUnityClient.Systems.Ep7FeatureState.IsOn("global_ranking"); } }
+        static bool GlobalOn { get { return Ep7FeatureState.IsOn("global_ranking"); } }
 
-        static bool DbOn { get { return RanUnityClient.Systems.Ep7FeatureState.IsOn("ingame_ranking"); } }
+        static bool DbOn { get { return Ep7FeatureState.IsOn("ingame_ranking"); } }
 
         // Re-filter a board the player just lost the right to view (EP7) so a
         // live feature toggle never leaves a disabled board on screen.

@@ -258,7 +258,7 @@ namespace RanUnityClient.Ep1
                         Ep1Wire.W().I64(o.Guid == benchGuid ? 0 : o.Guid)));
             }
 
-            GameSession.OwnedItem bench;
+            GameSession.OwnedItem bench = default;
             // The bench guid is kept even if the item has left the bag. Then the row shows the
             // hint text and rebuild stays disabled.
             bool has = benchGuid != 0 && TryFind(benchGuid, out bench);

@@ -420,8 +420,8 @@ namespace RanUnityClient.Ep1
 
 			foreach (Ep1Gaps1.LandEffect e in Ep1Gaps1.MyLand)
 			{
-				if (!e.IsUse || e.Type == Ep1Gaps1.Land.Chat)
-					continue; // Chat effects are never rendered.
+				if (!e.IsUse)
+					continue;
 
 				string shown = Ep1Gaps1.LandEffectText(e);
 				// Equal texts from several effects appear once.

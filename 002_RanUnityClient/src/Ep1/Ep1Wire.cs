@@ -18,7 +18,7 @@ namespace RanUnityClient.Ep1
         /// With no NetworkManager instance the message is dropped silently; this overload and the
         /// uint one behave the same.
         /// </summary>
-        public static void Send(NetMsgType type, byte[] body)
+        public static void Send(NetMsgType type, byte[] body = null)
         {
             if (NetworkManager.Instance == null) return;
             NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)type, body ?? Array.Empty<byte>()));
@@ -40,7 +40,7 @@ namespace RanUnityClient.Ep1
         {
             using (w) SendEnvelope(ep1Msg, w.Bytes());
         }
-        public static void SendEnvelope(ushort ep1Msg, byte[] body)
+        public static void SendEnvelope(ushort ep1Msg, byte[] body = null)
         {
             if (body == null) body = Array.Empty<byte>();
             // The inner payload is the 2-byte id followed by the body. A 3-byte body gives 5

@@ -200,7 +200,7 @@ namespace RanUnityClient.Ep1
         public static void Open()
         {
             if (!Ep7FeatureState.Guard("codex")) return;
-            var w = Get(ref instance);
+            var w = Get(ref instance, null);
             if (w == null) return;
             // Clearing sampleHave sends Have back to the real bag.
             w.sample = false; sampleHave = null;
@@ -535,7 +535,7 @@ namespace RanUnityClient.Ep1
             RanHudButton btn = Button(row, "cxreg" + i, content - 168, 18, bw, 52, Tr.T("ลงทะเบียน"),
                    eligible ? Ep1ListWindow.BtnGreen : Ep1ListWindow.BtnGrey, null);
             var gradient = btn.GetComponent<Image>();
-            if (gradient != null) Ep1Theme.SkinButton(gradient, eligible ? Ep1Theme.Kind.Green : Ep1Theme.Kind.Grey, true);
+            if (gradient != null) Ep1Theme.SkinButton(gradient, eligible ? Ep1Theme.Kind.Primary : Ep1Theme.Kind.Secondary, true);
             if (!eligible && btn.Label != null)
                 btn.Label.color = Ep1ListWindow.TextDim;
             uint codexId = e.Id;

@@ -65,7 +65,7 @@ namespace RanUnityClient.Ep1
             pill.anchoredPosition = new Vector2(0f, -96);
             pill.sizeDelta = new Vector2(560, 52);
             var pillImg = freePkPill.AddComponent<Image>();
-            Ep1Theme.SkinPlate(pillImg, Ep1Theme.RowHotPlate);
+            Ep1Theme.SkinPlate(pillImg, Ep1Theme.RowHotPlate, 1f);
             pillImg.raycastTarget = false;
             freePkText = MakeText(freePkPill.transform, "Text", new Vector2(0.5f, 0.5f), new Vector2(540, 52), 26, TextAnchor.MiddleCenter);
             freePkText.fontStyle = FontStyle.Bold;

@@ -111,10 +111,10 @@ namespace RanUnityClient.Ep1
                 // clears the end time, so FreePkOn turns false.
                 FreePkEndsAt = seconds > 0 ? UnityEngine.Time.unscaledTime + seconds : 0f;
                 if (seconds > 0)
-                    Ep1Protocol.Say(RanGameText.GetOrNull("BRIGHT_EVENT_START") ?? Tr.T("อีเวนต์ PK เริ่มแล้ว"), important: true);
+                    Ep1Protocol.Say(RanGameText.GetOrNull("BRIGHT_EVENT_START") ?? Tr.T("อีเวนต์ PK เริ่มแล้ว"), true);
                 else if (wasOn)
                 {
-                    Ep1Protocol.Say(RanGameText.GetOrNull("BRIGHT_EVENT_END") ?? Tr.T("อีเวนต์ PK จบแล้ว"), important: true);
+                    Ep1Protocol.Say(RanGameText.GetOrNull("BRIGHT_EVENT_END") ?? Tr.T("อีเวนต์ PK จบแล้ว"), true);
                     RanPvpClient.ClearHostiles();   // event over: names back off
                 }
                 Ep7PkHud.RefreshFreePk();

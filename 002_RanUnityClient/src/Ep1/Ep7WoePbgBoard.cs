@@ -76,7 +76,7 @@ namespace RanUnityClient.Ep1 {
                 var war = Ep7WoePbg.Field; if (war == null) return;
                 // Leaving is refused while combat is active. In every other state the player is
                 // asked to confirm first.
-                if (war.State == Ep7WoePbg.StateActive) {
+                if (war.State == Ep7WoePbg.StateBattle) {
                     Ep1Protocol.Say(Tr.T("ออกจากสนามได้หลังจบการต่อสู้"), false); return;
                 }
                 RanConfirmDialog.Ask(Ep7WoePbg.Title(war.Kind), Tr.T("ออกจากสนามศึก?"),
@@ -151,7 +151,7 @@ namespace RanUnityClient.Ep1 {
                 // 126 and shows "2:06", and 0.2 shows "0:01".
                 int secs = Mathf.CeilToInt(war.Remain);
                 // Every state but none shows the countdown.
-                clock.text = war.State == Ep7WoePbg.StateNone ? string.Empty
+                clock.text = war.State == Ep7WoePbg.StateEnded ? string.Empty
                            : string.Format("{0}:{1:00}", secs / 60, secs % 60);
                 // The body is rebuilt every half second while shown, not only on Changed, because
                 // the revive countdown has to tick down.
@@ -161,8 +161,8 @@ namespace RanUnityClient.Ep1 {
 
         private static string StateWord(int s) {
             switch (s) {
-                case Ep7WoePbg.StateOpen: return Tr.T("ลงทะเบียน");
-                case Ep7WoePbg.StateActive: return Tr.T("กำลังรบ");
+                case Ep7WoePbg.StateRegister: return Tr.T("ลงทะเบียน");
+                case Ep7WoePbg.StateBattle: return Tr.T("กำลังรบ");
                 case Ep7WoePbg.StateReward: return Tr.T("แจกรางวัล");
                 // Every state not listed, StateNone included, shows the closing word.
                 default: return Tr.T("จบแล้ว");
@@ -175,9 +175,9 @@ namespace RanUnityClient.Ep1 {
             bool shown = war != null;
             root.SetActive(shown);
             if (!shown) return;
-            titleLine.text = (war.Kind == Ep7WoePbg.Woe ? "WOE" : "PBG") + " · " + StateWord(war.State);
+            titleLine.text = (war.Kind == Ep7WoePbg.Kind.Woe ? "WOE" : "PBG") + " · " + StateWord(war.State);
             var text = new StringBuilder();
-            if (war.Kind == Ep7WoePbg.Woe) {
+            if (war.Kind == Ep7WoePbg.Kind.Woe) {
                 text.Append(Tr.T("เอ็มเพอเรียม: "))
                     .Append(Ep7WoePbg.EmperiumClub != 0
                         ? "<color=#F7C1C1>" + Ep7WoePbg.EmperiumName + "</color>"
@@ -212,11 +212,11 @@ namespace RanUnityClient.Ep1 {
                         text.Append(Tr.F("คะแนนรวม {0}  อันดับ {1}  แต้ม +{2}", mine.Total.ToString("N0"), mine.Rank, mine.RewardPoint)).Append('\n');
                 } else text.Append(Tr.T("ยังไม่มีคะแนน")).Append('\n');
                 // Lobby: the gate leads to the battlefield.
-                if (Ep7WoePbg.IsPbgLobby(GameSession.MapId) && war.State == Ep7WoePbg.StateActive) {
+                if (Ep7WoePbg.IsPbgLobby(GameSession.MapId) && war.State == Ep7WoePbg.StateBattle) {
                     text.Append(Tr.T("อยู่ล็อบบี้ - เดินเข้าประตูไปสนามรบ")).Append('\n');
                 }
                 // Not in a party on the battlefield: the PC is sent back to the lobby.
-                if (!RanPartyClient.InParty && war.State == Ep7WoePbg.StateActive)
+                if (!RanPartyClient.InParty && war.State == Ep7WoePbg.StateBattle)
                     text.Append(Tr.T("<color=#ff8080>ไม่มีปาร์ตี้ - บนสนามจะถูกส่งกลับล็อบบี้</color>")).Append('\n');
             }
             // Revive countdown: the board states when the respawn lands.

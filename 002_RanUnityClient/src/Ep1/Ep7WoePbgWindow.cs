@@ -169,9 +169,9 @@ namespace RanUnityClient.Ep1
             string left = (s / 60) + ":" + (s % 60).ToString("00");
             switch (w.State)
             {
-                case Ep7WoePbg.BattleState.Registering: sb.Append(Tr.F("เปิดลงทะเบียน - เริ่มรบในอีก {0}", left)); break;
-                case Ep7WoePbg.BattleState.Battling: sb.Append(Tr.F("กำลังรบ - เหลือ {0}", left)); break;
-                case Ep7WoePbg.BattleState.Finished: sb.Append(Tr.F("แจกรางวัล - {0}", left)); break;
+                case Ep7WoePbg.StateRegister: sb.Append(Tr.F("เปิดลงทะเบียน - เริ่มรบในอีก {0}", left)); break;
+                case Ep7WoePbg.StateBattle: sb.Append(Tr.F("กำลังรบ - เหลือ {0}", left)); break;
+                case Ep7WoePbg.StateReward: sb.Append(Tr.F("แจกรางวัล - {0}", left)); break;
                 default: sb.Append(Tr.T("ยังไม่เริ่ม")); break;
             }
             sb.Append('\n');
@@ -236,7 +236,7 @@ namespace RanUnityClient.Ep1
             if (w.Registered || w.Queued)
             {
                 // Cancelling is only offered while registration is open.
-                if (w.State == Ep7WoePbg.BattleState.Registering)
+                if (w.State == Ep7WoePbg.StateRegister)
                 {
                     Button(Footer, "unreg", x, 2f, bw, h, Tr.T("ยกเลิกลงทะเบียน"), BtnGrey, () => Ep7WoePbg.SendRegister(cur, false));
                     // Buttons fill left to right; each placed one moves x by its width plus a 6 px
@@ -244,7 +244,7 @@ namespace RanUnityClient.Ep1
                     x += bw + 6f;
                 }
             }
-            else if (w.State == Ep7WoePbg.BattleState.Registering || (cur == Ep7WoePbg.Kind.Woe && w.State == Ep7WoePbg.BattleState.Battling))
+            else if (w.State == Ep7WoePbg.StateRegister || (cur == Ep7WoePbg.Kind.Woe && w.State == Ep7WoePbg.StateBattle))
             {
                 // WoE registration also stays open during the battle.
                 Button(Footer, "reg", x, 2f, bw, h, Tr.T("ลงทะเบียน"), BtnGreen, () => Ep7WoePbg.SendRegister(cur, true));
@@ -252,13 +252,13 @@ namespace RanUnityClient.Ep1
             }
 
             // A registered player who is off the field can rejoin a running battle.
-            if (w.State == Ep7WoePbg.BattleState.Battling && w.Registered && !onField)
+            if (w.State == Ep7WoePbg.StateBattle && w.Registered && !onField)
             {
                 Button(Footer, "rejoin", x, 2f, bw, h, Tr.T("กลับเข้าศึก"), BtnBlue, () => Ep7WoePbg.SendRejoin(cur));
                 x += bw + 6f;
             }
             // Leaving the field is offered only once the war is Finished.
-            if (onField && w.State == Ep7WoePbg.BattleState.Finished)
+            if (onField && w.State == Ep7WoePbg.StateReward)
                 Button(Footer, "exit", x, 2f, bw, h, Tr.T("ออกจากสนาม"), BtnGrey, () => Ep7WoePbg.SendMapExit(cur));
         }
 
