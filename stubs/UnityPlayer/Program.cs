@@ -38,7 +38,10 @@ namespace UnityPlayer
             }
 
             Application.SetPlayerFolders(data, gameData);
-            foreach (var kv in prefs) PlayerPrefs.SetString(kv.Key, kv.Value);
+            // A whole number is stored as an int, as the client stores numbers (GetInt does not read a string).
+            foreach (var kv in prefs)
+                if (int.TryParse(kv.Value, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out int n)) PlayerPrefs.SetInt(kv.Key, n);
+                else PlayerPrefs.SetString(kv.Key, kv.Value);
             PlayerPrefs.Save();
 
             var client = Assembly.Load("Assembly-CSharp");
