@@ -90,6 +90,8 @@ namespace UnityPlayer
                     case Toggle g when g.enabled: sb.Append("  toggle ").Append(g.isOn ? "on" : "off").Append(g.IsInteractable() ? "" : " disabled"); break;
                 }
             }
+            if (depth == 0 && !(t is RectTransform))
+                sb.Append(FormattableString.Invariant($"  at ({t.position.x:0.##}, {t.position.y:0.##}, {t.position.z:0.##})"));
             sb.Append('\n');
             foreach (Transform child in t) DumpTree(child, depth + 1, sb);
         }

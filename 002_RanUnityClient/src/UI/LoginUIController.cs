@@ -611,6 +611,7 @@ namespace RanUnityClient.UI
             NetworkManager.Instance.serverPort = port;
             Progress(Tr.T("กำลังเชื่อมต่อเซิร์ฟเวอร์เพื่อสมัครสมาชิก..."));
             flowState = LoginFlowState.LoginServerVersion;
+            stateStartedAt = Time.realtimeSinceStartup;
             NetworkManager.Instance.ConnectToServer();
         }
 
@@ -741,6 +742,7 @@ namespace RanUnityClient.UI
             NetworkManager.Instance.serverPort = PlayerPrefs.GetInt("Ran_ServerPort", 29001);
             Progress(Tr.T("กำลังเชื่อมต่อเซิร์ฟเวอร์เพื่อสมัครสมาชิก..."));
             flowState = LoginFlowState.LoginServerVersion;
+            stateStartedAt = Time.realtimeSinceStartup;
             NetworkManager.Instance.ConnectToServer();
         }
 
@@ -799,6 +801,7 @@ namespace RanUnityClient.UI
                 return;
             }
             RanLoginBusy.Hide();
+            flowState = LoginFlowState.Idle;   // the answer ends the wait for a version reply
             // The callbacks are copied before EndRegisterEp7 runs, because that call sets the
             // fields to null and the success path still needs them.
             var status = pendingRegStatus;
@@ -1445,8 +1448,9 @@ namespace RanUnityClient.UI
                     // The loading screen may belong to a relogin or transfer that this refusal
                     // ends.
                     RanLoadingScreen.Release();
+                    // The refusal ends the login step: the state, the busy panel and the socket go with it.
+                    if (flowState == LoginFlowState.LoginServerLogin) BackToLoginPage();
                     SetStatus(DescribeLoginFailure(result));
-                    if (flowState == LoginFlowState.LoginServerLogin) LoginSceneBuilder.ShowLoginPage();
                     if (!alerted) RanLoginAlert.Show(Tr.T("เข้าสู่ระบบไม่สำเร็จ"), DescribeLoginFailure(result));
                     return;
                 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using RanUnityClient.Network;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace RanUnityClient.World
 {
@@ -198,10 +199,22 @@ namespace RanUnityClient.World
             waypoint = path.GetFurthestVisibleWayPoint(0);
         }
 
+        /// <summary>WASD and the arrows steer as the stick does, except in the classic mode (where they
+        /// are hotkeys) and while a text field takes the typing.</summary>
+        static Vector2 KeyStick()
+        {
+            var kb = Keyboard.current;
+            if (kb == null || RanControlMode.IsClassic || RanUnityClient.UI.Hud.RanHotkeys.TypingIntoUi()) return Vector2.zero;
+            bool Down(Key a, Key b) => kb[a].isPressed || kb[b].isPressed;
+            var v = new Vector2((Down(Key.D, Key.RightArrow) ? 1f : 0f) - (Down(Key.A, Key.LeftArrow) ? 1f : 0f),
+                                (Down(Key.W, Key.UpArrow) ? 1f : 0f) - (Down(Key.S, Key.DownArrow) ? 1f : 0f));
+            return v.normalized;
+        }
+
         void Update()
         {
             float dt = Time.deltaTime;
-            Vector2 stick = JoystickInput;
+            Vector2 stick = JoystickInput.sqrMagnitude > 0f ? JoystickInput : KeyStick();
             bool controlled = RanBuffClient.ControlLost;
             steering = !controlled && !GameSession.IsDown && stick.magnitude > StickDeadZone;
             if (steering && order != Order.Dominated) HoldPosition();
