@@ -186,7 +186,7 @@ namespace RanUnityClient.UI.Hud
                     var data = textAsset != null ? Obj(RanJson.Parse(textAsset.text)) : null;
                     object o;
                     var flags = data != null ? Obj(data.TryGetValue("flags", out o) ? o : null) : null;
-                    var rgb = flags != null ? L(flags, "CTD_RGB") : null;
+                    var rgb = flags != null ? RanJson.L(flags, "CTD_RGB") : null;
                     if (rgb != null)
                         foreach (var v in rgb)
                         {
