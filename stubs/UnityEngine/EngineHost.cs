@@ -262,8 +262,10 @@ namespace UnityEngine
             foreach (var b in s_behaviours.ToArray())
             {
                 if (!b || !b.isActiveAndEnabled) continue;
-                if (startFirst && !b.m_started)
+                if (startFirst)
                 {
+                    // The Start pass only starts: a behaviour gets Start once, before its first Update.
+                    if (b.m_started) continue;
                     b.m_started = true;
                     if (Call(b, "Start") is IEnumerator routine && b && b is MonoBehaviour mb) StartCoroutine(mb, routine);
                     continue;
