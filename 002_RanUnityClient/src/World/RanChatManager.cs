@@ -193,7 +193,7 @@ namespace RanUnityClient.World
             }
 
             RanChatType symbol = RanChatSymbols.Check(first);
-            if (symbol != RanChatType.Normal)
+            if (symbol != RanChatType.No)
             {
                 string body = Rest(text, first);
 
