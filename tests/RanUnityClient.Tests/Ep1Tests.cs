@@ -52,11 +52,22 @@ namespace RanUnityClient.Tests
 
         readonly Assembly before = EngineHost.ClientAssembly;
         public Ep1Tests() { EngineHost.ClientAssembly = new ClientAt(Root); RanUniformIndex.Reload(); Ep1Progress.Clear(); }
-        public void Dispose() => EngineHost.ClientAssembly = before;
+
+        public void Dispose()
+        {
+            EngineHost.ClientAssembly = before;
+            if (peer == null) return;
+            NetworkManager.Instance?.Disconnect();
+            UnityEngine.Object.DestroyImmediate(packets);
+            UnityEngine.Object.DestroyImmediate(net);
+            peer.Close();
+            listener.Stop();
+        }
 
         // ---- the wire: the client connected to a socket the test holds ----
-        static TcpListener listener;
-        static Socket peer;
+        TcpListener listener;
+        Socket peer;
+        GameObject net, packets;
         static int serial;
         static readonly List<int> delivered = new List<int>();
         const ushort Probe = 65001, Unknown = 65002;
@@ -79,24 +90,26 @@ namespace RanUnityClient.Tests
             }
         }
 
-        static void Connect()
+        void Connect()
         {
             Ep1Envelope.AddHandler(ProbeHandler);
-            if (peer != null && NetworkManager.Instance != null && NetworkManager.Instance.IsConnected) return;
-            if (NetworkManager.Instance == null) new GameObject("NetworkManager").AddComponent<NetworkManager>();
-            if (PacketHandler.Instance == null) new GameObject("PacketHandler").AddComponent<PacketHandler>();
+            if (peer != null) return;
+            net = new GameObject("NetworkManager");
+            var manager = net.AddComponent<NetworkManager>();
+            packets = new GameObject("PacketHandler", typeof(PacketHandler));
             EngineHost.RunFrame();
             Ep1Protocol.EnsureListening();
-            if (listener == null) { listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); }
-            NetworkManager.Instance.ConnectToServer("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            manager.ConnectToServer("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
             peer = listener.AcceptSocket();
-            Pump(() => NetworkManager.Instance.IsConnected);
+            Pump(() => manager.IsConnected);
         }
 
         static byte[] Envelope(ushort id, byte[] body) => BitConverter.GetBytes(id).Concat(body).ToArray();
 
         /// <summary>Sends a message to the client, then a probe envelope, and runs frames until the probe is read.</summary>
-        static void Deliver(NetMsgType type, Ep1Wire.Writer body)
+        void Deliver(NetMsgType type, Ep1Wire.Writer body)
         {
             Connect();
             int n = ++serial;
@@ -106,7 +119,7 @@ namespace RanUnityClient.Tests
         }
 
         /// <summary>The next message the client sent: its type and body.</summary>
-        static (uint type, byte[] body) Sent()
+        (uint type, byte[] body) Sent()
         {
             Pump(() => peer.Available >= 8);
             var head = new byte[8];
