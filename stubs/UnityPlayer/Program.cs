@@ -38,7 +38,10 @@ namespace UnityPlayer
             }
 
             Application.SetPlayerFolders(data, gameData);
-            foreach (var kv in prefs) PlayerPrefs.SetString(kv.Key, kv.Value);
+            // A whole number is kept as an int, as the client reads its numeric settings with GetInt.
+            foreach (var kv in prefs)
+                if (int.TryParse(kv.Value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var n)) PlayerPrefs.SetInt(kv.Key, n);
+                else PlayerPrefs.SetString(kv.Key, kv.Value);
             PlayerPrefs.Save();
 
             var client = Assembly.Load("Assembly-CSharp");
