@@ -535,6 +535,9 @@ namespace RanUnityClient.Tests
         public void AMobSpawnBurstPlacesEachWholeRecordAndDropsATruncatedOne()
         {
             using var wire = new ChatWire();
+            // Mobs stand on whatever ground is there; a world another test entered must not be.
+            foreach (var c in UnityEngine.Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
+                if (c.gameObject.layer == 8) UnityEngine.Object.DestroyImmediate(c.transform.root.gameObject);
             var root = new GameObject("World");
             var net = WorldNet.Attach(root.transform, null, 20f);
             try
