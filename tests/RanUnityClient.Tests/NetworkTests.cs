@@ -13,16 +13,17 @@ using Xunit;
 
 namespace RanUnityClient.Tests
 {
-    public partial class NetworkTests
+    public class NetworkTests
     {
         /// <summary>The client's network objects as the start-up joins them, connected over TCP to a listener of the test's.</summary>
         sealed class Wire : IDisposable
         {
             readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            readonly GameObject net, packets;
+            readonly GameObject net, packets, create;
             readonly TcpClient server;
             public readonly NetworkStream Server;
             public readonly NetworkManager Manager;
+            public readonly CreateCharacterClient Create;
             public readonly List<(uint type, byte[] payload)> Got = new List<(uint, byte[])>();
             public int Reads;
 
@@ -34,6 +35,8 @@ namespace RanUnityClient.Tests
                 packets = new GameObject("PacketHandler");
                 var handler = packets.AddComponent<PacketHandler>();
                 packets.AddComponent<HeartbeatHandler>();
+                create = new GameObject("CreateCharacterClient");
+                Create = create.AddComponent<CreateCharacterClient>();
                 EngineHost.RunFrame();
                 handler.OnPacketReceived += (t, p) => Got.Add((t, p));
                 Manager.OnPacketReceived += (d, n) => Reads++;
@@ -64,6 +67,7 @@ namespace RanUnityClient.Tests
             {
                 Manager.Disconnect();
                 EngineHost.RunFrame();
+                UnityEngine.Object.DestroyImmediate(create);
                 UnityEngine.Object.DestroyImmediate(packets);
                 UnityEngine.Object.DestroyImmediate(net);
                 server.Close();
@@ -117,6 +121,64 @@ namespace RanUnityClient.Tests
             wire.Send("0c000000 a0000000 01020304");
             Wire.Until(() => wire.Got.Count == 1);
             Assert.Equal("15000000a1000000" + new string('0', 26), wire.Receive(21));
+        }
+
+        [Fact]
+        public void CreatingACharacterSendsTheSixtyByteFrameAndASuccessReplyReportsTheNewCharacter()
+        {
+            using var wire = new Wire();
+            CreateCharacterResult? ok = null;
+            wire.Create.OnCreateSucceeded += r => ok = r;
+            Assert.True(wire.Create.RequestCreateCharacter(2, 0, 1, 2, 0x7FFF, 0, " TestHero "));
+            Assert.Equal("3c0000001d010000020000000000010002" + "00ff7f0000" + "546573744865726f" + new string('0', 52) + "5cb01a78", wire.Receive(60));
+            Assert.False(wire.Create.RequestCreateCharacter(2, 0, 1, 2, 0x7FFF, 0, "OtherHero"));
+            wire.Send("12000000 1e010000 01000000 2a000000 0200");
+            Wire.Until(() => ok != null);
+            Assert.Equal((42, (ushort)2), (ok.Value.CharacterDbNumber, ok.Value.RemainingSlots));
+            Assert.False(wire.Create.IsBusy);
+        }
+
+        [Fact]
+        public void ARefusedNameIsReportedAndNothingIsSent()
+        {
+            using var wire = new Wire();
+            string refused = null;
+            wire.Create.OnCreateFailed += m => refused = m;
+            Assert.False(wire.Create.RequestCreateCharacter(2, 0, 1, 2, 0, 0, "Hero!"));
+            Assert.False(string.IsNullOrEmpty(refused));
+            Assert.False(wire.Create.IsBusy);
+            for (int i = 0; i < 5; i++) EngineHost.RunFrame();
+            Assert.False(wire.Server.DataAvailable);
+        }
+
+        [Fact]
+        public void ACreateReplyNeedsOnlyTheResultAndAShortReplyLeavesTheLaterFieldsAtZero()
+        {
+            Assert.False(CreateCharacterPackets.TryParseCreateCharacterResult(new byte[3], out _));
+            Assert.True(CreateCharacterPackets.TryParseCreateCharacterResult(Convert.FromHexString("04000000070000000100"), out var r));
+            Assert.Equal((4, 7, (ushort)1, 0), (r.Result, r.CharacterDbNumber, r.RemainingSlots, r.Reason));
+            Assert.False(r.IsSuccess);
+        }
+
+        [Fact]
+        public void CharacterNamesNeedFourToSixteenLettersOrDigitsAndThaiIsAccepted()
+        {
+            Assert.Equal(CharacterNameValidator.NameError.TooShort, CharacterNameValidator.Validate("  abc  "));
+            Assert.Equal(CharacterNameValidator.NameError.TooLong, CharacterNameValidator.Validate(new string('a', 17)));
+            Assert.Equal(CharacterNameValidator.NameError.ForbiddenCharacter, CharacterNameValidator.Validate("Te st"));
+            Assert.Equal(CharacterNameValidator.NameError.ForbiddenCharacter, CharacterNameValidator.Validate("Héros"));
+            Assert.Equal(CharacterNameValidator.NameError.Ok, CharacterNameValidator.Validate("ทดสอบ"));
+            Assert.Equal(CharacterNameValidator.NameError.Ok, CharacterNameValidator.Validate("Hero42"));
+        }
+
+        [Fact]
+        public void ThaiSpellingIsCheckedOnlyWhenAsked()
+        {
+            // A name may not end in a leading vowel (U+0E40-U+0E44), and a tone mark needs a consonant before it.
+            Assert.Equal(CharacterNameValidator.NameError.Ok, CharacterNameValidator.Validate("กขคเ"));
+            Assert.Equal(CharacterNameValidator.NameError.IncompleteThai, CharacterNameValidator.Validate("กขคเ", true));
+            Assert.Equal(CharacterNameValidator.NameError.IncompleteThai, CharacterNameValidator.Validate("่กขค", true));
+            Assert.Equal(CharacterNameValidator.NameError.Ok, CharacterNameValidator.Validate("ก่อนนี้", true));
         }
 
         [Fact]
