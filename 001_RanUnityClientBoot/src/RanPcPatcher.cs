@@ -446,7 +446,8 @@ namespace RanUnityClient.Boot
                 WorkingDirectory = tmp
             };
             foreach (var e in ScriptEnv(pid)) psi.EnvironmentVariables[e.Key] = e.Value;
-            var p = Process.Start(psi);
+            Process p = null;
+            try { p = Process.Start(psi); } catch (Exception e) { Log("starting swap script failed: " + e.Message); }
             Log("swap script " + path + " -> " + (p == null ? "not started" : "pid " + p.Id));
             return p != null;
         }
@@ -562,7 +563,7 @@ namespace RanUnityClient.Boot
             catch { return ""; }
         }
 
-        static string Win(string p) { return string.IsNullOrEmpty(p) ? p : p.Replace('/', '\\'); }
+        static string Win(string p) { return string.IsNullOrEmpty(p) || Path.DirectorySeparatorChar != '\\' ? p : p.Replace('/', '\\'); }
 
         static T ReadJson<T>(string path) where T : class
         {

@@ -44,6 +44,9 @@ namespace UnityPlayer
             var client = Assembly.Load("Assembly-CSharp");
             EngineHost.ClientAssembly = client;
             Console.WriteLine("player: loaded " + client.GetName().Name + " from " + client.Location);
+            // A built game's data folder holds the scripts' assembly in Managed/, as the engine installs it.
+            var managed = Path.Combine(Application.dataPath, "Managed", Path.GetFileName(client.Location));
+            if (!File.Exists(managed)) { Directory.CreateDirectory(Path.GetDirectoryName(managed)); File.Copy(client.Location, managed); }
 
             StartReading(script);
             Startup.Run(client);
