@@ -12,7 +12,6 @@ namespace RanUnityClient.World
         public static WorldNet Instance { get; private set; }
         const bool Verbose = false;
 
-        const int MobRecordSize = 44;
         const int MobFlagNpc      = 1;
         const int MobFlagSummon   = 2;
         const int MobFlagHideName = 4;
@@ -43,11 +42,6 @@ namespace RanUnityClient.World
         // which would turn a long burst into quadratic shifting.
         int pendingSpawnHead;
         const int SpawnsPerFrame = 4;
-
-        // Long encodings of the shared POD wire structs (field order = struct
-        // declaration order). Never hand-slice: a silent offset slip would move
-        // mobs to garbage coordinates with no exception to flag it.
-        const int MoveRecordSize = 28;
 
         const float MobSnapDistance = 60f;
         const float MobCorrectionRate = 0.35f;
@@ -178,7 +172,7 @@ namespace RanUnityClient.World
             return label.Name;
         }
 
-        static bool CheckIsNpc(int crowId, int flags)
+        static bool CheckIsNpc(int crowId, int flags = 0)
         {
             // The server's NPC bit is enough on its own. Without it, a catalogue kind of NPC or
             // scenery still counts as NPC.
@@ -348,7 +342,7 @@ namespace RanUnityClient.World
 
         void OnRemoteMounted(int chaNum)
         {
-            Transform t = Character.RemotePlayerManager.Instance?.GetPlayer(chaNum)?.transform;
+            Transform t = RemotePlayerManager.Instance?.GetPlayer(chaNum)?.transform;
             if (t == null) return;
             // Remote mount effects are subject to the effect budget, while the local one always
             // plays.
@@ -359,7 +353,7 @@ namespace RanUnityClient.World
         void OnRemoteVehicleChanged(int chaNum)
         {
             // An unknown character number is ignored silently.
-            Character.RemotePlayerManager.Instance?.GetPlayer(chaNum)?.RefreshRide();
+            RemotePlayerManager.Instance?.GetPlayer(chaNum)?.RefreshRide();
         }
     }
 }
