@@ -402,7 +402,7 @@ namespace RanUnityClient.UI
             go.GetComponent<Image>().color = back;
             var btn = go.GetComponent<Button>();
             btn.onClick.AddListener(onClick);
-            RanUiSkin.ApplyButton(btn, 8, primary: true);
+            RanUiSkin.ApplyButton(btn, 8, sheen: true);
             label = Label(r, "T", Vector2.zero, new Vector2(330, 66), 28, Color.white, FontStyle.Bold);
             var lShadow = label.gameObject.AddComponent<Shadow>();
             lShadow.effectColor = new Color(0, 0, 0, 0.85f);
