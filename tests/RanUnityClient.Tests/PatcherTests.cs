@@ -128,7 +128,6 @@ namespace RanUnityClient.Tests
     }
 
     /// <summary>The PC code patcher, run by the player at load in an install laid out as the engine installs a game.</summary>
-    [Collection("player")]
     public class PatcherTests
     {
         const string Base = "ep9.pcPatchBaseThin=";
