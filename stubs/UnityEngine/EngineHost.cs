@@ -270,7 +270,7 @@ namespace UnityEngine
                     if (Call(b, "Start") is IEnumerator routine && b && b is MonoBehaviour mb) StartCoroutine(mb, routine);
                     continue;
                 }
-                if (b.m_started && !startFirst) Call(b, message);
+                if (b.m_started) Call(b, message);
             }
         }
 
