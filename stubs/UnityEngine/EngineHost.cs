@@ -264,6 +264,7 @@ namespace UnityEngine
                 if (!b || !b.isActiveAndEnabled) continue;
                 if (startFirst)
                 {
+                    // The Start pass only starts: a behaviour gets Start once, before its first Update.
                     if (b.m_started) continue;
                     b.m_started = true;
                     if (Call(b, "Start") is IEnumerator routine && b && b is MonoBehaviour mb) StartCoroutine(mb, routine);

@@ -38,15 +38,18 @@ namespace UnityPlayer
             }
 
             Application.SetPlayerFolders(data, gameData);
-            // A whole number is stored as an int, as the client stores numbers (GetInt does not read a string).
+            // A whole number is kept as an int, as the client reads its numeric settings with GetInt.
             foreach (var kv in prefs)
-                if (int.TryParse(kv.Value, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out int n)) PlayerPrefs.SetInt(kv.Key, n);
+                if (int.TryParse(kv.Value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var n)) PlayerPrefs.SetInt(kv.Key, n);
                 else PlayerPrefs.SetString(kv.Key, kv.Value);
             PlayerPrefs.Save();
 
             var client = Assembly.Load("Assembly-CSharp");
             EngineHost.ClientAssembly = client;
             Console.WriteLine("player: loaded " + client.GetName().Name + " from " + client.Location);
+            // A built game's data folder holds the scripts' assembly in Managed/, as the engine installs it.
+            var managed = Path.Combine(Application.dataPath, "Managed", Path.GetFileName(client.Location));
+            if (!File.Exists(managed)) { Directory.CreateDirectory(Path.GetDirectoryName(managed)); File.Copy(client.Location, managed); }
 
             StartReading(script);
             Startup.Run(client);
