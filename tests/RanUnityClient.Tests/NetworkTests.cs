@@ -16,7 +16,7 @@ namespace RanUnityClient.Tests
     public class NetworkTests
     {
         /// <summary>The client's network objects as the start-up joins them, connected over TCP to a listener of the test's.</summary>
-        sealed class Wire : IDisposable
+        internal sealed class Wire : IDisposable
         {
             readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             readonly GameObject net, packets, create;

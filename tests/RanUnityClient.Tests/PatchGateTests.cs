@@ -37,7 +37,7 @@ namespace RanUnityClient.Tests
             using var served = new GameRun();
             using var offline = new GameRun();
             srv.Put("bundles-pc/patch-manifest.json", Encoding.UTF8.GetBytes("{\"build\":\"d5\",\"totalBytes\":3,\"files\":[{\"n\":\"maps\",\"s\":3}]}"));
-            string closed = "http://127.0.0.1:" + FileServer.FreePort() + "/";
+            string closed = "http://127.0.0.1:" + RepoProcess.FreePort() + "/";
             served.Start(null, "ep9.bundleBasePc=" + srv.Url + "bundles-pc/", "ep9.pcPatchBaseThin=" + closed);
             offline.Start(null, "ep9.bundleBasePc=" + closed + "bundles-pc/", "ep9.pcPatchBaseThin=" + closed);
             var runs = await Task.WhenAll(Task.Run(() => ContinueToLogin(served)), Task.Run(() => ContinueToLogin(offline)));

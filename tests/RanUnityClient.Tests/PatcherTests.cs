@@ -18,18 +18,9 @@ namespace RanUnityClient.Tests
         public readonly string Dir = Directory.CreateTempSubdirectory("patch-srv-").FullName;
         public readonly string Url;
 
-        public static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         public FileServer()
         {
-            int port = FreePort();
+            int port = RepoProcess.FreePort();
             Url = "http://127.0.0.1:" + port + "/";
             var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var a in new[] { "-m", "http.server", "--bind", "127.0.0.1", port.ToString(), "--directory", Dir }) psi.ArgumentList.Add(a);
@@ -182,7 +173,7 @@ namespace RanUnityClient.Tests
         public void WithoutTheFileServerTheGameGoesOn()
         {
             using var game = new GameRun();
-            game.Start(null, Base + "http://127.0.0.1:" + FileServer.FreePort() + "/cp/");
+            game.Start(null, Base + "http://127.0.0.1:" + RepoProcess.FreePort() + "/cp/");
             var log = GameRun.WaitFor(() => Log(game), "continuing with current code");
             Assert.Contains("manifest fetch failed (Cannot connect to destination host) - continuing with current code", log);
             game.Send("frames 10");
@@ -198,7 +189,7 @@ namespace RanUnityClient.Tests
             Directory.CreateDirectory(bak);
             File.WriteAllBytes(Path.Combine(bak, "Assembly-CSharp.dll"), new byte[] { 1, 2, 3 });
             File.WriteAllText(Path.Combine(game.Data, "pcpatch-thin.pending"), "{\"starts\":2,\"build\":\"b1\",\"files\":[\"Assembly-CSharp.dll\"]}");
-            game.Start(null, Base + "http://127.0.0.1:" + FileServer.FreePort() + "/cp/");
+            game.Start(null, Base + "http://127.0.0.1:" + RepoProcess.FreePort() + "/cp/");
 
             var log = GameRun.WaitFor(() => Log(game), "-> not started");
             Assert.Contains("crash guard: build b1 failed to reach stable 2 times - rolling back", log);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -62,12 +61,12 @@ namespace RanUnityClient.Tests
                 if (server == null)
                 {
                     var accept = listener.AcceptTcpClientAsync();
-                    Until(() => accept.IsCompleted);
+                    NetworkTests.Wire.Until(() => accept.IsCompleted);
                     server = accept.Result;
                     stream = server.GetStream();
                     stream.ReadTimeout = 5000;
                 }
-                Until(() => stream.DataAvailable);
+                NetworkTests.Wire.Until(() => stream.DataAvailable);
                 var head = new byte[8];
                 stream.ReadExactly(head);
                 var payload = new byte[BitConverter.ToInt32(head, 0) - 8];
@@ -81,17 +80,6 @@ namespace RanUnityClient.Tests
                 for (int i = 0; i < values.Length; i++) BitConverter.GetBytes(values[i]).CopyTo(payload, i * 4);
                 var packet = PacketHandler.CreatePacket(type, payload);
                 stream.Write(packet, 0, packet.Length);
-            }
-
-            public static void Until(Func<bool> done)
-            {
-                var clock = Stopwatch.StartNew();
-                while (!done())
-                {
-                    Assert.True(clock.ElapsedMilliseconds < 5000, "timed out");
-                    EngineHost.RunFrame();
-                    Thread.Sleep(1);
-                }
             }
 
             public static string Alert()
@@ -142,7 +130,7 @@ namespace RanUnityClient.Tests
             scene.Send(113);
             Assert.Equal(222u, scene.Receive().type);
             scene.Send(223, 1);
-            LoginScene.Until(() => scene.Password.text.Length == 0);
+            NetworkTests.Wire.Until(() => scene.Password.text.Length == 0);
             string wrong = Tr.T("ไอดีหรือรหัสผ่านไม่ถูกต้อง");
             Assert.Contains(wrong, scene.Status.text);
             Assert.StartsWith(wrong, LoginScene.Alert());
