@@ -36,7 +36,7 @@ namespace UnityEngine
         public static List<GameObject> AllGameObjects() { lock (s_lock) return new List<GameObject>(s_objects); }
 
         // ---- life cycle ----
-        internal static void Added(Behaviour b, bool cloned = false)
+        internal static void Added(Behaviour b)
         {
             s_behaviours.Add(b);
             if (b.gameObject.activeInHierarchy) Activate(b);

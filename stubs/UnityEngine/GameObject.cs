@@ -301,7 +301,7 @@ namespace UnityEngine
                 map[c] = cc;
             }
             foreach (var child in src.m_transform.m_children) CloneTree(child.gameObject, go.m_transform, map);
-            foreach (var c in go.m_components) if (c is Behaviour b) EngineHost.Added(b, cloned: true);
+            foreach (var c in go.m_components) if (c is Behaviour b) EngineHost.Added(b);
             go.m_activeSelf = src.m_activeSelf;
             return go;
         }
