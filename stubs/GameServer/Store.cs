@@ -11,7 +11,7 @@ using System.Text.Json;
 
 namespace GameServer
 {
-    public sealed class Character
+    public sealed partial class Character
     {
         public int ChaNum { get; set; }
         public string Name { get; set; } = "";
@@ -58,7 +58,7 @@ namespace GameServer
         public float Z { get; set; }
     }
 
-    public sealed class Account
+    public sealed partial class Account
     {
         public string User { get; set; } = "";
         public string Salt { get; set; } = "";
@@ -66,13 +66,13 @@ namespace GameServer
         public List<Character> Characters { get; set; } = new List<Character>();
     }
 
-    public sealed class StoreData
+    public sealed partial class StoreData
     {
         public int NextChaNum { get; set; } = 1;
         public List<Account> Accounts { get; set; } = new List<Account>();
     }
 
-    public static class Store
+    public static partial class Store
     {
         public const int MaxCharacters = 3;
         public static readonly object Lock = new object();

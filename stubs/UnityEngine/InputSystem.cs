@@ -91,6 +91,12 @@ namespace UnityEngine.InputSystem
         {
             s_Pending.Add(new Press { control = Keyboard.current[key], seconds = seconds });
         }
+        /// <summary>The pointer moves there and its button is pressed for one frame, then released.</summary>
+        internal static void Tap(Vector2 position)
+        {
+            MovePointer(position);
+            s_Pending.Add(new Press { control = Mouse.current.leftButton });
+        }
         internal static void MovePointer(Vector2 position)
         {
             var m = Mouse.current;

@@ -1,4 +1,4 @@
-// Stand-in for the engine's player (not Unity): the screen, pointer and keyboard commands: dump, click, type, submit, key, hold.
+// Stand-in for the engine's player (not Unity): the screen, pointer and keyboard commands: dump, click, tap, type, submit, key, hold.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -21,6 +21,7 @@ namespace UnityPlayer
             {
                 "dump" => Dump(rest.Trim()),
                 "click" => Click(TakeName(ref rest)),
+                "tap" => Tap(TakeName(ref rest)),
                 "type" => Type(TakeName(ref rest), Unquote(rest)),
                 "submit" => Submit(TakeName(ref rest)),
                 "key" => PressKey(TakeName(ref rest), "0"),
@@ -134,6 +135,23 @@ namespace UnityPlayer
             data.eligibleForClick = false;
             data.pointerPress = data.rawPointerPress = null;
             return handled ? null : "nothing on or above " + name + " takes pointer events";
+        }
+
+        /// <summary>A tap on a world object where the world camera shows it: the pointer moves to that screen point, the
+        /// left button goes down for a frame and comes up, as a finger or mouse would. The client picks from there.</summary>
+        static string Tap(string name)
+        {
+            var go = Find(name);
+            if (go == null) return "no active object " + name;
+            if (go.transform is RectTransform) return name + " is on a canvas: click it";
+            Camera cam = Camera.main;
+            foreach (var c in Camera.allCameras) if (cam == null && c.targetTexture == null) cam = c;
+            if (cam == null) return "no camera shows the world";
+            var col = go.GetComponentInChildren<Collider>();
+            Vector3 p = cam.WorldToScreenPoint(col != null ? col.bounds.center : go.transform.position);
+            if (p.z <= 0f || p.x < 0f || p.y < 0f || p.x > Screen.width || p.y > Screen.height) return name + " is not in the camera's view";
+            InputFeed.Tap(new Vector2(p.x, p.y));
+            return null;
         }
 
         /// <summary>The pointer leaves the objects it was over that are not above the new one, and enters the new ones.</summary>

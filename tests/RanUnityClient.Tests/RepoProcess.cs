@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 namespace RanUnityClient.Tests
 {
     /// <summary>A program of this repository (the player or the game server stand-in) run as its own process, its output read line by line.</summary>
-    sealed class RepoProcess : IDisposable
+    public sealed class RepoProcess : IDisposable
     {
         readonly Process m_process;
         readonly BlockingCollection<string> m_lines = new BlockingCollection<string>();
