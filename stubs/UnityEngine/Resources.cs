@@ -1,6 +1,7 @@
 // Engine stand-in (not Unity): assets from the Resources/ folder beside the client's assembly. A path names a file
-// without its extension (case counts): .png/.jpg are textures (and sprites), .prefab a blank prefab, any other
-// file a TextAsset. A loaded asset is kept and handed out again until it is unloaded.
+// without its extension (case counts): .png/.jpg are textures (and sprites), .prefab a blank prefab, .asset a
+// ScriptableObject (JSON: "m_Script" names its class, the rest are its serialized fields; a Mesh field is written as
+// its vertices and triangles), any other file a TextAsset. A loaded asset is kept and handed out again until it is unloaded.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -84,6 +85,10 @@ namespace UnityEngine
                 });
                 return null;
             }
+            if (ext == ".asset")
+                return typeof(ScriptableObject).IsAssignableFrom(type) || type.IsAssignableFrom(typeof(ScriptableObject))
+                    ? Kept(file, typeof(ScriptableObject), () => ReadAsset(File.ReadAllText(file))) is var so && type.IsInstanceOfType(so) ? so : null
+                    : null;
             if (ext == ".prefab")
             {
                 var go = (GameObject)Kept(file, typeof(GameObject), () => GameObject.CreateAsset(""));
@@ -91,6 +96,48 @@ namespace UnityEngine
                 return typeof(Component).IsAssignableFrom(type) ? go.GetComponent(type) : null;
             }
             return type.IsAssignableFrom(typeof(TextAsset)) ? Kept(file, typeof(TextAsset), () => new TextAsset(File.ReadAllBytes(file))) : null;
+        }
+
+        /// <summary>A ScriptableObject from its .asset JSON: the class "m_Script" names, its fields as JsonUtility reads them,
+        /// then the Mesh fields (objects, or arrays of objects, that hold them) from their "vertices" and "triangles".</summary>
+        static Object ReadAsset(string json)
+        {
+            using var doc = System.Text.Json.JsonDocument.Parse(json);
+            string script = doc.RootElement.GetProperty("m_Script").GetString();
+            Type type = null;
+            foreach (var a in AppDomain.CurrentDomain.GetAssemblies())
+                foreach (var t in a.GetTypes())
+                    if (t.Name == script && typeof(ScriptableObject).IsAssignableFrom(t)) type = t;
+            var so = ScriptableObject.CreateInstance(type);
+            JsonUtility.FromJsonOverwrite(json, so);
+            ReadMeshes(doc.RootElement, so);
+            return so;
+        }
+
+        static void ReadMeshes(System.Text.Json.JsonElement e, object target)
+        {
+            if (target == null || e.ValueKind != System.Text.Json.JsonValueKind.Object) return;
+            foreach (var f in target.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public))
+            {
+                if (!e.TryGetProperty(f.Name, out var v)) continue;
+                if (f.FieldType == typeof(Mesh))
+                {
+                    var m = new Mesh();
+                    var verts = new List<Vector3>();
+                    foreach (var p in v.GetProperty("vertices").EnumerateArray())
+                        verts.Add(new Vector3(p.GetProperty("x").GetSingle(), p.GetProperty("y").GetSingle(), p.GetProperty("z").GetSingle()));
+                    m.vertices = verts.ToArray();
+                    var tris = new List<int>();
+                    foreach (var i in v.GetProperty("triangles").EnumerateArray()) tris.Add(i.GetInt32());
+                    m.triangles = tris.ToArray();
+                    f.SetValue(target, m);
+                }
+                else if (f.FieldType.IsArray && v.ValueKind == System.Text.Json.JsonValueKind.Array && f.GetValue(target) is Array items)
+                {
+                    int n = 0;
+                    foreach (var item in v.EnumerateArray()) if (n < items.Length) ReadMeshes(item, items.GetValue(n++));
+                }
+            }
         }
 
         static Object Kept(string file, Type kind, Func<Object> load)

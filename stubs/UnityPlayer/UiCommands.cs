@@ -148,10 +148,35 @@ namespace UnityPlayer
             foreach (var c in Camera.allCameras) if (cam == null && c.targetTexture == null) cam = c;
             if (cam == null) return "no camera shows the world";
             var col = go.GetComponentInChildren<Collider>();
-            Vector3 p = cam.WorldToScreenPoint(col != null ? col.bounds.center : go.transform.position);
-            if (p.z <= 0f || p.x < 0f || p.y < 0f || p.x > Screen.width || p.y > Screen.height) return name + " is not in the camera's view";
-            InputFeed.Tap(new Vector2(p.x, p.y));
+            Vector2? at = null;
+            if (col == null) at = OnScreen(cam, go.transform.position);
+            else
+            {
+                // the centre of its shape, else another point of it that nothing nearer covers
+                var b = col.bounds;
+                for (int i = 0; i < 27 && at == null; i++)
+                {
+                    Vector3 w = b.center + Vector3.Scale(new Vector3(Steps[i % 3], Steps[i / 3 % 3], Steps[i / 9]), b.extents);
+                    var s = OnScreen(cam, w);
+                    if (s != null && Physics.Raycast(cam.ScreenPointToRay(s.Value), out var hit, cam.farClipPlane) && hit.collider.transform.IsChildOf(go.transform))
+                    {
+                        var ui = new List<RaycastResult>();
+                        EventSystem.current?.RaycastAll(new PointerEventData(EventSystem.current) { position = s.Value }, ui);
+                        if (ui.Count == 0) at = s;
+                    }
+                }
+            }
+            if (at == null) return name + " is not in the camera's view";
+            InputFeed.Tap(at.Value);
             return null;
+        }
+
+        static readonly float[] Steps = { 0f, -0.6f, 0.6f };
+
+        static Vector2? OnScreen(Camera cam, Vector3 world)
+        {
+            Vector3 p = cam.WorldToScreenPoint(world);
+            return p.z <= 0f || p.x < 0f || p.y < 0f || p.x > Screen.width || p.y > Screen.height ? null : new Vector2(p.x, p.y);
         }
 
         /// <summary>The pointer leaves the objects it was over that are not above the new one, and enters the new ones.</summary>

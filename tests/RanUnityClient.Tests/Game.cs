@@ -23,8 +23,9 @@ namespace RanUnityClient.Tests
 
         public Game() : this("") { }
 
-        /// <summary>Starts the game server stand-in with these extra arguments.</summary>
-        public Game(string serverArgs)
+        /// <summary>Starts the game server stand-in with these extra arguments (an xunit fixture has one public constructor:
+        /// a fixture that needs arguments derives from Game).</summary>
+        protected Game(string serverArgs)
         {
             Server = Start("GameServer", $"--port {Port} --data \"{Path.Combine(m_dir, "server")}\" {serverArgs}");
             Server.WaitFor("^listening on 127\\.0\\.0\\.1:" + Port);

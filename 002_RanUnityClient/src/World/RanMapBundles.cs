@@ -12,7 +12,8 @@ namespace RanUnityClient.World
     /// after the bundle folder, at the same base as the data patch), their download into the
     /// engine's bundle cache, the bundles open now, and the loads the game makes from them:
     /// models, animations, effects, audio, map prefabs and the navigation mesh. An asset no open
-    /// bundle holds loads as null, and the caller goes on without it.
+    /// bundle holds is looked for in Resources; else it loads as null, and the caller goes on
+    /// without it.
     /// </summary>
     public static class RanMapBundles
     {
@@ -292,7 +293,8 @@ namespace RanUnityClient.World
         /// <summary>
         /// The asset at a resource path (e.g. "Effects/world_gate"), looked for by its file name:
         /// first in the bundle the path routes to (mob buckets, split families, effects), then in
-        /// every open bundle. Null when none holds it.
+        /// every open bundle, then among the assets built into the player (Resources), as the
+        /// character skeletons are. Null when none holds it.
         /// </summary>
         public static T Load<T>(string path) where T : UnityEngine.Object
         {
@@ -301,7 +303,7 @@ namespace RanUnityClient.World
                 T asset = b.LoadAsset<T>(leaf);
                 if (asset != null) return asset;
             }
-            return null;
+            return Resources.Load<T>(path);
         }
 
         public static GameObject LoadPrefab(string path) => Load<GameObject>(path);
