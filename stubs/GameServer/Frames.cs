@@ -93,6 +93,14 @@ namespace GameServer
             w.Write(b);
             return this;
         }
+        /// <summary>i32 byte length + UTF-8.</summary>
+        public Pw Str32(string s)
+        {
+            byte[] b = Encoding.UTF8.GetBytes(s ?? "");
+            w.Write(b.Length);
+            w.Write(b);
+            return this;
+        }
         public byte[] ToArray() { w.Flush(); return ms.ToArray(); }
     }
 

@@ -109,7 +109,7 @@ namespace GameServer
             return b.AsSpan(0, n).ToArray();
         }
 
-        private static string Hash(string salt, byte[] wirePassword) =>
+        internal static string Hash(string salt, byte[] wirePassword) =>
             Convert.ToHexString(SHA256.HashData(Encoding.ASCII.GetBytes(salt).Concat(wirePassword).ToArray()));
 
         public static Account Find(string user) =>

@@ -43,15 +43,17 @@ namespace UnityPlayer
         }
         static string Unquote(string s) => s.Length >= 2 && s.StartsWith("\"") && s.EndsWith("\"") ? s.Substring(1, s.Length - 2) : s;
 
-        /// <summary>The active object of that name, or at the path A/B/C (A anywhere); UI objects first, then in creation order.</summary>
+        /// <summary>The active object of that name, or at the path A/B/C (A anywhere; a * in A stands for any text, as in
+        /// RemotePlayer_*_Alicia); UI objects first, then in creation order.</summary>
         static GameObject Find(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
             var parts = name.Split(new[] { '/' }, 2);
+            var pattern = new System.Text.RegularExpressions.Regex("^" + System.Text.RegularExpressions.Regex.Escape(parts[0]).Replace("\\*", ".*") + "$");
             GameObject found = null;
             foreach (var go in EngineHost.AllGameObjects())
             {
-                if (!go.activeInHierarchy || go.name != parts[0]) continue;
+                if (!go.activeInHierarchy || !pattern.IsMatch(go.name)) continue;
                 var t = parts.Length > 1 ? go.transform.Find(parts[1]) : go.transform;
                 if (t == null || !t.gameObject.activeInHierarchy) continue;
                 if (t is RectTransform) return t.gameObject;

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace RanUnityClient.Tests
@@ -16,14 +17,83 @@ namespace RanUnityClient.Tests
             foreach (var p in new[] { a, b })
                 p.Until("", s => !s.Contains("LoadingCanvas") && !s.Contains("RanRosterDiag"));
 
-            b.Until("RemotePlayer_1_Alicia", "RemotePlayer_1_Alicia");
-            b.Do("tap RemotePlayer_1_Alicia");
+            b.Until("RemotePlayer_*_Alicia", "_Alicia");
+            b.Do("tap RemotePlayer_*_Alicia");
             Assert.Contains("Name  text=\"Alicia\"", b.Until("RanPlayerTapWindow", "Alicia"));
 
-            a.Do("tap Mob_1000001_crow1");
-            var mob = PlayerDriver.Ground(a.Screen("Mob_1000001_crow1"));
+            a.Do("tap Mob_*");
+            var mob = PlayerDriver.Ground(a.Screen("Mob_*"));
             var ring = PlayerDriver.Ground(a.Until("TargetRing", "TargetRing"));
             Assert.Equal(mob, ring);
+        }
+    
+        [Fact]
+        public void DeleteACharacter_WithTheAccountsPin_AWrongPinRefused()
+        {
+            var c = Lobby("carol");
+            c.Create("Cordelia");
+            c.Create("Cosima");
+            Delete(c, "2468");
+            Assert.Contains("ลบตัวละครไม่สำเร็จ", c.Until("RanLoginAlert", "Message"));
+            c.Do("click RanLoginAlert/Box/Ok");
+            Delete(c, "1357");                                           // the PIN the registration form set
+            Assert.Contains("ลบตัวละครแล้ว", c.Until("RanLoginAlert", "Message"));
+            c.Do("click RanLoginAlert/Box/Ok");
+            string cards = c.Until("CharacterCards", s => !s.Contains("Cordelia"));
+            Assert.Contains("Cosima", cards);
+        }
+
+        [Fact]
+        public void UserPanel_ShowsTheAccount_ChangesTheMail_AWrongPasswordRefused()
+        {
+            var d = Lobby("dora");
+            d.Do("click UserPanelButton");
+            Assert.Contains("dora1@example.com", d.Until("Ep1UserPanel", "@example.com"));
+            d.Do("click Btn_up_Email");
+            PanelForm(d, "wrongpass", "1357", "dora@example.org");
+            Assert.Contains("ทำรายการไม่สำเร็จ", d.Until("RanLoginAlert", "Message"));
+            d.Do("click RanLoginAlert/Box/Ok");
+            PanelForm(d, "secret12", "1357", "dora@example.org");
+            Assert.Contains("ทำรายการสำเร็จ", d.Until("RanLoginAlert", "Message"));
+            d.Do("click RanLoginAlert/Box/Ok");
+            d.Until("ServerPanel", "ChannelButton1  button interactable");  // the panel asks for the login again
+            d.Do("click ChannelButton1");
+            d.Until("CharacterListPanel", "UserPanelButton");
+            d.Do("click UserPanelButton");
+            Assert.Contains("dora@example.org", d.Until("Ep1UserPanel", "@example.org"));
+        }
+
+        /// <summary>A client at its character list, its account registered (PIN 1357) and logged in.</summary>
+        PlayerDriver Lobby(string name)
+        {
+            var p = m_game.Player(name);
+            p.Register(name + "1");
+            p.Login("secret12");
+            return p;
+        }
+
+        /// <summary>Fills the user panel's open page (its fields in order, then the code it shows) and sends it.</summary>
+        static void PanelForm(PlayerDriver p, params string[] values)
+        {
+            string code = Regex.Match(p.Until("Ep1UserPanel", "Btn_ok"), ": (\\d+)\"").Groups[1].Value;
+            for (int i = 0; i <= values.Length; i++) p.Do($"type Row{i}/Field {(i < values.Length ? values[i] : code)}");
+            p.Do("click Btn_ok");
+        }
+
+        /// <summary>Delete on the selected character, its confirmation (after the countdown), and the PIN on the pad.</summary>
+        static void Delete(PlayerDriver p, string pin)
+        {
+            p.Do("click DeleteButton");
+            p.Until("ConfirmDialog", "ลบ  button interactable");
+            p.Do("click ConfirmDialog/Box/ลบ");
+            foreach (char digit in pin)
+            {
+                // the pad shuffles its keys after every press
+                string key = Regex.Match(p.Until("PinPanel", "NumOK"), "(Key\\d+)\\n\\s+Label  text=\"" + digit + "\"").Groups[1].Value;
+                p.Do("click PinPanel/NumpadModal/NumpadCard/" + key);
+                p.Do("frames 2");
+            }
+            p.Do("click PinPanel/NumpadModal/NumpadCard/NumOK");
         }
     }
 }
