@@ -83,7 +83,7 @@ namespace RanUnityClient.Tests
         public void Do(string command)
         {
             Process.Send(command);
-            string line = Process.WaitFor("^(ok \\w+$|player: \\w+: )", 60).Value;
+            string line = Process.WaitFor("^(ok \\w+$|player: \\w+: .*)", 60).Value;
             Assert.True(line.StartsWith("ok "), command + " -> " + line);
         }
 

@@ -63,6 +63,58 @@ namespace RanUnityClient.Tests
             Assert.Contains("dora@example.org", d.Until("Ep1UserPanel", "@example.org"));
         }
 
+        [Fact]
+        public void LanguageSwitch_RedrawsTheLoginPageFromTheEnglishTable()
+        {
+            var f = m_game.Player("fay");
+            f.Do("click LanguageButton");
+            f.Do("click EnglishButton");
+            string page = f.Until("LoginPanel", "LoginButton");
+            Assert.Contains("Text  text=\"Play\"", page);
+            Assert.Contains("UsernameLabel  text=\"ID\"", page);
+            f.Do("click LanguageButton");
+            f.Do("click ThaiButton");
+            Assert.Contains("Text  text=\"เข้าสู่เกม\"", f.Until("LoginPanel", "LoginButton"));
+        }
+
+        [Fact]
+        public void SystemMenu_OptionsKeysCharacterSelectServerSelectAndQuit()
+        {
+            var e = m_game.InWorld("Erin");
+            e.Until("", s => !s.Contains("LoadingCanvas"));
+            Menu(e, "ตัวเลือกBtn");
+            Assert.Contains("การควบคุมBtn", e.Until("RanOptionWindow", "XBtn"));
+            e.Do("click XBtn");
+            Menu(e, "ตั้งปุ่มลัดBtn");
+            Assert.Contains("เก็บของที่พื้น", e.Until("RanOptionWindow", "SPACE"));   // the key bindings page
+            e.Do("click XBtn");
+
+            Menu(e, "เลือกตัวละครBtn");
+            e.Until("CharacterListPanel/CharacterCards", "Name  text=\"Erin\"");
+            e.Enter("Erin");
+            e.Until("", s => !s.Contains("LoadingCanvas"));
+            Menu(e, "เลือกเซิร์ฟเวอร์Btn");
+            e.Until("ServerPanel", "ServerButton1");
+            e.Do("click ServerButton1");
+            e.Until("ServerPanel", "ChannelButton1  button interactable");
+            e.Do("click ChannelButton1");
+            e.Until("CharacterListPanel/CharacterCards", "Name  text=\"Erin\"");
+            e.Enter("Erin");
+
+            e.Do("key Escape");
+            e.Until("RanEscMenu", "ออกจากเกมBtn");
+            e.Process.Send("click ออกจากเกมBtn");
+            e.Process.WaitFor("^player: quit$");
+        }
+
+        /// <summary>Esc, and the system menu's button once the menu is up.</summary>
+        static void Menu(PlayerDriver p, string button)
+        {
+            p.Do("key Escape");
+            p.Until("RanEscMenu", button);
+            p.Do("click " + button);
+        }
+
         /// <summary>A client at its character list, its account registered (PIN 1357) and logged in.</summary>
         PlayerDriver Lobby(string name)
         {
