@@ -1,11 +1,15 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
 // Program.cs: arguments, the listener on 127.0.0.1, and one Session per TCP connection.
 //
-//   dotnet run --project stubs/GameServer -- [--port 29001] [--data DIR] [--heartbeat SECONDS]
+//   dotnet run --project stubs/GameServer -- [--port 29001] [--data DIR] [--heartbeat SECONDS] [--channels N]
+//
+// The login server and channel 1 share the port; channel N also takes agent logins on port + N (a channel change
+// and the server list's other channels go there).
 using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace GameServer
@@ -15,6 +19,7 @@ namespace GameServer
         /// <summary>The port actually listened on (advertised in the server list).</summary>
         public static int Port { get; private set; } = 29001;
         public static double HeartbeatSeconds { get; private set; } = 30;
+        public static int Channels { get; private set; } = 1;
         /// <summary>Every open session; guarded by Store.Lock.</summary>
         public static readonly List<Session> Sessions = new List<Session>();
 
@@ -28,10 +33,11 @@ namespace GameServer
                 {
                     case "--port" when next != null: Port = int.Parse(next); i++; break;
                     case "--data" when next != null: dataDir = next; i++; break;
+                    case "--channels" when next != null: Channels = Math.Max(1, int.Parse(next)); i++; break;
                     case "--heartbeat" when next != null:
                         HeartbeatSeconds = double.Parse(next, System.Globalization.CultureInfo.InvariantCulture); i++; break;
                     default:
-                        Console.Error.WriteLine("usage: GameServer [--port 29001] [--data DIR] [--heartbeat SECONDS]");
+                        Console.Error.WriteLine("usage: GameServer [--port 29001] [--data DIR] [--heartbeat SECONDS] [--channels N]");
                         return 2;
                 }
             }
@@ -42,12 +48,27 @@ namespace GameServer
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             Console.WriteLine($"listening on 127.0.0.1:{Port}");
+            var accepting = new List<Task> { AcceptAsync(listener, 0) };
+            for (int channel = 1; channel <= Channels && Channels > 1; channel++)
+            {
+                var agent = new TcpListener(IPAddress.Loopback, Port + channel);
+                agent.Start();
+                Console.WriteLine($"channel {channel}: agent logins on 127.0.0.1:{Port + channel}");
+                accepting.Add(AcceptAsync(agent, channel));
+            }
+            await Task.WhenAll(accepting);
+            return 0;
+        }
 
-            int nextId = 1;
+        private static int nextId = 1;
+
+        /// <summary>One Session per connection; channel 0 is the login port (channel 1 on the same socket).</summary>
+        private static async Task AcceptAsync(TcpListener listener, int channel)
+        {
             while (true)
             {
                 TcpClient client = await listener.AcceptTcpClientAsync();
-                var session = new Session(nextId++, client);
+                var session = new Session(Interlocked.Increment(ref nextId) - 1, client, channel);
                 _ = Task.Run(session.RunAsync);
             }
         }

@@ -18,20 +18,29 @@ namespace RanUnityClient.Tests
         readonly string m_dir = Path.Combine(Path.GetTempPath(), "ran-game-" + Guid.NewGuid().ToString("N"));
         readonly List<RepoProcess> m_processes = new List<RepoProcess>();
         readonly Dictionary<string, PlayerDriver> m_world = new Dictionary<string, PlayerDriver>();
-        public int Port { get; } = RepoProcess.FreePort();
+        public int Port { get; }
         readonly int m_nothing = RepoProcess.FreePort();
 
-        public Game() : this("") { }
+        public Game() : this("", RepoProcess.FreePort()) { }
 
         /// <summary>Starts the game server stand-in with these extra arguments (an xunit fixture has one public constructor:
         /// a fixture that needs arguments derives from Game).</summary>
-        protected Game(string serverArgs)
+        protected Game(string serverArgs, int port)
         {
-            Server = Start("GameServer", $"--port {Port} --data \"{Path.Combine(m_dir, "server")}\" {serverArgs}");
-            Server.WaitFor("^listening on 127\\.0\\.0\\.1:" + Port);
+            Port = port;
+            StartServer(serverArgs);
         }
 
-        public RepoProcess Server { get; }
+        public RepoProcess Server { get; private set; }
+        string m_serverArgs;
+
+        /// <summary>Starts the game server stand-in (again, on the same port and data, once it was stopped).</summary>
+        public void StartServer(string serverArgs = null)
+        {
+            m_serverArgs = serverArgs ?? m_serverArgs;
+            Server = Start("GameServer", $"--port {Port} --data \"{Path.Combine(m_dir, "server")}\" {m_serverArgs}");
+            Server.WaitFor("^listening on 127\\.0\\.0\\.1:" + Port);
+        }
 
         /// <summary>A client started in the player, at the login page (past the splash and the patch gate).</summary>
         public PlayerDriver Player(string name, string extraArgs = "")

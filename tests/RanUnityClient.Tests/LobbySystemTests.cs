@@ -107,6 +107,32 @@ namespace RanUnityClient.Tests
             e.Process.WaitFor("^player: quit$");
         }
 
+        /// <summary>The stand-in with two channels, on the port the client takes at its word (on another port it keeps the
+        /// login port for every channel).</summary>
+        sealed class TwoChannels : Game { public TwoChannels() : base("--channels 2", 29001) { } }
+
+        [Fact]
+        public void ChannelChangeThereAndBack_AndAReconnectAfterTheServerRestarts()
+        {
+            using var game = new TwoChannels();
+            var g = game.InWorld("Gina");
+            foreach (string channel in new[] { "2", "1" })
+            {
+                g.Until("", s => !s.Contains("LoadingCanvas"));
+                g.Do("click Button_minimapchannel");
+                g.Until("ChannelDropdown", "Button_channel" + channel);
+                g.Do("click Button_channel" + channel);
+                g.Until("Button_minimapchannel", "CH" + channel);
+                game.Server.WaitFor("'Gina' joins");
+            }
+
+            game.Server.Dispose();                                          // the stand-in stops ...
+            g.Do("wait 1");
+            game.StartServer();                                             // ... and starts again
+            game.Server.WaitFor("'Gina' joins", 90);                        // the client came back by itself
+            g.Until("Mob_*", "Mob_");
+        }
+
         /// <summary>Esc, and the system menu's button once the menu is up.</summary>
         static void Menu(PlayerDriver p, string button)
         {
