@@ -30,8 +30,9 @@ namespace GameServer
                     case "--data" when next != null: dataDir = next; i++; break;
                     case "--heartbeat" when next != null:
                         HeartbeatSeconds = double.Parse(next, System.Globalization.CultureInfo.InvariantCulture); i++; break;
+                    case "--schedule" when next != null && Schedule.Parse(next): i++; break;
                     default:
-                        Console.Error.WriteLine("usage: GameServer [--port 29001] [--data DIR] [--heartbeat SECONDS]");
+                        Console.Error.WriteLine("usage: GameServer [--port 29001] [--data DIR] [--heartbeat SECONDS] [--schedule NAME=START[+LENGTH],…]");
                         return 2;
                 }
             }

@@ -1,0 +1,324 @@
+// Stands in for the game server that the client talks to. It is NOT the real game server.
+// Session.Wars.cs: the PvP hub's three wars (Tyranny, School Wars, Capture the Flag) in the 9777/9778
+// envelope, run by the plain schedule (Schedule.cs): each war registers before its start, fights
+// while it runs, and is over after. Layouts follow Ep1War's readers.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using RanUnityClient.Network;
+
+namespace GameServer
+{
+    /// <summary>Who registered for each war, who stands on its field, and their scores.</summary>
+    public static class Wars
+    {
+        public sealed class Fighter
+        {
+            public int Team = 2;
+            public bool OnField;
+            public float BackX, BackY, BackZ;
+            public int Kill, Death;
+        }
+
+        public sealed class War
+        {
+            public string Name;
+            public int Kind;                       // Ep1War.Kind: 0 Tyranny, 1 School Wars, 2 CTF
+            public float FieldX, FieldZ;           // the field's spot on map 2, beside the start
+            public readonly Dictionary<int, Fighter> Fighters = new Dictionary<int, Fighter>();
+
+            /// <summary>Ep1War's states: 1 registration (before the start), 2 battle, 0 over.</summary>
+            public int State => Schedule.Phase(Name) switch { 0 => 1, 1 => 2, _ => 0 };
+        }
+
+        public static readonly War[] All =
+        {
+            new War { Name = "tyranny", Kind = 0, FieldX = -30f, FieldZ = -30f },
+            new War { Name = "schoolwars", Kind = 1, FieldX = 30f, FieldZ = 30f },
+            new War { Name = "ctf", Kind = 2, FieldX = -30f, FieldZ = 30f },
+        };
+
+        /// <summary>Points a kill is worth on the board.</summary>
+        public const int KillPoints = 10;
+    }
+
+    public sealed partial class Session
+    {
+        // Envelope ids (Ep1War's names).
+        private const ushort TyBattleInfoPc = 4644, TyRegisterReq = 4645, TyRegisterFb = 4646, TyRejoinReq = 4650, TyRejoinFb = 4651, TyMapExitReq = 4652;
+        private const ushort TyRankingUpdate = 4663, TyRankingEnd = 4664;
+        private const ushort SwBattleInfoPc = 4754, SwRegisterReq = 4755, SwRegisterFb = 4756, SwRejoinReq = 4759, SwRejoinFb = 4760, SwMapExitReq = 4762;
+        private const ushort SwScoreInfoReq = 4764, SwScoreInfo = 4765, SwScoreUpdateMap = 4768, SwRankingUpdate = 4773, SwRankingEnd = 4774;
+        private const ushort CtfBattleInfoPc = 4794, CtfRegisterReq = 4795, CtfRegisterFb = 4796, CtfPlayerTeamBrd = 4799;
+        private const ushort CtfRejoinReq = 4800, CtfRejoinFb = 4801, CtfMapExitReq = 4803, CtfRankingUpdate = 4807, CtfRankingEnd = 4808;
+        private const ushort CtfScoreInfoReq = 4810, CtfScoreInfo = 4811, CtfCaptureUpdate = 4816;
+        private const int NoItem = 65535;
+
+        private void SendEnv(ushort inner, Pw body, string note) =>
+            Send(NetMsgType.NET_MSG_EP1_ENVELOPE_SC, new Pw().U16(inner).Raw(body.ToArray()), note);
+
+        private static Pw Str32(Pw w, string s)
+        {
+            byte[] b = Encoding.UTF8.GetBytes(s ?? "");
+            return w.I32(b.Length).Raw(b);
+        }
+
+        /// <summary>Each war's state, schedule and this character's registration, as it comes into the world.</summary>
+        [OnEnterWorld]
+        private void WarsOnEnter()
+        {
+            foreach (var war in Wars.All) SendWarInfo(war);
+        }
+
+        /// <summary>The schedule block as ReadSched reads it (the Ep7 form adds the combat-record flag after the minute).</summary>
+        private static void Sched(Pw w, Wars.War war, bool ep7)
+        {
+            DateTime s = Schedule.StartAt(war.Name), e = Schedule.EndAt(war.Name);
+            w.I32(1).U16((int)s.DayOfWeek + 1).U16(s.Hour).U16(s.Minute);     // season, day (1 = Sunday), hour, minute
+            if (ep7) w.I32(0);                                                 // no combat record
+            w.U16(0).U16(0).U16(0).U16(0)                                      // start/end week, hour, minute: unread
+             .U16(s.Hour).U16(s.Minute).U16(e.Hour).U16(e.Minute);
+        }
+
+        private static Pw NoReward(Pw w) => w.U16(NoItem).U16(NoItem).U16(NoItem).U16(NoItem).U16(0).U16(0);
+
+        private int[] PerSide(Wars.War war, bool onField) =>
+            Enumerable.Range(0, war.Kind == 2 ? 2 : 3).Select(side => war.Fighters.Count(f =>
+                (!onField || f.Value.OnField) && (war.Kind == 2 ? f.Value.Team : SchoolOf(f.Key)) == side)).ToArray();
+
+        private static int SchoolOf(int chaNum) => Program.Sessions.FirstOrDefault(s => s.ch?.ChaNum == chaNum)?.ch.School ?? 0;
+
+        private void SendWarInfo(Wars.War war)
+        {
+            int state = war.State;
+            float remain = Schedule.Remain(war.Name);
+            war.Fighters.TryGetValue(ch.ChaNum, out var me);
+            var w = new Pw();
+            switch (war.Kind)
+            {
+                case 0:
+                    Sched(w, war, false);
+                    w.I32(0).I32(0);                                                   // no reward, reward point
+                    for (int i = 0; i < 5; i++) w.U16(NoItem).U16(0).U16(0);           // reward buffs: none
+                    for (int i = 0; i < 4 * 12; i++) w.U16(0);                         // rebirth block
+                    w.U16(Ep1TyrannyMap).U16(0).I32(0);                                // battle map, pad, combat record
+                    w.I32(state).F32(remain).U16(1).U16(50)                            // level 1+, 50 a side
+                     .U8(me != null ? 1 : 0).U8(0).U16(0);
+                    NoReward(w).U16(0).U16(0).U16(0).F32(1f);                          // rebirth times, multiplier
+                    SendEnv(TyBattleInfoPc, w, $"tyranny state {state}");
+                    break;
+                case 1:
+                    Sched(w, war, true);
+                    w.I32(state).F32(remain).U16(1).I32(0).U16(50).U16(Wars.KillPoints * 10).U16((int)Schedule.Of(war.Name).Length)
+                     .U8(me != null ? 1 : 0).U8(0).U16(0);
+                    NoReward(w).F32(1f);
+                    SendEnv(SwBattleInfoPc, w, $"school wars state {state}");
+                    break;
+                default:
+                    int[] n = PerSide(war, false);
+                    Sched(w, war, true);
+                    w.I32(state).F32(remain).U16(1).I32(0).U16(50).U16(3).U16((int)Schedule.Of(war.Name).Length)
+                     .U8(me != null ? 1 : 0).U16(me?.Team ?? 2).U16(n[0]).U16(n[1]);
+                    NoReward(w).F32(1f);
+                    SendEnv(CtfBattleInfoPc, w, $"ctf state {state}");
+                    break;
+            }
+        }
+
+        /// <summary>Tyranny's battle map as the client defaults it: its field is not on map 2.</summary>
+        private const int Ep1TyrannyMap = 222;
+
+        // ---- register / cancel --------------------------------------------------------------------
+
+        /// <summary>4645: i32 chaNum, u16 level, i32 register, str32 server. Reply 4646 i32 fb, u16 queue:
+        /// 1 not possible (over), 6 already registered, 9 registered, 10 cancelled, 11 cancel failed.</summary>
+        [Envelope(TyRegisterReq)]
+        private void OnTyRegister(byte[] p)
+        {
+            var r = new Pr(p, 2);
+            r.I32(); r.U16();
+            RegisterReply(Wars.All[0], r.I32() != 0, 2, TyRegisterFb);
+        }
+
+        /// <summary>4755: i32 chaNum, u16 level, u32 contribution, i32 register, str32 server; reply 4756 as Tyranny's.</summary>
+        [Envelope(SwRegisterReq)]
+        private void OnSwRegister(byte[] p)
+        {
+            var r = new Pr(p, 2);
+            r.I32(); r.U16(); r.U32();
+            RegisterReply(Wars.All[1], r.I32() != 0, 2, SwRegisterFb);
+        }
+
+        /// <summary>4795: as School Wars' with u16 team after the flag. Reply 4796 i32 fb, u16 team, u16 red, u16 blue:
+        /// 1 not possible (over), 5 bad team, 7 already registered, 11/12 registered red/blue, 15 cancelled, 16 cancel failed.</summary>
+        [Envelope(CtfRegisterReq)]
+        private void OnCtfRegister(byte[] p)
+        {
+            var r = new Pr(p, 2);
+            r.I32(); r.U16(); r.U32();
+            bool register = r.I32() != 0;
+            RegisterReply(Wars.All[2], register, r.U16(), CtfRegisterFb);
+        }
+
+        private void RegisterReply(Wars.War war, bool register, int team, ushort fbId)
+        {
+            bool ctf = war.Kind == 2;
+            bool had = war.Fighters.TryGetValue(ch.ChaNum, out var me);
+            int fb;
+            if (war.State == 0) fb = 1;
+            else if (register && had) fb = ctf ? 7 : 6;
+            else if (register && ctf && team > 1) fb = 5;
+            else if (register)
+            {
+                war.Fighters[ch.ChaNum] = me = new Wars.Fighter { Team = ctf ? team : 2 };
+                fb = ctf ? 11 + team : 9;
+            }
+            else if (had && !me.OnField) { war.Fighters.Remove(ch.ChaNum); fb = ctf ? 15 : 10; me = null; }
+            else fb = ctf ? 16 : 11;
+            var w = new Pw().I32(fb);
+            if (ctf)
+            {
+                int[] n = PerSide(war, false);
+                w.U16(me?.Team ?? 2).U16(n[0]).U16(n[1]);
+            }
+            else w.U16(0);
+            SendEnv(fbId, w, $"{war.Name} register {(register ? "on" : "off")}: fb {fb}");
+        }
+
+        // ---- rejoin (enter the field) and leave ----------------------------------------------------
+
+        [Envelope(TyRejoinReq)] private void OnTyRejoin(byte[] p) => Rejoin(Wars.All[0], TyRejoinFb);
+        [Envelope(SwRejoinReq)] private void OnSwRejoin(byte[] p) => Rejoin(Wars.All[1], SwRejoinFb);
+        [Envelope(CtfRejoinReq)] private void OnCtfRejoin(byte[] p) => Rejoin(Wars.All[2], CtfRejoinFb);
+
+        /// <summary>Puts a registered character on the running war's field: a map change (9106) to the field's spot,
+        /// then the field's board. Refused (rejoin fb, i32): 1 not possible (not in battle), 2 not registered,
+        /// 4 already on the field.</summary>
+        private void Rejoin(Wars.War war, ushort fbId)
+        {
+            war.Fighters.TryGetValue(ch.ChaNum, out var me);
+            int fb = war.State != 2 ? 1 : me == null ? 2 : me.OnField ? 4 : 0;
+            if (fb != 0) { SendEnv(fbId, new Pw().I32(fb), $"{war.Name} rejoin refused: fb {fb}"); return; }
+            me.OnField = true;
+            me.BackX = ch.X; me.BackY = ch.Y; me.BackZ = ch.Z;
+            float side = war.Kind == 2 && me.Team == 1 ? -1f : 1f;
+            MoveTo(war.FieldX * side, ch.Y, war.FieldZ * side, $"onto the {war.Name} field");
+            if (war.Kind == 2)
+                foreach (var s in FieldSessions(war))
+                    s.SendEnv(CtfPlayerTeamBrd, new Pw().I32(ch.ChaNum).U16(me.Team), $"'{ch.Name}' on team {me.Team}");
+            BoardToField(war);
+        }
+
+        [Envelope(TyMapExitReq)] private void OnTyExit(byte[] p) => LeaveField(Wars.All[0]);
+        [Envelope(SwMapExitReq)] private void OnSwExit(byte[] p) => LeaveField(Wars.All[1]);
+        [Envelope(CtfMapExitReq)] private void OnCtfExit(byte[] p) => LeaveField(Wars.All[2]);
+
+        /// <summary>Back to where the character stood before it entered.</summary>
+        private void LeaveField(Wars.War war)
+        {
+            if (!war.Fighters.TryGetValue(ch.ChaNum, out var me) || !me.OnField) return;
+            me.OnField = false;
+            MoveTo(me.BackX, me.BackY, me.BackZ, $"off the {war.Name} field");
+            BoardToField(war);
+        }
+
+        /// <summary>9106 as WorldGate reads it: i32 map, i32 gate, f32 x, y, z, dir.</summary>
+        private void MoveTo(float x, float y, float z, string note)
+        {
+            ch.X = x; ch.Y = y; ch.Z = z;
+            Send(NetMsgType.NET_MSG_MAP_CHANGE, new Pw().I32(ch.MapId).I32(ch.GateId).F32(x).F32(y).F32(z).F32(0f), note);
+        }
+
+        private List<Session> FieldSessions(Wars.War war) =>
+            Program.Sessions.Where(s => s.ch != null && war.Fighters.TryGetValue(s.ch.ChaNum, out var f) && f.OnField).ToList();
+
+        // ---- scores and boards -------------------------------------------------------------------
+
+        /// <summary>A kill on a war's field: the killer's side and row gain, the victim's death counts, and the
+        /// field gets the new board. False when the two are not fighting on one running field.</summary>
+        public static bool WarKill(Character killer, Character victim)
+        {
+            foreach (var war in Wars.All)
+            {
+                if (war.State != 2 || !war.Fighters.TryGetValue(killer.ChaNum, out var k) || !k.OnField) continue;
+                if (victim != null && (!war.Fighters.TryGetValue(victim.ChaNum, out var v) || !v.OnField)) continue;
+                k.Kill++;
+                if (victim != null) war.Fighters[victim.ChaNum].Death++;
+                Program.Sessions.FirstOrDefault(s => s.ch == killer)?.BoardToField(war);
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>Each side's kills and deaths: (side, kill, death).</summary>
+        private List<(int side, int kill, int death)> SideScores(Wars.War war) =>
+            Enumerable.Range(0, war.Kind == 2 ? 2 : 3).Select(side =>
+            {
+                var of = war.Fighters.Where(f => (war.Kind == 2 ? f.Value.Team : SchoolOf(f.Key)) == side).Select(f => f.Value).ToList();
+                return (side, of.Sum(f => f.Kill), of.Sum(f => f.Death));
+            }).ToList();
+
+        /// <summary>The field's board to everyone on it: side scores, then the live ranking (chunk + end).</summary>
+        private void BoardToField(Wars.War war)
+        {
+            var scores = SideScores(war);
+            var rows = war.Fighters.Where(f => f.Value.OnField)
+                .Select(f => (cha: f.Key, f: f.Value, s: Program.Sessions.FirstOrDefault(s => s.ch?.ChaNum == f.Key)?.ch))
+                .Where(x => x.s != null).OrderByDescending(x => x.f.Kill).ThenBy(x => x.f.Death).ToList();
+            int[] onField = PerSide(war, true);
+            foreach (var s in FieldSessions(war))
+            {
+                var sc = new Pw();
+                if (war.Kind == 2)
+                {
+                    foreach (var t in scores) sc.U16(t.side).U16(0).U16(t.kill).U16(t.death);
+                    s.SendEnv(CtfCaptureUpdate, sc.U16(0), "ctf scores");
+                }
+                else if (war.Kind == 1)
+                {
+                    foreach (var t in scores) sc.U16(t.side).U16(t.kill).U16(t.death);
+                    s.SendEnv(SwScoreUpdateMap, sc, "school wars scores");
+                }
+                var chunk = new Pw().U16(rows.Count);
+                for (int i = 0; i < rows.Count; i++)
+                {
+                    var (cha, f, c) = rows[i];
+                    Str32(chunk.I32(cha), c.Name).U16(c.School).U16(c.Class);
+                    if (war.Kind == 2) chunk.U16(f.Team);
+                    chunk.U16(i + 1).U16(i + 1);                                     // rank overall, on the side
+                    if (war.Kind == 2) chunk.U16(0);                                 // flags
+                    chunk.U16(f.Kill).U16(f.Death);
+                    if (war.Kind != 1) chunk.I32(0);                                 // damage
+                    chunk.I32(0).U16(0).I32(f.Kill * Wars.KillPoints).U16(f.Kill);   // heal, resurrections, total, reward points
+                    if (war.Kind == 1) chunk.U16(0);                                 // mob kills
+                }
+                ushort upd = war.Kind == 0 ? TyRankingUpdate : war.Kind == 1 ? SwRankingUpdate : CtfRankingUpdate;
+                ushort end = war.Kind == 0 ? TyRankingEnd : war.Kind == 1 ? SwRankingEnd : CtfRankingEnd;
+                s.SendEnv(upd, chunk, $"{war.Name} ranking, {rows.Count} row(s)");
+                var e = new Pw();
+                foreach (int n in onField) e.U16(n);
+                s.SendEnv(end, e, $"{war.Name} ranking end");
+            }
+        }
+
+        /// <summary>4764 → 4765: the school scores, u16 winner (3 none while it runs), f32 phase time, u8 double point (off).</summary>
+        [Envelope(SwScoreInfoReq)]
+        private void OnSwScoreInfo(byte[] p)
+        {
+            var war = Wars.All[1];
+            var w = new Pw();
+            foreach (var t in SideScores(war)) w.U16(t.side).U16(t.kill).U16(t.death);
+            SendEnv(SwScoreInfo, w.U16(3).F32(0f).U8(0), "school wars score info");
+        }
+
+        /// <summary>4810 → 4811: u16 winner (2 none), the two team rows, i32 flag holders (none).</summary>
+        [Envelope(CtfScoreInfoReq)]
+        private void OnCtfScoreInfo(byte[] p)
+        {
+            var w = new Pw().U16(2);
+            foreach (var t in SideScores(Wars.All[2])) w.U16(t.side).U16(0).U16(t.kill).U16(t.death);
+            SendEnv(CtfScoreInfo, w.I32(0).I32(0), "ctf score info");
+        }
+    }
+}

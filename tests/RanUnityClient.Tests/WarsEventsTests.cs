@@ -1,0 +1,49 @@
+using Xunit;
+
+namespace RanUnityClient.Tests
+{
+    /// <summary>The stand-in with a schedule for these tests: Tyranny over, Capture the Flag starting in 15 minutes,
+    /// everything else running now.</summary>
+    public sealed class WarsEventsGame : Game
+    {
+        public WarsEventsGame() : base("--schedule tyranny=-7200+3600,ctf=900+1800") { }
+    }
+
+    /// <summary>Wars and events, driven through the player against the game server stand-in's schedule.</summary>
+    public sealed class WarsEventsTests : IClassFixture<WarsEventsGame>
+    {
+        readonly WarsEventsGame m_game;
+        public WarsEventsTests(WarsEventsGame game) { m_game = game; }
+
+        PlayerDriver OpenMenu(string name, string cell)
+        {
+            var p = m_game.InWorld(name);
+            p.Do("key Backquote");
+            p.Until("RanMenuWindow", cell);
+            p.Do("click " + cell);
+            return p;
+        }
+
+        [Fact]
+        public void PvpHub_OverIsRefused_RunningIsEnteredWithItsBoard_RegistrationOnlyRegisters()
+        {
+            var a = OpenMenu("Alicia", "Cell_pvp");
+            Assert.Contains("ยังไม่เริ่ม", a.Until("Ep1WarWindow", "<b>Tyranny</b>"));          // over: not running
+            a.Do("click Btn_reg");
+            a.Until("NoticePill", "ทำรายการไม่สำเร็จ (รหัส 1)");                               // refused: not possible
+
+            a.Do("click Btn_wtab2");
+            Assert.DoesNotContain("Btn_rejoin", a.Until("Ep1WarWindow", "เปิดลงทะเบียน"));       // CTF: registration only
+            a.Do("click Btn_regA");
+            a.Until("Ep1WarWindow", "ลงทะเบียนแล้ว (ทีมแดง)");
+
+            a.Do("click Btn_wtab1");
+            a.Until("Ep1WarWindow", "<b>School Wars</b>  กำลังรบ");
+            a.Do("click Btn_reg");
+            a.Until("Ep1WarWindow", "Btn_unreg");
+            a.Do("click Btn_rejoin");
+            a.Until("Ep1WarBoard", "School Wars · กำลังรบ");
+            Assert.Contains("ฆ่า 0", a.Until("Ep1WarBoard", "ของคุณ: อันดับ 1"));
+        }
+    }
+}
