@@ -1,6 +1,7 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
 // Schedule.cs: the plain schedule of the wars and events. Each runs from its start (seconds after the
-// stand-in started) for its length; by default every one runs from the start for an hour.
+// stand-in started) for its length; by default every one runs from the start for an hour, but the
+// second boss, which comes half an hour after the start.
 //
 //   --schedule NAME=START[+LENGTH][,NAME=START[+LENGTH]]…   e.g. --schedule ctf=600+1800,boss=0+60
 using System;
@@ -36,7 +37,8 @@ namespace GameServer
             return true;
         }
 
-        public static Slot Of(string name) => Slots.TryGetValue(name, out var s) ? s : new Slot();
+        public static Slot Of(string name) =>
+            Slots.TryGetValue(name, out var s) ? s : name == "boss2" ? new Slot { Start = 1800 } : new Slot();
 
         private static double Now => (DateTime.UtcNow - Began).TotalSeconds;
 

@@ -45,5 +45,21 @@ namespace RanUnityClient.Tests
             a.Until("Ep1WarBoard", "School Wars · กำลังรบ");
             Assert.Contains("ฆ่า 0", a.Until("Ep1WarBoard", "ของคุณ: อันดับ 1"));
         }
+
+        [Fact]
+        public void EventListAndBossTimes_FollowTheSchedule()
+        {
+            var a = OpenMenu("Alicia", "Cell_event");
+            string list = a.Until("RanEventWindow", "รอบละ 60 นาที");                               // the stand-in's School Wars setting
+            Assert.Contains("Card_oddeven", list);
+            a.Do("click RanEventWindow/Frame/Close");
+
+            a.Do("key Backquote");
+            a.Until("RanMenuWindow", "Cell_boss");
+            a.Do("click Cell_boss");
+            string bosses = a.Until("RanBossInfoWindow", "Gloomwing");
+            Assert.Matches("Rustjaw[^\\n]*\\n[^\\n]*\\n[^\\n]*เกิดแล้ว", bosses);                  // running now: up
+            Assert.Matches("Gloomwing[^\\n]*\\n[^\\n]*\\n\\s*Clock  text=\"[23]\\d:\\d\\d\"", bosses);    // half an hour after the start
+        }
     }
 }

@@ -1,0 +1,139 @@
+// Stands in for the game server that the client talks to. It is NOT the real game server.
+// Session.Events.cs: the event hub's state (9820/9821), the event dungeons (9835-9838) and the boss
+// list (9830/9831), run by the plain schedule (Schedule.cs). Layouts follow RanEventWindow,
+// RanDungeonHubWindow and RanBossInfoWindow.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using RanUnityClient.Network;
+
+namespace GameServer
+{
+    public sealed partial class Character
+    {
+        /// <summary>Event dungeon id → runs used.</summary>
+        public Dictionary<int, int> DungeonRuns { get; set; } = new Dictionary<int, int>();
+    }
+
+    public static class Events
+    {
+        public sealed class Dungeon
+        {
+            public int Id, MinLevel, MaxLevel, RunsPerDay, Party, PartyCap;
+            public string Name, Note, Slot;
+            public float X, Z;               // its spot on map 2
+        }
+
+        public static readonly Dungeon[] Dungeons =
+        {
+            new Dungeon { Id = 1, Name = "Mossy Cellar", Note = "Damp halls under the school grounds", Slot = "dungeon",
+                          MinLevel = 1, RunsPerDay = 3, Party = 3, PartyCap = 5, X = 60f, Z = -60f },
+            new Dungeon { Id = 2, Name = "Ember Vault", Note = "Hot stone and old locks", Slot = "dungeon",
+                          MinLevel = 30, MaxLevel = 60, RunsPerDay = 1, Party = 2, PartyCap = 5, X = -60f, Z = -60f },
+        };
+
+        public sealed class Boss
+        {
+            public int CrowMain, CrowSub, Level;
+            public string Name, Slot;
+        }
+
+        public static readonly Boss[] Bosses =
+        {
+            new Boss { CrowMain = 150, CrowSub = 0, Level = 15, Name = "Rustjaw", Slot = "boss" },
+            new Boss { CrowMain = 150, CrowSub = 1, Level = 25, Name = "Gloomwing", Slot = "boss2" },
+        };
+
+        /// <summary>The event window's switch ids and the schedule slot each follows.</summary>
+        public static readonly (string id, string slot)[] Switches =
+        {
+            ("schoolwar", "schoolwars"), ("ctf", "ctf"), ("crosswar", "xwar"), ("cti", "cti"), ("cdm", "cdm"),
+            ("clubwar", "clubwar"), ("clubbattle", "clubbattle"), ("oddeven", "oddeven"), ("dungeon", "dungeon"),
+            ("boss", "boss"), ("freepk", "freepk"),
+        };
+    }
+
+    public sealed partial class Session
+    {
+        private static Pw Str16(Pw w, string s) => w.Str16(s ?? "");
+
+        /// <summary>
+        /// 9820 (empty) → 9821: f32 exp, item, money rates; u8 free PK always, u8 free PK on, i32 its seconds left,
+        /// u8 start hour, u8 term hours, u8 bright on, i32 seconds; u8 count + (i32 map, i32 runs a day, i32 runs left)
+        /// a dungeon; u8 count + (str16 id, u8 on, u8 days Sunday-first, str16 time) a switch; u8 count +
+        /// (str16 id, i32 level, duration, ready minutes, max a side) a setting. A switch is off once its slot is over.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_EVENT_MENU_REQ)]
+        private void OnEventMenu(byte[] p)
+        {
+            DateTime pkStart = Schedule.StartAt("freepk");
+            var w = new Pw().F32(1f).F32(1f).F32(1f)
+                .U8(0).U8(Schedule.Running("freepk") ? 1 : 0).I32((int)Schedule.Remain("freepk"))
+                .U8(pkStart.Hour).U8((int)Math.Ceiling(Schedule.Of("freepk").Length / 3600)).U8(0).I32(0);
+            w.U8(Events.Dungeons.Length);
+            foreach (var d in Events.Dungeons) w.I32(ch.MapId).I32(d.RunsPerDay).I32(d.RunsPerDay - RunsUsed(d));
+            w.U8(Events.Switches.Length);
+            foreach (var (id, slot) in Events.Switches)
+            {
+                DateTime at = Schedule.StartAt(slot);
+                Str16(Str16(w, id).U8(Schedule.Phase(slot) != 2 ? 1 : 0).U8(1 << (int)at.DayOfWeek), at.ToString("HH:mm"));
+            }
+            var sw = Wars.All[1];
+            Str16(w.U8(1), "schoolwar").I32(1).I32((int)(Schedule.Of(sw.Name).Length / 60)).I32(0).I32(50);
+            Send(NetMsgType.NET_MSG_EVENT_MENU_STATE, w, "event menu");
+        }
+
+        private int RunsUsed(Events.Dungeon d) => ch.DungeonRuns.TryGetValue(d.Id, out int n) ? n : 0;
+
+        /// <summary>9835 (empty) → 9836: i32 count, (i32 id, i32 map, u8 open, i32 min, i32 max level, str16 name, str16 note)
+        /// a row, then (u8 party mode, u8 cap) a row. Open while the dungeon's slot runs.</summary>
+        [Handles(NetMsgType.NET_MSG_EVENTDUN_LIST_REQ)]
+        private void OnDungeonList(byte[] p)
+        {
+            var w = new Pw().I32(Events.Dungeons.Length);
+            foreach (var d in Events.Dungeons)
+                Str16(Str16(w.I32(d.Id).I32(ch.MapId).U8(Schedule.Running(d.Slot) ? 1 : 0).I32(d.MinLevel).I32(d.MaxLevel), d.Name), d.Note);
+            foreach (var d in Events.Dungeons) w.U8(d.Party).U8(d.PartyCap);
+            Send(NetMsgType.NET_MSG_EVENTDUN_LIST_AC, w, $"{Events.Dungeons.Length} dungeon(s)");
+        }
+
+        /// <summary>9837 i32 id → 9838 i32 reason: 0 in (then the move, 9106), 1 closed, 2 level (+ i32 min, max),
+        /// 3 no run left today, 4 dead.</summary>
+        [Handles(NetMsgType.NET_MSG_EVENTDUN_ENTER_REQ)]
+        private void OnDungeonEnter(byte[] p)
+        {
+            int id = new Pr(p).I32();
+            var d = Events.Dungeons.FirstOrDefault(x => x.Id == id);
+            int reason = d == null || !Schedule.Running(d.Slot) ? 1
+                : ch.Level < d.MinLevel || (d.MaxLevel > 0 && ch.Level > d.MaxLevel) ? 2
+                : ch.Hp <= 0 ? 4
+                : RunsUsed(d) >= d.RunsPerDay ? 3
+                : 0;
+            var w = new Pw().I32(reason);
+            if (reason == 2) w.I32(d.MinLevel).I32(d.MaxLevel);
+            Send(NetMsgType.NET_MSG_EVENTDUN_ENTER_FB, w, $"dungeon {id}: reason {reason}");
+            if (reason != 0) return;
+            ch.DungeonRuns[d.Id] = RunsUsed(d) + 1;
+            MoveTo(d.X, ch.Y, d.Z, $"into '{d.Name}'");
+            Store.Save();
+        }
+
+        /// <summary>9830 (empty) → 9831: i32 count, (i32 map, i32 crow main, sub, i32 level, u8 state, i32 seconds to
+        /// the respawn, str16 name, str16 killer, i64 killed at) a boss. State 1 up while its slot runs; 0 with the
+        /// seconds to its start before; 4 (fallen) after.</summary>
+        [Handles(NetMsgType.NET_MSG_BOSS_INFO_REQ)]
+        private void OnBossInfo(byte[] p)
+        {
+            var w = new Pw().I32(Events.Bosses.Length);
+            foreach (var b in Events.Bosses)
+            {
+                int phase = Schedule.Phase(b.Slot);
+                w.I32(ch.MapId).I32(b.CrowMain).I32(b.CrowSub).I32(b.Level)
+                 .U8(phase == 1 ? 1 : phase == 0 ? 0 : 4).I32(phase == 0 ? (int)Math.Ceiling(Schedule.Remain(b.Slot)) : 0);
+                Str16(Str16(w, b.Name), "").I64(0);
+            }
+            Send(NetMsgType.NET_MSG_BOSS_INFO_AC, w, $"{Events.Bosses.Length} boss(es)");
+        }
+    }
+}
