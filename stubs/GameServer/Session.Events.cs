@@ -1,7 +1,7 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
-// Session.Events.cs: the event hub's state (9820/9821), the event dungeons (9835-9838) and the boss
-// list (9830/9831), run by the plain schedule (Schedule.cs). Layouts follow RanEventWindow,
-// RanDungeonHubWindow and RanBossInfoWindow.
+// Session.Events.cs: the event hub's state (9820/9821), the event dungeons (9835-9838), the boss
+// list (9830/9831) and the odd-even game (9806-9812), run by the plain schedule (Schedule.cs).
+// Layouts follow RanEventWindow, RanDungeonHubWindow, RanBossInfoWindow and RanOddEvenWindow.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,6 +14,8 @@ namespace GameServer
     {
         /// <summary>Event dungeon id → runs used.</summary>
         public Dictionary<int, int> DungeonRuns { get; set; } = new Dictionary<int, int>();
+        /// <summary>Odd-even prizes won, as [mainId, subId].</summary>
+        public List<int[]> OddEvenPrizes { get; set; } = new List<int[]>();
     }
 
     public static class Events
@@ -52,6 +54,17 @@ namespace GameServer
             ("clubwar", "clubwar"), ("clubbattle", "clubbattle"), ("oddeven", "oddeven"), ("dungeon", "dungeon"),
             ("boss", "boss"), ("freepk", "freepk"),
         };
+
+        /// <summary>Odd-even: rounds to win in a row, and the stake of a round (it doubles with each win).</summary>
+        public const int OddEvenRounds = 4;
+        public static long OddEvenStake(int step) => 100L << step;
+
+        /// <summary>The four prize boxes of a round won at that step (main 150): better with each win.</summary>
+        public static (int mid, int sid)[] OddEvenBoxes(int step) =>
+            Enumerable.Range(0, 4).Select(i => (150, Math.Min(3, step + i / 2))).ToArray();
+
+        /// <summary>The one box a lost round leaves.</summary>
+        public static readonly (int mid, int sid) OddEvenConsolation = (150, 0);
     }
 
     public sealed partial class Session
@@ -134,6 +147,99 @@ namespace GameServer
                 Str16(Str16(w, b.Name), "").I64(0);
             }
             Send(NetMsgType.NET_MSG_BOSS_INFO_AC, w, $"{Events.Bosses.Length} boss(es)");
+        }
+
+        // ---- odd-even ------------------------------------------------------------------------------
+
+        private const byte OddReady = 0, OddSelect = 1, OddSelectReward = 4;
+        private const byte OddEven = 1, OddOdd = 2;
+        private byte oddStage = OddReady;
+        private int oddStep;
+        private bool oddWon;
+
+        /// <summary>
+        /// 9807: u8 reason (0, 1 level, 2 money to hold, 3 money for the stake, 4 not at that step, 5 all rounds won,
+        /// 6 closed), u8 stage, u8 step, u8 rounds, u8 a lost round leaves a box, i32 level, i64 money to hold,
+        /// i64 stake, u8 count + (u16 main, u16 sub) the prizes of this step.
+        /// </summary>
+        private void OddState(int reason)
+        {
+            long stake = Events.OddEvenStake(oddStep);
+            var boxes = Events.OddEvenBoxes(oddStep).Distinct().ToList();
+            var w = new Pw().U8(reason).U8(oddStage).U8(oddStep).U8(Events.OddEvenRounds).U8(1)
+                .I32(1).I64(stake).I64(stake).U8(boxes.Count);
+            foreach (var (mid, sid) in boxes) w.U16(mid).U16(sid);
+            Send(NetMsgType.NET_MSG_ODDEVEN_STATE, w, $"odd-even stage {oddStage} step {oddStep} reason {reason}");
+        }
+
+        /// <summary>9128: i64 money, i64 points.</summary>
+        private void SendMoney(string note) =>
+            Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(0), note);
+
+        /// <summary>9806 (empty): begin a round: the stake is paid and the guess is awaited. A round already paid
+        /// for (or its boxes) is shown again.</summary>
+        [Handles(NetMsgType.NET_MSG_ODDEVEN_START)]
+        private void OnOddEvenStart(byte[] p)
+        {
+            long stake = Events.OddEvenStake(oddStep);
+            int reason = oddStage != OddReady ? 0
+                : !Schedule.Running("oddeven") ? 6
+                : ch.Level < 1 ? 1
+                : oddStep >= Events.OddEvenRounds ? 5
+                : ch.Money < stake ? 3
+                : 0;
+            if (reason == 5) oddStep = 0;
+            if (reason == 0 && oddStage == OddReady)
+            {
+                ch.Money -= (int)stake;
+                oddStage = OddSelect;
+                SendMoney($"stake {stake} paid");
+                Store.Save();
+            }
+            OddState(reason);
+        }
+
+        /// <summary>9808 u8 guess (1 even, 2 odd) → 9809: u8 won, u8 die, u8 die, 2 bytes unread, u8 step, u8 stage.
+        /// Two dice drawn plainly; a win moves the step up, a loss back to 0 after its box.</summary>
+        [Handles(NetMsgType.NET_MSG_ODDEVEN_GUESS)]
+        private void OnOddEvenGuess(byte[] p)
+        {
+            if (oddStage != OddSelect || p.Length < 1) { OddState(4); return; }
+            int d1 = Random.Shared.Next(1, 7), d2 = Random.Shared.Next(1, 7);
+            byte drawn = (d1 + d2) % 2 == 1 ? OddOdd : OddEven;
+            oddWon = p[0] == drawn;
+            if (oddWon) oddStep++;
+            oddStage = OddSelectReward;
+            Send(NetMsgType.NET_MSG_ODDEVEN_RESULT, new Pw().U8(oddWon ? 1 : 0).U8(d1).U8(d2).U8(0).U8(0).U8(oddStep).U8(oddStage),
+                 $"dice {d1}+{d2}: {(oddWon ? "won" : "lost")}");
+        }
+
+        /// <summary>9810 u8 box → the next round's state, then 9811: u8 kept, u8 box, u16 main, u16 sub, u8 step,
+        /// 4 × (u16 main, u16 sub) the boxes. After a loss only box 0 opens, and the steps start over.</summary>
+        [Handles(NetMsgType.NET_MSG_ODDEVEN_PICK_REWARD)]
+        private void OnOddEvenPick(byte[] p)
+        {
+            int box = p.Length > 0 ? p[0] : 0;
+            if (oddStage != OddSelectReward || box > 3 || (!oddWon && box != 0)) { OddState(4); return; }
+            var boxes = oddWon ? Events.OddEvenBoxes(oddStep - 1).OrderBy(_ => Random.Shared.Next()).ToArray()
+                               : new[] { Events.OddEvenConsolation, (0, 0), (0, 0), (0, 0) };
+            var (mid, sid) = boxes[box];
+            ch.OddEvenPrizes.Add(new[] { mid, sid });
+            Store.Save();
+            oddStage = OddReady;
+            if (!oddWon) oddStep = 0;
+            OddState(0);
+            var w = new Pw().U8(1).U8(box).U16(mid).U16(sid).U8(oddStep);
+            foreach (var (m, s) in boxes) w.U16(m).U16(s);
+            Send(NetMsgType.NET_MSG_ODDEVEN_REWARD, w, $"box {box}: ({mid},{sid})");
+        }
+
+        /// <summary>9812 (empty): leaves the game; a stake paid for an unplayed round stays paid.</summary>
+        [Handles(NetMsgType.NET_MSG_ODDEVEN_QUIT)]
+        private void OnOddEvenQuit(byte[] p)
+        {
+            oddStage = OddReady;
+            oddStep = 0;
         }
     }
 }

@@ -61,5 +61,17 @@ namespace RanUnityClient.Tests
             Assert.Matches("Rustjaw[^\\n]*\\n[^\\n]*\\n[^\\n]*เกิดแล้ว", bosses);                  // running now: up
             Assert.Matches("Gloomwing[^\\n]*\\n[^\\n]*\\n\\s*Clock  text=\"[23]\\d:\\d\\d\"", bosses);    // half an hour after the start
         }
+
+        [Fact]
+        public void OddEven_StakeNotHeld_IsRefused()
+        {
+            var a = OpenMenu("Alicia", "Cell_event");
+            a.Until("RanEventWindow", "Card_oddeven");
+            a.Do("click Card_oddeven/Btn");
+            string game = a.Until("RanOddEvenWindow", "เงินไม่พอค่าเล่นรอบนี้ (100)");                 // a new character holds no money
+            Assert.Contains("วางเดิมพัน (100)", game);
+            Assert.Contains("Silver Luck Token", game);
+            a.Do("click QuitBtn");
+        }
     }
 }
