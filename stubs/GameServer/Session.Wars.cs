@@ -69,6 +69,59 @@ namespace GameServer
         private void WarsOnEnter()
         {
             foreach (var war in Wars.All) SendWarInfo(war);
+            SendEp7WarInfo();
+        }
+
+        // The Ep7 wars' status snapshots (Ep7CdmNet, Ep7WoePbg): Club Death Match, War of Emperium, Party Battlegrounds.
+        private const ushort CdmBattleInfoPc = 5014, WoeBattleInfoPc = 7006, PbgBattleInfoPc = 7106;
+        private const ushort PbgRegisterReq = 7107, PbgRegisterFb = 7108;
+
+        /// <summary>Party Battlegrounds registrations (chaNum).</summary>
+        private static readonly HashSet<int> PbgRegistered = new HashSet<int>();
+
+        private static int Ep7State(string slot) => Schedule.Phase(slot) switch { 0 => 1, 1 => 2, _ => 0 };
+
+        /// <summary>5014, 7006, 7106 as ReadBattleInfo and the WoE/PBG readers read them: the schedule, i32 state,
+        /// f32 seconds left, then each war's requirements and this character's registration.</summary>
+        private void SendEp7WarInfo()
+        {
+            var cdm = new Wars.War { Name = "cdm" };
+            var w = new Pw();
+            Sched(w, cdm, true);
+            w.I32(Ep7State("cdm")).F32(Schedule.Remain("cdm")).U16(1).U16(1).U16(1).U16(10).U8(1)
+             .U16((int)Schedule.Of("cdm").Length).U8(0).U16(0);
+            for (int i = 0; i < 10; i++) w.U16(i < 3 ? i + 1 : 65535).U16(i < 3 ? 3 - i : 0).U16(0);   // ranks 1-3 rewarded
+            SendEnv(CdmBattleInfoPc, w, $"cdm state {Ep7State("cdm")}");
+
+            w = new Pw();
+            Sched(w, new Wars.War { Name = "woe" }, false);
+            w.I32(Ep7State("woe")).F32(Schedule.Remain("woe")).U16(1).U16(50).U8(0);
+            SendEnv(WoeBattleInfoPc, w, $"woe state {Ep7State("woe")}");
+
+            SendPbgInfo();
+        }
+
+        private void SendPbgInfo()
+        {
+            var w = new Pw();
+            Sched(w, new Wars.War { Name = "pbg" }, true);
+            w.I32(Ep7State("pbg")).F32(Schedule.Remain("pbg")).U16(1).I32(0).U16(20).U16((int)Schedule.Of("pbg").Length)
+             .I32(PbgRegistered.Contains(ch.ChaNum) ? 1 : 0).I32(0).U16(0);
+            SendEnv(PbgBattleInfoPc, w, $"pbg state {Ep7State("pbg")}");
+        }
+
+        /// <summary>7107: i32 chaNum, u16 level, u32 contribution, i32 register, str32 device. Reply 7108 i32 fb, u16 queue:
+        /// 1 not possible (only while registration is open), 6 already registered, 9 registered, 10 cancelled, 11 cancel failed.</summary>
+        [Envelope(PbgRegisterReq)]
+        private void OnPbgRegister(byte[] p)
+        {
+            var r = new Pr(p, 2);
+            r.I32(); r.U16(); r.U32();
+            bool register = r.I32() != 0, had = PbgRegistered.Contains(ch.ChaNum);
+            int fb = register && Ep7State("pbg") != 1 ? 1 : register && had ? 6 : register ? 9 : had ? 10 : 11;
+            if (fb == 9) PbgRegistered.Add(ch.ChaNum);
+            if (fb == 10) PbgRegistered.Remove(ch.ChaNum);
+            SendEnv(PbgRegisterFb, new Pw().I32(fb).U16(0), $"pbg register {(register ? "on" : "off")}: fb {fb}");
         }
 
         /// <summary>The schedule block as ReadSched reads it (the Ep7 form adds the combat-record flag after the minute).</summary>

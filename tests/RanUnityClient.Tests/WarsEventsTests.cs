@@ -28,7 +28,9 @@ namespace RanUnityClient.Tests
         public void PvpHub_OverIsRefused_RunningIsEnteredWithItsBoard_RegistrationOnlyRegisters()
         {
             var a = OpenMenu("Alicia", "Cell_pvp");
-            Assert.Contains("ยังไม่เริ่ม", a.Until("Ep1WarWindow", "<b>Tyranny</b>"));          // over: not running
+            string hub = a.Until("Ep1WarWindow", "<b>Tyranny</b>");
+            Assert.Contains("ยังไม่เริ่ม", hub);                                                    // over: not running
+            Assert.Contains("Party Battlegrounds", hub);                                           // the Ep7 wars' tabs: they have a state
             a.Do("click Btn_reg");
             a.Until("NoticePill", "ทำรายการไม่สำเร็จ (รหัส 1)");                               // refused: not possible
 
