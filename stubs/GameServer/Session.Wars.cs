@@ -74,7 +74,12 @@ namespace GameServer
 
         // The Ep7 wars' status snapshots (Ep7CdmNet, Ep7WoePbg): Club Death Match, War of Emperium, Party Battlegrounds.
         private const ushort CdmBattleInfoPc = 5014, WoeBattleInfoPc = 7006, PbgBattleInfoPc = 7106;
-        private const ushort PbgRegisterReq = 7107, PbgRegisterFb = 7108;
+        private const ushort PbgRegisterReq = 7107, PbgRegisterFb = 7108, WoeTowerInfoReq = 7013, WoeTowerInfo = 7014;
+
+        /// <summary>7013 (i32 chaNum) → 7014: u16 tower, u32 holding club (0: none yet), u32 mark, str32 club, str32 leader.</summary>
+        [Envelope(WoeTowerInfoReq)]
+        private void OnWoeTowerInfo(byte[] p) =>
+            SendEnv(WoeTowerInfo, Str32(Str32(new Pw().U16(0).I32(0).I32(0), ""), ""), "woe emperium: no holder");
 
         /// <summary>Party Battlegrounds registrations (chaNum).</summary>
         private static readonly HashSet<int> PbgRegistered = new HashSet<int>();
@@ -372,6 +377,25 @@ namespace GameServer
             var w = new Pw().U16(2);
             foreach (var t in SideScores(Wars.All[2])) w.U16(t.side).U16(0).U16(t.kill).U16(t.death);
             SendEnv(CtfScoreInfo, w.I32(0).I32(0), "ctf score info");
+        }
+
+        // ---- club war rooms (RanClubWarClient) ------------------------------------------------------
+
+        /// <summary>
+        /// 9941 (empty) → 9940: u8 host channel, u8 any battle, u8 rooms, a room (i32 id, str16 name, i32 club map,
+        /// i32 hall map, i32 owner club, str16 owner, f32 tax, u8 battle, i32 seconds left, i64 next start (unix),
+        /// u8 tax change pending, f32 its rate), then (i32 mark version, u8 tax maps) a room. One room, fought while
+        /// the "clubwar" slot runs; it stands on no map of this stand-in (maps 0), so no map counts as its field.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_CLUBWAR_STATE_REQ)]
+        private void OnClubWarState(byte[] p)
+        {
+            int phase = Schedule.Phase("clubwar");
+            long next = phase == 0 ? new DateTimeOffset(Schedule.StartAt("clubwar")).ToUnixTimeSeconds() : 0;
+            var w = new Pw().U8(1).U8(phase == 1 ? 1 : 0).U8(1).I32(1).Str16("Old Library").I32(0).I32(0).I32(0).Str16("")
+                .F32(0f).U8(phase == 1 ? 1 : 0).I32(phase == 1 ? (int)Schedule.Remain("clubwar") : 0).I64(next).U8(0).F32(0f)
+                .I32(0).U8(0);
+            Send(NetMsgType.NET_MSG_CLUBWAR_STATE, w, $"club war: {(phase == 1 ? "battle" : "no battle")}");
         }
     }
 }

@@ -49,12 +49,14 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
-        public void EventListAndBossTimes_FollowTheSchedule()
+        public void EventListClubWarAndBossTimes_FollowTheSchedule()
         {
             var a = OpenMenu("Alicia", "Cell_event");
             string list = a.Until("RanEventWindow", "รอบละ 60 นาที");                               // the stand-in's School Wars setting
             Assert.Contains("Card_oddeven", list);
-            a.Do("click RanEventWindow/Frame/Close");
+            a.Do("click Card_clubwar_eroom/Btn");
+            Assert.Contains("กำลังศึก", a.Until("RanClubWarWindow", "Old Library"));                 // the club war room, running now
+            a.Do("click RanClubWarWindow/Frame/Close");
 
             a.Do("key Backquote");
             a.Until("RanMenuWindow", "Cell_boss");
