@@ -241,5 +241,19 @@ namespace GameServer
             oddStage = OddReady;
             oddStep = 0;
         }
+
+        // ---- the event's host channel -----------------------------------------------------------------
+
+        /// <summary>9195: u16 + UTF-8 event id (a card of the event window) → 9196: i32 reason (0 this channel hosts it),
+        /// str16 host, i32 port, i32 channel, u8 PK, str16 name, str16 event. This stand-in is the one channel, so it hosts
+        /// every event. Ids "ch:N" ask for another channel and are not served here.</summary>
+        [Handles(NetMsgType.NET_MSG_CHANNEL_TRANSFER_REQ)]
+        private void OnEventHost(byte[] p)
+        {
+            string ev = new Pr(p).Str16();
+            if (ev.StartsWith("ch:")) { Log($"   channel switch '{ev}' not served"); return; }
+            Send(NetMsgType.NET_MSG_CHANNEL_TRANSFER_FB, Str16(Str16(Str16(new Pw().I32(0), "").I32(Program.Port).I32(1).U8(0), "Local"), ev),
+                 $"'{ev}' is hosted here");
+        }
     }
 }

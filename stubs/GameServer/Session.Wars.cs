@@ -397,5 +397,74 @@ namespace GameServer
                 .I32(0).U8(0);
             Send(NetMsgType.NET_MSG_CLUBWAR_STATE, w, $"club war: {(phase == 1 ? "battle" : "no battle")}");
         }
+
+        // ---- the pillar School War of the event window (RanCtfWarClient), on the "schoolwars" slot --------
+
+        // RanCtfWarClient's ids (MsgReady …): 9900 ready, 9901 join, 9902 join result, 9904 start, 9905 stop,
+        // 9906 pillar state, 9907 quit.
+        private const int PillarWarMap = 222;
+        /// <summary>Who joined the pillar war: chaNum → where they stood before the field (map, x, y, z), or null.</summary>
+        private static readonly Dictionary<int, float[]> PillarJoined = new Dictionary<int, float[]>();
+
+        [OnEnterWorld]
+        private void PillarWarOnEnter() => SendPillarWar();
+
+        /// <summary>Before the slot 9900 (u8 open, i32 minutes left, u8 no blocked school, i64 start, i32 level,
+        /// duration minutes, a school's most); while it runs 9904 (i64 start, stop) and 9906 (u8 state 2, i32 seconds
+        /// left, 3 × i32 players a school, 3 pillars of u8 owner (255 none) + 3 × u8 share); after it 9905 (u8 no
+        /// winner, u8, i64 next start).</summary>
+        private void SendPillarWar()
+        {
+            const string slot = "schoolwars";
+            long start = new DateTimeOffset(Schedule.StartAt(slot)).ToUnixTimeSeconds(), stop = new DateTimeOffset(Schedule.EndAt(slot)).ToUnixTimeSeconds();
+            switch (Schedule.Phase(slot))
+            {
+                case 0:
+                    Send((NetMsgType)9900, new Pw().U8(1).I32((int)Math.Ceiling(Schedule.Remain(slot) / 60)).U8(255).I64(start)
+                        .I32(1).I32((int)(Schedule.Of(slot).Length / 60)).I32(50), "pillar war: registration");
+                    break;
+                case 1:
+                    Send((NetMsgType)9904, new Pw().I64(start).I64(stop), "pillar war: running");
+                    var w = new Pw().U8(2).I32((int)Schedule.Remain(slot));
+                    for (int s = 0; s < 3; s++) w.I32(PillarJoined.Keys.Count(c => SchoolOf(c) == s));
+                    for (int i = 0; i < 3; i++) w.U8(255).U8(0).U8(0).U8(0);
+                    Send((NetMsgType)9906, w, "pillar war: pillars");
+                    break;
+                default:
+                    Send((NetMsgType)9905, new Pw().U8(255).U8(0).I64(0), "pillar war: over");
+                    break;
+            }
+        }
+
+        /// <summary>9901 u8 join → 9902: u8 joined, i32 place (0 called in), u8 result (0 done, 5 not open). Joining while
+        /// it runs puts the character on the field (map 222); a cancel takes it back.</summary>
+        [Handles((NetMsgType)9901)]
+        private void OnPillarJoin(byte[] p)
+        {
+            bool join = p.Length > 0 && p[0] != 0;
+            int phase = Schedule.Phase("schoolwars");
+            if (join && phase == 2) { Send((NetMsgType)9902, new Pw().U8(0).I32(-2).U8(5), "pillar war: not open"); return; }
+            if (!join) { PillarLeave(); Send((NetMsgType)9902, new Pw().U8(0).I32(-2).U8(0), "pillar war: cancelled"); return; }
+            PillarJoined.TryAdd(ch.ChaNum, null);
+            Send((NetMsgType)9902, new Pw().U8(1).I32(0).U8(0), "pillar war: joined");
+            if (phase == 1 && PillarJoined[ch.ChaNum] == null)
+            {
+                PillarJoined[ch.ChaNum] = new[] { ch.MapId, ch.X, ch.Y, ch.Z };
+                ch.MapId = PillarWarMap;
+                MoveTo(0f, ch.Y, 0f, "onto the pillar war field");
+                SendPillarWar();
+            }
+        }
+
+        /// <summary>9907 (empty): off the field, back where the character stood.</summary>
+        [Handles((NetMsgType)9907)]
+        private void OnPillarQuit(byte[] p) => PillarLeave();
+
+        private void PillarLeave()
+        {
+            if (!PillarJoined.Remove(ch.ChaNum, out var back) || back == null) return;
+            ch.MapId = (int)back[0];
+            MoveTo(back[1], back[2], back[3], "off the pillar war field");
+        }
     }
 }
