@@ -1,7 +1,7 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
 // Schedule.cs: the plain schedule of the wars and events. Each runs from its start (seconds after the
 // stand-in started) for its length; by default every one runs from the start for an hour, but the
-// second boss, which comes half an hour after the start.
+// second boss, which comes half an hour after the start, and the lucky draw, a minute after it.
 //
 //   --schedule NAME=START[+LENGTH][,NAME=START[+LENGTH]]…   e.g. --schedule ctf=600+1800,boss=0+60
 using System;
@@ -38,7 +38,8 @@ namespace GameServer
         }
 
         public static Slot Of(string name) =>
-            Slots.TryGetValue(name, out var s) ? s : name == "boss2" ? new Slot { Start = 1800 } : new Slot();
+            Slots.TryGetValue(name, out var s) ? s
+            : name == "boss2" ? new Slot { Start = 1800 } : name == "lucky" ? new Slot { Start = 60 } : new Slot();
 
         private static double Now => (DateTime.UtcNow - Began).TotalSeconds;
 

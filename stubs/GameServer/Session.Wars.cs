@@ -18,7 +18,8 @@ namespace GameServer
             public int Team = 2;
             public bool OnField;
             public float BackX, BackY, BackZ;
-            public int Kill, Death;
+            public int Kill, Death, MobKill;
+            public int Score => Kill * Wars.KillPoints + MobKill * Wars.MobPoints;
         }
 
         public sealed class War
@@ -39,8 +40,8 @@ namespace GameServer
             new War { Name = "ctf", Kind = 2, FieldX = -30f, FieldZ = 30f },
         };
 
-        /// <summary>Points a kill is worth on the board.</summary>
-        public const int KillPoints = 10;
+        /// <summary>Points a kill of a player, and of a mob, is worth on the board.</summary>
+        public const int KillPoints = 10, MobPoints = 2;
     }
 
     public sealed partial class Session
@@ -293,16 +294,18 @@ namespace GameServer
 
         // ---- scores and boards -------------------------------------------------------------------
 
-        /// <summary>A kill on a war's field: the killer's side and row gain, the victim's death counts, and the
-        /// field gets the new board. False when the two are not fighting on one running field.</summary>
+        /// <summary>A kill on a war's field, for the fighting area to call when one falls: of a player (the victim, who
+        /// must stand on the same field) or of a mob (victim null). The killer's row and side gain, the victim's death
+        /// counts, and the field gets the new board. False when the killer fights on no running field.</summary>
         public static bool WarKill(Character killer, Character victim)
         {
             foreach (var war in Wars.All)
             {
                 if (war.State != 2 || !war.Fighters.TryGetValue(killer.ChaNum, out var k) || !k.OnField) continue;
-                if (victim != null && (!war.Fighters.TryGetValue(victim.ChaNum, out var v) || !v.OnField)) continue;
-                k.Kill++;
-                if (victim != null) war.Fighters[victim.ChaNum].Death++;
+                Wars.Fighter v = null;
+                if (victim != null && (!war.Fighters.TryGetValue(victim.ChaNum, out v) || !v.OnField)) continue;
+                if (v == null) k.MobKill++;
+                else { k.Kill++; v.Death++; }
                 Program.Sessions.FirstOrDefault(s => s.ch == killer)?.BoardToField(war);
                 return true;
             }
@@ -323,7 +326,7 @@ namespace GameServer
             var scores = SideScores(war);
             var rows = war.Fighters.Where(f => f.Value.OnField)
                 .Select(f => (cha: f.Key, f: f.Value, s: Program.Sessions.FirstOrDefault(s => s.ch?.ChaNum == f.Key)?.ch))
-                .Where(x => x.s != null).OrderByDescending(x => x.f.Kill).ThenBy(x => x.f.Death).ToList();
+                .Where(x => x.s != null).OrderByDescending(x => x.f.Score).ThenBy(x => x.f.Death).ToList();
             int[] onField = PerSide(war, true);
             foreach (var s in FieldSessions(war))
             {
@@ -348,8 +351,8 @@ namespace GameServer
                     if (war.Kind == 2) chunk.U16(0);                                 // flags
                     chunk.U16(f.Kill).U16(f.Death);
                     if (war.Kind != 1) chunk.I32(0);                                 // damage
-                    chunk.I32(0).U16(0).I32(f.Kill * Wars.KillPoints).U16(f.Kill);   // heal, resurrections, total, reward points
-                    if (war.Kind == 1) chunk.U16(0);                                 // mob kills
+                    chunk.I32(0).U16(0).I32(f.Score).U16(f.Kill + f.MobKill);        // heal, resurrections, total, reward points
+                    if (war.Kind == 1) chunk.U16(f.MobKill);                         // mob kills
                 }
                 ushort upd = war.Kind == 0 ? TyRankingUpdate : war.Kind == 1 ? SwRankingUpdate : CtfRankingUpdate;
                 ushort end = war.Kind == 0 ? TyRankingEnd : war.Kind == 1 ? SwRankingEnd : CtfRankingEnd;
@@ -465,6 +468,79 @@ namespace GameServer
             if (!PillarJoined.Remove(ch.ChaNum, out var back) || back == null) return;
             ch.MapId = (int)back[0];
             MoveTo(back[1], back[2], back[3], "off the pillar war field");
+        }
+
+        // ---- the schedule's turns, told as they come -------------------------------------------------
+
+        private const ushort TyStateRegister = 4637, TyStateBattle = 4638, TyStateEnded = 4640;
+        private const ushort SwStateRegister = 4747, SwStateBattle = 4748, SwStateEnded = 4750;
+        private const ushort CtfStateRegister = 4787, CtfStateBattle = 4788, CtfStateEnded = 4790;
+        private const uint LuckyBanner = 9886;
+
+        private static System.Threading.Timer ticker;
+        private static readonly Dictionary<string, int> lastPhase = new Dictionary<string, int>();
+
+        /// <summary>Starts the once-a-second look at the schedule with the first character in the world.</summary>
+        [OnEnterWorld]
+        private void StartScheduleTicker()
+        {
+            if (ticker != null) return;
+            foreach (var name in Wars.All.Select(w => w.Name).Append("lucky")) lastPhase[name] = Schedule.Phase(name);
+            ticker = new System.Threading.Timer(_ =>
+            {
+                lock (Store.Lock)
+                    try { ScheduleTick(); }
+                    catch (Exception e) { Console.WriteLine($"schedule tick: {e.GetType().Name}: {e.Message}"); }
+            }, null, 1000, 1000);
+        }
+
+        private static IEnumerable<Session> InWorldSessions => Program.Sessions.Where(s => s.inWorld && s.ch != null);
+
+        /// <summary>A war that turns tells everyone in the world (its state message: f32 seconds left, and at the battle
+        /// the players a side); a war that ends takes its field's fighters back and forgets its registrations. The lucky
+        /// draw runs when its slot begins.</summary>
+        private static void ScheduleTick()
+        {
+            foreach (var war in Wars.All)
+            {
+                int phase = Schedule.Phase(war.Name);
+                if (lastPhase[war.Name] == phase) continue;
+                lastPhase[war.Name] = phase;
+                ushort[] ids = war.Kind == 0 ? new[] { TyStateRegister, TyStateBattle, TyStateEnded }
+                             : war.Kind == 1 ? new[] { SwStateRegister, SwStateBattle, SwStateEnded }
+                             : new[] { CtfStateRegister, CtfStateBattle, CtfStateEnded };
+                if (phase == 2)
+                    foreach (var s in InWorldSessions.Where(s => war.Fighters.TryGetValue(s.ch.ChaNum, out var f) && f.OnField).ToList())
+                        s.LeaveField(war);
+                foreach (var s in InWorldSessions)
+                {
+                    var w = new Pw();
+                    if (phase != 2) w.F32(Schedule.Remain(war.Name));
+                    if (phase == 1) foreach (int n in s.PerSide(war, false)) w.U16(n);
+                    s.SendEnv(ids[phase], w, $"{war.Name}: {(phase == 0 ? "registration" : phase == 1 ? "battle" : "ended")}");
+                }
+                if (phase == 2) war.Fighters.Clear();
+                if (war.Name != "schoolwars") continue;
+                if (phase == 2)
+                    foreach (var s in InWorldSessions.Where(s => PillarJoined.ContainsKey(s.ch.ChaNum)).ToList()) s.PillarLeave();
+                foreach (var s in InWorldSessions) s.SendPillarWar();
+            }
+            int lucky = Schedule.Phase("lucky");
+            if (lastPhase["lucky"] != lucky && (lastPhase["lucky"] = lucky) == 1) LuckyDraw();
+        }
+
+        /// <summary>
+        /// The lucky draw: one character of each school among those in the world, drawn plainly, announced to everyone
+        /// by the banner (9886: u16 seconds shown, str16 title, str16 names, u8 kind 1 School War).
+        /// </summary>
+        private static void LuckyDraw()
+        {
+            var drawn = InWorldSessions.GroupBy(s => s.ch.School)
+                .Select(g => g.ElementAt(Random.Shared.Next(g.Count())).ch).OrderBy(c => c.School).ToList();
+            if (drawn.Count == 0) return;
+            string names = string.Join("\n", drawn.Select(c => $"{c.Name} (school {c.School + 1})"));
+            foreach (var s in InWorldSessions)
+                s.Send(LuckyBanner, new Pw().U16(120).Str16("Lucky draw").Str16(names).U8(1).ToArray(), $"lucky draw: {drawn.Count} drawn");
         }
     }
 }

@@ -2,11 +2,11 @@ using Xunit;
 
 namespace RanUnityClient.Tests
 {
-    /// <summary>The stand-in with a schedule for these tests: Tyranny over, Capture the Flag starting in 15 minutes,
-    /// everything else running now.</summary>
+    /// <summary>The stand-in with a schedule for these tests: Tyranny over, Capture the Flag and Party Battlegrounds
+    /// starting in 15 and 10 minutes, the lucky draw 45 s after the start, everything else running now.</summary>
     public sealed class WarsEventsGame : Game
     {
-        public WarsEventsGame() : base("--schedule tyranny=-7200+3600,ctf=900+1800") { }
+        public WarsEventsGame() : base("--schedule tyranny=-7200+3600,ctf=900+1800,pbg=600+1800,lucky=45") { }
     }
 
     /// <summary>Wars and events, driven through the player against the game server stand-in's schedule.</summary>
@@ -76,6 +76,13 @@ namespace RanUnityClient.Tests
             Assert.Contains("วางเดิมพัน (100)", game);
             Assert.Contains("Silver Luck Token", game);
             a.Do("click QuitBtn");
+        }
+
+        [Fact]
+        public void LuckyDraw_AnnouncesOneCharacterOfEachSchoolInTheWorld()
+        {
+            var a = m_game.InWorld("Alicia");
+            a.Until("RanWarLuckyBanner", s => s.Contains("Lucky draw") && s.Contains("Alicia (school 1)"), 90);
         }
     }
 }
