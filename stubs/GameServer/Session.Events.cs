@@ -1,7 +1,8 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
 // Session.Events.cs: the event hub's state (9820/9821), the event dungeons (9835-9838), the boss
-// list (9830/9831) and the odd-even game (9806-9812), run by the plain schedule (Schedule.cs).
-// Layouts follow RanEventWindow, RanDungeonHubWindow, RanBossInfoWindow and RanOddEvenWindow.
+// list (9830/9831), the odd-even game (9806-9812) and the odd-even table of an NPC (envelope 4116/4117,
+// with Data/minigame_oddeven), run by the plain schedule (Schedule.cs). Layouts follow RanEventWindow,
+// RanDungeonHubWindow, RanBossInfoWindow, RanOddEvenWindow and Ep1OddEvenWindow.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -254,6 +255,106 @@ namespace GameServer
             if (ev.StartsWith("ch:")) { Log($"   channel switch '{ev}' not served"); return; }
             Send(NetMsgType.NET_MSG_CHANNEL_TRANSFER_FB, Str16(Str16(Str16(new Pw().I32(0), "").I32(Program.Port).I32(1).U8(0), "Local"), ev),
                  $"'{ev}' is hosted here");
+        }
+
+        // ---- the odd-even table of an NPC (Ep1OddEvenWindow) ---------------------------------------------
+
+        private const ushort OddEvenReq = 4116, OddEvenFb = 4117;
+        private long oeStake, oeDividend;
+        private int oeWins, oeGuess = -1;
+        private bool oeOpen, oeWon;
+
+        /// <summary>The table's rates and limit, as the client's Data/minigame_oddeven holds them.</summary>
+        private static (double[] rates, long maxBet) oddEvenTable;
+
+        private static (double[] rates, long maxBet) OddEvenTable()
+        {
+            if (oddEvenTable.rates != null) return oddEvenTable;
+            oddEvenTable = (new[] { 1.5, 2, 3, 4, 5 }, 1_000_000_000);
+            for (var d = new System.IO.DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+            {
+                string f = System.IO.Path.Combine(d.FullName, "002_RanUnityClient", "Resources", "Data", "minigame_oddeven.json");
+                if (!System.IO.File.Exists(f)) continue;
+                var j = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(f)).RootElement;
+                oddEvenTable = (j.GetProperty("returnRate").EnumerateArray().Select(x => x.GetDouble()).ToArray(),
+                                j.GetProperty("maxBattingMoney").GetInt64());
+                break;
+            }
+            return oddEvenTable;
+        }
+
+        /// <summary>4117: i32 result, i32 case, i64 dividend, i64, u16 round.</summary>
+        private void OddEvenReply(int result, string note) =>
+            SendEnv(OddEvenFb, new Pw().I32(result).I32(oeGuess < 0 ? 1 : oeGuess).I64(oeDividend).I64(0).U16(oeWins + 1), note);
+
+        /// <summary>
+        /// 4116: u32 npc, i32 step, i32 case (1 odd, 0 even), u32 stake. Steps: 0 the stake (refused 2 without the money,
+        /// 3 over the table's most; else paid, 0), 2 the guess, 4 the draw after the shuffle (5 won: the dividend is the
+        /// stake times the rate of the round; 6 lost: the stake is gone), 5 the win settled (8, with the next round),
+        /// 3 once more on the dividend (7; 4 past the last rate), 1 leave (1; a dividend held is paid out). Money by 9128.
+        /// </summary>
+        [Envelope(OddEvenReq)]
+        private void OnOddEvenTable(byte[] p)
+        {
+            var r = new Pr(p, 2);
+            r.U32();
+            int step = r.I32(), cs = r.I32();
+            long bet = r.U32();
+            var (rates, maxBet) = OddEvenTable();
+            switch (step)
+            {
+                case 0:
+                    if (bet <= 0 || bet > maxBet) { OddEvenReply(3, $"stake {bet} over {maxBet}"); return; }
+                    if (ch.Money < bet) { OddEvenReply(2, $"stake {bet}: not held"); return; }
+                    ch.Money -= (int)bet;
+                    SendMoney($"odd-even stake {bet} paid");
+                    Store.Save();
+                    oeStake = bet; oeDividend = 0; oeWins = 0; oeGuess = -1; oeOpen = true;
+                    OddEvenReply(0, "odd-even: stake taken");
+                    return;
+                case 2:
+                    if (oeOpen) oeGuess = cs == 1 ? 1 : 0;
+                    return;
+                case 4:
+                {
+                    if (!oeOpen || oeGuess < 0) { OddEvenReply(1, "odd-even: no guess"); return; }
+                    int d1 = Random.Shared.Next(1, 7), d2 = Random.Shared.Next(1, 7);
+                    oeWon = (d1 + d2) % 2 == oeGuess;
+                    if (oeWon) oeDividend = (long)(oeStake * rates[Math.Min(oeWins, rates.Length - 1)]);
+                    else { oeOpen = false; oeDividend = 0; }
+                    OddEvenReply(oeWon ? 5 : 6, $"odd-even: dice {d1}+{d2}, {(oeWon ? "won " + oeDividend : "lost")}");
+                    oeGuess = -1;
+                    return;
+                }
+                case 5:
+                    if (!oeOpen || !oeWon) return;
+                    oeWins++;
+                    if (oeWins >= rates.Length) PayOddEven();
+                    OddEvenReply(8, $"odd-even: round {oeWins} won");
+                    return;
+                case 3:
+                    if (!oeOpen) return;
+                    if (oeWins >= rates.Length) { OddEvenReply(4, "odd-even: no round left"); return; }
+                    OddEvenReply(7, $"odd-even: round {oeWins + 1}");
+                    return;
+                default:
+                    PayOddEven();
+                    OddEvenReply(1, "odd-even: left");
+                    return;
+            }
+        }
+
+        /// <summary>A dividend held goes to the money.</summary>
+        private void PayOddEven()
+        {
+            if (oeOpen && oeDividend > 0)
+            {
+                ch.Money += (int)oeDividend;
+                SendMoney($"odd-even dividend {oeDividend} paid");
+                Store.Save();
+            }
+            oeOpen = false;
+            oeDividend = 0;
         }
     }
 }

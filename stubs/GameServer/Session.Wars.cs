@@ -82,6 +82,18 @@ namespace GameServer
         private void OnWoeTowerInfo(byte[] p) =>
             SendEnv(WoeTowerInfo, Str32(Str32(new Pw().U16(0).I32(0).I32(0), ""), ""), "woe emperium: no holder");
 
+        /// <summary>9951 (empty) → 9950 as RanCdmClient reads it: u8 host channel, u8 on, u8 state (1 before the "cdm" slot,
+        /// 2 while it runs, 4 after), i32 seconds left, i64 next start (unix), str16 name, i32 arena map, i32 hall map
+        /// (0: not on a map of this stand-in).</summary>
+        [Handles(NetMsgType.NET_MSG_CDM_STATE_REQ)]
+        private void OnCdmState(byte[] p)
+        {
+            int phase = Schedule.Phase("cdm");
+            long next = phase == 0 ? new DateTimeOffset(Schedule.StartAt("cdm")).ToUnixTimeSeconds() : 0;
+            Send(NetMsgType.NET_MSG_CDM_STATE, new Pw().U8(1).U8(1).U8(phase == 0 ? 1 : phase == 1 ? 2 : 4)
+                .I32((int)Schedule.Remain("cdm")).I64(next).Str16("Club Death Match").I32(0).I32(0), $"cdm lobby state {phase}");
+        }
+
         /// <summary>Party Battlegrounds registrations (chaNum).</summary>
         private static readonly HashSet<int> PbgRegistered = new HashSet<int>();
 
