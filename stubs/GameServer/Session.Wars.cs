@@ -531,6 +531,7 @@ namespace GameServer
                     if (phase == 1) foreach (int n in s.PerSide(war, false)) w.U16(n);
                     s.SendEnv(ids[phase], w, $"{war.Name}: {(phase == 0 ? "registration" : phase == 1 ? "battle" : "ended")}");
                 }
+                if (phase == 2 && war.Kind == 1) KeepSchoolWarsResult(war);
                 if (phase == 2) war.Fighters.Clear();
                 if (war.Name != "schoolwars") continue;
                 if (phase == 2)
@@ -550,9 +551,46 @@ namespace GameServer
             var drawn = InWorldSessions.GroupBy(s => s.ch.School)
                 .Select(g => g.ElementAt(Random.Shared.Next(g.Count())).ch).OrderBy(c => c.School).ToList();
             if (drawn.Count == 0) return;
+            lastLucky = drawn.Select(c => $"{c.Name}\tschool {c.School + 1}").ToList();
             string names = string.Join("\n", drawn.Select(c => $"{c.Name} (school {c.School + 1})"));
             foreach (var s in InWorldSessions)
                 s.Send(LuckyBanner, new Pw().U16(120).Str16("Lucky draw").Str16(names).U8(1).ToArray(), $"lucky draw: {drawn.Count} drawn");
+        }
+
+        // ---- the last result (RanWarResultWindow) ----------------------------------------------------
+
+        private const uint WarResultReq = 9882, WarResult = 9883;
+        private static List<string> lastLucky;
+        private static List<string> lastSchoolWars;
+
+        /// <summary>The ended School Wars round's rows (name, school, kills, deaths, score), best first.</summary>
+        private static void KeepSchoolWarsResult(Wars.War war) =>
+            lastSchoolWars = war.Fighters.Select(f => (c: Program.Sessions.FirstOrDefault(s => s.ch?.ChaNum == f.Key)?.ch, f: f.Value))
+                .Where(x => x.c != null).OrderByDescending(x => x.f.Score)
+                .Select(x => $"{x.c.Name}\tschool {x.c.School + 1}\t{x.f.Kill}\t{x.f.Death}\t{x.f.Score}").ToList();
+
+        /// <summary>9882 u8 kind (1 School War, 2 Club War) → 9883: u8 kind, u8 has, str16 name, i64 start, end (unix),
+        /// u8 tabs, a tab (str16 name, str16 column widths, u16 rows, a row: u8 style (3 column titles), str16 tab-separated
+        /// text). School War: the last lucky draw and the last School Wars round, when there are; Club War: none kept.</summary>
+        [Handles((NetMsgType)WarResultReq)]
+        private void OnWarResult(byte[] p)
+        {
+            byte kind = p.Length > 0 ? p[0] : (byte)1;
+            var tabs = new List<(string name, string widths, List<(int style, string text)> rows)>();
+            if (kind == 1 && lastLucky != null)
+                tabs.Add(("Lucky draw", "0.6,0.4", new[] { (3, "Name\tSchool") }.Concat(lastLucky.Select(l => (0, l))).ToList()));
+            if (kind == 1 && lastSchoolWars != null)
+                tabs.Add(("School Wars", "0.36,0.22,0.12,0.12,0.18",
+                          new[] { (3, "Name\tSchool\tKills\tDeaths\tScore") }.Concat(lastSchoolWars.Select(l => (0, l))).ToList()));
+            var w = new Pw().U8(kind).U8(tabs.Count > 0 ? 1 : 0).Str16("School Wars")
+                .I64(new DateTimeOffset(Schedule.StartAt("schoolwars")).ToUnixTimeSeconds())
+                .I64(new DateTimeOffset(Schedule.EndAt("schoolwars")).ToUnixTimeSeconds()).U8(tabs.Count);
+            foreach (var (name, widths, rows) in tabs)
+            {
+                w.Str16(name).Str16(widths).U16(rows.Count);
+                foreach (var (style, text) in rows) w.U8(style).Str16(text);
+            }
+            Send(WarResult, w.ToArray(), $"war result {kind}: {tabs.Count} tab(s)");
         }
     }
 }

@@ -79,10 +79,13 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
-        public void LuckyDraw_AnnouncesOneCharacterOfEachSchoolInTheWorld()
+        public void LuckyDraw_AnnouncesOneCharacterOfEachSchoolInTheWorld_AndKeepsItAsTheLastResult()
         {
             var a = m_game.InWorld("Alicia");
             a.Until("RanWarLuckyBanner", s => s.Contains("Lucky draw") && s.Contains("Alicia (school 1)"), 90);
+            a.Do("click RanWarLuckyBanner/View");
+            Assert.Contains("C0  text=\"Alicia\"", a.Until("RanWarResultWindow", "WarTab0"));             // the last result: the draw
+            a.Do("click RanWarResultWindow/Frame/Close");
         }
     }
 }
