@@ -491,13 +491,15 @@ namespace GameServer
 
         private static System.Threading.Timer ticker;
         private static readonly Dictionary<string, int> lastPhase = new Dictionary<string, int>();
+        private static bool luckyDrawn;
 
         /// <summary>Starts the once-a-second look at the schedule with the first character in the world.</summary>
         [OnEnterWorld]
         private void StartScheduleTicker()
         {
             if (ticker != null) return;
-            foreach (var name in Wars.All.Select(w => w.Name).Append("lucky")) lastPhase[name] = Schedule.Phase(name);
+            foreach (var war in Wars.All) lastPhase[war.Name] = Schedule.Phase(war.Name);
+            luckyDrawn = Schedule.Phase("lucky") == 2;
             ticker = new System.Threading.Timer(_ =>
             {
                 lock (Store.Lock)
@@ -510,7 +512,7 @@ namespace GameServer
 
         /// <summary>A war that turns tells everyone in the world (its state message: f32 seconds left, and at the battle
         /// the players a side); a war that ends takes its field's fighters back and forgets its registrations. The lucky
-        /// draw runs when its slot begins.</summary>
+        /// draw runs once while its slot runs, as soon as someone is in the world.</summary>
         private static void ScheduleTick()
         {
             foreach (var war in Wars.All)
@@ -538,8 +540,7 @@ namespace GameServer
                     foreach (var s in InWorldSessions.Where(s => PillarJoined.ContainsKey(s.ch.ChaNum)).ToList()) s.PillarLeave();
                 foreach (var s in InWorldSessions) s.SendPillarWar();
             }
-            int lucky = Schedule.Phase("lucky");
-            if (lastPhase["lucky"] != lucky && (lastPhase["lucky"] = lucky) == 1) LuckyDraw();
+            if (!luckyDrawn && Schedule.Running("lucky") && InWorldSessions.Any()) { luckyDrawn = true; LuckyDraw(); }
         }
 
         /// <summary>
