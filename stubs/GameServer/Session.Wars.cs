@@ -294,11 +294,13 @@ namespace GameServer
             BoardToField(war);
         }
 
-        /// <summary>9106 as WorldGate reads it: i32 map, i32 gate, f32 x, y, z, dir.</summary>
+        /// <summary>9106 as WorldGate reads it: i32 map, i32 gate, f32 x, y, z, dir. The client builds its world anew for
+        /// the move and asks again, so the world (mobs, players, states) is sent again on its first request, as at the join.</summary>
         private void MoveTo(float x, float y, float z, string note)
         {
             ch.X = x; ch.Y = y; ch.Z = z;
             Send(NetMsgType.NET_MSG_MAP_CHANGE, new Pw().I32(ch.MapId).I32(ch.GateId).F32(x).F32(y).F32(z).F32(0f), note);
+            inWorld = false;
         }
 
         private List<Session> FieldSessions(Wars.War war) =>
