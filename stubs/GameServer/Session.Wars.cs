@@ -1,7 +1,10 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
-// Session.Wars.cs: the PvP hub's three wars (Tyranny, School Wars, Capture the Flag) in the 9777/9778
-// envelope, run by the plain schedule (Schedule.cs): each war registers before its start, fights
-// while it runs, and is over after. Layouts follow Ep1War's readers.
+// Session.Wars.cs: the wars, run by the plain schedule (Schedule.cs): each registers before its start,
+// fights while it runs, and is over after. The PvP hub's three (Tyranny, School Wars, Capture the Flag;
+// Ep1War, 9777/9778 envelope) with register, field, board and kills; the Ep7 wars' status (Ep7CdmNet,
+// Ep7WoePbg) and Party Battlegrounds' registration; the club war room (RanClubWarClient), the Club Death
+// Match lobby (RanCdmClient) and the event window's pillar School War (RanCtfWarClient); the turns told as
+// they come, the lucky draw and the last result (RanWarLuckyBanner, RanWarResultWindow).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,6 +20,7 @@ namespace GameServer
         {
             public int Team = 2;
             public bool OnField;
+            public int BackMap;
             public float BackX, BackY, BackZ;
             public int Kill, Death, MobKill;
             public int Score => Kill * Wars.KillPoints + MobKill * Wars.MobPoints;
@@ -26,7 +30,8 @@ namespace GameServer
         {
             public string Name;
             public int Kind;                       // Ep1War.Kind: 0 Tyranny, 1 School Wars, 2 CTF
-            public float FieldX, FieldZ;           // the field's spot on map 2, beside the start
+            public int FieldMap;                   // 0: the map the character is on
+            public float FieldX, FieldZ;           // the field's spot
             public readonly Dictionary<int, Fighter> Fighters = new Dictionary<int, Fighter>();
 
             /// <summary>Ep1War's states: 1 registration (before the start), 2 battle, 0 over.</summary>
@@ -35,9 +40,9 @@ namespace GameServer
 
         public static readonly War[] All =
         {
-            new War { Name = "tyranny", Kind = 0, FieldX = -30f, FieldZ = -30f },
+            new War { Name = "tyranny", Kind = 0, FieldMap = 222, FieldX = 0f, FieldZ = 0f },   // the client's Tyranny map
             new War { Name = "schoolwars", Kind = 1, FieldX = 30f, FieldZ = 30f },
-            new War { Name = "ctf", Kind = 2, FieldX = -30f, FieldZ = 30f },
+            new War { Name = "ctf", Kind = 2, FieldX = -30f, FieldZ = 30f },                       // blue stands opposite
         };
 
         /// <summary>Points a kill of a player, and of a mob, is worth on the board.</summary>
@@ -65,11 +70,20 @@ namespace GameServer
             return w.I32(b.Length).Raw(b);
         }
 
-        /// <summary>Each war's state, schedule and this character's registration, as it comes into the world.</summary>
+        /// <summary>Each war's state, schedule and this character's registration, as it comes into the world; on a field,
+        /// the field's board (CTF: the team first).</summary>
         [OnEnterWorld]
         private void WarsOnEnter()
         {
-            foreach (var war in Wars.All) SendWarInfo(war);
+            foreach (var war in Wars.All)
+            {
+                SendWarInfo(war);
+                if (!war.Fighters.TryGetValue(ch.ChaNum, out var me) || !me.OnField) continue;
+                if (war.Kind == 2)
+                    foreach (var s in FieldSessions(war))
+                        s.SendEnv(CtfPlayerTeamBrd, new Pw().I32(ch.ChaNum).U16(me.Team), $"'{ch.Name}' on team {me.Team}");
+                BoardToField(war);
+            }
             SendEp7WarInfo();
         }
 
@@ -103,16 +117,15 @@ namespace GameServer
         /// f32 seconds left, then each war's requirements and this character's registration.</summary>
         private void SendEp7WarInfo()
         {
-            var cdm = new Wars.War { Name = "cdm" };
             var w = new Pw();
-            Sched(w, cdm, true);
+            Sched(w, "cdm", true);
             w.I32(Ep7State("cdm")).F32(Schedule.Remain("cdm")).U16(1).U16(1).U16(1).U16(10).U8(1)
              .U16((int)Schedule.Of("cdm").Length).U8(0).U16(0);
             for (int i = 0; i < 10; i++) w.U16(i < 3 ? i + 1 : 65535).U16(i < 3 ? 3 - i : 0).U16(0);   // ranks 1-3 rewarded
             SendEnv(CdmBattleInfoPc, w, $"cdm state {Ep7State("cdm")}");
 
             w = new Pw();
-            Sched(w, new Wars.War { Name = "woe" }, false);
+            Sched(w, "woe", false);
             w.I32(Ep7State("woe")).F32(Schedule.Remain("woe")).U16(1).U16(50).U8(0);
             SendEnv(WoeBattleInfoPc, w, $"woe state {Ep7State("woe")}");
 
@@ -122,7 +135,7 @@ namespace GameServer
         private void SendPbgInfo()
         {
             var w = new Pw();
-            Sched(w, new Wars.War { Name = "pbg" }, true);
+            Sched(w, "pbg", true);
             w.I32(Ep7State("pbg")).F32(Schedule.Remain("pbg")).U16(1).I32(0).U16(20).U16((int)Schedule.Of("pbg").Length)
              .I32(PbgRegistered.Contains(ch.ChaNum) ? 1 : 0).I32(0).U16(0);
             SendEnv(PbgBattleInfoPc, w, $"pbg state {Ep7State("pbg")}");
@@ -143,9 +156,9 @@ namespace GameServer
         }
 
         /// <summary>The schedule block as ReadSched reads it (the Ep7 form adds the combat-record flag after the minute).</summary>
-        private static void Sched(Pw w, Wars.War war, bool ep7)
+        private static void Sched(Pw w, string slot, bool ep7)
         {
-            DateTime s = Schedule.StartAt(war.Name), e = Schedule.EndAt(war.Name);
+            DateTime s = Schedule.StartAt(slot), e = Schedule.EndAt(slot);
             w.I32(1).U16((int)s.DayOfWeek + 1).U16(s.Hour).U16(s.Minute);     // season, day (1 = Sunday), hour, minute
             if (ep7) w.I32(0);                                                 // no combat record
             w.U16(0).U16(0).U16(0).U16(0)                                      // start/end week, hour, minute: unread
@@ -169,36 +182,33 @@ namespace GameServer
             switch (war.Kind)
             {
                 case 0:
-                    Sched(w, war, false);
+                    Sched(w, war.Name, false);
                     w.I32(0).I32(0);                                                   // no reward, reward point
                     for (int i = 0; i < 5; i++) w.U16(NoItem).U16(0).U16(0);           // reward buffs: none
                     for (int i = 0; i < 4 * 12; i++) w.U16(0);                         // rebirth block
-                    w.U16(Ep1TyrannyMap).U16(0).I32(0);                                // battle map, pad, combat record
+                    w.U16(war.FieldMap).U16(0).I32(0);                                 // battle map, pad, combat record
                     w.I32(state).F32(remain).U16(1).U16(50)                            // level 1+, 50 a side
                      .U8(me != null ? 1 : 0).U8(0).U16(0);
                     NoReward(w).U16(0).U16(0).U16(0).F32(1f);                          // rebirth times, multiplier
                     SendEnv(TyBattleInfoPc, w, $"tyranny state {state}");
                     break;
                 case 1:
-                    Sched(w, war, true);
-                    w.I32(state).F32(remain).U16(1).I32(0).U16(50).U16(Wars.KillPoints * 10).U16((int)Schedule.Of(war.Name).Length)
+                    Sched(w, war.Name, true);
+                    w.I32(state).F32(remain).U16(1).I32(0).U16(50).U16(0).U16((int)Schedule.Of(war.Name).Length)   // no score ends it
                      .U8(me != null ? 1 : 0).U8(0).U16(0);
                     NoReward(w).F32(1f);
                     SendEnv(SwBattleInfoPc, w, $"school wars state {state}");
                     break;
                 default:
                     int[] n = PerSide(war, false);
-                    Sched(w, war, true);
-                    w.I32(state).F32(remain).U16(1).I32(0).U16(50).U16(3).U16((int)Schedule.Of(war.Name).Length)
+                    Sched(w, war.Name, true);
+                    w.I32(state).F32(remain).U16(1).I32(0).U16(50).U16(0).U16((int)Schedule.Of(war.Name).Length)
                      .U8(me != null ? 1 : 0).U16(me?.Team ?? 2).U16(n[0]).U16(n[1]);
                     NoReward(w).F32(1f);
                     SendEnv(CtfBattleInfoPc, w, $"ctf state {state}");
                     break;
             }
         }
-
-        /// <summary>Tyranny's battle map as the client defaults it: its field is not on map 2.</summary>
-        private const int Ep1TyrannyMap = 222;
 
         // ---- register / cancel --------------------------------------------------------------------
 
@@ -263,22 +273,19 @@ namespace GameServer
         [Envelope(SwRejoinReq)] private void OnSwRejoin(byte[] p) => Rejoin(Wars.All[1], SwRejoinFb);
         [Envelope(CtfRejoinReq)] private void OnCtfRejoin(byte[] p) => Rejoin(Wars.All[2], CtfRejoinFb);
 
-        /// <summary>Puts a registered character on the running war's field: a map change (9106) to the field's spot,
-        /// then the field's board. Refused (rejoin fb, i32): 1 not possible (not in battle), 2 not registered,
-        /// 4 already on the field.</summary>
+        /// <summary>Puts a registered character on the running war's field: a map change (9106) to the field's spot;
+        /// the field's board follows with the world. Refused (rejoin fb, i32): 1 not possible (not in battle),
+        /// 2 not registered, 4 already on the field.</summary>
         private void Rejoin(Wars.War war, ushort fbId)
         {
             war.Fighters.TryGetValue(ch.ChaNum, out var me);
             int fb = war.State != 2 ? 1 : me == null ? 2 : me.OnField ? 4 : 0;
             if (fb != 0) { SendEnv(fbId, new Pw().I32(fb), $"{war.Name} rejoin refused: fb {fb}"); return; }
             me.OnField = true;
-            me.BackX = ch.X; me.BackY = ch.Y; me.BackZ = ch.Z;
+            me.BackMap = ch.MapId; me.BackX = ch.X; me.BackY = ch.Y; me.BackZ = ch.Z;
             float side = war.Kind == 2 && me.Team == 1 ? -1f : 1f;
+            if (war.FieldMap != 0) ch.MapId = war.FieldMap;
             MoveTo(war.FieldX * side, ch.Y, war.FieldZ * side, $"onto the {war.Name} field");
-            if (war.Kind == 2)
-                foreach (var s in FieldSessions(war))
-                    s.SendEnv(CtfPlayerTeamBrd, new Pw().I32(ch.ChaNum).U16(me.Team), $"'{ch.Name}' on team {me.Team}");
-            BoardToField(war);
         }
 
         [Envelope(TyMapExitReq)] private void OnTyExit(byte[] p) => LeaveField(Wars.All[0]);
@@ -290,6 +297,7 @@ namespace GameServer
         {
             if (!war.Fighters.TryGetValue(ch.ChaNum, out var me) || !me.OnField) return;
             me.OnField = false;
+            ch.MapId = me.BackMap;
             MoveTo(me.BackX, me.BackY, me.BackZ, $"off the {war.Name} field");
             BoardToField(war);
         }
