@@ -6,7 +6,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using RanUnityClient.Network;
 
 namespace GameServer
@@ -70,8 +69,6 @@ namespace GameServer
 
     public sealed partial class Session
     {
-        private static Pw Str16(Pw w, string s) => w.Str16(s ?? "");
-
         /// <summary>
         /// 9820 (empty) → 9821: f32 exp, item, money rates; u8 free PK always, u8 free PK on, i32 its seconds left,
         /// u8 start hour, u8 term hours, u8 bright on, i32 seconds; u8 count + (i32 map, i32 runs a day, i32 runs left)
@@ -91,10 +88,10 @@ namespace GameServer
             foreach (var (id, slot) in Events.Switches)
             {
                 DateTime at = Schedule.StartAt(slot);
-                Str16(Str16(w, id).U8(Schedule.Phase(slot) != 2 ? 1 : 0).U8(1 << (int)at.DayOfWeek), at.ToString("HH:mm"));
+                w.Str16(id).U8(Schedule.Phase(slot) != 2 ? 1 : 0).U8(1 << (int)at.DayOfWeek).Str16(at.ToString("HH:mm"));
             }
             var sw = Wars.All[1];
-            Str16(w.U8(1), "schoolwar").I32(1).I32((int)(Schedule.Of(sw.Name).Length / 60)).I32(0).I32(50);
+            w.U8(1).Str16("schoolwar").I32(1).I32((int)(Schedule.Of(sw.Name).Length / 60)).I32(0).I32(50);
             Send(NetMsgType.NET_MSG_EVENT_MENU_STATE, w, "event menu");
         }
 
@@ -107,7 +104,7 @@ namespace GameServer
         {
             var w = new Pw().I32(Events.Dungeons.Length);
             foreach (var d in Events.Dungeons)
-                Str16(Str16(w.I32(d.Id).I32(ch.MapId).U8(Schedule.Running(d.Slot) ? 1 : 0).I32(d.MinLevel).I32(d.MaxLevel), d.Name), d.Note);
+                w.I32(d.Id).I32(ch.MapId).U8(Schedule.Running(d.Slot) ? 1 : 0).I32(d.MinLevel).I32(d.MaxLevel).Str16(d.Name).Str16(d.Note);
             foreach (var d in Events.Dungeons) w.U8(d.Party).U8(d.PartyCap);
             Send(NetMsgType.NET_MSG_EVENTDUN_LIST_AC, w, $"{Events.Dungeons.Length} dungeon(s)");
         }
@@ -145,7 +142,7 @@ namespace GameServer
                 int phase = Schedule.Phase(b.Slot);
                 w.I32(ch.MapId).I32(b.CrowMain).I32(b.CrowSub).I32(b.Level)
                  .U8(phase == 1 ? 1 : phase == 0 ? 0 : 4).I32(phase == 0 ? (int)Math.Ceiling(Schedule.Remain(b.Slot)) : 0);
-                Str16(Str16(w, b.Name), "").I64(0);
+                w.Str16(b.Name).Str16("").I64(0);
             }
             Send(NetMsgType.NET_MSG_BOSS_INFO_AC, w, $"{Events.Bosses.Length} boss(es)");
         }
@@ -253,7 +250,7 @@ namespace GameServer
         {
             string ev = new Pr(p).Str16();
             if (ev.StartsWith("ch:")) { Log($"   channel switch '{ev}' not served"); return; }
-            Send(NetMsgType.NET_MSG_CHANNEL_TRANSFER_FB, Str16(Str16(Str16(new Pw().I32(0), "").I32(Program.Port).I32(1).U8(0), "Local"), ev),
+            Send(NetMsgType.NET_MSG_CHANNEL_TRANSFER_FB, new Pw().I32(0).Str16("").I32(Program.Port).I32(1).U8(0).Str16("Local").Str16(ev),
                  $"'{ev}' is hosted here");
         }
 
