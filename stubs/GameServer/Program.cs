@@ -2,6 +2,7 @@
 // Program.cs: arguments, the listener on 127.0.0.1, and one Session per TCP connection.
 //
 //   dotnet run --project stubs/GameServer -- [--port 29001] [--data DIR] [--heartbeat SECONDS] [--channels N]
+//                                                [--schedule NAME=START[+LENGTH],…]
 //
 // The login server and channel 1 share the port; channel N also takes agent logins on port + N (a channel change
 // and the server list's other channels go there).
@@ -36,8 +37,9 @@ namespace GameServer
                     case "--channels" when next != null: Channels = Math.Max(1, int.Parse(next)); i++; break;
                     case "--heartbeat" when next != null:
                         HeartbeatSeconds = double.Parse(next, System.Globalization.CultureInfo.InvariantCulture); i++; break;
+                    case "--schedule" when next != null && Schedule.Parse(next): i++; break;
                     default:
-                        Console.Error.WriteLine("usage: GameServer [--port 29001] [--data DIR] [--heartbeat SECONDS] [--channels N]");
+                        Console.Error.WriteLine("usage: GameServer [--port 29001] [--data DIR] [--heartbeat SECONDS] [--channels N] [--schedule NAME=START[+LENGTH],…]");
                         return 2;
                 }
             }

@@ -21,11 +21,13 @@ namespace GameServer
         }
 
         /// <summary>9195: str16 event id, "ch:N" for a plain change → 9196: i32 reason, str16 host, i32 port, i32 channel,
-        /// u8 pk, str16 name, str16 event id. A channel that exists is a redirect to its agent port; another is stopped.</summary>
+        /// u8 pk, str16 name, str16 event id. A channel that exists is a redirect to its agent port; another is stopped.
+        /// An event's id goes to the events (OnEventHost).</summary>
         [Handles(NetMsgType.NET_MSG_CHANNEL_TRANSFER_REQ)]
         private void OnChannelTransfer(byte[] p)
         {
             string ev = new Pr(p).Str16();
+            if (!ev.StartsWith("ch:")) { OnEventHost(p); return; }
             bool known = ev.StartsWith("ch:") && int.TryParse(ev.Substring(3), out int n) && n >= 1 && n <= Program.Channels && n != channel;
             int to = known ? int.Parse(ev.Substring(3)) : 0;
             Send(NetMsgType.NET_MSG_CHANNEL_TRANSFER_FB, new Pw().I32(known ? TransferRedirect : TransferStopped)

@@ -21,7 +21,8 @@ namespace RanUnityClient.Tests
         public int Port { get; }
         readonly int m_nothing = RepoProcess.FreePort();
 
-        public Game() : this("", RepoProcess.FreePort()) { }
+        public Game() : this("") { }
+        protected Game(string serverArgs) : this(serverArgs, RepoProcess.FreePort()) { }
 
         /// <summary>Starts the game server stand-in with these extra arguments (an xunit fixture has one public constructor:
         /// a fixture that needs arguments derives from Game).</summary>
