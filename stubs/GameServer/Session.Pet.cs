@@ -1,0 +1,350 @@
+// Stands in for the game server that the client talks to. It is NOT the real game server.
+// Session.Pet.cs: the pet (PET_*), and the pet and vehicle items the character holds in its bag.
+// Layouts follow the client's parsers (World/RanPetClient.cs, WorldNet.Fashion.cs HandlePlayerItems).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using RanUnityClient.Network;
+
+namespace GameServer
+{
+    /// <summary>One item of the bag: its guid, ids, count and bag cell.</summary>
+    public sealed class BagItem
+    {
+        public long Guid { get; set; }
+        public int Mid { get; set; }
+        public int Sid { get; set; }
+        public int Count { get; set; } = 1;
+        public int Cell { get; set; }
+    }
+
+    /// <summary>The pet that lives in a pet card.</summary>
+    public sealed class PetState
+    {
+        public int DbNum { get; set; }
+        public long CardGuid { get; set; }
+        public string Name { get; set; } = "";
+        public int Full { get; set; }
+        public int MaxFull { get; set; } = PetRules.MaxFull;
+        public List<int[]> Learned { get; set; } = new List<int[]>();   // mid, sid, level
+        public bool Out { get; set; }
+        public float X { get; set; }
+        public float Y { get; set; }
+        public float Z { get; set; }
+    }
+
+    public sealed partial class Character
+    {
+        /// <summary>The pet and vehicle items the character holds (bag cells), given once on entering the world.</summary>
+        public List<BagItem> PetVehicleItems { get; set; }
+        public PetState Pet { get; set; }
+    }
+
+    /// <summary>The stand-in's item kinds (mainIds 140-149 of Data/items) and its plain pet rules.</summary>
+    public static class PetRules
+    {
+        public const int Card = 140, Food = 141, RenameTag = 142, SkillBook = 143;
+        public const int Vehicle = 144, Battery = 145, BoostKit = 146, PaintCard = 147, Part = 148;
+        public const int MaxFull = 1000, StartFull = 400, FoodFull = 300, MinFull = 10;
+        public const int CrowMid = 1, CrowSid = 0;      // the pet's look: the card's row names crow 1/0
+        public const int BookSkillMid = 60, BookSkillSid = 1;   // the lesson's skill (its row's skillBook)
+
+        /// <summary>What a new character is given: pet card, two foods, a name tag, a lesson, a bike, two batteries, a booster kit, a paint card, a part.</summary>
+        public static readonly int[] Starter = { Card, Food, Food, RenameTag, SkillBook, Vehicle, Battery, Battery, BoostKit, PaintCard, Part };
+
+        /// <summary>Food and batteries pile in one bag cell.</summary>
+        public static bool Stacks(int mid) => mid == Food || mid == Battery;
+
+        /// <summary>The client's pet-name rule (its refusal text: 4-12 characters, no spaces): 1 fine, 4 bad length, 9 bad name.</summary>
+        public static int NameCode(string name)
+        {
+            string t = name ?? "";
+            if (t.Length < 4 || t.Length > 12) return 4;
+            return Session.NameCode(t) == 1 ? 1 : 9;
+        }
+    }
+
+    public sealed partial class Session
+    {
+        private int PetGaeaId => 2_000_000 + ch.ChaNum;
+
+        private static long I64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
+
+        /// <summary>Gives the starter pet and vehicle items once, puts a pet that was out back in
+        /// its card, sends the bag, and shows the newcomer the pets already out.</summary>
+        [OnEnterWorld]
+        private void PetEnterWorld()
+        {
+            GiveStarterItems();
+            if (ch.Pet != null) ch.Pet.Out = false;
+            SendBag();
+            foreach (var other in Program.Sessions.Where(s => s != this && s.inWorld && s.ch?.Pet?.Out == true))
+                Send(NetMsgType.NET_MSG_PET_SPAWN_BRD, other.PetSpawnRecord(), $"'{other.ch.Name}''s pet");
+        }
+
+        /// <summary>9120: the bag (and the world, as the core's answer does). Until the Items area gives the bag
+        /// (Session.Items.cs), this answers it with the pet and vehicle items, so that the core's empty bag
+        /// does not follow the one sent on entering the world; drop it when that lands.</summary>
+        [Handles(NetMsgType.NET_MSG_ITEMS_REQ)]
+        private void OnItemsRequest(byte[] p)
+        {
+            if (inWorld) SendBag();
+            EnterWorld();
+        }
+
+        /// <summary>The pet and vehicle items, given once (both areas' enter-world hooks ask, in either order).</summary>
+        private void GiveStarterItems()
+        {
+            if (ch.PetVehicleItems != null) return;
+            ch.PetVehicleItems = new List<BagItem>();
+            foreach (int mid in PetRules.Starter) GiveItem(mid);
+            Store.Save();
+        }
+
+        private BagItem GiveItem(int mid)
+        {
+            var bag = ch.PetVehicleItems;
+            var same = bag.FirstOrDefault(b => b.Mid == mid && PetRules.Stacks(mid));
+            if (same != null) { same.Count++; return same; }
+            int cell = 0;
+            while (bag.Any(b => b.Cell == cell)) cell++;
+            long guid = (long)ch.ChaNum * 100_000 + 1 + bag.Select(b => b.Guid % 100_000).DefaultIfEmpty(0).Max();
+            var item = new BagItem { Guid = guid, Mid = mid, Sid = 0, Cell = cell };
+            bag.Add(item);
+            return item;
+        }
+
+        private BagItem BagItemOf(long guid) => ch.PetVehicleItems?.FirstOrDefault(b => b.Guid == guid);
+
+        /// <summary>One of that item leaves the bag.</summary>
+        private void UseUp(BagItem item)
+        {
+            if (--item.Count <= 0) ch.PetVehicleItems.Remove(item);
+        }
+
+        /// <summary>
+        /// 9119 as HandlePlayerItems reads it: i32 worn count (none), i32 bag count, then per bag
+        /// item i32 cell + the item record (TryReadItemRecord): i32 mid, sid, count, i64 ugb,
+        /// u8 sb, color, grade, 5 random bytes, i64 guid, u8 option count (0), u8 tail length (0).
+        /// </summary>
+        private void SendBag()
+        {
+            var bag = ch.PetVehicleItems ?? new List<BagItem>();
+            var w = new Pw().I32(0).I32(bag.Count);
+            foreach (var b in bag)
+                w.I32(b.Cell).I32(b.Mid).I32(b.Sid).I32(b.Count).I64(0).U8(0).U8(0).U8(0).Raw(new byte[5]).I64(b.Guid).U8(0).U8(0);
+            Send(NetMsgType.NET_MSG_PLAYER_ITEMS, w, $"bag of {bag.Count}");
+        }
+
+        // ---- the pet -------------------------------------------------------------------------
+
+        /// <summary>The pet of that card, made on its first use (name from the owner's).</summary>
+        private PetState PetOfCard(BagItem card)
+        {
+            if (ch.Pet == null || ch.Pet.CardGuid != card.Guid)
+                ch.Pet = new PetState { DbNum = ch.ChaNum * 10 + 1, CardGuid = card.Guid, Name = "Puppy", Full = PetRules.StartFull };
+            return ch.Pet;
+        }
+
+        /// <summary>
+        /// 9382 as HandleInfo reads it: i32 petDbNum, gaeaId (0 = not out), ownerNum, str name,
+        /// u8 petType, i32 crowMid, crowSid, i16 style, color, f32 walk, run, i32 full, maxFull,
+        /// u8 skill slots, 2 × (i32 mid, sid) active, u8 learned count + (i32 mid, sid, i16 level),
+        /// f32 x, y, z, u8 sad, i32 skin mid, sid, f32 scale, i32 seconds, u8 styles, u8 colour
+        /// changeable, and per accessory slot u8 0 (none).
+        /// </summary>
+        private void SendPetInfo()
+        {
+            var pet = ch.Pet;
+            var w = new Pw().I32(pet.DbNum).I32(pet.Out ? PetGaeaId : 0).I32(ch.ChaNum).Str16(pet.Name)
+                .U8(0).I32(PetRules.CrowMid).I32(PetRules.CrowSid).U16(0).U16(0x7FFF)
+                .F32(15f).F32(35f).I32(pet.Full).I32(pet.MaxFull).U8(1)
+                .I32(-1).I32(-1).I32(-1).I32(-1)
+                .U8(pet.Learned.Count);
+            foreach (var l in pet.Learned) w.I32(l[0]).I32(l[1]).U16(l[2]);
+            w.F32(pet.X).F32(pet.Y).F32(pet.Z)
+             .U8(0).I32(-1).I32(-1).F32(1f).I32(0).U8(0).U8(0)
+             .U8(0).U8(0);
+            Send(NetMsgType.NET_MSG_PET_INFO, w, $"pet '{pet.Name}' {(pet.Out ? "out" : "in its card")}, full {pet.Full}/{pet.MaxFull}");
+        }
+
+        /// <summary>9383 as HandleSpawn reads it: i32 gaeaId, ownerNum, str name, i32 crowMid, crowSid, i16 style, color, f32 x, y, z, u8 sad.</summary>
+        private Pw PetSpawnRecord() =>
+            new Pw().I32(PetGaeaId).I32(ch.ChaNum).Str16(ch.Pet.Name).I32(PetRules.CrowMid).I32(PetRules.CrowSid)
+                .U16(0).U16(0x7FFF).F32(ch.Pet.X).F32(ch.Pet.Y).F32(ch.Pet.Z).U8(0);
+
+        private IEnumerable<Session> Others => Program.Sessions.Where(s => s != this && s.inWorld);
+
+        /// <summary>9380: i64 card guid. Reply 9381 u8 (0 out, 2 not a pet card, 3 not in the bag,
+        /// 4 too hungry, 1 a pet already out); then the pet's info, and its spawn to the others.</summary>
+        [Handles(NetMsgType.NET_MSG_PET_CARD_USE)]
+        private void OnPetCardUse(byte[] p)
+        {
+            var card = BagItemOf(I64(new Pr(p)));
+            int fb = card == null ? 3 : card.Mid != PetRules.Card ? 2 : ch.Pet?.Out == true ? 1 : 0;
+            if (fb == 0 && PetOfCard(card).Full < PetRules.MinFull) fb = 4;
+            Send(NetMsgType.NET_MSG_PET_CARD_USE_FB, new Pw().U8(fb), fb == 0 ? "pet out" : $"refused ({fb})");
+            if (fb != 0) return;
+            var pet = ch.Pet;
+            pet.Out = true;
+            pet.X = ch.X + 2f; pet.Y = ch.Y; pet.Z = ch.Z + 2f;
+            SendPetInfo();
+            foreach (var o in Others) o.Send(NetMsgType.NET_MSG_PET_SPAWN_BRD, PetSpawnRecord(), $"'{ch.Name}''s pet");
+        }
+
+        /// <summary>9385: i32 gaeaId, i32 petDbNum. The pet goes back in its card: its info with
+        /// gaeaId 0, its despawn (9384 i32 gaeaId) to the others.</summary>
+        [Handles(NetMsgType.NET_MSG_PET_UNUSE)]
+        private void OnPetUnuse(byte[] p)
+        {
+            var r = new Pr(p);
+            int gaeaId = r.I32();
+            if (ch.Pet?.Out != true || gaeaId != PetGaeaId) { Log("   no such pet out"); return; }
+            ch.Pet.Out = false;
+            SendPetInfo();
+            foreach (var o in Others) o.Send(NetMsgType.NET_MSG_PET_DESPAWN_BRD, new Pw().I32(gaeaId), $"'{ch.Name}''s pet");
+        }
+
+        /// <summary>9386: i32 gaeaId, f32 cur x, y, z, f32 target x, y, z, i32 flags; the pet's
+        /// place is kept, and the others get 9388: i32 gaeaId, u8 1 (moving), cur, target, flags.</summary>
+        [Handles(NetMsgType.NET_MSG_PET_GOTO)]
+        private void OnPetGoto(byte[] p)
+        {
+            var r = new Pr(p);
+            int gaeaId = r.I32();
+            float cx = r.F32(), cy = r.F32(), cz = r.F32(), tx = r.F32(), ty = r.F32(), tz = r.F32();
+            int flags = r.I32();
+            if (ch.Pet?.Out != true || gaeaId != PetGaeaId) return;
+            ch.Pet.X = tx; ch.Pet.Y = ty; ch.Pet.Z = tz;
+            foreach (var o in Others)
+                o.Send(NetMsgType.NET_MSG_PET_MOVE_BRD, new Pw().I32(gaeaId).U8(1).F32(cx).F32(cy).F32(cz).F32(tx).F32(ty).F32(tz).I32(flags),
+                       $"'{ch.Name}''s pet goes to ({tx:0.#}, {tz:0.#})");
+        }
+
+        /// <summary>9387: i32 gaeaId, f32 x, y, z, i32 flags; the others get 9388 with state 0 (stopped) there.</summary>
+        [Handles(NetMsgType.NET_MSG_PET_STOP)]
+        private void OnPetStop(byte[] p)
+        {
+            var r = new Pr(p);
+            int gaeaId = r.I32();
+            float x = r.F32(), y = r.F32(), z = r.F32();
+            int flags = r.I32();
+            if (ch.Pet?.Out != true || gaeaId != PetGaeaId) return;
+            ch.Pet.X = x; ch.Pet.Y = y; ch.Pet.Z = z;
+            foreach (var o in Others)
+                o.Send(NetMsgType.NET_MSG_PET_MOVE_BRD, new Pw().I32(gaeaId).U8(0).F32(x).F32(y).F32(z).F32(x).F32(y).F32(z).I32(flags),
+                       $"'{ch.Name}''s pet stops at ({x:0.#}, {z:0.#})");
+        }
+
+        /// <summary>9408: i32 gaeaId, i16 act; the others see it (9409, the same fields).</summary>
+        [Handles(NetMsgType.NET_MSG_PET_FUNNY)]
+        private void OnPetFunny(byte[] p)
+        {
+            var r = new Pr(p);
+            int gaeaId = r.I32(), act = r.U16();
+            if (ch.Pet?.Out != true || gaeaId != PetGaeaId) return;
+            foreach (var o in Others) o.Send(NetMsgType.NET_MSG_PET_FUNNY_BRD, new Pw().I32(gaeaId).U16(act), $"'{ch.Name}''s pet plays");
+        }
+
+        /// <summary>
+        /// 9390: i64 card guid, i64 food guid. Reply 9391 u8 result, i32 petDbNum, i32 full:
+        /// 0 fed (the food leaves the bag), 3 not the card of a pet, 2 not pet food, 1 with full 0
+        /// the pet is not out, 1 with its full the pet is full.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_PET_GIVE_FOOD)]
+        private void OnPetGiveFood(byte[] p)
+        {
+            var r = new Pr(p);
+            var card = BagItemOf(I64(r));
+            var food = BagItemOf(I64(r));
+            var pet = ch.Pet;
+            int fb = card == null || card.Mid != PetRules.Card ? 3
+                   : food == null || food.Mid != PetRules.Food ? 2
+                   : pet == null || pet.CardGuid != card.Guid || !pet.Out ? 1
+                   : pet.Full >= pet.MaxFull ? 1
+                   : 0;
+            int full = fb == 1 && pet?.Out == true ? pet.Full : 0;
+            if (fb == 0)
+            {
+                pet.Full = Math.Min(pet.MaxFull, pet.Full + PetRules.FoodFull);
+                full = pet.Full;
+                UseUp(food);
+            }
+            Send(NetMsgType.NET_MSG_PET_GIVE_FOOD_FB, new Pw().U8(fb).I32(pet?.DbNum ?? 0).I32(full), fb == 0 ? $"fed: full {full}" : $"refused ({fb})");
+            if (fb == 0) SendBag();
+        }
+
+        /// <summary>
+        /// 9396: i64 name-tag guid, str name. Reply 9397 u8 result, i32 the pet's id (the client
+        /// matches it to the gaea id of its pet), str name: 1 renamed (the tag leaves the bag),
+        /// 2 no tag, 3 not a name tag, 4 length, 9 letters, 0 no pet out.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_PET_RENAME)]
+        private void OnPetRename(byte[] p)
+        {
+            var r = new Pr(p);
+            var tag = BagItemOf(I64(r));
+            string name = r.Str16();
+            int fb = ch.Pet?.Out != true ? 0
+                   : tag == null ? 2
+                   : tag.Mid != PetRules.RenameTag ? 3
+                   : PetRules.NameCode(name);
+            if (fb == 1)
+            {
+                ch.Pet.Name = name;
+                UseUp(tag);
+            }
+            Send(NetMsgType.NET_MSG_PET_RENAME_FB, new Pw().U8(fb).I32(ch.Pet?.Out == true ? PetGaeaId : 0).Str16(name),
+                 fb == 1 ? $"pet renamed '{name}'" : $"refused '{name}' ({fb})");
+            if (fb != 1) return;
+            SendBag();
+            foreach (var o in Others) o.Send(NetMsgType.NET_MSG_PET_SPAWN_BRD, PetSpawnRecord(), $"'{ch.Name}''s pet renamed");
+        }
+
+        /// <summary>
+        /// 9392: i64 lesson guid. Reply 9393 u8 result, i32 petDbNum, i32 skill mid: 1 learned
+        /// (the lesson leaves the bag; the pet's info follows with it), 2 no lesson, 3 not a pet
+        /// lesson, 4 known already, 0 no pet out.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_PET_LEARN_SKILL)]
+        private void OnPetLearnSkill(byte[] p)
+        {
+            var book = BagItemOf(I64(new Pr(p)));
+            var pet = ch.Pet;
+            int fb = pet?.Out != true ? 0
+                   : book == null ? 2
+                   : book.Mid != PetRules.SkillBook ? 3
+                   : pet.Learned.Any(l => l[0] == PetRules.BookSkillMid && l[1] == PetRules.BookSkillSid) ? 4
+                   : 1;
+            if (fb == 1)
+            {
+                pet.Learned.Add(new[] { PetRules.BookSkillMid, PetRules.BookSkillSid, 0 });
+                UseUp(book);
+            }
+            Send(NetMsgType.NET_MSG_PET_LEARN_SKILL_FB, new Pw().U8(fb).I32(pet?.DbNum ?? 0).I32(PetRules.BookSkillMid),
+                 fb == 1 ? $"pet learned {PetRules.BookSkillMid}/{PetRules.BookSkillSid}" : $"refused ({fb})");
+            if (fb != 1) return;
+            SendBag();
+            SendPetInfo();
+        }
+
+        /// <summary>
+        /// 9415: i64 card guid. Reply 9416 as HandleCardInfoFb reads it: i64 guid, u8 ok, i32
+        /// petDbNum, str name, u8 petType, i32 full, maxFull, u8 slots, u8 learned count +
+        /// (i32 mid, sid), 2 × (i32 mid, sid) active, i16 style, color, i32 skin mid, sid, seconds.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_PET_CARD_INFO_REQ)]
+        private void OnPetCardInfo(byte[] p)
+        {
+            long guid = I64(new Pr(p));
+            var card = BagItemOf(guid);
+            bool ok = card != null && card.Mid == PetRules.Card;
+            var pet = ok ? PetOfCard(card) : new PetState();
+            var w = new Pw().I64(guid).U8(ok ? 1 : 0).I32(pet.DbNum).Str16(pet.Name).U8(0).I32(pet.Full).I32(pet.MaxFull).U8(1)
+                .U8(pet.Learned.Count);
+            foreach (var l in pet.Learned) w.I32(l[0]).I32(l[1]);
+            w.I32(-1).I32(-1).I32(-1).I32(-1).U16(0).U16(0x7FFF).I32(-1).I32(-1).I32(0);
+            Send(NetMsgType.NET_MSG_PET_CARD_INFO_FB, w, ok ? $"card of '{pet.Name}'" : "not a pet card");
+        }
+    }
+}

@@ -1,0 +1,75 @@
+using System;
+using Xunit;
+
+namespace RanUnityClient.Tests
+{
+    /// <summary>
+    /// The pet and the vehicle, driven through the player against the game server stand-in: the items used from the bag
+    /// (the stand-in gives a new character a pet card at cell 0, two pet foods at 1, a name tag at 2, a pet lesson at 3,
+    /// a bike at 4, two batteries at 5, a booster kit at 6, a paint card at 7 and a bike part at 8), the pet window (L)
+    /// and the vehicle window (V).
+    /// </summary>
+    public sealed class PetVehicleTests : IClassFixture<PetVehicleTests.World>
+    {
+        readonly Game m_game;
+
+        public PetVehicleTests(World game) { m_game = game; }
+
+        /// <summary>The area's one Game (a class fixture may have only one public constructor).</summary>
+        public sealed class World : Game { public World() : base("") { } }
+
+        [Fact]
+        public void PetComesOutIsFedRenamedTaughtFollowsAndGoesBack()
+        {
+            var a = m_game.InWorld("Alicia");
+            var b = m_game.InWorld("Bobbin");
+            a.Do("click Button_bag");
+            UseFromBag(a, 0, "Puppy Card");
+            Assert.Contains("40%", a.Until("RanPetBar", "%"));
+            b.Until("Pet_2000001_Puppy", "Pet_2000001_Puppy");
+
+            a.Do("key L");
+            a.Until("RanPetWindow", "400/1000");
+            Assert.Contains("\"2\"", a.Screen("Count1"));
+            a.Do("click Pane/Feed");
+            a.Until("FullValue", "700/1000");
+            Assert.DoesNotContain("\"2\"", a.Screen("Count1"));                 // one food left the bag
+
+            Rename(a, "Bad Dog");                                                  // a space: the client's rule refuses it
+            Assert.Contains("ชื่อนี้ใช้ไม่ได้", a.Until("ChatPeek", "ชื่อนี้ใช้ไม่ได้"));
+            Rename(a, "Biscuit");
+            a.Until("RanPetWindow", "\"Biscuit\"");
+
+            UseFromBag(a, 3, "Pet Lesson: Fetch");
+            a.Until("Pane/Learned", "60/1 Lv1");
+
+            var from = PlayerDriver.Ground(a.Screen("Pet_2000001_Puppy"));
+            a.Do("hold W 2");                                                     // the pet follows: goto, then stop
+            a.Until("Pet_2000001_Puppy", s => Apart(PlayerDriver.Ground(s), from) > 20f);
+            b.Until("Pet_2000001_Puppy", s => Apart(PlayerDriver.Ground(s), from) > 20f
+                                              && Apart(PlayerDriver.Ground(s), PlayerDriver.Ground(a.Screen("Pet_2000001_Puppy"))) < 1f);
+
+            a.Do("click Pane/Unuse");
+            a.Until("RanPetWindow/Frame/Body/Empty", "Empty");
+            b.Until("RanPetBar", _ => b.Screen("Pet_2000001_Puppy") == null);
+        }
+
+        static float Apart((float x, float z) a, (float x, float z) b) => MathF.Sqrt((a.x - b.x) * (a.x - b.x) + (a.z - b.z) * (a.z - b.z));
+
+        static void UseFromBag(PlayerDriver p, int cell, string name)
+        {
+            p.Do("click Cell" + cell);
+            p.Until("Detail/Name", name);
+            p.Do("click DetailBtn0");
+            p.Do("frames 10");
+        }
+
+        static void Rename(PlayerDriver p, string name)
+        {
+            UseFromBag(p, 2, "Pet Name Tag");
+            p.Until("RanPetRenameWindow", "Field");
+            p.Do("type RanPetRenameWindow/Frame/Body/Field " + name);
+            p.Do("click RanPetRenameWindow/Frame/Body/Ok");
+        }
+    }
+}
