@@ -23,7 +23,7 @@ namespace RanUnityClient.Tests
         {
             var a = m_game.InWorld("Alicia");
             var b = m_game.InWorld("Bobbin");
-            a.Do("click Button_bag");
+            OpenBag(a);
             UseFromBag(a, 0, "Puppy Card");
             Assert.Contains("40%", a.Until("RanPetBar", "%"));
             b.Until("Pet_2000001_Puppy", "Pet_2000001_Puppy");
@@ -32,7 +32,7 @@ namespace RanUnityClient.Tests
             a.Until("RanPetWindow", "400/1000");
             Assert.Contains("\"2\"", a.Screen("Count1"));
             a.Do("click Pane/Feed");
-            a.Until("FullValue", "700/1000");
+            a.Until("RanPetWindow", "700/1000");
             Assert.DoesNotContain("\"2\"", a.Screen("Count1"));                 // one food left the bag
 
             Rename(a, "Bad Dog");                                                  // a space: the client's rule refuses it
@@ -52,6 +52,61 @@ namespace RanUnityClient.Tests
             a.Do("click Pane/Unuse");
             a.Until("RanPetWindow/Frame/Body/Empty", "Empty");
             b.Until("RanPetBar", _ => b.Screen("Pet_2000001_Puppy") == null);
+        }
+
+        [Fact]
+        public void VehicleIsChargedRiddenBoostedPaintedFittedAndLeft()
+        {
+            var a = m_game.InWorld("Alicia");
+            OpenBag(a);
+            a.Do("key V");
+            a.Until("RanVehicleWindow", "200/1000");
+            UseFromBag(a, 5, "Bike Battery");
+            a.Until("RanVehicleWindow", "450/1000");
+            Assert.DoesNotContain("\"2\"", a.Screen("Count5"));                 // one battery left the bag
+
+            a.Do("click RanVehicleWindow/Frame/Body/Pane/Ride");
+            a.Until("RanVehicleWindow", "กำลังขี่");
+            float walked = Walk(a);
+            UseFromBag(a, 6, "Bike Booster Kit");
+            a.Until("RanVehicleWindow", "Booster ready");
+            a.Do("click RanVehicleWindow/Frame/Body/Pane/Boost");
+            a.Until("RanVehicleWindow", "กำลังบูสต์");
+            Assert.True(Walk(a) > walked * 1.3f, "the boost speeds the ride up");
+
+            UseFromBag(a, 7, "Bike Paint Card");
+            a.Until("Ep1VehicleColorWindow", "Btn_color_save");
+            a.Do("click Btn_c0p4");
+            a.Do("click Btn_color_save");
+            a.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            a.Until("ChatPeek", "The bike has new colours.");
+            Assert.Null(a.Screen("Ep1VehicleColorWindow"));
+
+            UseFromBag(a, 8, "Bike Headlight");                                   // its button is Wear: the part goes on the bike
+            a.Do("click RanVehicleWindow/Frame/Body/Pane/Part1");
+            a.Until("RanConfirmDialog", "BodyText");                               // a part there: take it off?
+            a.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            a.Do("frames 30");
+            a.Do("click RanVehicleWindow/Frame/Body/Pane/Part1");
+            a.Do("frames 5");
+            Assert.Null(a.Screen("RanConfirmDialog"));                             // taken off: nothing there now
+
+            a.Do("click RanVehicleWindow/Frame/Body/Pane/Ride");
+            a.Until("RanVehicleWindow", "ไม่ได้ขี่");
+        }
+
+        /// <summary>How far the character goes on one second of W.</summary>
+        static float Walk(PlayerDriver p)
+        {
+            var from = PlayerDriver.Ground(p.Screen("Player"));
+            p.Do("hold W 1");
+            return Apart(PlayerDriver.Ground(p.Screen("Player")), from);
+        }
+
+        static void OpenBag(PlayerDriver p)
+        {
+            if (p.Screen("invView") == null) p.Do("click Button_bag");
+            p.Until("invView", "Cell0");
         }
 
         static float Apart((float x, float z) a, (float x, float z) b) => MathF.Sqrt((a.x - b.x) * (a.x - b.x) + (a.z - b.z) * (a.z - b.z));

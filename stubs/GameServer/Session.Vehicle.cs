@@ -1,0 +1,269 @@
+// Stands in for the game server that the client talks to. It is NOT the real game server.
+// Session.Vehicle.cs: the character's vehicle (VEHICLE_*, BIKE_BOOST_*, 9727 colours, 9732 parts).
+// Layouts follow the client's parsers (World/RanVehicleClient.cs, Ep1/Ep1Vehicle.cs).
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using RanUnityClient.Network;
+
+namespace GameServer
+{
+    /// <summary>The state of the vehicle the character holds.</summary>
+    public sealed class VehicleState
+    {
+        public long Guid { get; set; }
+        public int Full { get; set; } = VehicleRules.StartFull;
+        public bool HasBooster { get; set; }
+        public int[] Colors { get; set; } = new int[VehicleRules.ColorSlots];
+        public int[] PartMid { get; set; } = new int[VehicleRules.PartSlots];
+        public int[] PartSid { get; set; } = new int[VehicleRules.PartSlots];
+        public long[] PartGuid { get; set; } = new long[VehicleRules.PartSlots];
+    }
+
+    public sealed partial class Character
+    {
+        public VehicleState Vehicle { get; set; }
+    }
+
+    /// <summary>The stand-in's plain vehicle rules.</summary>
+    public static class VehicleRules
+    {
+        public const int ColorSlots = 12, PartSlots = 7, FirstPartSuit = 12, PartSuit = 13;
+        public const int MaxFull = 1000, StartFull = 200, BatteryFull = 250, MinFull = 10;
+        public const int TypeBike = 1, KindBike = 0;
+        public const float BoostSeconds = 10f, ChargeSeconds = 20f;
+    }
+
+    public sealed partial class Session
+    {
+        private bool riding;
+        private int boostState;            // 0 off, 1 boosting, 2 charging
+        private int boostRun;              // the boost a timer belongs to
+
+        private BagItem HeldVehicle => ch.PetVehicleItems?.FirstOrDefault(b => b.Mid == PetRules.Vehicle);
+
+        /// <summary>The state of the vehicle held, made on first use; null when none is held.</summary>
+        private VehicleState VehicleOf()
+        {
+            var bike = HeldVehicle;
+            if (bike == null) return null;
+            if (ch.Vehicle == null || ch.Vehicle.Guid != bike.Guid) ch.Vehicle = new VehicleState { Guid = bike.Guid };
+            return ch.Vehicle;
+        }
+
+        [OnEnterWorld]
+        private void VehicleEnterWorld()
+        {
+            GiveStarterItems();
+            riding = false;
+            boostState = 0;
+            if (VehicleOf() != null) SendVehicleInfo();
+        }
+
+        /// <summary>
+        /// 9350 as HandleInfo reads it: i32 dbNum, i32 vehicle mid, u8 type, i32 full, maxFull,
+        /// u8 booster, i32 card mid, sid (the vehicle's ids), u8 riding, u8 boost state, f32 remain;
+        /// then Ep1Vehicle's tail: u8 no parts, u8 sub type, 12 × u16 colours, 7 × (i32 mid, sid) parts.
+        /// </summary>
+        private void SendVehicleInfo()
+        {
+            var v = VehicleOf();
+            var w = new Pw().I32(ch.ChaNum * 10 + 2).I32(PetRules.Vehicle).U8(VehicleRules.TypeBike)
+                .I32(v.Full).I32(VehicleRules.MaxFull).U8(v.HasBooster ? 1 : 0)
+                .I32(PetRules.Vehicle).I32(0).U8(riding ? 1 : 0).U8(boostState).F32(0f)
+                .U8(0).U8(0);
+            foreach (int c in v.Colors) w.U16(c);
+            for (int i = 0; i < VehicleRules.PartSlots; i++) w.I32(v.PartMid[i]).I32(v.PartSid[i]);
+            Send(NetMsgType.NET_MSG_VEHICLE_INFO, w, $"vehicle: full {v.Full}/{VehicleRules.MaxFull}{(v.HasBooster ? ", booster" : "")}");
+        }
+
+        /// <summary>
+        /// 9351: u8 1 get on, 0 get off. Reply 9352 u8 riding, u8 code (1 done, 4 no vehicle,
+        /// 2 not enough charge); the others get 9353: i32 chaNum, u8 riding, u8 type, i32 mid, sid.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_VEHICLE_ACTIVE_REQ)]
+        private void OnVehicleActive(byte[] p)
+        {
+            bool on = new Pr(p).U8() != 0;
+            var v = VehicleOf();
+            int code = v == null ? 4 : on && v.Full < VehicleRules.MinFull ? 2 : 1;
+            if (code == 1)
+            {
+                riding = on;
+                if (!on) { boostState = 0; boostRun++; }
+            }
+            Send(NetMsgType.NET_MSG_VEHICLE_ACTIVE_FB, new Pw().U8(riding ? 1 : 0).U8(code),
+                 code == 1 ? (riding ? "gets on" : "gets off") : $"refused ({code})");
+            if (code != 1) return;
+            foreach (var o in Others)
+                o.Send(NetMsgType.NET_MSG_VEHICLE_ACTIVE_BRD,
+                       new Pw().I32(ch.ChaNum).U8(riding ? 1 : 0).U8(VehicleRules.TypeBike).I32(PetRules.Vehicle).I32(0),
+                       $"'{ch.Name}' {(riding ? "rides" : "walks")}");
+        }
+
+        /// <summary>
+        /// 9355: i64 battery guid, i64 vehicle guid. Reply 9356 u8 result, i32 full, i32 mid, sid:
+        /// 0 charged (the battery leaves the bag), 3 not a battery, 6 not the vehicle held,
+        /// 1 with its full the vehicle is full.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_VEHICLE_GIVE_BATTERY)]
+        private void OnVehicleBattery(byte[] p)
+        {
+            var r = new Pr(p);
+            var battery = BagItemOf(I64(r));
+            long vehicleGuid = I64(r);
+            var v = VehicleOf();
+            int fb = battery == null || battery.Mid != PetRules.Battery ? 3
+                   : v == null || v.Guid != vehicleGuid ? 6
+                   : v.Full >= VehicleRules.MaxFull ? 1
+                   : 0;
+            if (fb == 0)
+            {
+                v.Full = Math.Min(VehicleRules.MaxFull, v.Full + VehicleRules.BatteryFull);
+                UseUp(battery);
+            }
+            Send(NetMsgType.NET_MSG_VEHICLE_GIVE_BATTERY_FB, new Pw().U8(fb).I32(v?.Full ?? 0).I32(PetRules.Vehicle).I32(0),
+                 fb == 0 ? $"charged: full {v.Full}" : $"refused ({fb})");
+            if (fb == 0) SendBag();
+        }
+
+        /// <summary>
+        /// 9357: i64 kit guid, i64 vehicle guid. Reply 9358 u8 result, i32 vehicle dbNum: 0 fitted
+        /// (the kit leaves the bag), 2 not a booster kit, 3 not the vehicle held, 5 fitted already.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_BIKE_BOOST_LEARN)]
+        private void OnBoostLearn(byte[] p)
+        {
+            var r = new Pr(p);
+            var kit = BagItemOf(I64(r));
+            long vehicleGuid = I64(r);
+            var v = VehicleOf();
+            int fb = kit == null || kit.Mid != PetRules.BoostKit ? 2
+                   : v == null || v.Guid != vehicleGuid ? 3
+                   : v.HasBooster ? 5
+                   : 0;
+            if (fb == 0)
+            {
+                v.HasBooster = true;
+                UseUp(kit);
+            }
+            Send(NetMsgType.NET_MSG_BIKE_BOOST_LEARN_FB, new Pw().U8(fb).I32(ch.ChaNum * 10 + 2), fb == 0 ? "booster fitted" : $"refused ({fb})");
+            if (fb == 0) SendBag();
+        }
+
+        /// <summary>
+        /// 9359 (empty): riding with a booster and none running, the boost starts: 9360 u8 kind 1,
+        /// u8 1, f32 seconds. When it ends, 9360 kind 1 off and kind 0 (charging) on with 0 s
+        /// charged; when charged, kind 0 off. Otherwise 9360 kind 1 off (nothing starts).
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_BIKE_BOOST_USE)]
+        private void OnBoostUse(byte[] p)
+        {
+            var v = VehicleOf();
+            if (v == null || !riding || !v.HasBooster || boostState != 0)
+            {
+                Send(NetMsgType.NET_MSG_BIKE_BOOST_FB, new Pw().U8(1).U8(0).F32(0f), "no boost now");
+                return;
+            }
+            boostState = 1;
+            int run = ++boostRun;
+            Send(NetMsgType.NET_MSG_BIKE_BOOST_FB, new Pw().U8(1).U8(1).F32(VehicleRules.BoostSeconds), "boost");
+            foreach (var o in Others) o.Send(NetMsgType.NET_MSG_BIKE_BOOST_BRD, new Pw().I32(ch.ChaNum).U8(1), $"'{ch.Name}' boosts");
+            Later(VehicleRules.BoostSeconds, run, () =>
+            {
+                boostState = 2;
+                Send(NetMsgType.NET_MSG_BIKE_BOOST_FB, new Pw().U8(1).U8(0).F32(0f), "boost over");
+                Send(NetMsgType.NET_MSG_BIKE_BOOST_FB, new Pw().U8(0).U8(1).F32(0f), "booster charging");
+                Later(VehicleRules.ChargeSeconds, run, () =>
+                {
+                    boostState = 0;
+                    Send(NetMsgType.NET_MSG_BIKE_BOOST_FB, new Pw().U8(0).U8(0).F32(0f), "booster ready");
+                });
+            });
+        }
+
+        /// <summary>Runs the step under the store's lock after that many seconds, unless the boost it belongs to is over.</summary>
+        private void Later(float seconds, int run, Action step) =>
+            Task.Delay(TimeSpan.FromSeconds(seconds)).ContinueWith(_ =>
+            {
+                lock (Store.Lock) if (run == boostRun && inWorld) step();
+            });
+
+        /// <summary>
+        /// 9727: u8 kind (0 bike: 12 × u16 colours; 1 car: 2). Reply 9728 u8 kind, u8 code, 12 × u16
+        /// colours: 5 painted (a paint card leaves the bag; the others get 9729: i32 chaNum, 12 × u16),
+        /// 1 no paint card, 2 no vehicle, 3 not that kind of vehicle.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_VEHICLE_COLOR_REQ)]
+        private void OnVehicleColor(byte[] p)
+        {
+            var r = new Pr(p);
+            int kind = r.U8();
+            var colors = new int[VehicleRules.ColorSlots];
+            for (int i = 0; i < VehicleRules.ColorSlots && r.Left >= 2; i++) colors[i] = r.U16();
+            var card = ch.PetVehicleItems?.FirstOrDefault(b => b.Mid == PetRules.PaintCard);
+            var v = VehicleOf();
+            int code = card == null ? 1 : v == null ? 2 : kind != VehicleRules.KindBike ? 3 : 5;
+            if (code == 5)
+            {
+                v.Colors = colors;
+                UseUp(card);
+            }
+            var w = new Pw().U8(kind).U8(code);
+            foreach (int c in v?.Colors ?? new int[VehicleRules.ColorSlots]) w.U16(c);
+            Send(NetMsgType.NET_MSG_VEHICLE_COLOR_FB, w, code == 5 ? "painted" : $"refused ({code})");
+            if (code != 5) return;
+            SendBag();
+            var brd = new Pw().I32(ch.ChaNum);
+            foreach (int c in v.Colors) brd.U16(c);
+            foreach (var o in Others) o.Send(NetMsgType.NET_MSG_VEHICLE_COLOR_BRD, brd, $"'{ch.Name}''s vehicle painted");
+        }
+
+        /// <summary>
+        /// 9732: u8 action (0 fit, 1 take off), u8 suit, i64 part guid (fit). Reply 9733 u8 action,
+        /// u8 code, u8 suit, u8 holding, then the record of the part the slot holds: 1 done (the
+        /// part leaves the bag, or comes back), 2 the part is not for that slot, 3 not a part,
+        /// 0 no vehicle or nothing to take off. The others get 9734: i32 chaNum, u8 suit, i32 mid, sid.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_VEHICLE_PART_REQ)]
+        private void OnVehiclePart(byte[] p)
+        {
+            var r = new Pr(p);
+            int act = r.U8(), suit = r.U8();
+            var part = act == 0 && r.Left >= 8 ? BagItemOf(I64(r)) : null;
+            var v = VehicleOf();
+            int slot = suit - VehicleRules.FirstPartSuit;
+            bool slotOk = slot >= 0 && slot < VehicleRules.PartSlots;
+            int code = v == null || !slotOk ? 0
+                     : act == 0 ? (part == null || part.Mid != PetRules.Part ? 3 : suit != VehicleRules.PartSuit ? 2 : 1)
+                     : v.PartMid[slot] == 0 ? 0 : 1;
+            if (code == 1 && act == 0)
+            {
+                if (v.PartMid[slot] != 0) BackToBag(v, slot);
+                v.PartMid[slot] = part.Mid; v.PartSid[slot] = part.Sid; v.PartGuid[slot] = part.Guid;
+                ch.PetVehicleItems.Remove(part);
+            }
+            else if (code == 1) BackToBag(v, slot);
+            var w = new Pw().U8(act).U8(code).U8(suit);
+            bool holding = code == 1 && v.PartMid[slot] != 0;
+            w.U8(holding ? 1 : 0);
+            if (holding) w.I32(v.PartMid[slot]).I32(v.PartSid[slot]).I32(1).I64(0).U8(0).U8(0).U8(0).Raw(new byte[5]).I64(v.PartGuid[slot]).U8(0).U8(0);
+            Send(NetMsgType.NET_MSG_VEHICLE_PART_FB, w, code == 1 ? (act == 0 ? "part fitted" : "part taken off") : $"refused ({code})");
+            if (code != 1) return;
+            SendBag();
+            foreach (var o in Others)
+                o.Send(NetMsgType.NET_MSG_VEHICLE_PART_BRD, new Pw().I32(ch.ChaNum).U8(suit).I32(v.PartMid[slot]).I32(v.PartSid[slot]),
+                       $"'{ch.Name}''s vehicle part");
+        }
+
+        /// <summary>The part in that slot goes back to a free bag cell.</summary>
+        private void BackToBag(VehicleState v, int slot)
+        {
+            var bag = ch.PetVehicleItems;
+            int cell = 0;
+            while (bag.Any(b => b.Cell == cell)) cell++;
+            bag.Add(new BagItem { Guid = v.PartGuid[slot], Mid = v.PartMid[slot], Sid = v.PartSid[slot], Cell = cell });
+            v.PartMid[slot] = 0; v.PartSid[slot] = 0; v.PartGuid[slot] = 0;
+        }
+    }
+}
