@@ -27,6 +27,7 @@ namespace GameServer
         public int Full { get; set; }
         public int MaxFull { get; set; } = PetRules.MaxFull;
         public List<int[]> Learned { get; set; } = new List<int[]>();   // mid, sid, level
+        public int[] Active { get; set; } = { -1, -1, -1, -1 };         // slot A mid, sid, slot B mid, sid
         public bool Out { get; set; }
         public float X { get; set; }
         public float Y { get; set; }
@@ -159,7 +160,7 @@ namespace GameServer
             var w = new Pw().I32(pet.DbNum).I32(pet.Out ? PetGaeaId : 0).I32(ch.ChaNum).Str16(pet.Name)
                 .U8(0).I32(PetRules.CrowMid).I32(PetRules.CrowSid).U16(0).U16(0x7FFF)
                 .F32(15f).F32(35f).I32(pet.Full).I32(pet.MaxFull).U8(1)
-                .I32(-1).I32(-1).I32(-1).I32(-1)
+                .I32(pet.Active[0]).I32(pet.Active[1]).I32(pet.Active[2]).I32(pet.Active[3])
                 .U8(pet.Learned.Count);
             foreach (var l in pet.Learned) w.I32(l[0]).I32(l[1]).U16(l[2]);
             w.F32(pet.X).F32(pet.Y).F32(pet.Z)
@@ -329,6 +330,30 @@ namespace GameServer
         }
 
         /// <summary>
+        /// 9394: i16 slot, i32 mid, sid (a negative id empties the slot). Reply 9447 u8 result,
+        /// u8 slot, i32 mid, sid: 0 done (the pet's info follows), 1 no pet out, 2 the slot is not
+        /// open (one is), 3 not learned, 4 in the other slot already.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_PET_CHANGE_ACTIVE_SKILL)]
+        private void OnPetActiveSkill(byte[] p)
+        {
+            var r = new Pr(p);
+            int slot = (short)r.U16(), mid = r.I32(), sid = r.I32();
+            var pet = ch.Pet;
+            bool clear = mid < 0 || sid < 0;
+            int fb = pet?.Out != true ? 1
+                   : slot != 0 ? 2
+                   : clear ? 0
+                   : !pet.Learned.Any(l => l[0] == mid && l[1] == sid) ? 3
+                   : pet.Active[2] == mid && pet.Active[3] == sid ? 4
+                   : 0;
+            if (fb == 0) { pet.Active[slot * 2] = clear ? -1 : mid; pet.Active[slot * 2 + 1] = clear ? -1 : sid; }
+            Send(NetMsgType.NET_MSG_PET_CHANGE_ACTIVE_SKILL_FB, new Pw().U8(fb).U8(slot).I32(mid).I32(sid),
+                 fb == 0 ? $"slot {slot}: {mid}/{sid}" : $"refused ({fb})");
+            if (fb == 0) SendPetInfo();
+        }
+
+        /// <summary>
         /// 9415: i64 card guid. Reply 9416 as HandleCardInfoFb reads it: i64 guid, u8 ok, i32
         /// petDbNum, str name, u8 petType, i32 full, maxFull, u8 slots, u8 learned count +
         /// (i32 mid, sid), 2 × (i32 mid, sid) active, i16 style, color, i32 skin mid, sid, seconds.
@@ -343,7 +368,7 @@ namespace GameServer
             var w = new Pw().I64(guid).U8(ok ? 1 : 0).I32(pet.DbNum).Str16(pet.Name).U8(0).I32(pet.Full).I32(pet.MaxFull).U8(1)
                 .U8(pet.Learned.Count);
             foreach (var l in pet.Learned) w.I32(l[0]).I32(l[1]);
-            w.I32(-1).I32(-1).I32(-1).I32(-1).U16(0).U16(0x7FFF).I32(-1).I32(-1).I32(0);
+            w.I32(pet.Active[0]).I32(pet.Active[1]).I32(pet.Active[2]).I32(pet.Active[3]).U16(0).U16(0x7FFF).I32(-1).I32(-1).I32(0);
             Send(NetMsgType.NET_MSG_PET_CARD_INFO_FB, w, ok ? $"card of '{pet.Name}'" : "not a pet card");
         }
     }

@@ -42,6 +42,10 @@ namespace RanUnityClient.Tests
 
             UseFromBag(a, 3, "Pet Lesson: Fetch");
             a.Until("Pane/Learned", "60/1 Lv1");
+            a.Do("click Pane/Slot0");                                             // into skill slot A
+            a.Until("RanPetWindow", "Item0");
+            a.Do("click Sheet/Item0");
+            a.Until("Pane/Slot0", "A: 60/1");
 
             var from = PlayerDriver.Ground(a.Screen("Pet_2000001_Puppy"));
             a.Do("hold W 2");                                                     // the pet follows: goto, then stop

@@ -480,6 +480,10 @@ namespace RanUnityClient.World
                     HandleAccBrd(payload);
                     return true;
 
+                case (uint)NetMsgType.NET_MSG_PET_CHANGE_ACTIVE_SKILL_FB: // {result:1, slot:1, mid int, sid int}
+                    HandleSkillChangeFb(payload);
+                    return true;
+
                 default:
                     return false;
             }
