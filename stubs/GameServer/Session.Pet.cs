@@ -8,16 +8,6 @@ using RanUnityClient.Network;
 
 namespace GameServer
 {
-    /// <summary>One item of the bag: its guid, ids, count and bag cell.</summary>
-    public sealed class BagItem
-    {
-        public long Guid { get; set; }
-        public int Mid { get; set; }
-        public int Sid { get; set; }
-        public int Count { get; set; } = 1;
-        public int Cell { get; set; }
-    }
-
     /// <summary>The pet that lives in a pet card.</summary>
     public sealed class PetState
     {
@@ -36,8 +26,6 @@ namespace GameServer
 
     public sealed partial class Character
     {
-        /// <summary>The pet and vehicle items the character holds (bag cells), given once on entering the world.</summary>
-        public List<BagItem> PetVehicleItems { get; set; }
         public PetState Pet { get; set; }
     }
 
@@ -69,8 +57,6 @@ namespace GameServer
     {
         private int PetGaeaId => 2_000_000 + ch.ChaNum;
 
-        private static long I64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
-
         /// <summary>Gives the starter pet and vehicle items once, puts a pet that was out back in
         /// its card, sends the bag, and shows the newcomer the pets already out.</summary>
         [OnEnterWorld]
@@ -83,63 +69,9 @@ namespace GameServer
                 Send(NetMsgType.NET_MSG_PET_SPAWN_BRD, other.PetSpawnRecord(), $"'{other.ch.Name}''s pet");
         }
 
-        /// <summary>9120: the bag (and the world, as the core's answer does). Until the Items area gives the bag
-        /// (Session.Items.cs), this answers it with the pet and vehicle items, so that the core's empty bag
-        /// does not follow the one sent on entering the world; drop it when that lands.</summary>
-        [Handles(NetMsgType.NET_MSG_ITEMS_REQ)]
-        private void OnItemsRequest(byte[] p)
-        {
-            if (inWorld) SendBag();
-            EnterWorld();
-        }
-
-        /// <summary>The pet and vehicle items, given once (both areas' enter-world hooks ask, in either order).</summary>
-        private void GiveStarterItems()
-        {
-            if (ch.PetVehicleItems != null) return;
-            ch.PetVehicleItems = new List<BagItem>();
-            foreach (int mid in PetRules.Starter) GiveItem(mid);
-            Store.Save();
-        }
-
-        private BagItem GiveItem(int mid)
-        {
-            var bag = ch.PetVehicleItems;
-            var same = bag.FirstOrDefault(b => b.Mid == mid && PetRules.Stacks(mid));
-            if (same != null) { same.Count++; return same; }
-            int cell = 0;
-            while (bag.Any(b => b.Cell == cell)) cell++;
-            long guid = (long)ch.ChaNum * 100_000 + 1 + bag.Select(b => b.Guid % 100_000).DefaultIfEmpty(0).Max();
-            var item = new BagItem { Guid = guid, Mid = mid, Sid = 0, Cell = cell };
-            bag.Add(item);
-            return item;
-        }
-
-        private BagItem BagItemOf(long guid) => ch.PetVehicleItems?.FirstOrDefault(b => b.Guid == guid);
-
-        /// <summary>One of that item leaves the bag.</summary>
-        private void UseUp(BagItem item)
-        {
-            if (--item.Count <= 0) ch.PetVehicleItems.Remove(item);
-        }
-
-        /// <summary>
-        /// 9119 as HandlePlayerItems reads it: i32 worn count (none), i32 bag count, then per bag
-        /// item i32 cell + the item record (TryReadItemRecord): i32 mid, sid, count, i64 ugb,
-        /// u8 sb, color, grade, 5 random bytes, i64 guid, u8 option count (0), u8 tail length (0).
-        /// </summary>
-        private void SendBag()
-        {
-            var bag = ch.PetVehicleItems ?? new List<BagItem>();
-            var w = new Pw().I32(0).I32(bag.Count);
-            foreach (var b in bag)
-                w.I32(b.Cell).I32(b.Mid).I32(b.Sid).I32(b.Count).I64(0).U8(0).U8(0).U8(0).Raw(new byte[5]).I64(b.Guid).U8(0).U8(0);
-            Send(NetMsgType.NET_MSG_PLAYER_ITEMS, w, $"bag of {bag.Count}");
-        }
-
         // ---- the pet -------------------------------------------------------------------------
 
-        /// <summary>The pet of that card, made on its first use (name from the owner's).</summary>
+        /// <summary>The pet of that card, made on its first use.</summary>
         private PetState PetOfCard(BagItem card)
         {
             if (ch.Pet == null || ch.Pet.CardGuid != card.Guid)
@@ -181,7 +113,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_PET_CARD_USE)]
         private void OnPetCardUse(byte[] p)
         {
-            var card = BagItemOf(I64(new Pr(p)));
+            var card = BagItemOf(Long(new Pr(p)));
             int fb = card == null ? 3 : card.Mid != PetRules.Card ? 2 : ch.Pet?.Out == true ? 1 : 0;
             if (fb == 0 && PetOfCard(card).Full < PetRules.MinFull) fb = 4;
             Send(NetMsgType.NET_MSG_PET_CARD_USE_FB, new Pw().U8(fb), fb == 0 ? "pet out" : $"refused ({fb})");
@@ -256,8 +188,8 @@ namespace GameServer
         private void OnPetGiveFood(byte[] p)
         {
             var r = new Pr(p);
-            var card = BagItemOf(I64(r));
-            var food = BagItemOf(I64(r));
+            var card = BagItemOf(Long(r));
+            var food = BagItemOf(Long(r));
             var pet = ch.Pet;
             int fb = card == null || card.Mid != PetRules.Card ? 3
                    : food == null || food.Mid != PetRules.Food ? 2
@@ -284,7 +216,7 @@ namespace GameServer
         private void OnPetRename(byte[] p)
         {
             var r = new Pr(p);
-            var tag = BagItemOf(I64(r));
+            var tag = BagItemOf(Long(r));
             string name = r.Str16();
             int fb = ch.Pet?.Out != true ? 0
                    : tag == null ? 2
@@ -310,7 +242,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_PET_LEARN_SKILL)]
         private void OnPetLearnSkill(byte[] p)
         {
-            var book = BagItemOf(I64(new Pr(p)));
+            var book = BagItemOf(Long(new Pr(p)));
             var pet = ch.Pet;
             int fb = pet?.Out != true ? 0
                    : book == null ? 2
@@ -361,7 +293,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_PET_CARD_INFO_REQ)]
         private void OnPetCardInfo(byte[] p)
         {
-            long guid = I64(new Pr(p));
+            long guid = Long(new Pr(p));
             var card = BagItemOf(guid);
             bool ok = card != null && card.Mid == PetRules.Card;
             var pet = ok ? PetOfCard(card) : new PetState();
@@ -371,5 +303,99 @@ namespace GameServer
             w.I32(pet.Active[0]).I32(pet.Active[1]).I32(pet.Active[2]).I32(pet.Active[3]).U16(0).U16(0x7FFF).I32(-1).I32(-1).I32(0);
             Send(NetMsgType.NET_MSG_PET_CARD_INFO_FB, w, ok ? $"card of '{pet.Name}'" : "not a pet card");
         }
+    }
+
+    // ---- the bag, until the Items area's lands (Session.Items.cs) -----------------------------------
+    // The pet and vehicle handlers touch the bag only through the members below; with the Items area's
+    // bag they become its calls (its held items, give, find, spend, free cell, 9119), and this 9120
+    // handler goes (that area answers 9120).
+
+    /// <summary>One item of the bag: its guid, ids, count and bag cell.</summary>
+    public sealed class BagItem
+    {
+        public long Guid { get; set; }
+        public int Mid { get; set; }
+        public int Sid { get; set; }
+        public int Count { get; set; } = 1;
+        public int Cell { get; set; }
+    }
+
+    public sealed partial class Character
+    {
+        /// <summary>The pet and vehicle items the character holds (bag cells), given once on entering the world.</summary>
+        public List<BagItem> PetVehicleItems { get; set; }
+    }
+
+    public sealed partial class Session
+    {
+        /// <summary>9120: the bag (and the world, as the core's answer does). Until the Items area gives the bag
+        /// (Session.Items.cs), this answers it with the pet and vehicle items, so that the core's empty bag
+        /// does not follow the one sent on entering the world; drop it when that lands.</summary>
+        [Handles(NetMsgType.NET_MSG_ITEMS_REQ)]
+        private void OnItemsRequestPetVehicle(byte[] p)
+        {
+            if (inWorld) SendBag();
+            EnterWorld();
+        }
+
+        /// <summary>The pet and vehicle items, given once (both areas' enter-world hooks ask, in either order).</summary>
+        private void GiveStarterItems()
+        {
+            if (ch.PetVehicleItems != null) return;
+            ch.PetVehicleItems = new List<BagItem>();
+            foreach (int mid in PetRules.Starter) GiveItem(mid);
+            Store.Save();
+        }
+
+        /// <summary>One of that item into the bag: onto its pile, else into a free cell with a new guid.</summary>
+        private void GiveItem(int mid)
+        {
+            var bag = ch.PetVehicleItems;
+            var same = bag.FirstOrDefault(b => b.Mid == mid && PetRules.Stacks(mid));
+            if (same != null) { same.Count++; return; }
+            long guid = (long)ch.ChaNum * 100_000 + 1 + bag.Select(b => b.Guid % 100_000).DefaultIfEmpty(0).Max();
+            bag.Add(new BagItem { Guid = guid, Mid = mid, Sid = 0, Cell = FreeBagCell() });
+        }
+
+        private BagItem BagItemOf(long guid) => ch.PetVehicleItems?.FirstOrDefault(b => b.Guid == guid);
+
+        /// <summary>One of that item leaves the bag.</summary>
+        private void UseUp(BagItem item)
+        {
+            if (--item.Count <= 0) ch.PetVehicleItems.Remove(item);
+        }
+
+        /// <summary>9119 as HandlePlayerItems reads it: i32 worn count (none), i32 bag count, then per bag item i32 cell + its record.</summary>
+        private void SendBag()
+        {
+            var bag = ch.PetVehicleItems ?? new List<BagItem>();
+            var w = new Pw().I32(0).I32(bag.Count);
+            foreach (var b in bag) ItemRecord(w.I32(b.Cell), b.Mid, b.Sid, b.Count, b.Guid);
+            Send(NetMsgType.NET_MSG_PLAYER_ITEMS, w, $"bag of {bag.Count}");
+        }
+
+        /// <summary>The first of that kind in the bag, or null.</summary>
+        private BagItem HeldOf(int mid) => ch.PetVehicleItems?.FirstOrDefault(b => b.Mid == mid);
+
+        /// <summary>The whole item leaves the bag (it goes somewhere else, keeping its guid).</summary>
+        private void TakeOut(BagItem item) => ch.PetVehicleItems.Remove(item);
+
+        /// <summary>An item comes back to the first free bag cell.</summary>
+        private void PutBack(long guid, int mid, int sid) =>
+            ch.PetVehicleItems.Add(new BagItem { Guid = guid, Mid = mid, Sid = sid, Cell = FreeBagCell() });
+
+        private int FreeBagCell()
+        {
+            int cell = 0;
+            while (ch.PetVehicleItems.Any(b => b.Cell == cell)) cell++;
+            return cell;
+        }
+
+        /// <summary>An item record as TryReadItemRecord reads it: i32 mid, sid, count, i64 ugb, u8 sb, color,
+        /// grade, 5 random bytes, i64 guid, u8 option count (0), u8 tail length (0).</summary>
+        private static Pw ItemRecord(Pw w, int mid, int sid, int count, long guid) =>
+            w.I32(mid).I32(sid).I32(count).I64(0).U8(0).U8(0).U8(0).Raw(new byte[5]).I64(guid).U8(0).U8(0);
+
+        private static long Long(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
     }
 }

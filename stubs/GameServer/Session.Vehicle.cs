@@ -40,7 +40,7 @@ namespace GameServer
         private int boostState;            // 0 off, 1 boosting, 2 charging
         private int boostRun;              // the boost a timer belongs to
 
-        private BagItem HeldVehicle => ch.PetVehicleItems?.FirstOrDefault(b => b.Mid == PetRules.Vehicle);
+        private BagItem HeldVehicle => HeldOf(PetRules.Vehicle);
 
         /// <summary>The state of the vehicle held, made on first use; null when none is held.</summary>
         private VehicleState VehicleOf()
@@ -110,8 +110,8 @@ namespace GameServer
         private void OnVehicleBattery(byte[] p)
         {
             var r = new Pr(p);
-            var battery = BagItemOf(I64(r));
-            long vehicleGuid = I64(r);
+            var battery = BagItemOf(Long(r));
+            long vehicleGuid = Long(r);
             var v = VehicleOf();
             int fb = battery == null || battery.Mid != PetRules.Battery ? 3
                    : v == null || v.Guid != vehicleGuid ? 6
@@ -135,8 +135,8 @@ namespace GameServer
         private void OnBoostLearn(byte[] p)
         {
             var r = new Pr(p);
-            var kit = BagItemOf(I64(r));
-            long vehicleGuid = I64(r);
+            var kit = BagItemOf(Long(r));
+            long vehicleGuid = Long(r);
             var v = VehicleOf();
             int fb = kit == null || kit.Mid != PetRules.BoostKit ? 2
                    : v == null || v.Guid != vehicleGuid ? 3
@@ -201,7 +201,7 @@ namespace GameServer
             int kind = r.U8();
             var colors = new int[VehicleRules.ColorSlots];
             for (int i = 0; i < VehicleRules.ColorSlots && r.Left >= 2; i++) colors[i] = r.U16();
-            var card = ch.PetVehicleItems?.FirstOrDefault(b => b.Mid == PetRules.PaintCard);
+            var card = HeldOf(PetRules.PaintCard);
             var v = VehicleOf();
             int code = card == null ? 1 : v == null ? 2 : kind != VehicleRules.KindBike ? 3 : 5;
             if (code == 5)
@@ -230,7 +230,7 @@ namespace GameServer
         {
             var r = new Pr(p);
             int act = r.U8(), suit = r.U8();
-            var part = act == 0 && r.Left >= 8 ? BagItemOf(I64(r)) : null;
+            var part = act == 0 && r.Left >= 8 ? BagItemOf(Long(r)) : null;
             var v = VehicleOf();
             int slot = suit - VehicleRules.FirstPartSuit;
             bool slotOk = slot >= 0 && slot < VehicleRules.PartSlots;
@@ -241,13 +241,13 @@ namespace GameServer
             {
                 if (v.PartMid[slot] != 0) BackToBag(v, slot);
                 v.PartMid[slot] = part.Mid; v.PartSid[slot] = part.Sid; v.PartGuid[slot] = part.Guid;
-                ch.PetVehicleItems.Remove(part);
+                TakeOut(part);
             }
             else if (code == 1) BackToBag(v, slot);
             var w = new Pw().U8(act).U8(code).U8(suit);
             bool holding = code == 1 && v.PartMid[slot] != 0;
             w.U8(holding ? 1 : 0);
-            if (holding) w.I32(v.PartMid[slot]).I32(v.PartSid[slot]).I32(1).I64(0).U8(0).U8(0).U8(0).Raw(new byte[5]).I64(v.PartGuid[slot]).U8(0).U8(0);
+            if (holding) ItemRecord(w, v.PartMid[slot], v.PartSid[slot], 1, v.PartGuid[slot]);
             Send(NetMsgType.NET_MSG_VEHICLE_PART_FB, w, code == 1 ? (act == 0 ? "part fitted" : "part taken off") : $"refused ({code})");
             if (code != 1) return;
             SendBag();
@@ -256,13 +256,10 @@ namespace GameServer
                        $"'{ch.Name}''s vehicle part");
         }
 
-        /// <summary>The part in that slot goes back to a free bag cell.</summary>
+        /// <summary>The part in that slot goes back to the bag.</summary>
         private void BackToBag(VehicleState v, int slot)
         {
-            var bag = ch.PetVehicleItems;
-            int cell = 0;
-            while (bag.Any(b => b.Cell == cell)) cell++;
-            bag.Add(new BagItem { Guid = v.PartGuid[slot], Mid = v.PartMid[slot], Sid = v.PartSid[slot], Cell = cell });
+            PutBack(v.PartGuid[slot], v.PartMid[slot], v.PartSid[slot]);
             v.PartMid[slot] = 0; v.PartSid[slot] = 0; v.PartGuid[slot] = 0;
         }
     }
