@@ -41,7 +41,7 @@ namespace GameServer
         /// <summary>What a new character is given: pet card, two foods, a name tag, a lesson, a bike, two batteries, a booster kit, a paint card, a part.</summary>
         public static readonly int[] Starter = { Card, Food, Food, RenameTag, SkillBook, Vehicle, Battery, Battery, BoostKit, PaintCard, Part };
 
-        /// <summary>Food and batteries pile in one bag cell.</summary>
+        /// <summary>Food and batteries pile in one bag cell (their rows: pileMax 10).</summary>
         public static bool Stacks(int mid) => mid == Food || mid == Battery;
 
         /// <summary>The client's pet-name rule (its refusal text: 4-12 characters, no spaces): 1 fine, 4 bad length, 9 bad name.</summary>

@@ -33,7 +33,7 @@ namespace RanUnityClient.Tests
             Assert.Contains("\"2\"", a.Screen("Count1"));
             a.Do("click Pane/Feed");
             a.Until("RanPetWindow", "700/1000");
-            Assert.DoesNotContain("\"2\"", a.Screen("Count1"));                 // one food left the bag
+            a.Until("Count1", s => !s.Contains("\"2\""));                       // one food left the bag
 
             Rename(a, "Bad Dog");                                                  // a space: the client's rule refuses it
             Assert.Contains("ชื่อนี้ใช้ไม่ได้", a.Until("ChatPeek", "ชื่อนี้ใช้ไม่ได้"));
@@ -67,7 +67,7 @@ namespace RanUnityClient.Tests
             a.Until("RanVehicleWindow", "200/1000");
             UseFromBag(a, 5, "Bike Battery");
             a.Until("RanVehicleWindow", "450/1000");
-            Assert.DoesNotContain("\"2\"", a.Screen("Count5"));                 // one battery left the bag
+            a.Until("Count5", s => !s.Contains("\"2\""));                       // one battery left the bag
 
             a.Do("click RanVehicleWindow/Frame/Body/Pane/Ride");
             a.Until("RanVehicleWindow", "กำลังขี่");
@@ -82,21 +82,31 @@ namespace RanUnityClient.Tests
             a.Until("Ep1VehicleColorWindow", "Btn_color_save");
             a.Do("click Btn_c0p4");
             a.Do("click Btn_color_save");
+            a.Until("RanConfirmDialog", "BodyText");
             a.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
             a.Until("ChatPeek", "The bike has new colours.");
             Assert.Null(a.Screen("Ep1VehicleColorWindow"));
 
             UseFromBag(a, 8, "Bike Headlight");                                   // its button is Wear: the part goes on the bike
+            a.Until("RanVehicleWindow", _ => PartOn(a));
             a.Do("click RanVehicleWindow/Frame/Body/Pane/Part1");
-            a.Until("RanConfirmDialog", "BodyText");                               // a part there: take it off?
-            a.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
-            a.Do("frames 30");
-            a.Do("click RanVehicleWindow/Frame/Body/Pane/Part1");
-            a.Do("frames 5");
-            Assert.Null(a.Screen("RanConfirmDialog"));                             // taken off: nothing there now
+            a.Until("RanConfirmDialog", "BodyText");
+            a.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");                  // take it off
+            a.Until("RanVehicleWindow", _ => !PartOn(a));
 
             a.Do("click RanVehicleWindow/Frame/Body/Pane/Ride");
             a.Until("RanVehicleWindow", "ไม่ได้ขี่");
+        }
+
+        /// <summary>Whether the vehicle window's part slot A holds a part: a tap on it asks to take it off.</summary>
+        static bool PartOn(PlayerDriver p)
+        {
+            p.Do("click RanVehicleWindow/Frame/Body/Pane/Part1");
+            p.Do("frames 3");
+            if (p.Screen("RanConfirmDialog") == null) return false;
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Cancel");
+            p.Do("frames 3");
+            return true;
         }
 
         /// <summary>How far the character goes on one second of W.</summary>
