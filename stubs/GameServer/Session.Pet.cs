@@ -343,12 +343,12 @@ namespace GameServer
         {
             if (ch.PetVehicleItems != null) return;
             ch.PetVehicleItems = new List<BagItem>();
-            foreach (int mid in PetRules.Starter) GiveItem(mid);
+            foreach (int mid in PetRules.Starter) GivePetVehicleItem(mid);
             Store.Save();
         }
 
         /// <summary>One of that item into the bag: onto its pile, else into a free cell with a new guid.</summary>
-        private void GiveItem(int mid)
+        private void GivePetVehicleItem(int mid)
         {
             var bag = ch.PetVehicleItems;
             var same = bag.FirstOrDefault(b => b.Mid == mid && PetRules.Stacks(mid));
