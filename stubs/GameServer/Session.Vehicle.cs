@@ -1,6 +1,7 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
 // Session.Vehicle.cs: the character's vehicle (VEHICLE_*, BIKE_BOOST_*, 9727 colours, 9732 parts).
-// Layouts follow the client's parsers (World/RanVehicleClient.cs, Ep1/Ep1Vehicle.cs).
+// Layouts follow the client's parsers (World/RanVehicleClient.cs, Ep1/Ep1Vehicle.cs). No passenger
+// (9735): the client offers none (Ep1Vehicle.Passengers and RanPlayerTapWindow.PassengersEnabled are false).
 using System;
 using System.Linq;
 using System.Threading.Tasks;
