@@ -3,7 +3,6 @@
 // Layouts follow the client's parsers (World/RanVehicleClient.cs, Ep1/Ep1Vehicle.cs). No passenger
 // (9735): the client offers none (Ep1Vehicle.Passengers and RanPlayerTapWindow.PassengersEnabled are false).
 using System;
-using System.Linq;
 using System.Threading.Tasks;
 using RanUnityClient.Network;
 
