@@ -184,6 +184,90 @@ namespace GameServer
             ch.Items.FirstOrDefault(i => guid != 0 && i.Guid == guid)
             ?? (guid == 0 ? ch.Items.FirstOrDefault(i => i.Slot < 0 && i.Mid == mid && i.Sid == sid) : null);
 
+        // ---- wear and take off ---------------------------------------------------------------
+
+        /// <summary>The worn slot a suit kind goes to by default (RanItemTable.SlotsForSuit's first).</summary>
+        private static int SlotOf(int suit) => suit switch
+        {
+            0 => 0, 1 => 1, 2 => 2, 3 => 3, 4 => 4, 5 => 5, 6 => 7, 7 => 8, 8 => 9, 11 => 13,
+            19 => 14, 20 => 15, 21 => 16, 22 => 18, 23 => 19, _ => -1,
+        };
+
+        /// <summary>
+        /// 9122: i32 mid, sid, slot (-1: the default), i64 guid. Refused with ITEM_ACTION_FB 0 when the
+        /// class bit or the level does not meet the item's, 1 when it does not go in that slot; else
+        /// the item goes on and what was in the slot takes its bag cell.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_EQUIP_ITEM)]
+        private void OnEquip(byte[] p)
+        {
+            var r = new Pr(p);
+            int mid = r.I32(), sid = r.I32(), slot = r.I32();
+            long guid = r.Left >= 8 ? I64(r) : 0;
+            var it = Find(guid, mid, sid);
+            var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
+            if (row == null) { ItemAction(1, "no such item in the bag"); return; }
+            if ((row.ReqCharClass != 0 && (row.ReqCharClass & (1 << ch.Class)) == 0) || ch.Level < row.ReqLevelMin)
+            { ItemAction(0, $"class {ch.Class} / level {ch.Level} cannot wear '{row.Name}'"); return; }
+            int want = SlotOf(row.SuitSlot);
+            if (slot < 0) slot = want;
+            if (want < 0 || (slot != want && !(row.SuitSlot == 5 && slot == 6) && !(want == 9 && slot == 10) && !(want == 16 && slot == 17)))
+            { ItemAction(1, $"'{row.Name}' does not go in slot {slot}"); return; }
+            var old = ch.Items.FirstOrDefault(i => i.Slot == slot);
+            if (old != null) { old.Slot = -1; old.Cell = it.Cell; }
+            it.Slot = slot; it.Cell = -1;
+            WearChanged($"'{row.Name}' worn in slot {slot}");
+        }
+
+        /// <summary>9123: i32 slot. The item goes to a free bag cell; ITEM_ACTION_FB 2 when none is free.</summary>
+        [Handles(NetMsgType.NET_MSG_UNEQUIP_ITEM)]
+        private void OnUnequip(byte[] p)
+        {
+            int slot = new Pr(p).I32();
+            var it = ch.Items.FirstOrDefault(i => i.Slot == slot);
+            if (it == null) { ItemAction(1, $"nothing worn in slot {slot}"); return; }
+            if (ch.Items.Count(i => i.Slot < 0) >= BagCells) { ItemAction(2, "no free bag cell"); return; }
+            it.Cell = FreeCell(); it.Slot = -1;
+            WearChanged($"slot {slot} taken off");
+        }
+
+        /// <summary>After a wear change: the look the join and spawn records carry, the bag (9119), the
+        /// combat sheet (9131) and the look to the others (9124).</summary>
+        private void WearChanged(string note)
+        {
+            HeldItem At(int s) => ch.Items.FirstOrDefault(i => i.Slot == s);
+            (ch.WeaponMid, ch.WeaponSid) = At(5) is HeldItem w ? (w.Mid, w.Sid) : (0, -1);
+            (ch.HeadMid, ch.HeadSid) = At(0) is HeldItem h ? (h.Mid, h.Sid) : (0, -1);
+            (ch.UpperMid, ch.UpperSid) = At(1) is HeldItem u ? (u.Mid, u.Sid) : (0, -1);
+            (ch.LowerMid, ch.LowerSid) = At(2) is HeldItem l ? (l.Mid, l.Sid) : (0, -1);
+            (ch.FootMid, ch.FootSid) = At(4) is HeldItem f ? (f.Mid, f.Sid) : (0, -1);
+            Store.Save();
+            SendItems(note);
+            SendCombatStats();
+            var look = new Pw().I32(ch.ChaNum).I32(ch.Sex).I32(ch.Face).I32(ch.Hair).I32(ch.HairColor)
+                .I32(ch.WeaponSid).I32(ch.UpperSid).I32(ch.LowerSid).I32(ch.FootSid);
+            foreach (var other in Program.Sessions.Where(s => s != this && s.inWorld))
+                other.Send(NetMsgType.NET_MSG_PLAYER_APPEARANCE, look, $"'{ch.Name}' look");
+        }
+
+        /// <summary>
+        /// 9131 as HandlePlayerCombatStats reads it, 15 ints: damage low/high, defense, hit, avoid, the
+        /// three powers, five resists, body and item defense. Plain rules: power adds to the worn
+        /// items' damage, stamina is the body's defense, the worn items' defense adds to it.
+        /// </summary>
+        private void SendCombatStats()
+        {
+            var worn = ch.Items.Where(i => i.Slot >= 0).Select(i => (i, row: ItemData.Get(i.Mid, i.Sid))).Where(x => x.row != null).ToList();
+            int dmin = worn.Sum(x => x.row.DamageMin + x.i.GradeDamage), dmax = worn.Sum(x => x.row.DamageMax + x.i.GradeDamage);
+            int itemDef = worn.Sum(x => x.row.Defense + x.i.GradeDefense);
+            Send(NetMsgType.NET_MSG_PLAYER_COMBAT_STATS, new Pw()
+                .I32(ch.Power + dmin).I32(ch.Power + dmax).I32(ch.Stamina + itemDef).I32(ch.Strength).I32(ch.Strength)
+                .I32(ch.Power).I32(ch.Strength).I32(ch.Spirit).I32(0).I32(0).I32(0).I32(0).I32(0)
+                .I32(ch.Stamina).I32(itemDef), $"damage {ch.Power + dmin}~{ch.Power + dmax}, defense {ch.Stamina + itemDef}");
+        }
+
+        private static long I64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
+
         private void ItemAction(int code, string note) => Send(NetMsgType.NET_MSG_ITEM_ACTION_FB, new Pw().I32(code), note);
     }
 }

@@ -34,5 +34,35 @@ namespace RanUnityClient.Tests
             Assert.Contains("Plain practice knuckles.", Detail(p, "Cell0", "Padded Knuckles"));
             Detail(p, "Cell5", "Red Tonic");
         }
+
+        [Fact]
+        public void Wear_WeaponAndJacketGoOnAndComeBack_StatsFollow_OtherClassWeaponRefused()
+        {
+            var p = Bag(m_game.InWorld("Wearer"));
+            Detail(p, "Cell0", "Padded Knuckles");
+            p.Do("click DetailBtn0");                                                       // wear
+            Detail(p, "Cell2", "Quilted Jacket");
+            p.Do("click DetailBtn0");
+            p.Do("click Wear8");                                                            // the weapon slot
+            Assert.Contains("ถอด", p.Until("RanInventoryWindow/Frame/Body/Detail", "Name  text=\"Padded Knuckles\""));   // take off
+            p.Do("click Wear2");
+            p.Until("RanInventoryWindow/Frame/Body/Detail", "Name  text=\"Quilted Jacket\"");
+            p.Do("key C");
+            p.Until("RanStatusWindow", "DerivedValue0  text=\"11\"");                    // 5 power + 6 of the knuckles
+            Assert.Contains("DerivedValue1  text=\"14\"", p.Screen("RanStatusWindow"));
+            p.Do("key C");
+
+            Detail(Bag(p), "Cell1", "Oak Blade");                                                // another class's weapon
+            p.Do("click DetailBtn0");
+            p.Until("ChatPeek", "ใส่ไม่ได้ - ไม่ผ่านเงื่อนไขของไอเทม");
+
+            p.Do("click Wear8");
+            p.Until("RanInventoryWindow/Frame/Body/Detail", "Name  text=\"Padded Knuckles\"");
+            p.Do("click DetailBtn0");                                                       // take off
+            p.Do("frames 10");
+            Detail(p, "Cell0", "Padded Knuckles");
+            p.Do("key C");
+            p.Until("RanStatusWindow", "DerivedValue0  text=\"5\"");
+        }
     }
 }
