@@ -122,7 +122,7 @@ namespace GameServer
                 Give(1, weapon, 1);
                 Give(1, (weapon + 1) % 5, 1);        // another class's weapon: this one cannot wear it
                 Give(2, 0, 1); Give(2, 1, 1); Give(2, 2, 1);
-                Give(3, 0, 5); Give(4, 0, 1); Give(5, 0, 2); Give(6, 0, 3);
+                Give(3, 0, 5); Give(4, 0, 1); Give(5, 0, 2); Give(6, 0, 3); Give(7, 0, 1);
                 Store.Save();
             }
             SendItems("bag and wear slots");
@@ -264,6 +264,213 @@ namespace GameServer
                 .I32(ch.Power + dmin).I32(ch.Power + dmax).I32(ch.Stamina + itemDef).I32(ch.Strength).I32(ch.Strength)
                 .I32(ch.Power).I32(ch.Strength).I32(ch.Spirit).I32(0).I32(0).I32(0).I32(0).I32(0)
                 .I32(ch.Stamina).I32(itemDef), $"damage {ch.Power + dmin}~{ch.Power + dmax}, defense {ch.Stamina + itemDef}");
+        }
+
+        // ---- use, drop, sort, move, split, boxes, throw away -------------------------------------
+
+        /// <summary>Takes n off a bag stack; the stack goes when it reaches 0.</summary>
+        private void Spend(HeldItem it, int n = 1)
+        {
+            it.Count -= n;
+            if (it.Count <= 0) ch.Items.Remove(it);
+        }
+
+        /// <summary>
+        /// 9121: i32 mid, sid, i64 guid. A drug restores its volume of HP, MP or SP (the client's drug
+        /// ids: 1 HP, 2 MP, 3 SP, 4 HP+MP, 5 MP+SP, 6 all), up to the maximum, and one of the stack is
+        /// spent: 9101 (i32 chaNum, hp, maxHp, down) and the bag. Anything else: ITEM_ACTION_FB 1.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_USE_ITEM)]
+        private void OnUseItem(byte[] p)
+        {
+            var r = new Pr(p);
+            int mid = r.I32(), sid = r.I32();
+            long guid = r.Left >= 8 ? I64(r) : 0;
+            var it = Find(guid, mid, sid);
+            var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
+            if (row == null || row.DrugId == 0) { ItemAction(1, "nothing to use"); return; }
+            int d = row.DrugId, v = row.CureVolume;
+            if (d == 1 || d == 4 || d == 6) ch.Hp = Math.Min(ch.MaxHp, ch.Hp + v);
+            if (d == 2 || d == 4 || d == 5 || d == 6) ch.Mp = Math.Min(ch.MaxMp, ch.Mp + v);
+            if (d == 3 || d == 5 || d == 6) ch.Sp = Math.Min(ch.MaxSp, ch.Sp + v);
+            Spend(it);
+            Store.Save();
+            Send(NetMsgType.NET_MSG_PLAYER_VITALS, new Pw().I32(ch.ChaNum).I32(ch.Hp).I32(ch.MaxHp).I32(0), $"'{row.Name}' used: HP {ch.Hp}/{ch.MaxHp}");
+            SendItems("after use");
+        }
+
+        /// <summary>Items on the ground, by drop number (shared by the server).</summary>
+        public static class Ground
+        {
+            public static int NextDrop = 1;
+            public static readonly Dictionary<int, (int mapId, int mid, int sid, int count, float x, float y, float z)> Items =
+                new Dictionary<int, (int, int, int, int, float, float, float)>();
+        }
+
+        /// <summary>
+        /// 9136: i32 mid, sid, i64 guid, i32 count. That many leave the bag (ITEM_ACTION_FB 4 if the
+        /// item may not be thrown) and lie at the character's feet: 9125 (HandleItemDrop: owner, mid,
+        /// sid, gfx id, drop number, x, y, z, map) to everyone in the world, and the bag.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_DROP_ITEM)]
+        private void OnDropItem(byte[] p)
+        {
+            var r = new Pr(p);
+            int mid = r.I32(), sid = r.I32();
+            long guid = I64(r);
+            int count = r.Left >= 4 ? r.I32() : 1;
+            var it = Find(guid, mid, sid);
+            var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
+            if (row == null) { ItemAction(11, "no such item in the bag"); return; }
+            if ((row.TradeFlags & 0x4) == 0) { ItemAction(4, $"'{row.Name}' may not be thrown"); return; }
+            count = Math.Clamp(count, 1, it.Count);
+            Spend(it, count);
+            int drop = Ground.NextDrop++;
+            Ground.Items[drop] = (ch.MapId, it.Mid, it.Sid, count, ch.X, ch.Y, ch.Z);
+            Store.Save();
+            var w = new Pw().I32(ch.ChaNum).I32(it.Mid).I32(it.Sid).I32(0).I32(drop).F32(ch.X).F32(ch.Y).F32(ch.Z).I32(ch.MapId);
+            foreach (var s in Program.Sessions.Where(s => s.inWorld))
+                s.Send(NetMsgType.NET_MSG_ITEM_DROP, w, $"'{row.Name}' x{count} dropped by '{ch.Name}' (drop {drop})");
+            SendItems("after drop");
+        }
+
+        /// <summary>9146 (no body): stacks of one item merge up to their pile, and the bag is laid out
+        /// from cell 0 by main id, sub id.</summary>
+        [Handles(NetMsgType.NET_MSG_SORT_INVENTORY)]
+        private void OnSort(byte[] p)
+        {
+            var bag = ch.Items.Where(i => i.Slot < 0).ToList();
+            var sorted = new List<HeldItem>();
+            foreach (var g in bag.GroupBy(i => (i.Mid, i.Sid)).OrderBy(g => g.Key.Mid).ThenBy(g => g.Key.Sid))
+            {
+                int pile = ItemData.Get(g.Key.Mid, g.Key.Sid)?.PileMax ?? 1;
+                foreach (var i in g.OrderByDescending(i => i.Count))
+                {
+                    var last = sorted.LastOrDefault();
+                    if (pile > 1 && last != null && last.Mid == i.Mid && last.Sid == i.Sid && last.Count < pile && i.Options.Count == 0)
+                    {
+                        int add = Math.Min(i.Count, pile - last.Count);
+                        last.Count += add; i.Count -= add;
+                        if (i.Count == 0) { ch.Items.Remove(i); continue; }
+                    }
+                    sorted.Add(i);
+                }
+            }
+            for (int c = 0; c < sorted.Count; c++) sorted[c].Cell = c;
+            Store.Save();
+            SendItems("sorted");
+        }
+
+        /// <summary>
+        /// 9333: i64 guid, i32 cell. Onto an empty cell it moves; onto the same item it stacks up to
+        /// the pile; onto another item the two swap. INVEN_MOVE_FB i32 (0 done, 3 a bad cell), and the bag.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_INVEN_MOVE)]
+        private void OnInvenMove(byte[] p)
+        {
+            var r = new Pr(p);
+            long guid = I64(r);
+            int cell = r.I32();
+            var it = Find(guid);
+            if (it == null || it.Slot >= 0 || cell < 0 || cell >= BagCells)
+            { Send(NetMsgType.NET_MSG_INVEN_MOVE_FB, new Pw().I32(3), "bad move"); return; }
+            var there = ch.Items.FirstOrDefault(i => i.Slot < 0 && i.Cell == cell && i != it);
+            int pile = ItemData.Get(it.Mid, it.Sid)?.PileMax ?? 1;
+            if (there != null && there.Mid == it.Mid && there.Sid == it.Sid && pile > 1 && there.Count < pile)
+            {
+                int add = Math.Min(it.Count, pile - there.Count);
+                there.Count += add; Spend(it, add);
+            }
+            else
+            {
+                if (there != null) there.Cell = it.Cell;
+                it.Cell = cell;
+            }
+            Store.Save();
+            Send(NetMsgType.NET_MSG_INVEN_MOVE_FB, new Pw().I32(0), $"moved to cell {cell}");
+            SendItems("after move");
+        }
+
+        /// <summary>
+        /// 9334: i64 guid, u16 count, i32 cell (-1: the first free). count leave the stack for a new one
+        /// in that cell. INVEN_MOVE_FB 4 (not a pile), 6 (a bad count), 5 (no free cell), 3 (cell taken).
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_INVEN_SPLIT)]
+        private void OnInvenSplit(byte[] p)
+        {
+            var r = new Pr(p);
+            long guid = I64(r);
+            int n = r.U16(), cell = r.Left >= 4 ? r.I32() : -1;
+            var it = Find(guid);
+            int code = it == null || it.Slot >= 0 || (ItemData.Get(it.Mid, it.Sid)?.PileMax ?? 1) <= 1 ? 4
+                     : n < 1 || n >= it.Count ? 6
+                     : ch.Items.Count(i => i.Slot < 0) >= BagCells ? 5
+                     : cell >= BagCells || (cell >= 0 && ch.Items.Any(i => i.Slot < 0 && i.Cell == cell)) ? 3
+                     : 0;
+            if (code == 0)
+            {
+                it.Count -= n;
+                ch.Items.Add(new HeldItem { Guid = ch.NextGuid++, Mid = it.Mid, Sid = it.Sid, Count = n, Cell = cell >= 0 ? cell : FreeCell() });
+                Store.Save();
+            }
+            Send(NetMsgType.NET_MSG_INVEN_MOVE_FB, new Pw().I32(code), code == 0 ? $"split {n} off" : $"split refused ({code})");
+            if (code == 0) SendItems("after split");
+        }
+
+        /// <summary>
+        /// 9147: i32 mid, sid, i64 guid. The box's contents (its box list) come into the bag and the box
+        /// is spent: ITEM_ACTION_FB 10. 11: no such box; 12: not a box; 14: the bag has no room.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_OPEN_BOX)]
+        private void OnOpenBox(byte[] p)
+        {
+            var r = new Pr(p);
+            int mid = r.I32(), sid = r.I32();
+            long guid = r.Left >= 8 ? I64(r) : 0;
+            var it = Find(guid, mid, sid);
+            var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
+            if (row == null) { ItemAction(11, "no such box in the bag"); return; }
+            if (row.TypeId != 12 || row.Box.Count == 0) { ItemAction(12, $"'{row.Name}' is not a box"); return; }
+            var before = ch.Items.Select(i => (i, i.Count, i.Cell)).ToList();
+            long nextGuid = ch.NextGuid;
+            Spend(it);
+            foreach (var (bm, bs, bn) in row.Box)
+                if (!Give(bm, bs, bn))
+                {
+                    ch.Items.Clear();                              // put the bag back as it was
+                    foreach (var (i, n, c) in before) { i.Count = n; i.Cell = c; ch.Items.Add(i); }
+                    ch.NextGuid = nextGuid;
+                    ItemAction(14, "no room for the contents");
+                    return;
+                }
+            Store.Save();
+            ItemAction(10, $"'{row.Name}' opened: {string.Join(", ", row.Box.Select(b => $"{b.mid}/{b.sid} x{b.count}"))}");
+            SendItems("after the box");
+        }
+
+        /// <summary>
+        /// 9343: i64 guid [, i64 garbage card guid]. Destroys the stack: GARBAGE_FB i32 1. 3: the item
+        /// may not be destroyed (its garbage flag); 4: without a card the fee (10,000) is more than the money.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_GARBAGE_REQ)]
+        private void OnGarbage(byte[] p)
+        {
+            var r = new Pr(p);
+            long guid = I64(r), cardGuid = r.Left >= 8 ? I64(r) : 0;
+            var it = Find(guid);
+            var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
+            var card = cardGuid == 0 ? null : Find(cardGuid);
+            if (card != null && ItemData.Get(card.Mid, card.Sid)?.TypeId != 50) card = null;
+            int code = row == null || (row.TradeFlags & 0x80) == 0 ? 3 : card == null && ch.Money < 10000 ? 4 : 1;
+            if (code == 1)
+            {
+                ch.Items.Remove(it);
+                if (card != null) Spend(card);
+                else { ch.Money -= 10000; Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(0), $"fee paid, {ch.Money} left"); }
+                Store.Save();
+            }
+            Send(NetMsgType.NET_MSG_GARBAGE_FB, new Pw().I32(code), code == 1 ? $"'{row.Name}' destroyed" : $"refused ({code})");
+            if (code == 1) SendItems("after the destroy");
         }
 
         private static long I64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);

@@ -64,5 +64,79 @@ namespace RanUnityClient.Tests
             p.Do("key C");
             p.Until("RanStatusWindow", "DerivedValue0  text=\"5\"");
         }
+
+        static string Cells(PlayerDriver p) => p.Screen("RanInventoryWindow/Frame/Body/Right/invView/Content");
+
+        [Fact]
+        public void Use_APotionAtFullHpIsNotSent_TheCountStays()
+        {
+            var p = Bag(m_game.InWorld("Baggins"));
+            Detail(p, "Cell5", "Red Tonic");
+            p.Do("click DetailBtn0");                                                       // use
+            Assert.Contains("Label", p.Until("RanHudMobile/NoticePill", "Label"));           // the client's "no need" notice
+            p.Do("frames 30");
+            Assert.Contains("Count5  text=\"5\"", Cells(p));
+        }
+
+        [Fact]
+        public void DropAndThrowAway_TwoTonicsLieOnTheGround_TheOreIsDestroyedWithTheVoucher()
+        {
+            var p = Bag(m_game.InWorld("Dropper"));
+            Detail(p, "Cell5", "Red Tonic");
+            p.Do("click DetailBtn1");                                                       // drop: how many?
+            p.Until("NumpadModal", "DisplayBox");
+            p.Do("click Key9");                                                             // C
+            p.Do("click Key1");                                                             // 2
+            p.Do("click NumOK");
+            p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "Count5  text=\"3\"");
+            Assert.Matches("\\n  +Drop\\d+", p.Screen("GroundDrops"));                       // on the ground
+
+            p.Do("click BagButton2");                                                       // throw away
+            p.Do("click Cell8");
+            Assert.Contains("Scrap Voucher", p.Until("RanConfirmDialog", "Iron Ore"));
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", s => !s.Contains("Count8  text=\"3\""));
+            p.Do("click Cell9");                                                            // the voucher is spent too
+            Assert.DoesNotContain("Scrap Voucher", p.Screen("RanInventoryWindow/Frame/Body/Detail"));
+        }
+
+        [Fact]
+        public void OpenBox_ItsContentsReachTheBag()
+        {
+            var p = Bag(m_game.InWorld("Boxer"));
+            Detail(p, "Cell6", "Traveller's Parcel");
+            p.Do("click DetailBtn0");                                                       // open
+            string cells = p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "Count5  text=\"8\"");   // 5 + 3 tonics
+            Assert.Contains("Count7  text=\"3\"", cells);                                    // 2 + 1 whetstones
+            Detail(p, "Cell0", "Padded Knuckles");
+            p.Do("click Cell6");                                                            // the box is spent: an empty cell
+            Assert.Contains("Padded Knuckles", p.Screen("RanInventoryWindow/Frame/Body/Detail"));
+        }
+
+        [Fact]
+        public void MoveSplitAndSort_StacksMoveAndSplit_SortLaysTheBagOutAgain()
+        {
+            var p = Bag(m_game.InWorld("Sorter"));
+            p.Do("click BagButton5");                                                       // move
+            p.Do("click Cell7");                                                            // the whetstones
+            p.Do("click Cell20");
+            p.Until("NumpadModal", "Value  text=\"2\"");
+            p.Do("click NumOK");
+            p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "Count20  text=\"2\"");
+
+            p.Do("click BagButton4");                                                       // split
+            p.Do("click Cell5");                                                            // 5 tonics
+            p.Until("NumpadModal", "DisplayBox");
+            p.Do("click Key9");
+            p.Do("click Key1");                                                             // 2 of them
+            p.Do("click NumOK");
+            string cells = p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "Count5  text=\"3\"");
+            Assert.Contains("Count7  text=\"2\"", cells);                                    // into the first free cell
+
+            p.Do("click BagButton3");                                                       // sort: the tonics merge, the stones come back
+            cells = p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "Count5  text=\"5\"");
+            Assert.Contains("Count7  text=\"2\"", cells);
+            Assert.DoesNotContain("Count20  text=\"2\"", cells);
+        }
     }
 }
