@@ -473,6 +473,45 @@ namespace GameServer
             if (code == 1) SendItems("after the destroy");
         }
 
+        // ---- upgrade ------------------------------------------------------------------------------
+
+        /// <summary>
+        /// 9165: i64 target guid, i64 stone guid. A damage stone (grind type 1) raises the damage grade of
+        /// an item with damage, a defense stone (2) the defense grade of one without; the client's
+        /// RanGrindingCondition answers otherwise (2 no item, 3 at the top grade +9, 8 the wrong stone).
+        /// One stone is spent a try; below +4 it always takes, from +4 on at the stand-in's plain rate of
+        /// one in two (a failure leaves the grade). GRIND_ITEM_FB: i32 condition, i32 result, u8 taken,
+        /// reset, broken, grade before, grade after; then the bag.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_GRIND_ITEM)]
+        private void OnGrind(byte[] p)
+        {
+            var r = new Pr(p);
+            long targetGuid = I64(r), stoneGuid = I64(r);
+            HeldItem target = Find(targetGuid), stone = Find(stoneGuid);
+            var tRow = target == null || target.Slot >= 0 ? null : ItemData.Get(target.Mid, target.Sid);
+            var sRow = stone == null || stone.Slot >= 0 ? null : ItemData.Get(stone.Mid, stone.Sid);
+            bool damage = tRow != null && (tRow.DamageMin != 0 || tRow.DamageMax != 0);
+            int grade = target == null ? 0 : sRow?.GrindType == 1 ? target.GradeDamage : target.GradeDefense;
+            int condition = tRow == null || sRow == null || tRow.SuitSlot < 0 || tRow.TypeId != 0 || sRow.TypeId != 6 ? 2
+                          : (damage ? sRow.GrindType != 1 : sRow.GrindType != 2) ? 8
+                          : grade >= 9 ? 3
+                          : 1;
+            bool taken = false;
+            if (condition == 1)
+            {
+                taken = grade < 4 || Random.Shared.Next(2) == 0;
+                if (taken && damage) target.GradeDamage++;
+                else if (taken) target.GradeDefense++;
+                Spend(stone);
+                Store.Save();
+            }
+            int after = target == null ? 0 : damage ? target.GradeDamage : target.GradeDefense;
+            Send(NetMsgType.NET_MSG_GRIND_ITEM_FB, new Pw().I32(condition).I32(0).U8(taken ? 1 : 0).U8(0).U8(0).U8(grade).U8(after),
+                 condition != 1 ? $"condition {condition}" : taken ? $"'{tRow.Name}' +{grade} -> +{after}" : $"'{tRow.Name}' stays +{grade}");
+            if (condition == 1) SendItems("after the upgrade");
+        }
+
         private static long I64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
 
         private void ItemAction(int code, string note) => Send(NetMsgType.NET_MSG_ITEM_ACTION_FB, new Pw().I32(code), note);

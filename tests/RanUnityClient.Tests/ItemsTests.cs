@@ -138,5 +138,21 @@ namespace RanUnityClient.Tests
             Assert.Contains("Count7  text=\"2\"", cells);
             Assert.DoesNotContain("Count20  text=\"2\"", cells);
         }
+
+        [Fact]
+        public void Upgrade_AWhetstoneOnTheWeaponRaisesItsGrade()
+        {
+            var p = Bag(m_game.InWorld("Grinder"));
+            Detail(p, "Cell7", "Whetstone");
+            p.Do("click DetailBtn0");                                                       // upgrade
+            string list = p.Until("RanGrindWindow/Frame/Body/List", "Name  text=\"Padded Knuckles\"");
+            Assert.Contains("Reason  text=\"GRINDING_DEFCLASS\"", list);                    // the jacket wants another stone
+            p.Do("click Row0");
+            Assert.Contains("+0 → +1", p.Until("RanConfirmDialog", "Padded Knuckles"));
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            p.Until("RanGrindWindow/Frame/Body/List/Content/Row0", "Name  text=\"+1 Padded Knuckles\"");
+            Assert.Contains("Grade0  text=\"+1\"", Cells(p));
+            Assert.Contains("Count7  text=\"\"", Cells(p));                                  // one whetstone left
+        }
     }
 }
