@@ -122,7 +122,7 @@ namespace GameServer
                 Give(1, weapon, 1);
                 Give(1, (weapon + 1) % 5, 1);        // another class's weapon: this one cannot wear it
                 Give(2, 0, 1); Give(2, 1, 1); Give(2, 2, 1);
-                Give(3, 0, 5); Give(4, 0, 1); Give(5, 0, 2); Give(6, 0, 3); Give(7, 0, 1);
+                Give(3, 0, 5); Give(4, 0, 1); Give(5, 0, 2); Give(6, 0, 3); Give(7, 0, 1); Give(8, 0, 2);
                 Store.Save();
             }
             SendItems("bag and wear slots");
@@ -510,6 +510,92 @@ namespace GameServer
             Send(NetMsgType.NET_MSG_GRIND_ITEM_FB, new Pw().I32(condition).I32(0).U8(taken ? 1 : 0).U8(0).U8(0).U8(grade).U8(after),
                  condition != 1 ? $"condition {condition}" : taken ? $"'{tRow.Name}' +{grade} -> +{after}" : $"'{tRow.Name}' stays +{grade}");
             if (condition == 1) SendItems("after the upgrade");
+        }
+
+        // ---- remodel (rebuild) ----------------------------------------------------------------------
+
+        private long rebuildBench;    // the item on the rebuild bench, 0 for none
+
+        /// <summary>
+        /// The random option table of that name (Data/random_options, the remodel bunches): 1 to
+        /// capRemodel options between minGain and maxGain, each a bunch drawn by its chance (no type
+        /// twice) with a value between its lo and hi.
+        /// </summary>
+        private static List<int[]> RollOptions(string table)
+        {
+            var rolled = new List<int[]>();
+            if (!(ItemData.Load("random_options") is JsonElement root)) return rolled;
+            var t = root.GetProperty("tables").EnumerateArray().FirstOrDefault(x => string.Equals(x.GetProperty("name").GetString(), table, StringComparison.OrdinalIgnoreCase));
+            if (t.ValueKind != JsonValueKind.Object || !t.TryGetProperty("remodel", out var bunches)) return rolled;
+            var pool = bunches.EnumerateArray().Select(b => (type: b.GetProperty("type").GetInt32(), chance: b.GetProperty("chance").GetDouble(),
+                                                             lo: b.GetProperty("lo").GetInt32(), hi: b.GetProperty("hi").GetInt32())).ToList();
+            int min = Math.Max(1, t.GetProperty("minGain").GetInt32());
+            int max = Math.Min(Math.Max(min, t.GetProperty("maxGain").GetInt32()), t.GetProperty("capRemodel").GetInt32());
+            int n = Random.Shared.Next(min, max + 1);
+            while (rolled.Count < n && pool.Count > 0)
+            {
+                double pick = Random.Shared.NextDouble() * pool.Sum(b => b.chance);
+                var b = pool.First(x => (pick -= x.chance) < 0 || x.Equals(pool[^1]));
+                pool.Remove(b);
+                rolled.Add(new[] { b.type, Random.Shared.Next(b.lo, b.hi + 1) });
+            }
+            return rolled;
+        }
+
+        /// <summary>9759: i64 remodel card guid → 9759 u8 (1 the bench opens, 2 no such card) + i64 guid.</summary>
+        [Handles(NetMsgType.NET_MSG_EP1_REMODEL_CARD_OPEN)]
+        private void OnRemodelCardOpen(byte[] p)
+        {
+            long guid = I64(new Pr(p));
+            var card = Find(guid);
+            bool ok = card != null && ItemData.Get(card.Mid, card.Sid)?.TypeId == 44;
+            rebuildBench = 0;
+            Send(NetMsgType.NET_MSG_EP1_REMODEL_CARD_OPEN, new Pw().U8(ok ? 1 : 2).I64(guid), ok ? "rebuild bench opens" : "no remodel card");
+        }
+
+        /// <summary>9755: i64 guid (0 takes it off). An item with a random option table goes on the bench:
+        /// 9755 i64 guid, then its fee 9756 i64 (nothing on the card path: the card is the price).</summary>
+        [Handles(NetMsgType.NET_MSG_EP1_REBUILD_MOVE_ITEM)]
+        private void OnRebuildMoveItem(byte[] p)
+        {
+            long guid = I64(new Pr(p));
+            var it = guid == 0 ? null : Find(guid);
+            var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
+            rebuildBench = row != null && row.TypeId == 0 && row.RandomOpt.Length >= 4 ? guid : 0;
+            Send(NetMsgType.NET_MSG_EP1_REBUILD_MOVE_ITEM, new Pw().I64(rebuildBench), rebuildBench != 0 ? $"'{row.Name}' on the bench" : "bench empty");
+            if (rebuildBench != 0) Send(NetMsgType.NET_MSG_EP1_REBUILD_COST_MONEY, new Pw().I64(0), "fee 0");
+        }
+
+        /// <summary>9757: i64 fee, accepted as it is echoed.</summary>
+        [Handles(NetMsgType.NET_MSG_EP1_REBUILD_INPUT_MONEY)]
+        private void OnRebuildInputMoney(byte[] p) =>
+            Send(NetMsgType.NET_MSG_EP1_REBUILD_INPUT_MONEY, new Pw().I64(I64(new Pr(p))), "fee accepted");
+
+        /// <summary>
+        /// 9754: u8 op (1 open, 2 rebuild, 5 close) [, i32 npc, 2 × (i32, u8, i16) sealed options]. A
+        /// rebuild spends one remodel card and rolls the bench item's options anew (different from
+        /// before): 9754 u8 2, and the bag. 4 when no card is left.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_EP1_REBUILD_RESULT)]
+        private void OnRebuild(byte[] p)
+        {
+            int op = p.Length > 0 ? p[0] : 0;
+            if (op == 1 || op == 5) { if (op == 5) rebuildBench = 0; return; }
+            if (op != 2) return;
+            var it = rebuildBench == 0 ? null : Find(rebuildBench);
+            var row = it == null ? null : ItemData.Get(it.Mid, it.Sid);
+            var card = ch.Items.FirstOrDefault(i => i.Slot < 0 && ItemData.Get(i.Mid, i.Sid)?.TypeId == 44);
+            if (row == null || card == null) { Send(NetMsgType.NET_MSG_EP1_REBUILD_RESULT, new Pw().U8(4), "nothing on the bench or no card"); return; }
+            string before = string.Join(",", it.Options.Select(o => $"{o[0]}:{o[1]}"));
+            List<int[]> rolled;
+            int tries = 0;
+            do rolled = RollOptions(row.RandomOpt);
+            while (string.Join(",", rolled.Select(o => $"{o[0]}:{o[1]}")) == before && ++tries < 20);
+            it.Options = rolled;
+            Spend(card);
+            Store.Save();
+            Send(NetMsgType.NET_MSG_EP1_REBUILD_RESULT, new Pw().U8(2), $"'{row.Name}' options {before} -> {string.Join(",", rolled.Select(o => $"{o[0]}:{o[1]}"))}");
+            SendItems("after the rebuild");
         }
 
         private static long I64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);

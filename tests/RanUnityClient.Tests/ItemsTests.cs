@@ -154,5 +154,30 @@ namespace RanUnityClient.Tests
             Assert.Contains("Grade0  text=\"+1\"", Cells(p));
             Assert.Contains("Count7  text=\"\"", Cells(p));                                  // one whetstone left
         }
+
+        [Fact]
+        public void Remodel_AReshapingCardRollsTheWeaponsOptionsAnew()
+        {
+            var p = Bag(m_game.InWorld("Reshaper"));
+            Detail(p, "Cell10", "Reshaping Card");
+            p.Do("click DetailBtn0");                                                       // use: the rebuild bench
+            p.Until("Ep1RebuildWindow/Frame/Body/List/Content/Row0", "Padded Knuckles");
+            p.Do("click Ep1RebuildWindow/Frame/Body/List/Content/Row0/Btn_put");
+            p.Until("Ep1RebuildWindow/Frame/Body/Footer", "Text  text=\"Padded Knuckles\"");
+            string before = p.Screen("Ep1RebuildWindow/Frame/Body/Footer");
+            Assert.DoesNotContain(" +", before);                                             // no options yet
+            string first = Rebuild(p, before, "บัตรปรับ 1");
+            Rebuild(p, first, "บัตรปรับ 0");                                                  // the last card: the options change again
+        }
+
+        static string Rebuild(PlayerDriver p, string before, string cardsLeft)
+        {
+            p.Do("click Btn_rebuild");
+            p.Until("RanConfirmDialog", "Padded Knuckles");
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            string after = p.Until("Ep1RebuildWindow/Frame/Body/Footer", s => s != before && s.Contains(" +"));
+            Assert.Contains(cardsLeft, p.Screen("Ep1RebuildWindow/Frame/Body/Header") ?? cardsLeft);
+            return after;
+        }
     }
 }
