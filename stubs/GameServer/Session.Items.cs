@@ -598,6 +598,67 @@ namespace GameServer
             SendItems("after the rebuild");
         }
 
+        // ---- crafting -------------------------------------------------------------------------------
+
+        /// <summary>
+        /// 9700: u32 recipe key, i32 count (Data/product_recipes). Each unit needs the recipe's
+        /// materials, its price and its level, and takes by its rate (percent): the materials and the
+        /// price leave, the result comes in. PRODUCT_CRAFT_FB: u32 key, u8 state (17 made; 0 no such
+        /// recipe or no materials at all, 1 materials short, 5 money short, 6 bag full, 7 none took,
+        /// 10 level short), i32 requested, i32 made; then the bag.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_PRODUCT_CRAFT_REQ)]
+        private void OnProductCraft(byte[] p)
+        {
+            var r = new Pr(p);
+            uint key = r.U32();
+            int count = Math.Max(1, r.I32());
+            JsonElement rec = default;
+            if (ItemData.Load("product_recipes") is JsonElement root)
+                rec = root.GetProperty("recipes").EnumerateArray().FirstOrDefault(x => x.GetProperty("key").GetInt64() == key);
+            var mats = rec.ValueKind != JsonValueKind.Object ? new List<(int mid, int sid, int n)>()
+                : rec.GetProperty("materials").EnumerateArray().Select(m => (mid: m.GetProperty("mainId").GetInt32(), sid: m.GetProperty("subId").GetInt32(), n: m.GetProperty("count").GetInt32())).ToList();
+            int Held(int mid, int sid) => ch.Items.Where(i => i.Slot < 0 && i.Mid == mid && i.Sid == sid).Sum(i => i.Count);
+            long price = rec.ValueKind == JsonValueKind.Object ? rec.GetProperty("price").GetInt64() : 0;
+            int level = rec.ValueKind == JsonValueKind.Object ? rec.GetProperty("level").GetInt32() : 0;
+            byte state = rec.ValueKind != JsonValueKind.Object || mats.All(m => Held(m.mid, m.sid) == 0) ? (byte)0
+                       : mats.Any(m => Held(m.mid, m.sid) < m.n * count) ? (byte)1
+                       : level != 65535 && ch.Level < level ? (byte)10
+                       : price * count > ch.Money ? (byte)5
+                       : (byte)17;
+            int made = 0;
+            if (state == 17)
+            {
+                var res = rec.GetProperty("result");
+                int rmid = res.GetProperty("mainId").GetInt32(), rsid = res.GetProperty("subId").GetInt32(), rn = res.GetProperty("count").GetInt32();
+                long rate = rec.GetProperty("rate").GetInt64();
+                var before = ch.Items.Select(i => (i, i.Count, i.Cell)).ToList();
+                foreach (var (mid, sid, n) in mats)
+                    for (int left = n * count; left > 0;)
+                    {
+                        var stack = ch.Items.First(i => i.Slot < 0 && i.Mid == mid && i.Sid == sid);
+                        int take = Math.Min(left, stack.Count);
+                        Spend(stack, take); left -= take;
+                    }
+                for (int u = 0; u < count; u++) if (Random.Shared.Next(100) < rate) made++;
+                if (made > 0 && !Give(rmid, rsid, rn * made))
+                {
+                    ch.Items.Clear();                              // put the bag back as it was
+                    foreach (var (i, n, c) in before) { i.Count = n; i.Cell = c; ch.Items.Add(i); }
+                    state = 6; made = 0;
+                }
+                else if (made == 0) state = 7;
+                if (state != 6)
+                {
+                    ch.Money -= (int)(price * count);
+                    Store.Save();
+                }
+            }
+            Send(NetMsgType.NET_MSG_PRODUCT_CRAFT_FB, new Pw().Raw(BitConverter.GetBytes(key)).U8(state).I32(count).I32(made),
+                 $"recipe {key} x{count}: state {state}, made {made}");
+            if (state == 17 || state == 7) SendItems("after crafting");
+        }
+
         private static long I64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
 
         private void ItemAction(int code, string note) => Send(NetMsgType.NET_MSG_ITEM_ACTION_FB, new Pw().I32(code), note);

@@ -179,5 +179,22 @@ namespace RanUnityClient.Tests
             Assert.Contains(cardsLeft, p.Screen("Ep1RebuildWindow/Frame/Body/Header") ?? cardsLeft);
             return after;
         }
+
+        [Fact]
+        public void Craft_TheOreLeavesTheBagAndTheBarComesIn_WithoutOreItIsRefused()
+        {
+            var p = m_game.InWorld("Smith");
+            p.Do("key Backquote");                                                          // the menu
+            p.Until("RanMenuWindow", "Cell_product");
+            p.Do("click Cell_product");
+            Assert.Contains("Make  text=\"ทำได้ 1\"", p.Until("RanProductWindow/Frame/Body/List", "Name  text=\"Iron Bar\""));
+            Assert.Contains("Have  text=\"3 / 2\"", p.Screen("RanProductWindow/Frame/Body/Detail"));
+            p.Do("click Craft");
+            p.Until("RanProductWindow/Frame/Body/Detail", "Have  text=\"1 / 2\"");
+            p.Do("click Craft");                                                            // one ore left
+            p.Until("RanProductWindow/Frame/Body/Detail", "Hint  text=\"วัตถุดิบไม่พอ\"");
+            p.Do("click RanProductWindow/Frame/Close");
+            Detail(Bag(p), "Cell12", "Iron Bar");
+        }
     }
 }
