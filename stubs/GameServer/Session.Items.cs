@@ -24,6 +24,8 @@ namespace GameServer
         public int GradeDamage { get; set; }
         public int GradeDefense { get; set; }
         public List<int[]> Options { get; set; } = new List<int[]>();   // [type, value]
+        public int WrappedMid { get; set; }      // a wrapped item: Mid/Sid are the gift box, these the packed item
+        public int WrappedSid { get; set; }
     }
 
     public sealed partial class Character
@@ -41,6 +43,7 @@ namespace GameServer
             public int MainId, SubId, TypeId, ReqCharClass, ReqLevelMin, PileMax = 1, TradeFlags;
             public string Name = "";
             public int SuitSlot = -1, DamageMin, DamageMax, Defense, DrugId, CureVolume, GrindType;
+            public int WrapBoxMid = -1, WrapBoxSid = -1;
             public string RandomOpt = "";
             public List<(int mid, int sid, int count)> Box = new List<(int, int, int)>();
         }
@@ -91,6 +94,7 @@ namespace GameServer
                         if (j.TryGetProperty("drug", out var dr))
                         { r.DrugId = I(dr, "drugId"); r.CureVolume = I(dr, "cureVolume"); r.PileMax = Math.Max(1, I(dr, "pileMax")); }
                         if (j.TryGetProperty("grinding", out var g)) r.GrindType = I(g, "type");
+                        if (j.TryGetProperty("wrapperBox", out var wb)) { r.WrapBoxMid = I(wb, "mainId"); r.WrapBoxSid = I(wb, "subId"); }
                         if (j.TryGetProperty("randomOpt", out var ro) && ro.TryGetProperty("name", out var ron)) r.RandomOpt = ron.GetString();
                         if (j.TryGetProperty("box", out var b))
                             foreach (var e in b.EnumerateArray()) r.Box.Add((I(e, "mainId"), I(e, "subId"), Math.Max(1, I(e, "count"))));
@@ -122,7 +126,7 @@ namespace GameServer
                 Give(1, weapon, 1);
                 Give(1, (weapon + 1) % 5, 1);        // another class's weapon: this one cannot wear it
                 Give(2, 0, 1); Give(2, 1, 1); Give(2, 2, 1);
-                Give(3, 0, 5); Give(4, 0, 1); Give(5, 0, 2); Give(6, 0, 3); Give(7, 0, 1); Give(8, 0, 2);
+                Give(3, 0, 5); Give(4, 0, 1); Give(5, 0, 2); Give(6, 0, 3); Give(7, 0, 1); Give(8, 0, 2); Give(9, 0, 1);
                 Store.Save();
             }
             SendItems("bag and wear slots");
@@ -141,13 +145,16 @@ namespace GameServer
         }
 
         /// <summary>TryReadItemRecord: mid, sid, count, i64 born, u8 gen, u8 damage grade, u8 defense
-        /// grade, 5 resist bytes, i64 guid, u8 option count + (u8 type, i16 value) each, u8 tail length 0.</summary>
+        /// grade, 5 resist bytes, i64 guid, u8 option count + (u8 type, i16 value) each, u8 tail length:
+        /// 0, or for a wrapped item 17 (8 bytes, u8 flags 0x02, i32, i32 the packed item, which the
+        /// reader hands on as OwnedItem's wrapped, wrappedMid, wrappedSid).</summary>
         private static void Record(Pw w, HeldItem i)
         {
             w.I32(i.Mid).I32(i.Sid).I32(i.Count).I64(0).U8(0).U8(i.GradeDamage).U8(i.GradeDefense).Raw(new byte[5]).I64(i.Guid);
             w.U8(i.Options.Count);
             foreach (var o in i.Options) w.U8(o[0]).Raw(BitConverter.GetBytes((short)o[1]));
-            w.U8(0);
+            if (i.WrappedMid == 0) w.U8(0);
+            else w.U8(17).Raw(new byte[8]).U8(0x02).I32(i.WrappedMid).I32(i.WrappedSid);
         }
 
         /// <summary>Puts count of an item in the bag: onto its own stacks first, then into free cells.
@@ -657,6 +664,42 @@ namespace GameServer
             Send(NetMsgType.NET_MSG_PRODUCT_CRAFT_FB, new Pw().Raw(BitConverter.GetBytes(key)).U8(state).I32(count).I32(made),
                  $"recipe {key} x{count}: state {state}, made {made}");
             if (state == 17 || state == 7) SendItems("after crafting");
+        }
+
+        // ---- wrap and unwrap -------------------------------------------------------------------------
+
+        /// <summary>
+        /// 9506: i64 target guid, i64 wrapper guid. A wrapper (its wrapperBox names the gift box) packs
+        /// a bag item that is not yet wrapped: the item shows as the gift box holding it, one wrapper is
+        /// spent, and the bag goes out; ITEM_ACTION_FB 1 otherwise.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_WRAP_ITEM)]
+        private void OnWrap(byte[] p)
+        {
+            var r = new Pr(p);
+            long targetGuid = I64(r), wrapperGuid = I64(r);
+            HeldItem target = Find(targetGuid), wrapper = Find(wrapperGuid);
+            var wRow = wrapper == null || wrapper.Slot >= 0 ? null : ItemData.Get(wrapper.Mid, wrapper.Sid);
+            var tRow = target == null || target.Slot >= 0 || target.WrappedMid != 0 || target == wrapper ? null : ItemData.Get(target.Mid, target.Sid);
+            if (wRow == null || wRow.TypeId != 76 || wRow.WrapBoxMid < 0 || tRow == null || tRow.SuitSlot < 0)
+            { ItemAction(1, "cannot wrap that"); return; }
+            target.WrappedMid = target.Mid; target.WrappedSid = target.Sid;
+            target.Mid = wRow.WrapBoxMid; target.Sid = wRow.WrapBoxSid;
+            Spend(wrapper);
+            Store.Save();
+            SendItems($"'{tRow.Name}' wrapped");
+        }
+
+        /// <summary>9507: i64 guid. A wrapped item is itself again; ITEM_ACTION_FB 1 if it is not wrapped.</summary>
+        [Handles(NetMsgType.NET_MSG_UNWRAP_ITEM)]
+        private void OnUnwrap(byte[] p)
+        {
+            var it = Find(I64(new Pr(p)));
+            if (it == null || it.WrappedMid == 0) { ItemAction(1, "nothing wrapped"); return; }
+            it.Mid = it.WrappedMid; it.Sid = it.WrappedSid;
+            it.WrappedMid = it.WrappedSid = 0;
+            Store.Save();
+            SendItems($"'{ItemData.Get(it.Mid, it.Sid)?.Name}' unwrapped");
         }
 
         private static long I64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);

@@ -196,5 +196,24 @@ namespace RanUnityClient.Tests
             p.Do("click RanProductWindow/Frame/Close");
             Detail(Bag(p), "Cell12", "Iron Bar");
         }
+
+        [Fact]
+        public void WrapAndUnwrap_TheJacketBecomesAGiftAndComesBack()
+        {
+            var p = Bag(m_game.InWorld("Wrapper"));
+            Detail(p, "Cell12", "Gift Wrap");
+            p.Do("click DetailBtn0");                                                       // wrap: pick the item
+            p.Until("RanWrapWindow/Frame/Body/List/Content/Row2", "Quilted Jacket");
+            p.Do("click RanWrapWindow/Frame/Body/List/Content/Row2");
+            p.Until("RanConfirmDialog", "ปกติ  →  ห่อของขวัญ");
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            p.Do("frames 15");
+            Detail(p, "Cell2", "Gift: Quilted Jacket");
+            p.Do("click DetailBtn0");                                                       // unwrap
+            p.Until("RanConfirmDialog", "ห่ออยู่  →  แกะออก");
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            p.Do("frames 15");
+            Detail(p, "Cell2", "Quilted Jacket");
+        }
     }
 }
