@@ -32,6 +32,7 @@ namespace GameServer
     {
         public List<HeldItem> Items { get; set; } = new List<HeldItem>();
         public bool StartItemsGiven { get; set; }
+        public List<int[]> Fashion { get; set; } = new List<int[]>();   // [slot, mid, sid]: looks worn over the gear
         public long NextGuid { get; set; } = 1;
     }
 
@@ -126,10 +127,11 @@ namespace GameServer
                 Give(1, weapon, 1);
                 Give(1, (weapon + 1) % 5, 1);        // another class's weapon: this one cannot wear it
                 Give(2, 0, 1); Give(2, 1, 1); Give(2, 2, 1);
-                Give(3, 0, 5); Give(4, 0, 1); Give(5, 0, 2); Give(6, 0, 3); Give(7, 0, 1); Give(8, 0, 2); Give(9, 0, 1);
+                Give(3, 0, 5); Give(4, 0, 1); Give(5, 0, 2); Give(6, 0, 3); Give(7, 0, 1); Give(8, 0, 2); Give(9, 0, 1); Give(2, 3, 1);
                 Store.Save();
             }
             SendItems("bag and wear slots");
+            SendFashion();
             EnterWorld();
         }
 
@@ -700,6 +702,57 @@ namespace GameServer
             it.WrappedMid = it.WrappedSid = 0;
             Store.Save();
             SendItems($"'{ItemData.Get(it.Mid, it.Sid)?.Name}' unwrapped");
+        }
+
+        // ---- fashion -----------------------------------------------------------------------------------
+
+        /// <summary>9897 as HandleFashionState reads it: i32 count, (i32 slot, mid, sid) each, then a
+        /// u8 discount a row (none).</summary>
+        private void SendFashion()
+        {
+            var w = new Pw().I32(ch.Fashion.Count);
+            foreach (var f in ch.Fashion) w.I32(f[0]).I32(f[1]).I32(f[2]);
+            foreach (var f in ch.Fashion) w.U8(0);
+            Send(NetMsgType.NET_MSG_FASHION_STATE, w, $"{ch.Fashion.Count} fashion look(s)");
+        }
+
+        /// <summary>
+        /// 9895: i32 mid, sid, i64 guid. A fashion item (the disguise flag 0x10, head to foot) leaves the
+        /// bag for the fashion slot of its kind; a look already there comes back to the bag. Then the
+        /// fashion state and the bag; ITEM_ACTION_FB 1 when it is no fashion item.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_FASHION_WEAR)]
+        private void OnFashionWear(byte[] p)
+        {
+            var r = new Pr(p);
+            int mid = r.I32(), sid = r.I32();
+            long guid = r.Left >= 8 ? I64(r) : 0;
+            var it = Find(guid, mid, sid);
+            var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
+            if (row == null || (row.TradeFlags & 0x10) == 0 || row.SuitSlot < 0 || row.SuitSlot > 4)
+            { ItemAction(1, "no fashion item"); return; }
+            int slot = SlotOf(row.SuitSlot);
+            var old = ch.Fashion.FirstOrDefault(f => f[0] == slot);
+            Spend(it);
+            if (old != null) { ch.Fashion.Remove(old); Give(old[1], old[2], 1); }
+            ch.Fashion.Add(new[] { slot, row.MainId, row.SubId });
+            Store.Save();
+            SendFashion();
+            SendItems($"'{row.Name}' worn as the look of slot {slot}");
+        }
+
+        /// <summary>9896: i32 slot. The look there comes back to the bag (ITEM_ACTION_FB 2 when the bag is full).</summary>
+        [Handles(NetMsgType.NET_MSG_FASHION_UNWEAR)]
+        private void OnFashionUnwear(byte[] p)
+        {
+            int slot = new Pr(p).I32();
+            var f = ch.Fashion.FirstOrDefault(x => x[0] == slot);
+            if (f == null) { ItemAction(1, $"no look in slot {slot}"); return; }
+            if (!Give(f[1], f[2], 1)) { ItemAction(2, "no free bag cell"); return; }
+            ch.Fashion.Remove(f);
+            Store.Save();
+            SendFashion();
+            SendItems($"the look of slot {slot} taken off");
         }
 
         private static long I64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);

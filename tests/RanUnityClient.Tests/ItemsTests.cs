@@ -215,5 +215,19 @@ namespace RanUnityClient.Tests
             p.Do("frames 15");
             Detail(p, "Cell2", "Quilted Jacket");
         }
+
+        [Fact]
+        public void Fashion_TheHatLeavesTheBagForTheHeadLook()
+        {
+            var p = Bag(m_game.InWorld("Dandy"));
+            Detail(p, "Cell13", "Festival Hat");
+            p.Log();
+            p.Do("click DetailBtn0");                                                       // wear as fashion
+            p.Do("frames 20");
+            Assert.Contains(",2/3,", p.Log());                                              // re-dressed with the hat's look on the head
+            Detail(p, "Cell0", "Padded Knuckles");
+            p.Do("click Cell13");                                                           // an empty cell now
+            Assert.Contains("Padded Knuckles", p.Screen("RanInventoryWindow/Frame/Body/Detail"));
+        }
     }
 }
