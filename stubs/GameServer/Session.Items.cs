@@ -308,10 +308,11 @@ namespace GameServer
             SendItems("after use");
         }
 
-        /// <summary>Items on the ground, by drop number (shared by the server).</summary>
+        /// <summary>Items thrown on the ground from the bag, by drop number (shared by the server; numbered
+        /// apart from the drops of mobs).</summary>
         public static class Ground
         {
-            public static int NextDrop = 1;
+            public static int NextDrop = 500_000;
             public static readonly Dictionary<int, (int mapId, int mid, int sid, int count, float x, float y, float z)> Items =
                 new Dictionary<int, (int, int, int, int, float, float, float)>();
         }

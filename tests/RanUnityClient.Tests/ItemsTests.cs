@@ -133,9 +133,9 @@ namespace RanUnityClient.Tests
             string cells = p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "Count5  text=\"3\"");
             Assert.Contains("Count7  text=\"2\"", cells);                                    // into the first free cell
 
-            p.Do("click BagButton3");                                                       // sort: the tonics merge, the stones come back
-            cells = p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "Count5  text=\"5\"");
-            Assert.Contains("Count7  text=\"2\"", cells);
+            p.Do("click BagButton3");                                                       // sort by id: the hat (2/3) before the tonics,
+            cells = p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "Count6  text=\"5\"");   // which merge,
+            Assert.Contains("Count8  text=\"2\"", cells);                                    // and the stones come back
             Assert.DoesNotContain("Count20  text=\"2\"", cells);
         }
 
@@ -194,7 +194,7 @@ namespace RanUnityClient.Tests
             p.Do("click Craft");                                                            // one ore left
             p.Until("RanProductWindow/Frame/Body/Detail", "Hint  text=\"วัตถุดิบไม่พอ\"");
             p.Do("click RanProductWindow/Frame/Close");
-            Detail(Bag(p), "Cell12", "Iron Bar");
+            Detail(Bag(p), "Cell14", "Iron Bar");                                          // the first free cell
         }
 
         [Fact]
