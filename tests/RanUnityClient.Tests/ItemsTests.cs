@@ -20,6 +20,14 @@ namespace RanUnityClient.Tests
             return p;
         }
 
+        /// <summary>Taps a wear slot until its item's info shows that name (the wear answer may still be on its way).</summary>
+        static string Worn(PlayerDriver p, string wear, string name) => p.Until("RanInventoryWindow/Frame/Body/Detail", s =>
+        {
+            if (s.Contains($"Name  text=\"{name}\"") && s.Contains("WEAR_ITEM")) return true;
+            p.Do("click " + wear);
+            return false;
+        });
+
         static string Detail(PlayerDriver p, string cell, string name)
         {
             p.Do("click " + cell);
@@ -43,10 +51,8 @@ namespace RanUnityClient.Tests
             p.Do("click DetailBtn0");                                                       // wear
             Detail(p, "Cell2", "Quilted Jacket");
             p.Do("click DetailBtn0");
-            p.Do("click Wear8");                                                            // the weapon slot
-            Assert.Contains("ถอด", p.Until("RanInventoryWindow/Frame/Body/Detail", "Name  text=\"Padded Knuckles\""));   // take off
-            p.Do("click Wear2");
-            p.Until("RanInventoryWindow/Frame/Body/Detail", "Name  text=\"Quilted Jacket\"");
+            Assert.Contains("ถอด", Worn(p, "Wear8", "Padded Knuckles"));                      // the weapon slot: take off
+            Worn(p, "Wear2", "Quilted Jacket");
             p.Do("key C");
             p.Until("RanStatusWindow", "DerivedValue0  text=\"11\"");                    // 5 power + 6 of the knuckles
             Assert.Contains("DerivedValue1  text=\"14\"", p.Screen("RanStatusWindow"));
@@ -56,8 +62,7 @@ namespace RanUnityClient.Tests
             p.Do("click DetailBtn0");
             p.Until("ChatPeek", "ใส่ไม่ได้ - ไม่ผ่านเงื่อนไขของไอเทม");
 
-            p.Do("click Wear8");
-            p.Until("RanInventoryWindow/Frame/Body/Detail", "Name  text=\"Padded Knuckles\"");
+            Worn(p, "Wear8", "Padded Knuckles");
             p.Do("click DetailBtn0");                                                       // take off
             p.Do("frames 10");
             Detail(p, "Cell0", "Padded Knuckles");
@@ -146,7 +151,7 @@ namespace RanUnityClient.Tests
             Detail(p, "Cell7", "Whetstone");
             p.Do("click DetailBtn0");                                                       // upgrade
             string list = p.Until("RanGrindWindow/Frame/Body/List", "Name  text=\"Padded Knuckles\"");
-            Assert.Contains("Reason  text=\"GRINDING_DEFCLASS\"", list);                    // the jacket wants another stone
+            Assert.Contains("Reason  text=\"This stone is not for that item.\"", list);     // the jacket wants another stone
             p.Do("click Row0");
             Assert.Contains("+0 → +1", p.Until("RanConfirmDialog", "Padded Knuckles"));
             p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
