@@ -259,6 +259,13 @@ namespace GameServer
                 other.Send(NetMsgType.NET_MSG_PLAYER_APPEARANCE, look, $"'{ch.Name}' look");
         }
 
+        /// <summary>Coming into the world with gear on: its combat sheet.</summary>
+        [OnEnterWorld]
+        private void CombatStatsOnEnter()
+        {
+            if (ch.Items.Any(i => i.Slot >= 0)) SendCombatStats();
+        }
+
         /// <summary>
         /// 9131 as HandlePlayerCombatStats reads it, 15 ints: damage low/high, defense, hit, avoid, the
         /// three powers, five resists, body and item defense. Plain rules: power adds to the worn
