@@ -72,7 +72,7 @@ namespace GameServer
         // ---- the pet -------------------------------------------------------------------------
 
         /// <summary>The pet of that card, made on its first use.</summary>
-        private PetState PetOfCard(BagItem card)
+        private PetState PetOfCard(HeldItem card)
         {
             if (ch.Pet == null || ch.Pet.CardGuid != card.Guid)
                 ch.Pet = new PetState { DbNum = ch.ChaNum * 10 + 1, CardGuid = card.Guid, Name = "Puppy", Full = PetRules.StartFull };
@@ -305,91 +305,43 @@ namespace GameServer
         }
     }
 
-    // ---- the bag, until the Items area's lands (Session.Items.cs) -----------------------------------
-    // The pet and vehicle handlers touch the bag only through the members below; with the Items area's
-    // bag they become its calls (its held items, give, find, spend, free cell, 9119), and this 9120
-    // handler goes (that area answers 9120).
-
-    /// <summary>One item of the bag: its guid, ids, count and bag cell.</summary>
-    public sealed class BagItem
-    {
-        public long Guid { get; set; }
-        public int Mid { get; set; }
-        public int Sid { get; set; }
-        public int Count { get; set; } = 1;
-        public int Cell { get; set; }
-    }
+    // ---- the bag (the Items area's, Session.Items.cs) --------------------------------------------
+    // The pet and vehicle handlers touch the bag only through the members below.
 
     public sealed partial class Character
     {
-        /// <summary>The pet and vehicle items the character holds (bag cells), given once on entering the world.</summary>
-        public List<BagItem> PetVehicleItems { get; set; }
+        /// <summary>The pet and vehicle items were given (once, on entering the world).</summary>
+        public bool PetVehicleGiven { get; set; }
     }
 
     public sealed partial class Session
     {
-        /// <summary>9120: the bag (and the world, as the core's answer does). Until the Items area gives the bag
-        /// (Session.Items.cs), this answers it with the pet and vehicle items, so that the core's empty bag
-        /// does not follow the one sent on entering the world; drop it when that lands.</summary>
-        [Handles(NetMsgType.NET_MSG_ITEMS_REQ)]
-        private void OnItemsRequestPetVehicle(byte[] p)
-        {
-            if (inWorld) SendBag();
-            EnterWorld();
-        }
-
         /// <summary>The pet and vehicle items, given once (both areas' enter-world hooks ask, in either order).</summary>
         private void GiveStarterItems()
         {
-            if (ch.PetVehicleItems != null) return;
-            ch.PetVehicleItems = new List<BagItem>();
-            foreach (int mid in PetRules.Starter) GivePetVehicleItem(mid);
+            GiveStartingItems();
+            if (ch.PetVehicleGiven) return;
+            ch.PetVehicleGiven = true;
+            foreach (int mid in PetRules.Starter) Give(mid, 0, 1);
             Store.Save();
         }
 
-        /// <summary>One of that item into the bag: onto its pile, else into a free cell with a new guid.</summary>
-        private void GivePetVehicleItem(int mid)
-        {
-            var bag = ch.PetVehicleItems;
-            var same = bag.FirstOrDefault(b => b.Mid == mid && PetRules.Stacks(mid));
-            if (same != null) { same.Count++; return; }
-            long guid = (long)ch.ChaNum * 100_000 + 1 + bag.Select(b => b.Guid % 100_000).DefaultIfEmpty(0).Max();
-            bag.Add(new BagItem { Guid = guid, Mid = mid, Sid = 0, Cell = FreeBagCell() });
-        }
-
-        private BagItem BagItemOf(long guid) => ch.PetVehicleItems?.FirstOrDefault(b => b.Guid == guid);
+        private HeldItem BagItemOf(long guid) => ch.Items.FirstOrDefault(b => b.Guid == guid && b.Slot < 0);
 
         /// <summary>One of that item leaves the bag.</summary>
-        private void UseUp(BagItem item)
-        {
-            if (--item.Count <= 0) ch.PetVehicleItems.Remove(item);
-        }
+        private void UseUp(HeldItem item) => Spend(item);
 
-        /// <summary>9119 as HandlePlayerItems reads it: i32 worn count (none), i32 bag count, then per bag item i32 cell + its record.</summary>
-        private void SendBag()
-        {
-            var bag = ch.PetVehicleItems ?? new List<BagItem>();
-            var w = new Pw().I32(0).I32(bag.Count);
-            foreach (var b in bag) ItemRecord(w.I32(b.Cell), b.Mid, b.Sid, b.Count, b.Guid);
-            Send(NetMsgType.NET_MSG_PLAYER_ITEMS, w, $"bag of {bag.Count}");
-        }
+        private void SendBag() => SendItems("bag");
 
         /// <summary>The first of that kind in the bag, or null.</summary>
-        private BagItem HeldOf(int mid) => ch.PetVehicleItems?.FirstOrDefault(b => b.Mid == mid);
+        private HeldItem HeldOf(int mid) => ch.Items.FirstOrDefault(b => b.Slot < 0 && b.Mid == mid);
 
         /// <summary>The whole item leaves the bag (it goes somewhere else, keeping its guid).</summary>
-        private void TakeOut(BagItem item) => ch.PetVehicleItems.Remove(item);
+        private void TakeOut(HeldItem item) => ch.Items.Remove(item);
 
         /// <summary>An item comes back to the first free bag cell.</summary>
         private void PutBack(long guid, int mid, int sid) =>
-            ch.PetVehicleItems.Add(new BagItem { Guid = guid, Mid = mid, Sid = sid, Cell = FreeBagCell() });
-
-        private int FreeBagCell()
-        {
-            int cell = 0;
-            while (ch.PetVehicleItems.Any(b => b.Cell == cell)) cell++;
-            return cell;
-        }
+            ch.Items.Add(new HeldItem { Guid = guid, Mid = mid, Sid = sid, Cell = FreeCell() });
 
         /// <summary>An item record as TryReadItemRecord reads it: i32 mid, sid, count, i64 ugb, u8 sb, color,
         /// grade, 5 random bytes, i64 guid, u8 option count (0), u8 tail length (0).</summary>
