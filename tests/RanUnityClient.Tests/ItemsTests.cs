@@ -124,10 +124,10 @@ namespace RanUnityClient.Tests
             var p = Bag(m_game.InWorld("Sorter"));
             p.Do("click BagButton5");                                                       // move
             p.Do("click Cell7");                                                            // the whetstones
-            p.Do("click Cell20");
+            p.Do("click Cell23");
             p.Until("NumpadModal", "Value  text=\"2\"");
             p.Do("click NumOK");
-            p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "Count20  text=\"2\"");
+            p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "Count23  text=\"2\"");
 
             p.Do("click BagButton4");                                                       // split
             p.Do("click Cell5");                                                            // 5 tonics
@@ -141,7 +141,7 @@ namespace RanUnityClient.Tests
             p.Do("click BagButton3");                                                       // sort by id: the hat (2/3) before the tonics,
             cells = p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "Count6  text=\"5\"");   // which merge,
             Assert.Contains("Count8  text=\"2\"", cells);                                    // and the stones come back
-            Assert.DoesNotContain("Count20  text=\"2\"", cells);
+            Assert.DoesNotContain("Count23  text=\"2\"", cells);
         }
 
         [Fact]
