@@ -199,7 +199,7 @@ namespace RanUnityClient.Tests
             p.Do("click Craft");                                                            // one ore left
             p.Until("RanProductWindow/Frame/Body/Detail", "Hint  text=\"วัตถุดิบไม่พอ\"");
             p.Do("click RanProductWindow/Frame/Close");
-            Detail(Bag(p), "Cell14", "Iron Bar");                                          // the first free cell
+            Detail(Bag(p), "Cell23", "Iron Bar");                                          // the first free cell (past the pet and vehicle items)
         }
 
         [Fact]
