@@ -89,6 +89,7 @@ namespace UnityPlayer
                     case InputField f when f.enabled: sb.Append("  input=").Append(Quote(f.text)).Append(f.isFocused ? " focused" : "").Append(f.IsInteractable() ? "" : " disabled"); break;
                     case Button b when b.enabled: sb.Append("  button ").Append(b.IsInteractable() ? "interactable" : "disabled"); break;
                     case Toggle g when g.enabled: sb.Append("  toggle ").Append(g.isOn ? "on" : "off").Append(g.IsInteractable() ? "" : " disabled"); break;
+                    case TextMesh m: sb.Append("  text=").Append(Quote(m.text)); break;
                 }
             }
             if (depth == 0 && !(t is RectTransform))

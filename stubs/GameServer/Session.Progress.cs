@@ -1,0 +1,296 @@
+// Stands in for the game server that the client talks to. It is NOT the real game server.
+// Session.Progress.cs: attendance and daily login, the battle pass, activities and badges, ranking,
+// codex, the personal lock, country and privacy. Layouts by the client's readers' names (Ep1Progress,
+// Ep1Ranking, RanRankingWindow, Ep7Net, RanCountryClient); each answer is computed from what the
+// character holds here.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using RanUnityClient.Network;
+
+namespace GameServer
+{
+    public sealed partial class Character
+    {
+        /// <summary>The local dates (yyyy-MM-dd) the character came into the world: the daily-login streak.</summary>
+        public List<string> LoginDays { get; set; } = new List<string>();
+        /// <summary>Attendance check-ins: [unix time, combo].</summary>
+        public List<long[]> AttendRows { get; set; } = new List<long[]>();
+        /// <summary>Daily-login days whose reward was taken.</summary>
+        public List<int> DailyClaimed { get; set; } = new List<int>();
+        /// <summary>Items the progress rewards put in the bag: [mainId, subId, count].</summary>
+        public List<int[]> RewardBag { get; set; } = new List<int[]>();
+        public int PassExp { get; set; }
+        public int PassLevel { get; set; }
+        public bool PassPremium { get; set; }
+        /// <summary>Battle-pass missions done, by id.</summary>
+        public List<int> PassDone { get; set; } = new List<int>();
+        /// <summary>Battle-pass rewards taken: [level, 0 free / 1 premium].</summary>
+        public List<int[]> PassClaimed { get; set; } = new List<int[]>();
+        public string Badge { get; set; } = "";
+    }
+
+    public sealed partial class Session
+    {
+        private static string Today => DateTime.Now.ToString("yyyy-MM-dd");
+        private long worldSince;
+
+        private static Pw Str32(Pw w, string s)
+        {
+            byte[] b = Encoding.UTF8.GetBytes(s ?? "");
+            return w.I32(b.Length).Raw(b);
+        }
+
+        private void Envelope(ushort inner, Pw body, string note)
+        {
+            Send(NetMsgType.NET_MSG_EP1_ENVELOPE_SC, new Pw().U16(inner).Raw(body.ToArray()), note);
+        }
+
+        [OnEnterWorld]
+        private void ProgressOnEnter()
+        {
+            worldSince = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            if (!ch.LoginDays.Contains(Today)) ch.LoginDays.Add(Today);
+            PassMission(1);
+            SendDailyLogin();
+            SendBattlePass();
+            SendActivities();
+            if (ch.RewardBag.Count > 0) SendRewardBag();
+            if (ch.Badge.Length > 0) Envelope(4690, Str32(new Pw().I32(2), ch.Badge), $"badge '{ch.Badge}'");
+        }
+
+        /// <summary>
+        /// The bag as PLAYER_ITEMS carries it (HandlePlayerItems): no equipment, then the reward items,
+        /// one cell each; a record is mid, sid, count, i64, 3 bytes, 5 random bytes, i64 guid, no options, no tail.
+        /// </summary>
+        private void SendRewardBag()
+        {
+            var w = new Pw().I32(0).I32(ch.RewardBag.Count);
+            for (int i = 0; i < ch.RewardBag.Count; i++)
+                w.I32(i).I32(ch.RewardBag[i][0]).I32(ch.RewardBag[i][1]).I32(ch.RewardBag[i][2]).I64(0)
+                 .U8(0).U8(0).U8(0).Raw(new byte[5]).I64(ch.ChaNum * 1000L + i).U8(0).U8(0);
+            Send(NetMsgType.NET_MSG_PLAYER_ITEMS, w, $"bag: {ch.RewardBag.Count} reward item(s)");
+        }
+
+        private void GiveItem(int mid, int sid)
+        {
+            var have = ch.RewardBag.FirstOrDefault(x => x[0] == mid && x[1] == sid);
+            if (have != null) have[2]++;
+            else ch.RewardBag.Add(new[] { mid, sid, 1 });
+            Store.Save();
+            SendRewardBag();
+        }
+
+        // ---- attendance -------------------------------------------------------------------------
+
+        /// <summary>Minutes online before the day's check-in counts.</summary>
+        private const int AttendMinutes = 0;
+
+        private static DateTime Local(long unix) => DateTimeOffset.FromUnixTimeSeconds(unix).ToLocalTime().DateTime;
+
+        private static Pw AttendRow(Pw w, long[] row) => w.I64(row[0]).I32((int)row[1]).U8(1);
+
+        /// <summary>9607 → 9600: i64 login time, i32 minutes, i32 combo, u8 n, n × (i64 time, i32 combo, bool reward).</summary>
+        [Handles(NetMsgType.NET_MSG_ATTENDANCE_OPEN_REQ)]
+        private void OnAttendanceOpen(byte[] p)
+        {
+            var rows = ch.AttendRows.Where(r => Local(r[0]).Year == DateTime.Now.Year && Local(r[0]).Month == DateTime.Now.Month).ToList();
+            var w = new Pw().I64(worldSince).I32(AttendMinutes).I32(AttendCombo()).U8(rows.Count);
+            foreach (var r in rows) AttendRow(w, r);
+            Send(NetMsgType.NET_MSG_ATTENDANCE_SYNC, w, $"{rows.Count} check-in(s) this month");
+        }
+
+        /// <summary>The combo of the last check-in if it was today or yesterday, else 0.</summary>
+        private int AttendCombo()
+        {
+            var last = ch.AttendRows.LastOrDefault();
+            return last != null && Local(last[0]).Date >= DateTime.Now.Date.AddDays(-1) ? (int)last[1] : 0;
+        }
+
+        /// <summary>9604 → 9605: u8 result (0 done + the row, 2 already today, 3 not online long enough).</summary>
+        [Handles(NetMsgType.NET_MSG_ATTENDANCE_TAKE_REWARD_REQ)]
+        private void OnAttendanceTake(byte[] p)
+        {
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            if (ch.AttendRows.Any(r => Local(r[0]).Date == DateTime.Now.Date))
+            { Send(NetMsgType.NET_MSG_ATTENDANCE_TAKE_REWARD_FB, new Pw().U8(2), "already checked in today"); return; }
+            if (now - worldSince < AttendMinutes * 60)
+            { Send(NetMsgType.NET_MSG_ATTENDANCE_TAKE_REWARD_FB, new Pw().U8(3), "not online long enough"); return; }
+            var row = new[] { now, AttendCombo() + 1L };
+            ch.AttendRows.Add(row);
+            Store.Save();
+            Send(NetMsgType.NET_MSG_ATTENDANCE_TAKE_REWARD_FB, AttendRow(new Pw().U8(0), row), $"checked in, combo {row[1]}");
+            PassMission(2);
+            SendActivities();
+        }
+
+        // ---- daily login ------------------------------------------------------------------------
+
+        /// <summary>The daily-login plan: days 1–7, the seventh a charm (Data/daily_login holds the same).</summary>
+        private static (int mid, int sid)? DailyReward(int day) => day >= 1 && day <= 7 ? (160, day == 7 ? 1 : 0) : null;
+
+        /// <summary>Days in a row, up to today, the character came into the world (at most 28).</summary>
+        private int Streak()
+        {
+            int n = 0;
+            for (var d = DateTime.Now.Date; n < 28 && ch.LoginDays.Contains(d.ToString("yyyy-MM-dd")); d = d.AddDays(-1)) n++;
+            return n;
+        }
+
+        /// <summary>9612: i32 streak, bool pending, i64 timer, u8 n, n × (i32 day, bool claimed).</summary>
+        private void SendDailyLogin()
+        {
+            var w = new Pw().I32(Streak()).U8(0).I64(0).U8(ch.DailyClaimed.Count);
+            foreach (int d in ch.DailyClaimed) w.I32(d).U8(1);
+            Send(NetMsgType.NET_MSG_DAILY_LOGIN_SYNC, w, $"streak {Streak()}, {ch.DailyClaimed.Count} taken");
+        }
+
+        /// <summary>9615 i32 day → 9616: u8 result (1 not reached, 2 no reward, 3 already, 5 given), u16 mid, u16 sid;
+        /// on 5 the item goes to the bag and 9617 (i32 day, bool claimed) follows.</summary>
+        [Handles(NetMsgType.NET_MSG_DAILY_LOGIN_CLAIM_REQ)]
+        private void OnDailyClaim(byte[] p)
+        {
+            int day = new Pr(p).I32();
+            var reward = DailyReward(day);
+            int result = ch.DailyClaimed.Contains(day) ? 3 : day > Streak() ? 1 : reward == null ? 2 : 5;
+            var (mid, sid) = reward ?? (0, 0);
+            Send(NetMsgType.NET_MSG_DAILY_LOGIN_CLAIM_FB, new Pw().U8(result).U16(mid).U16(sid), $"day {day}: result {result}");
+            if (result != 5) return;
+            ch.DailyClaimed.Add(day);
+            Send(NetMsgType.NET_MSG_DAILY_LOGIN_COMPLETE, new Pw().I32(day).U8(1));
+            GiveItem(mid, sid);
+        }
+
+        // ---- battle pass -------------------------------------------------------------------------
+
+        /// <summary>The missions (Data/battlepass holds the same): 1 come into the world, 2 check in; each worth 100 exp.</summary>
+        private static readonly (int id, int exp)[] PassMissions = { (1, 100), (2, 100) };
+        private const int PassLevelExp = 100, PassLevelMax = 5;
+
+        /// <summary>The level rewards: [level] → free, premium (Data/battlepass holds the same).</summary>
+        private static readonly Dictionary<int, ((int, int)? free, (int, int)? premium)> PassRewards = new()
+        {
+            [1] = ((161, 0), (161, 1)),
+            [2] = ((161, 0), null),
+        };
+
+        private static Pw PassRow(Pw w, int id, bool done) => w.I32(id).I32(0).U16(0).U16(0).I32(done ? 1 : 0).I32(1);
+
+        /// <summary>9618: u32 level, u32 exp, bool premium, then missions in progress, missions done (u8 n each,
+        /// i32 id, i32 type, u16 mid, u16 sid, u32 now, u32 max) and rewards taken (u8 n, i32 level, bool free, bool premium).</summary>
+        private void SendBattlePass()
+        {
+            var open = PassMissions.Where(m => !ch.PassDone.Contains(m.id)).ToList();
+            var w = new Pw().I32(ch.PassLevel).I32(ch.PassExp).U8(ch.PassPremium ? 1 : 0).U8(open.Count);
+            foreach (var m in open) PassRow(w, m.id, false);
+            w.U8(ch.PassDone.Count);
+            foreach (int id in ch.PassDone) PassRow(w, id, true);
+            var levels = ch.PassClaimed.Select(c => c[0]).Distinct().ToList();
+            w.U8(levels.Count);
+            foreach (int l in levels)
+                w.I32(l).U8(PassTaken(l, false) ? 1 : 0).U8(PassTaken(l, true) ? 1 : 0);
+            Send(NetMsgType.NET_MSG_BATTLE_PASS_SYNC, w, $"pass level {ch.PassLevel}, exp {ch.PassExp}");
+        }
+
+        private bool PassTaken(int level, bool premium) => ch.PassClaimed.Any(c => c[0] == level && c[1] == (premium ? 1 : 0));
+
+        /// <summary>Marks a mission done (9623) and adds its exp (9625: u32 exp, u32 level), levelling up past each 100.</summary>
+        private void PassMission(int id)
+        {
+            if (ch.PassDone.Contains(id)) return;
+            ch.PassDone.Add(id);
+            ch.PassExp += PassMissions.First(m => m.id == id).exp;
+            while (ch.PassExp >= PassLevelExp && ch.PassLevel < PassLevelMax) { ch.PassExp -= PassLevelExp; ch.PassLevel++; }
+            Store.Save();
+            if (!inWorld) return;
+            Send(NetMsgType.NET_MSG_BATTLE_PASS_COMPLETE, PassRow(new Pw(), id, true), $"mission {id} done");
+            Send(NetMsgType.NET_MSG_BATTLE_PASS_EXP_LEVEL, new Pw().I32(ch.PassExp).I32(ch.PassLevel), $"pass level {ch.PassLevel}");
+        }
+
+        /// <summary>9626 i32 level, u8 premium → 9627: u8 result (1 level not reached, 2 no reward, 3 already, 4 not premium,
+        /// 6 given), u16 mid, u16 sid; on 6 the item goes to the bag and 9628 (i32 level, bool free, bool premium) follows.</summary>
+        [Handles(NetMsgType.NET_MSG_BATTLE_PASS_CLAIM_REQ)]
+        private void OnPassClaim(byte[] p)
+        {
+            var r = new Pr(p);
+            int level = r.I32();
+            bool premium = r.U8() != 0;
+            (int, int)? reward = PassRewards.TryGetValue(level, out var rw) ? (premium ? rw.premium : rw.free) : null;
+            int result = level > ch.PassLevel ? 1 : reward == null ? 2 : PassTaken(level, premium) ? 3
+                       : premium && !ch.PassPremium ? 4 : 6;
+            var (mid, sid) = reward ?? (0, 0);
+            Send(NetMsgType.NET_MSG_BATTLE_PASS_CLAIM_FB, new Pw().U8(result).U16(mid).U16(sid), $"level {level}: result {result}");
+            if (result != 6) return;
+            ch.PassClaimed.Add(new[] { level, premium ? 1 : 0 });
+            Send(NetMsgType.NET_MSG_BATTLE_PASS_REWARD_DATA, new Pw().I32(level).U8(PassTaken(level, false) ? 1 : 0).U8(PassTaken(level, true) ? 1 : 0));
+            GiveItem(mid, sid);
+        }
+
+        // ---- activities and badges ----------------------------------------------------------------
+
+        /// <summary>The activities (Data/activities holds the same): id, what counts, how many, points, badge.</summary>
+        private static readonly (int id, string kind, int max, int points, string badge)[] Activities =
+        {
+            (1, "level", 1, 10, "Newcomer"),
+            (2, "attend", 1, 20, "Regular"),
+            (3, "level", 10, 50, ""),
+        };
+
+        private int ActivityNow(string kind) => kind == "level" ? ch.Level : ch.AttendRows.Count;
+
+        private IEnumerable<(int id, string kind, int max, int points, string badge)> ActivitiesDone =>
+            Activities.Where(a => ActivityNow(a.kind) >= a.max);
+
+        /// <summary>Env 2493/2494 (u32 n, n × u32 id, i32 type, u16 mid, u16 sid, u32 now, u32 max) and 4624 (u32 points,
+        /// bool notify) for Ep1Progress; 9621 (i32 n, n × i32 id, status, value; 3 × i64 points) for RanActivityClient.</summary>
+        private void SendActivities()
+        {
+            var done = ActivitiesDone.ToList();
+            var open = Activities.Except(done).ToList();
+            foreach (var (inner, list) in new[] { ((ushort)2493, open), ((ushort)2494, done) })
+            {
+                var w = new Pw().I32(list.Count);
+                foreach (var a in list) w.I32(a.id).I32(0).U16(0).U16(0).I32(Math.Min(ActivityNow(a.kind), a.max)).I32(a.max);
+                Envelope(inner, w, $"{list.Count} activit{(list.Count == 1 ? "y" : "ies")} {(inner == 2493 ? "open" : "done")}");
+            }
+            Envelope(4624, new Pw().I32(done.Sum(a => a.points)).U8(0), $"{done.Sum(a => a.points)} activity points");
+            var raw = new Pw().I32(Activities.Length);
+            foreach (var a in Activities) raw.I32(a.id).I32(done.Contains(a) ? 1 : 0).I32(ActivityNow(a.kind));
+            raw.I64(done.Sum(a => a.points)).I64(0).I64(0);
+            Send(NetMsgType.NET_MSG_ACTIVITY_SYNC, raw);
+        }
+
+        [Handles(NetMsgType.NET_MSG_ACTIVITY_SYNC_REQ)]
+        private void OnActivitySync(byte[] p) => SendActivities();
+
+        /// <summary>Env 5081 → 5082 per award title (u32 id, i32 type, str32 text), then 5083: one title per ten
+        /// levels reached.</summary>
+        [Envelope(5081)]
+        private void OnAwardTitles(byte[] p)
+        {
+            int n = ch.Level / 10 + 1;
+            for (int i = 0; i < n; i++)
+                Envelope(5082, Str32(new Pw().I32(i + 1).I32(0), $"Level {i * 10 + 1} Student"), $"award title {i + 1}");
+            Envelope(5083, new Pw(), $"{n} award title(s)");
+        }
+
+        /// <summary>Env 4689 i32 id (all ones: take it off) → 4690 i32 result (2 set, 1 already worn, 0 not earned),
+        /// str32 badge; 4691 (i32 chaNum, str32 badge) to the others in the world.</summary>
+        [Envelope(4689)]
+        private void OnBadge(byte[] p)
+        {
+            var r = new Pr(p);
+            r.U16();
+            uint id = r.U32();
+            string badge = id == uint.MaxValue ? "" : ActivitiesDone.FirstOrDefault(a => a.id == id).badge ?? "";
+            int result = id != uint.MaxValue && badge.Length == 0 ? 0 : badge == ch.Badge ? 1 : 2;
+            Envelope(4690, Str32(new Pw().I32(result), badge), $"badge '{badge}': result {result}");
+            if (result != 2) return;
+            ch.Badge = badge;
+            Store.Save();
+            foreach (var other in Program.Sessions.Where(s => s != this && s.inWorld))
+                other.Envelope(4691, Str32(new Pw().I32(ch.ChaNum), badge), $"'{ch.Name}' wears '{badge}'");
+        }
+    }
+}

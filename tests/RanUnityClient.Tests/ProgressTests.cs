@@ -1,0 +1,79 @@
+using Xunit;
+
+namespace RanUnityClient.Tests
+{
+    /// <summary>Progress and settings windows, opened from the menu, the keys or the system menu, against the game server stand-in.</summary>
+    public sealed class ProgressTests : IClassFixture<ProgressTests.World>
+    {
+        /// <summary>The one Game of these tests (a class fixture takes a single constructor).</summary>
+        public sealed class World : Game { }
+
+        readonly Game m_game;
+
+        public ProgressTests(World game) { m_game = game; }
+
+        /// <summary>Opens the grid menu (the ` key) if it is closed and clicks that entry.</summary>
+        static void Menu(PlayerDriver p, string entry)
+        {
+            if (p.Screen("RanMenuWindow") == null) p.Do("key Backquote");
+            p.Until("RanMenuWindow", "Cell_" + entry);
+            p.Do("click Cell_" + entry);
+        }
+
+        [Fact]
+        public void DailyLogin_TodaysRewardReachesTheBagOnce_AttendanceChecksInOnce()
+        {
+            var p = m_game.InWorld("Alicia");
+            Menu(p, "attendance");
+            p.Until("Ep1AttendanceWindow", "ต่อเนื่อง 1 วัน");                 // opens on the daily tab: day 1 waiting
+            p.Do("click Ep1AttendanceWindow/Frame/Body/Footer/Btn_claim");
+            p.Until("RanHudMobile/ChatPeek", "ได้รับ Sunrise Coupon");
+            p.Until("Ep1AttendanceWindow", "รับแล้ว");
+            p.Do("click Ep1AttendanceWindow/Frame/Body/Footer/Btn_claim");   // the same day again: nothing left to take
+            p.Until("RanHudMobile/ChatPeek", "ยังไม่มีรางวัลที่รับได้");
+
+            p.Do("click Btn_atab0");
+            p.Until("Ep1AttendanceWindow", "เช็คชื่อได้แล้ว");
+            p.Do("click Ep1AttendanceWindow/Frame/Body/Footer/Btn_check");
+            Assert.Contains("ต่อเนื่อง 1 วัน", p.Until("Ep1AttendanceWindow", "วันนี้เช็คชื่อแล้ว"));
+            p.Do("click Ep1AttendanceWindow/Frame/Body/Footer/Btn_check");
+            p.Until("RanHudMobile/ChatPeek", "วันนี้เช็คชื่อไปแล้ว");
+            p.Do("click Ep1AttendanceWindow/Frame/Body/Footer/Btn_close");
+
+            p.Do("key I");
+            p.Until("RanInventoryWindow", "Cell0");
+            p.Do("click Cell0");
+            p.Until("RanInventoryWindow", "Name  text=\"Sunrise Coupon\"");
+            p.Do("key I");
+        }
+            [Fact]
+        public void BattlePass_LevelsAndMissionsShown_FreeRewardClaimed_PremiumRefused()
+        {
+            var p = m_game.InWorld("Alicia");
+            Menu(p, "battlepass");
+            p.Until("Ep1BattlePassWindow", "Btn_bp1n");                        // coming into the world made level 1
+            p.Do("click Btn_bp1n");
+            p.Until("RanHudMobile/ChatPeek", "ได้รับ Pass Medal");
+            p.Until("Ep1BattlePassWindow", "รับแล้ว");
+            p.Do("click Btn_bp1p");
+            p.Until("RanHudMobile/ChatPeek", "ต้องมีแบทเทิลพาสพรีเมียม");
+            p.Do("click Btn_bptab1");
+            Assert.Contains("Enter the world once.", p.Until("Ep1BattlePassWindow", "Come into the world"));
+            p.Do("click Ep1BattlePassWindow/Frame/Body/Footer/Btn_close");
+        }
+
+        [Fact]
+        public void Activities_ProgressShown_BadgeChosenShowsOverTheCharacter()
+        {
+            var p = m_game.InWorld("Alicia");
+            Menu(p, "activity");
+            Assert.Contains("First steps", p.Until("Ep1ActivityWindow", "1 / 10"));
+            p.Do("click Btn_actab1");
+            p.Until("Ep1ActivityWindow", "Level 1 Student");
+            p.Do("click Btn_badge1");
+            p.Until("Ep1ActivityWindow", "<b>Newcomer</b>");
+            p.Until("Player/Overhead", "< Newcomer >");
+            p.Do("click Ep1ActivityWindow/Frame/Body/Footer/Btn_close");
+        }
+    }
+}
