@@ -31,6 +31,12 @@ namespace GameServer
         public string Badge { get; set; } = "";
     }
 
+    public static partial class Store
+    {
+        /// <summary>Every character of every account: what the rankings are computed from.</summary>
+        public static IEnumerable<Character> AllCharacters => data.Accounts.SelectMany(a => a.Characters);
+    }
+
     public sealed partial class Session
     {
         private static string Today => DateTime.Now.ToString("yyyy-MM-dd");
@@ -291,6 +297,75 @@ namespace GameServer
             Store.Save();
             foreach (var other in Program.Sessions.Where(s => s != this && s.inWorld))
                 other.Envelope(4691, Str32(new Pw().I32(ch.ChaNum), badge), $"'{ch.Name}' wears '{badge}'");
+        }
+
+        // ---- ranking -------------------------------------------------------------------------------
+
+        private static bool Online(Character c) => Program.Sessions.Any(s => s.inWorld && s.ch?.ChaNum == c.ChaNum);
+
+        /// <summary>The row head Ep1Ranking.ReadHead reads: u32 chaNum, str32 name, u16 level, i32 class bits, u16 school,
+        /// i32 online, u16 club id, u16 mark version, str32 club name (no clubs here).</summary>
+        private static Pw RankHead(Pw w, Character c) =>
+            Str32(Str32(w.I32(c.ChaNum), c.Name).U16(c.Level).I32(1 << c.Class).U16(c.School).I32(Online(c) ? 1 : 0).U16(0).U16(0), "");
+
+        /// <summary>Env 5779 → 5780 (i32 0 given, f32 wait) and the boards, ten rows a part: kills (5782) and the four
+        /// class boards (5787–5793: pages, u16 part, u16 n, head + u32 kills, u32 deaths), rich (5784: head + i64 money),
+        /// revives and MMR (5810, 5801: head + u32), clubs (5785: none). Kills, revives and MMR are 0 here,
+        /// so those boards go by level.</summary>
+        [Envelope(5779)]
+        private void OnGlobalRanking(byte[] p)
+        {
+            Envelope(5780, new Pw().I32(0).F32(0f), "global ranking");
+            var byLevel = Store.AllCharacters.OrderByDescending(c => c.Level).ThenBy(c => c.ChaNum).ToList();
+            void Board(ushort id, IEnumerable<Character> list, Action<Pw, Character> value, bool withPages)
+            {
+                var rows = list.Take(50).ToList();
+                int parts = Math.Max(1, (rows.Count + 9) / 10);
+                for (int part = 0; part < parts; part++)
+                {
+                    var page = rows.Skip(part * 10).Take(10).ToList();
+                    var w = withPages ? new Pw().I32(parts) : new Pw().U16(parts);
+                    w.U16(part).U16(page.Count);
+                    foreach (var c in page) value(RankHead(w, c), c);
+                    Envelope(id, w, $"board {id}: {page.Count} row(s)");
+                }
+            }
+            Board(5782, byLevel, (w, c) => w.I32(0).I32(0), true);
+            foreach (var (id, cls) in new[] { ((ushort)5787, 0), ((ushort)5789, 1), ((ushort)5791, 2), ((ushort)5793, 3) })
+                Board(id, byLevel.Where(c => c.Class == cls || c.Class == cls + 6), (w, c) => w.I32(0).I32(0), true);
+            Board(5784, Store.AllCharacters.OrderByDescending(c => c.Money).ThenBy(c => c.ChaNum), (w, c) => w.I64(c.Money), false);
+            Board(5810, byLevel, (w, c) => w.I32(0), false);
+            Board(5801, byLevel, (w, c) => w.I32(0), false);
+            Envelope(5785, new Pw().U16(1).U16(0).U16(0), "no clubs");
+        }
+
+        /// <summary>Env 7302 → 7303 i32 2 (begin), one row a character a set (i32 1, str32 name, i32 chaNum, i32 online,
+        /// u32 club, u32 chaNum, u16 level, i64 money, u16 kills, u16 deaths, u16 school, u16 class, bool rich, bool level,
+        /// bool pk, u16 draws, i32 dbnum, bool club, u32 mark), then i32 0 (end).</summary>
+        [Envelope(7302)]
+        private void OnServerRanking(byte[] p)
+        {
+            Envelope(7303, new Pw().I32(2), "server ranking begins");
+            foreach (var c in Store.AllCharacters)
+                foreach (int set in new[] { 0, 1, 2 })
+                    Envelope(7303, Str32(new Pw().I32(1), c.Name).I32(c.ChaNum).I32(Online(c) ? 1 : 0).I32(0).I32(c.ChaNum)
+                        .U16(c.Level).I64(c.Money).U16(0).U16(0).U16(c.School).U16(c.Class)
+                        .U8(set == 2 ? 1 : 0).U8(set == 1 ? 1 : 0).U8(set == 0 ? 1 : 0).U16(0).I32(c.ChaNum).U8(0).I32(0), null);
+            Envelope(7303, new Pw().I32(0), $"server ranking: {Store.AllCharacters.Count()} character(s)");
+        }
+
+        /// <summary>9730 u8 kind (0 level, 1 kills, 2 money) → 9731: u8 kind, i32 n, n × (i32 chaNum, str16 name, i32 level,
+        /// i32 class, i32 school, i64 money, i32 kills, i32 club, str16 club name).</summary>
+        [Handles(NetMsgType.NET_MSG_RANKING_REQ)]
+        private void OnRanking(byte[] p)
+        {
+            int kind = p.Length > 0 ? p[0] : 0;
+            var list = (kind == 2 ? Store.AllCharacters.OrderByDescending(c => c.Money) : Store.AllCharacters.OrderByDescending(c => c.Level))
+                .ThenBy(c => c.ChaNum).Take(50).ToList();
+            var w = new Pw().U8(kind).I32(list.Count);
+            foreach (var c in list)
+                w.I32(c.ChaNum).Str16(c.Name).I32(c.Level).I32(c.Class).I32(c.School).I64(c.Money).I32(0).I32(0).Str16("");
+            Send(NetMsgType.NET_MSG_RANKING_LIST, w, $"ranking {kind}: {list.Count} row(s)");
         }
     }
 }

@@ -75,5 +75,21 @@ namespace RanUnityClient.Tests
             p.Until("Player/Overhead", "< Newcomer >");
             p.Do("click Ep1ActivityWindow/Frame/Body/Footer/Btn_close");
         }
+
+        [Fact]
+        public void Ranking_ListsTheCharactersTheServerHolds()
+        {
+            var p = m_game.InWorld("Alicia");
+            m_game.InWorld("Bobbin");
+            Menu(p, "ranking");
+            string board = p.Until("Ep1RankingWindow", "Bobbin");
+            Assert.Contains("Alicia", board);
+            Assert.Contains("- 2 อันดับ", board);
+            p.Do("click Btn_rk_db");                                           // the server board, by level
+            p.Until("Ep1RankingWindow", "2 อันดับ\"");
+            p.Do("click Btn_rkd1");
+            Assert.Contains("Bobbin", p.Until("Ep1RankingWindow", "Lv.1"));
+            p.Do("click Ep1RankingWindow/Frame/Body/Footer/Btn_close");
+        }
     }
 }
