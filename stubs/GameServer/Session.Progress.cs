@@ -29,6 +29,8 @@ namespace GameServer
         /// <summary>Battle-pass rewards taken: [level, 0 free / 1 premium].</summary>
         public List<int[]> PassClaimed { get; set; } = new List<int[]>();
         public string Badge { get; set; } = "";
+        /// <summary>Codex entries whose item was registered, by id.</summary>
+        public List<int> CodexDone { get; set; } = new List<int>();
     }
 
     public static partial class Store
@@ -366,6 +368,74 @@ namespace GameServer
             foreach (var c in list)
                 w.I32(c.ChaNum).Str16(c.Name).I32(c.Level).I32(c.Class).I32(c.School).I64(c.Money).I32(0).I32(0).Str16("");
             Send(NetMsgType.NET_MSG_RANKING_LIST, w, $"ranking {kind}: {list.Count} row(s)");
+        }
+
+        // ---- codex ---------------------------------------------------------------------------------
+
+        /// <summary>The codex (Data/codex holds the same): id, stat type, the one item to register, stat points.</summary>
+        private static readonly (int id, int type, int mid, int sid, int points)[] CodexBook =
+        {
+            (1, 0, 160, 0, 10),
+            (2, 1, 161, 0, 20),
+        };
+
+        /// <summary>A codex row as Codex.ReadOne reads it: u32 id, i32 type, 2 × u16, u32 now, u32 max, 5 × (u16 mid, u16 sid),
+        /// 5 × u32 done, 5 × u16 quantity, 5 × u16 grade; the one item in slot 0, the others empty (65535).</summary>
+        private Pw CodexRow(Pw w, (int id, int type, int mid, int sid, int points) e)
+        {
+            bool done = ch.CodexDone.Contains(e.id);
+            w.I32(e.id).I32(e.type).U16(0).U16(0).I32(done ? 1 : 0).I32(1).U16(e.mid).U16(e.sid);
+            for (int i = 1; i < 5; i++) w.U16(65535).U16(65535);
+            w.I32(done ? 1 : 0).I32(0).I32(0).I32(0).I32(0).U16(1);
+            for (int i = 1; i < 5; i++) w.U16(0);
+            for (int i = 0; i < 5; i++) w.U16(0);
+            return w;
+        }
+
+        /// <summary>7418: the 11 stat totals of the entries done.</summary>
+        private void SendCodexStats()
+        {
+            var w = new Pw();
+            for (int t = 0; t < 11; t++) w.I32(CodexBook.Where(e => e.type == t && ch.CodexDone.Contains(e.id)).Sum(e => e.points));
+            Envelope(7418, w, "codex stats");
+        }
+
+        /// <summary>Env 7419 → 7412 (entries open) and 7413 (entries done): u32 n + rows; then 7418.</summary>
+        [Envelope(7419)]
+        private void OnCodexSync(byte[] p)
+        {
+            foreach (var (inner, done) in new[] { ((ushort)7412, false), ((ushort)7413, true) })
+            {
+                var list = CodexBook.Where(e => ch.CodexDone.Contains(e.id) == done).ToList();
+                var w = new Pw().I32(list.Count);
+                foreach (var e in list) CodexRow(w, e);
+                Envelope(inner, w, $"{list.Count} codex entr{(list.Count == 1 ? "y" : "ies")} {(done ? "done" : "open")}");
+            }
+            SendCodexStats();
+        }
+
+        /// <summary>Env 7410 u16 mid, u16 sid, i32 codex id, u16 grade, u16 quantity → 7411 i32 (1 registered, 2 not enough
+        /// in the bag, 3 already, 0 no such entry); on 1 the item leaves the bag, 7415 (the row, done) and 7418 follow.</summary>
+        [Envelope(7410)]
+        private void OnCodexRegister(byte[] p)
+        {
+            var r = new Pr(p);
+            r.U16();
+            int mid = r.U16(), sid = r.U16(), id = r.I32();
+            r.U16();
+            int quantity = Math.Max(1, (int)r.U16());
+            var e = CodexBook.FirstOrDefault(x => x.id == id && x.mid == mid && x.sid == sid);
+            var have = ch.RewardBag.FirstOrDefault(x => x[0] == mid && x[1] == sid);
+            int fb = e.id == 0 ? 0 : ch.CodexDone.Contains(id) ? 3 : have == null || have[2] < quantity ? 2 : 1;
+            Envelope(7411, new Pw().I32(fb), $"codex {id}: {fb}");
+            if (fb != 1) return;
+            have[2] -= quantity;
+            if (have[2] <= 0) ch.RewardBag.Remove(have);
+            ch.CodexDone.Add(id);
+            Store.Save();
+            Envelope(7415, CodexRow(new Pw(), e), $"codex {id} done");
+            SendCodexStats();
+            SendRewardBag();
         }
     }
 }

@@ -91,5 +91,33 @@ namespace RanUnityClient.Tests
             Assert.Contains("Bobbin", p.Until("Ep1RankingWindow", "Lv.1"));
             p.Do("click Ep1RankingWindow/Frame/Body/Footer/Btn_close");
         }
+
+        [Fact]
+        public void Codex_ItemFromTheBagRegistered_StudentRecordShowsActivities()
+        {
+            var p = m_game.InWorld("Cassia");
+            Menu(p, "attendance");                                             // the day's coupon into the bag
+            p.Until("Ep1AttendanceWindow", "ต่อเนื่อง 1 วัน");
+            p.Do("click Ep1AttendanceWindow/Frame/Body/Footer/Btn_claim");
+            p.Until("RanHudMobile/ChatPeek", "ได้รับ Sunrise Coupon");
+            p.Do("click Ep1AttendanceWindow/Frame/Body/Footer/Btn_close");
+
+            Menu(p, "codex");
+            p.Until("Ep7CodexWindow", "สำเร็จ <b>0/2</b>");
+            p.Do("click Ep7CodexWindow/Frame/Body/List/Content/Row0");
+            p.Until("Ep7CodexWindow", "มี 1 / ต้องใช้ 1");
+            p.Do("click Btn_cxreg0");
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            p.Until("Ep7CodexWindow", "สำเร็จ <b>1/2</b>");
+            p.Do("click Btn_cxtab2");
+            p.Until("Ep7CodexWindow", "+10");                                  // HP from the entry done
+            p.Do("click Ep7CodexWindow/Frame/Body/Footer/Btn_close");
+
+            Menu(p, "record");
+            p.Until("Ep7StudentRecordWindow", "Btn_srtab1");
+            p.Do("click Btn_srtab1");
+            Assert.Contains("Growing up", p.Until("Ep7StudentRecordWindow", "First steps"));
+            p.Do("click Ep7StudentRecordWindow/Frame/Body/Footer/Btn_close");
+        }
     }
 }
