@@ -31,6 +31,9 @@ namespace GameServer
         public string Badge { get; set; } = "";
         /// <summary>Codex entries whose item was registered, by id.</summary>
         public List<int> CodexDone { get; set; } = new List<int>();
+        /// <summary>The personal-lock PINs (equipment, bag, locker; "" = none set) and whether each is locked.</summary>
+        public string[] LockPins { get; set; } = { "", "", "" };
+        public bool[] Locks { get; set; } = { false, false, false };
     }
 
     public static partial class Store
@@ -436,6 +439,59 @@ namespace GameServer
             Envelope(7415, CodexRow(new Pw(), e), $"codex {id} done");
             SendCodexStats();
             SendRewardBag();
+        }
+
+        // ---- personal lock -------------------------------------------------------------------------
+
+        private static string Str8(Pr r)
+        {
+            int n = r.U8();
+            var b = new byte[n];
+            for (int i = 0; i < n; i++) b[i] = r.U8();
+            return Encoding.ASCII.GetString(b);
+        }
+
+        /// <summary>10721: the three lock flags.</summary>
+        [OnEnterWorld]
+        private void SendLocks() =>
+            Send(10721, new Pw().U8(ch.Locks[0] ? 1 : 0).U8(ch.Locks[1] ? 1 : 0).U8(ch.Locks[2] ? 1 : 0).ToArray(), "lock state");
+
+        /// <summary>10715 u8 type → u8 type, u8 fb: 4 no PIN yet (the client asks for a new one), 5 a PIN set (it asks for it),
+        /// 2 no such lock.</summary>
+        [Handles(NetMsgType.NET_MSG_EP7_LOCK_REQUEST)]
+        private void OnLockRequest(byte[] p)
+        {
+            int type = p.Length > 0 ? p[0] : -1;
+            int fb = type < 0 || type > 2 ? 2 : ch.LockPins[type].Length == 0 ? 4 : 5;
+            Send((uint)NetMsgType.NET_MSG_EP7_LOCK_REQUEST, new Pw().U8(type).U8(fb).ToArray(), $"lock {type}: {fb}");
+        }
+
+        /// <summary>10716 u8 type, str8 pin, str8 again → u8 type, u8 fb: 9 set, 3 a PIN already set, 6 the two differ,
+        /// 5 not four long, 7 not digits, 2 no such lock.</summary>
+        [Handles(NetMsgType.NET_MSG_EP7_LOCK_CREATE)]
+        private void OnLockCreate(byte[] p)
+        {
+            var r = new Pr(p);
+            int type = r.U8();
+            string pin = Str8(r), again = Str8(r);
+            int fb = type > 2 ? 2 : ch.LockPins[type].Length > 0 ? 3 : pin != again ? 6 : pin.Length != 4 ? 5
+                   : !pin.All(char.IsAsciiDigit) ? 7 : 9;
+            if (fb == 9) { ch.LockPins[type] = pin; Store.Save(); }
+            Send((uint)NetMsgType.NET_MSG_EP7_LOCK_CREATE, new Pw().U8(type).U8(fb).ToArray(), $"lock {type} PIN: {fb}");
+        }
+
+        /// <summary>10717 u8 type, str8 pin → u8 type, u8 fb, bool locked: 9 the lock turned over, 7 a wrong PIN,
+        /// 3 no PIN given, 2 no such lock or no PIN set.</summary>
+        [Handles(NetMsgType.NET_MSG_EP7_LOCK_INPUT)]
+        private void OnLockInput(byte[] p)
+        {
+            var r = new Pr(p);
+            int type = r.U8();
+            string pin = Str8(r);
+            int fb = type > 2 || ch.LockPins[type].Length == 0 ? 2 : pin.Length == 0 ? 3 : pin != ch.LockPins[type] ? 7 : 9;
+            if (fb == 9) { ch.Locks[type] = !ch.Locks[type]; Store.Save(); }
+            Send((uint)NetMsgType.NET_MSG_EP7_LOCK_INPUT, new Pw().U8(type).U8(fb).U8(fb == 9 && ch.Locks[type] ? 1 : 0).ToArray(),
+                 fb == 9 ? $"lock {type} {(ch.Locks[type] ? "on" : "off")}" : $"lock {type}: {fb}");
         }
     }
 }

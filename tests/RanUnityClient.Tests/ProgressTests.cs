@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace RanUnityClient.Tests
@@ -18,6 +19,18 @@ namespace RanUnityClient.Tests
             if (p.Screen("RanMenuWindow") == null) p.Do("key Backquote");
             p.Until("RanMenuWindow", "Cell_" + entry);
             p.Do("click Cell_" + entry);
+        }
+
+        /// <summary>Types a PIN on the open number pad, whose keys are shuffled after each press, and confirms it.</summary>
+        static void Pin(PlayerDriver p, string pin)
+        {
+            foreach (char d in pin)
+            {
+                var key = Regex.Match(p.Screen("NumpadCard"), "(Key\\d+)\\s+Label  text=\"" + d + "\"");
+                Assert.True(key.Success, "no key " + d);
+                p.Do("click NumpadCard/" + key.Groups[1].Value);
+            }
+            p.Do("click NumpadCard/NumOK");
         }
 
         [Fact]
@@ -118,6 +131,41 @@ namespace RanUnityClient.Tests
             p.Do("click Btn_srtab1");
             Assert.Contains("Growing up", p.Until("Ep7StudentRecordWindow", "First steps"));
             p.Do("click Ep7StudentRecordWindow/Frame/Body/Footer/Btn_close");
+        }
+
+        [Fact]
+        public void PersonalLock_PinSet_Locked_WrongPinRefused_Unlocked()
+        {
+            var p = m_game.InWorld("Alicia");
+            Menu(p, "lock");
+            p.Until("Ep7PersonalLockWindow", "Btn_req1");
+            p.Do("click Btn_req1");                                            // the bag lock: no PIN yet
+            p.Until("Ep7PersonalLockWindow", "Btn_pin1");
+            p.Do("click Btn_pin0");
+            Pin(p, "2468");
+            p.Do("click Btn_pin1");
+            Pin(p, "2468");
+            p.Do("click Ep7PersonalLockWindow/Frame/Body/Footer/Btn_ok");
+
+            void Enter(string pin)
+            {
+                Menu(p, "lock");
+                p.Until("Ep7PersonalLockWindow", "Btn_req1");
+                p.Do("click Btn_req1");
+                p.Until("Ep7PersonalLockWindow", "Btn_pin0");
+                p.Do("click Btn_pin0");
+                Pin(p, pin);
+                p.Do("click Ep7PersonalLockWindow/Frame/Body/Footer/Btn_ok");
+            }
+            Enter("2468");
+            p.Until("RanHudMobile/ChatPeek", "ล็อกกระเป๋า: เปิดใช้งานแล้ว");
+            Enter("1111");
+            p.Until("RanHudMobile/ChatPeek", "PIN ผิดพลาด");
+            Menu(p, "lock");
+            Assert.Contains("ล็อกอยู่", p.Until("Ep7PersonalLockWindow", "Btn_req1"));
+            p.Do("click Ep7PersonalLockWindow/Frame/Body/Footer/Btn_close");
+            Enter("2468");
+            p.Until("RanHudMobile/ChatPeek", "ล็อกกระเป๋า: ปิดใช้งานแล้ว");
         }
     }
 }
