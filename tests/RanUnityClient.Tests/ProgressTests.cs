@@ -167,5 +167,19 @@ namespace RanUnityClient.Tests
             Enter("2468");
             p.Until("RanHudMobile/ChatPeek", "ล็อกกระเป๋า: ปิดใช้งานแล้ว");
         }
+
+        [Fact]
+        public void NewsAndHelp_Shown_HelpTopicOpens()
+        {
+            var p = m_game.InWorld("Alicia");
+            Menu(p, "news");
+            p.Until("Ep1NewsWindow", "Welcome to the local test server.");
+            p.Do("click Ep1NewsWindow/Frame/Body/Footer/Btn_close");
+            Menu(p, "help");
+            p.Until("Ep1HelpWindow", "Moving about");
+            p.Do("click Ep1HelpWindow/Frame/Body/List/Content/Row1");
+            p.Until("Ep1HelpWindow", "Press N for the large map");
+            p.Do("click Ep1HelpWindow/Frame/Close");
+        }
     }
 }
