@@ -181,5 +181,23 @@ namespace RanUnityClient.Tests
             p.Until("Ep1HelpWindow", "Press N for the large map");
             p.Do("click Ep1HelpWindow/Frame/Close");
         }
+
+        [Fact]
+        public void Maps_LargeMapShowsTheMark_ATapWalksThere_MinimapZooms()
+        {
+            var p = m_game.InWorld("Alicia");
+            Assert.Contains("uv=(0.283, 0.283, 0.333, 0.333)", p.Screen("RanHudMobile/Minimap/MapDisc/MapImage"));
+            p.Do("click Button_minimapzoomin");
+            p.Until("RanHudMobile/Minimap/MapDisc/MapImage", "uv=(0.339, 0.339, 0.222, 0.222)");
+
+            p.Do("key N");
+            string map = p.Until("RanLargeMapWindow", "Coord  text=\"7 / 7\"");           // map-axis: 50 m a cell from -360
+            Assert.Contains("School Grounds", map);
+            Assert.Contains("PlayerMark", map);
+            var start = PlayerDriver.Ground(p.Screen("Player"));
+            p.Do("click RanLargeMapWindow/Frame/Body/MapFrame/Stage");                     // the map's middle: (40, 40)
+            p.Until("Player", s => PlayerDriver.Ground(s).x > start.x + 10f && PlayerDriver.Ground(s).z > start.z + 10f);
+            p.Do("key N");
+        }
     }
 }
