@@ -34,6 +34,10 @@ namespace GameServer
         /// <summary>The personal-lock PINs (equipment, bag, locker; "" = none set) and whether each is locked.</summary>
         public string[] LockPins { get; set; } = { "", "", "" };
         public bool[] Locks { get; set; } = { false, false, false };
+        public int Continent { get; set; }
+        public int Country { get; set; }
+        /// <summary>Whether others may look at this character's equipment (9704).</summary>
+        public bool AllowInspect { get; set; } = true;
     }
 
     public static partial class Store
@@ -492,6 +496,32 @@ namespace GameServer
             if (fb == 9) { ch.Locks[type] = !ch.Locks[type]; Store.Save(); }
             Send((uint)NetMsgType.NET_MSG_EP7_LOCK_INPUT, new Pw().U8(type).U8(fb).U8(fb == 9 && ch.Locks[type] ? 1 : 0).ToArray(),
                  fb == 9 ? $"lock {type} {(ch.Locks[type] ? "on" : "off")}" : $"lock {type}: {fb}");
+        }
+
+        // ---- country and privacy ---------------------------------------------------------------------
+
+        /// <summary>9720: i32 continent, i32 country.</summary>
+        [OnEnterWorld]
+        private void SendCountry() => Send(NetMsgType.NET_MSG_COUNTRY_INFO, new Pw().I32(ch.Continent).I32(ch.Country), "country");
+
+        /// <summary>9721 i32 continent, i32 country → 9722 u8 1 (set; 0 for a negative id), i32 continent, i32 country.</summary>
+        [Handles(NetMsgType.NET_MSG_COUNTRY_SET_REQ)]
+        private void OnCountrySet(byte[] p)
+        {
+            var r = new Pr(p);
+            int continent = r.I32(), country = r.I32();
+            bool ok = continent >= 0 && country >= 0;
+            if (ok) { ch.Continent = continent; ch.Country = country; Store.Save(); }
+            Send(NetMsgType.NET_MSG_COUNTRY_SET_FB, new Pw().U8(ok ? 1 : 0).I32(ch.Continent).I32(ch.Country), $"country {ch.Country}");
+        }
+
+        /// <summary>9704 u8 (1 others may inspect): kept; no answer.</summary>
+        [Handles(NetMsgType.NET_MSG_REFER_CHAR_PUBLIC)]
+        private void OnPrivacy(byte[] p)
+        {
+            ch.AllowInspect = p.Length > 0 && p[0] != 0;
+            Store.Save();
+            Log($"   '{ch.Name}' may {(ch.AllowInspect ? "" : "not ")}be inspected");
         }
     }
 }

@@ -199,5 +199,32 @@ namespace RanUnityClient.Tests
             p.Until("Player", s => PlayerDriver.Ground(s).x > start.x + 10f && PlayerDriver.Ground(s).z > start.z + 10f);
             p.Do("key N");
         }
+
+        /// <summary>Quits the client and starts it again on the same data folder, back into the world with that character.</summary>
+        PlayerDriver Restart(PlayerDriver p, string name)
+        {
+            p.Process.Send("quit");
+            p.Process.WaitFor("^player: quit$");
+            var q = m_game.Player(name.ToLowerInvariant());
+            q.Do("type UsernameField " + name.ToLowerInvariant() + "1");
+            q.Login("secret12");
+            q.Enter(name);
+            return q;
+        }
+
+        [Fact]
+        public void Options_ASettingChangedIsKeptAfterARestart()
+        {
+            var p = m_game.InWorld("Evelyn");
+            const string bloom = "แสงฟุ้ง (สกิลเรืองแสง)_Box";
+            Menu(p, "options");
+            p.Until("RanOptionWindow", bloom + "  toggle off");
+            p.Do("click \"" + bloom + "\"");
+            p.Until("RanOptionWindow", bloom + "  toggle on");
+            p = Restart(p, "Evelyn");
+            Menu(p, "options");
+            p.Until("RanOptionWindow", bloom + "  toggle on");
+            p.Do("click RanOptionWindow/TitleBar/XBtn");
+        }
     }
 }
