@@ -226,5 +226,39 @@ namespace RanUnityClient.Tests
             p.Until("RanOptionWindow", bloom + "  toggle on");
             p.Do("click RanOptionWindow/TitleBar/XBtn");
         }
+
+        [Fact]
+        public void KeyBindings_FromTheSystemMenu_ARebindWorksInTheWorld_AClashUnbindsTheOther_AMoveKeyRefused()
+        {
+            var p = m_game.InWorld("Felix");
+            void Keys()
+            {
+                p.Do("key Escape");
+                p.Until("RanEscMenu", "ตั้งปุ่มลัดBtn");
+                p.Do("click ตั้งปุ่มลัดBtn");
+                p.Until("KeysPanel", "IBtn");
+            }
+            Keys();
+            p.Do("click KeysPanel/IBtn");                                      // the bag: I → U
+            p.Do("key U");
+            p.Until("KeysPanel", "ตั้ง U ให้ \\\"กระเป๋า\\\" แล้ว");
+            p.Do("click RanOptionWindow/TitleBar/XBtn");
+            p.Do("key I");
+            p.Do("frames 10");
+            Assert.Null(p.Screen("RanInventoryWindow"));
+            p.Do("key U");
+            p.Until("RanInventoryWindow", "Cell0");
+            p.Do("key U");
+
+            Keys();
+            p.Do("click KeysPanel/CBtn");                                      // the status window takes U: the bag loses it
+            p.Do("key U");
+            string keys = p.Until("KeysPanel", "\\\"กระเป๋า\\\" ถูกปลดปุ่มเพราะซ้ำกัน");
+            Assert.Contains("IBtn  button interactable\n    Text  text=\"-\"", keys.Replace("\r", ""));
+            p.Do("click KeysPanel/CBtn");
+            p.Do("key W");
+            p.Until("KeysPanel", "W เป็นปุ่มบังคับเดิน ตั้งเป็นปุ่มลัดไม่ได้");
+            p.Do("click RanOptionWindow/TitleBar/XBtn");
+        }
     }
 }
