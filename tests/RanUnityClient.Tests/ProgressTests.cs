@@ -260,5 +260,30 @@ namespace RanUnityClient.Tests
             p.Until("KeysPanel", "W เป็นปุ่มบังคับเดิน ตั้งเป็นปุ่มลัดไม่ได้");
             p.Do("click RanOptionWindow/TitleBar/XBtn");
         }
+
+        [Fact]
+        public void HudLayoutEditor_AButtonResizedIsKeptForTheAccountAfterARestart()
+        {
+            var p = m_game.InWorld("Gwenda");
+            void Editor()
+            {
+                Menu(p, "options");
+                p.Until("RanOptionWindow", "อินเตอร์เฟสBtn");
+                p.Do("click อินเตอร์เฟสBtn");
+                p.Do("click \"ปรับแต่ง UIBtn\"");
+                p.Until("RanHudLayoutEditor", "Handle_bag");
+                p.Do("click Handle_bag");
+            }
+            Editor();
+            Assert.Contains("text=\"100%\"", p.Until("RanHudLayoutEditor/Toolbar", "กระเป๋า"));
+            p.Do("click Btn_+");
+            p.Until("RanHudLayoutEditor/Toolbar", "text=\"110%\"");
+            p.Do("click Btn_บันทึก");
+            p.Until("RanHudMobile", "บันทึกผัง UI แล้ว");
+            p = Restart(p, "Gwenda");
+            Editor();
+            Assert.Contains("text=\"110%\"", p.Until("RanHudLayoutEditor/Toolbar", "กระเป๋า"));
+            p.Do("click Btn_ยกเลิก");
+        }
     }
 }
