@@ -1,7 +1,7 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
 // Program.cs: arguments, the listener on 127.0.0.1, and one Session per TCP connection.
 //
-//   dotnet run --project stubs/GameServer -- [--port 29001] [--data DIR] [--heartbeat SECONDS]
+//   dotnet run --project stubs/GameServer -- [--port 29001] [--data DIR] [--heartbeat SECONDS] [--gm USER]…
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -17,6 +17,8 @@ namespace GameServer
         public static double HeartbeatSeconds { get; private set; } = 30;
         /// <summary>Every open session; guarded by Store.Lock.</summary>
         public static readonly List<Session> Sessions = new List<Session>();
+        /// <summary>The accounts that are game masters (--gm USER, once per account).</summary>
+        public static readonly HashSet<string> GmUsers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         public static async Task<int> Main(string[] args)
         {
@@ -30,8 +32,9 @@ namespace GameServer
                     case "--data" when next != null: dataDir = next; i++; break;
                     case "--heartbeat" when next != null:
                         HeartbeatSeconds = double.Parse(next, System.Globalization.CultureInfo.InvariantCulture); i++; break;
+                    case "--gm" when next != null: GmUsers.Add(next); i++; break;
                     default:
-                        Console.Error.WriteLine("usage: GameServer [--port 29001] [--data DIR] [--heartbeat SECONDS]");
+                        Console.Error.WriteLine("usage: GameServer [--port 29001] [--data DIR] [--heartbeat SECONDS] [--gm USER]...");
                         return 2;
                 }
             }

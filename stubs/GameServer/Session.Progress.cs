@@ -523,5 +523,58 @@ namespace GameServer
             Store.Save();
             Log($"   '{ch.Name}' may {(ch.AllowInspect ? "" : "not ")}be inspected");
         }
+
+        // ---- game master -----------------------------------------------------------------------------
+
+        private bool IsGm => Program.GmUsers.Contains(account.User);
+        private bool gmTag;
+
+        /// <summary>GM_STATE to a game master's client: u8 level (22, the first GM grade), u8 tag, i32 level.</summary>
+        [OnEnterWorld]
+        private void SendGmState()
+        {
+            if (IsGm) Send(NetMsgType.NET_MSG_GM_STATE, new Pw().U8(22).U8(gmTag ? 1 : 0).I32(22), $"'{account.User}' is a GM");
+        }
+
+        /// <summary>A system line (9111 on channel 1, no sender) to this client.</summary>
+        private void SystemLine(string text) =>
+            Send(NetMsgType.NET_MSG_CHAT_LINK_FB, new Pw().I32(1).Str16("").Str16(text), $"system: {text}");
+
+        /// <summary>
+        /// A chat line that starts with '/': the GM panel's commands. Served: /who (who is in the world), /where (map and
+        /// place), /notice TEXT (to everyone in the world), /gm (the GM tag on or off), /money N (the character's money).
+        /// Any other is answered as not served; a player who is no GM is refused.
+        /// </summary>
+        private void OnCommandLine(string text)
+        {
+            string[] w = text.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            string verb = w[0].ToLowerInvariant(), rest = w.Length > 1 ? w[1].Trim() : "";
+            if (!IsGm) { SystemLine($"{verb}: GM only"); return; }
+            var world = Program.Sessions.Where(s => s.inWorld && s.ch != null).ToList();
+            switch (verb)
+            {
+                case "/who":
+                    SystemLine($"Online ({world.Count}): {string.Join(", ", world.Select(s => s.ch.Name))}");
+                    return;
+                case "/where":
+                    SystemLine(FormattableString.Invariant($"{ch.Name}: map {ch.MapId} at ({ch.X:0.#}, {ch.Z:0.#})"));
+                    return;
+                case "/notice" when rest.Length > 0:
+                    foreach (var s in world) s.SystemLine("[GM] " + rest);
+                    return;
+                case "/gm":
+                    gmTag = !gmTag;
+                    SendGmState();
+                    SystemLine($"GM tag {(gmTag ? "on" : "off")}");
+                    return;
+                case "/money" when int.TryParse(rest, out int money) && money >= 0:
+                    ch.Money = money;
+                    Store.Save();
+                    SystemLine($"{ch.Name}: money {money}");
+                    return;
+            }
+            Log($"   command '{text}' not served");
+            SystemLine($"{verb}: not served by this server");
+        }
     }
 }

@@ -6,8 +6,8 @@ namespace RanUnityClient.Tests
     /// <summary>Progress and settings windows, opened from the menu, the keys or the system menu, against the game server stand-in.</summary>
     public sealed class ProgressTests : IClassFixture<ProgressTests.World>
     {
-        /// <summary>The one Game of these tests (a class fixture takes a single constructor).</summary>
-        public sealed class World : Game { }
+        /// <summary>The one Game of these tests (a class fixture takes a single constructor); Hana's account is a game master's.</summary>
+        public sealed class World : Game { public World() : base("--gm hana1") { } }
 
         readonly Game m_game;
 
@@ -284,6 +284,43 @@ namespace RanUnityClient.Tests
             Editor();
             Assert.Contains("text=\"110%\"", p.Until("RanHudLayoutEditor/Toolbar", "กระเป๋า"));
             p.Do("click Btn_ยกเลิก");
+        }
+
+        /// <summary>Sends a line from the chat box, once the box takes one (it keeps a line typed within its send cooldown).</summary>
+        static void Chat(PlayerDriver p, string line)
+        {
+            if (p.Screen("ChatInput") == null) p.Do("click Button_chat");
+            p.Do("type ChatInput " + line);
+            for (int i = 0; i < 10 && p.Screen("ChatInput")?.Contains(line) == true; i++)
+            {
+                p.Do("click Button_chatsend");
+                p.Do("frames 30");
+            }
+        }
+
+        [Fact]
+        public void GmPanel_OpensFromChat_ItsCommandsGoOutAsChatLinesTheServerAnswers_NoGmRefused()
+        {
+            var p = m_game.InWorld("Hana");
+            Chat(p, "/uigm");
+            Assert.Contains("ระดับของคุณ: 22", p.Until("RanGmWindow", "gm302_3"));
+            p.Do("click gm302_3");                                             // who is online
+            p.Do("type TextField hello everyone");
+            p.Do("click gm302_0");                                             // a notice to all
+            p.Do("click Button_chattab_system");
+            string log = p.Until("ChatScroll", "[GM] hello everyone");
+            Assert.Contains("Online (", log);
+            Assert.Contains("Hana", log);
+            p.Do("click RanGmWindow/Frame/Close");
+
+            var a = m_game.InWorld("Alicia");
+            Chat(a, "/uigm");
+            a.Do("frames 10");
+            Assert.Null(a.Screen("RanGmWindow"));
+            Chat(a, "/money 5");
+            a.Do("click Button_chattab_system");
+            a.Until("ChatScroll", "/money: GM only");
+            a.Do("click Button_chat");
         }
     }
 }
