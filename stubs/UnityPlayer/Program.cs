@@ -33,6 +33,11 @@ namespace UnityPlayer
                         if (eq <= 0) { Console.Error.WriteLine("--pref wants KEY=VALUE"); return 2; }
                         prefs.Add(new KeyValuePair<string, string>(kv.Substring(0, eq), kv.Substring(eq + 1)));
                         break;
+                    // A single-dash argument (and its value) is the game's own, as the engine's player leaves it:
+                    // the client reads it with Environment.GetCommandLineArgs.
+                    case var game when game.StartsWith("-") && !game.StartsWith("--"):
+                        if (i + 1 < args.Length && !args[i + 1].StartsWith("-")) i++;
+                        break;
                     default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
                 }
             }

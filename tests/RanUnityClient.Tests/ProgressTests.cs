@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -321,6 +323,25 @@ namespace RanUnityClient.Tests
             a.Do("click Button_chattab_system");
             a.Until("ChatScroll", "/money: GM only");
             a.Do("click Button_chat");
+        }
+
+        [Fact]
+        public void SelfShot_FromTheCommandLine_WritesTheScreenshotAndQuits_DeviceLogWritten()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "ran-selfshot-" + Guid.NewGuid().ToString("N"));
+            string shot = Path.Combine(dir, "shots", "login.png"), data = Path.Combine(dir, "data");
+            try
+            {
+                int nothing = RepoProcess.FreePort();
+                using (var player = new RepoProcess("UnityPlayer", $"--quiet --data \"{data}\" --pref Ran_ServerIP=127.0.0.1 --pref Ran_ServerPort={m_game.Port} " +
+                    $"--pref ep9.bundleBasePc=http://127.0.0.1:{nothing}/ --pref ep9.pcPatchBaseThin=http://127.0.0.1:{nothing}/ " +
+                    $"-ep7-selfshot \"{shot}\" -ep7-selfshot-wait 3"))
+                    player.WaitFor("^player: quit$", 60);                     // the shot taken, the client quits by itself
+                Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(shot)[..4]);
+                string log = File.ReadAllText(Path.Combine(data, "ran-log.txt"));
+                Assert.Contains("[ep7-selfshot] scene 'Main' -> " + shot, log);
+            }
+            finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
         }
     }
 }
