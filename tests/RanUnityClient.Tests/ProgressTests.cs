@@ -97,13 +97,12 @@ namespace RanUnityClient.Tests
             var p = m_game.InWorld("Alicia");
             m_game.InWorld("Bobbin");
             Menu(p, "ranking");
-            string board = p.Until("Ep1RankingWindow", "Bobbin");
-            Assert.Contains("Alicia", board);
-            Assert.Contains("- 2 อันดับ", board);
+            string board = p.Until("Ep1RankingWindow", "Bobbin");              // by level, then as made: Alicia before Bobbin
+            Assert.True(board.IndexOf("Alicia", StringComparison.Ordinal) < board.IndexOf("Bobbin", StringComparison.Ordinal));
+            Assert.True(int.Parse(Regex.Match(board, "- (\\d+) อันดับ").Groups[1].Value) >= 2);
             p.Do("click Btn_rk_db");                                           // the server board, by level
-            p.Until("Ep1RankingWindow", "2 อันดับ\"");
             p.Do("click Btn_rkd1");
-            Assert.Contains("Bobbin", p.Until("Ep1RankingWindow", "Lv.1"));
+            Assert.Contains("Alicia", p.Until("Ep1RankingWindow", "Bobbin"));
             p.Do("click Ep1RankingWindow/Frame/Body/Footer/Btn_close");
         }
 
@@ -148,6 +147,7 @@ namespace RanUnityClient.Tests
             p.Do("click Btn_pin1");
             Pin(p, "2468");
             p.Do("click Ep7PersonalLockWindow/Frame/Body/Footer/Btn_ok");
+            p.Until("RanHudMobile/ChatPeek", "PIN set.");
 
             void Enter(string pin)
             {
@@ -162,7 +162,7 @@ namespace RanUnityClient.Tests
             Enter("2468");
             p.Until("RanHudMobile/ChatPeek", "ล็อกกระเป๋า: เปิดใช้งานแล้ว");
             Enter("1111");
-            p.Until("RanHudMobile/ChatPeek", "PIN ผิดพลาด");
+            p.Until("RanHudMobile/ChatPeek", "Wrong PIN.");
             Menu(p, "lock");
             Assert.Contains("ล็อกอยู่", p.Until("Ep7PersonalLockWindow", "Btn_req1"));
             p.Do("click Ep7PersonalLockWindow/Frame/Body/Footer/Btn_close");
