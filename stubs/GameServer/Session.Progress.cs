@@ -51,12 +51,6 @@ namespace GameServer
         private static string Today => DateTime.Now.ToString("yyyy-MM-dd");
         private long worldSince;
 
-        private static Pw Str32(Pw w, string s)
-        {
-            byte[] b = Encoding.UTF8.GetBytes(s ?? "");
-            return w.I32(b.Length).Raw(b);
-        }
-
         private void Envelope(ushort inner, Pw body, string note)
         {
             Send(NetMsgType.NET_MSG_EP1_ENVELOPE_SC, new Pw().U16(inner).Raw(body.ToArray()), note);
@@ -72,7 +66,7 @@ namespace GameServer
             SendBattlePass();
             SendActivities();
             if (ch.RewardBag.Count > 0) SendRewardBag();
-            if (ch.Badge.Length > 0) Envelope(4690, Str32(new Pw().I32(2), ch.Badge), $"badge '{ch.Badge}'");
+            if (ch.Badge.Length > 0) Envelope(4690, new Pw().I32(2).Str32(ch.Badge), $"badge '{ch.Badge}'");
         }
 
         /// <summary>
@@ -286,7 +280,7 @@ namespace GameServer
         {
             int n = ch.Level / 10 + 1;
             for (int i = 0; i < n; i++)
-                Envelope(5082, Str32(new Pw().I32(i + 1).I32(0), $"Level {i * 10 + 1} Student"), $"award title {i + 1}");
+                Envelope(5082, new Pw().I32(i + 1).I32(0).Str32($"Level {i * 10 + 1} Student"), $"award title {i + 1}");
             Envelope(5083, new Pw(), $"{n} award title(s)");
         }
 
@@ -300,12 +294,12 @@ namespace GameServer
             uint id = r.U32();
             string badge = id == uint.MaxValue ? "" : ActivitiesDone.FirstOrDefault(a => a.id == id).badge ?? "";
             int result = id != uint.MaxValue && badge.Length == 0 ? 0 : badge == ch.Badge ? 1 : 2;
-            Envelope(4690, Str32(new Pw().I32(result), badge), $"badge '{badge}': result {result}");
+            Envelope(4690, new Pw().I32(result).Str32(badge), $"badge '{badge}': result {result}");
             if (result != 2) return;
             ch.Badge = badge;
             Store.Save();
             foreach (var other in Program.Sessions.Where(s => s != this && s.inWorld))
-                other.Envelope(4691, Str32(new Pw().I32(ch.ChaNum), badge), $"'{ch.Name}' wears '{badge}'");
+                other.Envelope(4691, new Pw().I32(ch.ChaNum).Str32(badge), $"'{ch.Name}' wears '{badge}'");
         }
 
         // ---- ranking -------------------------------------------------------------------------------
@@ -315,7 +309,7 @@ namespace GameServer
         /// <summary>The row head Ep1Ranking.ReadHead reads: u32 chaNum, str32 name, u16 level, i32 class bits, u16 school,
         /// i32 online, u16 club id, u16 mark version, str32 club name (no clubs here).</summary>
         private static Pw RankHead(Pw w, Character c) =>
-            Str32(Str32(w.I32(c.ChaNum), c.Name).U16(c.Level).I32(1 << c.Class).U16(c.School).I32(Online(c) ? 1 : 0).U16(0).U16(0), "");
+            w.I32(c.ChaNum).Str32(c.Name).U16(c.Level).I32(1 << c.Class).U16(c.School).I32(Online(c) ? 1 : 0).U16(0).U16(0).Str32("");
 
         /// <summary>Env 5779 → 5780 (i32 0 given, f32 wait) and the boards, ten rows a part: kills (5782) and the four
         /// class boards (5787–5793: pages, u16 part, u16 n, head + u32 kills, u32 deaths), rich (5784: head + i64 money),
@@ -357,7 +351,7 @@ namespace GameServer
             Envelope(7303, new Pw().I32(2), "server ranking begins");
             foreach (var c in Store.AllCharacters)
                 foreach (int set in new[] { 0, 1, 2 })
-                    Envelope(7303, Str32(new Pw().I32(1), c.Name).I32(c.ChaNum).I32(Online(c) ? 1 : 0).I32(0).I32(c.ChaNum)
+                    Envelope(7303, new Pw().I32(1).Str32(c.Name).I32(c.ChaNum).I32(Online(c) ? 1 : 0).I32(0).I32(c.ChaNum)
                         .U16(c.Level).I64(c.Money).U16(0).U16(0).U16(c.School).U16(c.Class)
                         .U8(set == 2 ? 1 : 0).U8(set == 1 ? 1 : 0).U8(set == 0 ? 1 : 0).U16(0).I32(c.ChaNum).U8(0).I32(0), null);
             Envelope(7303, new Pw().I32(0), $"server ranking: {Store.AllCharacters.Count()} character(s)");

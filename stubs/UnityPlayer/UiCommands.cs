@@ -43,15 +43,17 @@ namespace UnityPlayer
         }
         static string Unquote(string s) => s.Length >= 2 && s.StartsWith("\"") && s.EndsWith("\"") ? s.Substring(1, s.Length - 2) : s;
 
-        /// <summary>The active object of that name, or at the path A/B/C (A anywhere); UI objects first, then in creation order.</summary>
+        /// <summary>The active object of that name, or at the path A/B/C (A anywhere; a * in A stands for any text, as in
+        /// RemotePlayer_*_Alicia); UI objects first, then in creation order.</summary>
         static GameObject Find(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
             var parts = name.Split(new[] { '/' }, 2);
+            var pattern = new System.Text.RegularExpressions.Regex("^" + System.Text.RegularExpressions.Regex.Escape(parts[0]).Replace("\\*", ".*") + "$");
             GameObject found = null;
             foreach (var go in EngineHost.AllGameObjects())
             {
-                if (!go.activeInHierarchy || go.name != parts[0]) continue;
+                if (!go.activeInHierarchy || !pattern.IsMatch(go.name)) continue;
                 var t = parts.Length > 1 ? go.transform.Find(parts[1]) : go.transform;
                 if (t == null || !t.gameObject.activeInHierarchy) continue;
                 if (t is RectTransform) return t.gameObject;
@@ -151,10 +153,35 @@ namespace UnityPlayer
             foreach (var c in Camera.allCameras) if (cam == null && c.targetTexture == null) cam = c;
             if (cam == null) return "no camera shows the world";
             var col = go.GetComponentInChildren<Collider>();
-            Vector3 p = cam.WorldToScreenPoint(col != null ? col.bounds.center : go.transform.position);
-            if (p.z <= 0f || p.x < 0f || p.y < 0f || p.x > Screen.width || p.y > Screen.height) return name + " is not in the camera's view";
-            InputFeed.Tap(new Vector2(p.x, p.y));
+            Vector2? at = null;
+            if (col == null) at = OnScreen(cam, go.transform.position);
+            else
+            {
+                // the centre of its shape, else another point of it that nothing nearer covers
+                var b = col.bounds;
+                for (int i = 0; i < 27 && at == null; i++)
+                {
+                    Vector3 w = b.center + Vector3.Scale(new Vector3(Steps[i % 3], Steps[i / 3 % 3], Steps[i / 9]), b.extents);
+                    var s = OnScreen(cam, w);
+                    if (s != null && Physics.Raycast(cam.ScreenPointToRay(s.Value), out var hit, cam.farClipPlane) && hit.collider.transform.IsChildOf(go.transform))
+                    {
+                        var ui = new List<RaycastResult>();
+                        EventSystem.current?.RaycastAll(new PointerEventData(EventSystem.current) { position = s.Value }, ui);
+                        if (ui.Count == 0) at = s;
+                    }
+                }
+            }
+            if (at == null) return name + " is not in the camera's view";
+            InputFeed.Tap(at.Value);
             return null;
+        }
+
+        static readonly float[] Steps = { 0f, -0.6f, 0.6f };
+
+        static Vector2? OnScreen(Camera cam, Vector3 world)
+        {
+            Vector3 p = cam.WorldToScreenPoint(world);
+            return p.z <= 0f || p.x < 0f || p.y < 0f || p.x > Screen.width || p.y > Screen.height ? null : new Vector2(p.x, p.y);
         }
 
         /// <summary>The pointer leaves the objects it was over that are not above the new one, and enters the new ones.</summary>
