@@ -1,6 +1,6 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
 // Session.Progress.cs: attendance and daily login, the battle pass, activities and badges, ranking,
-// codex, the personal lock, country and privacy. Layouts by the client's readers' names (Ep1Progress,
+// codex, the personal lock and country. Layouts by the client's readers' names (Ep1Progress,
 // Ep1Ranking, RanRankingWindow, Ep7Net, RanCountryClient); each answer is computed from what the
 // character holds here.
 using System;
@@ -19,8 +19,6 @@ namespace GameServer
         public List<long[]> AttendRows { get; set; } = new List<long[]>();
         /// <summary>Daily-login days whose reward was taken.</summary>
         public List<int> DailyClaimed { get; set; } = new List<int>();
-        /// <summary>Items the progress rewards put in the bag: [mainId, subId, count].</summary>
-        public List<int[]> RewardBag { get; set; } = new List<int[]>();
         public int PassExp { get; set; }
         public int PassLevel { get; set; }
         public bool PassPremium { get; set; }
@@ -36,8 +34,6 @@ namespace GameServer
         public bool[] Locks { get; set; } = { false, false, false };
         public int Continent { get; set; }
         public int Country { get; set; }
-        /// <summary>Whether others may look at this character's equipment (9704).</summary>
-        public bool AllowInspect { get; set; } = true;
     }
 
     public static partial class Store
@@ -65,30 +61,7 @@ namespace GameServer
             SendDailyLogin();
             SendBattlePass();
             SendActivities();
-            if (ch.RewardBag.Count > 0) SendRewardBag();
             if (ch.Badge.Length > 0) Envelope(4690, new Pw().I32(2).Str32(ch.Badge), $"badge '{ch.Badge}'");
-        }
-
-        /// <summary>
-        /// The bag as PLAYER_ITEMS carries it (HandlePlayerItems): no equipment, then the reward items,
-        /// one cell each; a record is mid, sid, count, i64, 3 bytes, 5 random bytes, i64 guid, no options, no tail.
-        /// </summary>
-        private void SendRewardBag()
-        {
-            var w = new Pw().I32(0).I32(ch.RewardBag.Count);
-            for (int i = 0; i < ch.RewardBag.Count; i++)
-                w.I32(i).I32(ch.RewardBag[i][0]).I32(ch.RewardBag[i][1]).I32(ch.RewardBag[i][2]).I64(0)
-                 .U8(0).U8(0).U8(0).Raw(new byte[5]).I64(ch.ChaNum * 1000L + i).U8(0).U8(0);
-            Send(NetMsgType.NET_MSG_PLAYER_ITEMS, w, $"bag: {ch.RewardBag.Count} reward item(s)");
-        }
-
-        private void GiveItem(int mid, int sid)
-        {
-            var have = ch.RewardBag.FirstOrDefault(x => x[0] == mid && x[1] == sid);
-            if (have != null) have[2]++;
-            else ch.RewardBag.Add(new[] { mid, sid, 1 });
-            Store.Save();
-            SendRewardBag();
         }
 
         // ---- attendance -------------------------------------------------------------------------
@@ -168,7 +141,9 @@ namespace GameServer
             if (result != 5) return;
             ch.DailyClaimed.Add(day);
             Send(NetMsgType.NET_MSG_DAILY_LOGIN_COMPLETE, new Pw().I32(day).U8(1));
-            GiveItem(mid, sid);
+            Give(mid, sid, 1);
+            Store.Save();
+            SendItems($"reward {mid}/{sid}");
         }
 
         // ---- battle pass -------------------------------------------------------------------------
@@ -233,7 +208,9 @@ namespace GameServer
             if (result != 6) return;
             ch.PassClaimed.Add(new[] { level, premium ? 1 : 0 });
             Send(NetMsgType.NET_MSG_BATTLE_PASS_REWARD_DATA, new Pw().I32(level).U8(PassTaken(level, false) ? 1 : 0).U8(PassTaken(level, true) ? 1 : 0));
-            GiveItem(mid, sid);
+            Give(mid, sid, 1);
+            Store.Save();
+            SendItems($"reward {mid}/{sid}");
         }
 
         // ---- activities and badges ----------------------------------------------------------------
@@ -426,17 +403,16 @@ namespace GameServer
             r.U16();
             int quantity = Math.Max(1, (int)r.U16());
             var e = CodexBook.FirstOrDefault(x => x.id == id && x.mid == mid && x.sid == sid);
-            var have = ch.RewardBag.FirstOrDefault(x => x[0] == mid && x[1] == sid);
-            int fb = e.id == 0 ? 0 : ch.CodexDone.Contains(id) ? 3 : have == null || have[2] < quantity ? 2 : 1;
+            var have = Find(0, mid, sid);
+            int fb = e.id == 0 ? 0 : ch.CodexDone.Contains(id) ? 3 : have == null || have.Count < quantity ? 2 : 1;
             Envelope(7411, new Pw().I32(fb), $"codex {id}: {fb}");
             if (fb != 1) return;
-            have[2] -= quantity;
-            if (have[2] <= 0) ch.RewardBag.Remove(have);
+            Spend(have, quantity);
             ch.CodexDone.Add(id);
             Store.Save();
             Envelope(7415, CodexRow(new Pw(), e), $"codex {id} done");
             SendCodexStats();
-            SendRewardBag();
+            SendItems($"codex {id} took its item");
         }
 
         // ---- personal lock -------------------------------------------------------------------------
@@ -492,7 +468,7 @@ namespace GameServer
                  fb == 9 ? $"lock {type} {(ch.Locks[type] ? "on" : "off")}" : $"lock {type}: {fb}");
         }
 
-        // ---- country and privacy ---------------------------------------------------------------------
+        // ---- country ---------------------------------------------------------------------------------
 
         /// <summary>9720: i32 continent, i32 country.</summary>
         [OnEnterWorld]
@@ -507,15 +483,6 @@ namespace GameServer
             bool ok = continent >= 0 && country >= 0;
             if (ok) { ch.Continent = continent; ch.Country = country; Store.Save(); }
             Send(NetMsgType.NET_MSG_COUNTRY_SET_FB, new Pw().U8(ok ? 1 : 0).I32(ch.Continent).I32(ch.Country), $"country {ch.Country}");
-        }
-
-        /// <summary>9704 u8 (1 others may inspect): kept; no answer.</summary>
-        [Handles(NetMsgType.NET_MSG_REFER_CHAR_PUBLIC)]
-        private void OnPrivacy(byte[] p)
-        {
-            ch.AllowInspect = p.Length > 0 && p[0] != 0;
-            Store.Save();
-            Log($"   '{ch.Name}' may {(ch.AllowInspect ? "" : "not ")}be inspected");
         }
 
         // ---- game master -----------------------------------------------------------------------------
