@@ -57,8 +57,14 @@ namespace RanUnityClient.Tests
 
             p.Do("key I");
             p.Until("RanInventoryWindow", "Cell0");
+            int cell = 0;                                                      // the coupon follows the starting, pet and vehicle items
             p.Do("click Cell0");
-            p.Until("RanInventoryWindow", "Name  text=\"Sunrise Coupon\"");
+            p.Until("RanInventoryWindow", s =>
+            {
+                if (s.Contains("Name  text=\"Sunrise Coupon\"")) return true;
+                p.Do("click Cell" + ++cell);
+                return false;
+            });
             p.Do("key I");
         }
             [Fact]
