@@ -2,7 +2,7 @@
 // Program.cs: arguments, the listener on 127.0.0.1, and one Session per TCP connection.
 //
 //   dotnet run --project stubs/GameServer -- [--port 29001] [--data DIR] [--heartbeat SECONDS] [--channels N]
-//                                                [--schedule NAME=START[+LENGTH],…]
+//                                                [--schedule NAME=START[+LENGTH],…] [--gm USER]…
 //
 // The login server and channel 1 share the port; channel N also takes agent logins on port + N (a channel change
 // and the server list's other channels go there).
@@ -23,6 +23,8 @@ namespace GameServer
         public static int Channels { get; private set; } = 1;
         /// <summary>Every open session; guarded by Store.Lock.</summary>
         public static readonly List<Session> Sessions = new List<Session>();
+        /// <summary>The accounts that are game masters (--gm USER, once per account).</summary>
+        public static readonly HashSet<string> GmUsers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         public static async Task<int> Main(string[] args)
         {
@@ -38,8 +40,9 @@ namespace GameServer
                     case "--heartbeat" when next != null:
                         HeartbeatSeconds = double.Parse(next, System.Globalization.CultureInfo.InvariantCulture); i++; break;
                     case "--schedule" when next != null && Schedule.Parse(next): i++; break;
+                    case "--gm" when next != null: GmUsers.Add(next); i++; break;
                     default:
-                        Console.Error.WriteLine("usage: GameServer [--port 29001] [--data DIR] [--heartbeat SECONDS] [--channels N] [--schedule NAME=START[+LENGTH],…]");
+                        Console.Error.WriteLine("usage: GameServer [--port 29001] [--data DIR] [--heartbeat SECONDS] [--channels N] [--schedule NAME=START[+LENGTH],…] [--gm USER]…");
                         return 2;
                 }
             }
