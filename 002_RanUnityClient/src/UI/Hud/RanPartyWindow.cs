@@ -51,7 +51,7 @@ namespace RanUnityClient.UI.Hud
         private readonly List<Row> rows = new List<Row>();
         private Text rules;
         private Text empty;
-        private RectTransform kick, lead, dissolve;
+        private RectTransform kick, lead, dissolve, loot;
         private int picked;
 
         protected override string Title => RanGameWord.Get("PARTY_NAME_STATIC", 0);
@@ -74,7 +74,14 @@ namespace RanUnityClient.UI.Hud
             RanPartyWindowParts.Outline(back, PanelEdge);
 
             float w = Design.Width - 2f * Design.Pad;
-            rules = TextAt(Body, "Rules", new Vector4(Design.Pad, Design.RuleY, w, 26f), string.Empty, TextAnchor.MiddleLeft, TextOff);
+            rules = TextAt(Body, "Rules", new Vector4(Design.Pad, Design.RuleY, w - 2f * 92f - 16f, 26f), string.Empty, TextAnchor.MiddleLeft, TextOff);
+            // The master turns the item share to the next rule; anyone opens the party finder.
+            loot = RanPartyWindowParts.RectButton(Place, Scale, (p, n, v, c) => TextAt(p, n, v, c), Body, "Loot",
+                new Vector4(Design.Pad + w - 2f * 92f - 8f, Design.RuleY, 92f, 26f), RanGameWord.Get("PARTY_MODAL_CONDITION", 0), Color.white,
+                () => { RanPartyOption o = RanPartyClient.Option; RanPartyClient.ChangeOption(new RanPartyOption((o.Item + 1) % RanPartyOption.ItemNSize, o.Money, o.Filter)); });
+            RanPartyWindowParts.RectButton(Place, Scale, (p, n, v, c) => TextAt(p, n, v, c), Body, "Finder",
+                new Vector4(Design.Pad + w - 92f, Design.RuleY, 92f, 26f), RanGameWord.GetOrNull("PARTY_FINDER_WINDOW", 0) ?? Tr.T("ค้นหาปาร์ตี้"), Color.white,
+                () => RanPartyFinderWindow.Toggle(transform.parent));
             empty = TextAt(Body, "Empty", new Vector4(Design.Pad, Design.RowsY, w, Design.RowH * 2f),
                 Tr.T("ยังไม่ได้อยู่ในปาร์ตี้"), TextAnchor.MiddleCenter, TextOff);
             for (int i = 0; i < RanPartyClient.MaxMembers; i++) rows.Add(BuildRow(i, w));
@@ -152,6 +159,7 @@ namespace RanUnityClient.UI.Hud
             kick.gameObject.SetActive(isMaster);
             lead.gameObject.SetActive(isMaster);
             dissolve.gameObject.SetActive(isMaster);
+            loot.gameObject.SetActive(isMaster);
             kick.GetComponent<RanHudButton>().Interactable = picked != 0;
             lead.GetComponent<RanHudButton>().Interactable = picked != 0;
         }
