@@ -8,12 +8,14 @@ namespace RanUnityClient.Tests
     public sealed class SocialTests : IClassFixture<SocialTests.World>
     {
         readonly PlayerDriver a, b;
+        readonly World game;
 
         /// <summary>The shared game (an xunit fixture takes one public constructor).</summary>
         public sealed class World : Game { }
 
         public SocialTests(World game)
         {
+            this.game = game;
             a = game.InWorld("Alicia");
             b = game.InWorld("Bobbin");
         }
@@ -97,6 +99,121 @@ namespace RanUnityClient.Tests
             a.Do("click RanPartyWindow/Frame/Body/Dissolve");
             b.Until("ChatPeek", "ปาร์ตี้ถูกยุบแล้ว");
             a.Do("key P");
+        }
+    
+
+        /// <summary>Presses the window's key until the window shows (a key the same frame as another window's
+        /// build can be lost).</summary>
+        static string Open(PlayerDriver p, string key, string window)
+        {
+            for (int i = 0; i < 5 && p.Screen(window) == null; i++)
+            {
+                p.Do("key " + key);
+                p.Do("frames 10");
+            }
+            return p.Until(window, s => true);
+        }
+
+        [Fact]
+        public void Friends_AddListOnlineBlockUnblock()
+        {
+            Card(a, "Bobbin", "AddFriend");
+            Open(b, "F", "RanFriendWindow");
+            b.Until("RanFriendWindow", "Alicia wants to be your friend");
+            b.Do("click IncomingCatcher/Incoming/Yes");
+            Assert.Contains("ออนไลน์", b.Until("RanFriendWindow/Frame/Body/FriendList", "Alicia"));
+            Assert.Contains("ออนไลน์", Open(a, "F", "RanFriendWindow/Frame/Body/FriendList/Content/FRow0"));
+            a.Do("key F");
+
+            Card(a, "Bobbin", "Block");
+            Open(a, "F", "RanFriendWindow");
+            a.Do("click RanFriendWindow/Frame/Body/Tab1");
+            Assert.Contains("Bobbin", a.Until("RanFriendWindow/Frame/Body/FriendList", "บล็อกอยู่"));
+            a.Do("click FRow0/Tap");
+            a.Do("click Sheet/Item");
+            a.Do("click Confirm/Yes");
+            a.Until("RanFriendWindow/Frame/Body/Tab1", "บล็อก 0/");
+            a.Until("ChatPeek", "Bobbin is no longer blocked");
+            a.Do("key F");
+            b.Do("key F");
+        }
+
+        [Fact]
+        public void Whisper_FromTheCardAndToNobodyRefused()
+        {
+            Card(b, "Alicia", "Whisper");
+            if (b.Screen("ChatInput") == null) b.Do("click Button_chat");
+            b.Do("type ChatInput psst alicia");
+            b.Do("click Button_chatsend");
+            a.Until("ChatPeek", "psst alicia");
+
+            b.Do("wait 2");                                         // the send button takes a line every two seconds
+            b.Do("type ChatInput /w Nobodyhere hello");
+            b.Do("click Button_chatsend");
+            b.Do("click Button_chat");                              // the refusal is no whisper: the closed chat's peek shows it
+            b.Until("ChatPeek", "Nobodyhere is not online");
+        }
+    
+
+        [Fact]
+        public void Duel_AskAcceptFightAndLeavingTheCircleLoses()
+        {
+            Card(b, "Alicia", "Duel");
+            b.Until("RanDuelInviteWindow/Frame/Body/Text", "Alicia");
+            b.Do("click RanDuelInviteWindow/Frame/Body/Yes");
+            a.Until("RanDuelInviteWindow/Frame/Body/Text", "Bobbin");
+            a.Do("click RanDuelInviteWindow/Frame/Body/Yes");
+            a.Until("DuelBanner", "Bobbin");
+            b.Until("DuelBanner", "FIGHT!");
+            float z0 = PlayerDriver.Ground(a.Screen("Player")).z;
+            a.Do("hold W 6");                                       // out of the 140-unit circle
+            Assert.Contains("LOSE", a.Until("DuelBanner/Big", s => s.Contains("LOSE") || s.Contains("WIN")));
+            b.Until("DuelBanner/Big", "WIN");
+            a.Do("wait 6");
+            for (int i = 0; i < 60 && PlayerDriver.Ground(a.Screen("Player")).z > z0 + 10f; i++)
+            {
+                a.Do("hold S 0.2");                                 // back by the other, for the tests after
+                a.Do("frames 15");
+            }
+        }
+
+        [Fact]
+        public void Emote_SentToTheOther()
+        {
+            Open(a, "J", "RanEmoteWindow");
+            a.Do("click Emote1");
+            game.Server.WaitFor("gesture 1 of 'Alicia' to 'Bobbin'");
+            a.Do("key J");
+        }
+
+        [Fact]
+        public void Mail_SendReadReturnDelete()
+        {
+            Open(a, "O", "RanPostBoxWindow/Frame/Body/Inbox/Compose");
+            a.Do("click RanPostBoxWindow/Frame/Body/Inbox/Compose");
+            a.Do("type Recver Bobbin");
+            a.Do("click CheckName");
+            a.Do("type RanPostBoxWindow/Frame/Body/Compose/Title Hello Bobbin");
+            a.Do("type ContentBox A letter for you.");
+            a.Do("click RanPostBoxWindow/Frame/Body/Compose/Send");
+            a.Until("RanPostBoxWindow/Frame/Body/Inbox", "Compose");
+
+            Open(b, "O", "RanPostBoxWindow/Frame/Body/Inbox/Row0");
+            b.Until("RanPostBoxWindow/Frame/Body/Inbox", "Alicia - Hello Bobbin");
+            b.Do("click RanPostBoxWindow/Frame/Body/Inbox/Row0");
+            b.Until("RanPostBoxWindow/Frame/Body/Read/ContentBox", "A letter for you.");
+            b.Do("click RanPostBoxWindow/Frame/Body/Read/Return");
+            b.Until("RanPostBoxWindow/Frame/Body/Inbox", s => !s.Contains("Row0"));
+
+            a.Do("click RanPostBoxWindow/Frame/Body/Inbox/Refresh");
+            a.Until("RanPostBoxWindow/Frame/Body/Inbox", "Bobbin - Hello Bobbin");
+            a.Do("click RanPostBoxWindow/Frame/Body/Inbox/Row0");
+            a.Until("RanPostBoxWindow/Frame/Body/Read", "A letter for you.");
+            a.Do("click RanPostBoxWindow/Frame/Body/Read/Delete");
+            a.Do("click RanPostBoxWindow/Frame/Body/Read/Delete");  // the second tap confirms
+            a.Until("RanPostBoxWindow/Frame/Body/Inbox", s => !s.Contains("Row0"));
+            a.Do("key O");
+            b.Do("key O");
         }
     }
 }
