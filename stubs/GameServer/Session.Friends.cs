@@ -35,6 +35,9 @@ namespace GameServer
 
         private readonly HashSet<string> friendAsks = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>Whether this character has that one on its block list (its whispers are refused).</summary>
+        private bool Blocks(Character c) => ch.Friends.Any(f => f.ChaNum == c.ChaNum && f.Flag == FriendBlock);
+
         private static Session InWorldByName(string name) =>
             Program.Sessions.FirstOrDefault(s => s.inWorld && s.ch != null && string.Equals(s.ch.Name, name, StringComparison.OrdinalIgnoreCase));
 

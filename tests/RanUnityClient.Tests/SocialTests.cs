@@ -5,15 +5,12 @@ namespace RanUnityClient.Tests
 {
     /// <summary>Between two players (Alicia and Bobbin, in one world for all these tests): trade, party, club, friends,
     /// mail, group chat, whisper, duel, inspect, emotes, driven through both players against the game server stand-in.</summary>
-    public sealed class SocialTests : IClassFixture<SocialTests.World>
+    public sealed class SocialTests : IClassFixture<Game>
     {
         readonly PlayerDriver a, b;
-        readonly World game;
+        readonly Game game;
 
-        /// <summary>The shared game (an xunit fixture takes one public constructor).</summary>
-        public sealed class World : Game { }
-
-        public SocialTests(World game)
+        public SocialTests(Game game)
         {
             this.game = game;
             a = game.InWorld("Alicia");
@@ -28,7 +25,8 @@ namespace RanUnityClient.Tests
             p.Until(name, name);
             for (int i = 0; i < 15 && p.Screen("RanPlayerTapWindow") == null; i++)
             {
-                p.Do("tap " + name);                                // a notice over the player takes the tap: again after it
+                p.Process.Send("tap " + name);                      // refused while the camera still swings in or a notice covers him
+                p.Process.WaitFor("^(ok tap$|player: tap: )", 60);
                 p.Do("frames 40");
             }
             p.Do("click RanPlayerTapWindow/Frame/Body/" + button);
@@ -129,13 +127,18 @@ namespace RanUnityClient.Tests
             Open(a, "F", "RanFriendWindow");
             a.Do("click RanFriendWindow/Frame/Body/Tab1");
             Assert.Contains("Bobbin", a.Until("RanFriendWindow/Frame/Body/FriendList", "บล็อกอยู่"));
+            b.Do("key F");
+            b.Do("click Button_chat");
+            b.Do("type ChatInput /w Alicia are you there");
+            b.Do("click Button_chatsend");
+            b.Do("click Button_chat");
+            b.Until("ChatPeek", "Alicia บล็อกคุณอยู่");
             a.Do("click FRow0/Tap");
             a.Do("click Sheet/Item");
             a.Do("click Confirm/Yes");
             a.Until("RanFriendWindow/Frame/Body/Tab1", "บล็อก 0/");
             a.Until("ChatPeek", "Bobbin is no longer blocked");
             a.Do("key F");
-            b.Do("key F");
         }
 
         [Fact]
@@ -214,6 +217,30 @@ namespace RanUnityClient.Tests
             a.Until("RanPostBoxWindow/Frame/Body/Inbox", s => !s.Contains("Row0"));
             a.Do("key O");
             b.Do("key O");
+        }
+    
+
+        [Fact]
+        public void QuickChat_EditedLineSentWithAlt()
+        {
+            a.Do("click Button_quickChat");
+            a.Do("click RanQuickChatWindow/Frame/Body/List/Edit");
+            a.Do("type RanQuickChatEditWindow/Frame/Body/F5 meet at the gate");
+            a.Do("click RanQuickChatEditWindow/Frame/Body/Ok");
+            a.Do("hold LeftAlt 0.5");
+            a.Do("key Digit6");
+            b.Do("click Button_chat");
+            Assert.Contains("Alicia", b.Until("ChatScroll", "meet at the gate"));
+            b.Do("click Button_chat");
+        }
+
+        [Fact]
+        public void Inspect_TheOthersCharacter()
+        {
+            Card(b, "Alicia", "Refer");
+            string info = b.Until("Ep7CharInfoViewWindow", "Alicia");
+            Assert.Contains("Lv. 1", info);
+            b.Do("click Ep7CharInfoViewWindow/Frame/Close");
         }
     }
 }
