@@ -95,5 +95,25 @@ namespace GameServer
             foreach (var (_, mid, sid) in Worn(c).Take(4)) w.I32(mid).I32(sid).U8(0);
             Send(NetMsgType.NET_MSG_REFER_CHAR_INFO, w, $"refer '{c.Name}'");
         }
+    
+
+        /// <summary>9982 i32 name length, the name → 9983 i32 name length, the name, u8 found, then fifteen i32 as the
+        /// parser hands them to RemotePlayer.Look: sex, class, face, hair, hair colour, the (mid, sid) pairs of upper,
+        /// lower, foot and weapon, head mid and sid.</summary>
+        [Handles(NetMsgType.NET_MSG_CHAR_LOOK_REQ)]
+        private void OnCharLook(byte[] p)
+        {
+            var r = new Pr(p);
+            int n = r.I32();
+            string name = Encoding.UTF8.GetString(r.Bytes(Math.Clamp(n, 0, r.Left)));
+            Character c = Store.FindCharacter(name);
+            byte[] nb = Encoding.UTF8.GetBytes(name);
+            var w = new Pw().I32(nb.Length).Raw(nb).U8(c != null ? 1 : 0);
+            if (c != null)
+                w.I32(c.Sex).I32(c.Class).I32(c.Face).I32(c.Hair).I32(c.HairColor)
+                 .I32(c.UpperMid).I32(c.UpperSid).I32(c.LowerMid).I32(c.LowerSid).I32(c.FootMid).I32(c.FootSid).I32(c.WeaponMid).I32(c.WeaponSid)
+                 .I32(c.HeadMid).I32(c.HeadSid);
+            Send(NetMsgType.NET_MSG_CHAR_LOOK_FB, w, c != null ? $"look of '{c.Name}'" : $"no character '{name}'");
+        }
     }
 }
