@@ -3,8 +3,8 @@ using Xunit;
 
 namespace RanUnityClient.Tests
 {
-    /// <summary>Between two players (Alicia and Bobbin, in one world for all these tests): trade, party, club, friends,
-    /// mail, group chat, whisper, duel, inspect, emotes, driven through both players against the game server stand-in.</summary>
+    /// <summary>Between two players (Alicia and Bobbin, in one world for all these tests): trade, party, friends and block,
+    /// mail, whisper, duel, inspect, emotes and quick chat, driven through both players against the game server stand-in.</summary>
     public sealed class SocialTests : IClassFixture<Game>
     {
         readonly PlayerDriver a, b;
@@ -21,7 +21,6 @@ namespace RanUnityClient.Tests
         static void Card(PlayerDriver p, string other, string button)
         {
             string name = other == "Alicia" ? "RemotePlayer_1_Alicia" : "RemotePlayer_2_Bobbin";
-            if (p.Screen("RanRosterDiag") != null) p.Do("click RanRosterDiag/Panel/Close");
             p.Until(name, name);
             for (int i = 0; i < 15 && p.Screen("RanPlayerTapWindow") == null; i++)
             {
