@@ -38,7 +38,7 @@ namespace GameServer
             var r = new Pr(p);
             int type = r.I32(), target = r.I32();
             byte[] option = r.Left >= 11 ? r.Bytes(11) : new byte[11];
-            Session t = InWorldByChaNum(target);
+            Session t = Near(InWorldByChaNum(target));
             if (t == null || t == this) { ConfrontFb(type, target, ConfrontFail, "duel: no such player"); return; }
             if (duel != null) { ConfrontFb(type, target, ConfrontAlreadyMe, "duel: already in one"); return; }
             if (t.duel != null) { ConfrontFb(type, target, ConfrontAlreadyTar, "duel: the target is in one"); return; }

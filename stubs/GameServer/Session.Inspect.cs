@@ -48,7 +48,7 @@ namespace GameServer
         {
             var r = new Pr(p);
             ushort inner = r.U16();
-            Session t = inner == InfoReqName ? InWorldByName(r.Str32()) : InWorldByChaNum((int)r.U32());
+            Session t = Near(inner == InfoReqName ? InWorldByName(r.Str32()) : InWorldByChaNum((int)r.U32()));
             if (t == null || !t.inspectAllowed)
             {
                 Send(NetMsgType.NET_MSG_EP1_ENVELOPE_SC, new Pw().U16(InfoFb).I32(InfoInvalidTarget), t == null ? "info: no such player" : $"info: '{t.ch.Name}' is private");
@@ -81,7 +81,7 @@ namespace GameServer
         private void OnReferChar(byte[] p)
         {
             int target = new Pr(p).I32();
-            Session t = InWorldByChaNum(target);
+            Session t = Near(InWorldByChaNum(target));
             if (t == null || !t.inspectAllowed)
             {
                 Send(NetMsgType.NET_MSG_REFER_CHAR_FB, new Pw().I32(target).U8(t == null ? ReferLogout : ReferPrivate), "refer refused");

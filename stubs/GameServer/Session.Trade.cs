@@ -26,15 +26,18 @@ namespace GameServer
         private static Session InWorldByChaNum(int chaNum) =>
             Program.Sessions.FirstOrDefault(s => s.inWorld && s.ch != null && s.ch.ChaNum == chaNum);
 
+        /// <summary>That character when it is in the world on this session's channel (where this one sees it), or null.</summary>
+        private Session Near(Session s) => s != null && s.channel == channel ? s : null;
+
         private static long I64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
 
         /// <summary>9220 i32 target → 9221 to the target: i32 asker, str16 name; refused at once (9223) when
-        /// the target is not in the world or is trading.</summary>
+        /// the target is not in the world on this channel or is trading.</summary>
         [Handles(NetMsgType.NET_MSG_TRADE_REQ)]
         private void OnTradeRequest(byte[] p)
         {
             int target = new Pr(p).I32();
-            Session t = InWorldByChaNum(target);
+            Session t = Near(InWorldByChaNum(target));
             if (t == null || t == this || trade != null)
             {
                 Send(NetMsgType.NET_MSG_TRADE_FB, new Pw().I32(target).I32(TradeCancel).Str16(t?.ch.Name ?? ""), "trade: no such player");
