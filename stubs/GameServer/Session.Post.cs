@@ -20,6 +20,8 @@ namespace GameServer
         public string Content { get; set; } = "";
         public long Money { get; set; }
         public bool MoneyTaken { get; set; }
+        public HeldItem Item { get; set; }             // the attached item, or null
+        public bool ItemTaken { get; set; }
     }
 
     public sealed partial class Character
@@ -29,7 +31,8 @@ namespace GameServer
 
     public sealed partial class Session
     {
-        private const int PostOk = 0, PostRecverNotExist = 1, PostNotEnoughMoney = 3, PostNotExist = 11, PostEmptyTitle = 20;
+        private const int PostOk = 0, PostRecverNotExist = 1, PostNotEnoughMoney = 3, PostWrongAttach = 4, PostNotExist = 11,
+                          PostNotEnoughInven = 14, PostEmptyTitle = 20;
         private const int PostReturnDays = 30;
 
         private static long I64At(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
@@ -46,16 +49,19 @@ namespace GameServer
 
         /// <summary>9473 → 9474 u8 count, then a row a letter: i64 id, u8 state, type, class, i32 sender, str16 sender
         /// name, i64 sent, i64 return, i32 design, i64 charge, i64 money, u8 money taken, u8 item taken, str16 title,
-        /// u8 has item.</summary>
+        /// u8 has item (+ the item's record).</summary>
         [Handles(NetMsgType.NET_MSG_POST_LIST_REQ)]
         private void OnPostList(byte[] p)
         {
             var rows = ch.Letters.Take(255).ToList();
             var w = new Pw().U8(rows.Count);
             foreach (var l in rows)
+            {
                 w.I64(l.Id).U8(l.State).U8(l.Money > 0 ? 1 : 0).U8(0).I32(l.SenderChaNum).Str16(l.SenderName)
                  .I64(l.SentUnix).I64(l.SentUnix + PostReturnDays * 86400L).I32(0).I64(0).I64(l.Money)
-                 .U8(l.MoneyTaken ? 1 : 0).U8(0).Str16(l.Title).U8(0);
+                 .U8(l.MoneyTaken ? 1 : 0).U8(l.ItemTaken ? 1 : 0).Str16(l.Title).U8(l.Item != null ? 1 : 0);
+                if (l.Item != null) Record(w, l.Item);
+            }
             Send(NetMsgType.NET_MSG_POST_LIST, w, $"{rows.Count} letter(s)");
         }
 
@@ -80,10 +86,15 @@ namespace GameServer
             r.Str16();
             string title = r.Str16(), content = r.Str16();
             long money = I64At(r);
+            I64At(r);
+            long guid = I64At(r);
+            int count = r.I32();
+            HeldItem it = guid == 0 ? null : Find(guid);
             Character c = Store.FindCharacter(Store.NameOf(to));
             int result = c == null || c == ch ? PostRecverNotExist
                        : title.Trim().Length == 0 ? PostEmptyTitle
                        : money < 0 || money > ch.Money ? PostNotEnoughMoney
+                       : guid != 0 && (it == null || it.Slot >= 0 || count < 1 || count > it.Count) ? PostWrongAttach
                        : PostOk;
             if (result != PostOk)
             {
@@ -94,8 +105,10 @@ namespace GameServer
             {
                 Id = Store.NextLetterId(), SenderChaNum = ch.ChaNum, SenderName = ch.Name, SentUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
                 Title = title, Content = content, Money = money,
+                Item = it == null ? null : new HeldItem { Guid = it.Guid, Mid = it.Mid, Sid = it.Sid, Count = count },
             };
             ch.Money -= (int)money;
+            if (it != null) { Spend(it, count); SendItems("after mail"); }
             c.Letters.Add(letter);
             Store.Save();
             if (money > 0) Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(0), $"money {ch.Money}");
@@ -118,13 +131,13 @@ namespace GameServer
         }
 
         /// <summary>9481 i64 id, u8 money, u8 item → 9482 i64 id, i32 result, u8 money taken, u8 item taken; the money
-        /// goes to the character (9128).</summary>
+        /// goes to the character (9128), the item into the bag (14 when it has no room).</summary>
         [Handles(NetMsgType.NET_MSG_POST_TAKE)]
         private void OnPostTake(byte[] p)
         {
             var r = new Pr(p);
             long id = I64At(r);
-            bool takeMoney = r.U8() != 0;
+            bool takeMoney = r.U8() != 0, takeItem = r.U8() != 0;
             Letter l = ch.Letters.FirstOrDefault(x => x.Id == id);
             if (l == null) { Send(NetMsgType.NET_MSG_POST_TAKE_FB, new Pw().I64(id).I32(PostNotExist).U8(0).U8(0), "no such letter"); return; }
             if (takeMoney && !l.MoneyTaken && l.Money > 0)
@@ -134,7 +147,13 @@ namespace GameServer
                 Store.Save();
                 Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(0), $"money {ch.Money}");
             }
-            Send(NetMsgType.NET_MSG_POST_TAKE_FB, new Pw().I64(id).I32(PostOk).U8(l.MoneyTaken ? 1 : 0).U8(0), $"letter {id} taken");
+            int result = PostOk;
+            if (takeItem && !l.ItemTaken && l.Item != null)
+            {
+                if (Give(l.Item.Mid, l.Item.Sid, l.Item.Count)) { l.ItemTaken = true; Store.Save(); SendItems("mail item taken"); }
+                else result = PostNotEnoughInven;
+            }
+            Send(NetMsgType.NET_MSG_POST_TAKE_FB, new Pw().I64(id).I32(result).U8(l.MoneyTaken ? 1 : 0).U8(l.ItemTaken ? 1 : 0), $"letter {id} taken ({result})");
         }
 
         /// <summary>9483 i64 id → 9484 i64 id, i32 result; the letter goes back to its sender's box.</summary>
@@ -148,7 +167,7 @@ namespace GameServer
             sender.Letters.Add(new Letter
             {
                 Id = Store.NextLetterId(), SenderChaNum = ch.ChaNum, SenderName = ch.Name, SentUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-                Title = l.Title, Content = l.Content, Money = l.MoneyTaken ? 0 : l.Money,
+                Title = l.Title, Content = l.Content, Money = l.MoneyTaken ? 0 : l.Money, Item = l.ItemTaken ? null : l.Item,
             });
             Store.Save();
             Send(NetMsgType.NET_MSG_POST_RETURN_FB, new Pw().I64(l.Id).I32(PostOk), $"letter {l.Id} back to '{sender.Name}'");

@@ -16,6 +16,7 @@ namespace GameServer
         {
             public Session Other;
             public long Money;
+            public readonly long[] Items = new long[12];   // the offered bag items' guids a slot (0 = empty)
             public bool Lock, Agree;
         }
 
@@ -28,8 +29,6 @@ namespace GameServer
 
         /// <summary>That character when it is in the world on this session's channel (where this one sees it), or null.</summary>
         private Session Near(Session s) => s != null && s.channel == channel ? s : null;
-
-        private static long I64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
 
         /// <summary>9220 i32 target → 9221 to the target: i32 asker, str16 name; refused at once (9223) when
         /// the target is not in the world on this channel or is trading.</summary>
@@ -99,6 +98,34 @@ namespace GameServer
             TradeBoth(NetMsgType.NET_MSG_TRADE_MONEY_TAR, new Pw().I32(ch.ChaNum).I64(trade.Money), $"trade money {trade.Money}");
         }
 
+        /// <summary>9224 i64 guid → 9225 to both: i32 chaNum, u8 slot, the item's record; a bag item not yet
+        /// offered goes into the first empty slot.</summary>
+        [Handles(NetMsgType.NET_MSG_TRADE_ITEM_REGIST)]
+        private void OnTradeItemRegist(byte[] p)
+        {
+            long guid = I64(new Pr(p));
+            HeldItem it = Find(guid);
+            int slot = trade == null ? -1 : Array.IndexOf(trade.Items, 0L);
+            if (trade == null || trade.Lock || it == null || it.Slot >= 0 || slot < 0 || trade.Items.Contains(guid)) return;
+            trade.Items[slot] = guid;
+            TradeOfferChanged();
+            var w = new Pw().I32(ch.ChaNum).U8(slot);
+            Record(w, it);
+            TradeBoth(NetMsgType.NET_MSG_TRADE_ITEM_REGIST_TAR, w, $"trade item {it.Mid}/{it.Sid} in slot {slot}");
+        }
+
+        /// <summary>9226 i64 guid → 9227 to both: i32 chaNum, u8 slot.</summary>
+        [Handles(NetMsgType.NET_MSG_TRADE_ITEM_REMOVE)]
+        private void OnTradeItemRemove(byte[] p)
+        {
+            long guid = I64(new Pr(p));
+            int slot = trade == null || guid == 0 ? -1 : Array.IndexOf(trade.Items, guid);
+            if (slot < 0 || trade.Lock) return;
+            trade.Items[slot] = 0;
+            TradeOfferChanged();
+            TradeBoth(NetMsgType.NET_MSG_TRADE_ITEM_REMOVE_TAR, new Pw().I32(ch.ChaNum).U8(slot), $"trade item out of slot {slot}");
+        }
+
         /// <summary>9230 → 9231 to both: i32 chaNum.</summary>
         [Handles(NetMsgType.NET_MSG_TRADE_LOCK)]
         private void OnTradeLock(byte[] p)
@@ -146,6 +173,17 @@ namespace GameServer
             o.Send(NetMsgType.NET_MSG_TRADE_CANCEL_TAR, new Pw().I32(1), note);
         }
 
-        private static void TradeItems(Session a, Session b) { }
+        /// <summary>Each side's offered items go into the other's bag (an item the other has no room for stays).</summary>
+        private static void TradeItems(Session a, Session b)
+        {
+            foreach (var (from, to) in new[] { (a, b), (b, a) })
+                foreach (long guid in from.trade.Items.Where(g => g != 0))
+                {
+                    HeldItem it = from.Find(guid);
+                    if (it != null && to.Give(it.Mid, it.Sid, it.Count)) from.Spend(it, it.Count);
+                }
+            a.SendItems("after trade");
+            b.SendItems("after trade");
+        }
     }
 }
