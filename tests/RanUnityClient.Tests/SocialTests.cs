@@ -44,6 +44,8 @@ namespace RanUnityClient.Tests
             a.Do("click RanTradeInviteWindow/Frame/Body/Yes");
             Assert.Contains("Name  text=\"Bobbin\"", a.Until("RanTradeWindow/Frame/Body/Theirs", "Bobbin"));
             b.Until("RanTradeWindow/Frame/Body/Theirs", "Alicia");
+            b.Do("click RanTradeWindow/Frame/Body/Bag/tradebagView/Content/Cell5");         // Bobbin offers his 5 Red Tonics
+            a.Until("RanTradeWindow/Frame/Body/Theirs", "text=\"5\"");
             a.Do("click RanTradeWindow/Frame/Body/Lock");
             b.Do("click RanTradeWindow/Frame/Body/Lock");
             a.Until("RanTradeWindow/Frame/Body/Theirs/Mark", "[Lock]");
@@ -54,6 +56,9 @@ namespace RanUnityClient.Tests
             b.Until("ChatPeek", "The trade is done");
             Assert.Null(a.Screen("RanTradeWindow"));
             Assert.Null(b.Screen("RanTradeWindow"));
+            a.Do("key I");                                                                  // Alicia's 5 and his 5 make one stack
+            a.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "text=\"10\"");
+            a.Do("key I");
         }
     
 
