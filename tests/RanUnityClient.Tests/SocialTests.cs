@@ -1,0 +1,250 @@
+using System;
+using Xunit;
+
+namespace RanUnityClient.Tests
+{
+    /// <summary>Between two players (Alicia and Bobbin, in one world for all these tests): trade, party, friends and block,
+    /// mail, whisper, duel, inspect, emotes and quick chat, driven through both players against the game server stand-in.</summary>
+    public sealed class SocialTests : IClassFixture<Game>
+    {
+        readonly PlayerDriver a, b;
+        readonly Game game;
+
+        public SocialTests(Game game)
+        {
+            this.game = game;
+            a = game.InWorld("Alicia");
+            b = game.InWorld("Bobbin");
+        }
+
+        /// <summary>Taps the other player (Alicia is character 1, Bobbin 2) and presses a button of the player card.</summary>
+        static void Card(PlayerDriver p, string other, string button)
+        {
+            string name = other == "Alicia" ? "RemotePlayer_1_Alicia" : "RemotePlayer_2_Bobbin";
+            p.Until(name, name);
+            for (int i = 0; i < 15 && p.Screen("RanPlayerTapWindow") == null; i++)
+            {
+                p.Process.Send("tap " + name);                      // refused while the camera still swings in or a notice covers him
+                p.Process.WaitFor("^(ok tap$|player: tap: )", 60);
+                p.Do("frames 40");
+            }
+            p.Do("click RanPlayerTapWindow/Frame/Body/" + button);
+        }
+
+        [Fact]
+        public void Trade_RefusedThenAgreed()
+        {
+            Card(b, "Alicia", "Trade");
+            a.Until("RanTradeInviteWindow", "Bobbin asks you to trade");
+            a.Do("click RanTradeInviteWindow/Frame/Body/No");
+            b.Until("ChatPeek", "Alicia turned down the trade");
+
+            Card(b, "Alicia", "Trade");
+            a.Until("RanTradeInviteWindow", "Bobbin asks you to trade");
+            a.Do("click RanTradeInviteWindow/Frame/Body/Yes");
+            Assert.Contains("Name  text=\"Bobbin\"", a.Until("RanTradeWindow/Frame/Body/Theirs", "Bobbin"));
+            b.Until("RanTradeWindow/Frame/Body/Theirs", "Alicia");
+            b.Do("click RanTradeWindow/Frame/Body/Bag/tradebagView/Content/Cell5");         // Bobbin offers his 5 Red Tonics
+            a.Until("RanTradeWindow/Frame/Body/Theirs", "text=\"5\"");
+            a.Do("click RanTradeWindow/Frame/Body/Lock");
+            b.Do("click RanTradeWindow/Frame/Body/Lock");
+            a.Until("RanTradeWindow/Frame/Body/Theirs/Mark", "[Lock]");
+            b.Until("RanTradeWindow/Frame/Body/Theirs/Mark", "[Lock]");
+            a.Do("click RanTradeWindow/Frame/Body/Ok");
+            b.Do("click RanTradeWindow/Frame/Body/Ok");
+            a.Until("ChatPeek", "The trade is done");
+            b.Until("ChatPeek", "The trade is done");
+            Assert.Null(a.Screen("RanTradeWindow"));
+            Assert.Null(b.Screen("RanTradeWindow"));
+            a.Do("key I");                                                                  // Alicia's 5 and his 5 make one stack
+            a.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "text=\"10\"");
+            a.Do("key I");
+        }
+    
+
+        [Fact]
+        public void Party_InviteBarLeadOptionFinderLeaveDissolve()
+        {
+            Card(b, "Alicia", "Invite");
+            a.Until("RanPartyInviteWindow", "Bobbin invites you to a party");
+            a.Do("click RanPartyInviteWindow/Frame/Body/Yes");
+            a.Do("click dockParty");
+            b.Do("click dockParty");
+            a.Until("RanPartyHudBar", "Bobbin");
+            b.Until("RanPartyHudBar", "Alicia");
+
+            b.Do("key P");
+            b.Until("RanPartyWindow/Frame/Body", "★ Bobbin");
+            b.Do("click RanPartyWindow/Frame/Body/Loot");
+            a.Until("ChatPeek", "Party rules: items Free pick-up");
+            b.Do("click RanPartyWindow/Frame/Body/Finder");
+            b.Do("click RanPartyFinderWindow/Frame/Body/Search");
+            Assert.Contains("Bobbin", b.Until("RanPartyFinderWindow/Frame/Body/List", "R0"));
+            b.Do("click RanPartyFinderWindow/Frame/Close");
+
+            b.Do("click RanPartyWindow/Frame/Body/Member1");
+            b.Do("click RanPartyWindow/Frame/Body/Lead");
+            a.Do("key P");
+            a.Until("RanPartyWindow/Frame/Body", "★ Alicia");
+            b.Until("ChatPeek", "Alicia now leads the party");
+            b.Do("click RanPartyWindow/Frame/Body/Leave");
+            a.Until("ChatPeek", "ปาร์ตี้ถูกยุบแล้ว");
+            a.Until("RanPartyWindow/Frame/Body/Empty", "Empty");
+            a.Do("key P");
+            b.Do("key P");
+
+            Card(a, "Bobbin", "Invite");
+            b.Until("RanPartyInviteWindow", "Alicia invites you to a party");
+            b.Do("click RanPartyInviteWindow/Frame/Body/Yes");
+            a.Do("key P");
+            a.Until("RanPartyWindow/Frame/Body", "★ Alicia");
+            a.Do("click RanPartyWindow/Frame/Body/Dissolve");
+            b.Until("ChatPeek", "ปาร์ตี้ถูกยุบแล้ว");
+            a.Do("key P");
+        }
+    
+
+        /// <summary>Presses the window's key until the window shows (a key the same frame as another window's
+        /// build can be lost).</summary>
+        static string Open(PlayerDriver p, string key, string window)
+        {
+            for (int i = 0; i < 5 && p.Screen(window) == null; i++)
+            {
+                p.Do("key " + key);
+                p.Do("frames 10");
+            }
+            return p.Until(window, s => true);
+        }
+
+        [Fact]
+        public void Friends_AddListOnlineBlockUnblock()
+        {
+            Card(a, "Bobbin", "AddFriend");
+            Open(b, "F", "RanFriendWindow");
+            b.Until("RanFriendWindow", "Alicia wants to be your friend");
+            b.Do("click IncomingCatcher/Incoming/Yes");
+            Assert.Contains("ออนไลน์", b.Until("RanFriendWindow/Frame/Body/FriendList", "Alicia"));
+            Assert.Contains("ออนไลน์", Open(a, "F", "RanFriendWindow/Frame/Body/FriendList/Content/FRow0"));
+            a.Do("key F");
+
+            Card(a, "Bobbin", "Block");
+            Open(a, "F", "RanFriendWindow");
+            a.Do("click RanFriendWindow/Frame/Body/Tab1");
+            Assert.Contains("Bobbin", a.Until("RanFriendWindow/Frame/Body/FriendList", "บล็อกอยู่"));
+            b.Do("key F");
+            b.Do("click Button_chat");
+            b.Do("type ChatInput /w Alicia are you there");
+            b.Do("click Button_chatsend");
+            b.Do("click Button_chat");
+            b.Until("ChatPeek", "Alicia บล็อกคุณอยู่");
+            a.Do("click FRow0/Tap");
+            a.Do("click Sheet/Item");
+            a.Do("click Confirm/Yes");
+            a.Until("RanFriendWindow/Frame/Body/Tab1", "บล็อก 0/");
+            a.Until("ChatPeek", "Bobbin is no longer blocked");
+            a.Do("key F");
+        }
+
+        [Fact]
+        public void Whisper_FromTheCardAndToNobodyRefused()
+        {
+            Card(b, "Alicia", "Whisper");
+            if (b.Screen("ChatInput") == null) b.Do("click Button_chat");
+            b.Do("type ChatInput psst alicia");
+            b.Do("click Button_chatsend");
+            a.Until("ChatPeek", "psst alicia");
+
+            b.Do("wait 2");                                         // the send button takes a line every two seconds
+            b.Do("type ChatInput /w Nobodyhere hello");
+            b.Do("click Button_chatsend");
+            b.Do("click Button_chat");                              // the refusal is no whisper: the closed chat's peek shows it
+            b.Until("ChatPeek", "Nobodyhere is not online");
+        }
+    
+
+        [Fact]
+        public void Duel_AskAcceptFightAndLeavingTheCircleLoses()
+        {
+            Card(b, "Alicia", "Duel");
+            b.Until("RanDuelInviteWindow/Frame/Body/Text", "Alicia");
+            b.Do("click RanDuelInviteWindow/Frame/Body/Yes");
+            a.Until("RanDuelInviteWindow/Frame/Body/Text", "Bobbin");
+            a.Do("click RanDuelInviteWindow/Frame/Body/Yes");
+            a.Until("DuelBanner", "Bobbin");
+            b.Until("DuelBanner", "FIGHT!");
+            float z0 = PlayerDriver.Ground(a.Screen("Player")).z;
+            a.Do("hold W 6");                                       // out of the 140-unit circle
+            Assert.Contains("LOSE", a.Until("DuelBanner/Big", s => s.Contains("LOSE") || s.Contains("WIN")));
+            b.Until("DuelBanner/Big", "WIN");
+            a.Do("wait 6");
+            for (int i = 0; i < 60 && PlayerDriver.Ground(a.Screen("Player")).z > z0 + 10f; i++)
+            {
+                a.Do("hold S 0.2");                                 // back by the other, for the tests after
+                a.Do("frames 15");
+            }
+        }
+
+        [Fact]
+        public void Emote_SentToTheOther()
+        {
+            Open(a, "J", "RanEmoteWindow");
+            a.Do("click Emote1");
+            game.Server.WaitFor("gesture 1 of 'Alicia' to 'Bobbin'");
+            a.Do("key J");
+        }
+
+        [Fact]
+        public void Mail_SendReadReturnDelete()
+        {
+            Open(a, "O", "RanPostBoxWindow/Frame/Body/Inbox/Compose");
+            a.Do("click RanPostBoxWindow/Frame/Body/Inbox/Compose");
+            a.Do("type Recver Bobbin");
+            a.Do("click CheckName");
+            a.Do("type RanPostBoxWindow/Frame/Body/Compose/Title Hello Bobbin");
+            a.Do("type ContentBox A letter for you.");
+            a.Do("click RanPostBoxWindow/Frame/Body/Compose/Send");
+            a.Until("RanPostBoxWindow/Frame/Body/Inbox", "Compose");
+
+            Open(b, "O", "RanPostBoxWindow/Frame/Body/Inbox/Row0");
+            b.Until("RanPostBoxWindow/Frame/Body/Inbox", "Alicia - Hello Bobbin");
+            b.Do("click RanPostBoxWindow/Frame/Body/Inbox/Row0");
+            b.Until("RanPostBoxWindow/Frame/Body/Read/ContentBox", "A letter for you.");
+            b.Do("click RanPostBoxWindow/Frame/Body/Read/Return");
+            b.Until("RanPostBoxWindow/Frame/Body/Inbox", s => !s.Contains("Row0"));
+
+            a.Do("click RanPostBoxWindow/Frame/Body/Inbox/Refresh");
+            a.Until("RanPostBoxWindow/Frame/Body/Inbox", "Bobbin - Hello Bobbin");
+            a.Do("click RanPostBoxWindow/Frame/Body/Inbox/Row0");
+            a.Until("RanPostBoxWindow/Frame/Body/Read", "A letter for you.");
+            a.Do("click RanPostBoxWindow/Frame/Body/Read/Delete");
+            a.Do("click RanPostBoxWindow/Frame/Body/Read/Delete");  // the second tap confirms
+            a.Until("RanPostBoxWindow/Frame/Body/Inbox", s => !s.Contains("Row0"));
+            a.Do("key O");
+            b.Do("key O");
+        }
+    
+
+        [Fact]
+        public void QuickChat_EditedLineSentWithAlt()
+        {
+            a.Do("click Button_quickChat");
+            a.Do("click RanQuickChatWindow/Frame/Body/List/Edit");
+            a.Do("type RanQuickChatEditWindow/Frame/Body/F5 meet at the gate");
+            a.Do("click RanQuickChatEditWindow/Frame/Body/Ok");
+            a.Do("hold LeftAlt 0.5");
+            a.Do("key Digit6");
+            b.Do("click Button_chat");
+            Assert.Contains("Alicia", b.Until("ChatScroll", "meet at the gate"));
+            b.Do("click Button_chat");
+        }
+
+        [Fact]
+        public void Inspect_TheOthersCharacter()
+        {
+            Card(b, "Alicia", "Refer");
+            string info = b.Until("Ep7CharInfoViewWindow", "Alicia");
+            Assert.Contains("Lv. 1", info);
+            b.Do("click Ep7CharInfoViewWindow/Frame/Close");
+        }
+    }
+}
