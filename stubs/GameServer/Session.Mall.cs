@@ -1,0 +1,221 @@
+// Stands in for the game server that the client talks to. It is NOT the real game server.
+// Session.Mall.cs: the item bank (items held for the account, 9850-9854), the item mall (9920-9935:
+// catalog, point balance, buying) and its top-ups, which go to the billing stand-in (Billing.cs) and
+// so never credit anything. Layouts are those of the client's parsers (Ep1ItemBankWindow,
+// RanItemMallClient), by their names.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using RanUnityClient.Network;
+
+namespace GameServer
+{
+    /// <summary>An item held for the account until a character takes it into its bag.</summary>
+    public sealed class BankItem
+    {
+        public string Key { get; set; } = "";
+        public int Mid { get; set; }
+        public int Sid { get; set; }
+    }
+
+    public sealed partial class Account
+    {
+        /// <summary>Mall points: bought with real money (never, here) and locked ones (from the money exchange).</summary>
+        public long RealPoints { get; set; }
+        public long LockedPoints { get; set; }
+        public List<BankItem> ItemBank { get; set; } = new List<BankItem>();
+        /// <summary>Whether the welcome points and items (Mall.Welcome*) were handed out.</summary>
+        public bool WelcomeGiven { get; set; }
+    }
+
+    /// <summary>The mall's message numbers, as RanItemMallClient.Msg has them.</summary>
+    public static class MallMsg
+    {
+        public const uint CatalogReq = 9920, CatalogState = 9921, BalanceReq = 9922, BalanceState = 9923, BuyReq = 9924, BuyFb = 9925,
+            CardRedeemReq = 9926, CardFb = 9927, PromptPayReq = 9928, PromptPayFb = 9929, IntentStatusReq = 9930, IntentStatusFb = 9931,
+            TierInfo = 9933, TopupWebReq = 9934, TopupWebFb = 9935;
+    }
+
+    public static class Mall
+    {
+        public const long WelcomePoints = 500;
+        /// <summary>What a new account finds in its item bank: a stall permit and two goods to sell.</summary>
+        public static readonly (int mid, int sid)[] WelcomeItems = { (130, 0), (131, 0), (131, 1) };
+
+        public sealed class Product
+        {
+            public int Id, Category;
+            public string Name = "";
+            public long Price;
+            public (int mid, int sid, int count)[] Items;
+        }
+
+        public static readonly (int id, string name)[] Categories = { (1, "Supplies") };
+
+        public static readonly Product[] Catalog =
+        {
+            new Product { Id = 1, Category = 1, Name = "Trail Tonic", Price = 120, Items = new[] { (132, 0, 1) } },
+            new Product { Id = 2, Category = 1, Name = "Wayfarer Cloak Box", Price = 2000, Items = new[] { (132, 1, 1) } },
+        };
+
+        /// <summary>The web top-up amounts offered, in baht.</summary>
+        public static readonly long[] TopupPackages = { 100, 300, 500 };
+    }
+
+    public sealed partial class Session
+    {
+        [OnEnterWorld]
+        private void MallEnterWorld()
+        {
+            if (account.WelcomeGiven) return;
+            account.WelcomeGiven = true;
+            account.RealPoints += Mall.WelcomePoints;
+            foreach (var (mid, sid) in Mall.WelcomeItems)
+                account.ItemBank.Add(new BankItem { Key = "IB" + Market.NewGuid().ToString("X16"), Mid = mid, Sid = sid });
+            Store.Save();
+        }
+
+        // ---- item bank ------------------------------------------------------------------------------
+
+        /// <summary>9850 → one 9851 per held item (u8 1, str8 key, u16 mid, u16 sid), then 9851 u8 0.</summary>
+        [Handles(NetMsgType.NET_MSG_ITEMBANK_LIST_REQ)]
+        private void OnItemBankList(byte[] p)
+        {
+            foreach (var b in account.ItemBank)
+                Send(NetMsgType.NET_MSG_ITEMBANK_LIST_FB, new Pw().U8(1).U8(b.Key.Length).Raw(System.Text.Encoding.ASCII.GetBytes(b.Key)).U16(b.Mid).U16(b.Sid));
+            Send(NetMsgType.NET_MSG_ITEMBANK_LIST_FB, new Pw().U8(0), $"item bank: {account.ItemBank.Count} item(s)");
+        }
+
+        /// <summary>9852: i32 row id, str8 key. Taken: the item into the bag, 9854 u32 row id, the bag.
+        /// Refused: 9853 u8 result (2 no such item, 3 bag full).</summary>
+        [Handles(NetMsgType.NET_MSG_ITEMBANK_TAKE_REQ)]
+        private void OnItemBankTake(byte[] p)
+        {
+            var r = new Pr(p);
+            uint rowId = r.U32();
+            string key = System.Text.Encoding.ASCII.GetString(r.Bytes(r.U8()));
+            var held = account.ItemBank.FirstOrDefault(b => b.Key == key);
+            int result = held == null ? 2 : BagFull(ch) ? 3 : 1;
+            if (result != 1) { Send(NetMsgType.NET_MSG_ITEMBANK_TAKE_FB, new Pw().U8(result), $"take refused ({result})"); return; }
+            account.ItemBank.Remove(held);
+            AddToBag(ch, held.Mid, held.Sid, 1);
+            Store.Save();
+            Send(NetMsgType.NET_MSG_ITEMBANK_DEL, new Pw().I32((int)rowId), $"took ({held.Mid},{held.Sid})");
+            SendBag();
+        }
+
+        // ---- item mall ------------------------------------------------------------------------------
+
+        /// <summary>
+        /// 9921: u8 ok, i32 categories (i32 id, str name, str), i32 products (i32 id, i32 category, str name,
+        /// str, str, u8 currency (1 points), i64 price, i64 gift points, i32 gift baht, i32 discount, u8 flags,
+        /// i32 items (i32 mid, i32 sid, i32 count, u8 slot, u8, i32 duration)); then the balance.
+        /// </summary>
+        [Handles((NetMsgType)MallMsg.CatalogReq)]
+        private void OnMallCatalog(byte[] p)
+        {
+            var w = new Pw().U8(1).I32(Mall.Categories.Length);
+            foreach (var (id, name) in Mall.Categories) w.I32(id).Str16(name).Str16("");
+            w.I32(Mall.Catalog.Length);
+            foreach (var pr in Mall.Catalog)
+            {
+                w.I32(pr.Id).I32(pr.Category).Str16(pr.Name).Str16("").Str16("").U8(1).I64(pr.Price).I64(0).I32(0).I32(0).U8(0).I32(pr.Items.Length);
+                foreach (var (mid, sid, count) in pr.Items) w.I32(mid).I32(sid).I32(count).U8(0).U8(0).I32(0);
+            }
+            Send((NetMsgType)MallMsg.CatalogState, w, $"{Mall.Catalog.Length} product(s)");
+            SendBalance();
+        }
+
+        /// <summary>9923: u8 ok, i64 total, i64 (not read), i64 real, i64 locked.</summary>
+        private void SendBalance()
+        {
+            long total = account.RealPoints + account.LockedPoints;
+            Send((NetMsgType)MallMsg.BalanceState, new Pw().U8(1).I64(total).I64(total).I64(account.RealPoints).I64(account.LockedPoints),
+                 $"{total} point(s)");
+        }
+
+        /// <summary>9922: the balance; with the body {1}, the top-up tier too (9933: i32 0, str tier, str colour,
+        /// i32 percent, i64 baht paid, i64 next threshold, str next tier, i32 tiers): nothing was ever paid
+        /// (Billing), and there are no tiers.</summary>
+        [Handles((NetMsgType)MallMsg.BalanceReq)]
+        private void OnMallBalance(byte[] p)
+        {
+            SendBalance();
+            if (p.Length == 1 && p[0] == 1)
+                Send((NetMsgType)MallMsg.TierInfo, new Pw().I32(0).Str16("").Str16("").I32(0).I64(0).I64(0).Str16("").I32(0), "no tier");
+        }
+
+        /// <summary>9924: i32 product, i32 count, u8 wallet (0 either, 1 real, 3 locked) → 9925: i32 result
+        /// (0 bought, 2 no such product, 6 too few points, 99 bag full), str, u8 wallet, i64 balance; the
+        /// items into the bag.</summary>
+        [Handles((NetMsgType)MallMsg.BuyReq)]
+        private void OnMallBuy(byte[] p)
+        {
+            var r = new Pr(p);
+            int id = r.I32(), count = r.I32();
+            byte wallet = r.U8();
+            var pr = Mall.Catalog.FirstOrDefault(x => x.Id == id);
+            long cost = pr == null ? 0 : pr.Price * count;
+            long have = wallet == 1 ? account.RealPoints : wallet == 3 ? account.LockedPoints : account.RealPoints + account.LockedPoints;
+            int res = pr == null || count < 1 ? 2 : have < cost ? 6 : ch.Bag.Count + pr.Items.Length > Market.BagCells ? 99 : 0;
+            if (res == 0)
+            {
+                long fromLocked = wallet == 3 ? cost : wallet == 1 ? 0 : Math.Max(0, cost - account.RealPoints);
+                account.LockedPoints -= fromLocked;
+                account.RealPoints -= cost - fromLocked;
+                foreach (var (mid, sid, n) in pr.Items) AddToBag(ch, mid, sid, n * count);
+                Store.Save();
+            }
+            long total = account.RealPoints + account.LockedPoints;
+            Send((NetMsgType)MallMsg.BuyFb, new Pw().I32(res).Str16("").U8(wallet).I64(total),
+                 res == 0 ? $"bought {count} x '{pr.Name}' for {cost}" : $"refused ({res})");
+            if (res == 0) SendBag();
+        }
+
+        // ---- top-ups: the billing stand-in never answers paid ----------------------------------------
+
+        /// <summary>9926: str code → 9927: i32 result (0 redeemed, 2 not a paid code), i64 points, i64 balance.</summary>
+        [Handles((NetMsgType)MallMsg.CardRedeemReq)]
+        private void OnCardRedeem(byte[] p)
+        {
+            string code = new Pr(p).Str16().Trim();
+            bool paid = Billing.IsPaid(code);
+            Send((NetMsgType)MallMsg.CardFb, new Pw().I32(paid ? 0 : 2).I64(0).I64(account.RealPoints + account.LockedPoints),
+                 $"card '{code}': {(paid ? "paid" : "unpaid")}");
+        }
+
+        /// <summary>9928: i64 baht → 9929: i32 result (0 made, 2 amount outside 20-100,000), str reference,
+        /// str QR text, i64, i64, i64 expiry (unix s). The intent is never paid (9930/9931).</summary>
+        [Handles((NetMsgType)MallMsg.PromptPayReq)]
+        private void OnPromptPay(byte[] p)
+        {
+            long thb = BitConverter.ToInt64(new Pr(p).Bytes(8), 0);
+            bool ok = thb >= 20 && thb <= 100000;
+            string reference = ok ? "PP" + Market.NewGuid().ToString("X16") : "";
+            Send((NetMsgType)MallMsg.PromptPayFb, new Pw().I32(ok ? 0 : 2).Str16(reference).Str16(reference).I64(thb).I64(0)
+                 .I64(DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 600), ok ? $"intent {reference} for {thb} baht" : "amount refused");
+        }
+
+        /// <summary>9930: str reference → 9931: i32 0, str reference, u8 status (0 unpaid, 1 paid), i64 points,
+        /// i64 balance.</summary>
+        [Handles((NetMsgType)MallMsg.IntentStatusReq)]
+        private void OnIntentStatus(byte[] p)
+        {
+            string reference = new Pr(p).Str16();
+            bool paid = Billing.IsPaid(reference);
+            Send((NetMsgType)MallMsg.IntentStatusFb, new Pw().I32(0).Str16(reference).U8(paid ? 1 : 0).I64(0)
+                 .I64(account.RealPoints + account.LockedPoints), $"intent {reference}: {(paid ? "paid" : "unpaid")}");
+        }
+
+        /// <summary>9934: i64 baht → 9935: i32 result, str pay link, str packages ("100,300,500"), i64 baht.
+        /// Baht 0 asks for the packages only. Any amount: the billing stand-in opens no payment (1).</summary>
+        [Handles((NetMsgType)MallMsg.TopupWebReq)]
+        private void OnTopupWeb(byte[] p)
+        {
+            long thb = BitConverter.ToInt64(new Pr(p).Bytes(8), 0);
+            string packages = string.Join(",", Mall.TopupPackages);
+            Send((NetMsgType)MallMsg.TopupWebFb, new Pw().I32(thb <= 0 ? 0 : 1).Str16("").Str16(packages).I64(thb),
+                 thb <= 0 ? "packages" : $"web top-up of {thb} baht: billing takes no payment");
+        }
+    }
+}

@@ -1,0 +1,286 @@
+// Stands in for the game server that the client talks to. It is NOT the real game server.
+// Session.Market.cs: the bag and money that the market and mall jobs move things through, the personal
+// stall (PMARKET_*: title, sale slots, open and close, browse, buy, sale log) and the stall item search
+// (9725). Layouts are those of the client's parsers (RanMarketClient, Ep1ItemSearchWindow, WorldNet's
+// HandlePlayerItems / HandlePlayerMoney), by their names.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using RanUnityClient.Network;
+
+namespace GameServer
+{
+    /// <summary>One item in a bag: cell, item id, count and the guid the client names it by.</summary>
+    public sealed class BagItem
+    {
+        public int Cell { get; set; }
+        public int Mid { get; set; }
+        public int Sid { get; set; }
+        public int Count { get; set; }
+        public long Guid { get; set; }
+    }
+
+    /// <summary>One sale of the character's stall, as the sale log lists it.</summary>
+    public sealed class SaleRecord
+    {
+        public int Mid { get; set; }
+        public int Sid { get; set; }
+        public int Count { get; set; }
+        public long Price { get; set; }
+        public string Buyer { get; set; } = "";
+        public long WhenUnix { get; set; }
+    }
+
+    public sealed partial class Character
+    {
+        public List<BagItem> Bag { get; set; } = new List<BagItem>();
+        public List<SaleRecord> SaleLog { get; set; } = new List<SaleRecord>();
+        /// <summary>Whether the starting purse (Market.StartingMoney) was handed out.</summary>
+        public bool PurseGiven { get; set; }
+    }
+
+    /// <summary>The open and set-up stalls of the server, by the seller's chaNum.</summary>
+    public static class Market
+    {
+        public const int BagCells = 60;            // GameSession.BagPageCells: one bag page
+        public const int StallSlots = 24;          // RanMarketClient.Slots
+        public const long PriceLimit = 99999999999L;
+        public const int StartingMoney = 10000;
+        /// <summary>The stall permit (typeId 21 in Data/items): a title and an open need it in the bag.</summary>
+        public const int PermitMid = 130, PermitSid = 0;
+
+        public sealed class Slot
+        {
+            public long Guid;
+            public int Mid, Sid;
+            public long Price;
+            public int Listed, Left;
+        }
+
+        public sealed class Stall
+        {
+            public string Title = "";
+            public bool Open;
+            public readonly Slot[] Slots = new Slot[StallSlots];
+        }
+
+        public static readonly Dictionary<int, Stall> Stalls = new Dictionary<int, Stall>();
+        private static readonly Random Rng = new Random();
+
+        public static long NewGuid() => Rng.NextInt64(1, long.MaxValue);
+
+        /// <summary>Item names as Data/items names them: the search matches on these.</summary>
+        public static readonly Dictionary<(int, int), string> Names = new Dictionary<(int, int), string>
+        {
+            [(130, 0)] = "Stall Permit",
+            [(131, 0)] = "Glass Bead",
+            [(131, 1)] = "Copper Lantern",
+            [(132, 0)] = "Trail Tonic",
+            [(132, 1)] = "Wayfarer Cloak Box",
+        };
+    }
+
+    public sealed partial class Session
+    {
+        // ---- bag and money --------------------------------------------------------------------
+
+        /// <summary>Puts count of an item into the first free cell; null when the bag is full.</summary>
+        private static BagItem AddToBag(Character c, int mid, int sid, int count)
+        {
+            int cell = Enumerable.Range(0, Market.BagCells).FirstOrDefault(i => c.Bag.All(b => b.Cell != i), -1);
+            if (cell < 0) return null;
+            var item = new BagItem { Cell = cell, Mid = mid, Sid = sid, Count = count, Guid = Market.NewGuid() };
+            c.Bag.Add(item);
+            return item;
+        }
+
+        private static bool BagFull(Character c) => c.Bag.Count >= Market.BagCells;
+
+        /// <summary>The item record TryReadItemRecord reads: mid, sid, count, i64, 3 bytes, 5 option bytes,
+        /// i64 guid, u8 option count, u8 tail length.</summary>
+        private static Pw ItemRecord(Pw w, int mid, int sid, int count, long guid) =>
+            w.I32(mid).I32(sid).I32(count).I64(0).U8(0).U8(0).U8(0).Raw(new byte[5]).I64(guid).U8(0).U8(0);
+
+        /// <summary>PLAYER_ITEMS as HandlePlayerItems reads it: i32 worn count (none here), i32 bag count,
+        /// then i32 cell + item record for each bag item.</summary>
+        private void SendBag()
+        {
+            var w = new Pw().I32(0).I32(ch.Bag.Count);
+            foreach (var b in ch.Bag) ItemRecord(w.I32(b.Cell), b.Mid, b.Sid, b.Count, b.Guid);
+            Send(NetMsgType.NET_MSG_PLAYER_ITEMS, w, $"bag of '{ch.Name}': {ch.Bag.Count} item(s)");
+        }
+
+        /// <summary>PLAYER_MONEY: i64 money, i64 points (the account's mall points).</summary>
+        private void SendMoney() =>
+            Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(account.RealPoints + account.LockedPoints), $"money {ch.Money}");
+
+        private static Session InWorld(int chaNum) => Program.Sessions.FirstOrDefault(s => s.inWorld && s.ch?.ChaNum == chaNum);
+
+        private static long I64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
+
+        /// <summary>A new character's purse; the bag, the money and the open stalls on coming into the world.</summary>
+        [OnEnterWorld]
+        private void MarketEnterWorld()
+        {
+            if (!ch.PurseGiven) { ch.Money += Market.StartingMoney; ch.PurseGiven = true; Store.Save(); }
+            SendBag();
+            SendMoney();
+            foreach (var kv in Market.Stalls.Where(kv => kv.Value.Open && InWorld(kv.Key) != null))
+                Send(NetMsgType.NET_MSG_PMARKET_OPEN_BRD, new Pw().I32(kv.Key).Str16(kv.Value.Title).U8(0), "open stall");
+        }
+
+        // ---- personal stall ---------------------------------------------------------------------
+
+        private Market.Stall MyStall => Market.Stalls.TryGetValue(ch.ChaNum, out var s) ? s : null;
+
+        private bool HasPermit(long guid) =>
+            ch.Bag.Any(b => b.Guid == guid && b.Mid == Market.PermitMid && b.Sid == Market.PermitSid);
+
+        /// <summary>9420: i64 permit guid, str title → 9421: u8 fb (1 set, 0 refused), str title. A new
+        /// title starts an empty stall, as the client's reader does.</summary>
+        [Handles(NetMsgType.NET_MSG_PMARKET_TITLE)]
+        private void OnStallTitle(byte[] p)
+        {
+            var r = new Pr(p);
+            long permit = I64(r);
+            string title = r.Str16().Trim();
+            bool ok = HasPermit(permit) && title.Length > 0 && MyStall?.Open != true;
+            if (ok) Market.Stalls[ch.ChaNum] = new Market.Stall { Title = title };
+            Send(NetMsgType.NET_MSG_PMARKET_TITLE_FB, new Pw().U8(ok ? 1 : 0).Str16(ok ? title : ""),
+                 ok ? $"stall '{title}'" : "title refused (no permit, empty, or open)");
+        }
+
+        /// <summary>9422: i64 guid, i64 price, i32 count → 9423: i32 fb (1 ok, 2 full, 3 listed already,
+        /// 4 not for sale, 5 price over the ceiling, 0 fail), i64 guid, i64 price, i32 count, u8 slot.</summary>
+        [Handles(NetMsgType.NET_MSG_PMARKET_REGITEM)]
+        private void OnStallRegister(byte[] p)
+        {
+            var r = new Pr(p);
+            long guid = I64(r), price = I64(r);
+            int count = r.I32();
+            var stall = MyStall;
+            var item = ch.Bag.FirstOrDefault(b => b.Guid == guid);
+            int pos = stall == null ? -1 : Array.FindIndex(stall.Slots, s => s == null);
+            int fb = stall == null || stall.Open || item == null || count < 1 || count > item.Count || price < 0 ? 0
+                   : item.Mid == Market.PermitMid && item.Sid == Market.PermitSid ? 4
+                   : stall.Slots.Any(s => s?.Guid == guid) ? 3
+                   : price > Market.PriceLimit ? 5
+                   : pos < 0 ? 2
+                   : 1;
+            if (fb == 1) stall.Slots[pos] = new Market.Slot { Guid = guid, Mid = item.Mid, Sid = item.Sid, Price = price, Listed = count, Left = count };
+            Send(NetMsgType.NET_MSG_PMARKET_REGITEM_FB, new Pw().I32(fb).I64(guid).I64(price).I32(count).U8(Math.Max(pos, 0)),
+                 fb == 1 ? $"slot {pos}: {count} x ({item.Mid},{item.Sid}) at {price}" : $"refused ({fb})");
+        }
+
+        /// <summary>9424: u8 slot → 9425: u8 slot (taken off), while the stall is not open.</summary>
+        [Handles(NetMsgType.NET_MSG_PMARKET_DISITEM)]
+        private void OnStallUnregister(byte[] p)
+        {
+            int pos = new Pr(p).U8();
+            var stall = MyStall;
+            if (stall == null || stall.Open || pos >= Market.StallSlots || stall.Slots[pos] == null) { Log("   nothing to take off"); return; }
+            stall.Slots[pos] = null;
+            Send(NetMsgType.NET_MSG_PMARKET_DISITEM_FB, new Pw().U8(pos), $"slot {pos} taken off");
+        }
+
+        /// <summary>9426: i64 permit guid → 9427: i32 fb (1 open, 2 already, 3 nothing listed, 4 no permit,
+        /// 0 no title), u8 offline (0); on opening 9428 to everyone in the world: i32 chaNum, str title,
+        /// u8 premium.</summary>
+        [Handles(NetMsgType.NET_MSG_PMARKET_OPEN)]
+        private void OnStallOpen(byte[] p)
+        {
+            long permit = I64(new Pr(p));
+            var stall = MyStall;
+            int fb = stall == null ? 0 : stall.Open ? 2 : !HasPermit(permit) ? 4 : stall.Slots.All(s => s == null) ? 3 : 1;
+            Send(NetMsgType.NET_MSG_PMARKET_OPEN_FB, new Pw().I32(fb).U8(0), fb == 1 ? "stall open" : $"refused ({fb})");
+            if (fb != 1) return;
+            stall.Open = true;
+            foreach (var s in Program.Sessions.Where(s => s.inWorld))
+                s.Send(NetMsgType.NET_MSG_PMARKET_OPEN_BRD, new Pw().I32(ch.ChaNum).Str16(stall.Title).U8(0), $"'{ch.Name}' opened '{stall.Title}'");
+        }
+
+        /// <summary>9429 → 9430 to everyone in the world: i32 chaNum; the stall is gone.</summary>
+        [Handles(NetMsgType.NET_MSG_PMARKET_CLOSE)]
+        private void OnStallClose(byte[] p)
+        {
+            if (!Market.Stalls.Remove(ch.ChaNum)) { Log("   no stall to close"); return; }
+            foreach (var s in Program.Sessions.Where(s => s.inWorld))
+                s.Send(NetMsgType.NET_MSG_PMARKET_CLOSE_BRD, new Pw().I32(ch.ChaNum), $"'{ch.Name}' closed the stall");
+        }
+
+        /// <summary>9431: i32 seller → 9432: i32 seller, str title, u8 count, then per slot u8 slot, i64 price,
+        /// i32 left, u8 sold, item record. Only an open stall of a seller in the world is shown.</summary>
+        [Handles(NetMsgType.NET_MSG_PMARKET_ITEM_INFO_REQ)]
+        private void OnStallBrowse(byte[] p)
+        {
+            int seller = new Pr(p).I32();
+            if (!Market.Stalls.TryGetValue(seller, out var stall) || !stall.Open || InWorld(seller) == null)
+            { Log($"   no open stall of {seller}"); return; }
+            var rows = Enumerable.Range(0, Market.StallSlots).Where(i => stall.Slots[i] != null).ToList();
+            var w = new Pw().I32(seller).Str16(stall.Title).U8(rows.Count);
+            foreach (int i in rows)
+            {
+                var s = stall.Slots[i];
+                ItemRecord(w.U8(i).I64(s.Price).I32(s.Left).U8(s.Left == 0 ? 1 : 0), s.Mid, s.Sid, s.Left, s.Guid);
+            }
+            Send(NetMsgType.NET_MSG_PMARKET_ITEMS, w, $"stall '{stall.Title}': {rows.Count} slot(s)");
+        }
+
+        /// <summary>
+        /// 9433: i32 seller, u8 slot, i32 count. The buyer pays price x count to the seller, the count
+        /// leaves the seller's bag and comes into the buyer's. 9434 (i32 fb: 1 bought, 2 bad count,
+        /// 3 too little money, 4 sold out, 5 bag full, 0 fail; i32 seller, u8 slot, i32 left) to the buyer
+        /// and, on a sale, to the seller with the count sold from the slot so far in place of left (its
+        /// sold line reads it so); 9435 (i32 seller, u8 slot, i32 left, u8 sold) to everyone in the
+        /// world; the bags and money of both.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_PMARKET_BUY)]
+        private void OnStallBuy(byte[] p)
+        {
+            var r = new Pr(p);
+            int seller = r.I32(), pos = r.U8(), count = r.I32();
+            Session sellerSession = InWorld(seller);
+            Market.Stall stall = Market.Stalls.TryGetValue(seller, out var st) && st.Open ? st : null;
+            Market.Slot slot = stall != null && pos < Market.StallSlots ? stall.Slots[pos] : null;
+            BagItem goods = slot == null || sellerSession == null ? null : sellerSession.ch.Bag.FirstOrDefault(b => b.Guid == slot.Guid);
+            int fb = seller == ch.ChaNum || goods == null ? 0
+                   : slot.Left == 0 ? 4
+                   : count < 1 || count > slot.Left || count > goods.Count ? 2
+                   : ch.Money < slot.Price * count ? 3
+                   : BagFull(ch) ? 5
+                   : 1;
+            int left = slot?.Left ?? 0;
+            if (fb != 1)
+            {
+                Send(NetMsgType.NET_MSG_PMARKET_BUY_FB, new Pw().I32(fb).I32(seller).U8(pos).I32(left), $"buy refused ({fb})");
+                return;
+            }
+            long total = slot.Price * count;
+            Character sc = sellerSession.ch;
+            ch.Money -= (int)total;
+            sc.Money += (int)total;
+            goods.Count -= count;
+            if (goods.Count == 0) sc.Bag.Remove(goods);
+            AddToBag(ch, slot.Mid, slot.Sid, count);
+            slot.Left = left = slot.Left - count;
+            sc.SaleLog.Add(new SaleRecord { Mid = slot.Mid, Sid = slot.Sid, Count = count, Price = total, Buyer = ch.Name,
+                                            WhenUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds() });
+            Store.Save();
+            Send(NetMsgType.NET_MSG_PMARKET_BUY_FB, new Pw().I32(1).I32(seller).U8(pos).I32(left), $"bought {count} x ({slot.Mid},{slot.Sid}) for {total}");
+            sellerSession.Send(NetMsgType.NET_MSG_PMARKET_BUY_FB, new Pw().I32(1).I32(seller).U8(pos).I32(slot.Listed - left), $"sold to '{ch.Name}'");
+            foreach (var s in Program.Sessions.Where(s => s.inWorld))
+                s.Send(NetMsgType.NET_MSG_PMARKET_ITEM_UPDATE_BRD, new Pw().I32(seller).U8(pos).I32(left).U8(left == 0 ? 1 : 0), $"slot {pos}: {left} left");
+            foreach (var s in new[] { this, sellerSession }) { s.SendBag(); s.SendMoney(); }
+        }
+
+        /// <summary>9443 → 9444: i32 count, then per sale i32 mid, i32 sid, i32 count, i64 price, str buyer,
+        /// i64 unix time.</summary>
+        [Handles(NetMsgType.NET_MSG_PMARKET_SALELOG_REQ)]
+        private void OnSaleLog(byte[] p)
+        {
+            var w = new Pw().I32(ch.SaleLog.Count);
+            foreach (var s in ch.SaleLog) w.I32(s.Mid).I32(s.Sid).I32(s.Count).I64(s.Price).Str16(s.Buyer).I64(s.WhenUnix);
+            Send(NetMsgType.NET_MSG_PMARKET_SALELOG, w, $"{ch.SaleLog.Count} sale(s)");
+        }
+    }
+}

@@ -1,0 +1,88 @@
+using Xunit;
+
+namespace RanUnityClient.Tests
+{
+    /// <summary>The market and the mall, driven through the player against the game server stand-in: the personal stall,
+    /// the item mall and its top-ups, the item bank. Each new account finds a stall permit, a Glass Bead and a Copper
+    /// Lantern in its item bank and 500 mall points; each new character 10,000 money.</summary>
+    public sealed class MarketTests : IClassFixture<MarketTests.Fixture>
+    {
+        /// <summary>The area's one game (a fixture needs a single public constructor).</summary>
+        public sealed class Fixture : Game { }
+
+        const string Setup = "RanStallSetupWindow/Frame/Body/", Bank = "Ep1ItemBankWindow/Frame/Body/", Mall = "RanItemMallWindow/Frame/Body/";
+        readonly Game m_game;
+
+        public MarketTests(Fixture game) { m_game = game; }
+
+        [Fact]
+        public void Stall_OtherPlayerBuysFromIt_ItemAndMoneyChangeHands_SaleLogShowsIt()
+        {
+            var a = m_game.InWorld("Alicia");
+            var b = m_game.InWorld("Bruno");
+            Menu(a, "itembank");
+            a.Until(Bank, "Copper Lantern");
+            for (int left = 2; left >= 0; left--)                      // permit, bead, lantern: bag cells 0, 1, 2
+            {
+                a.Do($"click {Bank}List/Content/Row0/Btn_take");
+                a.Until(Bank + "Header", $"ของรอรับ {left} ชิ้น");
+            }
+            a.Do($"click {Bank}Footer/Btn_close");
+            Menu(a, "stall");
+            a.Do($"type {Setup}Left/TitleField Bead Corner");
+            a.Do($"click {Setup}Left/SetTitle");
+            a.Until("RanHudMobile/ChatPeek", "Stall title set");
+            ListForSale(a, 1, 3000);
+            ListForSale(a, 2, 50000);
+            a.Do($"click {Setup}Left/Open");
+            a.Until(Setup + "Left/State", "กำลังขาย");
+
+            if (b.Screen("RanRosterDiag/Panel/Close") != null) b.Do("click RanRosterDiag/Panel/Close");
+            b.Do("hold S 1");
+            b.Until("RemotePlayer_1_Alicia", "StallSign");
+            b.Do("tap RemotePlayer_1_Alicia");
+            b.Until("RanStallWindow/Frame/Body/Header", "Bead Corner - Alicia");
+            Buy(b, 1);                                                   // the lantern: 50,000, more than Bruno has
+            b.Until("RanHudMobile/ChatPeek", "Not enough money for that.");
+            Buy(b, 0);                                                   // the bead: 3,000
+            b.Until("RanHudMobile/ChatPeek", "Bought from the stall.");
+            Assert.Contains("ขาย 'Glass Bead' รวม 1 ชิ้นแล้ว", a.Until(Setup + "Left/Log0", "Glass Bead"));
+
+            a.Do($"click {Setup}Left/SaleLog");
+            string log = a.Until("RanStallSaleLogWindow", "Glass Bead");
+            Assert.Contains("ผู้ซื้อ: Bruno", log);
+            Assert.Contains("รวม 3,000", log);
+            b.Do("key I");
+            Assert.Contains("7,000", b.Until("RanInventoryWindow", "7,000"));
+        }
+
+        /// <summary>Opens the menu (`) and picks the entry.</summary>
+        static void Menu(PlayerDriver p, string entry)
+        {
+            p.Do("key Backquote");
+            p.Do("click Cell_" + entry);
+        }
+
+        /// <summary>Taps the bag cell in the stall setup, "put up for sale" in the item info, and the price on the numpad.</summary>
+        static void ListForSale(PlayerDriver p, int cell, int price)
+        {
+            p.Do($"click {Setup}Right/stallbagView/Content/Cell{cell}");
+            p.Do("click RanItemInfoWindow/Frame/Body/Use");
+            Numpad(p, Setup, price);
+            p.Do("frames 10");
+        }
+
+        static void Numpad(PlayerDriver p, string root, long value)
+        {
+            p.Do($"click {root}NumpadModal/NumpadCard/Key9");            // C
+            foreach (char d in value.ToString()) p.Do($"click {root}NumpadModal/NumpadCard/Key{(d == '0' ? 10 : d - '1')}");
+            p.Do($"click {root}NumpadModal/NumpadCard/NumOK");
+        }
+
+        static void Buy(PlayerDriver p, int cell)
+        {
+            p.Do($"click RanStallWindow/Frame/Body/Cell{cell}");
+            p.Do("click RanItemInfoWindow/Frame/Body/Use");
+        }
+    }
+}
