@@ -273,6 +273,31 @@ namespace GameServer
             foreach (var s in new[] { this, sellerSession }) { s.SendBag(); s.SendMoney(); }
         }
 
+        /// <summary>
+        /// 9725: str name, i32 class, i32 weapon type, i32 level, u8 x3 stat flags → 9726: i32 total, u8 rows,
+        /// then per row i32 seller, str stall title, f32 x, y, z (the seller's place), i32 mid, i32 sid, i64 price:
+        /// the unsold goods of the open stalls whose name holds the text. The goods carry no class, weapon type,
+        /// level or stat, so any of those filters set matches none.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_PMARKET_ITEM_SEARCH_REQ)]
+        private void OnItemSearch(byte[] p)
+        {
+            var r = new Pr(p);
+            string text = r.Str16().Trim();
+            bool filtered = r.I32() != 0 | r.I32() != 0 | r.I32() != 0 | r.U8() != 0 | r.U8() != 0 | r.U8() != 0;
+            var rows = (from kv in Market.Stalls
+                        let seller = InWorld(kv.Key)
+                        where kv.Value.Open && seller != null && !filtered && text.Length > 0
+                        from slot in kv.Value.Slots
+                        where slot != null && slot.Left > 0 && Market.Names.TryGetValue((slot.Mid, slot.Sid), out var n)
+                              && n.Contains(text, StringComparison.OrdinalIgnoreCase)
+                        select (seller.ch, kv.Value.Title, slot)).ToList();
+            var w = new Pw().I32(rows.Count).U8(Math.Min(rows.Count, 255));
+            foreach (var (c, title, slot) in rows.Take(255))
+                w.I32(c.ChaNum).Str16(title).F32(c.X).F32(c.Y).F32(c.Z).I32(slot.Mid).I32(slot.Sid).I64(slot.Price);
+            Send(NetMsgType.NET_MSG_PMARKET_ITEM_SEARCH_RESULT, w, $"'{text}': {rows.Count} found");
+        }
+
         /// <summary>9443 → 9444: i32 count, then per sale i32 mid, i32 sid, i32 count, i64 price, str buyer,
         /// i64 unix time.</summary>
         [Handles(NetMsgType.NET_MSG_PMARKET_SALELOG_REQ)]
