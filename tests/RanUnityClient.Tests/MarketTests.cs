@@ -56,10 +56,64 @@ namespace RanUnityClient.Tests
             Assert.Contains("7,000", b.Until("RanInventoryWindow", "7,000"));
         }
 
+        [Fact]
+        public void Mall_BuysWithTheBalance_ItemReachesTheBag_TooSmallABalanceRefused()
+        {
+            var c = m_game.InWorld("Carla");
+            c.Do("key Backslash");
+            c.Until(Mall + "RealChip", "พ้อยจริง 500");
+            c.Do($"click {Mall}Shop/Content/Card1");                    // Trail Tonic, 120 points
+            c.Do($"click {Mall}Detail/BuyBtn");                         // arms
+            c.Do($"click {Mall}Detail/BuyBtn");                         // buys
+            Assert.Contains("หักพ้อยจริง 120", c.Until(Mall + "Detail/Result", "ซื้อสำเร็จ"));
+            c.Until(Mall + "RealChip", "พ้อยจริง 380");
+            c.Do($"click {Mall}Shop/Content/Card2");                    // Wayfarer Cloak Box, 2,000 points
+            c.Do($"click {Mall}Detail/BuyBtn");
+            c.Do($"click {Mall}Detail/BuyBtn");
+            c.Until(Mall + "Detail/Result", "พอยต์ไม่พอ");
+            Assert.Contains("พ้อยจริง 380", c.Screen(Mall + "RealChip"));
+            c.Do($"click RanItemMallWindow/Frame/Close");
+            c.Do("key I");
+            c.Do("click RanInventoryWindow/Frame/Body/Right/invView/Content/Cell0");
+            c.Until("RanInventoryWindow", "Name  text=\"Trail Tonic\"");
+        }
+
+        [Fact]
+        public void Topup_CardCodeAndWebTopupAnswerUnpaid_BalanceStays()
+        {
+            var c = m_game.InWorld("Carla");
+            c.Do("key Backslash");
+            string before = c.Until(Mall + "RealChip", "พ้อยจริง");
+            c.Do($"click {Mall}TopupBtn");
+            c.Do($"type {Mall}Topup/CodeField ABCD-1234-EFGH");
+            c.Do($"click {Mall}Topup/UseCode");
+            c.Until(Mall + "Topup/CardResult", "โค้ดไม่ถูกต้อง");
+            c.Do($"click {Mall}Topup/Packages/Pkg1");
+            c.Until(Mall + "Topup/Status", "ร้านค้าปิดชั่วคราว");
+            Assert.Equal(before, c.Screen(Mall + "RealChip"));
+            c.Do($"click RanItemMallWindow/Frame/Close");
+        }
+
+        [Fact]
+        public void ItemBank_HeldItemTakenIntoTheBag()
+        {
+            var c = m_game.InWorld("Carla");
+            Menu(c, "itembank");
+            string list = c.Until(Bank, "Copper Lantern");
+            Assert.Contains("ของรอรับ 3 ชิ้น", list);
+            Assert.Contains("Glass Bead", c.Screen(Bank + "List/Content/Row1"));
+            c.Do($"click {Bank}List/Content/Row1/Btn_take");
+            c.Until(Bank + "Header", "ของรอรับ 2 ชิ้น");
+            Assert.DoesNotContain("Glass Bead", c.Screen(Bank + "List"));
+            c.Until("RanHudMobile/ItemGainFeed", "Glass Bead");
+            c.Do($"click {Bank}Footer/Btn_close");
+        }
+
         /// <summary>Opens the menu (`) and picks the entry.</summary>
         static void Menu(PlayerDriver p, string entry)
         {
             p.Do("key Backquote");
+            p.Until("RanMenuWindow", "Cell_" + entry);
             p.Do("click Cell_" + entry);
         }
 
