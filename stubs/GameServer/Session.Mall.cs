@@ -18,6 +18,13 @@ namespace GameServer
         public int Sid { get; set; }
     }
 
+    public sealed partial class Character
+    {
+        /// <summary>The day (UTC) of the last money exchange and the money exchanged on it.</summary>
+        public DateTime ExchangeDay { get; set; }
+        public long ExchangedMoney { get; set; }
+    }
+
     public sealed partial class Account
     {
         /// <summary>Mall points: bought with real money (never, here) and locked ones (from the money exchange).</summary>
@@ -34,6 +41,8 @@ namespace GameServer
         public const uint CatalogReq = 9920, CatalogState = 9921, BalanceReq = 9922, BalanceState = 9923, BuyReq = 9924, BuyFb = 9925,
             CardRedeemReq = 9926, CardFb = 9927, PromptPayReq = 9928, PromptPayFb = 9929, IntentStatusReq = 9930, IntentStatusFb = 9931,
             TierInfo = 9933, TopupWebReq = 9934, TopupWebFb = 9935;
+        /// <summary>The money exchange's, as RanMoneyExchangeWindow has them.</summary>
+        public const uint ExchangeOpen = 9992, ExchangeReq = 9993, ExchangeFb = 9994, ExchangeCards = 9995;
     }
 
     public static class Mall
@@ -57,6 +66,11 @@ namespace GameServer
             new Product { Id = 1, Category = 1, Name = "Trail Tonic", Price = 120, Items = new[] { (132, 0, 1) } },
             new Product { Id = 2, Category = 1, Name = "Wayfarer Cloak Box", Price = 2000, Items = new[] { (132, 1, 1) } },
         };
+
+        /// <summary>Money exchange: money a locked point, and the most money a character exchanges a day.</summary>
+        public const long ExchangeRate = 1000, ExchangeDailyCap = 100000;
+        /// <summary>The point card the exchange window counts in the bag (RanMoneyExchangeWindow), and what it is worth.</summary>
+        public const int PointCardMid = 900, PointCardSid = 424, PointCardPoints = 100;
 
         /// <summary>The web top-up amounts offered, in baht.</summary>
         public static readonly long[] TopupPackages = { 100, 300, 500 };
@@ -95,13 +109,13 @@ namespace GameServer
             uint rowId = r.U32();
             string key = System.Text.Encoding.ASCII.GetString(r.Bytes(r.U8()));
             var held = account.ItemBank.FirstOrDefault(b => b.Key == key);
-            int result = held == null ? 2 : BagFull(ch) ? 3 : 1;
+            int result = held == null ? 2 : MarketBagFull(ch) ? 3 : 1;
             if (result != 1) { Send(NetMsgType.NET_MSG_ITEMBANK_TAKE_FB, new Pw().U8(result), $"take refused ({result})"); return; }
             account.ItemBank.Remove(held);
-            AddToBag(ch, held.Mid, held.Sid, 1);
+            MarketAddToBag(ch, held.Mid, held.Sid, 1);
             Store.Save();
             Send(NetMsgType.NET_MSG_ITEMBANK_DEL, new Pw().I32((int)rowId), $"took ({held.Mid},{held.Sid})");
-            SendBag();
+            SendMarketBag();
         }
 
         // ---- item mall ------------------------------------------------------------------------------
@@ -163,13 +177,64 @@ namespace GameServer
                 long fromLocked = wallet == 3 ? cost : wallet == 1 ? 0 : Math.Max(0, cost - account.RealPoints);
                 account.LockedPoints -= fromLocked;
                 account.RealPoints -= cost - fromLocked;
-                foreach (var (mid, sid, n) in pr.Items) AddToBag(ch, mid, sid, n * count);
+                foreach (var (mid, sid, n) in pr.Items) MarketAddToBag(ch, mid, sid, n * count);
                 Store.Save();
             }
             long total = account.RealPoints + account.LockedPoints;
             Send((NetMsgType)MallMsg.BuyFb, new Pw().I32(res).Str16("").U8(wallet).I64(total),
                  res == 0 ? $"bought {count} x '{pr.Name}' for {cost}" : $"refused ({res})");
-            if (res == 0) SendBag();
+            if (res == 0) SendMarketBag();
+        }
+
+        // ---- money exchange: money for locked points --------------------------------------------------
+
+        /// <summary>9992 opens the exchange window: i64 rate (money a point), i64 daily cap, i64 exchanged today,
+        /// i64 money, i32 least amount.</summary>
+        private void OpenMoneyExchange() =>
+            Send((NetMsgType)MallMsg.ExchangeOpen, new Pw().I64(Mall.ExchangeRate).I64(Mall.ExchangeDailyCap).I64(ExchangedToday())
+                 .I64(ch.Money).I32((int)Mall.ExchangeRate), "money exchange");
+
+        private long ExchangedToday() => ch.ExchangeDay == DateTime.UtcNow.Date ? ch.ExchangedMoney : 0;
+
+        /// <summary>9993: i64 money → 9994: u8 result (0 exchanged, 1 not a whole number of points or under
+        /// the least, 2 more than the money held, 3 over today's cap), i32 points, i64 exchanged today, i64 money.
+        /// The points are locked points of the account; the money falls (9128).</summary>
+        [Handles((NetMsgType)MallMsg.ExchangeReq)]
+        private void OnMoneyExchange(byte[] p)
+        {
+            long amount = ReadI64(new Pr(p));
+            long today = ExchangedToday();
+            byte result = amount < Mall.ExchangeRate || amount % Mall.ExchangeRate != 0 ? (byte)1
+                        : amount > ch.Money ? (byte)2
+                        : today + amount > Mall.ExchangeDailyCap ? (byte)3 : (byte)0;
+            int points = 0;
+            if (result == 0)
+            {
+                points = (int)(amount / Mall.ExchangeRate);
+                ch.Money -= (int)amount;
+                account.LockedPoints += points;
+                ch.ExchangeDay = DateTime.UtcNow.Date;
+                ch.ExchangedMoney = today += amount;
+                Store.Save();
+            }
+            Send((NetMsgType)MallMsg.ExchangeFb, new Pw().U8(result).I32(points).I64(today).I64(ch.Money),
+                 result == 0 ? $"{amount} money -> {points} locked point(s)" : $"refused ({result})");
+            if (result == 0) SendMarketMoney();
+        }
+
+        /// <summary>9995: the point cards (900/424) of the bag for real points, 100 each → 9994 result 6 with the
+        /// points, or 7 with none in the bag.</summary>
+        [Handles((NetMsgType)MallMsg.ExchangeCards)]
+        private void OnRedeemPointCards(byte[] p)
+        {
+            var cards = ch.Bag.Where(b => b.Mid == Mall.PointCardMid && b.Sid == Mall.PointCardSid).ToList();
+            int points = cards.Sum(b => b.Count) * Mall.PointCardPoints;
+            foreach (var c in cards) ch.Bag.Remove(c);
+            account.RealPoints += points;
+            if (cards.Count > 0) Store.Save();
+            Send((NetMsgType)MallMsg.ExchangeFb, new Pw().U8(cards.Count > 0 ? 6 : 7).I32(points).I64(ExchangedToday()).I64(ch.Money),
+                 $"{cards.Count} point card(s) -> {points} point(s)");
+            if (cards.Count > 0) { SendMarketBag(); SendMarketMoney(); }
         }
 
         // ---- top-ups: the billing stand-in never answers paid ----------------------------------------

@@ -11,7 +11,7 @@ using RanUnityClient.Network;
 namespace GameServer
 {
     /// <summary>One item in a bag: cell, item id, count and the guid the client names it by.</summary>
-    public sealed class BagItem
+    public sealed class MarketBagItem
     {
         public int Cell { get; set; }
         public int Mid { get; set; }
@@ -33,7 +33,7 @@ namespace GameServer
 
     public sealed partial class Character
     {
-        public List<BagItem> Bag { get; set; } = new List<BagItem>();
+        public List<MarketBagItem> Bag { get; set; } = new List<MarketBagItem>();
         public List<SaleRecord> SaleLog { get; set; } = new List<SaleRecord>();
         /// <summary>Whether the starting purse (Market.StartingMoney) was handed out.</summary>
         public bool PurseGiven { get; set; }
@@ -85,47 +85,47 @@ namespace GameServer
         // ---- bag and money --------------------------------------------------------------------
 
         /// <summary>Puts count of an item into the first free cell; null when the bag is full.</summary>
-        private static BagItem AddToBag(Character c, int mid, int sid, int count)
+        private static MarketBagItem MarketAddToBag(Character c, int mid, int sid, int count)
         {
             int cell = Enumerable.Range(0, Market.BagCells).FirstOrDefault(i => c.Bag.All(b => b.Cell != i), -1);
             if (cell < 0) return null;
-            var item = new BagItem { Cell = cell, Mid = mid, Sid = sid, Count = count, Guid = Market.NewGuid() };
+            var item = new MarketBagItem { Cell = cell, Mid = mid, Sid = sid, Count = count, Guid = Market.NewGuid() };
             c.Bag.Add(item);
             return item;
         }
 
-        private static bool BagFull(Character c) => c.Bag.Count >= Market.BagCells;
+        private static bool MarketBagFull(Character c) => c.Bag.Count >= Market.BagCells;
 
         /// <summary>The item record TryReadItemRecord reads: mid, sid, count, i64, 3 bytes, 5 option bytes,
         /// i64 guid, u8 option count, u8 tail length.</summary>
-        private static Pw ItemRecord(Pw w, int mid, int sid, int count, long guid) =>
+        private static Pw MarketRecord(Pw w, int mid, int sid, int count, long guid) =>
             w.I32(mid).I32(sid).I32(count).I64(0).U8(0).U8(0).U8(0).Raw(new byte[5]).I64(guid).U8(0).U8(0);
 
         /// <summary>PLAYER_ITEMS as HandlePlayerItems reads it: i32 worn count (none here), i32 bag count,
         /// then i32 cell + item record for each bag item.</summary>
-        private void SendBag()
+        private void SendMarketBag()
         {
             var w = new Pw().I32(0).I32(ch.Bag.Count);
-            foreach (var b in ch.Bag) ItemRecord(w.I32(b.Cell), b.Mid, b.Sid, b.Count, b.Guid);
+            foreach (var b in ch.Bag) MarketRecord(w.I32(b.Cell), b.Mid, b.Sid, b.Count, b.Guid);
             Send(NetMsgType.NET_MSG_PLAYER_ITEMS, w, $"bag of '{ch.Name}': {ch.Bag.Count} item(s)");
         }
 
         /// <summary>PLAYER_MONEY: i64 money, i64 points (the account's mall points).</summary>
-        private void SendMoney() =>
+        private void SendMarketMoney() =>
             Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(account.RealPoints + account.LockedPoints), $"money {ch.Money}");
 
-        private static Session InWorld(int chaNum) => Program.Sessions.FirstOrDefault(s => s.inWorld && s.ch?.ChaNum == chaNum);
+        private static Session SellerInWorld(int chaNum) => Program.Sessions.FirstOrDefault(s => s.inWorld && s.ch?.ChaNum == chaNum);
 
-        private static long I64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
+        private static long ReadI64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
 
         /// <summary>A new character's purse; the bag, the money and the open stalls on coming into the world.</summary>
         [OnEnterWorld]
         private void MarketEnterWorld()
         {
             if (!ch.PurseGiven) { ch.Money += Market.StartingMoney; ch.PurseGiven = true; Store.Save(); }
-            SendBag();
-            SendMoney();
-            foreach (var kv in Market.Stalls.Where(kv => kv.Value.Open && InWorld(kv.Key) != null))
+            SendMarketBag();
+            SendMarketMoney();
+            foreach (var kv in Market.Stalls.Where(kv => kv.Value.Open && SellerInWorld(kv.Key) != null))
                 Send(NetMsgType.NET_MSG_PMARKET_OPEN_BRD, new Pw().I32(kv.Key).Str16(kv.Value.Title).U8(0), "open stall");
         }
 
@@ -142,7 +142,7 @@ namespace GameServer
         private void OnStallTitle(byte[] p)
         {
             var r = new Pr(p);
-            long permit = I64(r);
+            long permit = ReadI64(r);
             string title = r.Str16().Trim();
             bool ok = HasPermit(permit) && title.Length > 0 && MyStall?.Open != true;
             if (ok) Market.Stalls[ch.ChaNum] = new Market.Stall { Title = title };
@@ -156,7 +156,7 @@ namespace GameServer
         private void OnStallRegister(byte[] p)
         {
             var r = new Pr(p);
-            long guid = I64(r), price = I64(r);
+            long guid = ReadI64(r), price = ReadI64(r);
             int count = r.I32();
             var stall = MyStall;
             var item = ch.Bag.FirstOrDefault(b => b.Guid == guid);
@@ -189,7 +189,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_PMARKET_OPEN)]
         private void OnStallOpen(byte[] p)
         {
-            long permit = I64(new Pr(p));
+            long permit = ReadI64(new Pr(p));
             var stall = MyStall;
             int fb = stall == null ? 0 : stall.Open ? 2 : !HasPermit(permit) ? 4 : stall.Slots.All(s => s == null) ? 3 : 1;
             Send(NetMsgType.NET_MSG_PMARKET_OPEN_FB, new Pw().I32(fb).U8(0), fb == 1 ? "stall open" : $"refused ({fb})");
@@ -214,14 +214,14 @@ namespace GameServer
         private void OnStallBrowse(byte[] p)
         {
             int seller = new Pr(p).I32();
-            if (!Market.Stalls.TryGetValue(seller, out var stall) || !stall.Open || InWorld(seller) == null)
+            if (!Market.Stalls.TryGetValue(seller, out var stall) || !stall.Open || SellerInWorld(seller) == null)
             { Log($"   no open stall of {seller}"); return; }
             var rows = Enumerable.Range(0, Market.StallSlots).Where(i => stall.Slots[i] != null).ToList();
             var w = new Pw().I32(seller).Str16(stall.Title).U8(rows.Count);
             foreach (int i in rows)
             {
                 var s = stall.Slots[i];
-                ItemRecord(w.U8(i).I64(s.Price).I32(s.Left).U8(s.Left == 0 ? 1 : 0), s.Mid, s.Sid, s.Left, s.Guid);
+                MarketRecord(w.U8(i).I64(s.Price).I32(s.Left).U8(s.Left == 0 ? 1 : 0), s.Mid, s.Sid, s.Left, s.Guid);
             }
             Send(NetMsgType.NET_MSG_PMARKET_ITEMS, w, $"stall '{stall.Title}': {rows.Count} slot(s)");
         }
@@ -239,15 +239,15 @@ namespace GameServer
         {
             var r = new Pr(p);
             int seller = r.I32(), pos = r.U8(), count = r.I32();
-            Session sellerSession = InWorld(seller);
+            Session sellerSession = SellerInWorld(seller);
             Market.Stall stall = Market.Stalls.TryGetValue(seller, out var st) && st.Open ? st : null;
             Market.Slot slot = stall != null && pos < Market.StallSlots ? stall.Slots[pos] : null;
-            BagItem goods = slot == null || sellerSession == null ? null : sellerSession.ch.Bag.FirstOrDefault(b => b.Guid == slot.Guid);
+            MarketBagItem goods = slot == null || sellerSession == null ? null : sellerSession.ch.Bag.FirstOrDefault(b => b.Guid == slot.Guid);
             int fb = seller == ch.ChaNum || goods == null ? 0
                    : slot.Left == 0 ? 4
                    : count < 1 || count > slot.Left || count > goods.Count ? 2
                    : ch.Money < slot.Price * count ? 3
-                   : BagFull(ch) ? 5
+                   : MarketBagFull(ch) ? 5
                    : 1;
             int left = slot?.Left ?? 0;
             if (fb != 1)
@@ -261,7 +261,7 @@ namespace GameServer
             sc.Money += (int)total;
             goods.Count -= count;
             if (goods.Count == 0) sc.Bag.Remove(goods);
-            AddToBag(ch, slot.Mid, slot.Sid, count);
+            MarketAddToBag(ch, slot.Mid, slot.Sid, count);
             slot.Left = left = slot.Left - count;
             sc.SaleLog.Add(new SaleRecord { Mid = slot.Mid, Sid = slot.Sid, Count = count, Price = total, Buyer = ch.Name,
                                             WhenUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds() });
@@ -270,7 +270,7 @@ namespace GameServer
             sellerSession.Send(NetMsgType.NET_MSG_PMARKET_BUY_FB, new Pw().I32(1).I32(seller).U8(pos).I32(slot.Listed - left), $"sold to '{ch.Name}'");
             foreach (var s in Program.Sessions.Where(s => s.inWorld))
                 s.Send(NetMsgType.NET_MSG_PMARKET_ITEM_UPDATE_BRD, new Pw().I32(seller).U8(pos).I32(left).U8(left == 0 ? 1 : 0), $"slot {pos}: {left} left");
-            foreach (var s in new[] { this, sellerSession }) { s.SendBag(); s.SendMoney(); }
+            foreach (var s in new[] { this, sellerSession }) { s.SendMarketBag(); s.SendMarketMoney(); }
         }
 
         /// <summary>
@@ -286,7 +286,7 @@ namespace GameServer
             string text = r.Str16().Trim();
             bool filtered = r.I32() != 0 | r.I32() != 0 | r.I32() != 0 | r.U8() != 0 | r.U8() != 0 | r.U8() != 0;
             var rows = (from kv in Market.Stalls
-                        let seller = InWorld(kv.Key)
+                        let seller = SellerInWorld(kv.Key)
                         where kv.Value.Open && seller != null && !filtered && text.Length > 0
                         from slot in kv.Value.Slots
                         where slot != null && slot.Left > 0 && Market.Names.TryGetValue((slot.Mid, slot.Sid), out var n)

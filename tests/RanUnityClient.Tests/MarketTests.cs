@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace RanUnityClient.Tests
@@ -39,8 +40,9 @@ namespace RanUnityClient.Tests
 
             if (b.Screen("RanRosterDiag/Panel/Close") != null) b.Do("click RanRosterDiag/Panel/Close");
             b.Do("hold S 1");
-            b.Until("RemotePlayer_1_Alicia", "StallSign");
-            b.Do("tap RemotePlayer_1_Alicia");
+            string seller = Enumerable.Range(1, 9).Select(n => $"RemotePlayer_{n}_Alicia").First(n => b.Screen(n) != null);
+            b.Until(seller, "StallSign");
+            b.Do("tap " + seller);
             b.Until("RanStallWindow/Frame/Body/Header", "Bead Corner - Alicia");
             Buy(b, 1);                                                   // the lantern: 50,000, more than Bruno has
             b.Until("RanHudMobile/ChatPeek", "Not enough money for that.");
