@@ -118,10 +118,12 @@ namespace GameServer
 
         private static long ReadI64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
 
-        /// <summary>A new character's purse; the bag, the money and the open stalls on coming into the world.</summary>
+        /// <summary>A new character's purse; the bag, the money and the open stalls on coming into the world. A stall
+        /// of its own left from an earlier visit is gone.</summary>
         [OnEnterWorld]
         private void MarketEnterWorld()
         {
+            Market.Stalls.Remove(ch.ChaNum);
             if (!ch.PurseGiven) { ch.Money += Market.StartingMoney; ch.PurseGiven = true; Store.Save(); }
             SendMarketBag();
             SendMarketMoney();
