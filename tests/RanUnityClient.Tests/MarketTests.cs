@@ -6,21 +6,18 @@ namespace RanUnityClient.Tests
     /// <summary>The market and the mall, driven through the player against the game server stand-in: the personal stall,
     /// the item mall and its top-ups, the item bank. Each new account finds a stall permit, a Glass Bead and a Copper
     /// Lantern in its item bank and 500 mall points; each new character 10,000 money.</summary>
-    public sealed class MarketTests : IClassFixture<MarketTests.Fixture>
+    public sealed class MarketTests : IClassFixture<Game>
     {
-        /// <summary>The area's one game (a fixture needs a single public constructor).</summary>
-        public sealed class Fixture : Game { }
-
         const string Setup = "RanStallSetupWindow/Frame/Body/", Bank = "Ep1ItemBankWindow/Frame/Body/", Mall = "RanItemMallWindow/Frame/Body/";
         readonly Game m_game;
 
-        public MarketTests(Fixture game) { m_game = game; }
+        public MarketTests(Game game) { m_game = game; }
 
         [Fact]
         public void Stall_OtherPlayerBuysFromIt_ItemAndMoneyChangeHands_SaleLogShowsIt()
         {
-            var a = m_game.InWorld("Alicia");
-            var b = m_game.InWorld("Bruno");
+            var a = InWorld("Alicia");
+            var b = InWorld("Bruno");
             Menu(a, "itembank");
             a.Until(Bank, "Copper Lantern");
             for (int left = 2; left >= 0; left--)                      // permit, bead, lantern: bag cells 0, 1, 2
@@ -38,7 +35,6 @@ namespace RanUnityClient.Tests
             a.Do($"click {Setup}Left/Open");
             a.Until(Setup + "Left/State", "กำลังขาย");
 
-            if (b.Screen("RanRosterDiag/Panel/Close") != null) b.Do("click RanRosterDiag/Panel/Close");
             b.Do("hold S 1");
             string seller = Enumerable.Range(1, 9).Select(n => $"RemotePlayer_{n}_Alicia").First(n => b.Screen(n) != null);
             b.Until(seller, "StallSign");
@@ -61,7 +57,7 @@ namespace RanUnityClient.Tests
         [Fact]
         public void Mall_BuysWithTheBalance_ItemReachesTheBag_TooSmallABalanceRefused()
         {
-            var c = m_game.InWorld("Carla");
+            var c = InWorld("Carla");
             c.Do("key Backslash");
             c.Until(Mall + "RealChip", "พ้อยจริง 500");
             c.Do($"click {Mall}Shop/Content/Card1");                    // Trail Tonic, 120 points
@@ -83,7 +79,7 @@ namespace RanUnityClient.Tests
         [Fact]
         public void Topup_CardCodeAndWebTopupAnswerUnpaid_BalanceStays()
         {
-            var c = m_game.InWorld("Carla");
+            var c = InWorld("Carla");
             c.Do("key Backslash");
             string before = c.Until(Mall + "RealChip", "พ้อยจริง");
             c.Do($"click {Mall}TopupBtn");
@@ -99,7 +95,7 @@ namespace RanUnityClient.Tests
         [Fact]
         public void ItemBank_HeldItemTakenIntoTheBag()
         {
-            var c = m_game.InWorld("Carla");
+            var c = InWorld("Carla");
             Menu(c, "itembank");
             string list = c.Until(Bank, "Copper Lantern");
             Assert.Contains("ของรอรับ 3 ชิ้น", list);
@@ -109,6 +105,14 @@ namespace RanUnityClient.Tests
             Assert.DoesNotContain("Glass Bead", c.Screen(Bank + "List"));
             c.Until("RanHudMobile/ItemGainFeed", "Glass Bead");
             c.Do($"click {Bank}Footer/Btn_close");
+        }
+
+        /// <summary>The character in the world, once the loading screen is gone (a window opened before then lands on it).</summary>
+        PlayerDriver InWorld(string name)
+        {
+            var p = m_game.InWorld(name);
+            p.Until("", s => !s.Contains("LoadingCanvas"));
+            return p;
         }
 
         /// <summary>Opens the menu (`) and picks the entry.</summary>
