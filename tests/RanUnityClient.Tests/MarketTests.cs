@@ -1,4 +1,3 @@
-using System.Linq;
 using Xunit;
 
 namespace RanUnityClient.Tests
@@ -36,9 +35,8 @@ namespace RanUnityClient.Tests
             a.Until(Setup + "Left/State", "กำลังขาย");
 
             b.Do("hold S 1");
-            string seller = Enumerable.Range(1, 9).Select(n => $"RemotePlayer_{n}_Alicia").First(n => b.Screen(n) != null);
-            b.Until(seller, "StallSign");
-            b.Do("tap " + seller);
+            b.Until("RemotePlayer_*_Alicia", "StallSign");
+            b.Do("tap RemotePlayer_*_Alicia");
             b.Until("RanStallWindow/Frame/Body/Header", "Bead Corner - Alicia");
             Buy(b, 1);                                                   // the lantern: 50,000, more than Bruno has
             b.Until("RanHudMobile/ChatPeek", "Not enough money for that.");
