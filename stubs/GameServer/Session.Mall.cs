@@ -85,7 +85,7 @@ namespace GameServer
             account.WelcomeGiven = true;
             account.RealPoints += Mall.WelcomePoints;
             foreach (var (mid, sid) in Mall.WelcomeItems)
-                account.ItemBank.Add(new BankItem { Key = "IB" + Market.NewGuid().ToString("X16"), Mid = mid, Sid = sid });
+                account.ItemBank.Add(new BankItem { Key = "IB" + Market.NewKey().ToString("X16"), Mid = mid, Sid = sid });
             Store.Save();
         }
 
@@ -109,13 +109,12 @@ namespace GameServer
             uint rowId = r.U32();
             string key = System.Text.Encoding.ASCII.GetString(r.Bytes(r.U8()));
             var held = account.ItemBank.FirstOrDefault(b => b.Key == key);
-            int result = held == null ? 2 : MarketBagFull(ch) ? 3 : 1;
+            int result = held == null ? 2 : !Give(held.Mid, held.Sid, 1) ? 3 : 1;
             if (result != 1) { Send(NetMsgType.NET_MSG_ITEMBANK_TAKE_FB, new Pw().U8(result), $"take refused ({result})"); return; }
             account.ItemBank.Remove(held);
-            MarketAddToBag(ch, held.Mid, held.Sid, 1);
             Store.Save();
             Send(NetMsgType.NET_MSG_ITEMBANK_DEL, new Pw().I32((int)rowId), $"took ({held.Mid},{held.Sid})");
-            SendMarketBag();
+            SendItems("item bank");
         }
 
         // ---- item mall ------------------------------------------------------------------------------
@@ -171,19 +170,19 @@ namespace GameServer
             var pr = Mall.Catalog.FirstOrDefault(x => x.Id == id);
             long cost = pr == null ? 0 : pr.Price * count;
             long have = wallet == 1 ? account.RealPoints : wallet == 3 ? account.LockedPoints : account.RealPoints + account.LockedPoints;
-            int res = pr == null || count < 1 ? 2 : have < cost ? 6 : ch.Bag.Count + pr.Items.Length > Market.BagCells ? 99 : 0;
+            int res = pr == null || count < 1 ? 2 : have < cost ? 6 : BagCells - ch.Items.Count(i => i.Slot < 0) < pr.Items.Length ? 99 : 0;
             if (res == 0)
             {
                 long fromLocked = wallet == 3 ? cost : wallet == 1 ? 0 : Math.Max(0, cost - account.RealPoints);
                 account.LockedPoints -= fromLocked;
                 account.RealPoints -= cost - fromLocked;
-                foreach (var (mid, sid, n) in pr.Items) MarketAddToBag(ch, mid, sid, n * count);
+                foreach (var (mid, sid, n) in pr.Items) Give(mid, sid, n * count);
                 Store.Save();
             }
             long total = account.RealPoints + account.LockedPoints;
             Send((NetMsgType)MallMsg.BuyFb, new Pw().I32(res).Str16("").U8(wallet).I64(total),
                  res == 0 ? $"bought {count} x '{pr.Name}' for {cost}" : $"refused ({res})");
-            if (res == 0) SendMarketBag();
+            if (res == 0) SendItems("mall");
         }
 
         // ---- money exchange: money for locked points --------------------------------------------------
@@ -227,14 +226,14 @@ namespace GameServer
         [Handles((NetMsgType)MallMsg.ExchangeCards)]
         private void OnRedeemPointCards(byte[] p)
         {
-            var cards = ch.Bag.Where(b => b.Mid == Mall.PointCardMid && b.Sid == Mall.PointCardSid).ToList();
+            var cards = ch.Items.Where(i => i.Slot < 0 && i.Mid == Mall.PointCardMid && i.Sid == Mall.PointCardSid).ToList();
             int points = cards.Sum(b => b.Count) * Mall.PointCardPoints;
-            foreach (var c in cards) ch.Bag.Remove(c);
+            foreach (var c in cards) ch.Items.Remove(c);
             account.RealPoints += points;
             if (cards.Count > 0) Store.Save();
             Send((NetMsgType)MallMsg.ExchangeFb, new Pw().U8(cards.Count > 0 ? 6 : 7).I32(points).I64(ExchangedToday()).I64(ch.Money),
                  $"{cards.Count} point card(s) -> {points} point(s)");
-            if (cards.Count > 0) { SendMarketBag(); SendMarketMoney(); }
+            if (cards.Count > 0) { SendItems("point cards"); SendMarketMoney(); }
         }
 
         // ---- top-ups: the billing stand-in never answers paid ----------------------------------------
@@ -256,7 +255,7 @@ namespace GameServer
         {
             long thb = BitConverter.ToInt64(new Pr(p).Bytes(8), 0);
             bool ok = thb >= 20 && thb <= 100000;
-            string reference = ok ? "PP" + Market.NewGuid().ToString("X16") : "";
+            string reference = ok ? "PP" + Market.NewKey().ToString("X16") : "";
             Send((NetMsgType)MallMsg.PromptPayFb, new Pw().I32(ok ? 0 : 2).Str16(reference).Str16(reference).I64(thb).I64(0)
                  .I64(DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 600), ok ? $"intent {reference} for {thb} baht" : "amount refused");
         }

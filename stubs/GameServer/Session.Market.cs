@@ -1,6 +1,6 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
-// Session.Market.cs: the bag and money that the market and mall jobs move things through, the personal
-// stall (PMARKET_*: title, sale slots, open and close, browse, buy, sale log) and the stall item search
+// Session.Market.cs: the money that the market and mall jobs move (the items go through the Items area's
+// bag: HeldItem, Give, SendItems), the personal stall (PMARKET_*: title, sale slots, open and close, browse, buy, sale log) and the stall item search
 // (9725). Layouts are those of the client's parsers (RanMarketClient, Ep1ItemSearchWindow, WorldNet's
 // HandlePlayerItems / HandlePlayerMoney), by their names.
 using System;
@@ -10,16 +10,6 @@ using RanUnityClient.Network;
 
 namespace GameServer
 {
-    /// <summary>One item in a bag: cell, item id, count and the guid the client names it by.</summary>
-    public sealed class MarketBagItem
-    {
-        public int Cell { get; set; }
-        public int Mid { get; set; }
-        public int Sid { get; set; }
-        public int Count { get; set; }
-        public long Guid { get; set; }
-    }
-
     /// <summary>One sale of the character's stall, as the sale log lists it.</summary>
     public sealed class SaleRecord
     {
@@ -33,7 +23,6 @@ namespace GameServer
 
     public sealed partial class Character
     {
-        public List<MarketBagItem> Bag { get; set; } = new List<MarketBagItem>();
         public List<SaleRecord> SaleLog { get; set; } = new List<SaleRecord>();
         /// <summary>Whether the starting purse (Market.StartingMoney) was handed out.</summary>
         public bool PurseGiven { get; set; }
@@ -42,7 +31,6 @@ namespace GameServer
     /// <summary>The open and set-up stalls of the server, by the seller's chaNum.</summary>
     public static class Market
     {
-        public const int BagCells = 60;            // GameSession.BagPageCells: one bag page
         public const int StallSlots = 24;          // RanMarketClient.Slots
         public const long PriceLimit = 99999999999L;
         public const int StartingMoney = 10000;
@@ -51,8 +39,7 @@ namespace GameServer
 
         public sealed class Slot
         {
-            public long Guid;
-            public int Mid, Sid;
+            public HeldItem Item;
             public long Price;
             public int Listed, Left;
         }
@@ -67,7 +54,8 @@ namespace GameServer
         public static readonly Dictionary<int, Stall> Stalls = new Dictionary<int, Stall>();
         private static readonly Random Rng = new Random();
 
-        public static long NewGuid() => Rng.NextInt64(1, long.MaxValue);
+        /// <summary>A key no one guesses (item bank rows, payment references).</summary>
+        public static long NewKey() => Rng.NextInt64(1, long.MaxValue);
 
         /// <summary>Item names as Data/items names them: the search matches on these.</summary>
         public static readonly Dictionary<(int, int), string> Names = new Dictionary<(int, int), string>
@@ -82,33 +70,9 @@ namespace GameServer
 
     public sealed partial class Session
     {
-        // ---- bag and money --------------------------------------------------------------------
+        // ---- money ------------------------------------------------------------------------------------
 
-        /// <summary>Puts count of an item into the first free cell; null when the bag is full.</summary>
-        private static MarketBagItem MarketAddToBag(Character c, int mid, int sid, int count)
-        {
-            int cell = Enumerable.Range(0, Market.BagCells).FirstOrDefault(i => c.Bag.All(b => b.Cell != i), -1);
-            if (cell < 0) return null;
-            var item = new MarketBagItem { Cell = cell, Mid = mid, Sid = sid, Count = count, Guid = Market.NewGuid() };
-            c.Bag.Add(item);
-            return item;
-        }
-
-        private static bool MarketBagFull(Character c) => c.Bag.Count >= Market.BagCells;
-
-        /// <summary>The item record TryReadItemRecord reads: mid, sid, count, i64, 3 bytes, 5 option bytes,
-        /// i64 guid, u8 option count, u8 tail length.</summary>
-        private static Pw MarketRecord(Pw w, int mid, int sid, int count, long guid) =>
-            w.I32(mid).I32(sid).I32(count).I64(0).U8(0).U8(0).U8(0).Raw(new byte[5]).I64(guid).U8(0).U8(0);
-
-        /// <summary>PLAYER_ITEMS as HandlePlayerItems reads it: i32 worn count (none here), i32 bag count,
-        /// then i32 cell + item record for each bag item.</summary>
-        private void SendMarketBag()
-        {
-            var w = new Pw().I32(0).I32(ch.Bag.Count);
-            foreach (var b in ch.Bag) MarketRecord(w.I32(b.Cell), b.Mid, b.Sid, b.Count, b.Guid);
-            Send(NetMsgType.NET_MSG_PLAYER_ITEMS, w, $"bag of '{ch.Name}': {ch.Bag.Count} item(s)");
-        }
+        private HeldItem BagItem(long guid) => ch.Items.FirstOrDefault(i => i.Slot < 0 && i.Guid == guid);
 
         /// <summary>PLAYER_MONEY: i64 money, i64 points (the account's mall points).</summary>
         private void SendMarketMoney() =>
@@ -118,14 +82,13 @@ namespace GameServer
 
         private static long ReadI64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
 
-        /// <summary>A new character's purse; the bag, the money and the open stalls on coming into the world. A stall
-        /// of its own left from an earlier visit is gone.</summary>
+        /// <summary>A new character's purse; the money and the open stalls on coming into the world. A stall of its
+        /// own left from an earlier visit is gone.</summary>
         [OnEnterWorld]
         private void MarketEnterWorld()
         {
             Market.Stalls.Remove(ch.ChaNum);
             if (!ch.PurseGiven) { ch.Money += Market.StartingMoney; ch.PurseGiven = true; Store.Save(); }
-            SendMarketBag();
             SendMarketMoney();
             foreach (var kv in Market.Stalls.Where(kv => kv.Value.Open && SellerInWorld(kv.Key) != null))
                 Send(NetMsgType.NET_MSG_PMARKET_OPEN_BRD, new Pw().I32(kv.Key).Str16(kv.Value.Title).U8(0), "open stall");
@@ -136,7 +99,7 @@ namespace GameServer
         private Market.Stall MyStall => Market.Stalls.TryGetValue(ch.ChaNum, out var s) ? s : null;
 
         private bool HasPermit(long guid) =>
-            ch.Bag.Any(b => b.Guid == guid && b.Mid == Market.PermitMid && b.Sid == Market.PermitSid);
+            BagItem(guid) is HeldItem i && i.Mid == Market.PermitMid && i.Sid == Market.PermitSid;
 
         /// <summary>9420: i64 permit guid, str title → 9421: u8 fb (1 set, 0 refused), str title. A new
         /// title starts an empty stall, as the client's reader does.</summary>
@@ -161,15 +124,15 @@ namespace GameServer
             long guid = ReadI64(r), price = ReadI64(r);
             int count = r.I32();
             var stall = MyStall;
-            var item = ch.Bag.FirstOrDefault(b => b.Guid == guid);
+            var item = BagItem(guid);
             int pos = stall == null ? -1 : Array.FindIndex(stall.Slots, s => s == null);
             int fb = stall == null || stall.Open || item == null || count < 1 || count > item.Count || price < 0 ? 0
                    : item.Mid == Market.PermitMid && item.Sid == Market.PermitSid ? 4
-                   : stall.Slots.Any(s => s?.Guid == guid) ? 3
+                   : stall.Slots.Any(s => s?.Item == item) ? 3
                    : price > Market.PriceLimit ? 5
                    : pos < 0 ? 2
                    : 1;
-            if (fb == 1) stall.Slots[pos] = new Market.Slot { Guid = guid, Mid = item.Mid, Sid = item.Sid, Price = price, Listed = count, Left = count };
+            if (fb == 1) stall.Slots[pos] = new Market.Slot { Item = item, Price = price, Listed = count, Left = count };
             Send(NetMsgType.NET_MSG_PMARKET_REGITEM_FB, new Pw().I32(fb).I64(guid).I64(price).I32(count).U8(Math.Max(pos, 0)),
                  fb == 1 ? $"slot {pos}: {count} x ({item.Mid},{item.Sid}) at {price}" : $"refused ({fb})");
         }
@@ -223,7 +186,11 @@ namespace GameServer
             foreach (int i in rows)
             {
                 var s = stall.Slots[i];
-                MarketRecord(w.U8(i).I64(s.Price).I32(s.Left).U8(s.Left == 0 ? 1 : 0), s.Mid, s.Sid, s.Left, s.Guid);
+                Record(w.U8(i).I64(s.Price).I32(s.Left).U8(s.Left == 0 ? 1 : 0), new HeldItem
+                {
+                    Guid = s.Item.Guid, Mid = s.Item.Mid, Sid = s.Item.Sid, Count = s.Left,
+                    GradeDamage = s.Item.GradeDamage, GradeDefense = s.Item.GradeDefense, Options = s.Item.Options,
+                });
             }
             Send(NetMsgType.NET_MSG_PMARKET_ITEMS, w, $"stall '{stall.Title}': {rows.Count} slot(s)");
         }
@@ -244,12 +211,12 @@ namespace GameServer
             Session sellerSession = SellerInWorld(seller);
             Market.Stall stall = Market.Stalls.TryGetValue(seller, out var st) && st.Open ? st : null;
             Market.Slot slot = stall != null && pos < Market.StallSlots ? stall.Slots[pos] : null;
-            MarketBagItem goods = slot == null || sellerSession == null ? null : sellerSession.ch.Bag.FirstOrDefault(b => b.Guid == slot.Guid);
+            HeldItem goods = slot == null || sellerSession == null ? null : sellerSession.BagItem(slot.Item.Guid);
             int fb = seller == ch.ChaNum || goods == null ? 0
                    : slot.Left == 0 ? 4
                    : count < 1 || count > slot.Left || count > goods.Count ? 2
                    : ch.Money < slot.Price * count ? 3
-                   : MarketBagFull(ch) ? 5
+                   : !Give(goods.Mid, goods.Sid, count) ? 5
                    : 1;
             int left = slot?.Left ?? 0;
             if (fb != 1)
@@ -262,17 +229,16 @@ namespace GameServer
             ch.Money -= (int)total;
             sc.Money += (int)total;
             goods.Count -= count;
-            if (goods.Count == 0) sc.Bag.Remove(goods);
-            MarketAddToBag(ch, slot.Mid, slot.Sid, count);
+            if (goods.Count == 0) sc.Items.Remove(goods);
             slot.Left = left = slot.Left - count;
-            sc.SaleLog.Add(new SaleRecord { Mid = slot.Mid, Sid = slot.Sid, Count = count, Price = total, Buyer = ch.Name,
+            sc.SaleLog.Add(new SaleRecord { Mid = goods.Mid, Sid = goods.Sid, Count = count, Price = total, Buyer = ch.Name,
                                             WhenUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds() });
             Store.Save();
-            Send(NetMsgType.NET_MSG_PMARKET_BUY_FB, new Pw().I32(1).I32(seller).U8(pos).I32(left), $"bought {count} x ({slot.Mid},{slot.Sid}) for {total}");
+            Send(NetMsgType.NET_MSG_PMARKET_BUY_FB, new Pw().I32(1).I32(seller).U8(pos).I32(left), $"bought {count} x ({goods.Mid},{goods.Sid}) for {total}");
             sellerSession.Send(NetMsgType.NET_MSG_PMARKET_BUY_FB, new Pw().I32(1).I32(seller).U8(pos).I32(slot.Listed - left), $"sold to '{ch.Name}'");
             foreach (var s in Program.Sessions.Where(s => s.inWorld))
                 s.Send(NetMsgType.NET_MSG_PMARKET_ITEM_UPDATE_BRD, new Pw().I32(seller).U8(pos).I32(left).U8(left == 0 ? 1 : 0), $"slot {pos}: {left} left");
-            foreach (var s in new[] { this, sellerSession }) { s.SendMarketBag(); s.SendMarketMoney(); }
+            foreach (var s in new[] { this, sellerSession }) { s.SendItems("stall sale"); s.SendMarketMoney(); }
         }
 
         /// <summary>
@@ -291,12 +257,12 @@ namespace GameServer
                         let seller = SellerInWorld(kv.Key)
                         where kv.Value.Open && seller != null && !filtered && text.Length > 0
                         from slot in kv.Value.Slots
-                        where slot != null && slot.Left > 0 && Market.Names.TryGetValue((slot.Mid, slot.Sid), out var n)
+                        where slot != null && slot.Left > 0 && Market.Names.TryGetValue((slot.Item.Mid, slot.Item.Sid), out var n)
                               && n.Contains(text, StringComparison.OrdinalIgnoreCase)
                         select (seller.ch, kv.Value.Title, slot)).ToList();
             var w = new Pw().I32(rows.Count).U8(Math.Min(rows.Count, 255));
             foreach (var (c, title, slot) in rows.Take(255))
-                w.I32(c.ChaNum).Str16(title).F32(c.X).F32(c.Y).F32(c.Z).I32(slot.Mid).I32(slot.Sid).I64(slot.Price);
+                w.I32(c.ChaNum).Str16(title).F32(c.X).F32(c.Y).F32(c.Z).I32(slot.Item.Mid).I32(slot.Item.Sid).I64(slot.Price);
             Send(NetMsgType.NET_MSG_PMARKET_ITEM_SEARCH_RESULT, w, $"'{text}': {rows.Count} found");
         }
 
