@@ -24,8 +24,6 @@ namespace GameServer
     public sealed partial class Character
     {
         public List<SaleRecord> SaleLog { get; set; } = new List<SaleRecord>();
-        /// <summary>Whether the starting purse (Market.StartingMoney) was handed out.</summary>
-        public bool PurseGiven { get; set; }
     }
 
     /// <summary>The open and set-up stalls of the server, by the seller's chaNum.</summary>
@@ -33,7 +31,6 @@ namespace GameServer
     {
         public const int StallSlots = 24;          // RanMarketClient.Slots
         public const long PriceLimit = 99999999999L;
-        public const int StartingMoney = 10000;
         /// <summary>The stall permit (typeId 21 in Data/items): a title and an open need it in the bag.</summary>
         public const int PermitMid = 130, PermitSid = 0;
 
@@ -82,13 +79,12 @@ namespace GameServer
 
         private static long ReadI64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
 
-        /// <summary>A new character's purse; the money and the open stalls on coming into the world. A stall of its
-        /// own left from an earlier visit is gone.</summary>
+        /// <summary>The money and the open stalls on coming into the world. A stall of its own left from an earlier
+        /// visit is gone.</summary>
         [OnEnterWorld]
         private void MarketEnterWorld()
         {
             Market.Stalls.Remove(ch.ChaNum);
-            if (!ch.PurseGiven) { ch.Money += Market.StartingMoney; ch.PurseGiven = true; Store.Save(); }
             SendMarketMoney();
             foreach (var kv in Market.Stalls.Where(kv => kv.Value.Open && SellerInWorld(kv.Key) != null))
                 Send(NetMsgType.NET_MSG_PMARKET_OPEN_BRD, new Pw().I32(kv.Key).Str16(kv.Value.Title).U8(0), "open stall");

@@ -4,7 +4,7 @@ namespace RanUnityClient.Tests
 {
     /// <summary>The market and the mall, driven through the player against the game server stand-in: the personal stall,
     /// the item mall and its top-ups, the item bank. Each new account finds a stall permit, a Glass Bead and a Copper
-    /// Lantern in its item bank and 500 mall points; each new character 10,000 money.</summary>
+    /// Lantern in its item bank and 500 mall points; a new character holds no money.</summary>
     public sealed class MarketTests : IClassFixture<Game>
     {
         const string Setup = "RanStallSetupWindow/Frame/Body/", Bank = "Ep1ItemBankWindow/Frame/Body/", Mall = "RanItemMallWindow/Frame/Body/";
@@ -13,7 +13,7 @@ namespace RanUnityClient.Tests
         public MarketTests(Game game) { m_game = game; }
 
         [Fact]
-        public void Stall_OtherPlayerBuysFromIt_ItemAndMoneyChangeHands_SaleLogShowsIt()
+        public void Stall_OtherPlayerBuysFromIt_ItemChangesHands_SaleLogShowsIt_TooLittleMoneyRefused()
         {
             var a = InWorld("Alicia");
             var b = InWorld("Bruno");
@@ -29,8 +29,8 @@ namespace RanUnityClient.Tests
             a.Do($"type {Setup}Left/TitleField Bead Corner");
             a.Do($"click {Setup}Left/SetTitle");
             a.Until("RanHudMobile/ChatPeek", "Stall title set");
-            ListForSale(a, 1, 3000);
-            ListForSale(a, 2, 50000);
+            ListForSale(a, 1, 0);                                       // the bead: free
+            ListForSale(a, 2, 3000);
             a.Do($"click {Setup}Left/Open");
             a.Until(Setup + "Left/State", "กำลังขาย");
 
@@ -38,18 +38,17 @@ namespace RanUnityClient.Tests
             b.Until("RemotePlayer_*_Alicia", "StallSign");
             b.Do("tap RemotePlayer_*_Alicia");
             b.Until("RanStallWindow/Frame/Body/Header", "Bead Corner - Alicia");
-            Buy(b, 1);                                                   // the lantern: 50,000, more than Bruno has
+            Buy(b, 1);                                                   // the lantern: 3,000, and Bruno holds no money
             b.Until("RanHudMobile/ChatPeek", "Not enough money for that.");
-            Buy(b, 0);                                                   // the bead: 3,000
+            Buy(b, 0);                                                   // the bead
             b.Until("RanHudMobile/ChatPeek", "Bought from the stall.");
+            b.Until("RanHudMobile/ItemGainFeed", "Glass Bead");
             Assert.Contains("ขาย 'Glass Bead' รวม 1 ชิ้นแล้ว", a.Until(Setup + "Left/Log0", "Glass Bead"));
 
             a.Do($"click {Setup}Left/SaleLog");
             string log = a.Until("RanStallSaleLogWindow", "Glass Bead");
             Assert.Contains("ผู้ซื้อ: Bruno", log);
-            Assert.Contains("รวม 3,000", log);
-            b.Do("key I");
-            Assert.Contains("7,000", b.Until("RanInventoryWindow", "7,000"));
+            Assert.Contains("ขายไปแล้ว 1 รายการ", log);
         }
 
         [Fact]
