@@ -40,7 +40,7 @@ namespace GameServer
         private int boostState;            // 0 off, 1 boosting, 2 charging
         private int boostRun;              // the boost a timer belongs to
 
-        private BagItem HeldVehicle => HeldOf(PetRules.Vehicle);
+        private HeldItem HeldVehicle => HeldOf(PetRules.Vehicle);
 
         /// <summary>The state of the vehicle held, made on first use; null when none is held.</summary>
         private VehicleState VehicleOf()

@@ -12,6 +12,7 @@ namespace RanUnityClient.Tests
     public sealed class PetVehicleTests : IClassFixture<PetVehicleTests.World>
     {
         readonly Game m_game;
+        const int StartingBag = 14;   // the cells a new character's starting items take (Session.Items.cs); the pet and vehicle items follow
 
         public PetVehicleTests(World game) { m_game = game; }
 
@@ -24,23 +25,23 @@ namespace RanUnityClient.Tests
             var a = m_game.InWorld("Alicia");
             var b = m_game.InWorld("Bobbin");
             OpenBag(a);
-            UseFromBag(a, 0, "Puppy Card");
+            UseFromBag(a, StartingBag + 0, "Puppy Card");
             Assert.Contains("40%", a.Until("RanPetBar", "%"));
             b.Until("Pet_2000001_Puppy", "Pet_2000001_Puppy");
 
             a.Do("key L");
             a.Until("RanPetWindow", "400/1000");
-            Assert.Contains("\"2\"", a.Screen("Count1"));
+            Assert.Contains("\"2\"", a.Screen("Count" + (StartingBag + 1)));
             a.Do("click Pane/Feed");
             a.Until("RanPetWindow", "700/1000");
-            a.Until("Count1", s => !s.Contains("\"2\""));                       // one food left the bag
+            a.Until("Count" + (StartingBag + 1), s => !s.Contains("\"2\""));                       // one food left the bag
 
             Rename(a, "Bad Dog");                                                  // a space: the client's rule refuses it
             Assert.Contains("ชื่อนี้ใช้ไม่ได้", a.Until("ChatPeek", "ชื่อนี้ใช้ไม่ได้"));
             Rename(a, "Biscuit");
             a.Until("RanPetWindow", "\"Biscuit\"");
 
-            UseFromBag(a, 3, "Pet Lesson: Fetch");
+            UseFromBag(a, StartingBag + 3, "Pet Lesson: Fetch");
             a.Until("Pane/Learned", "60/1 Lv1");
             a.Do("click Pane/Slot0");                                             // into skill slot A
             a.Until("RanPetWindow", "Item0");
@@ -65,20 +66,20 @@ namespace RanUnityClient.Tests
             OpenBag(a);
             a.Do("key V");
             a.Until("RanVehicleWindow", "200/1000");
-            UseFromBag(a, 5, "Bike Battery");
+            UseFromBag(a, StartingBag + 5, "Bike Battery");
             a.Until("RanVehicleWindow", "450/1000");
-            a.Until("Count5", s => !s.Contains("\"2\""));                       // one battery left the bag
+            a.Until("Count" + (StartingBag + 5), s => !s.Contains("\"2\""));                       // one battery left the bag
 
             a.Do("click RanVehicleWindow/Frame/Body/Pane/Ride");
             a.Until("RanVehicleWindow", "กำลังขี่");
             float walked = Walk(a);
-            UseFromBag(a, 6, "Bike Booster Kit");
+            UseFromBag(a, StartingBag + 6, "Bike Booster Kit");
             a.Until("RanVehicleWindow", "Booster ready");
             a.Do("click RanVehicleWindow/Frame/Body/Pane/Boost");
             a.Until("RanVehicleWindow", "กำลังบูสต์");
             Assert.True(Walk(a) > walked * 1.3f, "the boost speeds the ride up");
 
-            UseFromBag(a, 7, "Bike Paint Card");
+            UseFromBag(a, StartingBag + 7, "Bike Paint Card");
             a.Until("Ep1VehicleColorWindow", "Btn_color_save");
             a.Do("click Btn_c0p4");
             a.Do("click Btn_color_save");
@@ -87,7 +88,7 @@ namespace RanUnityClient.Tests
             a.Until("ChatPeek", "The bike has new colours.");
             Assert.Null(a.Screen("Ep1VehicleColorWindow"));
 
-            UseFromBag(a, 8, "Bike Headlight");                                   // its button is Wear: the part goes on the bike
+            UseFromBag(a, StartingBag + 8, "Bike Headlight");                                   // its button is Wear: the part goes on the bike
             a.Until("RanVehicleWindow", _ => PartOn(a));
             a.Do("click RanVehicleWindow/Frame/Body/Pane/Part1");
             a.Until("RanConfirmDialog", "BodyText");
@@ -137,7 +138,7 @@ namespace RanUnityClient.Tests
 
         static void Rename(PlayerDriver p, string name)
         {
-            UseFromBag(p, 2, "Pet Name Tag");
+            UseFromBag(p, StartingBag + 2, "Pet Name Tag");
             p.Until("RanPetRenameWindow", "Field");
             p.Do("type RanPetRenameWindow/Frame/Body/Field " + name);
             p.Do("click RanPetRenameWindow/Frame/Body/Ok");
