@@ -8,6 +8,7 @@ namespace RanUnityClient.Tests
     public sealed class MarketTests : IClassFixture<Game>
     {
         const string Setup = "RanStallSetupWindow/Frame/Body/", Bank = "Ep1ItemBankWindow/Frame/Body/", Mall = "RanItemMallWindow/Frame/Body/";
+        const int Free = 23;   // the first free bag cell: 14 starting items (Session.Items.cs), then 9 pet and vehicle cells (Session.Pet.cs)
         readonly Game m_game;
 
         public MarketTests(Game game) { m_game = game; }
@@ -19,7 +20,7 @@ namespace RanUnityClient.Tests
             var b = InWorld("Bruno");
             Menu(a, "itembank");
             a.Until(Bank, "Copper Lantern");
-            for (int left = 2; left >= 0; left--)                      // permit, bead, lantern: bag cells 0, 1, 2
+            for (int left = 2; left >= 0; left--)                      // permit, bead, lantern: bag cells Free, Free + 1, Free + 2
             {
                 a.Do($"click {Bank}List/Content/Row0/Btn_take");
                 a.Until(Bank + "Header", $"ของรอรับ {left} ชิ้น");
@@ -29,8 +30,8 @@ namespace RanUnityClient.Tests
             a.Do($"type {Setup}Left/TitleField Bead Corner");
             a.Do($"click {Setup}Left/SetTitle");
             a.Until("RanHudMobile/ChatPeek", "Stall title set");
-            ListForSale(a, 1, 0);                                       // the bead: free
-            ListForSale(a, 2, 3000);
+            ListForSale(a, Free + 1, 0);                                // the bead: free
+            ListForSale(a, Free + 2, 3000);
             a.Do($"click {Setup}Left/Open");
             a.Until(Setup + "Left/State", "กำลังขาย");
 
@@ -69,7 +70,7 @@ namespace RanUnityClient.Tests
             Assert.Contains("พ้อยจริง 380", c.Screen(Mall + "RealChip"));
             c.Do($"click RanItemMallWindow/Frame/Close");
             c.Do("key I");
-            c.Do("click RanInventoryWindow/Frame/Body/Right/invView/Content/Cell0");
+            c.Do($"click RanInventoryWindow/Frame/Body/Right/invView/Content/Cell{Free}");
             c.Until("RanInventoryWindow", "Name  text=\"Trail Tonic\"");
         }
 
