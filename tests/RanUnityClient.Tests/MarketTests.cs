@@ -1,0 +1,146 @@
+using Xunit;
+
+namespace RanUnityClient.Tests
+{
+    /// <summary>The market and the mall, driven through the player against the game server stand-in: the personal stall,
+    /// the item mall and its top-ups, the item bank. Each new account finds a stall permit, a Glass Bead and a Copper
+    /// Lantern in its item bank and 500 mall points; a new character holds no money.</summary>
+    public sealed class MarketTests : IClassFixture<Game>
+    {
+        const string Setup = "RanStallSetupWindow/Frame/Body/", Bank = "Ep1ItemBankWindow/Frame/Body/", Mall = "RanItemMallWindow/Frame/Body/";
+        const int Free = 23;   // the first free bag cell: 14 starting items (Session.Items.cs), then 9 pet and vehicle cells (Session.Pet.cs)
+        readonly Game m_game;
+
+        public MarketTests(Game game) { m_game = game; }
+
+        [Fact]
+        public void Stall_OtherPlayerBuysFromIt_ItemChangesHands_SaleLogShowsIt_TooLittleMoneyRefused()
+        {
+            var a = InWorld("Alicia");
+            var b = InWorld("Bruno");
+            Menu(a, "itembank");
+            a.Until(Bank, "Copper Lantern");
+            for (int left = 2; left >= 0; left--)                      // permit, bead, lantern: bag cells Free, Free + 1, Free + 2
+            {
+                a.Do($"click {Bank}List/Content/Row0/Btn_take");
+                a.Until(Bank + "Header", $"ของรอรับ {left} ชิ้น");
+            }
+            a.Do($"click {Bank}Footer/Btn_close");
+            Menu(a, "stall");
+            a.Do($"type {Setup}Left/TitleField Bead Corner");
+            a.Do($"click {Setup}Left/SetTitle");
+            a.Until("RanHudMobile/ChatPeek", "Stall title set");
+            ListForSale(a, Free + 1, 0);                                // the bead: free
+            ListForSale(a, Free + 2, 3000);
+            a.Do($"click {Setup}Left/Open");
+            a.Until(Setup + "Left/State", "กำลังขาย");
+
+            b.Do("hold S 1");
+            b.Until("RemotePlayer_*_Alicia", "StallSign");
+            b.Do("tap RemotePlayer_*_Alicia");
+            b.Until("RanStallWindow/Frame/Body/Header", "Bead Corner - Alicia");
+            Buy(b, 1);                                                   // the lantern: 3,000, and Bruno holds no money
+            b.Until("RanHudMobile/ChatPeek", "Not enough money for that.");
+            Buy(b, 0);                                                   // the bead
+            b.Until("RanHudMobile/ChatPeek", "Bought from the stall.");
+            b.Until("RanHudMobile/ItemGainFeed", "Glass Bead");
+            Assert.Contains("ขาย 'Glass Bead' รวม 1 ชิ้นแล้ว", a.Until(Setup + "Left/Log0", "Glass Bead"));
+
+            a.Do($"click {Setup}Left/SaleLog");
+            string log = a.Until("RanStallSaleLogWindow", "Glass Bead");
+            Assert.Contains("ผู้ซื้อ: Bruno", log);
+            Assert.Contains("ขายไปแล้ว 1 รายการ", log);
+        }
+
+        [Fact]
+        public void Mall_BuysWithTheBalance_ItemReachesTheBag_TooSmallABalanceRefused()
+        {
+            var c = InWorld("Carla");
+            c.Do("key Backslash");
+            c.Until(Mall + "RealChip", "พ้อยจริง 500");
+            c.Do($"click {Mall}Shop/Content/Card1");                    // Trail Tonic, 120 points
+            c.Do($"click {Mall}Detail/BuyBtn");                         // arms
+            c.Do($"click {Mall}Detail/BuyBtn");                         // buys
+            Assert.Contains("หักพ้อยจริง 120", c.Until(Mall + "Detail/Result", "ซื้อสำเร็จ"));
+            c.Until(Mall + "RealChip", "พ้อยจริง 380");
+            c.Do($"click {Mall}Shop/Content/Card2");                    // Wayfarer Cloak Box, 2,000 points
+            c.Do($"click {Mall}Detail/BuyBtn");
+            c.Do($"click {Mall}Detail/BuyBtn");
+            c.Until(Mall + "Detail/Result", "พอยต์ไม่พอ");
+            Assert.Contains("พ้อยจริง 380", c.Screen(Mall + "RealChip"));
+            c.Do($"click RanItemMallWindow/Frame/Close");
+            c.Do("key I");
+            c.Do($"click RanInventoryWindow/Frame/Body/Right/invView/Content/Cell{Free}");
+            c.Until("RanInventoryWindow", "Name  text=\"Trail Tonic\"");
+        }
+
+        [Fact]
+        public void Topup_CardCodeAndWebTopupAnswerUnpaid_BalanceStays()
+        {
+            var c = InWorld("Carla");
+            c.Do("key Backslash");
+            string before = c.Until(Mall + "RealChip", "พ้อยจริง");
+            c.Do($"click {Mall}TopupBtn");
+            c.Do($"type {Mall}Topup/CodeField ABCD-1234-EFGH");
+            c.Do($"click {Mall}Topup/UseCode");
+            c.Until(Mall + "Topup/CardResult", "โค้ดไม่ถูกต้อง");
+            c.Do($"click {Mall}Topup/Packages/Pkg1");
+            c.Until(Mall + "Topup/Status", "ร้านค้าปิดชั่วคราว");
+            Assert.Equal(before, c.Screen(Mall + "RealChip"));
+            c.Do($"click RanItemMallWindow/Frame/Close");
+        }
+
+        [Fact]
+        public void ItemBank_HeldItemTakenIntoTheBag()
+        {
+            var c = InWorld("Carla");
+            Menu(c, "itembank");
+            string list = c.Until(Bank, "Copper Lantern");
+            Assert.Contains("ของรอรับ 3 ชิ้น", list);
+            Assert.Contains("Glass Bead", c.Screen(Bank + "List/Content/Row1"));
+            c.Do($"click {Bank}List/Content/Row1/Btn_take");
+            c.Until(Bank + "Header", "ของรอรับ 2 ชิ้น");
+            Assert.DoesNotContain("Glass Bead", c.Screen(Bank + "List"));
+            c.Until("RanHudMobile/ItemGainFeed", "Glass Bead");
+            c.Do($"click {Bank}Footer/Btn_close");
+        }
+
+        /// <summary>The character in the world, once the loading screen is gone (a window opened before then lands on it).</summary>
+        PlayerDriver InWorld(string name)
+        {
+            var p = m_game.InWorld(name);
+            p.Until("", s => !s.Contains("LoadingCanvas"));
+            return p;
+        }
+
+        /// <summary>Opens the menu (`) and picks the entry.</summary>
+        static void Menu(PlayerDriver p, string entry)
+        {
+            p.Do("key Backquote");
+            p.Until("RanMenuWindow", "Cell_" + entry);
+            p.Do("click Cell_" + entry);
+        }
+
+        /// <summary>Taps the bag cell in the stall setup, "put up for sale" in the item info, and the price on the numpad.</summary>
+        static void ListForSale(PlayerDriver p, int cell, int price)
+        {
+            p.Do($"click {Setup}Right/stallbagView/Content/Cell{cell}");
+            p.Do("click RanItemInfoWindow/Frame/Body/Use");
+            Numpad(p, Setup, price);
+            p.Do("frames 10");
+        }
+
+        static void Numpad(PlayerDriver p, string root, long value)
+        {
+            p.Do($"click {root}NumpadModal/NumpadCard/Key9");            // C
+            foreach (char d in value.ToString()) p.Do($"click {root}NumpadModal/NumpadCard/Key{(d == '0' ? 10 : d - '1')}");
+            p.Do($"click {root}NumpadModal/NumpadCard/NumOK");
+        }
+
+        static void Buy(PlayerDriver p, int cell)
+        {
+            p.Do($"click RanStallWindow/Frame/Body/Cell{cell}");
+            p.Do("click RanItemInfoWindow/Frame/Body/Use");
+        }
+    }
+}
