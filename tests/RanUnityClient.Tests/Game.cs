@@ -24,7 +24,7 @@ namespace RanUnityClient.Tests
         public Game() : this("") { }
 
         /// <summary>Starts the game server stand-in with these extra arguments.</summary>
-        public Game(string serverArgs)
+        protected Game(string serverArgs)
         {
             Server = Start("GameServer", $"--port {Port} --data \"{Path.Combine(m_dir, "server")}\" {serverArgs}");
             Server.WaitFor("^listening on 127\\.0\\.0\\.1:" + Port);

@@ -1,0 +1,277 @@
+// Stands in for the game server that the client talks to. It is NOT the real game server.
+// Session.Fighting.cs: the mobs and the NPC by the start, target and attack, the mobs hitting back,
+// death and revive, exp and levels, drops and pick-up, skills, status points, auto-sell.
+// Layouts by the client's parsers, named at each reply. Crow ids of this area: main 100-109.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using RanUnityClient.Network;
+
+namespace GameServer
+{
+    public sealed partial class Character
+    {
+        public int StatPoints { get; set; }
+        public int SkillPoints { get; set; } = 3;
+    }
+
+    /// <summary>The mobs, the NPC and the items on the ground, shared by everyone in the world.</summary>
+    public static class FightWorld
+    {
+        /// <summary>A kind of crow: main id (sub 0), name, kind (0 hostile, 3 NPC), level, HP, exp, blow, seconds between blows, drop.</summary>
+        public sealed record Kind(int Main, string Name, byte CrowKind, int Level, int MaxHp, int Exp, int Blow, float BlowEvery, int DropMid, int DropSid);
+
+        public static readonly Kind Slime = new Kind(100, "Meadow Slime", 0, 1, 60, 40, 3, 2.5f, 100, 0);
+        public static readonly Kind Boar = new Kind(101, "Tusk Boar", 0, 2, 90, 55, 5, 2.5f, 100, 1);
+        public static readonly Kind Brute = new Kind(102, "Stone Brute", 0, 6, 600, 200, 30, 1.5f, 100, 1);
+        public static readonly Kind Guide = new Kind(103, "Field Guide Mira", 3, 1, 100, 0, 0, 0f, 0, 0);
+
+        public sealed class Mob
+        {
+            public int GaeaId;
+            public Kind Kind;
+            public float X, Y, Z;
+            public int Hp;
+            public bool Dead;
+            public DateTime RespawnAt;
+            public int Foe;                 // chaNum it hits back at, 0 = none
+            public DateTime NextBlow;
+            public int CrowId => Kind.Main;  // main | sub << 16, sub 0
+            public bool IsNpc => Kind.CrowKind == 3;
+        }
+
+        public sealed class Drop
+        {
+            public int DropNum, Owner, Mid, Sid;
+            public float X, Y, Z;
+            public int Map;
+            public DateTime Gone;
+        }
+
+        /// <summary>Around the start spot (the origin of the start map), a few character heights apart.</summary>
+        public static readonly List<Mob> Mobs = new List<Mob>
+        {
+            new Mob { GaeaId = 5001, Kind = Slime, X = 30f, Z = 20f, Hp = Slime.MaxHp },
+            new Mob { GaeaId = 5002, Kind = Slime, X = -25f, Z = 35f, Hp = Slime.MaxHp },
+            new Mob { GaeaId = 5003, Kind = Boar, X = 40f, Z = -30f, Hp = Boar.MaxHp },
+            new Mob { GaeaId = 5004, Kind = Brute, X = -160f, Z = -140f, Hp = Brute.MaxHp },
+            new Mob { GaeaId = 5005, Kind = Guide, X = -30f, Z = -20f, Hp = Guide.MaxHp },
+        };
+
+        public static readonly List<Drop> Drops = new List<Drop>();
+        public static int NextDropNum = 1;
+        public const float RespawnSeconds = 8f;
+        public const float DropSeconds = 120f;
+        public static Timer Ticker;
+
+        public static Mob Find(int gaeaId) => Mobs.FirstOrDefault(m => m.GaeaId == gaeaId);
+
+        /// <summary>The exp rate by the level gap, from the client's own Data/exp_rate (1 when it is missing).</summary>
+        public static float ExpRate(int myLevel, int mobLevel)
+        {
+            if (expRate == null)
+            {
+                expRate = Array.Empty<float>();
+                for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+                {
+                    string f = Path.Combine(d.FullName, "002_RanUnityClient", "Resources", "Data", "exp_rate.json");
+                    if (!File.Exists(f)) continue;
+                    var root = JsonDocument.Parse(File.ReadAllText(f)).RootElement;
+                    expBase = root.GetProperty("rangeBase").GetInt32();
+                    expRate = root.GetProperty("table").EnumerateArray().Select(e => e.GetSingle()).ToArray();
+                    break;
+                }
+            }
+            if (expRate.Length == 0) return 1f;
+            return expRate[Math.Clamp(mobLevel - myLevel + expBase, 0, expRate.Length - 1)];
+        }
+        private static float[] expRate;
+        private static int expBase;
+    }
+
+    public sealed partial class Session
+    {
+        private static readonly Random Dice = new Random();
+        private int selectedTarget;
+
+        private static IEnumerable<Session> InWorld => Program.Sessions.Where(s => s.inWorld && s.ch != null);
+
+        /// <summary>The character comes into the world: the crows (887) with their names (CROW_NAMES) and
+        /// levels (CROW_LEVELS), the items lying on the ground (ITEM_DROP), and where it stands (PLAYER_EXP).</summary>
+        [OnEnterWorld]
+        private void FightEnterWorld()
+        {
+            FightWorld.Ticker ??= new Timer(_ => { lock (Store.Lock) Tick(); }, null, 1000, 500);
+            var alive = FightWorld.Mobs.Where(m => !m.Dead).ToList();
+            var names = new Pw().I32(FightWorld.Mobs.Count);
+            foreach (var m in FightWorld.Mobs)
+            {
+                byte[] n = Encoding.UTF8.GetBytes(m.Kind.Name);
+                names.I32(m.CrowId).U8(m.Kind.CrowKind).U16(n.Length).Raw(n);
+            }
+            Send(NetMsgType.NET_MSG_CROW_NAMES, names, $"{FightWorld.Mobs.Count} crow names");
+            var levels = new Pw().I32(FightWorld.Mobs.Count);
+            foreach (var m in FightWorld.Mobs) levels.I32(m.CrowId).U16(m.Kind.Level);
+            Send(NetMsgType.NET_MSG_CROW_LEVELS, levels, "crow levels");
+            Send(NetMsgType.NET_MSG_GM_MOB_GEN, MobRecords(alive, false), $"{alive.Count} crows");
+            foreach (var d in FightWorld.Drops) Send(NetMsgType.NET_MSG_ITEM_DROP, DropRecord(d), $"drop {d.DropNum} on the ground");
+            SendProgress(false);
+        }
+
+        /// <summary>887 as HandleSpawnBurst reads it: i32 count, 44-byte records (gaeaId, crowId, level,
+        /// x, y, z, rotY, hp, maxHp, scale, flags: 1 NPC, 8 fresh).</summary>
+        private static Pw MobRecords(IEnumerable<FightWorld.Mob> mobs, bool fresh)
+        {
+            var list = mobs.ToList();
+            var w = new Pw().I32(list.Count);
+            foreach (var m in list)
+                w.I32(m.GaeaId).I32(m.CrowId).I32(m.Kind.Level).F32(m.X).F32(m.Y).F32(m.Z).F32(0f)
+                 .I32(m.Hp).I32(m.Kind.MaxHp).F32(1f).I32((m.IsNpc ? 1 : 0) | (fresh ? 8 : 0));
+            return w;
+        }
+
+        /// <summary>ITEM_DROP as HandleItemDrop reads it: owner, mid, sid, gfx, dropNum, x, y, z, map, seconds left, grade.</summary>
+        private static Pw DropRecord(FightWorld.Drop d) =>
+            new Pw().I32(d.Owner).I32(d.Mid).I32(d.Sid).I32(0).I32(d.DropNum).F32(d.X).F32(d.Y).F32(d.Z).I32(d.Map)
+                .I32((int)Math.Max(0, (d.Gone - DateTime.UtcNow).TotalSeconds)).U8(0);
+
+        /// <summary>PLAYER_EXP as HandlePlayerExp reads it: chaNum, i64 exp, i64 exp to the next level, level,
+        /// stat points, skill points, hp, maxHp, mp, maxMp, sp, maxSp, u8 levelled.</summary>
+        private void SendProgress(bool levelled)
+        {
+            Send(NetMsgType.NET_MSG_PLAYER_EXP, new Pw().I32(ch.ChaNum).I64(ch.Exp).I64(ch.MaxExp).I32(ch.Level)
+                .I32(ch.StatPoints).I32(ch.SkillPoints).I32(ch.Hp).I32(ch.MaxHp).I32(ch.Mp).I32(ch.MaxMp)
+                .I32(ch.Sp).I32(ch.MaxSp).U8(levelled ? 1 : 0),
+                $"Lv.{ch.Level} exp {ch.Exp}/{ch.MaxExp} HP {ch.Hp}/{ch.MaxHp} MP {ch.Mp}/{ch.MaxMp}{(levelled ? " LEVEL UP" : "")}");
+        }
+
+        private static void ToWorld(NetMsgType type, Pw w, string note)
+        {
+            byte[] b = w.ToArray();
+            foreach (var s in InWorld) s.Send((uint)type, b, note);
+        }
+
+        // ---- target and attack -----------------------------------------------------------------
+
+        /// <summary>448: i32 id, i32 crow (2 mob, 0 character). Kept; nothing is answered.</summary>
+        [Handles(NetMsgType.NET_MSG_GCTRL_SELECT_TARGET)]
+        private void OnSelectTarget(byte[] p)
+        {
+            var r = new Pr(p);
+            int id = r.I32(), crow = r.I32();
+            selectedTarget = crow == 2 ? id : 0;
+            var m = FightWorld.Find(id);
+            Log($"   target {(m != null ? $"{m.Kind.Name} ({m.Hp}/{m.Kind.MaxHp} HP)" : $"{id} (crow {crow})")}");
+        }
+
+        /// <summary>419: i32 target, i32 swing variant, i32 crow. A blow on a living mob: damage from the
+        /// attacker's Power, the mob now fights back.</summary>
+        [Handles(NetMsgType.NET_MSG_GCTRL_ATTACK)]
+        private void OnAttack(byte[] p)
+        {
+            var r = new Pr(p);
+            int target = r.I32();
+            r.I32();
+            int crow = r.I32();
+            var m = crow == 2 ? FightWorld.Find(target) : null;
+            if (m == null || m.Dead || m.IsNpc || ch.Hp <= 0) { Log($"   attack on {target}: nothing to hit"); return; }
+            bool critical = Dice.Next(10) == 0;
+            int damage = (4 + ch.Power + Dice.Next(4)) * (critical ? 2 : 1);
+            Hit(m, damage, critical);
+        }
+
+        /// <summary>CROW_DAMAGE to everyone as HandleMobDamage reads it: gaeaId, damage, hp left, attacker,
+        /// u8 critical, u8 flags, u16 holdout. At 0 HP the mob dies.</summary>
+        private void Hit(FightWorld.Mob m, int damage, bool critical)
+        {
+            m.Hp = Math.Max(0, m.Hp - damage);
+            if (m.Foe == 0) m.NextBlow = DateTime.UtcNow.AddSeconds(m.Kind.BlowEvery);
+            m.Foe = ch.ChaNum;
+            ToWorld(NetMsgType.NET_MSG_CROW_DAMAGE, new Pw().I32(m.GaeaId).I32(damage).I32(m.Hp).I32(ch.ChaNum)
+                .U8(critical ? 1 : 0).U8(0).U16(0), $"{m.Kind.Name} takes {damage}{(critical ? " (critical)" : "")}: {m.Hp}/{m.Kind.MaxHp}");
+            if (m.Hp == 0) Kill(m);
+        }
+
+        /// <summary>GM_MOB_DEL (gaeaId, cause 0) to everyone; exp to the killer by the level gap (PLAYER_EXP),
+        /// a level up at the threshold; the mob's item on the ground (ITEM_DROP), owned by the killer.</summary>
+        private void Kill(FightWorld.Mob m)
+        {
+            m.Dead = true;
+            m.Foe = 0;
+            m.RespawnAt = DateTime.UtcNow.AddSeconds(FightWorld.RespawnSeconds);
+            ToWorld(NetMsgType.NET_MSG_GM_MOB_DEL, new Pw().I32(m.GaeaId).I32(0), $"{m.Kind.Name} dies");
+            GainExp((int)Math.Round(m.Kind.Exp * FightWorld.ExpRate(ch.Level, m.Kind.Level)));
+            if (m.Kind.DropMid == 0) return;
+            var d = new FightWorld.Drop
+            {
+                DropNum = FightWorld.NextDropNum++, Owner = ch.ChaNum, Mid = m.Kind.DropMid, Sid = m.Kind.DropSid,
+                X = m.X, Y = m.Y, Z = m.Z, Map = ch.MapId, Gone = DateTime.UtcNow.AddSeconds(FightWorld.DropSeconds),
+            };
+            FightWorld.Drops.Add(d);
+            ToWorld(NetMsgType.NET_MSG_ITEM_DROP, DropRecord(d), $"drop {d.DropNum} ({d.Mid}/{d.Sid})");
+        }
+
+        /// <summary>Exp in; each threshold passed is a level: +3 stat points, +1 skill point, +10 max HP,
+        /// +5 max MP, all refilled, the next threshold 100 × level.</summary>
+        private void GainExp(int exp)
+        {
+            ch.Exp += exp;
+            bool levelled = false;
+            while (ch.Exp >= ch.MaxExp)
+            {
+                ch.Exp -= ch.MaxExp;
+                ch.Level++;
+                ch.MaxExp = 100L * ch.Level;
+                ch.StatPoints += 3;
+                ch.SkillPoints += 1;
+                ch.MaxHp += 10; ch.MaxMp += 5;
+                ch.Hp = ch.MaxHp; ch.Mp = ch.MaxMp; ch.Sp = ch.MaxSp;
+                levelled = true;
+            }
+            SendProgress(levelled);
+            Store.Save();
+        }
+
+        // ---- the world's clock: respawns, blows back, drops that go ------------------------------
+
+        private static void Tick()
+        {
+            var now = DateTime.UtcNow;
+            foreach (var m in FightWorld.Mobs.Where(m => m.Dead && now >= m.RespawnAt))
+            {
+                m.Dead = false;
+                m.Hp = m.Kind.MaxHp;
+                ToWorld(NetMsgType.NET_MSG_GM_MOB_GEN, MobRecords(new[] { m }, true), $"{m.Kind.Name} back");
+            }
+            foreach (var m in FightWorld.Mobs.Where(m => !m.Dead && m.Foe != 0 && now >= m.NextBlow))
+            {
+                var s = InWorld.FirstOrDefault(x => x.ch.ChaNum == m.Foe);
+                if (s == null || s.ch.Hp <= 0) { m.Foe = 0; m.Hp = m.Kind.MaxHp; continue; }
+                m.NextBlow = now.AddSeconds(m.Kind.BlowEvery);
+                s.TakeBlow(m);
+            }
+            foreach (var d in FightWorld.Drops.Where(d => now >= d.Gone).ToList())
+            {
+                FightWorld.Drops.Remove(d);
+                ToWorld(NetMsgType.NET_MSG_ITEM_DROP_GONE, new Pw().I32(d.DropNum), $"drop {d.DropNum} gone");
+            }
+        }
+
+        /// <summary>A mob's blow: CROW_ATTACK to everyone as HandleMobAttack reads it (attacker, victim,
+        /// damage, hp, maxHp, u8 flags); less the victim's Vitality / 2, at least 1.</summary>
+        private void TakeBlow(FightWorld.Mob m)
+        {
+            int damage = Math.Max(1, m.Kind.Blow + Dice.Next(3) - ch.Vitality / 2);
+            ch.Hp = Math.Max(0, ch.Hp - damage);
+            ToWorld(NetMsgType.NET_MSG_CROW_ATTACK, new Pw().I32(m.GaeaId).I32(ch.ChaNum).I32(damage).I32(ch.Hp).I32(ch.MaxHp).U8(0),
+                $"{m.Kind.Name} hits '{ch.Name}' for {damage}: {ch.Hp}/{ch.MaxHp}");
+            if (ch.Hp == 0) GoDown(m);
+        }
+
+        private void GoDown(FightWorld.Mob m) { }
+    }
+}

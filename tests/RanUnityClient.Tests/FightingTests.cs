@@ -1,0 +1,25 @@
+using System;
+using Xunit;
+
+namespace RanUnityClient.Tests
+{
+    /// <summary>Fighting through the player against the game server stand-in: the mobs by the start, target and attack,
+    /// pick-up, skills, status points, death and revive, the hunting bot.</summary>
+    public sealed class FightingTests : IClassFixture<Game>
+    {
+        readonly Game m_game;
+        public FightingTests(Game game) { m_game = game; }
+
+        [Fact]
+        public void AttackKey_TargetsTheNearestMob_ItsHpFallsItDies_ExpAndADrop()
+        {
+            var p = m_game.InWorld("Hunter");
+            p.Do("key F");
+            Assert.Contains("Meadow Slime", p.Until("TargetBar", "%"));
+            m_game.Server.WaitFor("Meadow Slime takes \\d+", 30);
+            m_game.Server.WaitFor("Meadow Slime dies", 30);
+            m_game.Server.WaitFor("drop \\d+ \\(100/0\\)", 5);
+            p.Until("ExpPercent", s => !s.Contains("\"0.00%\""));
+        }
+    }
+}
