@@ -17,6 +17,9 @@ namespace GameServer
     {
         public int StatPoints { get; set; }
         public int SkillPoints { get; set; } = 3;
+        /// <summary>What was picked up: [mid, sid, count] a bag cell, in cell order. The bag itself is the Items
+        /// area's: where that area keeps one, PutInBag hands the item to it instead.</summary>
+        public List<int[]> Picked { get; set; } = new List<int[]>();
     }
 
     /// <summary>The mobs, the NPC and the items on the ground, shared by everyone in the world.</summary>
@@ -134,10 +137,10 @@ namespace GameServer
             return w;
         }
 
-        /// <summary>ITEM_DROP as HandleItemDrop reads it: owner, mid, sid, gfx, dropNum, x, y, z, map, seconds left, grade.</summary>
+        /// <summary>ITEM_DROP as HandleItemDrop hands it to RanGroundDrops.Add, by Add's names (the parser's own
+        /// local names differ): dropId, mid, sid, count, money, x, y, z, owner chaNum, owner party, grade.</summary>
         private static Pw DropRecord(FightWorld.Drop d) =>
-            new Pw().I32(d.Owner).I32(d.Mid).I32(d.Sid).I32(0).I32(d.DropNum).F32(d.X).F32(d.Y).F32(d.Z).I32(d.Map)
-                .I32((int)Math.Max(0, (d.Gone - DateTime.UtcNow).TotalSeconds)).U8(0);
+            new Pw().I32(d.DropNum).I32(d.Mid).I32(d.Sid).I32(1).I32(0).F32(d.X).F32(d.Y).F32(d.Z).I32(d.Owner).I32(0).U8(0);
 
         /// <summary>PLAYER_EXP as HandlePlayerExp reads it: chaNum, i64 exp, i64 exp to the next level, level,
         /// stat points, skill points, hp, maxHp, mp, maxMp, sp, maxSp, u8 levelled.</summary>
@@ -234,6 +237,42 @@ namespace GameServer
             }
             SendProgress(levelled);
             Store.Save();
+        }
+
+        // ---- pick up -------------------------------------------------------------------------------
+
+        /// <summary>9127: i32 dropId, u8 by the pet. The drop must lie there and be the picker's or no
+        /// one's: it goes into the bag, ITEM_DROP_GONE (dropId, taker) to everyone, PICKUP_ITEM_ACK (mid, sid,
+        /// grade) to the picker.</summary>
+        [Handles(NetMsgType.NET_MSG_PICKUP_ITEM)]
+        private void OnPickup(byte[] p)
+        {
+            int dropNum = new Pr(p).I32();
+            var d = FightWorld.Drops.FirstOrDefault(x => x.DropNum == dropNum);
+            if (d == null || (d.Owner != 0 && d.Owner != ch.ChaNum)) { Log($"   pick-up of {dropNum}: not there or not yours"); return; }
+            if (!PutInBag(d.Mid, d.Sid, 1)) { Log($"   pick-up of {dropNum}: the bag is full"); return; }
+            FightWorld.Drops.Remove(d);
+            ToWorld(NetMsgType.NET_MSG_ITEM_DROP_GONE, new Pw().I32(d.DropNum).I32(ch.ChaNum), $"drop {d.DropNum} taken by '{ch.Name}'");
+            Send(NetMsgType.NET_MSG_PICKUP_ITEM_ACK, new Pw().I32(d.Mid).I32(d.Sid).U8(0), $"picked up {d.Mid}/{d.Sid}");
+        }
+
+        /// <summary>Stacks onto a pile of its own (up to 50) or takes a free cell of the 60, then sends the bag
+        /// (9119 as HandlePlayerItems reads it: no worn items, i32 count, i32 cell + item record each).</summary>
+        private bool PutInBag(int mid, int sid, int count)
+        {
+            var pile = ch.Picked.FirstOrDefault(i => i[0] == mid && i[1] == sid && i[2] + count <= 50);
+            if (pile != null) pile[2] += count;
+            else if (ch.Picked.Count >= 60) return false;
+            else ch.Picked.Add(new[] { mid, sid, count });
+            var w = new Pw().I32(0).I32(ch.Picked.Count);
+            for (int cell = 0; cell < ch.Picked.Count; cell++)
+            {
+                var i = ch.Picked[cell];   // mid, sid, count, i64 born, u8 gen, u8 grades ×2, 5 resists, i64 guid, u8 options, u8 tail
+                w.I32(cell).I32(i[0]).I32(i[1]).I32(i[2]).I64(0).U8(0).U8(0).U8(0).Raw(new byte[5]).I64(cell + 1).U8(0).U8(0);
+            }
+            Send(NetMsgType.NET_MSG_PLAYER_ITEMS, w, $"bag: {ch.Picked.Count} cell(s)");
+            Store.Save();
+            return true;
         }
 
         // ---- the world's clock: respawns, blows back, drops that go ------------------------------

@@ -21,5 +21,19 @@ namespace RanUnityClient.Tests
             m_game.Server.WaitFor("drop \\d+ \\(100/0\\)", 5);
             p.Until("ExpPercent", s => !s.Contains("\"0.00%\""));
         }
+
+        [Fact]
+        public void Space_PicksUpTheDrop_IntoTheBag()
+        {
+            var p = m_game.InWorld("Gatherer");
+            p.Do("key F");
+            m_game.Server.WaitFor("drop \\d+ \\(100/0\\)", 40);
+            p.Do("key Space");
+            m_game.Server.WaitFor("drop \\d+ taken by 'Gatherer'", 10);
+            Assert.Contains("Picked up Slime Jelly", p.Until("ChatPeek", "Slime Jelly"));
+            p.Do("key I");
+            p.Do("click Cell0");
+            p.Until("RanInventoryWindow", "Name  text=\"Slime Jelly\"");
+        }
     }
 }
