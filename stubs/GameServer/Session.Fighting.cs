@@ -20,6 +20,48 @@ namespace GameServer
         /// <summary>What was picked up: [mid, sid, count] a bag cell, in cell order. The bag itself is the Items
         /// area's: where that area keeps one, PutInBag hands the item to it instead.</summary>
         public List<int[]> Picked { get; set; } = new List<int[]>();
+        /// <summary>Known skills: [main, sub, level].</summary>
+        public List<int[]> Skills { get; set; } = new List<int[]>();
+        /// <summary>The skill bar, slot by slot: [main, sub], -1 for an empty slot.</summary>
+        public List<int[]> SkillBar { get; set; } = new List<int[]>();
+    }
+
+    /// <summary>The rows of the client's Data/skills the stand-in's rules read: class mask, max level, and per
+    /// level the cooldown, the value (negative: damage) and the MP used; per learn step the level and skill points.</summary>
+    public static class SkillData
+    {
+        public sealed class Row
+        {
+            public int Main, Sub, ClassMask, MaxLevel;
+            public List<(float delay, int value, int useMp)> Levels = new List<(float, int, int)>();
+            public List<(int level, int skp)> Steps = new List<(int, int)>();
+        }
+
+        private static Dictionary<(int, int), Row> rows;
+
+        public static Row Get(int main, int sub)
+        {
+            if (rows == null)
+            {
+                rows = new Dictionary<(int, int), Row>();
+                for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+                {
+                    string f = Path.Combine(d.FullName, "002_RanUnityClient", "Resources", "Data", "skills.json");
+                    if (!File.Exists(f)) continue;
+                    foreach (var j in JsonDocument.Parse(File.ReadAllText(f)).RootElement.GetProperty("skills").EnumerateArray())
+                    {
+                        int I(JsonElement e, string k) => e.TryGetProperty(k, out var v) ? v.GetInt32() : 0;
+                        var r = new Row { Main = I(j, "mainId"), Sub = I(j, "subId"), ClassMask = I(j, "classMask"), MaxLevel = I(j, "maxLevel") };
+                        foreach (var l in j.GetProperty("levels").EnumerateArray())
+                            r.Levels.Add((l.GetProperty("delay").GetSingle(), (int)l.GetProperty("value").GetSingle(), I(l, "useMp")));
+                        foreach (var st in j.GetProperty("learnSteps").EnumerateArray()) r.Steps.Add((I(st, "level"), I(st, "skp")));
+                        rows[(r.Main, r.Sub)] = r;
+                    }
+                    break;
+                }
+            }
+            return rows.TryGetValue((main, sub), out var row) ? row : null;
+        }
     }
 
     /// <summary>The mobs, the NPC and the items on the ground, shared by everyone in the world.</summary>
@@ -237,6 +279,108 @@ namespace GameServer
             }
             SendProgress(levelled);
             Store.Save();
+        }
+
+        // ---- skills ----------------------------------------------------------------------------
+
+        private readonly Dictionary<(int, int), DateTime> skillReady = new Dictionary<(int, int), DateTime>();
+
+        /// <summary>9118 → 9107 (PLAYER_SKILLS), then the world starts, as the core does on the first world request.</summary>
+        [Handles(NetMsgType.NET_MSG_SKILLS_REQ)]
+        private void OnSkillsRequest(byte[] p)
+        {
+            SendSkills();
+            EnterWorld();
+        }
+
+        /// <summary>9107 as HandlePlayerSkills reads it: i32 n + (main, sub, level) each, then the bar: i32 a +
+        /// (main, sub) a slot.</summary>
+        private void SendSkills()
+        {
+            var w = new Pw().I32(ch.Skills.Count);
+            foreach (var k in ch.Skills) w.I32(k[0]).I32(k[1]).I32(k[2]);
+            w.I32(ch.SkillBar.Count);
+            foreach (var b in ch.SkillBar) w.I32(b[0]).I32(b[1]);
+            Send(NetMsgType.NET_MSG_PLAYER_SKILLS, w, $"{ch.Skills.Count} skill(s), {ch.SkillBar.Count(b => b[0] >= 0)} on the bar");
+        }
+
+        /// <summary>9142: i32 count + (main, sub) a level wanted. Each is checked as RanSkillLearn numbers its
+        /// refusals (1 at the top, 3 not this class, 7 level too low, 10 skill points short) and answered
+        /// SKILL_UP_FB (main, sub, level, refusal 0 = learnt); then the skills and the points left.</summary>
+        [Handles(NetMsgType.NET_MSG_SKILL_UP_REQ)]
+        private void OnSkillUp(byte[] p)
+        {
+            var r = new Pr(p);
+            int n = r.I32();
+            for (int i = 0; i < n && r.Left >= 8; i++)
+            {
+                int main = r.I32(), sub = r.I32();
+                var row = SkillData.Get(main, sub);
+                var known = ch.Skills.FirstOrDefault(k => k[0] == main && k[1] == sub);
+                int rank = known?[2] ?? 0;
+                int refusal = row == null ? 6
+                    : rank >= row.MaxLevel || rank >= row.Steps.Count ? 1
+                    : row.ClassMask != 0 && (row.ClassMask & (1 << ch.Class)) == 0 ? 3
+                    : ch.Level < row.Steps[rank].level ? 7
+                    : ch.SkillPoints < row.Steps[rank].skp ? 10
+                    : 0;
+                if (refusal == 0)
+                {
+                    ch.SkillPoints -= row.Steps[rank].skp;
+                    if (known == null) ch.Skills.Add(new[] { main, sub, 1 }); else known[2]++;
+                }
+                Send(NetMsgType.NET_MSG_SKILL_UP_FB, new Pw().I32(main).I32(sub).I32(rank + (refusal == 0 ? 1 : 0)).I32(refusal),
+                     refusal == 0 ? $"skill {main}/{sub} now level {rank + 1}" : $"skill {main}/{sub} refused ({refusal})");
+            }
+            SendSkills();
+            SendProgress(false);
+            Store.Save();
+        }
+
+        /// <summary>9144: i32 slot (0-39), main, sub (-1: clear). A known skill goes on the slot; the bar is sent back.</summary>
+        [Handles(NetMsgType.NET_MSG_SKILL_QUICK_SET)]
+        private void OnSkillQuickSet(byte[] p)
+        {
+            var r = new Pr(p);
+            int slot = r.I32(), main = r.I32(), sub = r.I32();
+            if (slot < 0 || slot >= 40) return;
+            if (main >= 0 && !ch.Skills.Any(k => k[0] == main && k[1] == sub)) { Log($"   {main}/{sub} is not a known skill"); return; }
+            while (ch.SkillBar.Count <= slot) ch.SkillBar.Add(new[] { -1, -1 });
+            ch.SkillBar[slot] = main >= 0 ? new[] { main, sub } : new[] { -1, -1 };
+            while (ch.SkillBar.Count > 0 && ch.SkillBar[^1][0] < 0) ch.SkillBar.RemoveAt(ch.SkillBar.Count - 1);
+            SendSkills();
+            Store.Save();
+        }
+
+        /// <summary>9108: main, sub, level, target, pick type (2 mob) [+ point, second targets]. A known skill off its
+        /// cooldown with the MP for its level: the MP is spent, SKILL_START (caster, main, sub, item ids) tells the
+        /// client it went off, its value plus the caster's Power hits the mob. Refused: GCTRL_ATTACK_DAMAGE with 0 at
+        /// 4, the reason at 20 (2 cooldown, 4 MP short), the cooldown left at 21 and the skill at 25.</summary>
+        [Handles(NetMsgType.NET_MSG_SKILL_CAST)]
+        private void OnSkillCast(byte[] p)
+        {
+            var r = new Pr(p);
+            int main = r.I32(), sub = r.I32();
+            r.I32();
+            int target = r.I32(), pick = r.I32();
+            var known = ch.Skills.FirstOrDefault(k => k[0] == main && k[1] == sub);
+            var row = SkillData.Get(main, sub);
+            if (known == null || row == null || ch.Hp <= 0) { Log($"   {main}/{sub} is not a known skill"); return; }
+            var lv = row.Levels[Math.Clamp(known[2] - 1, 0, row.Levels.Count - 1)];
+            float left = skillReady.TryGetValue((main, sub), out var at) ? (float)(at - DateTime.UtcNow).TotalSeconds : 0f;
+            int reason = left > 0.2f ? 2 : ch.Mp < lv.useMp ? 4 : 0;
+            if (reason != 0)
+            {
+                Send(NetMsgType.NET_MSG_GCTRL_ATTACK_DAMAGE, new Pw().I32(target).I32(0).Raw(new byte[12]).U8(reason)
+                    .F32(Math.Max(0f, left)).I32(main).I32(sub), $"skill {main}/{sub} refused ({(reason == 2 ? "cooldown" : "MP short")})");
+                return;
+            }
+            ch.Mp -= lv.useMp;
+            skillReady[(main, sub)] = DateTime.UtcNow.AddSeconds(lv.delay);
+            Send(NetMsgType.NET_MSG_SKILL_START, new Pw().I32(ch.ChaNum).I32(main).I32(sub).I32(0).I32(0), $"skill {main}/{sub} goes off");
+            SendProgress(false);
+            var m = pick == 2 ? FightWorld.Find(target) : null;
+            if (m != null && !m.Dead && !m.IsNpc && lv.value < 0) Hit(m, -lv.value + ch.Power, false);
         }
 
         // ---- pick up -------------------------------------------------------------------------------

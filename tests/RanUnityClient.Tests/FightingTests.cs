@@ -35,5 +35,33 @@ namespace RanUnityClient.Tests
             p.Do("click Cell0");
             p.Until("RanInventoryWindow", "Name  text=\"Slime Jelly\"");
         }
+
+        [Fact]
+        public void SkillWindow_LearnPutOnTheBarCast_SpendsMpStartsTheCooldown_RefusedWithoutMp()
+        {
+            var p = m_game.InWorld("Caster");
+            p.Do("key K");
+            Assert.Contains("PointsValue  text=\"3\"", p.Until("SkillWindow", "Palm Strike"));
+            p.Do("click Skill_0_0/Steps/Up");
+            p.Do("click SkillConfirm");
+            p.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
+            p.Until("SkillWindow", "PointsValue  text=\"2\"");
+            p.Do("click Skill_0_0/SetSlot");
+            p.Do("click RanSkillSlotPicker/Frame/Body/Slot0");
+            m_game.Server.WaitFor("1 skill\\(s\\), 1 on the bar", 10);
+            p.Do("click SkillWindow/TitleBar/Close");
+            p.Do("key F");
+            p.Until("TargetBar", "%");
+            p.Do("key Digit1");
+            m_game.Server.WaitFor("skill 0/0 goes off", 10);
+            p.Until("Layout_vitals/Vitals/MPGroove", "30/50");
+            Assert.Matches("CooldownText  text=\"[123]\"", p.Screen("RanPcSkillBar/PcSlot0"));
+            p.Do("wait 3.5");
+            p.Do("key Digit1");
+            p.Until("Layout_vitals/Vitals/MPGroove", "10/50");
+            p.Do("wait 3.5");
+            p.Do("key Digit1");
+            p.Until("ChatPeek", "Not enough MP.");
+        }
     }
 }

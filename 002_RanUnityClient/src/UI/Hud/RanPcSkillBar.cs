@@ -207,7 +207,7 @@ namespace RanUnityClient.UI.Hud
                 krt.offsetMax = new Vector2(-3, -1);
                 Text key = keyGo.GetComponent<Text>();
                 key.font = RanFont.Main;
-                key.text = RanKeyBindings.LabelOf(RanKeyBindings.Action.Skill1 + i);
+                key.text = RanKeyBindings.LabelOf(RanKeyBindings.Action.Skill0 + i);
                 key.fontSize = 11;
                 key.alignment = TextAnchor.LowerRight;
                 key.color = new Color(1f, 1f, 1f, 0.75f);
@@ -423,7 +423,7 @@ namespace RanUnityClient.UI.Hud
             for (int i = 0; i < SlotCount; i++)
             {
                 // the rebindable action first, then the numpad keys as a fixed fallback
-                bool pressed = RanKeyBindings.Pressed((RanKeyBindings.Action)((int)RanKeyBindings.Action.Skill1 + i));
+                bool pressed = RanKeyBindings.Pressed((RanKeyBindings.Action)((int)RanKeyBindings.Action.Skill0 + i));
                 // The numpad fallback is skipped when number keys are turned off or Alt is held.
                 if (!pressed && i < SlotCount && RanKeyBindings.NumberKeysEnabled && !RanKeyBindings.AltHeld())
                 {
