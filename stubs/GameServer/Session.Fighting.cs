@@ -15,7 +15,9 @@ namespace GameServer
 {
     public sealed partial class Character
     {
-        public int StatPoints { get; set; }
+        /// <summary>Pow, Dex, Spi, Int, Str, Stm: the order of the status window and of the stat-up request.</summary>
+        public int[] Stats { get; set; } = { 5, 5, 5, 5, 5, 5 };
+        public int StatPoints { get; set; } = 3;
         public int SkillPoints { get; set; } = 3;
         /// <summary>What was picked up: [mid, sid, count] a bag cell, in cell order. The bag itself is the Items
         /// area's: where that area keeps one, PutInBag hands the item to it instead.</summary>
@@ -165,6 +167,7 @@ namespace GameServer
             Send(NetMsgType.NET_MSG_GM_MOB_GEN, MobRecords(alive, false), $"{alive.Count} crows");
             foreach (var d in FightWorld.Drops) Send(NetMsgType.NET_MSG_ITEM_DROP, DropRecord(d), $"drop {d.DropNum} on the ground");
             SendProgress(false);
+            SendStats();
         }
 
         /// <summary>887 as HandleSpawnBurst reads it: i32 count, 44-byte records (gaeaId, crowId, level,
@@ -214,7 +217,7 @@ namespace GameServer
         }
 
         /// <summary>419: i32 target, i32 swing variant, i32 crow. A blow on a living mob: damage from the
-        /// attacker's Power, the mob now fights back.</summary>
+        /// attacker's Pow, the mob now fights back.</summary>
         [Handles(NetMsgType.NET_MSG_GCTRL_ATTACK)]
         private void OnAttack(byte[] p)
         {
@@ -225,7 +228,7 @@ namespace GameServer
             var m = crow == 2 ? FightWorld.Find(target) : null;
             if (m == null || m.Dead || m.IsNpc || ch.Hp <= 0) { Log($"   attack on {target}: nothing to hit"); return; }
             bool critical = Dice.Next(10) == 0;
-            int damage = (4 + ch.Power + Dice.Next(4)) * (critical ? 2 : 1);
+            int damage = (4 + ch.Stats[Pow] + Dice.Next(4)) * (critical ? 2 : 1);
             Hit(m, damage, critical);
         }
 
@@ -278,6 +281,59 @@ namespace GameServer
                 levelled = true;
             }
             SendProgress(levelled);
+            Store.Save();
+        }
+
+        // ---- status points -----------------------------------------------------------------------
+
+        private const int Pow = 0, Dex = 1, Spi = 2, Int = 3, Str = 4, Stm = 5;
+
+        /// <summary>PLAYER_STATS_UPDATE as HandlePlayerStatsUpdate hands it to GameSession.UpdateStats: the six stats
+        /// (u16, in the status window's order Pow, Dex, Spi, Int, Str, Stm) and the points left (i32).</summary>
+        private void SendStats()
+        {
+            var w = new Pw();
+            foreach (int v in ch.Stats) w.U16(v);
+            Send(NetMsgType.NET_MSG_PLAYER_STATS_UPDATE, w.I32(ch.StatPoints),
+                 $"stats {string.Join(" ", ch.Stats)}, {ch.StatPoints} point(s) left");
+        }
+
+        /// <summary>What the status window's rows come to: attack min and max, defence, melee, shooting, energy,
+        /// hit, avoid, max HP, MP, SP.</summary>
+        private int[] Derived(int[] st) => new[]
+        {
+            4 + st[Pow], 7 + st[Pow], st[Stm], st[Str], st[Dex], st[Spi], st[Dex], st[Dex],
+            ch.MaxHp + 5 * (st[Stm] - ch.Stats[Stm]), ch.MaxMp + 3 * (st[Spi] - ch.Stats[Spi]), ch.MaxSp + 2 * (st[Str] - ch.Stats[Str]),
+        };
+
+        /// <summary>9134: six i32, the points planned a stat → STAT_PREVIEW_FB: eleven i32, what each row would gain.</summary>
+        [Handles(NetMsgType.NET_MSG_STAT_PREVIEW_REQ)]
+        private void OnStatPreview(byte[] p)
+        {
+            var r = new Pr(p);
+            int[] planned = ch.Stats.Select(v => v + Math.Max(0, r.I32())).ToArray();
+            int[] now = Derived(ch.Stats), then = Derived(planned);
+            var w = new Pw();
+            for (int i = 0; i < now.Length; i++) w.I32(then[i] - now[i]);
+            Send(NetMsgType.NET_MSG_STAT_PREVIEW_FB, w, "stat preview");
+        }
+
+        /// <summary>9116: u8 stat (0-5). With a point left it goes into the stat (Stm +5 max HP, Spi +3 max MP,
+        /// Str +2 max SP); the stats and the progress are sent back. With none, nothing is spent.</summary>
+        [Handles(NetMsgType.NET_MSG_STAT_UP_REQ)]
+        private void OnStatUp(byte[] p)
+        {
+            int stat = p.Length > 0 ? p[0] : -1;
+            if (stat < 0 || stat > 5 || ch.StatPoints <= 0) { Log($"   stat {stat}: no stat point left, nothing spent"); return; }
+            int[] st = (int[])ch.Stats.Clone();
+            st[stat]++;
+            int[] before = Derived(ch.Stats), after = Derived(st);
+            ch.Stats = st;
+            ch.StatPoints--;
+            ch.MaxHp = after[8]; ch.MaxMp = after[9]; ch.MaxSp = after[10];
+            ch.Hp += after[8] - before[8]; ch.Mp += after[9] - before[9]; ch.Sp += after[10] - before[10];
+            SendStats();
+            SendProgress(false);
             Store.Save();
         }
 
@@ -354,7 +410,7 @@ namespace GameServer
 
         /// <summary>9108: main, sub, level, target, pick type (2 mob) [+ point, second targets]. A known skill off its
         /// cooldown with the MP for its level: the MP is spent, SKILL_START (caster, main, sub, item ids) tells the
-        /// client it went off, its value plus the caster's Power hits the mob. Refused: GCTRL_ATTACK_DAMAGE with 0 at
+        /// client it went off, its value plus the caster's Pow hits the mob. Refused: GCTRL_ATTACK_DAMAGE with 0 at
         /// 4, the reason at 20 (2 cooldown, 4 MP short), the cooldown left at 21 and the skill at 25.</summary>
         [Handles(NetMsgType.NET_MSG_SKILL_CAST)]
         private void OnSkillCast(byte[] p)
@@ -380,7 +436,7 @@ namespace GameServer
             Send(NetMsgType.NET_MSG_SKILL_START, new Pw().I32(ch.ChaNum).I32(main).I32(sub).I32(0).I32(0), $"skill {main}/{sub} goes off");
             SendProgress(false);
             var m = pick == 2 ? FightWorld.Find(target) : null;
-            if (m != null && !m.Dead && !m.IsNpc && lv.value < 0) Hit(m, -lv.value + ch.Power, false);
+            if (m != null && !m.Dead && !m.IsNpc && lv.value < 0) Hit(m, -lv.value + ch.Stats[Pow], false);
         }
 
         // ---- pick up -------------------------------------------------------------------------------
@@ -445,10 +501,10 @@ namespace GameServer
         }
 
         /// <summary>A mob's blow: CROW_ATTACK to everyone as HandleMobAttack reads it (attacker, victim,
-        /// damage, hp, maxHp, u8 flags); less the victim's Vitality / 2, at least 1.</summary>
+        /// damage, hp, maxHp, u8 flags); less the victim's Stm / 2, at least 1.</summary>
         private void TakeBlow(FightWorld.Mob m)
         {
-            int damage = Math.Max(1, m.Kind.Blow + Dice.Next(3) - ch.Vitality / 2);
+            int damage = Math.Max(1, m.Kind.Blow + Dice.Next(3) - ch.Stats[Stm] / 2);
             ch.Hp = Math.Max(0, ch.Hp - damage);
             ToWorld(NetMsgType.NET_MSG_CROW_ATTACK, new Pw().I32(m.GaeaId).I32(ch.ChaNum).I32(damage).I32(ch.Hp).I32(ch.MaxHp).U8(0),
                 $"{m.Kind.Name} hits '{ch.Name}' for {damage}: {ch.Hp}/{ch.MaxHp}");

@@ -63,5 +63,28 @@ namespace RanUnityClient.Tests
             p.Do("key Digit1");
             p.Until("ChatPeek", "Not enough MP.");
         }
+
+        [Fact]
+        public void StatusWindow_PreviewAndSpend_StatsChange_NoPointLeftSpendsNothing()
+        {
+            var p = m_game.InWorld("Brawny");
+            p.Do("key C");
+            string before = p.Until("RanStatusWindow", "PointValue  text=\"3\"");
+            int pow = int.Parse(System.Text.RegularExpressions.Regex.Match(before, "StatBase0  text=\"(\\d+)\"").Groups[1].Value);
+            p.Do("click StatPlus0");
+            p.Do("click StatPlus0");
+            p.Do("click StatPlus5");
+            Assert.Contains("DerivedItem8  text=\"5\"", p.Until("RanStatusWindow", "DerivedItem0  text=\"2\""));
+            p.Do("click StatApply");
+            p.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
+            string after = p.Until("RanStatusWindow", $"StatBase0  text=\"{pow + 2}\"");
+            Assert.Contains("PointValue  text=\"0\"", after);
+            m_game.Server.WaitFor("stats 7 5 5 5 5 6, 0 point\\(s\\) left", 10);
+            p.Do("click StatPlus1");
+            Assert.Contains("แต้มสถานะหมดแล้ว", p.Screen("NoticePill"));
+            p.Do("click StatApply");
+            p.Do("frames 10");
+            Assert.Null(p.Screen("RanClubBattleAskWindow"));
+        }
     }
 }
