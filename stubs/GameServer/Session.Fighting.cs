@@ -105,7 +105,7 @@ namespace GameServer
             new Mob { GaeaId = 5001, Kind = Slime, X = 30f, Z = 20f, Hp = Slime.MaxHp },
             new Mob { GaeaId = 5002, Kind = Slime, X = -25f, Z = 35f, Hp = Slime.MaxHp },
             new Mob { GaeaId = 5003, Kind = Boar, X = 40f, Z = -30f, Hp = Boar.MaxHp },
-            new Mob { GaeaId = 5004, Kind = Brute, X = -160f, Z = -140f, Hp = Brute.MaxHp },
+            new Mob { GaeaId = 5004, Kind = Brute, X = -60f, Z = 70f, Hp = Brute.MaxHp },
             new Mob { GaeaId = 5005, Kind = Guide, X = -30f, Z = -20f, Hp = Guide.MaxHp },
         };
 
@@ -511,6 +511,37 @@ namespace GameServer
             if (ch.Hp == 0) GoDown(m);
         }
 
-        private void GoDown(FightWorld.Mob m) { }
+        // ---- death and revive ---------------------------------------------------------------------
+
+        private const int ReviveAtCheckpoint = 1;   // RanDeathClient.Nomal: the one way back offered here
+
+        /// <summary>At 0 HP: the mobs let go; PLAYER_VITALS (chaNum, hp, maxHp, down 1) and ACTION_BRD (chaNum, 11
+        /// falling) to everyone; RESURRECT_INFO to the fallen as RanDeathClient reads it (chaNum, the ways back, forced
+        /// seconds, restore %, exp lost, exp back, cost, start map, start gate, auto seconds).</summary>
+        private void GoDown(FightWorld.Mob killer)
+        {
+            foreach (var m in FightWorld.Mobs.Where(m => m.Foe == ch.ChaNum)) { m.Foe = 0; m.Hp = m.Kind.MaxHp; }
+            ToWorld(NetMsgType.NET_MSG_PLAYER_VITALS, new Pw().I32(ch.ChaNum).I32(0).I32(ch.MaxHp).I32(1), $"'{ch.Name}' falls to {killer.Kind.Name}");
+            ToWorld(NetMsgType.NET_MSG_ACTION_BRD, new Pw().I32(ch.ChaNum).I32(11).I32(0).I32(0), "falling");
+            Send(NetMsgType.NET_MSG_RESURRECT_INFO, new Pw().I32(ch.ChaNum).I32(ReviveAtCheckpoint).F32(0f).F32(50f)
+                .I64(0).I64(0).I64(0).I32(ch.MapId).I32(ch.GateId).I32(0), "revive offer: checkpoint");
+            Store.Save();
+        }
+
+        /// <summary>9241: i32 way back. Down and offered: back up with half the max HP: RESURRECT_FB (way, 1 ok, 0, 0),
+        /// PLAYER_VITALS (down 0) and ACTION_BRD (0 idle) to everyone, the progress with the HP. Else RESURRECT_FB 0.</summary>
+        [Handles(NetMsgType.NET_MSG_RESURRECT_REQ)]
+        private void OnResurrect(byte[] p)
+        {
+            int way = new Pr(p).I32();
+            bool ok = ch.Hp <= 0 && way == ReviveAtCheckpoint;
+            Send(NetMsgType.NET_MSG_RESURRECT_FB, new Pw().I32(way).I32(ok ? 1 : 0).I64(0).I64(0), ok ? "revived" : $"revive {way} refused");
+            if (!ok) return;
+            ch.Hp = Math.Max(1, ch.MaxHp / 2);
+            ToWorld(NetMsgType.NET_MSG_PLAYER_VITALS, new Pw().I32(ch.ChaNum).I32(ch.Hp).I32(ch.MaxHp).I32(0), $"'{ch.Name}' stands up");
+            ToWorld(NetMsgType.NET_MSG_ACTION_BRD, new Pw().I32(ch.ChaNum).I32(0).I32(0).I32(0), "idle");
+            SendProgress(false);
+            Store.Save();
+        }
     }
 }

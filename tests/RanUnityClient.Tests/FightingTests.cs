@@ -86,5 +86,26 @@ namespace RanUnityClient.Tests
             p.Do("frames 10");
             Assert.Null(p.Screen("RanClubBattleAskWindow"));
         }
+
+        [Fact]
+        public void FightingTheBrute_HpReachesZero_RebirthOffered_ReviveStandsUpWithHp()
+        {
+            var p = m_game.InWorld("Fallen");
+            p.Do("click dockTarget");
+            p.Do("click RanTargetListPanel/Tab1");
+            string list = p.Until("RanTargetListPanel", "Stone Brute");
+            var row = System.Text.RegularExpressions.Regex.Match(list, "(Row\\d+)  button interactable\\s+Lit\\s+FaceBack\\s+Face\\s+Initial  text=\"S\"\\s+Name  text=\"Stone Brute\"");
+            Assert.True(row.Success, list);
+            p.Do("click RanTargetListPanel/Viewport/Content/" + row.Groups[1].Value);
+            p.Do("key F");
+            m_game.Server.WaitFor("'Fallen' falls to Stone Brute", 40);
+            p.Until("Layout_vitals/Vitals/HPGroove", "0/100");
+            p.Until("RanRebirthWindow", s => s.Contains("Revive here") && !s.Contains("กรุณารอ"));   // the offer, past its short lock
+            p.Do("click RanRebirthWindow/Frame/Body/Checkpoint");
+            p.Do("wait 6");                                          // the window's count-down before the request
+            m_game.Server.WaitFor("'Fallen' stands up", 10);
+            p.Until("Layout_vitals/Vitals/HPGroove", "50/100");
+            Assert.Null(p.Screen("RanRebirthWindow"));
+        }
     }
 }
