@@ -19,7 +19,7 @@ namespace GameServer
         public int[] Stats { get; set; } = { 5, 5, 5, 5, 5, 5 };
         public int StatPoints { get; set; } = 3;
         public int SkillPoints { get; set; } = 3;
-        /// <summary>What was picked up: [mid, sid, count] a bag cell, in cell order. The bag itself is the Items
+        /// <summary>What was picked up: [mid, sid, count, guid] a bag cell, in cell order. The bag itself is the Items
         /// area's: where that area keeps one, PutInBag hands the item to it instead.</summary>
         public List<int[]> Picked { get; set; } = new List<int[]>();
         /// <summary>Known skills: [main, sub, level].</summary>
@@ -111,8 +111,10 @@ namespace GameServer
 
         public static readonly List<Drop> Drops = new List<Drop>();
         public static int NextDropNum = 1;
-        public const float RespawnSeconds = 8f;
+        public const float RespawnSeconds = 15f;
         public const float DropSeconds = 120f;
+        /// <summary>A mob lets its foe go (and is whole again) once the foe stands farther than this from it.</summary>
+        public const float Leash = 150f;
         public static Timer Ticker;
 
         public static Mob Find(int gaeaId) => Mobs.FirstOrDefault(m => m.GaeaId == gaeaId);
@@ -260,7 +262,7 @@ namespace GameServer
                 X = m.X, Y = m.Y, Z = m.Z, Map = ch.MapId, Gone = DateTime.UtcNow.AddSeconds(FightWorld.DropSeconds),
             };
             FightWorld.Drops.Add(d);
-            ToWorld(NetMsgType.NET_MSG_ITEM_DROP, DropRecord(d), $"drop {d.DropNum} ({d.Mid}/{d.Sid})");
+            ToWorld(NetMsgType.NET_MSG_ITEM_DROP, DropRecord(d), $"drop {d.DropNum} ({d.Mid}/{d.Sid}) for '{ch.Name}'");
         }
 
         /// <summary>Exp in; each threshold passed is a level: +3 stat points, +1 skill point, +10 max HP,
@@ -463,19 +465,96 @@ namespace GameServer
             var pile = ch.Picked.FirstOrDefault(i => i[0] == mid && i[1] == sid && i[2] + count <= 50);
             if (pile != null) pile[2] += count;
             else if (ch.Picked.Count >= 60) return false;
-            else ch.Picked.Add(new[] { mid, sid, count });
+            else ch.Picked.Add(pile = new[] { mid, sid, count, ch.Picked.Select(i => i[3]).DefaultIfEmpty(0).Max() + 1 });
+            if (botRunning) lootedThisRun.Add(pile[3]);
+            SendBag();
+            return true;
+        }
+
+        private void SendBag()
+        {
             var w = new Pw().I32(0).I32(ch.Picked.Count);
             for (int cell = 0; cell < ch.Picked.Count; cell++)
             {
                 var i = ch.Picked[cell];   // mid, sid, count, i64 born, u8 gen, u8 grades ×2, 5 resists, i64 guid, u8 options, u8 tail
-                w.I32(cell).I32(i[0]).I32(i[1]).I32(i[2]).I64(0).U8(0).U8(0).U8(0).Raw(new byte[5]).I64(cell + 1).U8(0).U8(0);
+                w.I32(cell).I32(i[0]).I32(i[1]).I32(i[2]).I64(0).U8(0).U8(0).U8(0).Raw(new byte[5]).I64(i[3]).U8(0).U8(0);
             }
             Send(NetMsgType.NET_MSG_PLAYER_ITEMS, w, $"bag: {ch.Picked.Count} cell(s)");
             Store.Save();
-            return true;
         }
 
-        // ---- the world's clock: respawns, blows back, drops that go ------------------------------
+        // ---- the hunting bot's auto-sell ----------------------------------------------------------
+
+        private bool botRunning;
+        private readonly HashSet<int> lootedThisRun = new HashSet<int>();
+        private DateTime nextSale;
+
+        /// <summary>AUTO_SELL_BOT_STATE: bool running. A start begins a new run: only what is picked up in it may be sold.</summary>
+        [Handles(NetMsgType.NET_MSG_AUTO_SELL_BOT_STATE)]
+        private void OnAutoSellBotState(byte[] p)
+        {
+            botRunning = p.Length > 0 && p[0] != 0;
+            if (botRunning) lootedThisRun.Clear();
+            Log($"   hunting bot {(botRunning ? "on" : "off")}");
+        }
+
+        /// <summary>9633: u32 rows + (mid, sid, count, i64 guid) each. Refused (AUTO_SELL_FB code) when the bot is off (3),
+        /// within 8 s of the last sale (2), a row is not in the bag (5), not picked up in this run (4), has no sale flag (bit 1, as RanAutoSellRules reads it: 6)
+        /// or no price (7); else each row's sell price × count is paid: the bag (9119), the money (PLAYER_MONEY: amount,
+        /// points, gained) and AUTO_SELL_FB (0, items sold, earned).</summary>
+        [Handles(NetMsgType.NET_MSG_AUTO_SELL_REMOTE)]
+        private void OnAutoSellRemote(byte[] p)
+        {
+            var r = new Pr(p);
+            int n = r.I32();
+            var rows = new List<(int mid, int sid, int count, long guid)>();
+            for (int i = 0; i < n && r.Left >= 20; i++) rows.Add((r.I32(), r.I32(), r.I32(), BitConverter.ToInt64(r.Bytes(8), 0)));
+            int code = !botRunning ? 3 : DateTime.UtcNow < nextSale ? 2 : 0;
+            long earned = 0;
+            foreach (var row in rows)
+            {
+                if (code != 0) break;
+                var held = ch.Picked.FirstOrDefault(i => i[3] == row.guid && i[0] == row.mid && i[1] == row.sid && i[2] >= row.count);
+                var item = SellRow(row.mid, row.sid);
+                code = held == null ? 5 : !lootedThisRun.Contains(held[3]) ? 4 : item == null || (item.Value.tradeFlags & 1) == 0 ? 6
+                     : item.Value.sellPrice <= 0 ? 7 : 0;
+                earned += code == 0 ? item.Value.sellPrice * row.count : 0;
+            }
+            if (code != 0) { Send(NetMsgType.NET_MSG_AUTO_SELL_FB, new Pw().I32(code).I32(0).I64(0), $"auto-sell refused ({code})"); return; }
+            foreach (var row in rows)
+            {
+                var held = ch.Picked.First(i => i[3] == row.guid);
+                if ((held[2] -= row.count) <= 0) ch.Picked.Remove(held);
+            }
+            ch.Money = (int)Math.Min(int.MaxValue, ch.Money + earned);
+            nextSale = DateTime.UtcNow.AddSeconds(8);
+            SendBag();
+            Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(0).I64(0), $"money {ch.Money}");
+            int sold = rows.Sum(x => x.count);
+            Send(NetMsgType.NET_MSG_AUTO_SELL_FB, new Pw().I32(0).I32(sold).I64(earned), $"auto-sold {sold} item(s) for {earned}");
+        }
+
+        /// <summary>The sell price and trade flags of an item, from the client's Data/items (null when it has no row).</summary>
+        private static (long sellPrice, int tradeFlags)? SellRow(int mid, int sid)
+        {
+            if (itemRows == null)
+            {
+                itemRows = new Dictionary<(int, int), (long, int)>();
+                for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+                {
+                    string f = Path.Combine(d.FullName, "002_RanUnityClient", "Resources", "Data", "items.json");
+                    if (!File.Exists(f)) continue;
+                    foreach (var j in JsonDocument.Parse(File.ReadAllText(f)).RootElement.GetProperty("items").EnumerateArray())
+                        itemRows[(j.GetProperty("mainId").GetInt32(), j.GetProperty("subId").GetInt32())] =
+                            (j.TryGetProperty("sellPrice", out var sp) ? sp.GetInt64() : 0, j.TryGetProperty("tradeFlags", out var tf) ? tf.GetInt32() : 0);
+                    break;
+                }
+            }
+            return itemRows.TryGetValue((mid, sid), out var row) ? row : null;
+        }
+        private static Dictionary<(int, int), (long, int)> itemRows;
+
+        // ---- the world's clock: respawns, blows back (while the foe stays near), drops that go ------------------------------
 
         private static void Tick()
         {
@@ -489,7 +568,8 @@ namespace GameServer
             foreach (var m in FightWorld.Mobs.Where(m => !m.Dead && m.Foe != 0 && now >= m.NextBlow))
             {
                 var s = InWorld.FirstOrDefault(x => x.ch.ChaNum == m.Foe);
-                if (s == null || s.ch.Hp <= 0) { m.Foe = 0; m.Hp = m.Kind.MaxHp; continue; }
+                bool away = s != null && Math.Sqrt((s.ch.X - m.X) * (s.ch.X - m.X) + (s.ch.Z - m.Z) * (s.ch.Z - m.Z)) > FightWorld.Leash;
+                if (s == null || s.ch.Hp <= 0 || away) { m.Foe = 0; m.Hp = m.Kind.MaxHp; continue; }
                 m.NextBlow = now.AddSeconds(m.Kind.BlowEvery);
                 s.TakeBlow(m);
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace RanUnityClient.Tests
@@ -10,16 +11,18 @@ namespace RanUnityClient.Tests
         readonly Game m_game;
         public FightingTests(Game game) { m_game = game; }
 
+        /// <summary>Quits the client when its test is done, so the tests after it share the world with fewer players.</summary>
+        static void Leave(PlayerDriver p) => p.Process.Send("quit");
+
         [Fact]
         public void AttackKey_TargetsTheNearestMob_ItsHpFallsItDies_ExpAndADrop()
         {
             var p = m_game.InWorld("Hunter");
             p.Do("key F");
-            Assert.Contains("Meadow Slime", p.Until("TargetBar", "%"));
-            m_game.Server.WaitFor("Meadow Slime takes \\d+", 30);
-            m_game.Server.WaitFor("Meadow Slime dies", 30);
-            m_game.Server.WaitFor("drop \\d+ \\(100/0\\)", 5);
+            p.Until("TargetBar", s => Regex.IsMatch(s, "\"\\d{1,2}\\.\\d%\""));         // the mob's HP below 100%
+            m_game.Server.WaitFor("drop \\d+ \\(100/\\d\\) for 'Hunter'", 40);        // it died and dropped its item
             p.Until("ExpPercent", s => !s.Contains("\"0.00%\""));
+            Leave(p);
         }
 
         [Fact]
@@ -27,13 +30,15 @@ namespace RanUnityClient.Tests
         {
             var p = m_game.InWorld("Gatherer");
             p.Do("key F");
-            m_game.Server.WaitFor("drop \\d+ \\(100/0\\)", 40);
+            m_game.Server.WaitFor("drop \\d+ \\(100/\\d\\) for 'Gatherer'", 40);
             p.Do("key Space");
             m_game.Server.WaitFor("drop \\d+ taken by 'Gatherer'", 10);
-            Assert.Contains("Picked up Slime Jelly", p.Until("ChatPeek", "Slime Jelly"));
+            p.Until("ChatPeek", "Picked up ");
             p.Do("key I");
+            p.Until("RanInventoryWindow", "Cell0");
             p.Do("click Cell0");
-            p.Until("RanInventoryWindow", "Name  text=\"Slime Jelly\"");
+            Assert.Matches("Name  text=\"(Slime Jelly|Boar Tusk)\"", p.Until("RanInventoryWindow", "Detail"));
+            Leave(p);
         }
 
         [Fact]
@@ -62,6 +67,7 @@ namespace RanUnityClient.Tests
             p.Do("wait 3.5");
             p.Do("key Digit1");
             p.Until("ChatPeek", "Not enough MP.");
+            Leave(p);
         }
 
         [Fact]
@@ -70,11 +76,11 @@ namespace RanUnityClient.Tests
             var p = m_game.InWorld("Brawny");
             p.Do("key C");
             string before = p.Until("RanStatusWindow", "PointValue  text=\"3\"");
-            int pow = int.Parse(System.Text.RegularExpressions.Regex.Match(before, "StatBase0  text=\"(\\d+)\"").Groups[1].Value);
+            int pow = int.Parse(Regex.Match(before, "StatBase0  text=\"(\\d+)\"").Groups[1].Value);
             p.Do("click StatPlus0");
             p.Do("click StatPlus0");
             p.Do("click StatPlus5");
-            Assert.Contains("DerivedItem8  text=\"5\"", p.Until("RanStatusWindow", "DerivedItem0  text=\"2\""));
+            p.Until("RanStatusWindow", s => s.Contains("DerivedItem0  text=\"2\"") && s.Contains("DerivedItem8  text=\"5\""));
             p.Do("click StatApply");
             p.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
             string after = p.Until("RanStatusWindow", $"StatBase0  text=\"{pow + 2}\"");
@@ -85,6 +91,7 @@ namespace RanUnityClient.Tests
             p.Do("click StatApply");
             p.Do("frames 10");
             Assert.Null(p.Screen("RanClubBattleAskWindow"));
+            Leave(p);
         }
 
         [Fact]
@@ -94,7 +101,7 @@ namespace RanUnityClient.Tests
             p.Do("click dockTarget");
             p.Do("click RanTargetListPanel/Tab1");
             string list = p.Until("RanTargetListPanel", "Stone Brute");
-            var row = System.Text.RegularExpressions.Regex.Match(list, "(Row\\d+)  button interactable\\s+Lit\\s+FaceBack\\s+Face\\s+Initial  text=\"S\"\\s+Name  text=\"Stone Brute\"");
+            var row = Regex.Match(list, "(Row\\d+)  button interactable\\s+Lit\\s+FaceBack\\s+Face\\s+Initial  text=\"S\"\\s+Name  text=\"Stone Brute\"");
             Assert.True(row.Success, list);
             p.Do("click RanTargetListPanel/Viewport/Content/" + row.Groups[1].Value);
             p.Do("key F");
@@ -106,6 +113,29 @@ namespace RanUnityClient.Tests
             m_game.Server.WaitFor("'Fallen' stands up", 10);
             p.Until("Layout_vitals/Vitals/HPGroove", "50/100");
             Assert.Null(p.Screen("RanRebirthWindow"));
+            Leave(p);
+        }
+
+        [Fact]
+        public void HuntingBot_FightsAndPicksUpByItself_AutoSellSellsTheLoot()
+        {
+            var p = m_game.InWorld("Botter");
+            p.Do("click Button_auto");
+            p.Until("RanBotWindow", "Check Meadow Slime");
+            p.Do("click \"Check มอนสเตอร์ทั้งหมด\"");
+            p.Until("TargetSummary", "ยังไม่ได้เลือก");                       // no monster chosen
+            p.Do("click \"Check Meadow Slime\"");
+            p.Until("TargetSummary", "เลือกไว้ 1 ชนิด");                       // one kind chosen
+            p.Do("click \"RanBotWindow/Frame/Body/Button START\"");
+            m_game.Server.WaitFor("hunting bot on", 10);
+            m_game.Server.WaitFor("drop \\d+ taken by 'Botter'", 90);
+            p.Do("click RanBotWindow/Frame/TabStrip/Tab3");
+            p.Do("click \"Check ขายอื่นๆ\"");                                  // sell what is in no other group
+            p.Do("frames 20");
+            p.Do("click \"Button ขายเดี๋ยวนี้\"");                             // sell now
+            m_game.Server.WaitFor("auto-sold \\d+ item\\(s\\) for \\d+", 20);
+            p.Until("ChatPeek", "ขายอัตโนมัติ: ขาย");
+            Leave(p);
         }
     }
 }

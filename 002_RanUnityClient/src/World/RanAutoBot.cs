@@ -44,6 +44,7 @@ namespace RanUnityClient.World
         readonly HashSet<int> refusedDrops = new HashSet<int>();
         float nextThink, nextCast;
         int skillTurn;
+        bool engaged;
 
         /// <summary>The world's bot, with the parts that work through it: the quest walker, the
         /// auto-sell and the war potion.</summary>
@@ -71,12 +72,14 @@ namespace RanUnityClient.World
             nextThink = 0f;
             skillTurn = 0;
             refusedDrops.Clear();
+            RanAutoSell.SetBotRunning(true);
         }
 
         public void Stop()
         {
             if (QuestHunting) EndQuestHunt();
             else ReleaseTarget();
+            RanAutoSell.SetBotRunning(false);
         }
 
         /// <summary>Lets go of the fight: no more swings and no chase.</summary>
@@ -146,11 +149,15 @@ namespace RanUnityClient.World
             int target = PickTarget();
             if (target == 0)
             {
+                // After a kill the fight picks the nearest monster on its own, which may be one the
+                // bot leaves alone: the bot's own fight ends here.
+                if (engaged) { engaged = false; ReleaseTarget(); }
                 if (canCast && !RanBotSettings.PartyFirst && HelpParty(effects)) return;
                 Idle();
                 return;
             }
             if (QuestHunting) LastQuestTargetTime = Time.time;
+            engaged = true;
             if (combat.TargetIsPlayer || combat.TargetGaeaId != target) combat.SelectTarget(target);
             if (canCast && CastAttackSkill(effects, target)) return;
             combat.OnAttackButton();
