@@ -99,12 +99,12 @@ namespace GameServer
             public DateTime Gone;
         }
 
-        /// <summary>Around the start spot (the origin of the start map), a few character heights apart.</summary>
+        /// <summary>Around the start spot (the origin of the start map), a few character heights apart, on the camera's side of it.</summary>
         public static readonly List<Mob> Mobs = new List<Mob>
         {
-            new Mob { GaeaId = 5001, Kind = Slime, X = 30f, Z = 20f, Hp = Slime.MaxHp },
-            new Mob { GaeaId = 5002, Kind = Slime, X = -25f, Z = 35f, Hp = Slime.MaxHp },
-            new Mob { GaeaId = 5003, Kind = Boar, X = 40f, Z = -30f, Hp = Boar.MaxHp },
+            new Mob { GaeaId = 5001, Kind = Slime, X = 30f, Z = -50f, Hp = Slime.MaxHp },
+            new Mob { GaeaId = 5002, Kind = Slime, X = -50f, Z = -45f, Hp = Slime.MaxHp },
+            new Mob { GaeaId = 5003, Kind = Boar, X = 60f, Z = -20f, Hp = Boar.MaxHp },
             new Mob { GaeaId = 5004, Kind = Brute, X = -60f, Z = 70f, Hp = Brute.MaxHp },
             new Mob { GaeaId = 5005, Kind = Guide, X = -30f, Z = -20f, Hp = Guide.MaxHp },
         };
@@ -247,7 +247,7 @@ namespace GameServer
         }
 
         /// <summary>GM_MOB_DEL (gaeaId, cause 0) to everyone; exp to the killer by the level gap (PLAYER_EXP),
-        /// a level up at the threshold; the mob's item on the ground (ITEM_DROP), owned by the killer.</summary>
+        /// a level up at the threshold; a war's score (WarKill); the mob's item on the ground (ITEM_DROP), owned by the killer.</summary>
         private void Kill(FightWorld.Mob m)
         {
             m.Dead = true;
@@ -255,6 +255,7 @@ namespace GameServer
             m.RespawnAt = DateTime.UtcNow.AddSeconds(FightWorld.RespawnSeconds);
             ToWorld(NetMsgType.NET_MSG_GM_MOB_DEL, new Pw().I32(m.GaeaId).I32(0), $"{m.Kind.Name} dies");
             GainExp((int)Math.Round(m.Kind.Exp * FightWorld.ExpRate(ch.Level, m.Kind.Level)));
+            WarKill(ch, null);   // counts on a war's field, if the killer fights on one
             if (m.Kind.DropMid == 0) return;
             var d = new FightWorld.Drop
             {

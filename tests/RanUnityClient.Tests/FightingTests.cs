@@ -15,12 +15,15 @@ namespace RanUnityClient.Tests
         static void Leave(PlayerDriver p) => p.Process.Send("quit");
 
         [Fact]
-        public void AttackKey_TargetsTheNearestMob_ItsHpFallsItDies_ExpAndADrop()
+        public void TapAMob_TargetsAndAttacksIt_ItsHpFallsItDies_ExpAndADrop()
         {
             var p = m_game.InWorld("Hunter");
-            p.Do("key F");
-            p.Until("TargetBar", s => Regex.IsMatch(s, "\"\\d{1,2}\\.\\d%\""));         // the mob's HP below 100%
-            m_game.Server.WaitFor("drop \\d+ \\(100/\\d\\) for 'Hunter'", 40);        // it died and dropped its item
+            p.Until("", s => !s.Contains("LoadingCanvas"));                        // the world shows
+            p.Until("Mob_5001_crow100", "Mob_");                                   // the slime stands there (alive)
+            p.Do("tap Mob_5001_crow100");
+            m_game.Server.WaitFor("target Meadow Slime", 10);
+            p.Until("TargetBar", s => s.Contains("Meadow Slime") && Regex.IsMatch(s, "\"\\d{1,2}\\.\\d%\""));   // its HP below 100%
+            m_game.Server.WaitFor("drop \\d+ \\(100/0\\) for 'Hunter'", 40);      // it died and dropped its item
             p.Until("ExpPercent", s => !s.Contains("\"0.00%\""));
             Leave(p);
         }
@@ -50,13 +53,13 @@ namespace RanUnityClient.Tests
             p.Do("click Skill_0_0/Steps/Up");
             p.Do("click SkillConfirm");
             p.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
-            p.Until("SkillWindow", "PointsValue  text=\"2\"");
+            p.Until("SkillWindow", s => s.Contains("PointsValue  text=\"2\"") && s.Contains("SetSlot"));
             p.Do("click Skill_0_0/SetSlot");
             p.Do("click RanSkillSlotPicker/Frame/Body/Slot0");
             m_game.Server.WaitFor("1 skill\\(s\\), 1 on the bar", 10);
             p.Do("click SkillWindow/TitleBar/Close");
             p.Do("key F");
-            p.Until("TargetBar", "%");
+            p.Until("TargetBar", s => Regex.IsMatch(s, "\"\\d{1,2}\\.\\d%\""));   // in reach: the first blows landed
             p.Do("key Digit1");
             m_game.Server.WaitFor("skill 0/0 goes off", 10);
             p.Until("Layout_vitals/Vitals/MPGroove", "30/50");
