@@ -86,9 +86,8 @@ namespace RanUnityClient.Tests
             p.Until("RanStatusWindow", s => s.Contains("DerivedItem0  text=\"2\"") && s.Contains("DerivedItem8  text=\"5\""));
             p.Do("click StatApply");
             p.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
-            string after = p.Until("RanStatusWindow", $"StatBase0  text=\"{pow + 2}\"");
-            Assert.Contains("PointValue  text=\"0\"", after);
             m_game.Server.WaitFor("stats 7 5 5 5 5 6, 0 point\\(s\\) left", 10);
+            p.Until("RanStatusWindow", s => s.Contains($"StatBase0  text=\"{pow + 2}\"") && s.Contains("PointValue  text=\"0\""));
             p.Do("click StatPlus1");
             Assert.Contains("แต้มสถานะหมดแล้ว", p.Screen("NoticePill"));
             p.Do("click StatApply");
