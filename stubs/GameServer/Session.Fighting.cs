@@ -468,11 +468,11 @@ namespace GameServer
             else if (ch.Picked.Count >= 60) return false;
             else ch.Picked.Add(pile = new[] { mid, sid, count, ch.Picked.Select(i => i[3]).DefaultIfEmpty(0).Max() + 1 });
             if (botRunning) lootedThisRun.Add(pile[3]);
-            SendBag();
+            SendPickedBag();
             return true;
         }
 
-        private void SendBag()
+        private void SendPickedBag()
         {
             var w = new Pw().I32(0).I32(ch.Picked.Count);
             for (int cell = 0; cell < ch.Picked.Count; cell++)
@@ -529,7 +529,7 @@ namespace GameServer
             }
             ch.Money = (int)Math.Min(int.MaxValue, ch.Money + earned);
             nextSale = DateTime.UtcNow.AddSeconds(8);
-            SendBag();
+            SendPickedBag();
             Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(0).I64(0), $"money {ch.Money}");
             int sold = rows.Sum(x => x.count);
             Send(NetMsgType.NET_MSG_AUTO_SELL_FB, new Pw().I32(0).I32(sold).I64(earned), $"auto-sold {sold} item(s) for {earned}");
