@@ -15,13 +15,18 @@ namespace GameServer
 {
     public sealed partial class Character
     {
-        /// <summary>Pow, Dex, Spi, Int, Str, Stm: the order of the status window and of the stat-up request.</summary>
-        public int[] Stats { get; set; } = { 5, 5, 5, 5, 5, 5 };
+        /// <summary>Pow, Dex, Spi, Int, Str, Stm: the order of the status window and of the stat-up request; Pow, Spi,
+        /// Str and Stm are the core's Power, Spirit, Strength and Stamina (which the join and the combat sheet read).</summary>
+        [System.Text.Json.Serialization.JsonIgnore]
+        public int[] Stats
+        {
+            get => new[] { Power, Dex, Spirit, Int, Strength, Stamina };
+            set { Power = value[0]; Dex = value[1]; Spirit = value[2]; Int = value[3]; Strength = value[4]; Stamina = value[5]; }
+        }
+        public int Dex { get; set; } = 5;
+        public int Int { get; set; } = 5;
         public int StatPoints { get; set; } = 3;
         public int SkillPoints { get; set; } = 3;
-        /// <summary>What was picked up: [mid, sid, count, guid] a bag cell, in cell order. The bag itself is the Items
-        /// area's: where that area keeps one, PutInBag hands the item to it instead.</summary>
-        public List<int[]> Picked { get; set; } = new List<int[]>();
         /// <summary>Known skills: [main, sub, level].</summary>
         public List<int[]> Skills { get; set; } = new List<int[]>();
         /// <summary>The skill bar, slot by slot: [main, sub], -1 for an empty slot.</summary>
@@ -459,35 +464,21 @@ namespace GameServer
             Send(NetMsgType.NET_MSG_PICKUP_ITEM_ACK, new Pw().I32(d.Mid).I32(d.Sid).U8(0), $"picked up {d.Mid}/{d.Sid}");
         }
 
-        /// <summary>Stacks onto a pile of its own (up to 50) or takes a free cell of the 60, then sends the bag
-        /// (9119 as HandlePlayerItems reads it: no worn items, i32 count, i32 cell + item record each).</summary>
+        /// <summary>Into the Items area's bag (Give), then the bag (9119) is sent; what a running bot picks up is
+        /// marked by the stack's guid.</summary>
         private bool PutInBag(int mid, int sid, int count)
         {
-            var pile = ch.Picked.FirstOrDefault(i => i[0] == mid && i[1] == sid && i[2] + count <= 50);
-            if (pile != null) pile[2] += count;
-            else if (ch.Picked.Count >= 60) return false;
-            else ch.Picked.Add(pile = new[] { mid, sid, count, ch.Picked.Select(i => i[3]).DefaultIfEmpty(0).Max() + 1 });
-            if (botRunning) lootedThisRun.Add(pile[3]);
-            SendPickedBag();
-            return true;
-        }
-
-        private void SendPickedBag()
-        {
-            var w = new Pw().I32(0).I32(ch.Picked.Count);
-            for (int cell = 0; cell < ch.Picked.Count; cell++)
-            {
-                var i = ch.Picked[cell];   // mid, sid, count, i64 born, u8 gen, u8 grades ×2, 5 resists, i64 guid, u8 options, u8 tail
-                w.I32(cell).I32(i[0]).I32(i[1]).I32(i[2]).I64(0).U8(0).U8(0).U8(0).Raw(new byte[5]).I64(i[3]).U8(0).U8(0);
-            }
-            Send(NetMsgType.NET_MSG_PLAYER_ITEMS, w, $"bag: {ch.Picked.Count} cell(s)");
+            if (!Give(mid, sid, count)) return false;
+            if (botRunning) lootedThisRun.Add(ch.Items.Last(i => i.Slot < 0 && i.Mid == mid && i.Sid == sid).Guid);
+            SendItems("after pick-up");
             Store.Save();
+            return true;
         }
 
         // ---- the hunting bot's auto-sell ----------------------------------------------------------
 
         private bool botRunning;
-        private readonly HashSet<int> lootedThisRun = new HashSet<int>();
+        private readonly HashSet<long> lootedThisRun = new HashSet<long>();
         private DateTime nextSale;
 
         /// <summary>AUTO_SELL_BOT_STATE: bool running. A start begins a new run: only what is picked up in it may be sold.</summary>
@@ -515,21 +506,20 @@ namespace GameServer
             foreach (var row in rows)
             {
                 if (code != 0) break;
-                var held = ch.Picked.FirstOrDefault(i => i[3] == row.guid && i[0] == row.mid && i[1] == row.sid && i[2] >= row.count);
+                var held = ch.Items.FirstOrDefault(i => i.Slot < 0 && i.Guid == row.guid && i.Mid == row.mid && i.Sid == row.sid && i.Count >= row.count);
                 var item = SellRow(row.mid, row.sid);
-                code = held == null ? 5 : !lootedThisRun.Contains(held[3]) ? 4 : item == null || (item.Value.tradeFlags & 1) == 0 ? 6
+                code = held == null ? 5 : !lootedThisRun.Contains(held.Guid) ? 4 : item == null || (item.Value.tradeFlags & 1) == 0 ? 6
                      : item.Value.sellPrice <= 0 ? 7 : 0;
                 earned += code == 0 ? item.Value.sellPrice * row.count : 0;
             }
             if (code != 0) { Send(NetMsgType.NET_MSG_AUTO_SELL_FB, new Pw().I32(code).I32(0).I64(0), $"auto-sell refused ({code})"); return; }
             foreach (var row in rows)
             {
-                var held = ch.Picked.First(i => i[3] == row.guid);
-                if ((held[2] -= row.count) <= 0) ch.Picked.Remove(held);
+                Spend(Find(row.guid), row.count);
             }
             ch.Money = (int)Math.Min(int.MaxValue, ch.Money + earned);
             nextSale = DateTime.UtcNow.AddSeconds(8);
-            SendPickedBag();
+            SendItems("after auto-sell");
             Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(0).I64(0), $"money {ch.Money}");
             int sold = rows.Sum(x => x.count);
             Send(NetMsgType.NET_MSG_AUTO_SELL_FB, new Pw().I32(0).I32(sold).I64(earned), $"auto-sold {sold} item(s) for {earned}");

@@ -38,8 +38,8 @@ namespace RanUnityClient.Tests
             m_game.Server.WaitFor("drop \\d+ taken by 'Gatherer'", 10);
             p.Until("ChatPeek", "Picked up ");
             p.Do("key I");
-            p.Until("RanInventoryWindow", "Cell0");
-            p.Do("click Cell0");
+            p.Until("RanInventoryWindow", "Cell23");
+            p.Do("click Cell23");                                                // after the 23 starting items
             Assert.Matches("Name  text=\"(Slime Jelly|Boar Tusk)\"", p.Until("RanInventoryWindow", "Detail"));
             Leave(p);
         }
