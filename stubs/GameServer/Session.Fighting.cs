@@ -491,7 +491,7 @@ namespace GameServer
         }
 
         /// <summary>9633: u32 rows + (mid, sid, count, i64 guid) each. Refused (AUTO_SELL_FB code) when the bot is off (3),
-        /// within 8 s of the last sale (2), a row is not in the bag (5), not picked up in this run (4), has no sale flag (bit 1, as RanAutoSellRules reads it: 6)
+        /// within 8 s of the last sale (2), a row is not in the bag (5), none picked up in this run (4; rows not picked up in it are kept when others were), has no sale flag (bit 1, as RanAutoSellRules reads it: 6)
         /// or no price (7); else each row's sell price × count is paid: the bag (9119), the money (PLAYER_MONEY: amount,
         /// points, gained) and AUTO_SELL_FB (0, items sold, earned).</summary>
         [Handles(NetMsgType.NET_MSG_AUTO_SELL_REMOTE)]
@@ -501,6 +501,7 @@ namespace GameServer
             int n = r.I32();
             var rows = new List<(int mid, int sid, int count, long guid)>();
             for (int i = 0; i < n && r.Left >= 20; i++) rows.Add((r.I32(), r.I32(), r.I32(), BitConverter.ToInt64(r.Bytes(8), 0)));
+            if (rows.Any(x => lootedThisRun.Contains(x.guid))) rows.RemoveAll(x => !lootedThisRun.Contains(x.guid));   // the rest stays
             int code = !botRunning ? 3 : DateTime.UtcNow < nextSale ? 2 : 0;
             long earned = 0;
             foreach (var row in rows)
