@@ -21,8 +21,8 @@ namespace RanUnityClient.Tests
             b.Do("tap RemotePlayer_*_Alicia");
             Assert.Contains("Name  text=\"Alicia\"", b.Until("RanPlayerTapWindow", "Alicia"));
 
-            a.Do("tap Mob_*");
-            var mob = PlayerDriver.Ground(a.Screen("Mob_*"));
+            a.Do("tap Mob_*_crow100");
+            var mob = PlayerDriver.Ground(a.Screen("Mob_*_crow100"));
             var ring = PlayerDriver.Ground(a.Until("TargetRing", "TargetRing"));
             Assert.Equal(mob, ring);
         }
