@@ -1,0 +1,304 @@
+// Stands in for the game server that the client talks to. It is NOT the real game server.
+// Session.Npc.cs: the NPCs placed near the start, their talk (pages and choices), the quests they
+// give, their shop, the storage, the bus and the gates. The talk files are held here as plain
+// tables (the client keys its wording by the names sent: Data/npctalk_text). Layouts by the
+// client's parsers, named at each reply.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using RanUnityClient.Network;
+
+namespace GameServer
+{
+    /// <summary>A quest the character holds: its step and what of the step is done.</summary>
+    public sealed class QuestProg
+    {
+        public int Id { get; set; }
+        public int Step { get; set; }
+        public long StartUnix { get; set; }
+        public bool Talk { get; set; }
+        public int Kills { get; set; }
+    }
+
+    /// <summary>A quest the character finished or gave up.</summary>
+    public sealed class QuestEnd
+    {
+        public int Id { get; set; }
+        public bool Complete { get; set; }
+        public int Count { get; set; }
+        public long EndUnix { get; set; }
+    }
+
+    public sealed partial class Character
+    {
+        public List<QuestProg> Quests { get; set; } = new List<QuestProg>();
+        public List<QuestEnd> QuestsDone { get; set; } = new List<QuestEnd>();
+    }
+
+    /// <summary>The NPCs, their talk and the quests, shared by every session.</summary>
+    public static class NpcWorld
+    {
+        public const int CrowKindNpc = 3, FlagNpc = 1;
+        // Row kinds, icons and actions as RanQuestState names them.
+        public const byte KindBasic = 5, KindStep = 2, KindStart = 3;
+        public const byte IconTrade = 1, IconStorage = 3, IconBus = 6, IconQuestStart = 7, IconQuestIng = 8, IconTalk = 9;
+        public const int ActNothing = 0, ActPage = 1, ActBasic = 2, ActQuestStart = 3, ActQuestStep = 4;
+        public const int BasicStorage = 0, BasicMarket = 1, BasicBus = 6;
+
+        /// <summary>One choice of a page: what the client shows (kind, icon, the wording's talk id) and
+        /// what choosing it does (action kind and number: a page, a basic service, a quest).</summary>
+        public sealed record Row(int Glob, int TalkNid, byte Kind, byte Icon, int Action, int No, int Quest = -1);
+
+        public sealed record Npc(int Crow, string Name, string Ntk, float X, float Z, bool Shop,
+                                 Dictionary<int, Row[]> Pages)
+        {
+            public int GaeaId => 2_000_000 + Crow;
+        }
+
+        public sealed record Quest(int Id, int GiverCrow, int TalkCrow, int Money, int GiftMoney, long GiftExp);
+
+        /// <summary>Main ids 110-119, sub 0: the crow id is the main id.</summary>
+        public static readonly Npc[] Npcs =
+        {
+            new Npc(110, "Guide Marlo", "guide.ntk", -330f, 60f, false, new Dictionary<int, Row[]>
+            {
+                [1] = new[] { new Row(1, 1, KindBasic, IconTalk, ActPage, 2) },
+                [2] = new[]
+                {
+                    new Row(2, 1, KindStart, IconQuestStart, ActQuestStart, 1, 1),
+                    new Row(3, 2, KindBasic, IconTalk, ActPage, 1),
+                },
+            }),
+            new Npc(111, "Trader Penn", "trader.ntk", -250f, 60f, false, new Dictionary<int, Row[]>
+            {
+                [1] = new[]
+                {
+                    new Row(1, 1, KindStep, IconQuestIng, ActQuestStep, 1, 1),
+                    new Row(2, 2, KindBasic, IconTrade, ActBasic, BasicMarket),
+                },
+            }),
+            new Npc(112, "Keeper Oda", "keeper.ntk", -170f, 60f, false, new Dictionary<int, Row[]>
+            {
+                [1] = new[] { new Row(1, 1, KindBasic, IconStorage, ActBasic, BasicStorage) },
+            }),
+            new Npc(113, "Driver Sol", "driver.ntk", -90f, 60f, false, new Dictionary<int, Row[]>
+            {
+                [1] = new[] { new Row(1, 1, KindBasic, IconBus, ActBasic, BasicBus) },
+            }),
+        };
+
+        /// <summary>Quest 1: take it from the guide, talk to the trader, get the reward back at the window.</summary>
+        public static readonly Quest[] Quests = { new Quest(1, 110, 111, 0, 1000, 50) };
+
+        public static Npc ByGaea(int gaeaId) => Npcs.FirstOrDefault(n => n.GaeaId == gaeaId);
+        public static Quest QuestOf(int id) => Quests.FirstOrDefault(q => q.Id == id);
+    }
+
+    public sealed partial class Session
+    {
+        private NpcWorld.Npc talkingTo;   // the NPC whose page is open
+        private int talkPage;
+
+        /// <summary>The NPCs (887, NPC flag), their names and kind (9102), the quests held (9157) and
+        /// the quest marks over the NPCs (9164).</summary>
+        [OnEnterWorld]
+        private void PlaceNpcs()
+        {
+            var mobs = new Pw().I32(NpcWorld.Npcs.Length);
+            foreach (var n in NpcWorld.Npcs)
+                mobs.I32(n.GaeaId).I32(n.Crow).I32(1).F32(n.X).F32(0f).F32(n.Z).F32(180f)
+                    .I32(100).I32(100).F32(1f).I32(NpcWorld.FlagNpc);
+            Send(NetMsgType.NET_MSG_GM_MOB_GEN, mobs, $"{NpcWorld.Npcs.Length} NPCs");
+            var names = new Pw().I32(NpcWorld.Npcs.Length);
+            foreach (var n in NpcWorld.Npcs)
+            {
+                byte[] b = System.Text.Encoding.UTF8.GetBytes(n.Name);
+                names.I32(n.Crow).U8(NpcWorld.CrowKindNpc).U16(b.Length).Raw(b);
+            }
+            Send(NetMsgType.NET_MSG_CROW_NAMES, names, "NPC names");
+            SendQuestSync();
+            SendMarkers();
+        }
+
+        // ---- talk --------------------------------------------------------------------------------
+
+        /// <summary>9148: i32 gaeaId → the NPC's first page.</summary>
+        [Handles(NetMsgType.NET_MSG_NPC_TALK_OPEN)]
+        private void OnNpcTalkOpen(byte[] p)
+        {
+            int gaeaId = new Pr(p).I32();
+            var npc = NpcWorld.ByGaea(gaeaId);
+            if (npc == null) { TalkAction(gaeaId, 0, 1, "no such NPC"); return; }
+            SendPage(npc, 1);
+        }
+
+        /// <summary>9149: i32 gaeaId, i32 glob → the row's action: another page, a service (9151), a
+        /// quest started or its talk step done.</summary>
+        [Handles(NetMsgType.NET_MSG_NPC_TALK_SELECT)]
+        private void OnNpcTalkSelect(byte[] p)
+        {
+            var r = new Pr(p);
+            int gaeaId = r.I32(), glob = r.I32();
+            var npc = NpcWorld.ByGaea(gaeaId);
+            var row = npc != null && npc == talkingTo ? Rows(npc, talkPage).FirstOrDefault(x => x.Glob == glob) : null;
+            if (row == null) { TalkAction(gaeaId, 0, 4, $"row {glob} not on the open page"); return; }
+            switch (row.Action)
+            {
+                case NpcWorld.ActPage: SendPage(npc, row.No); return;
+                case NpcWorld.ActBasic: OnBasic(npc, row.No); return;
+                case NpcWorld.ActQuestStart: StartQuest(npc, row.Quest); return;
+                case NpcWorld.ActQuestStep: TalkStepDone(npc, row.Quest); return;
+            }
+        }
+
+        /// <summary>The rows of a page this character is shown: a quest start only while the quest is
+        /// neither held nor done, a quest step only while its talk is still to do.</summary>
+        private IEnumerable<NpcWorld.Row> Rows(NpcWorld.Npc npc, int page) =>
+            (npc.Pages.TryGetValue(page, out var rows) ? rows : Array.Empty<NpcWorld.Row>()).Where(row =>
+                row.Action == NpcWorld.ActQuestStart ? QuestHeld(row.Quest) == null && !ch.QuestsDone.Any(e => e.Id == row.Quest)
+                : row.Action == NpcWorld.ActQuestStep ? QuestHeld(row.Quest) is QuestProg q && !q.Talk
+                : true);
+
+        /// <summary>9150 as HandlePage reads it: gaeaId, crowId, u16+UTF-8 ntk name, dlgNid, caseIdx,
+        /// randomTime, u8 shop, row count, rows (glob, talkNid, u8 kind, u8 icon, action kind,
+        /// action no, begin money, quest id).</summary>
+        private void SendPage(NpcWorld.Npc npc, int page)
+        {
+            talkingTo = npc;
+            talkPage = page;
+            var rows = Rows(npc, page).ToList();
+            var w = new Pw().I32(npc.GaeaId).I32(npc.Crow).Str16(npc.Ntk).I32(page).I32(0).I32(0)
+                .U8(npc.Shop ? 1 : 0).I32(rows.Count);
+            foreach (var row in rows)
+                w.I32(row.Glob).I32(row.TalkNid).U8(row.Kind).U8(row.Icon).I32(row.Action).I32(row.No)
+                 .I32(row.Quest >= 0 ? NpcWorld.QuestOf(row.Quest).Money : 0).I32(row.Quest);
+            Send(NetMsgType.NET_MSG_NPC_TALK_PAGE, w, $"{npc.Name} page {page}, {rows.Count} row(s)");
+        }
+
+        /// <summary>9151 as HandleAction reads it: gaeaId, action (the basic service), result.</summary>
+        private void TalkAction(int gaeaId, int action, int result, string note) =>
+            Send(NetMsgType.NET_MSG_NPC_TALK_ACTION, new Pw().I32(gaeaId).I32(action).I32(result), note);
+
+        private void OnBasic(NpcWorld.Npc npc, int service)
+        {
+            TalkAction(npc.GaeaId, service, 0, $"{npc.Name}: service {service}");
+        }
+
+        // ---- quests ------------------------------------------------------------------------------
+
+        private QuestProg QuestHeld(int id) => ch.Quests.FirstOrDefault(q => q.Id == id);
+
+        private static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+
+        /// <summary>A quest started from its row: 9152 (reason, member limit, cost limit), then the
+        /// record (9153), the marks and the page again.</summary>
+        private void StartQuest(NpcWorld.Npc npc, int id)
+        {
+            var quest = NpcWorld.QuestOf(id);
+            int reason = QuestHeld(id) != null ? 4 : ch.QuestsDone.Any(e => e.Id == id) ? 5 : ch.Money < quest.Money ? 8 : 0;
+            Send(NetMsgType.NET_MSG_QUEST_START_FB, new Pw().I32(reason).I32(0).I32(quest.Money), $"quest {id}: start {reason}");
+            if (reason != 0) return;
+            var q = new QuestProg { Id = id, StartUnix = Now };
+            ch.Quests.Add(q);
+            Store.Save();
+            Send(NetMsgType.NET_MSG_QUEST_PROG, ProgRecord(new Pw(), q), $"quest {id} taken");
+            SendMarkers();
+            SendPage(npc, talkPage);
+        }
+
+        /// <summary>The talk step done at the quest's NPC: 9159 (id, step, objective 0 = talk).</summary>
+        private void TalkStepDone(NpcWorld.Npc npc, int id)
+        {
+            var q = QuestHeld(id);
+            q.Talk = true;
+            Store.Save();
+            Send(NetMsgType.NET_MSG_QUEST_OBJ_DONE, new Pw().I32(id).I32(q.Step).I32(0), $"quest {id}: talked to {npc.Name}");
+            SendMarkers();
+            SendPage(npc, talkPage);
+        }
+
+        /// <summary>9162: i32 id. A held quest whose steps are all done ends: 9154 (record gone), 9155
+        /// (ended, complete), the reward (money 9128, exp 9103), then 9163 (id, 1 = done); one not
+        /// done gets 9163 (id, 0).</summary>
+        [Handles(NetMsgType.NET_MSG_QUEST_COMPLETE_REQ)]
+        private void OnQuestComplete(byte[] p)
+        {
+            int id = new Pr(p).I32();
+            var q = QuestHeld(id);
+            var quest = NpcWorld.QuestOf(id);
+            if (q == null || quest == null || !q.Talk)
+            {
+                Send(NetMsgType.NET_MSG_QUEST_COMPLETE_FB, new Pw().I32(id).I32(0), $"quest {id} not done");
+                return;
+            }
+            ch.Quests.Remove(q);
+            var end = new QuestEnd { Id = id, Complete = true, Count = 1, EndUnix = Now };
+            ch.QuestsDone.Add(end);
+            ch.Money += quest.GiftMoney;
+            ch.Exp += quest.GiftExp;
+            Store.Save();
+            Send(NetMsgType.NET_MSG_QUEST_PROG_DEL, new Pw().I32(id));
+            Send(NetMsgType.NET_MSG_QUEST_END, new Pw().I32(id).U8(1).I32(end.Count).I64(end.EndUnix), $"quest {id} complete");
+            SendMoney();
+            SendExp();
+            Send(NetMsgType.NET_MSG_QUEST_COMPLETE_FB, new Pw().I32(id).I32(1));
+            SendMarkers();
+        }
+
+        /// <summary>9161: i32 id. The quest is dropped (9154) and may be taken again.</summary>
+        [Handles(NetMsgType.NET_MSG_QUEST_GIVE_UP)]
+        private void OnQuestGiveUp(byte[] p)
+        {
+            int id = new Pr(p).I32();
+            var q = QuestHeld(id);
+            if (q == null) { Log($"   quest {id} not held"); return; }
+            ch.Quests.Remove(q);
+            Store.Save();
+            Send(NetMsgType.NET_MSG_QUEST_PROG_DEL, new Pw().I32(id), $"quest {id} given up");
+            SendMarkers();
+        }
+
+        /// <summary>9128 as HandlePlayerMoney reads it: i64 money, i64 points.</summary>
+        private void SendMoney() => Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(0), $"money {ch.Money}");
+
+        /// <summary>9103 as HandlePlayerExp reads it: chaNum, i64 exp, i64 max, level, stat and skill
+        /// points, hp/max, mp/max, sp/max, u8 levelled.</summary>
+        private void SendExp() =>
+            Send(NetMsgType.NET_MSG_PLAYER_EXP, new Pw().I32(ch.ChaNum).I64(ch.Exp).I64(ch.MaxExp).I32(ch.Level).I32(ch.StatPoint).I32(0)
+                .I32(ch.Hp).I32(ch.MaxHp).I32(ch.Mp).I32(ch.MaxMp).I32(ch.Sp).I32(ch.MaxSp).U8(0), $"exp {ch.Exp}");
+
+        /// <summary>ReadProg's record: id, step, count, i64 start, u8 talk, u8 qitem, u8 mob-all,
+        /// i32 mob count, u8 reach, u8 level, item count (none). The objectives the step has not
+        /// are sent done.</summary>
+        private static Pw ProgRecord(Pw w, QuestProg q) =>
+            w.I32(q.Id).I32(q.Step).I32(0).I64(q.StartUnix).U8(q.Talk ? 1 : 0).U8(1).U8(1).I32(q.Kills)
+             .U8(1).U8(1).I32(0);
+
+        /// <summary>9157 as HandleSync reads it: the records held, then the ended ones (id, u8
+        /// complete, count, i64 end).</summary>
+        private void SendQuestSync()
+        {
+            var w = new Pw().I32(ch.Quests.Count);
+            foreach (var q in ch.Quests) ProgRecord(w, q);
+            w.I32(ch.QuestsDone.Count);
+            foreach (var e in ch.QuestsDone) w.I32(e.Id).U8(e.Complete ? 1 : 0).I32(e.Count).I64(e.EndUnix);
+            Send(NetMsgType.NET_MSG_QUEST_SYNC, w, $"{ch.Quests.Count} quest(s) held, {ch.QuestsDone.Count} ended");
+        }
+
+        /// <summary>9164: count, (crow id, u8 mark) each: 1 over a giver of a quest to take, 2 over
+        /// the NPC a held quest's talk step points to.</summary>
+        private void SendMarkers()
+        {
+            var marks = new Dictionary<int, int>();
+            foreach (var quest in NpcWorld.Quests)
+            {
+                var held = QuestHeld(quest.Id);
+                if (held == null && !ch.QuestsDone.Any(e => e.Id == quest.Id)) marks[quest.GiverCrow] = 1;
+                else if (held != null && !held.Talk) marks[quest.TalkCrow] = 2;
+            }
+            var w = new Pw().I32(marks.Count);
+            foreach (var m in marks) w.I32(m.Key).U8(m.Value);
+            Send(NetMsgType.NET_MSG_NPC_QUEST_MARKERS, w, $"{marks.Count} quest mark(s)");
+        }
+    }
+}

@@ -1,0 +1,109 @@
+using System;
+using Xunit;
+
+namespace RanUnityClient.Tests
+{
+    /// <summary>
+    /// The NPCs the game server stand-in places near the start, driven as a user drives them: a tap on the NPC (or its
+    /// prompt) opens the talk window, each choice is clicked there, the windows it leads to are used, the result read off
+    /// the dump. Each test has its own character, so no test rests on another's.
+    /// </summary>
+    public sealed class NpcTests : IClassFixture<NpcTests.Fixture>
+    {
+        /// <summary>The shared Game (xunit takes a class fixture with one public constructor only).</summary>
+        public sealed class Fixture : Game { }
+
+        const string Guide = "Mob_2000110_crow110", Trader = "Mob_2000111_crow111";
+        const string Talk = "RanNpcTalkWindow/Frame/Body", FirstRow = Talk + "/Rows/Content/Row";
+        readonly Game m_game;
+
+        public NpcTests(Fixture game) { m_game = game; }
+
+        /// <summary>The world of a new character, with nothing over it that takes a tap.</summary>
+        PlayerDriver World(string name)
+        {
+            var p = m_game.InWorld(name);
+            if (p.Screen("RanRosterDiag") != null) p.Do("click RanRosterDiag/Panel/Close");
+            return p;
+        }
+
+        /// <summary>Taps the NPC until its talk window shows that text (the first frames of the world may still hold
+        /// something over it that takes the tap).</summary>
+        static string TapNpc(PlayerDriver p, string npc, string text)
+        {
+            for (int i = 0; ; i++)
+            {
+                p.Do("tap " + npc);
+                p.Do("frames 20");
+                string screen = p.Screen(Talk);
+                if (screen != null && screen.Contains(text)) return screen;
+                Assert.True(i < 10, $"tapping {npc} opened no talk window with '{text}':\n{screen}");
+                p.Do("frames 30");
+            }
+        }
+
+        static void CloseTalk(PlayerDriver p)
+        {
+            p.Do("click " + Talk + "/CloseBtn");
+            p.Do("frames 30");
+        }
+
+        /// <summary>Takes the guide's errand: the guide's first page, its choice to the second page, the quest row there.</summary>
+        static void TakeErrand(PlayerDriver p)
+        {
+            TapNpc(p, Guide, "Welcome to the school grounds");
+            p.Do("click " + FirstRow);
+            p.Until(Talk, "[Quest] A first errand");
+            p.Do("click " + FirstRow);
+            p.Until("QuestTracker", "A First Errand");
+            CloseTalk(p);
+        }
+
+        [Fact]
+        public void Talk_TheNpcsTextAndChoices_AChoiceLeadsToItsPage()
+        {
+            var p = World("Talker");
+            string page = TapNpc(p, Guide, "Welcome to the school grounds");
+            Assert.Contains("NpcName  text=\"Guide Marlo\"", page);
+            Assert.Contains("Label  text=\"What is there to do here?\"", page);
+            Assert.Contains("Label  text=\"Goodbye\"", page);
+
+            p.Do("click " + FirstRow);
+            page = p.Until(Talk, "The trader keeps a stall");
+            Assert.Contains("Label  text=\"[Quest] A first errand\"", page);
+            Assert.Contains("Label  text=\"Back\"", page);
+            Assert.DoesNotContain("What is there to do here?", page);
+        }
+
+        [Fact]
+        public void Quest_TakenAndGivenUp_TakenAgain_StepDoneAtTheTrader_CompletedForItsReward()
+        {
+            var p = World("Quester");
+            TakeErrand(p);
+            Assert.Contains("Greet the trader", p.Screen("QuestTracker"));
+            p.Do("key T");
+            p.Until("RanQuestWindow", "Label  text=\"Give up\"");
+            p.Do("click RanQuestWindow/Frame/Body/Left");
+            p.Do("click Yes");
+            p.Until("QuestTracker", s => !s.Contains("A First Errand"));
+            p.Do("key T");
+            p.Do("frames 30");
+
+            TakeErrand(p);
+            string trader = TapNpc(p, Trader, "Fresh goods");
+            Assert.Contains("[Step] The guide sent me", trader);
+            p.Do("click " + FirstRow);
+            p.Until(Talk, s => !s.Contains("The guide sent me"));
+            CloseTalk(p);
+
+            p.Do("key T");
+            string window = p.Until("RanQuestWindow", "Label  text=\"Complete\"");
+            Assert.Contains("Label  text=\"Greet the trader\"", window);
+            p.Do("click RanQuestWindow/Frame/Body/Left");
+            p.Until("ChatPeek", "Reward received for A First Errand");
+            Assert.Contains("1,000", p.Screen("ChatPeek"));
+            p.Do("click RanQuestWindow/Frame/Body/TabEnd");
+            p.Until("RanQuestWindow/Frame/Body/List", "A First Errand [Complete/Done:1]");
+        }
+    }
+}
