@@ -50,10 +50,13 @@ namespace GameServer
         public sealed record Row(int Glob, int TalkNid, byte Kind, byte Icon, int Action, int No, int Quest = -1);
 
         public sealed record Npc(int Crow, string Name, string Ntk, float X, float Z, bool Shop,
-                                 Dictionary<int, Row[]> Pages)
+                                 Dictionary<int, Row[]> Pages, Good[] Goods = null)
         {
             public int GaeaId => 2_000_000 + Crow;
         }
+
+        /// <summary>One good of a shop's first channel, at the shop's price.</summary>
+        public sealed record Good(int Mid, int Sid, long Price);
 
         public sealed record Quest(int Id, int GiverCrow, int TalkCrow, int Money, int GiftMoney, long GiftExp);
 
@@ -76,7 +79,7 @@ namespace GameServer
                     new Row(1, 1, KindStep, IconQuestIng, ActQuestStep, 1, 1),
                     new Row(2, 2, KindBasic, IconTrade, ActBasic, BasicMarket),
                 },
-            }),
+            }, new[] { new Good(110, 0, 300), new Good(111, 0, 5000) }),
             new Npc(112, "Keeper Oda", "keeper.ntk", -170f, 60f, false, new Dictionary<int, Row[]>
             {
                 [1] = new[] { new Row(1, 1, KindBasic, IconStorage, ActBasic, BasicStorage) },
@@ -89,6 +92,27 @@ namespace GameServer
 
         /// <summary>Quest 1: take it from the guide, talk to the trader, get the reward back at the window.</summary>
         public static readonly Quest[] Quests = { new Quest(1, 110, 111, 0, 1000, 50) };
+
+        private static Dictionary<(int, int), long> sellPrices;
+
+        /// <summary>What a shop pays for one of an item: its sellPrice in the client's item table.</summary>
+        public static long SellPrice(int mid, int sid)
+        {
+            if (sellPrices == null)
+            {
+                sellPrices = new Dictionary<(int, int), long>();
+                for (var d = new System.IO.DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+                {
+                    string f = System.IO.Path.Combine(d.FullName, "002_RanUnityClient", "Resources", "Data", "items.json");
+                    if (!System.IO.File.Exists(f)) continue;
+                    foreach (var j in System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(f)).RootElement.GetProperty("items").EnumerateArray())
+                        sellPrices[(j.GetProperty("mainId").GetInt32(), j.GetProperty("subId").GetInt32())] =
+                            j.TryGetProperty("sellPrice", out var v) ? v.GetInt64() : 0;
+                    break;
+                }
+            }
+            return sellPrices.TryGetValue((mid, sid), out long price) ? price : 0;
+        }
 
         public static Npc ByGaea(int gaeaId) => Npcs.FirstOrDefault(n => n.GaeaId == gaeaId);
         public static Quest QuestOf(int id) => Quests.FirstOrDefault(q => q.Id == id);
@@ -182,6 +206,121 @@ namespace GameServer
         private void OnBasic(NpcWorld.Npc npc, int service)
         {
             TalkAction(npc.GaeaId, service, 0, $"{npc.Name}: service {service}");
+        }
+
+        // ---- shop ------------------------------------------------------------------------------
+
+        /// <summary>What the character sold at NPCs, to buy back (the last ten, newest first).</summary>
+        private readonly List<(long price, HeldItem item)> soldBack = new List<(long, HeldItem)>();
+
+        /// <summary>9137: i32 gaeaId, i32 channel → 9138 as HandleNpcShopStock reads it: i32 channel, i32 name
+        /// length + UTF-8 sale type, i32 count, (mid, sid, turn number, i64 price, u8 exchange type, i32 give
+        /// count, u8 need count) each. An NPC without a shop gets 9141 reason 0.</summary>
+        [Handles(NetMsgType.NET_MSG_NPC_SHOP_REQ)]
+        private void OnNpcShopRequest(byte[] p)
+        {
+            var r = new Pr(p);
+            var npc = NpcWorld.ByGaea(r.I32());
+            int channel = r.I32();
+            if (npc?.Goods == null) { ShopRefused(0, "no shop"); return; }
+            var goods = channel == 0 ? npc.Goods : Array.Empty<NpcWorld.Good>();
+            byte[] name = System.Text.Encoding.UTF8.GetBytes(channel == 0 ? "Goods" : "");
+            var w = new Pw().I32(channel).I32(name.Length).Raw(name).I32(goods.Length);
+            foreach (var g in goods) w.I32(g.Mid).I32(g.Sid).I32(1).I64(g.Price).U8(0).I32(1).U8(0);
+            Send(NetMsgType.NET_MSG_NPC_SHOP_STOCK, w, $"{npc.Name} channel {channel}: {goods.Length} good(s)");
+        }
+
+        /// <summary>9141: i32 reason (3 too little money, 2 not sold here, 4 no room, 6 not in the bag).</summary>
+        private void ShopRefused(int reason, string note) => Send(NetMsgType.NET_MSG_NPC_SHOP_FB, new Pw().I32(reason), note);
+
+        /// <summary>9139: gaeaId, channel, mid, sid, count. The price is paid and the item comes into the
+        /// bag: the bag (9119) and the money (9128) again.</summary>
+        [Handles(NetMsgType.NET_MSG_BUY_FROM_NPC)]
+        private void OnBuyFromNpc(byte[] p)
+        {
+            var r = new Pr(p);
+            var npc = NpcWorld.ByGaea(r.I32());
+            int channel = r.I32(), mid = r.I32(), sid = r.I32(), count = r.I32();
+            var good = channel == 0 ? npc?.Goods?.FirstOrDefault(g => g.Mid == mid && g.Sid == sid) : null;
+            if (good == null || count <= 0) { ShopRefused(2, $"({mid},{sid}) not sold here"); return; }
+            long cost = good.Price * count;
+            if (ch.Money < cost) { ShopRefused(3, $"({mid},{sid}) x{count} costs {cost}, money {ch.Money}"); return; }
+            if (!Give(mid, sid, count)) { ShopRefused(4, "no room in the bag"); return; }
+            ch.Money -= (int)cost;
+            Store.Save();
+            SendItems($"bought ({mid},{sid}) x{count} for {cost}");
+            SendMoney();
+        }
+
+        /// <summary>9140: gaeaId, mid, sid, count, i64 guid. The item leaves the bag for its sell price, and
+        /// is kept to buy back: the bag, the money and the buy-back list (9337) again.</summary>
+        [Handles(NetMsgType.NET_MSG_SALE_TO_NPC)]
+        private void OnSaleToNpc(byte[] p)
+        {
+            var r = new Pr(p);
+            var npc = NpcWorld.ByGaea(r.I32());
+            int mid = r.I32(), sid = r.I32(), count = r.I32();
+            long guid = r.Left >= 8 ? BitConverter.ToInt64(r.Bytes(8), 0) : 0;
+            var item = ch.Items.FirstOrDefault(i => i.Slot < 0 && (guid != 0 ? i.Guid == guid : i.Mid == mid && i.Sid == sid));
+            if (npc?.Goods == null) { ShopRefused(0, "no shop"); return; }
+            if (item == null || count <= 0 || count > item.Count) { ShopRefused(6, $"({mid},{sid}) x{count} not in the bag"); return; }
+            long gain = NpcWorld.SellPrice(item.Mid, item.Sid) * count;
+            var sold = item;
+            if (count < item.Count)
+            {
+                item.Count -= count;
+                sold = new HeldItem { Guid = ch.NextGuid++, Mid = item.Mid, Sid = item.Sid, Count = count };
+            }
+            else ch.Items.Remove(item);
+            sold.Cell = -1;
+            soldBack.Insert(0, (gain, sold));
+            if (soldBack.Count > 10) soldBack.RemoveAt(10);
+            ch.Money += (int)gain;
+            Store.Save();
+            SendItems($"sold ({mid},{sid}) x{count} for {gain}");
+            SendMoney();
+            SendRebuyList();
+        }
+
+        /// <summary>9336: i32 gaeaId → the buy-back list.</summary>
+        [Handles(NetMsgType.NET_MSG_REBUY_LIST_REQ)]
+        private void OnRebuyListRequest(byte[] p) => SendRebuyList();
+
+        /// <summary>9337 as HandleRebuyList reads it: u8 supplies too (0), i32 count, (i64 price + item
+        /// record) each.</summary>
+        private void SendRebuyList()
+        {
+            var w = new Pw().U8(0).I32(soldBack.Count);
+            foreach (var (price, item) in soldBack) Record(w.I64(price), item);
+            Send(NetMsgType.NET_MSG_REBUY_LIST, w, $"{soldBack.Count} to buy back");
+        }
+
+        /// <summary>9338: gaeaId, i64 guid, i64 price. The item comes back for what it was sold for: 9339
+        /// (i32 result: 5 done, 1 too little money, 3 no room, 2 not on the list; i64 price), then the
+        /// bag, the money and the list.</summary>
+        [Handles(NetMsgType.NET_MSG_REBUY_BUY)]
+        private void OnRebuyBuy(byte[] p)
+        {
+            var r = new Pr(p);
+            r.I32();
+            long guid = BitConverter.ToInt64(r.Bytes(8), 0);
+            int at = soldBack.FindIndex(s => s.item.Guid == guid);
+            long price = at >= 0 ? soldBack[at].price : 0;
+            int result = at < 0 ? 2 : ch.Money < price ? 1 : ch.Items.Count(i => i.Slot < 0) >= BagCells ? 3 : 5;
+            if (result == 5)
+            {
+                var item = soldBack[at].item;
+                soldBack.RemoveAt(at);
+                item.Cell = FreeCell();
+                ch.Items.Add(item);
+                ch.Money -= (int)price;
+                Store.Save();
+            }
+            Send(NetMsgType.NET_MSG_REBUY_FB, new Pw().I32(result).I64(price), $"buy back {guid}: {result}");
+            if (result != 5) return;
+            SendItems("bought back");
+            SendMoney();
+            SendRebuyList();
         }
 
         // ---- quests ------------------------------------------------------------------------------

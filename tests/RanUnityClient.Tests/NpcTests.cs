@@ -75,6 +75,24 @@ namespace RanUnityClient.Tests
             Assert.DoesNotContain("What is there to do here?", page);
         }
 
+        /// <summary>Takes the errand, does its step at the trader and completes it at the quest window: 1,000 money.</summary>
+        static void FinishErrand(PlayerDriver p)
+        {
+            TakeErrand(p);
+            string trader = TapNpc(p, Trader, "Fresh goods");
+            Assert.Contains("[Step] The guide sent me", trader);
+            p.Do("click " + FirstRow);
+            p.Until(Talk, s => !s.Contains("The guide sent me"));
+            CloseTalk(p);
+
+            p.Do("key T");
+            string window = p.Until("RanQuestWindow", "Label  text=\"Complete\"");
+            Assert.Contains("Label  text=\"Greet the trader\"", window);
+            p.Do("click RanQuestWindow/Frame/Body/Left");
+            p.Until("ChatPeek", "Reward received for A First Errand");
+            Assert.Contains("1,000", p.Screen("ChatPeek"));
+        }
+
         [Fact]
         public void Quest_TakenAndGivenUp_TakenAgain_StepDoneAtTheTrader_CompletedForItsReward()
         {
@@ -89,21 +107,50 @@ namespace RanUnityClient.Tests
             p.Do("key T");
             p.Do("frames 30");
 
-            TakeErrand(p);
-            string trader = TapNpc(p, Trader, "Fresh goods");
-            Assert.Contains("[Step] The guide sent me", trader);
-            p.Do("click " + FirstRow);
-            p.Until(Talk, s => !s.Contains("The guide sent me"));
-            CloseTalk(p);
-
-            p.Do("key T");
-            string window = p.Until("RanQuestWindow", "Label  text=\"Complete\"");
-            Assert.Contains("Label  text=\"Greet the trader\"", window);
-            p.Do("click RanQuestWindow/Frame/Body/Left");
-            p.Until("ChatPeek", "Reward received for A First Errand");
-            Assert.Contains("1,000", p.Screen("ChatPeek"));
+            FinishErrand(p);
             p.Do("click RanQuestWindow/Frame/Body/TabEnd");
             p.Until("RanQuestWindow/Frame/Body/List", "A First Errand [Complete/Done:1]");
+        }
+
+        [Fact]
+        public void Shop_TooLittleMoneyRefused_Bought_Sold_BoughtBack()
+        {
+            const string Shop = "RanNpcShopWindow/Frame/Body", Pane = Shop + "/DetailPane", Cells = Shop + "/Grid/GridContent/";
+            var p = World("Shopper");
+            FinishErrand(p);
+            p.Do("key T");
+            p.Do("frames 30");
+            TapNpc(p, Trader, "Show me your goods");
+            p.Do("click " + FirstRow);
+            p.Until(Shop, "BuyCell_1");
+            Assert.Contains("1,000 Gold", p.Screen(Pane + "/Money"));
+
+            p.Do("click " + Cells + "BuyCell_1");
+            Assert.Contains("Name  text=\"Lantern Charm\"", p.Screen(Pane));
+            p.Do("click " + Pane + "/ActionBtn");
+            p.Until("NoticePill", "เงินไม่พอ");
+            Assert.Contains("1,000 Gold", p.Screen(Pane + "/Money"));
+
+            p.Do("click " + Cells + "BuyCell_0");
+            Assert.Contains("Name  text=\"Trail Bread\"", p.Screen(Pane));
+            p.Do("click " + Pane + "/ActionBtn");
+            p.Until(Pane + "/Money", "700 Gold");
+            p.Do("click " + Shop + "/Tab3");
+            p.Until(Shop + "/Grid", "SellCell_0");
+
+            p.Do("click " + Cells + "SellCell_0");
+            p.Do("click " + Pane + "/ActionBtn");
+            p.Until(Pane + "/Money", "850 Gold");
+            Assert.DoesNotContain("SellCell_0", p.Until(Shop + "/Grid", s => !s.Contains("SellCell_0")));
+
+            p.Do("click " + Shop + "/Tab4");
+            Assert.Contains("Price  text=\"150\"", p.Until(Shop + "/Grid", "RebuyCell_0"));
+            p.Do("click " + Cells + "RebuyCell_0");
+            p.Do("click " + Pane + "/ActionBtn");
+            p.Until("NoticePill", "Bought back.");
+            p.Until(Pane + "/Money", "700 Gold");
+            p.Do("click " + Shop + "/Tab3");
+            p.Until(Shop + "/Grid", "SellCell_0");
         }
     }
 }
