@@ -33,6 +33,9 @@ namespace GameServer
     {
         public List<QuestProg> Quests { get; set; } = new List<QuestProg>();
         public List<QuestEnd> QuestsDone { get; set; } = new List<QuestEnd>();
+        /// <summary>The locker's first channel (the one usable without a rental) and its money.</summary>
+        public List<HeldItem> Storage { get; set; } = new List<HeldItem>();
+        public long StorageMoney { get; set; }
     }
 
     /// <summary>The NPCs, their talk and the quests, shared by every session.</summary>
@@ -321,6 +324,105 @@ namespace GameServer
             SendItems("bought back");
             SendMoney();
             SendRebuyList();
+        }
+
+        // ---- storage ---------------------------------------------------------------------------
+
+        private const int StorageChannels = 5, StorageCells = 24;
+
+        /// <summary>9200: i32 gaeaId. At the keeper: 9201 as HandleInfo reads it (i64 money, a byte, u8
+        /// channel count, (u8 usable, i64 expiry) each: the first channel only is usable), then 9202 with
+        /// its items. Anywhere else 9209 (channel 0, 3 = no such NPC).</summary>
+        [Handles(NetMsgType.NET_MSG_STORAGE_OPEN_REQ)]
+        private void OnStorageOpen(byte[] p)
+        {
+            var npc = NpcWorld.ByGaea(new Pr(p).I32());
+            if (npc == null || !npc.Pages.Values.Any(rows => rows.Any(r => r.Action == NpcWorld.ActBasic && r.No == NpcWorld.BasicStorage)))
+            {
+                StorageFb(0, 3, "no storage NPC");
+                return;
+            }
+            var w = new Pw().I64(ch.StorageMoney).U8(0).U8(StorageChannels);
+            for (int c = 0; c < StorageChannels; c++) w.U8(c == 0 ? 1 : 0).I64(0);
+            Send(NetMsgType.NET_MSG_STORAGE_INFO, w, $"storage: money {ch.StorageMoney}");
+            SendStorageItems();
+        }
+
+        /// <summary>9202 as HandleItems reads it: u8 channel, i32 count, item records.</summary>
+        private void SendStorageItems()
+        {
+            var w = new Pw().U8(0).I32(ch.Storage.Count);
+            foreach (var i in ch.Storage.OrderBy(i => i.Cell)) Record(w, i);
+            Send(NetMsgType.NET_MSG_STORAGE_ITEMS, w, $"storage: {ch.Storage.Count} item(s)");
+        }
+
+        /// <summary>9209 as HandleFb reads it: i32 channel, i32 feedback (1 done, 5 full, 7 no such item,
+        /// 8 money, 9 channel not usable).</summary>
+        private void StorageFb(int channel, int fb, string note) =>
+            Send(NetMsgType.NET_MSG_STORAGE_FB, new Pw().I32(channel).I32(fb), note);
+
+        /// <summary>9203: gaeaId, u8 channel, i64 guid, i32 count. The bag item goes into the locker:
+        /// the bag (9119) and the locker (9202) again.</summary>
+        [Handles(NetMsgType.NET_MSG_STORAGE_DEPOSIT)]
+        private void OnStorageDeposit(byte[] p)
+        {
+            var r = new Pr(p);
+            r.I32();
+            int channel = r.U8();
+            long guid = BitConverter.ToInt64(r.Bytes(8), 0);
+            var item = ch.Items.FirstOrDefault(i => i.Slot < 0 && i.Guid == guid);
+            if (channel != 0) { StorageFb(channel, 9, $"channel {channel} not usable"); return; }
+            if (item == null) { StorageFb(channel, 7, $"no bag item {guid}"); return; }
+            if (ch.Storage.Count >= StorageCells) { StorageFb(channel, 5, "storage full"); return; }
+            ch.Items.Remove(item);
+            var used = ch.Storage.Select(i => i.Cell).ToHashSet();
+            item.Cell = Enumerable.Range(0, StorageCells).First(c => !used.Contains(c));
+            ch.Storage.Add(item);
+            Store.Save();
+            SendItems($"({item.Mid},{item.Sid}) into storage");
+            SendStorageItems();
+            StorageFb(channel, 1, "deposited");
+        }
+
+        /// <summary>9204: gaeaId, u8 channel, i64 guid, i32 count. The locker item comes back into the bag.</summary>
+        [Handles(NetMsgType.NET_MSG_STORAGE_WITHDRAW)]
+        private void OnStorageWithdraw(byte[] p)
+        {
+            var r = new Pr(p);
+            r.I32();
+            int channel = r.U8();
+            long guid = BitConverter.ToInt64(r.Bytes(8), 0);
+            var item = channel == 0 ? ch.Storage.FirstOrDefault(i => i.Guid == guid) : null;
+            if (item == null) { StorageFb(channel, 7, $"no storage item {guid}"); return; }
+            if (ch.Items.Count(i => i.Slot < 0) >= BagCells) { StorageFb(9204, 5, "no room in the bag"); return; }
+            ch.Storage.Remove(item);
+            item.Cell = FreeCell();
+            ch.Items.Add(item);
+            Store.Save();
+            SendItems($"({item.Mid},{item.Sid}) out of storage");
+            SendStorageItems();
+            StorageFb(channel, 1, "withdrawn");
+        }
+
+        /// <summary>9206: gaeaId, i64 money: from the purse into the locker; 9207 the reverse. Both
+        /// answer the purse (9128) and the locker's money (9208, i64).</summary>
+        [Handles(NetMsgType.NET_MSG_STORAGE_SAVE_MONEY)]
+        private void OnStorageSaveMoney(byte[] p) => MoveStorageMoney(p, true);
+
+        [Handles(NetMsgType.NET_MSG_STORAGE_DRAW_MONEY)]
+        private void OnStorageDrawMoney(byte[] p) => MoveStorageMoney(p, false);
+
+        private void MoveStorageMoney(byte[] p, bool save)
+        {
+            var r = new Pr(p);
+            r.I32();
+            long amount = BitConverter.ToInt64(r.Bytes(8), 0);
+            if (amount <= 0 || amount > (save ? ch.Money : ch.StorageMoney)) { StorageFb(0, 8, $"cannot move {amount}"); return; }
+            ch.Money -= (int)(save ? amount : -amount);
+            ch.StorageMoney += save ? amount : -amount;
+            Store.Save();
+            SendMoney();
+            Send(NetMsgType.NET_MSG_STORAGE_MONEY, new Pw().I64(ch.StorageMoney), $"storage money {ch.StorageMoney}");
         }
 
         // ---- quests ------------------------------------------------------------------------------

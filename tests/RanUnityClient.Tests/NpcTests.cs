@@ -13,7 +13,7 @@ namespace RanUnityClient.Tests
         /// <summary>The shared Game (xunit takes a class fixture with one public constructor only).</summary>
         public sealed class Fixture : Game { }
 
-        const string Guide = "Mob_2000110_crow110", Trader = "Mob_2000111_crow111";
+        const string Guide = "Mob_2000110_crow110", Trader = "Mob_2000111_crow111", Keeper = "Mob_2000112_crow112";
         const string Talk = "RanNpcTalkWindow/Frame/Body", FirstRow = Talk + "/Rows/Content/Row";
         readonly Game m_game;
 
@@ -151,6 +151,53 @@ namespace RanUnityClient.Tests
             p.Until(Pane + "/Money", "700 Gold");
             p.Do("click " + Shop + "/Tab3");
             p.Until(Shop + "/Grid", "SellCell_0");
+        }
+
+        [Fact]
+        public void Storage_ItemAndMoneyPutIn_TakenOut()
+        {
+            const string Box = "RanStorageWindow/Frame/Body", Bag = Box + "/Right/storebagView/Content/";
+            var p = World("Keeper");
+            FinishErrand(p);
+            p.Do("key T");
+            p.Do("frames 30");
+            TapNpc(p, Trader, "Show me your goods");
+            p.Do("click " + FirstRow);
+            p.Until("RanNpcShopWindow", "BuyCell_0");
+            p.Do("click RanNpcShopWindow/Frame/Body/Grid/GridContent/BuyCell_0");
+            p.Do("click RanNpcShopWindow/Frame/Body/DetailPane/ActionBtn");
+            p.Until("RanNpcShopWindow/Frame/Body/DetailPane/Money", "700 Gold");
+            p.Do("click RanNpcShopWindow/Frame/Body/DetailPane/CloseBtn");
+            p.Do("frames 30");
+
+            TapNpc(p, Keeper, "I keep what you leave with me");
+            p.Do("click " + FirstRow);
+            p.Until(Box + "/Left/State", "Open");
+            Assert.Contains("Storage: 0", p.Screen(Box + "/Left/StoreMoney"));
+            p.Do("click " + Bag + "Cell0");
+            p.Until(Box + "/Right/SaveItems", "ฝากของ (1)");
+            p.Do("click " + Box + "/Right/SaveItems");
+            p.Do("frames 20");
+            p.Do("click " + Box + "/Left/Cell0");
+            p.Until(Box + "/Left/DrawItems", "ถอนของ (1)");
+            p.Do("click " + Bag + "Cell0");
+            Assert.DoesNotContain("(1)", p.Screen(Box + "/Right/SaveItems"));
+
+            p.Do("click " + Box + "/Right/SaveMoney");
+            foreach (string key in new[] { "Key9", "Key4", "Key10", "Key10" }) p.Do("click NumpadModal/NumpadCard/" + key);
+            p.Do("click NumpadModal/NumpadCard/NumOK");
+            p.Until(Box + "/Left/StoreMoney", "Storage: 500");
+            Assert.Contains("Bag: 200", p.Screen(Box + "/Right/BagMoney"));
+
+            p.Do("click " + Box + "/Left/DrawItems");
+            p.Until(Box + "/Left/DrawItems", s => !s.Contains("(1)"));
+            p.Do("click " + Bag + "Cell0");
+            p.Until(Box + "/Right/SaveItems", "ฝากของ (1)");
+            p.Do("click " + Box + "/Left/DrawMoney");
+            p.Do("click NumpadModal/NumpadCard/NumMax");
+            p.Do("click NumpadModal/NumpadCard/NumOK");
+            p.Until(Box + "/Left/StoreMoney", "Storage: 0");
+            Assert.Contains("Bag: 700", p.Screen(Box + "/Right/BagMoney"));
         }
     }
 }
