@@ -52,7 +52,7 @@ namespace GameServer
         /// what choosing it does (action kind and number: a page, a basic service, a quest).</summary>
         public sealed record Row(int Glob, int TalkNid, byte Kind, byte Icon, int Action, int No, int Quest = -1);
 
-        public sealed record Npc(int Crow, string Name, string Ntk, float X, float Z, bool Shop,
+        public sealed record Npc(int Map, int Crow, string Name, string Ntk, float X, float Z, bool Shop,
                                  Dictionary<int, Row[]> Pages, Good[] Goods = null)
         {
             public int GaeaId => 2_000_000 + Crow;
@@ -66,7 +66,7 @@ namespace GameServer
         /// <summary>Main ids 110-119, sub 0: the crow id is the main id.</summary>
         public static readonly Npc[] Npcs =
         {
-            new Npc(110, "Guide Marlo", "guide.ntk", -330f, 60f, false, new Dictionary<int, Row[]>
+            new Npc(2, 110, "Guide Marlo", "guide.ntk", -330f, 60f, false, new Dictionary<int, Row[]>
             {
                 [1] = new[] { new Row(1, 1, KindBasic, IconTalk, ActPage, 2) },
                 [2] = new[]
@@ -75,47 +75,75 @@ namespace GameServer
                     new Row(3, 2, KindBasic, IconTalk, ActPage, 1),
                 },
             }),
-            new Npc(111, "Trader Penn", "trader.ntk", -250f, 60f, false, new Dictionary<int, Row[]>
+            new Npc(2, 111, "Trader Penn", "trader.ntk", -250f, 60f, false, new Dictionary<int, Row[]>
             {
                 [1] = new[]
                 {
                     new Row(1, 1, KindStep, IconQuestIng, ActQuestStep, 1, 1),
                     new Row(2, 2, KindBasic, IconTrade, ActBasic, BasicMarket),
                 },
-            }, new[] { new Good(110, 0, 300), new Good(111, 0, 5000) }),
-            new Npc(112, "Keeper Oda", "keeper.ntk", -170f, 60f, false, new Dictionary<int, Row[]>
+            }, new[] { new Good(110, 0, 300), new Good(111, 0, 5000), new Good(112, 0, 50) }),
+            new Npc(2, 112, "Keeper Oda", "keeper.ntk", -170f, 60f, false, new Dictionary<int, Row[]>
             {
                 [1] = new[] { new Row(1, 1, KindBasic, IconStorage, ActBasic, BasicStorage) },
             }),
-            new Npc(113, "Driver Sol", "driver.ntk", -90f, 60f, false, new Dictionary<int, Row[]>
+            new Npc(2, 113, "Driver Sol", "driver.ntk", -90f, 60f, false, new Dictionary<int, Row[]>
             {
                 [1] = new[] { new Row(1, 1, KindBasic, IconBus, ActBasic, BasicBus) },
             }),
+            new Npc(3, 114, "Ranger Tam", "ranger.ntk", -120f, 60f, false, new Dictionary<int, Row[]>
+            {
+                [1] = Array.Empty<Row>(),
+            }),
+        };
+
+        /// <summary>A bus stop: where on which map the bus sets the character down.</summary>
+        public sealed record Stop(int Id, int Map, string Name, float X, float Z);
+
+        public static readonly Stop[] Stops = { new Stop(1, 2, "Old Well", 150f, -150f), new Stop(2, 3, "Hilltop", 0f, 120f) };
+
+        /// <summary>A gate out of a map (map-gates rows with the out flag): its box and where it leads.</summary>
+        public sealed record Gate(int Map, int Id, float MinX, float MinZ, float MaxX, float MaxZ, int ToMap, int ToGate);
+
+        public static readonly Gate[] Gates =
+        {
+            new Gate(2, 1, -60f, 340f, 60f, 420f, 3, 0),
+            new Gate(3, 1, -60f, 340f, 60f, 420f, 2, 2),
+        };
+
+        /// <summary>Where a gate's arrivals stand (the map-gates spawns).</summary>
+        public static readonly Dictionary<(int map, int gate), (float x, float z)> Spawns = new Dictionary<(int, int), (float, float)>
+        {
+            [(2, 0)] = (0f, 0f), [(2, 2)] = (0f, 200f), [(3, 0)] = (0f, 0f),
         };
 
         /// <summary>Quest 1: take it from the guide, talk to the trader, get the reward back at the window.</summary>
         public static readonly Quest[] Quests = { new Quest(1, 110, 111, 0, 1000, 50) };
 
-        private static Dictionary<(int, int), long> sellPrices;
+        private static Dictionary<(int, int), (long sellPrice, int typeId)> itemRows;
 
-        /// <summary>What a shop pays for one of an item: its sellPrice in the client's item table.</summary>
-        public static long SellPrice(int mid, int sid)
+        /// <summary>An item's sellPrice and typeId in the client's item table (Resources/Data/items.json).</summary>
+        public static (long sellPrice, int typeId) ItemRow(int mid, int sid)
         {
-            if (sellPrices == null)
+            if (itemRows == null)
             {
-                sellPrices = new Dictionary<(int, int), long>();
+                itemRows = new Dictionary<(int, int), (long, int)>();
                 for (var d = new System.IO.DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
                 {
                     string f = System.IO.Path.Combine(d.FullName, "002_RanUnityClient", "Resources", "Data", "items.json");
                     if (!System.IO.File.Exists(f)) continue;
                     foreach (var j in System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(f)).RootElement.GetProperty("items").EnumerateArray())
-                        sellPrices[(j.GetProperty("mainId").GetInt32(), j.GetProperty("subId").GetInt32())] =
-                            j.TryGetProperty("sellPrice", out var v) ? v.GetInt64() : 0;
+                        itemRows[(j.GetProperty("mainId").GetInt32(), j.GetProperty("subId").GetInt32())] =
+                            (j.TryGetProperty("sellPrice", out var v) ? v.GetInt64() : 0, j.TryGetProperty("typeId", out var t) ? t.GetInt32() : 0);
                     break;
                 }
             }
-            return sellPrices.TryGetValue((mid, sid), out long price) ? price : 0;
+            return itemRows.TryGetValue((mid, sid), out var row) ? row : (0, 0);
         }
+
+        public const int TypeTicket = 8;   // RanItemTable.TypeTicket: a bus ticket
+
+        public static readonly Dictionary<int, string> MapNames = new Dictionary<int, string> { [2] = "School Grounds", [3] = "Hill Road" };
 
         public static Npc ByGaea(int gaeaId) => Npcs.FirstOrDefault(n => n.GaeaId == gaeaId);
         public static Quest QuestOf(int id) => Quests.FirstOrDefault(q => q.Id == id);
@@ -129,22 +157,30 @@ namespace GameServer
         /// <summary>The NPCs (887, NPC flag), their names and kind (9102), the quests held (9157) and
         /// the quest marks over the NPCs (9164).</summary>
         [OnEnterWorld]
+        private void EnterWorldNpcs()
+        {
+            crowsSentFor = ch.MapId;
+            PlaceNpcs();
+            SendQuestSync();
+            SendMarkers();
+        }
+
+        /// <summary>The NPCs of the character's map (887) and their names (9102).</summary>
         private void PlaceNpcs()
         {
-            var mobs = new Pw().I32(NpcWorld.Npcs.Length);
-            foreach (var n in NpcWorld.Npcs)
+            var here = NpcWorld.Npcs.Where(n => n.Map == ch.MapId).ToList();
+            var mobs = new Pw().I32(here.Count);
+            foreach (var n in here)
                 mobs.I32(n.GaeaId).I32(n.Crow).I32(1).F32(n.X).F32(0f).F32(n.Z).F32(180f)
                     .I32(100).I32(100).F32(1f).I32(NpcWorld.FlagNpc);
-            Send(NetMsgType.NET_MSG_GM_MOB_GEN, mobs, $"{NpcWorld.Npcs.Length} NPCs");
-            var names = new Pw().I32(NpcWorld.Npcs.Length);
-            foreach (var n in NpcWorld.Npcs)
+            Send(NetMsgType.NET_MSG_GM_MOB_GEN, mobs, $"{here.Count} NPCs on map {ch.MapId}");
+            var names = new Pw().I32(here.Count);
+            foreach (var n in here)
             {
                 byte[] b = System.Text.Encoding.UTF8.GetBytes(n.Name);
                 names.I32(n.Crow).U8(NpcWorld.CrowKindNpc).U16(b.Length).Raw(b);
             }
             Send(NetMsgType.NET_MSG_CROW_NAMES, names, "NPC names");
-            SendQuestSync();
-            SendMarkers();
         }
 
         // ---- talk --------------------------------------------------------------------------------
@@ -208,6 +244,7 @@ namespace GameServer
 
         private void OnBasic(NpcWorld.Npc npc, int service)
         {
+            if (service == NpcWorld.BasicBus) SendBusStations(npc);
             TalkAction(npc.GaeaId, service, 0, $"{npc.Name}: service {service}");
         }
 
@@ -267,7 +304,7 @@ namespace GameServer
             var item = ch.Items.FirstOrDefault(i => i.Slot < 0 && (guid != 0 ? i.Guid == guid : i.Mid == mid && i.Sid == sid));
             if (npc?.Goods == null) { ShopRefused(0, "no shop"); return; }
             if (item == null || count <= 0 || count > item.Count) { ShopRefused(6, $"({mid},{sid}) x{count} not in the bag"); return; }
-            long gain = NpcWorld.SellPrice(item.Mid, item.Sid) * count;
+            long gain = NpcWorld.ItemRow(item.Mid, item.Sid).sellPrice * count;
             var sold = item;
             if (count < item.Count)
             {
@@ -423,6 +460,86 @@ namespace GameServer
             Store.Save();
             SendMoney();
             Send(NetMsgType.NET_MSG_STORAGE_MONEY, new Pw().I64(ch.StorageMoney), $"storage money {ch.StorageMoney}");
+        }
+
+        // ---- bus and map moves --------------------------------------------------------------------
+
+        /// <summary>9374 as HandleBus reads it: npc gaeaId, village count, (map id, u16+UTF-8 map name, stop
+        /// count, (station id, u16+UTF-8 name) each) each: one village a map.</summary>
+        private void SendBusStations(NpcWorld.Npc npc)
+        {
+            var villages = NpcWorld.Stops.GroupBy(s => s.Map).ToList();
+            var w = new Pw().I32(npc.GaeaId).I32(villages.Count);
+            foreach (var v in villages)
+            {
+                w.I32(v.Key).Str16(NpcWorld.MapNames[v.Key]).I32(v.Count());
+                foreach (var s in v) w.I32(s.Id).Str16(s.Name);
+            }
+            Send(NetMsgType.NET_MSG_BUS_STATIONS, w, $"{NpcWorld.Stops.Length} bus stop(s)");
+        }
+
+        /// <summary>9375: npc gaeaId, station id. At the driver, to a known stop, with a bus ticket in the
+        /// bag: the ticket is used up, 9372 (u8 move type 2 = bus, u8 1 = done) and the move there; without
+        /// a ticket 9372 (2, 2); else 9372 (2, 0).</summary>
+        [Handles(NetMsgType.NET_MSG_BUS_REQ)]
+        private void OnBusRequest(byte[] p)
+        {
+            var r = new Pr(p);
+            var npc = NpcWorld.ByGaea(r.I32());
+            int station = r.I32();
+            var stop = NpcWorld.Stops.FirstOrDefault(s => s.Id == station);
+            var ticket = ch.Items.FirstOrDefault(i => i.Slot < 0 && NpcWorld.ItemRow(i.Mid, i.Sid).typeId == NpcWorld.TypeTicket);
+            bool there = stop != null && npc != null && npc.Map == ch.MapId
+                && npc.Pages.Values.Any(rows => rows.Any(x => x.Action == NpcWorld.ActBasic && x.No == NpcWorld.BasicBus));
+            int fb = !there ? 0 : ticket == null ? 2 : 1;
+            Send(NetMsgType.NET_MSG_MOVEMAP_RESULT_FB, new Pw().U8(2).U8(fb), fb == 1 ? $"bus to {stop.Name}" : $"no bus ({fb})");
+            if (fb != 1) return;
+            if (--ticket.Count <= 0) ch.Items.Remove(ticket);
+            SendItems("a bus ticket used");
+            MoveTo(stop.Map, 0, stop.X, stop.Z);
+        }
+
+        /// <summary>9106 as HandleMapChange reads it: map, gate, x, y, z, rotation. The client rebuilds
+        /// its world there; the map's NPCs follow on its first move report from the new map.</summary>
+        private void MoveTo(int map, int gate, float x, float z)
+        {
+            ch.MapId = map; ch.GateId = gate; ch.X = x; ch.Y = 0f; ch.Z = z;
+            Store.Save();
+            crowsSentFor = -1;
+            Send(NetMsgType.NET_MSG_MAP_CHANGE, new Pw().I32(map).I32(gate).F32(x).F32(0f).F32(z).F32(0f), $"to map {map} gate {gate} at ({x}, {z})");
+        }
+
+        private int crowsSentFor = -1;   // the map whose NPCs the client was last sent
+        private int promptedGate = -1;
+
+        /// <summary>412 (the core's move, see OnMove), then: on a new map the NPCs of that map; inside a
+        /// gate's box, the gate's prompt (9104: gate id, to map, to gate, name length + UTF-8 name), and
+        /// on leaving it the prompt taken down (gate id -1).</summary>
+        [Handles(NetMsgType.NET_MSG_GCTRL_MOVESTATE)]
+        private void OnMoveNpc(byte[] p)
+        {
+            OnMove(p);
+            if (crowsSentFor != ch.MapId) { crowsSentFor = ch.MapId; PlaceNpcs(); SendMarkers(); }
+            var gate = NpcWorld.Gates.FirstOrDefault(g => g.Map == ch.MapId && ch.X >= g.MinX && ch.X <= g.MaxX && ch.Z >= g.MinZ && ch.Z <= g.MaxZ);
+            int id = gate?.Id ?? -1;
+            if (id == promptedGate) return;
+            promptedGate = id;
+            if (gate == null) { Send(NetMsgType.NET_MSG_GATE_PROMPT, new Pw().I32(-1).I32(0).I32(0).I32(0), "left the gate"); return; }
+            byte[] name = System.Text.Encoding.UTF8.GetBytes(NpcWorld.MapNames[gate.ToMap]);
+            Send(NetMsgType.NET_MSG_GATE_PROMPT, new Pw().I32(gate.Id).I32(gate.ToMap).I32(gate.ToGate).I32(name.Length).Raw(name),
+                 $"at gate {gate.Id} to map {gate.ToMap}");
+        }
+
+        /// <summary>9105: gate id, exit index. Standing in that gate's box: the move to its map.</summary>
+        [Handles(NetMsgType.NET_MSG_GATE_ENTER)]
+        private void OnGateEnter(byte[] p)
+        {
+            int id = new Pr(p).I32();
+            var gate = NpcWorld.Gates.FirstOrDefault(g => g.Map == ch.MapId && g.Id == id);
+            if (gate == null || id != promptedGate) { Log($"   not at gate {id}"); return; }
+            promptedGate = -1;
+            var (x, z) = NpcWorld.Spawns[(gate.ToMap, gate.ToGate)];
+            MoveTo(gate.ToMap, gate.ToGate, x, z);
         }
 
         // ---- quests ------------------------------------------------------------------------------

@@ -13,7 +13,7 @@ namespace RanUnityClient.Tests
         /// <summary>The shared Game (xunit takes a class fixture with one public constructor only).</summary>
         public sealed class Fixture : Game { }
 
-        const string Guide = "Mob_2000110_crow110", Trader = "Mob_2000111_crow111", Keeper = "Mob_2000112_crow112";
+        const string Guide = "Mob_2000110_crow110", Trader = "Mob_2000111_crow111", Keeper = "Mob_2000112_crow112", Driver = "Mob_2000113_crow113";
         const string Talk = "RanNpcTalkWindow/Frame/Body", FirstRow = Talk + "/Rows/Content/Row";
         readonly Game m_game;
 
@@ -57,6 +57,19 @@ namespace RanUnityClient.Tests
             p.Do("click " + FirstRow);
             p.Until("QuestTracker", "A First Errand");
             CloseTalk(p);
+        }
+
+        /// <summary>Buys the good in that cell at the trader's shop and closes it; the money left is shown there.</summary>
+        static void Buy(PlayerDriver p, string cell, string moneyLeft)
+        {
+            TapNpc(p, Trader, "Show me your goods");
+            p.Do("click " + FirstRow);
+            p.Until("RanNpcShopWindow", cell);
+            p.Do("click RanNpcShopWindow/Frame/Body/Grid/GridContent/" + cell);
+            p.Do("click RanNpcShopWindow/Frame/Body/DetailPane/ActionBtn");
+            p.Until("RanNpcShopWindow/Frame/Body/DetailPane/Money", moneyLeft);
+            p.Do("click RanNpcShopWindow/Frame/Body/DetailPane/CloseBtn");
+            p.Do("frames 30");
         }
 
         [Fact]
@@ -161,14 +174,7 @@ namespace RanUnityClient.Tests
             FinishErrand(p);
             p.Do("key T");
             p.Do("frames 30");
-            TapNpc(p, Trader, "Show me your goods");
-            p.Do("click " + FirstRow);
-            p.Until("RanNpcShopWindow", "BuyCell_0");
-            p.Do("click RanNpcShopWindow/Frame/Body/Grid/GridContent/BuyCell_0");
-            p.Do("click RanNpcShopWindow/Frame/Body/DetailPane/ActionBtn");
-            p.Until("RanNpcShopWindow/Frame/Body/DetailPane/Money", "700 Gold");
-            p.Do("click RanNpcShopWindow/Frame/Body/DetailPane/CloseBtn");
-            p.Do("frames 30");
+            Buy(p, "BuyCell_0", "700 Gold");
 
             TapNpc(p, Keeper, "I keep what you leave with me");
             p.Do("click " + FirstRow);
@@ -198,6 +204,66 @@ namespace RanUnityClient.Tests
             p.Do("click NumpadModal/NumpadCard/NumOK");
             p.Until(Box + "/Left/StoreMoney", "Storage: 0");
             Assert.Contains("Bag: 700", p.Screen(Box + "/Right/BagMoney"));
+        }
+
+        /// <summary>Asks the driver for the bus to the second map's stop.</summary>
+        static void RideToHilltop(PlayerDriver p)
+        {
+            TapNpc(p, Driver, "The bus runs");
+            p.Do("click " + FirstRow);
+            p.Until("RanBusWindow", "Row1");
+            p.Do("click RanBusWindow/Frame/Body/Left/Row1");
+            p.Until("RanBusWindow/Frame/Body/Right", "Hilltop");
+            p.Do("click RanBusWindow/Frame/Body/Right/Row0");
+            p.Do("frames 5");
+            p.Do("click RanBusWindow/Frame/Body/Footer/Go");
+        }
+
+        [Fact]
+        public void Bus_RefusedWithoutATicket_WithOneTakesTheCharacterToTheChosenStop()
+        {
+            var p = World("Rider");
+            RideToHilltop(p);
+            p.Until("ChatPeek", "You need a bus ticket.");
+            Assert.Contains("School Grounds", p.Screen("RanHudMobile"));
+
+            FinishErrand(p);
+            p.Do("key T");
+            p.Do("frames 30");
+            Buy(p, "BuyCell_2", "950 Gold");
+            RideToHilltop(p);
+            p.Until("RanHudMobile", "Hill Road");
+            p.Until("Player", s => s.StartsWith("Player  at (0, ") && s.Contains(", 120)"));
+        }
+
+        /// <summary>Walks ahead a stretch at a time until the gate's prompt names that map.</summary>
+        static void WalkToGate(PlayerDriver p, string map)
+        {
+            for (int i = 0; ; i++)
+            {
+                p.Do("hold W 2");
+                p.Do("wait 2.2");
+                string prompt = p.Screen("GatePrompt");
+                if (prompt != null && prompt.Contains(map + ": Move to the area.")) return;
+                Assert.True(i < 12, $"no gate to {map} ahead; the player is {p.Screen("Player")?.Split('\n')[0]}");
+            }
+        }
+
+        [Fact]
+        public void Gates_WalkingIntoTheGateTakesTheCharacterToTheSecondMapAndBack()
+        {
+            var p = World("Walker");
+            WalkToGate(p, "Hill Road");
+            p.Do("click GatePrompt/Move");
+            p.Until("RanHudMobile", "Hill Road");
+            p.Until("Mob_2000114_crow114", "at (-120, ");
+            Assert.Null(p.Screen("Mob_2000110_crow110"));
+
+            WalkToGate(p, "School Grounds");
+            p.Do("click GatePrompt/Move");
+            p.Until("RanHudMobile", "School Grounds");
+            p.Until("Player", s => s.StartsWith("Player  at (0, ") && s.Contains(", 200)"));
+            p.Until("Mob_2000110_crow110", "at (-330, ");
         }
     }
 }
