@@ -36,6 +36,10 @@ namespace GameServer
         /// <summary>The locker's first channel (the one usable without a rental) and its money.</summary>
         public List<HeldItem> Storage { get; set; } = new List<HeldItem>();
         public long StorageMoney { get; set; }
+        /// <summary>Where a recall takes the character back to (set by a teleport); map -1 for none.</summary>
+        public int LastCallMap { get; set; } = -1;
+        public float LastCallX { get; set; }
+        public float LastCallZ { get; set; }
     }
 
     /// <summary>The NPCs, their talk and the quests, shared by every session.</summary>
@@ -82,7 +86,8 @@ namespace GameServer
                     new Row(1, 1, KindStep, IconQuestIng, ActQuestStep, 1, 1),
                     new Row(2, 2, KindBasic, IconTrade, ActBasic, BasicMarket),
                 },
-            }, new[] { new Good(110, 0, 300), new Good(111, 0, 5000), new Good(112, 0, 50) }),
+            }, new[] { new Good(110, 0, 300), new Good(111, 0, 5000), new Good(112, 0, 50),
+                     new Good(113, 0, 100), new Good(114, 0, 100), new Good(115, 0, 100) }),
             new Npc(2, 112, "Keeper Oda", "keeper.ntk", -170f, 60f, false, new Dictionary<int, Row[]>
             {
                 [1] = new[] { new Row(1, 1, KindBasic, IconStorage, ActBasic, BasicStorage) },
@@ -141,7 +146,19 @@ namespace GameServer
             return itemRows.TryGetValue((mid, sid), out var row) ? row : (0, 0);
         }
 
-        public const int TypeTicket = 8;   // RanItemTable.TypeTicket: a bus ticket
+        // RanItemTable's types: a bus ticket, a recall scroll, a teleport card, a taxi card.
+        public const int TypeTicket = 8, TypeRecall = 4, TypeTeleport = 51, TypeTaxi = 54;
+
+        /// <summary>The taxi's stations: where on which map a fare sets the character down.</summary>
+        public sealed record TaxiStation(int Map, int Index, string Name, int Charge, float X, float Z);
+
+        public const int TaxiBasicCharge = 100;
+
+        public static readonly TaxiStation[] TaxiStations =
+        {
+            new TaxiStation(2, 0, "North Field", 50, 0f, 250f),
+            new TaxiStation(3, 0, "Ridge Path", 100, -60f, 200f),
+        };
 
         public static readonly Dictionary<int, string> MapNames = new Dictionary<int, string> { [2] = "School Grounds", [3] = "Hill Road" };
 
@@ -494,9 +511,86 @@ namespace GameServer
             int fb = !there ? 0 : ticket == null ? 2 : 1;
             Send(NetMsgType.NET_MSG_MOVEMAP_RESULT_FB, new Pw().U8(2).U8(fb), fb == 1 ? $"bus to {stop.Name}" : $"no bus ({fb})");
             if (fb != 1) return;
-            if (--ticket.Count <= 0) ch.Items.Remove(ticket);
-            SendItems("a bus ticket used");
+            UseUp(ticket);
             MoveTo(stop.Map, 0, stop.X, stop.Z);
+        }
+
+        /// <summary>9376: i64 taxi card guid. With the card in the bag: 9377 as HandleTaxi reads it (i64 card
+        /// guid, i32 basic charge, map count, (map index, map id, u16+UTF-8 name, station count, (station
+        /// index, charge, u16+UTF-8 name, npc mid, npc sid) each) each); else 9372 (3 = taxi, 2 = no card).</summary>
+        [Handles(NetMsgType.NET_MSG_TAXI_OPEN)]
+        private void OnTaxiOpen(byte[] p)
+        {
+            long guid = BitConverter.ToInt64(new Pr(p).Bytes(8), 0);
+            if (CardOf(guid, NpcWorld.TypeTaxi) == null) { Send(NetMsgType.NET_MSG_MOVEMAP_RESULT_FB, new Pw().U8(3).U8(2), "no taxi card"); return; }
+            var maps = NpcWorld.TaxiStations.GroupBy(t => t.Map).ToList();
+            var w = new Pw().I64(guid).I32(NpcWorld.TaxiBasicCharge).I32(maps.Count);
+            for (int m = 0; m < maps.Count; m++)
+            {
+                w.I32(m).I32(maps[m].Key).Str16(NpcWorld.MapNames[maps[m].Key]).I32(maps[m].Count());
+                foreach (var t in maps[m]) w.I32(t.Index).I32(t.Charge).Str16(t.Name).I32(0).I32(0);
+            }
+            Send(NetMsgType.NET_MSG_TAXI_STATIONS, w, $"{NpcWorld.TaxiStations.Length} taxi station(s)");
+        }
+
+        private HeldItem CardOf(long guid, int type) =>
+            ch.Items.FirstOrDefault(i => i.Slot < 0 && i.Guid == guid && NpcWorld.ItemRow(i.Mid, i.Sid).typeId == type);
+
+        /// <summary>9378: i64 card guid, map index, station index. The fare (as the taxi window shows it) is
+        /// paid and the character set down there: 9372 (3, 1), money, the move; 9372 (3, 3) for too little
+        /// money, (3, 2) without the card, (3, 6) for no such station.</summary>
+        [Handles(NetMsgType.NET_MSG_TAXI_REQ)]
+        private void OnTaxiRequest(byte[] p)
+        {
+            var r = new Pr(p);
+            long guid = BitConverter.ToInt64(r.Bytes(8), 0);
+            int mapIdx = r.I32(), stationIdx = r.I32();
+            var maps = NpcWorld.TaxiStations.GroupBy(t => t.Map).ToList();
+            var station = mapIdx >= 0 && mapIdx < maps.Count ? maps[mapIdx].FirstOrDefault(t => t.Index == stationIdx) : null;
+            // The basic fare, the station's charge when it lies on another map, and the land's 5% tax.
+            long fare = (NpcWorld.TaxiBasicCharge + (station != null && station.Map != ch.MapId ? station.Charge : 0)) * 105 / 100;
+            int fb = CardOf(guid, NpcWorld.TypeTaxi) == null ? 2 : station == null ? 6 : ch.Money < fare ? 3 : 1;
+            Send(NetMsgType.NET_MSG_MOVEMAP_RESULT_FB, new Pw().U8(3).U8(fb), fb == 1 ? $"taxi to {station.Name} for {fare}" : $"no taxi ({fb})");
+            if (fb != 1) return;
+            ch.Money -= (int)fare;
+            SendMoney();
+            MoveTo(station.Map, 0, station.X, station.Z);
+        }
+
+        /// <summary>9370: i64 card guid. A teleport card is used up and takes the character to the start of
+        /// the school grounds; where it stood becomes the return point (9373: map, x, y, z). 9372 (0 =
+        /// teleport, 0 done / 2 no such card).</summary>
+        [Handles(NetMsgType.NET_MSG_INVEN_TELEPORT_REQ)]
+        private void OnTeleport(byte[] p)
+        {
+            var card = CardOf(BitConverter.ToInt64(new Pr(p).Bytes(8), 0), NpcWorld.TypeTeleport);
+            Send(NetMsgType.NET_MSG_MOVEMAP_RESULT_FB, new Pw().U8(0).U8(card == null ? 2 : 0), card == null ? "no teleport card" : "teleport");
+            if (card == null) return;
+            UseUp(card);
+            ch.LastCallMap = ch.MapId; ch.LastCallX = ch.X; ch.LastCallZ = ch.Z;
+            Send(NetMsgType.NET_MSG_LASTCALL_UPDATE, new Pw().I32(ch.LastCallMap).F32(ch.LastCallX).F32(0f).F32(ch.LastCallZ),
+                 $"return point map {ch.LastCallMap} ({ch.LastCallX}, {ch.LastCallZ})");
+            var (x, z) = NpcWorld.Spawns[(2, 0)];
+            MoveTo(2, 0, x, z);
+        }
+
+        /// <summary>9371: i64 scroll guid. A recall scroll is used up and takes the character back to the
+        /// return point. 9372 (1 = recall, 0 done / 2 no such scroll / 4 no return point).</summary>
+        [Handles(NetMsgType.NET_MSG_INVEN_RECALL_REQ)]
+        private void OnRecall(byte[] p)
+        {
+            var scroll = CardOf(BitConverter.ToInt64(new Pr(p).Bytes(8), 0), NpcWorld.TypeRecall);
+            int fb = scroll == null ? 2 : ch.LastCallMap < 0 ? 4 : 0;
+            Send(NetMsgType.NET_MSG_MOVEMAP_RESULT_FB, new Pw().U8(1).U8(fb), fb == 0 ? "recall" : $"no recall ({fb})");
+            if (fb != 0) return;
+            UseUp(scroll);
+            MoveTo(ch.LastCallMap, 0, ch.LastCallX, ch.LastCallZ);
+        }
+
+        private void UseUp(HeldItem item)
+        {
+            if (--item.Count <= 0) ch.Items.Remove(item);
+            SendItems($"({item.Mid},{item.Sid}) used");
         }
 
         /// <summary>9106 as HandleMapChange reads it: map, gate, x, y, z, rotation. The client rebuilds

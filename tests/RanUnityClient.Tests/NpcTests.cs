@@ -265,5 +265,55 @@ namespace RanUnityClient.Tests
             p.Until("Player", s => s.StartsWith("Player  at (0, ") && s.Contains(", 200)"));
             p.Until("Mob_2000110_crow110", "at (-330, ");
         }
+
+        /// <summary>Uses the item in that bag cell from the inventory window's detail pane (its first button).</summary>
+        static void UseFromBag(PlayerDriver p, string cell, string name)
+        {
+            p.Do("key I");
+            p.Until("RanInventoryWindow", "invView");
+            p.Do("click RanInventoryWindow/Frame/Body/Right/invView/Content/" + cell);
+            p.Until("RanInventoryWindow/Frame/Body/Detail", $"Name  text=\"{name}\"");
+            p.Do("click RanInventoryWindow/Frame/Body/Detail/DetailBtn0");
+        }
+
+        [Fact]
+        public void Transport_TaxiToAStationOfTheSecondMap_TeleportToTheStart_RecallBack()
+        {
+            const string Shop = "RanNpcShopWindow/Frame/Body/";
+            var p = World("Traveller");
+            FinishErrand(p);
+            p.Do("key T");
+            p.Do("frames 30");
+            TapNpc(p, Trader, "Show me your goods");
+            p.Do("click " + FirstRow);
+            p.Until("RanNpcShopWindow", "BuyCell_5");
+            foreach (var (cell, left) in new[] { ("BuyCell_3", "900 Gold"), ("BuyCell_4", "800 Gold"), ("BuyCell_5", "700 Gold") })
+            {
+                p.Do("click " + Shop + "Grid/GridContent/" + cell);
+                p.Do("click " + Shop + "DetailPane/ActionBtn");
+                p.Until(Shop + "DetailPane/Money", left);
+            }
+            p.Do("click " + Shop + "DetailPane/CloseBtn");
+
+            UseFromBag(p, "Cell0", "Taxi Pass");
+            p.Until("RanTaxiWindow", "Row1");
+            p.Do("click RanTaxiWindow/Frame/Body/Left/Row1");
+            Assert.Contains("Ridge Path   210", p.Until("RanTaxiWindow/Frame/Body/Right", "Ridge Path"));
+            p.Do("click RanTaxiWindow/Frame/Body/Right/Row0");
+            p.Do("frames 5");
+            p.Do("click RanTaxiWindow/Frame/Body/Footer/Go");
+            p.Until("RanHudMobile", "Hill Road");
+            p.Until("Player", s => s.StartsWith("Player  at (-60, ") && s.Contains(", 200)"));
+
+            UseFromBag(p, "Cell1", "Waypoint Card");
+            p.Until("RanHudMobile", "School Grounds");
+            p.Until("Player", s => s.StartsWith("Player  at (0, 0, 0)"));
+
+            UseFromBag(p, "Cell2", "Return Scroll");
+            p.Until("RanHudMobile", "Hill Road");
+            p.Until("Player", s => s.StartsWith("Player  at (-60, ") && s.Contains(", 200)"));
+            p.Do("key I");
+            Assert.Contains("Value  text=\"490\"", p.Until("RanInventoryWindow/Frame/Body/Right/Money", "Value"));
+        }
     }
 }
