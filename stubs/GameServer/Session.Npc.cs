@@ -33,8 +33,10 @@ namespace GameServer
     {
         public List<QuestProg> Quests { get; set; } = new List<QuestProg>();
         public List<QuestEnd> QuestsDone { get; set; } = new List<QuestEnd>();
-        /// <summary>The locker's first channel (the one usable without a rental) and its money.</summary>
+        /// <summary>The locker's items (their Slot holds the locker channel) and its money; the first channel
+        /// is usable without a rental, channels 1-3 until their rental's end (unix seconds).</summary>
         public List<HeldItem> Storage { get; set; } = new List<HeldItem>();
+        public long[] StorageRentEnd { get; set; } = new long[4];
         public long StorageMoney { get; set; }
         /// <summary>Where a recall takes the character back to (set by a teleport); map -1 for none.</summary>
         public int LastCallMap { get; set; } = -1;
@@ -87,7 +89,7 @@ namespace GameServer
                     new Row(2, 2, KindBasic, IconTrade, ActBasic, BasicMarket),
                 },
             }, new[] { new Good(110, 0, 300), new Good(111, 0, 5000), new Good(112, 0, 50),
-                     new Good(113, 0, 100), new Good(114, 0, 100), new Good(115, 0, 100) }),
+                     new Good(113, 0, 100), new Good(114, 0, 100), new Good(115, 0, 100), new Good(116, 0, 200) }),
             new Npc(2, 112, "Keeper Oda", "keeper.ntk", -170f, 60f, false, new Dictionary<int, Row[]>
             {
                 [1] = new[] { new Row(1, 1, KindBasic, IconStorage, ActBasic, BasicStorage) },
@@ -147,7 +149,8 @@ namespace GameServer
         }
 
         // RanItemTable's types: a bus ticket, a recall scroll, a teleport card, a taxi card.
-        public const int TypeTicket = 8, TypeRecall = 4, TypeTeleport = 51, TypeTaxi = 54;
+        public const int TypeTicket = 8, TypeRecall = 4, TypeTeleport = 51, TypeTaxi = 54, TypeStorageCard = 18;
+        public const long StorageCardSpan = 30L * 86400L;   // a storage card rents a locker for 30 days
 
         /// <summary>The taxi's stations: where on which map a fare sets the character down.</summary>
         public sealed record TaxiStation(int Map, int Index, string Name, int Charge, float X, float Z);
@@ -384,9 +387,11 @@ namespace GameServer
 
         private const int StorageChannels = 5, StorageCells = 24;
 
-        /// <summary>9200: i32 gaeaId. At the keeper: 9201 as HandleInfo reads it (i64 money, a byte, u8
-        /// channel count, (u8 usable, i64 expiry) each: the first channel only is usable), then 9202 with
-        /// its items. Anywhere else 9209 (channel 0, 3 = no such NPC).</summary>
+        private bool StorageUsable(int channel) =>
+            channel == 0 || channel >= 1 && channel <= 3 && ch.StorageRentEnd[channel] > Now;
+
+        /// <summary>9200: i32 gaeaId. At the keeper: the locker's info and items. Anywhere else 9209
+        /// (channel 0, 3 = no such NPC).</summary>
         [Handles(NetMsgType.NET_MSG_STORAGE_OPEN_REQ)]
         private void OnStorageOpen(byte[] p)
         {
@@ -396,18 +401,26 @@ namespace GameServer
                 StorageFb(0, 3, "no storage NPC");
                 return;
             }
+            SendStorageInfo();
+            for (int c = 0; c < StorageChannels; c++) if (StorageUsable(c)) SendStorageItems(c);
+        }
+
+        /// <summary>9201 as HandleInfo reads it: i64 money, a byte, u8 channel count, (u8 usable, i64 rental
+        /// end) each.</summary>
+        private void SendStorageInfo()
+        {
             var w = new Pw().I64(ch.StorageMoney).U8(0).U8(StorageChannels);
-            for (int c = 0; c < StorageChannels; c++) w.U8(c == 0 ? 1 : 0).I64(0);
+            for (int c = 0; c < StorageChannels; c++) w.U8(StorageUsable(c) ? 1 : 0).I64(c >= 1 && c <= 3 ? ch.StorageRentEnd[c] : 0);
             Send(NetMsgType.NET_MSG_STORAGE_INFO, w, $"storage: money {ch.StorageMoney}");
-            SendStorageItems();
         }
 
         /// <summary>9202 as HandleItems reads it: u8 channel, i32 count, item records.</summary>
-        private void SendStorageItems()
+        private void SendStorageItems(int channel)
         {
-            var w = new Pw().U8(0).I32(ch.Storage.Count);
-            foreach (var i in ch.Storage.OrderBy(i => i.Cell)) Record(w, i);
-            Send(NetMsgType.NET_MSG_STORAGE_ITEMS, w, $"storage: {ch.Storage.Count} item(s)");
+            var items = ch.Storage.Where(i => i.Slot == channel).OrderBy(i => i.Cell).ToList();
+            var w = new Pw().U8(channel).I32(items.Count);
+            foreach (var i in items) Record(w, i);
+            Send(NetMsgType.NET_MSG_STORAGE_ITEMS, w, $"storage {channel}: {items.Count} item(s)");
         }
 
         /// <summary>9209 as HandleFb reads it: i32 channel, i32 feedback (1 done, 5 full, 7 no such item,
@@ -415,7 +428,7 @@ namespace GameServer
         private void StorageFb(int channel, int fb, string note) =>
             Send(NetMsgType.NET_MSG_STORAGE_FB, new Pw().I32(channel).I32(fb), note);
 
-        /// <summary>9203: gaeaId, u8 channel, i64 guid, i32 count. The bag item goes into the locker:
+        /// <summary>9203: gaeaId, u8 channel, i64 guid, i32 count. The bag item goes into that locker:
         /// the bag (9119) and the locker (9202) again.</summary>
         [Handles(NetMsgType.NET_MSG_STORAGE_DEPOSIT)]
         private void OnStorageDeposit(byte[] p)
@@ -425,16 +438,17 @@ namespace GameServer
             int channel = r.U8();
             long guid = BitConverter.ToInt64(r.Bytes(8), 0);
             var item = ch.Items.FirstOrDefault(i => i.Slot < 0 && i.Guid == guid);
-            if (channel != 0) { StorageFb(channel, 9, $"channel {channel} not usable"); return; }
+            if (!StorageUsable(channel)) { StorageFb(channel, 9, $"channel {channel} not usable"); return; }
             if (item == null) { StorageFb(channel, 7, $"no bag item {guid}"); return; }
-            if (ch.Storage.Count >= StorageCells) { StorageFb(channel, 5, "storage full"); return; }
+            var used = ch.Storage.Where(i => i.Slot == channel).Select(i => i.Cell).ToHashSet();
+            if (used.Count >= StorageCells) { StorageFb(channel, 5, "storage full"); return; }
             ch.Items.Remove(item);
-            var used = ch.Storage.Select(i => i.Cell).ToHashSet();
             item.Cell = Enumerable.Range(0, StorageCells).First(c => !used.Contains(c));
+            item.Slot = channel;
             ch.Storage.Add(item);
             Store.Save();
-            SendItems($"({item.Mid},{item.Sid}) into storage");
-            SendStorageItems();
+            SendItems($"({item.Mid},{item.Sid}) into storage {channel}");
+            SendStorageItems(channel);
             StorageFb(channel, 1, "deposited");
         }
 
@@ -446,16 +460,40 @@ namespace GameServer
             r.I32();
             int channel = r.U8();
             long guid = BitConverter.ToInt64(r.Bytes(8), 0);
-            var item = channel == 0 ? ch.Storage.FirstOrDefault(i => i.Guid == guid) : null;
+            var item = ch.Storage.FirstOrDefault(i => i.Slot == channel && i.Guid == guid);
             if (item == null) { StorageFb(channel, 7, $"no storage item {guid}"); return; }
             if (ch.Items.Count(i => i.Slot < 0) >= BagCells) { StorageFb(9204, 5, "no room in the bag"); return; }
             ch.Storage.Remove(item);
             item.Cell = FreeCell();
+            item.Slot = -1;
             ch.Items.Add(item);
             Store.Save();
-            SendItems($"({item.Mid},{item.Sid}) out of storage");
-            SendStorageItems();
+            SendItems($"({item.Mid},{item.Sid}) out of storage {channel}");
+            SendStorageItems(channel);
             StorageFb(channel, 1, "withdrawn");
+        }
+
+        /// <summary>9210: i64 card guid, u8 locker 1-3. A storage card in the bag is used up and rents that
+        /// locker 30 days on (from now, or from its current end): 9211 as HandleCardFb reads it (i32 status 1,
+        /// u8 locker, i64 end, i64 span), then the locker's info; 9211 status 2 without the card, 3 for a
+        /// locker out of range.</summary>
+        [Handles(NetMsgType.NET_MSG_STORAGE_CARD_USE)]
+        private void OnStorageCardUse(byte[] p)
+        {
+            var r = new Pr(p);
+            var card = CardOf(BitConverter.ToInt64(r.Bytes(8), 0), NpcWorld.TypeStorageCard);
+            int no = r.U8();
+            int status = card == null ? 2 : no < 1 || no > 3 ? 3 : 1;
+            if (status == 1)
+            {
+                UseUp(card);
+                ch.StorageRentEnd[no] = Math.Max(ch.StorageRentEnd[no], Now) + NpcWorld.StorageCardSpan;
+                Store.Save();
+            }
+            long end = status == 1 ? ch.StorageRentEnd[no] : 0;
+            Send(NetMsgType.NET_MSG_STORAGE_CARD_FB, new Pw().I32(status).U8(no).I64(end).I64(status == 1 ? end - Now : 0),
+                 $"storage card: locker {no}, status {status}");
+            if (status == 1) SendStorageInfo();
         }
 
         /// <summary>9206: gaeaId, i64 money: from the purse into the locker; 9207 the reverse. Both

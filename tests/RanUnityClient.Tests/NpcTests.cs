@@ -167,7 +167,7 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
-        public void Storage_ItemAndMoneyPutIn_TakenOut()
+        public void Storage_ACardRentsASecondLocker_ItemAndMoneyPutIn_TakenOut()
         {
             const string Box = "RanStorageWindow/Frame/Body", Bag = Box + "/Right/storebagView/Content/";
             var p = World("Keeper");
@@ -175,10 +175,23 @@ namespace RanUnityClient.Tests
             p.Do("key T");
             p.Do("frames 30");
             Buy(p, "BuyCell_0", "700 Gold");
+            Buy(p, "BuyCell_6", "500 Gold");
+            UseFromBag(p, "Cell1", "Locker Deed");
+            p.Until("RanStorageCardWindow", "Card1");
+            p.Do("click RanStorageCardWindow/Frame/Body/Card1");
+            p.Until("ChatPeek", "The locker is rented.");
+            Assert.Contains("Locker 2 is open until", p.Screen("ChatPeek"));
+            p.Do("key I");
+            p.Do("frames 30");
 
             TapNpc(p, Keeper, "I keep what you leave with me");
             p.Do("click " + FirstRow);
             p.Until(Box + "/Left/State", "Open");
+            p.Do("click " + Box + "/Left/Tab1");
+            p.Until(Box + "/Left/State", "29 d 23 h");
+            p.Do("click " + Box + "/Left/Tab2");
+            p.Until(Box + "/Left/State", "Locked");
+            p.Do("click " + Box + "/Left/Tab0");
             Assert.Contains("Storage: 0", p.Screen(Box + "/Left/StoreMoney"));
             p.Do("click " + Bag + "Cell0");
             p.Until(Box + "/Right/SaveItems", "ฝากของ (1)");
@@ -190,9 +203,9 @@ namespace RanUnityClient.Tests
             Assert.DoesNotContain("(1)", p.Screen(Box + "/Right/SaveItems"));
 
             p.Do("click " + Box + "/Right/SaveMoney");
-            foreach (string key in new[] { "Key9", "Key4", "Key10", "Key10" }) p.Do("click NumpadModal/NumpadCard/" + key);
+            foreach (string key in new[] { "Key9", "Key2", "Key10", "Key10" }) p.Do("click NumpadModal/NumpadCard/" + key);
             p.Do("click NumpadModal/NumpadCard/NumOK");
-            p.Until(Box + "/Left/StoreMoney", "Storage: 500");
+            p.Until(Box + "/Left/StoreMoney", "Storage: 300");
             Assert.Contains("Bag: 200", p.Screen(Box + "/Right/BagMoney"));
 
             p.Do("click " + Box + "/Left/DrawItems");
@@ -203,7 +216,7 @@ namespace RanUnityClient.Tests
             p.Do("click NumpadModal/NumpadCard/NumMax");
             p.Do("click NumpadModal/NumpadCard/NumOK");
             p.Until(Box + "/Left/StoreMoney", "Storage: 0");
-            Assert.Contains("Bag: 700", p.Screen(Box + "/Right/BagMoney"));
+            Assert.Contains("Bag: 500", p.Screen(Box + "/Right/BagMoney"));
         }
 
         /// <summary>Asks the driver for the bus to the second map's stop.</summary>
