@@ -107,7 +107,7 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
-        public void Quest_TakenAndGivenUp_TakenAgain_StepDoneAtTheTrader_CompletedForItsReward()
+        public void Quest_TakenAndGivenUp_TakenAgain_TheNavigatorWalksToTheTrader_DoneForItsReward()
         {
             var p = World("Quester");
             TakeErrand(p);
@@ -120,7 +120,14 @@ namespace RanUnityClient.Tests
             p.Do("key T");
             p.Do("frames 30");
 
-            FinishErrand(p);
+            TakeErrand(p);
+            var (x0, z0) = PlayerDriver.Ground(p.Screen("Player"));
+            p.Do("click QuestTracker/Panel/Body/Viewport/Content/Go");
+            p.Until("ChatPeek", "Done: Talk to Trader Penn");
+            var (x, z) = PlayerDriver.Ground(p.Screen("Player"));
+            Assert.True(x < x0 - 100 && z > z0, $"the navigator walked from ({x0}, {z0}) to ({x}, {z}), not to the trader at (-250, 60)");
+            p.Until("ChatPeek", "Reward received for A First Errand");
+            p.Do("key T");
             p.Do("click RanQuestWindow/Frame/Body/TabEnd");
             p.Until("RanQuestWindow/Frame/Body/List", "A First Errand [Complete/Done:1]");
         }
