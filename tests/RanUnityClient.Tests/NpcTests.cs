@@ -73,7 +73,7 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
-        public void Talk_TheNpcsTextAndChoices_AChoiceLeadsToItsPage()
+        public void Talk_TheNpcsTextAndChoices_AChoiceLeadsToItsPage_ThePromptNearAnNpcOpensItsTalk()
         {
             var p = World("Talker");
             string page = TapNpc(p, Guide, "Welcome to the school grounds");
@@ -86,6 +86,14 @@ namespace RanUnityClient.Tests
             Assert.Contains("Label  text=\"[Quest] A first errand\"", page);
             Assert.Contains("Label  text=\"Back\"", page);
             Assert.DoesNotContain("What is there to do here?", page);
+            CloseTalk(p);
+
+            Assert.Null(p.Screen("NpcTalkPrompt"));
+            p.Do("hold W 1");
+            p.Until("NpcTalkPrompt", "คุย");
+            p.Do("click NpcTalkPrompt");
+            page = p.Until(Talk, "The bus runs between the stops");
+            Assert.Contains("NpcName  text=\"Driver Sol\"", page);
         }
 
         /// <summary>Takes the errand, does its step at the trader and completes it at the quest window: 1,000 money.</summary>
