@@ -179,7 +179,6 @@ namespace GameServer
         [OnEnterWorld]
         private void EnterWorldNpcs()
         {
-            crowsSentFor = ch.MapId;
             PlaceNpcs();
             SendQuestSync();
             SendMarkers();
@@ -632,26 +631,24 @@ namespace GameServer
         }
 
         /// <summary>9106 as HandleMapChange reads it: map, gate, x, y, z, rotation. The client rebuilds
-        /// its world there; the map's NPCs follow on its first move report from the new map.</summary>
+        /// its world there and asks again, so the world (the map's NPCs with it) is sent again on its first
+        /// request, as at the join.</summary>
         private void MoveTo(int map, int gate, float x, float z)
         {
             ch.MapId = map; ch.GateId = gate; ch.X = x; ch.Y = 0f; ch.Z = z;
             Store.Save();
-            crowsSentFor = -1;
             Send(NetMsgType.NET_MSG_MAP_CHANGE, new Pw().I32(map).I32(gate).F32(x).F32(0f).F32(z).F32(0f), $"to map {map} gate {gate} at ({x}, {z})");
+            inWorld = false;
         }
 
-        private int crowsSentFor = -1;   // the map whose NPCs the client was last sent
         private int promptedGate = -1;
 
-        /// <summary>412 (the core's move, see OnMove), then: on a new map the NPCs of that map; inside a
-        /// gate's box, the gate's prompt (9104: gate id, to map, to gate, name length + UTF-8 name), and
+        /// <summary>412 (the core's move, see OnMove), then: inside a gate's box, the gate's prompt (9104: gate id, to map, to gate, name length + UTF-8 name), and
         /// on leaving it the prompt taken down (gate id -1).</summary>
         [Handles(NetMsgType.NET_MSG_GCTRL_MOVESTATE)]
         private void OnMoveNpc(byte[] p)
         {
             OnMove(p);
-            if (crowsSentFor != ch.MapId) { crowsSentFor = ch.MapId; PlaceNpcs(); SendMarkers(); }
             var gate = NpcWorld.Gates.FirstOrDefault(g => g.Map == ch.MapId && ch.X >= g.MinX && ch.X <= g.MaxX && ch.Z >= g.MinZ && ch.Z <= g.MaxZ);
             int id = gate?.Id ?? -1;
             if (id == promptedGate) return;

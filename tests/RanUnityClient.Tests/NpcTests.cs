@@ -33,11 +33,13 @@ namespace RanUnityClient.Tests
         {
             for (int i = 0; ; i++)
             {
-                p.Do("tap " + npc);
+                // the player refuses a tap while something on the screen covers the NPC
+                p.Process.Send("tap " + npc);
+                string answer = p.Process.WaitFor("^(ok \\w+$|player: \\w+: )", 60).Value;
                 p.Do("frames 20");
                 string screen = p.Screen(Talk);
                 if (screen != null && screen.Contains(text)) return screen;
-                Assert.True(i < 10, $"tapping {npc} opened no talk window with '{text}':\n{screen}");
+                Assert.True(i < 10, $"tapping {npc} opened no talk window with '{text}' ({answer}):\n{screen}");
                 p.Do("frames 30");
             }
         }
@@ -131,10 +133,9 @@ namespace RanUnityClient.Tests
             TakeErrand(p);
             var (x0, z0) = PlayerDriver.Ground(p.Screen("Player"));
             p.Do("click QuestTracker/Panel/Body/Viewport/Content/Go");
-            p.Until("ChatPeek", "Done: Talk to Trader Penn");
+            p.Until("ChatPeek", "Reward received for A First Errand");
             var (x, z) = PlayerDriver.Ground(p.Screen("Player"));
             Assert.True(x < x0 - 100 && z > z0, $"the navigator walked from ({x0}, {z0}) to ({x}, {z}), not to the trader at (-250, 60)");
-            p.Until("ChatPeek", "Reward received for A First Errand");
             p.Do("key T");
             p.Do("click RanQuestWindow/Frame/Body/TabEnd");
             p.Until("RanQuestWindow/Frame/Body/List", "A First Errand [Complete/Done:1]");
