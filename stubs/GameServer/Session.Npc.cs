@@ -1,6 +1,7 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
 // Session.Npc.cs: the NPCs placed near the start, their talk (pages and choices), the quests they
-// give, their shop, the storage, the bus and the gates. The talk files are held here as plain
+// give, their shop, the storage (and its card), the bus, the taxi, teleport and recall, and the gates
+// to a second map. The talk files are held here as plain
 // tables (the client keys its wording by the names sent: Data/npctalk_text). Layouts by the
 // client's parsers, named at each reply.
 using System;
@@ -17,7 +18,6 @@ namespace GameServer
         public int Step { get; set; }
         public long StartUnix { get; set; }
         public bool Talk { get; set; }
-        public int Kills { get; set; }
     }
 
     /// <summary>A quest the character finished or gave up.</summary>
@@ -758,7 +758,7 @@ namespace GameServer
         /// i32 mob count, u8 reach, u8 level, item count (none). The objectives the step has not
         /// are sent done.</summary>
         private static Pw ProgRecord(Pw w, QuestProg q) =>
-            w.I32(q.Id).I32(q.Step).I32(0).I64(q.StartUnix).U8(q.Talk ? 1 : 0).U8(1).U8(1).I32(q.Kills)
+            w.I32(q.Id).I32(q.Step).I32(0).I64(q.StartUnix).U8(q.Talk ? 1 : 0).U8(1).U8(1).I32(0)
              .U8(1).U8(1).I32(0);
 
         /// <summary>9157 as HandleSync reads it: the records held, then the ended ones (id, u8
