@@ -485,7 +485,7 @@ namespace GameServer
             int status = card == null ? 2 : no < 1 || no > 3 ? 3 : 1;
             if (status == 1)
             {
-                UseUp(card);
+                Consume(card);
                 ch.StorageRentEnd[no] = Math.Max(ch.StorageRentEnd[no], Now) + NpcWorld.StorageCardSpan;
                 Store.Save();
             }
@@ -548,7 +548,7 @@ namespace GameServer
             int fb = !there ? 0 : ticket == null ? 2 : 1;
             Send(NetMsgType.NET_MSG_MOVEMAP_RESULT_FB, new Pw().U8(2).U8(fb), fb == 1 ? $"bus to {stop.Name}" : $"no bus ({fb})");
             if (fb != 1) return;
-            UseUp(ticket);
+            Consume(ticket);
             MoveTo(stop.Map, 0, stop.X, stop.Z);
         }
 
@@ -603,7 +603,7 @@ namespace GameServer
             var card = CardOf(BitConverter.ToInt64(new Pr(p).Bytes(8), 0), NpcWorld.TypeTeleport);
             Send(NetMsgType.NET_MSG_MOVEMAP_RESULT_FB, new Pw().U8(0).U8(card == null ? 2 : 0), card == null ? "no teleport card" : "teleport");
             if (card == null) return;
-            UseUp(card);
+            Consume(card);
             ch.LastCallMap = ch.MapId; ch.LastCallX = ch.X; ch.LastCallZ = ch.Z;
             Send(NetMsgType.NET_MSG_LASTCALL_UPDATE, new Pw().I32(ch.LastCallMap).F32(ch.LastCallX).F32(0f).F32(ch.LastCallZ),
                  $"return point map {ch.LastCallMap} ({ch.LastCallX}, {ch.LastCallZ})");
@@ -620,13 +620,13 @@ namespace GameServer
             int fb = scroll == null ? 2 : ch.LastCallMap < 0 ? 4 : 0;
             Send(NetMsgType.NET_MSG_MOVEMAP_RESULT_FB, new Pw().U8(1).U8(fb), fb == 0 ? "recall" : $"no recall ({fb})");
             if (fb != 0) return;
-            UseUp(scroll);
+            Consume(scroll);
             MoveTo(ch.LastCallMap, 0, ch.LastCallX, ch.LastCallZ);
         }
 
-        private void UseUp(HeldItem item)
+        private void Consume(HeldItem item)
         {
-            if (--item.Count <= 0) ch.Items.Remove(item);
+            Spend(item);
             SendItems($"({item.Mid},{item.Sid}) used");
         }
 

@@ -15,6 +15,7 @@ namespace RanUnityClient.Tests
 
         const string Guide = "Mob_2000110_crow110", Trader = "Mob_2000111_crow111", Keeper = "Mob_2000112_crow112", Driver = "Mob_2000113_crow113";
         const string Talk = "RanNpcTalkWindow/Frame/Body", FirstRow = Talk + "/Rows/Content/Row";
+        const int Bought = 23;   // a new character's first free bag cell: 14 starting items (Session.Items.cs), then 9 cells of pet and vehicle items
         readonly Game m_game;
 
         public NpcTests(Fixture game) { m_game = game; }
@@ -137,6 +138,7 @@ namespace RanUnityClient.Tests
             var (x, z) = PlayerDriver.Ground(p.Screen("Player"));
             Assert.True(x < x0 - 100 && z > z0, $"the navigator walked from ({x0}, {z0}) to ({x}, {z}), not to the trader at (-250, 60)");
             p.Do("key T");
+            p.Until("RanQuestWindow", "TabEnd");
             p.Do("click RanQuestWindow/Frame/Body/TabEnd");
             p.Until("RanQuestWindow/Frame/Body/List", "A First Errand [Complete/Done:1]");
         }
@@ -165,12 +167,12 @@ namespace RanUnityClient.Tests
             p.Do("click " + Pane + "/ActionBtn");
             p.Until(Pane + "/Money", "700 Gold");
             p.Do("click " + Shop + "/Tab3");
-            p.Until(Shop + "/Grid", "SellCell_0");
+            p.Until(Shop + "/Grid", "SellCell_" + Bought);
 
-            p.Do("click " + Cells + "SellCell_0");
+            p.Do("click " + Cells + "SellCell_" + Bought);
             p.Do("click " + Pane + "/ActionBtn");
             p.Until(Pane + "/Money", "850 Gold");
-            Assert.DoesNotContain("SellCell_0", p.Until(Shop + "/Grid", s => !s.Contains("SellCell_0")));
+            Assert.DoesNotContain("SellCell_" + Bought, p.Until(Shop + "/Grid", s => !s.Contains("SellCell_" + Bought)));
 
             p.Do("click " + Shop + "/Tab4");
             Assert.Contains("Price  text=\"150\"", p.Until(Shop + "/Grid", "RebuyCell_0"));
@@ -179,7 +181,7 @@ namespace RanUnityClient.Tests
             p.Until("NoticePill", "Bought back.");
             p.Until(Pane + "/Money", "700 Gold");
             p.Do("click " + Shop + "/Tab3");
-            p.Until(Shop + "/Grid", "SellCell_0");
+            p.Until(Shop + "/Grid", "SellCell_" + Bought);
         }
 
         [Fact]
@@ -192,7 +194,7 @@ namespace RanUnityClient.Tests
             p.Do("frames 30");
             Buy(p, "BuyCell_0", "700 Gold");
             Buy(p, "BuyCell_6", "500 Gold");
-            UseFromBag(p, "Cell1", "Locker Deed");
+            UseFromBag(p, "Cell" + (Bought + 1), "Locker Deed");
             p.Until("RanStorageCardWindow", "Card1");
             p.Do("click RanStorageCardWindow/Frame/Body/Card1");
             p.Until("ChatPeek", "The locker is rented.");
@@ -324,7 +326,7 @@ namespace RanUnityClient.Tests
             }
             p.Do("click " + Shop + "DetailPane/CloseBtn");
 
-            UseFromBag(p, "Cell0", "Taxi Pass");
+            UseFromBag(p, "Cell" + Bought, "Taxi Pass");
             p.Until("RanTaxiWindow", "Row1");
             p.Do("click RanTaxiWindow/Frame/Body/Left/Row1");
             Assert.Contains("Ridge Path   210", p.Until("RanTaxiWindow/Frame/Body/Right", "Ridge Path"));
@@ -334,11 +336,11 @@ namespace RanUnityClient.Tests
             p.Until("RanHudMobile", "Hill Road");
             p.Until("Player", s => s.StartsWith("Player  at (-60, ") && s.Contains(", 200)"));
 
-            UseFromBag(p, "Cell1", "Waypoint Card");
+            UseFromBag(p, "Cell" + (Bought + 1), "Waypoint Card");
             p.Until("RanHudMobile", "School Grounds");
             p.Until("Player", s => s.StartsWith("Player  at (0, 0, 0)"));
 
-            UseFromBag(p, "Cell2", "Return Scroll");
+            UseFromBag(p, "Cell" + (Bought + 2), "Return Scroll");
             p.Until("RanHudMobile", "Hill Road");
             p.Until("Player", s => s.StartsWith("Player  at (-60, ") && s.Contains(", 200)"));
             p.Do("key I");

@@ -1,0 +1,91 @@
+using Xunit;
+
+namespace RanUnityClient.Tests
+{
+    /// <summary>The stand-in with a schedule for these tests: Tyranny over, Capture the Flag and Party Battlegrounds
+    /// starting in 15 and 10 minutes, the lucky draw 45 s after the start, everything else running now.</summary>
+    public sealed class WarsEventsGame : Game
+    {
+        public WarsEventsGame() : base("--schedule tyranny=-7200+3600,ctf=900+1800,pbg=600+1800,lucky=45") { }
+    }
+
+    /// <summary>Wars and events, driven through the player against the game server stand-in's schedule.</summary>
+    public sealed class WarsEventsTests : IClassFixture<WarsEventsGame>
+    {
+        readonly WarsEventsGame m_game;
+        public WarsEventsTests(WarsEventsGame game) { m_game = game; }
+
+        PlayerDriver OpenMenu(string name, string cell)
+        {
+            var p = m_game.InWorld(name);
+            p.Do("key Backquote");
+            p.Until("RanMenuWindow", cell);
+            p.Do("click " + cell);
+            return p;
+        }
+
+        [Fact]
+        public void PvpHub_OverIsRefused_RunningIsEnteredWithItsBoard_RegistrationOnlyRegisters()
+        {
+            var a = OpenMenu("Alicia", "Cell_pvp");
+            string hub = a.Until("Ep1WarWindow", "<b>Tyranny</b>");
+            Assert.Contains("ยังไม่เริ่ม", hub);                                                    // over: not running
+            Assert.Contains("Party Battlegrounds", hub);                                           // the Ep7 wars' tabs: they have a state
+            a.Do("click Btn_reg");
+            a.Until("NoticePill", "ทำรายการไม่สำเร็จ (รหัส 1)");                               // refused: not possible
+
+            a.Do("click Btn_wtab2");
+            Assert.DoesNotContain("Btn_rejoin", a.Until("Ep1WarWindow", "เปิดลงทะเบียน"));       // CTF: registration only
+            a.Do("click Btn_regA");
+            a.Until("Ep1WarWindow", "ลงทะเบียนแล้ว (ทีมแดง)");
+
+            a.Do("click Btn_wtab1");
+            a.Until("Ep1WarWindow", "<b>School Wars</b>  กำลังรบ");
+            a.Do("click Btn_reg");
+            a.Until("Ep1WarWindow", "Btn_unreg");
+            a.Do("click Btn_rejoin");
+            a.Until("Ep1WarBoard", "School Wars · กำลังรบ");
+            Assert.Contains("ฆ่า 0", a.Until("Ep1WarBoard", "ของคุณ: อันดับ 1"));
+        }
+
+        [Fact]
+        public void EventListClubWarAndBossTimes_FollowTheSchedule()
+        {
+            var a = OpenMenu("Alicia", "Cell_event");
+            string list = a.Until("RanEventWindow", "รอบละ 60 นาที");                               // the stand-in's School Wars setting
+            Assert.Contains("Card_oddeven", list);
+            a.Do("click Card_clubwar_eroom/Btn");
+            Assert.Contains("กำลังศึก", a.Until("RanClubWarWindow", "Old Library"));                 // the club war room, running now
+            a.Do("click RanClubWarWindow/Frame/Close");
+
+            a.Do("key Backquote");
+            a.Until("RanMenuWindow", "Cell_boss");
+            a.Do("click Cell_boss");
+            string bosses = a.Until("RanBossInfoWindow", "Gloomwing");
+            Assert.Matches("Rustjaw[^\\n]*\\n[^\\n]*\\n[^\\n]*เกิดแล้ว", bosses);                  // running now: up
+            Assert.Matches("Gloomwing[^\\n]*\\n[^\\n]*\\n\\s*Clock  text=\"[23]\\d:\\d\\d\"", bosses);    // half an hour after the start
+        }
+
+        [Fact]
+        public void OddEven_StakeNotHeld_IsRefused()
+        {
+            var a = OpenMenu("Alicia", "Cell_event");
+            a.Until("RanEventWindow", "Card_oddeven");
+            a.Do("click Card_oddeven/Btn");
+            string game = a.Until("RanOddEvenWindow", "เงินไม่พอค่าเล่นรอบนี้ (100)");                 // a new character holds no money
+            Assert.Contains("วางเดิมพัน (100)", game);
+            Assert.Contains("Silver Luck Token", game);
+            a.Do("click QuitBtn");
+        }
+
+        [Fact]
+        public void LuckyDraw_AnnouncesOneCharacterOfEachSchoolInTheWorld_AndKeepsItAsTheLastResult()
+        {
+            var a = m_game.InWorld("Alicia");
+            a.Until("RanWarLuckyBanner", s => s.Contains("Lucky draw") && s.Contains("Alicia (school 1)"), 90);
+            a.Do("click RanWarLuckyBanner/View");
+            Assert.Contains("C0  text=\"Alicia\"", a.Until("RanWarResultWindow", "WarTab0"));             // the last result: the draw
+            a.Do("click RanWarResultWindow/Frame/Close");
+        }
+    }
+}
