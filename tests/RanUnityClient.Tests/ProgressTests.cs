@@ -18,7 +18,11 @@ namespace RanUnityClient.Tests
         /// <summary>Opens the grid menu (the ` key) if it is closed and clicks that entry.</summary>
         static void Menu(PlayerDriver p, string entry)
         {
-            if (p.Screen("RanMenuWindow") == null) p.Do("key Backquote");
+            for (int i = 0; i < 3 && p.Screen("RanMenuWindow") == null; i++)
+            {
+                p.Do("key Backquote");                                   // a press made while a frame is slow may be taken by the HUD
+                p.Do("frames 20");
+            }
             p.Until("RanMenuWindow", "Cell_" + entry);
             p.Do("click Cell_" + entry);
         }

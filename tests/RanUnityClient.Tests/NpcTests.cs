@@ -1,0 +1,350 @@
+using System;
+using Xunit;
+
+namespace RanUnityClient.Tests
+{
+    /// <summary>
+    /// The NPCs the game server stand-in places near the start, driven as a user drives them: a tap on the NPC (or its
+    /// prompt) opens the talk window, each choice is clicked there, the windows it leads to are used, the result read off
+    /// the dump. Each test has its own character, so no test rests on another's.
+    /// </summary>
+    public sealed class NpcTests : IClassFixture<NpcTests.Fixture>
+    {
+        /// <summary>The shared Game (xunit takes a class fixture with one public constructor only).</summary>
+        public sealed class Fixture : Game { }
+
+        const string Guide = "Mob_2000110_crow110", Trader = "Mob_2000111_crow111", Keeper = "Mob_2000112_crow112", Driver = "Mob_2000113_crow113";
+        const string Talk = "RanNpcTalkWindow/Frame/Body", FirstRow = Talk + "/Rows/Content/Row";
+        const int Bought = 23;   // a new character's first free bag cell: 14 starting items (Session.Items.cs), then 9 cells of pet and vehicle items
+        readonly Game m_game;
+
+        public NpcTests(Fixture game) { m_game = game; }
+
+        /// <summary>The world of a new character, with nothing over it that takes a tap.</summary>
+        PlayerDriver World(string name)
+        {
+            var p = m_game.InWorld(name);
+            if (p.Screen("RanRosterDiag") != null) p.Do("click RanRosterDiag/Panel/Close");
+            return p;
+        }
+
+        /// <summary>Taps the NPC until its talk window shows that text (the first frames of the world may still hold
+        /// something over it that takes the tap).</summary>
+        static string TapNpc(PlayerDriver p, string npc, string text)
+        {
+            for (int i = 0; ; i++)
+            {
+                // the player refuses a tap while something on the screen covers the NPC
+                p.Process.Send("tap " + npc);
+                string answer = p.Process.WaitFor("^(ok \\w+$|player: \\w+: )", 60).Value;
+                p.Do("frames 20");
+                string screen = p.Screen(Talk);
+                if (screen != null && screen.Contains(text)) return screen;
+                Assert.True(i < 10, $"tapping {npc} opened no talk window with '{text}' ({answer}):\n{screen}");
+                p.Do("frames 30");
+            }
+        }
+
+        static void CloseTalk(PlayerDriver p)
+        {
+            p.Do("click " + Talk + "/CloseBtn");
+            p.Do("frames 30");
+        }
+
+        /// <summary>Takes the guide's errand: the guide's first page, its choice to the second page, the quest row there.</summary>
+        static void TakeErrand(PlayerDriver p)
+        {
+            TapNpc(p, Guide, "Welcome to the school grounds");
+            p.Do("click " + FirstRow);
+            p.Until(Talk, "[Quest] A first errand");
+            p.Do("click " + FirstRow);
+            p.Until("QuestTracker", "A First Errand");
+            CloseTalk(p);
+        }
+
+        /// <summary>Buys the good in that cell at the trader's shop and closes it; the money left is shown there.</summary>
+        static void Buy(PlayerDriver p, string cell, string moneyLeft)
+        {
+            TapNpc(p, Trader, "Show me your goods");
+            p.Do("click " + FirstRow);
+            p.Until("RanNpcShopWindow", cell);
+            p.Do("click RanNpcShopWindow/Frame/Body/Grid/GridContent/" + cell);
+            p.Do("click RanNpcShopWindow/Frame/Body/DetailPane/ActionBtn");
+            p.Until("RanNpcShopWindow/Frame/Body/DetailPane/Money", moneyLeft);
+            p.Do("click RanNpcShopWindow/Frame/Body/DetailPane/CloseBtn");
+            p.Do("frames 30");
+        }
+
+        [Fact]
+        public void Talk_TheNpcsTextAndChoices_AChoiceLeadsToItsPage_ThePromptNearAnNpcOpensItsTalk()
+        {
+            var p = World("Talker");
+            string page = TapNpc(p, Guide, "Welcome to the school grounds");
+            Assert.Contains("NpcName  text=\"Guide Marlo\"", page);
+            Assert.Contains("Label  text=\"What is there to do here?\"", page);
+            Assert.Contains("Label  text=\"Goodbye\"", page);
+
+            p.Do("click " + FirstRow);
+            page = p.Until(Talk, "The trader keeps a stall");
+            Assert.Contains("Label  text=\"[Quest] A first errand\"", page);
+            Assert.Contains("Label  text=\"Back\"", page);
+            Assert.DoesNotContain("What is there to do here?", page);
+            CloseTalk(p);
+
+            Assert.Null(p.Screen("NpcTalkPrompt"));
+            p.Do("hold W 1");
+            p.Until("NpcTalkPrompt", "คุย");
+            p.Do("click NpcTalkPrompt");
+            page = p.Until(Talk, "The bus runs between the stops");
+            Assert.Contains("NpcName  text=\"Driver Sol\"", page);
+        }
+
+        /// <summary>Takes the errand, does its step at the trader and completes it at the quest window: 1,000 money.</summary>
+        static void FinishErrand(PlayerDriver p)
+        {
+            TakeErrand(p);
+            string trader = TapNpc(p, Trader, "Fresh goods");
+            Assert.Contains("[Step] The guide sent me", trader);
+            p.Do("click " + FirstRow);
+            p.Until(Talk, s => !s.Contains("The guide sent me"));
+            CloseTalk(p);
+
+            p.Do("key T");
+            string window = p.Until("RanQuestWindow", "Label  text=\"Complete\"");
+            Assert.Contains("Label  text=\"Greet the trader\"", window);
+            p.Do("click RanQuestWindow/Frame/Body/Left");
+            p.Until("ChatPeek", "Reward received for A First Errand");
+            Assert.Contains("1,000", p.Screen("ChatPeek"));
+        }
+
+        [Fact]
+        public void Quest_TakenAndGivenUp_TakenAgain_TheNavigatorWalksToTheTrader_DoneForItsReward()
+        {
+            var p = World("Quester");
+            TakeErrand(p);
+            Assert.Contains("Greet the trader", p.Screen("QuestTracker"));
+            p.Do("key T");
+            p.Until("RanQuestWindow", "Label  text=\"Give up\"");
+            p.Do("click RanQuestWindow/Frame/Body/Left");
+            p.Do("click Yes");
+            p.Until("QuestTracker", s => !s.Contains("A First Errand"));
+            p.Do("key T");
+            p.Do("frames 30");
+
+            TakeErrand(p);
+            var (x0, z0) = PlayerDriver.Ground(p.Screen("Player"));
+            p.Do("click QuestTracker/Panel/Body/Viewport/Content/Go");
+            p.Until("ChatPeek", "Reward received for A First Errand");
+            var (x, z) = PlayerDriver.Ground(p.Screen("Player"));
+            Assert.True(x < x0 - 100 && z > z0, $"the navigator walked from ({x0}, {z0}) to ({x}, {z}), not to the trader at (-250, 60)");
+            p.Do("key T");
+            p.Until("RanQuestWindow", "TabEnd");
+            p.Do("click RanQuestWindow/Frame/Body/TabEnd");
+            p.Until("RanQuestWindow/Frame/Body/List", "A First Errand [Complete/Done:1]");
+        }
+
+        [Fact]
+        public void Shop_TooLittleMoneyRefused_Bought_Sold_BoughtBack()
+        {
+            const string Shop = "RanNpcShopWindow/Frame/Body", Pane = Shop + "/DetailPane", Cells = Shop + "/Grid/GridContent/";
+            var p = World("Shopper");
+            FinishErrand(p);
+            p.Do("key T");
+            p.Do("frames 30");
+            TapNpc(p, Trader, "Show me your goods");
+            p.Do("click " + FirstRow);
+            p.Until(Shop, "BuyCell_1");
+            Assert.Contains("1,000 Gold", p.Screen(Pane + "/Money"));
+
+            p.Do("click " + Cells + "BuyCell_1");
+            Assert.Contains("Name  text=\"Lantern Charm\"", p.Screen(Pane));
+            p.Do("click " + Pane + "/ActionBtn");
+            p.Until("NoticePill", "เงินไม่พอ");
+            Assert.Contains("1,000 Gold", p.Screen(Pane + "/Money"));
+
+            p.Do("click " + Cells + "BuyCell_0");
+            Assert.Contains("Name  text=\"Trail Bread\"", p.Screen(Pane));
+            p.Do("click " + Pane + "/ActionBtn");
+            p.Until(Pane + "/Money", "700 Gold");
+            p.Do("click " + Shop + "/Tab3");
+            p.Until(Shop + "/Grid", "SellCell_" + Bought);
+
+            p.Do("click " + Cells + "SellCell_" + Bought);
+            p.Do("click " + Pane + "/ActionBtn");
+            p.Until(Pane + "/Money", "850 Gold");
+            Assert.DoesNotContain("SellCell_" + Bought, p.Until(Shop + "/Grid", s => !s.Contains("SellCell_" + Bought)));
+
+            p.Do("click " + Shop + "/Tab4");
+            Assert.Contains("Price  text=\"150\"", p.Until(Shop + "/Grid", "RebuyCell_0"));
+            p.Do("click " + Cells + "RebuyCell_0");
+            p.Do("click " + Pane + "/ActionBtn");
+            p.Until("NoticePill", "Bought back.");
+            p.Until(Pane + "/Money", "700 Gold");
+            p.Do("click " + Shop + "/Tab3");
+            p.Until(Shop + "/Grid", "SellCell_" + Bought);
+        }
+
+        [Fact]
+        public void Storage_ACardRentsASecondLocker_ItemAndMoneyPutIn_TakenOut()
+        {
+            const string Box = "RanStorageWindow/Frame/Body", Bag = Box + "/Right/storebagView/Content/";
+            var p = World("Keeper");
+            FinishErrand(p);
+            p.Do("key T");
+            p.Do("frames 30");
+            Buy(p, "BuyCell_0", "700 Gold");
+            Buy(p, "BuyCell_6", "500 Gold");
+            UseFromBag(p, "Cell" + (Bought + 1), "Locker Deed");
+            p.Until("RanStorageCardWindow", "Card1");
+            p.Do("click RanStorageCardWindow/Frame/Body/Card1");
+            p.Until("ChatPeek", "The locker is rented.");
+            Assert.Contains("Locker 2 is open until", p.Screen("ChatPeek"));
+            p.Do("key I");
+            p.Do("frames 30");
+
+            TapNpc(p, Keeper, "I keep what you leave with me");
+            p.Do("click " + FirstRow);
+            p.Until(Box + "/Left/State", "Open");
+            p.Do("click " + Box + "/Left/Tab1");
+            p.Until(Box + "/Left/State", "29 d 23 h");
+            p.Do("click " + Box + "/Left/Tab2");
+            p.Until(Box + "/Left/State", "Locked");
+            p.Do("click " + Box + "/Left/Tab0");
+            Assert.Contains("Storage: 0", p.Screen(Box + "/Left/StoreMoney"));
+            p.Do("click " + Bag + "Cell0");
+            p.Until(Box + "/Right/SaveItems", "ฝากของ (1)");
+            p.Do("click " + Box + "/Right/SaveItems");
+            p.Do("frames 20");
+            p.Do("click " + Box + "/Left/Cell0");
+            p.Until(Box + "/Left/DrawItems", "ถอนของ (1)");
+            p.Do("click " + Bag + "Cell0");
+            Assert.DoesNotContain("(1)", p.Screen(Box + "/Right/SaveItems"));
+
+            p.Do("click " + Box + "/Right/SaveMoney");
+            foreach (string key in new[] { "Key9", "Key2", "Key10", "Key10" }) p.Do("click NumpadModal/NumpadCard/" + key);
+            p.Do("click NumpadModal/NumpadCard/NumOK");
+            p.Until(Box + "/Left/StoreMoney", "Storage: 300");
+            Assert.Contains("Bag: 200", p.Screen(Box + "/Right/BagMoney"));
+
+            p.Do("click " + Box + "/Left/DrawItems");
+            p.Until(Box + "/Left/DrawItems", s => !s.Contains("(1)"));
+            p.Do("click " + Bag + "Cell0");
+            p.Until(Box + "/Right/SaveItems", "ฝากของ (1)");
+            p.Do("click " + Box + "/Left/DrawMoney");
+            p.Do("click NumpadModal/NumpadCard/NumMax");
+            p.Do("click NumpadModal/NumpadCard/NumOK");
+            p.Until(Box + "/Left/StoreMoney", "Storage: 0");
+            Assert.Contains("Bag: 500", p.Screen(Box + "/Right/BagMoney"));
+        }
+
+        /// <summary>Asks the driver for the bus to the second map's stop.</summary>
+        static void RideToHilltop(PlayerDriver p)
+        {
+            TapNpc(p, Driver, "The bus runs");
+            p.Do("click " + FirstRow);
+            p.Until("RanBusWindow", "Row1");
+            p.Do("click RanBusWindow/Frame/Body/Left/Row1");
+            p.Until("RanBusWindow/Frame/Body/Right", "Hilltop");
+            p.Do("click RanBusWindow/Frame/Body/Right/Row0");
+            p.Do("frames 5");
+            p.Do("click RanBusWindow/Frame/Body/Footer/Go");
+        }
+
+        [Fact]
+        public void Bus_RefusedWithoutATicket_WithOneTakesTheCharacterToTheChosenStop()
+        {
+            var p = World("Rider");
+            RideToHilltop(p);
+            p.Until("ChatPeek", "You need a bus ticket.");
+            Assert.Contains("School Grounds", p.Screen("RanHudMobile"));
+
+            FinishErrand(p);
+            p.Do("key T");
+            p.Do("frames 30");
+            Buy(p, "BuyCell_2", "950 Gold");
+            RideToHilltop(p);
+            p.Until("RanHudMobile", "Hill Road");
+            p.Until("Player", s => s.StartsWith("Player  at (0, ") && s.Contains(", 120)"));
+        }
+
+        /// <summary>Walks ahead a stretch at a time until the gate's prompt names that map.</summary>
+        static void WalkToGate(PlayerDriver p, string map)
+        {
+            for (int i = 0; ; i++)
+            {
+                p.Do("hold W 2");
+                p.Do("wait 2.2");
+                string prompt = p.Screen("GatePrompt");
+                if (prompt != null && prompt.Contains(map + ": Move to the area.")) return;
+                Assert.True(i < 12, $"no gate to {map} ahead; the player is {p.Screen("Player")?.Split('\n')[0]}");
+            }
+        }
+
+        [Fact]
+        public void Gates_WalkingIntoTheGateTakesTheCharacterToTheSecondMapAndBack()
+        {
+            var p = World("Walker");
+            WalkToGate(p, "Hill Road");
+            p.Do("click GatePrompt/Move");
+            p.Until("RanHudMobile", "Hill Road");
+            p.Until("Mob_2000114_crow114", "at (-120, ");
+            Assert.Null(p.Screen("Mob_2000110_crow110"));
+
+            WalkToGate(p, "School Grounds");
+            p.Do("click GatePrompt/Move");
+            p.Until("RanHudMobile", "School Grounds");
+            p.Until("Player", s => s.StartsWith("Player  at (0, ") && s.Contains(", 200)"));
+            p.Until("Mob_2000110_crow110", "at (-330, ");
+        }
+
+        /// <summary>Uses the item in that bag cell from the inventory window's detail pane (its first button).</summary>
+        static void UseFromBag(PlayerDriver p, string cell, string name)
+        {
+            p.Do("key I");
+            p.Until("RanInventoryWindow", "invView");
+            p.Do("click RanInventoryWindow/Frame/Body/Right/invView/Content/" + cell);
+            p.Until("RanInventoryWindow/Frame/Body/Detail", $"Name  text=\"{name}\"");
+            p.Do("click RanInventoryWindow/Frame/Body/Detail/DetailBtn0");
+        }
+
+        [Fact]
+        public void Transport_TaxiToAStationOfTheSecondMap_TeleportToTheStart_RecallBack()
+        {
+            const string Shop = "RanNpcShopWindow/Frame/Body/";
+            var p = World("Traveller");
+            FinishErrand(p);
+            p.Do("key T");
+            p.Do("frames 30");
+            TapNpc(p, Trader, "Show me your goods");
+            p.Do("click " + FirstRow);
+            p.Until("RanNpcShopWindow", "BuyCell_5");
+            foreach (var (cell, left) in new[] { ("BuyCell_3", "900 Gold"), ("BuyCell_4", "800 Gold"), ("BuyCell_5", "700 Gold") })
+            {
+                p.Do("click " + Shop + "Grid/GridContent/" + cell);
+                p.Do("click " + Shop + "DetailPane/ActionBtn");
+                p.Until(Shop + "DetailPane/Money", left);
+            }
+            p.Do("click " + Shop + "DetailPane/CloseBtn");
+
+            UseFromBag(p, "Cell" + Bought, "Taxi Pass");
+            p.Until("RanTaxiWindow", "Row1");
+            p.Do("click RanTaxiWindow/Frame/Body/Left/Row1");
+            Assert.Contains("Ridge Path   210", p.Until("RanTaxiWindow/Frame/Body/Right", "Ridge Path"));
+            p.Do("click RanTaxiWindow/Frame/Body/Right/Row0");
+            p.Do("frames 5");
+            p.Do("click RanTaxiWindow/Frame/Body/Footer/Go");
+            p.Until("RanHudMobile", "Hill Road");
+            p.Until("Player", s => s.StartsWith("Player  at (-60, ") && s.Contains(", 200)"));
+
+            UseFromBag(p, "Cell" + (Bought + 1), "Waypoint Card");
+            p.Until("RanHudMobile", "School Grounds");
+            p.Until("Player", s => s.StartsWith("Player  at (0, 0, 0)"));
+
+            UseFromBag(p, "Cell" + (Bought + 2), "Return Scroll");
+            p.Until("RanHudMobile", "Hill Road");
+            p.Until("Player", s => s.StartsWith("Player  at (-60, ") && s.Contains(", 200)"));
+            p.Do("key I");
+            Assert.Contains("Value  text=\"490\"", p.Until("RanInventoryWindow/Frame/Body/Right/Money", "Value"));
+        }
+    }
+}
