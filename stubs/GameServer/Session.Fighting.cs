@@ -111,7 +111,7 @@ namespace GameServer
             new Mob { GaeaId = 5002, Kind = Slime, X = -50f, Z = -45f, Hp = Slime.MaxHp },
             new Mob { GaeaId = 5003, Kind = Boar, X = 60f, Z = -20f, Hp = Boar.MaxHp },
             new Mob { GaeaId = 5004, Kind = Brute, X = -60f, Z = 70f, Hp = Brute.MaxHp },
-            new Mob { GaeaId = 5005, Kind = Guide, X = -30f, Z = -20f, Hp = Guide.MaxHp },
+            new Mob { GaeaId = 5005, Kind = Guide, X = 200f, Z = -100f, Hp = Guide.MaxHp },   // out of the talk prompt's reach of the start and of the way to the NPC area's driver
         };
 
         public static readonly List<Drop> Drops = new List<Drop>();
