@@ -114,6 +114,7 @@ namespace GameServer
         private int Need(int n) { if (At + n > p.Length) throw new InvalidDataException("payload too short"); int a = At; At += n; return a; }
         public int I32() => BitConverter.ToInt32(p, Need(4));
         public uint U32() => BitConverter.ToUInt32(p, Need(4));
+        public long I64() => BitConverter.ToInt64(p, Need(8));
         public ushort U16() => BitConverter.ToUInt16(p, Need(2));
         public byte U8() => p[Need(1)];
         public float F32() => BitConverter.ToSingle(p, Need(4));

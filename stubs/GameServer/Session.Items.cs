@@ -218,7 +218,7 @@ namespace GameServer
         {
             var r = new Pr(p);
             int mid = r.I32(), sid = r.I32(), slot = r.I32();
-            long guid = r.Left >= 8 ? I64(r) : 0;
+            long guid = r.Left >= 8 ? r.I64() : 0;
             var it = Find(guid, mid, sid);
             var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
             if (row == null) { ItemAction(1, "no such item in the bag"); return; }
@@ -307,7 +307,7 @@ namespace GameServer
         {
             var r = new Pr(p);
             int mid = r.I32(), sid = r.I32();
-            long guid = r.Left >= 8 ? I64(r) : 0;
+            long guid = r.Left >= 8 ? r.I64() : 0;
             var it = Find(guid, mid, sid);
             var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
             if (row == null || row.DrugId == 0) { ItemAction(1, "nothing to use"); return; }
@@ -340,7 +340,7 @@ namespace GameServer
         {
             var r = new Pr(p);
             int mid = r.I32(), sid = r.I32();
-            long guid = I64(r);
+            long guid = r.I64();
             int count = r.Left >= 4 ? r.I32() : 1;
             var it = Find(guid, mid, sid);
             var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
@@ -392,7 +392,7 @@ namespace GameServer
         private void OnInvenMove(byte[] p)
         {
             var r = new Pr(p);
-            long guid = I64(r);
+            long guid = r.I64();
             int cell = r.I32();
             var it = Find(guid);
             if (it == null || it.Slot >= 0 || cell < 0 || cell >= BagCells)
@@ -422,7 +422,7 @@ namespace GameServer
         private void OnInvenSplit(byte[] p)
         {
             var r = new Pr(p);
-            long guid = I64(r);
+            long guid = r.I64();
             int n = r.U16(), cell = r.Left >= 4 ? r.I32() : -1;
             var it = Find(guid);
             int code = it == null || it.Slot >= 0 || (ItemData.Get(it.Mid, it.Sid)?.PileMax ?? 1) <= 1 ? 4
@@ -449,7 +449,7 @@ namespace GameServer
         {
             var r = new Pr(p);
             int mid = r.I32(), sid = r.I32();
-            long guid = r.Left >= 8 ? I64(r) : 0;
+            long guid = r.Left >= 8 ? r.I64() : 0;
             var it = Find(guid, mid, sid);
             var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
             if (row == null) { ItemAction(11, "no such box in the bag"); return; }
@@ -479,7 +479,7 @@ namespace GameServer
         private void OnGarbage(byte[] p)
         {
             var r = new Pr(p);
-            long guid = I64(r), cardGuid = r.Left >= 8 ? I64(r) : 0;
+            long guid = r.I64(), cardGuid = r.Left >= 8 ? r.I64() : 0;
             var it = Find(guid);
             var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
             var card = cardGuid == 0 ? null : Find(cardGuid);
@@ -510,7 +510,7 @@ namespace GameServer
         private void OnGrind(byte[] p)
         {
             var r = new Pr(p);
-            long targetGuid = I64(r), stoneGuid = I64(r);
+            long targetGuid = r.I64(), stoneGuid = r.I64();
             HeldItem target = Find(targetGuid), stone = Find(stoneGuid);
             var tRow = target == null || target.Slot >= 0 ? null : ItemData.Get(target.Mid, target.Sid);
             var sRow = stone == null || stone.Slot >= 0 ? null : ItemData.Get(stone.Mid, stone.Sid);
@@ -569,7 +569,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_EP1_REMODEL_CARD_OPEN)]
         private void OnRemodelCardOpen(byte[] p)
         {
-            long guid = I64(new Pr(p));
+            long guid = new Pr(p).I64();
             var card = Find(guid);
             bool ok = card != null && ItemData.Get(card.Mid, card.Sid)?.TypeId == 44;
             rebuildBench = 0;
@@ -581,7 +581,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_EP1_REBUILD_MOVE_ITEM)]
         private void OnRebuildMoveItem(byte[] p)
         {
-            long guid = I64(new Pr(p));
+            long guid = new Pr(p).I64();
             var it = guid == 0 ? null : Find(guid);
             var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
             rebuildBench = row != null && row.TypeId == 0 && row.RandomOpt.Length >= 4 ? guid : 0;
@@ -592,7 +592,7 @@ namespace GameServer
         /// <summary>9757: i64 fee, accepted as it is echoed.</summary>
         [Handles(NetMsgType.NET_MSG_EP1_REBUILD_INPUT_MONEY)]
         private void OnRebuildInputMoney(byte[] p) =>
-            Send(NetMsgType.NET_MSG_EP1_REBUILD_INPUT_MONEY, new Pw().I64(I64(new Pr(p))), "fee accepted");
+            Send(NetMsgType.NET_MSG_EP1_REBUILD_INPUT_MONEY, new Pw().I64(new Pr(p).I64()), "fee accepted");
 
         /// <summary>
         /// 9754: u8 op (1 open, 2 rebuild, 5 close) [, i32 npc, 2 × (i32, u8, i16) sealed options]. A
@@ -693,7 +693,7 @@ namespace GameServer
         private void OnWrap(byte[] p)
         {
             var r = new Pr(p);
-            long targetGuid = I64(r), wrapperGuid = I64(r);
+            long targetGuid = r.I64(), wrapperGuid = r.I64();
             HeldItem target = Find(targetGuid), wrapper = Find(wrapperGuid);
             var wRow = wrapper == null || wrapper.Slot >= 0 ? null : ItemData.Get(wrapper.Mid, wrapper.Sid);
             var tRow = target == null || target.Slot >= 0 || target.WrappedMid != 0 || target == wrapper ? null : ItemData.Get(target.Mid, target.Sid);
@@ -710,7 +710,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_UNWRAP_ITEM)]
         private void OnUnwrap(byte[] p)
         {
-            var it = Find(I64(new Pr(p)));
+            var it = Find(new Pr(p).I64());
             if (it == null || it.WrappedMid == 0) { ItemAction(1, "nothing wrapped"); return; }
             it.Mid = it.WrappedMid; it.Sid = it.WrappedSid;
             it.WrappedMid = it.WrappedSid = 0;
@@ -740,7 +740,7 @@ namespace GameServer
         {
             var r = new Pr(p);
             int mid = r.I32(), sid = r.I32();
-            long guid = r.Left >= 8 ? I64(r) : 0;
+            long guid = r.Left >= 8 ? r.I64() : 0;
             var it = Find(guid, mid, sid);
             var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
             if (row == null || (row.TradeFlags & 0x10) == 0 || row.SuitSlot < 0 || row.SuitSlot > 4)
@@ -769,7 +769,6 @@ namespace GameServer
             SendItems($"the look of slot {slot} taken off");
         }
 
-        private static long I64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
 
         private void ItemAction(int code, string note) => Send(NetMsgType.NET_MSG_ITEM_ACTION_FB, new Pw().I32(code), note);
     }

@@ -201,7 +201,7 @@ namespace GameServer
         [Handles((NetMsgType)MallMsg.ExchangeReq)]
         private void OnMoneyExchange(byte[] p)
         {
-            long amount = ReadI64(new Pr(p));
+            long amount = new Pr(p).I64();
             long today = ExchangedToday();
             byte result = amount < Mall.ExchangeRate || amount % Mall.ExchangeRate != 0 ? (byte)1
                         : amount > ch.Money ? (byte)2

@@ -77,7 +77,6 @@ namespace GameServer
 
         private static Session SellerInWorld(int chaNum) => Program.Sessions.FirstOrDefault(s => s.inWorld && s.ch?.ChaNum == chaNum);
 
-        private static long ReadI64(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
 
         /// <summary>The money and the open stalls on coming into the world. A stall of its own left from an earlier
         /// visit is gone.</summary>
@@ -103,7 +102,7 @@ namespace GameServer
         private void OnStallTitle(byte[] p)
         {
             var r = new Pr(p);
-            long permit = ReadI64(r);
+            long permit = r.I64();
             string title = r.Str16().Trim();
             bool ok = HasPermit(permit) && title.Length > 0 && MyStall?.Open != true;
             if (ok) Market.Stalls[ch.ChaNum] = new Market.Stall { Title = title };
@@ -117,7 +116,7 @@ namespace GameServer
         private void OnStallRegister(byte[] p)
         {
             var r = new Pr(p);
-            long guid = ReadI64(r), price = ReadI64(r);
+            long guid = r.I64(), price = r.I64();
             int count = r.I32();
             var stall = MyStall;
             var item = BagItem(guid);
@@ -150,7 +149,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_PMARKET_OPEN)]
         private void OnStallOpen(byte[] p)
         {
-            long permit = ReadI64(new Pr(p));
+            long permit = new Pr(p).I64();
             var stall = MyStall;
             int fb = stall == null ? 0 : stall.Open ? 2 : !HasPermit(permit) ? 4 : stall.Slots.All(s => s == null) ? 3 : 1;
             Send(NetMsgType.NET_MSG_PMARKET_OPEN_FB, new Pw().I32(fb).U8(0), fb == 1 ? "stall open" : $"refused ({fb})");

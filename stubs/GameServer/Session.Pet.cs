@@ -113,7 +113,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_PET_CARD_USE)]
         private void OnPetCardUse(byte[] p)
         {
-            var card = BagItemOf(Long(new Pr(p)));
+            var card = BagItemOf(new Pr(p).I64());
             int fb = card == null ? 3 : card.Mid != PetRules.Card ? 2 : ch.Pet?.Out == true ? 1 : 0;
             if (fb == 0 && PetOfCard(card).Full < PetRules.MinFull) fb = 4;
             Send(NetMsgType.NET_MSG_PET_CARD_USE_FB, new Pw().U8(fb), fb == 0 ? "pet out" : $"refused ({fb})");
@@ -188,8 +188,8 @@ namespace GameServer
         private void OnPetGiveFood(byte[] p)
         {
             var r = new Pr(p);
-            var card = BagItemOf(Long(r));
-            var food = BagItemOf(Long(r));
+            var card = BagItemOf(r.I64());
+            var food = BagItemOf(r.I64());
             var pet = ch.Pet;
             int fb = card == null || card.Mid != PetRules.Card ? 3
                    : food == null || food.Mid != PetRules.Food ? 2
@@ -216,7 +216,7 @@ namespace GameServer
         private void OnPetRename(byte[] p)
         {
             var r = new Pr(p);
-            var tag = BagItemOf(Long(r));
+            var tag = BagItemOf(r.I64());
             string name = r.Str16();
             int fb = ch.Pet?.Out != true ? 0
                    : tag == null ? 2
@@ -242,7 +242,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_PET_LEARN_SKILL)]
         private void OnPetLearnSkill(byte[] p)
         {
-            var book = BagItemOf(Long(new Pr(p)));
+            var book = BagItemOf(new Pr(p).I64());
             var pet = ch.Pet;
             int fb = pet?.Out != true ? 0
                    : book == null ? 2
@@ -293,7 +293,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_PET_CARD_INFO_REQ)]
         private void OnPetCardInfo(byte[] p)
         {
-            long guid = Long(new Pr(p));
+            long guid = new Pr(p).I64();
             var card = BagItemOf(guid);
             bool ok = card != null && card.Mid == PetRules.Card;
             var pet = ok ? PetOfCard(card) : new PetState();
@@ -348,6 +348,5 @@ namespace GameServer
         private static Pw ItemRecord(Pw w, int mid, int sid, int count, long guid) =>
             w.I32(mid).I32(sid).I32(count).I64(0).U8(0).U8(0).U8(0).Raw(new byte[5]).I64(guid).U8(0).U8(0);
 
-        private static long Long(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
     }
 }

@@ -91,7 +91,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_TRADE_MONEY)]
         private void OnTradeMoney(byte[] p)
         {
-            long money = I64(new Pr(p));
+            long money = new Pr(p).I64();
             if (trade == null || trade.Lock || money < 0) return;
             trade.Money = Math.Min(money, ch.Money);
             TradeOfferChanged();
@@ -103,7 +103,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_TRADE_ITEM_REGIST)]
         private void OnTradeItemRegist(byte[] p)
         {
-            long guid = I64(new Pr(p));
+            long guid = new Pr(p).I64();
             HeldItem it = Find(guid);
             int slot = trade == null ? -1 : Array.IndexOf(trade.Items, 0L);
             if (trade == null || trade.Lock || it == null || it.Slot >= 0 || slot < 0 || trade.Items.Contains(guid)) return;
@@ -118,7 +118,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_TRADE_ITEM_REMOVE)]
         private void OnTradeItemRemove(byte[] p)
         {
-            long guid = I64(new Pr(p));
+            long guid = new Pr(p).I64();
             int slot = trade == null || guid == 0 ? -1 : Array.IndexOf(trade.Items, guid);
             if (slot < 0 || trade.Lock) return;
             trade.Items[slot] = 0;

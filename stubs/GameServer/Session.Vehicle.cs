@@ -110,8 +110,8 @@ namespace GameServer
         private void OnVehicleBattery(byte[] p)
         {
             var r = new Pr(p);
-            var battery = BagItemOf(Long(r));
-            long vehicleGuid = Long(r);
+            var battery = BagItemOf(r.I64());
+            long vehicleGuid = r.I64();
             var v = VehicleOf();
             int fb = battery == null || battery.Mid != PetRules.Battery ? 3
                    : v == null || v.Guid != vehicleGuid ? 6
@@ -135,8 +135,8 @@ namespace GameServer
         private void OnBoostLearn(byte[] p)
         {
             var r = new Pr(p);
-            var kit = BagItemOf(Long(r));
-            long vehicleGuid = Long(r);
+            var kit = BagItemOf(r.I64());
+            long vehicleGuid = r.I64();
             var v = VehicleOf();
             int fb = kit == null || kit.Mid != PetRules.BoostKit ? 2
                    : v == null || v.Guid != vehicleGuid ? 3
@@ -230,7 +230,7 @@ namespace GameServer
         {
             var r = new Pr(p);
             int act = r.U8(), suit = r.U8();
-            var part = act == 0 && r.Left >= 8 ? BagItemOf(Long(r)) : null;
+            var part = act == 0 && r.Left >= 8 ? BagItemOf(r.I64()) : null;
             var v = VehicleOf();
             int slot = suit - VehicleRules.FirstPartSuit;
             bool slotOk = slot >= 0 && slot < VehicleRules.PartSlots;
