@@ -274,7 +274,8 @@ namespace GameServer
 
         /// <summary>
         /// 9131 as HandlePlayerCombatStats reads it, 15 ints: damage low/high, defense, hit, avoid, the
-        /// three powers, five resists, body and item defense. Plain rules: power adds to the worn
+        /// three powers, five resists, body and item defense; 12 ints of sums (0, as a shorter sheet
+        /// gives them) and f32 the move rate (Session.Vehicle.cs). Plain rules: power adds to the worn
         /// items' damage, stamina is the body's defense, the worn items' defense adds to it.
         /// </summary>
         private void SendCombatStats()
@@ -285,7 +286,7 @@ namespace GameServer
             Send(NetMsgType.NET_MSG_PLAYER_COMBAT_STATS, new Pw()
                 .I32(ch.Power + dmin).I32(ch.Power + dmax).I32(ch.Stamina + itemDef).I32(ch.Strength).I32(ch.Strength)
                 .I32(ch.Power).I32(ch.Strength).I32(ch.Spirit).I32(0).I32(0).I32(0).I32(0).I32(0)
-                .I32(ch.Stamina).I32(itemDef), $"damage {ch.Power + dmin}~{ch.Power + dmax}, defense {ch.Stamina + itemDef}");
+                .I32(ch.Stamina).I32(itemDef).Raw(new byte[12 * 4]).F32(MoveRate), $"damage {ch.Power + dmin}~{ch.Power + dmax}, defense {ch.Stamina + itemDef}");
         }
 
         // ---- use, drop, sort, move, split, boxes, throw away -------------------------------------

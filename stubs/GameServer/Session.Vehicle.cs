@@ -1,7 +1,8 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
 // Session.Vehicle.cs: the character's vehicle (VEHICLE_*, BIKE_BOOST_*, 9727 colours, 9732 parts).
 // Layouts follow the client's parsers (World/RanVehicleClient.cs, Ep1/Ep1Vehicle.cs). No passenger
-// (9735): the client offers none (Ep1Vehicle.Passengers and RanPlayerTapWindow.PassengersEnabled are false).
+// (9735): the client offers none (Ep1Vehicle.Passengers and RanPlayerTapWindow.PassengersEnabled are false,
+// Ep1Vehicle.InvitePassenger sends nothing; only its cancel, after a ride that cannot start, sends 9735).
 using System;
 using System.Threading.Tasks;
 using RanUnityClient.Network;
@@ -32,6 +33,7 @@ namespace GameServer
         public const int MaxFull = 1000, StartFull = 200, BatteryFull = 250, MinFull = 10;
         public const int TypeBike = 1, KindBike = 0;
         public const float BoostSeconds = 10f, ChargeSeconds = 20f;
+        public const float RideRate = 1.5f;   // the move rate on the bike; the client adds its own boost factor
     }
 
     public sealed partial class Session
@@ -41,6 +43,9 @@ namespace GameServer
         private int boostRun;              // the boost a timer belongs to
 
         private HeldItem HeldVehicle => HeldOf(PetRules.Vehicle);
+
+        /// <summary>The move rate the combat sheet (9131) carries: the bike's while riding.</summary>
+        private float MoveRate => riding ? VehicleRules.RideRate : 1f;
 
         /// <summary>The state of the vehicle held, made on first use; null when none is held.</summary>
         private VehicleState VehicleOf()
@@ -79,7 +84,8 @@ namespace GameServer
 
         /// <summary>
         /// 9351: u8 1 get on, 0 get off. Reply 9352 u8 riding, u8 code (1 done, 4 no vehicle,
-        /// 2 not enough charge); the others get 9353: i32 chaNum, u8 riding, u8 type, i32 mid, sid.
+        /// 2 not enough charge), and the combat sheet with the move rate; the others get 9353:
+        /// i32 chaNum, u8 riding, u8 type, i32 mid, sid.
         /// </summary>
         [Handles(NetMsgType.NET_MSG_VEHICLE_ACTIVE_REQ)]
         private void OnVehicleActive(byte[] p)
@@ -95,6 +101,7 @@ namespace GameServer
             Send(NetMsgType.NET_MSG_VEHICLE_ACTIVE_FB, new Pw().U8(riding ? 1 : 0).U8(code),
                  code == 1 ? (riding ? "gets on" : "gets off") : $"refused ({code})");
             if (code != 1) return;
+            SendCombatStats();
             foreach (var o in Others)
                 o.Send(NetMsgType.NET_MSG_VEHICLE_ACTIVE_BRD,
                        new Pw().I32(ch.ChaNum).U8(riding ? 1 : 0).U8(VehicleRules.TypeBike).I32(PetRules.Vehicle).I32(0),

@@ -70,9 +70,11 @@ namespace RanUnityClient.Tests
             a.Until("RanVehicleWindow", "450/1000");
             a.Until("Count" + (StartingBag + 5), s => !s.Contains("\"2\""));                       // one battery left the bag
 
+            float afoot = Walk(a);
             a.Do("click RanVehicleWindow/Frame/Body/Pane/Ride");
             a.Until("RanVehicleWindow", "กำลังขี่");
             float walked = Walk(a);
+            Assert.True(walked > afoot * 1.3f, "the bike is faster than walking");
             UseFromBag(a, StartingBag + 6, "Bike Booster Kit");
             a.Until("RanVehicleWindow", "Booster ready");
             a.Do("click RanVehicleWindow/Frame/Body/Pane/Boost");
@@ -97,6 +99,7 @@ namespace RanUnityClient.Tests
 
             a.Do("click RanVehicleWindow/Frame/Body/Pane/Ride");
             a.Until("RanVehicleWindow", "ไม่ได้ขี่");
+            Assert.True(Walk(a) < walked / 1.3f, "off the bike the walk is plain again");
         }
 
         /// <summary>Whether the vehicle window's part slot A holds a part: a tap on it asks to take it off.</summary>
