@@ -1,6 +1,6 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
 // Session.Items.cs: the bag and the wear slots, and what is done with them (wear, use, drop, sort,
-// move, split, boxes, upgrade, remodel, crafting). Item rules come from the client's own
+// move, split, boxes, skill books, upgrade, remodel, crafting). Item rules come from the client's own
 // Resources/Data/items.json (and product_recipes.json, random_options.json), read by the fields
 // its loader reads. Layouts by the client's parsers, named at each reply.
 using System;
@@ -45,6 +45,7 @@ namespace GameServer
             public string Name = "";
             public int SuitSlot = -1, DamageMin, DamageMax, Defense, DrugId, CureVolume, GrindType;
             public int WrapBoxMid = -1, WrapBoxSid = -1;
+            public int BookMid = -1, BookSid = -1;         // the skill a skill book teaches
             public string RandomOpt = "";
             public List<(int mid, int sid, int count)> Box = new List<(int, int, int)>();
         }
@@ -96,6 +97,7 @@ namespace GameServer
                         { r.DrugId = I(dr, "drugId"); r.CureVolume = I(dr, "cureVolume"); r.PileMax = Math.Max(1, I(dr, "pileMax")); }
                         if (j.TryGetProperty("grinding", out var g)) r.GrindType = I(g, "type");
                         if (j.TryGetProperty("wrapperBox", out var wb)) { r.WrapBoxMid = I(wb, "mainId"); r.WrapBoxSid = I(wb, "subId"); }
+                        if (j.TryGetProperty("skillBook", out var sb)) { r.BookMid = I(sb, "mainId", -1); r.BookSid = I(sb, "subId", -1); }
                         if (j.TryGetProperty("randomOpt", out var ro) && ro.TryGetProperty("name", out var ron)) r.RandomOpt = ron.GetString();
                         if (j.TryGetProperty("box", out var b))
                             foreach (var e in b.EnumerateArray()) r.Box.Add((I(e, "mainId"), I(e, "subId"), Math.Max(1, I(e, "count"))));
@@ -494,6 +496,38 @@ namespace GameServer
             }
             Send(NetMsgType.NET_MSG_GARBAGE_FB, new Pw().I32(code), code == 1 ? $"'{row.Name}' destroyed" : $"refused ({code})");
             if (code == 1) SendItems("after the destroy");
+        }
+
+        /// <summary>
+        /// 9500: i32 mid, sid, i64 guid. A skill book (typeId 3, its skillBook names the skill) teaches
+        /// that skill at level 1 and leaves the bag: SKILL_UP_FB (main, sub, level, check 0), the
+        /// skills and the bag. Refused by RanSkillLearn's checks: 5 the skill is known, 3 another
+        /// class's; ITEM_ACTION_FB 1 when it is no skill book.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_LEARN_SKILL_BOOK)]
+        private void OnLearnSkillBook(byte[] p)
+        {
+            var r = new Pr(p);
+            int mid = r.I32(), sid = r.I32();
+            long guid = r.Left >= 8 ? r.I64() : 0;
+            var it = Find(guid, mid, sid);
+            var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
+            var skill = row == null || row.TypeId != 3 ? null : SkillData.Get(row.BookMid, row.BookSid);
+            if (skill == null) { ItemAction(1, "no skill book"); return; }
+            int check = ch.Skills.Any(k => k[0] == skill.Main && k[1] == skill.Sub) ? 5
+                      : skill.ClassMask != 0 && (skill.ClassMask & (1 << ch.Class)) == 0 ? 3
+                      : 0;
+            if (check == 0)
+            {
+                ch.Skills.Add(new[] { skill.Main, skill.Sub, 1 });
+                Spend(it);
+                Store.Save();
+            }
+            Send(NetMsgType.NET_MSG_SKILL_UP_FB, new Pw().I32(skill.Main).I32(skill.Sub).I32(check == 0 ? 1 : 0).I32(check),
+                 check == 0 ? $"'{row.Name}' teaches skill {skill.Main}/{skill.Sub}" : $"'{row.Name}' refused ({check})");
+            if (check != 0) return;
+            SendSkills();
+            SendItems("after the skill book");
         }
 
         // ---- upgrade ------------------------------------------------------------------------------

@@ -113,9 +113,28 @@ namespace RanUnityClient.Tests
             p.Do("click DetailBtn0");                                                       // open
             string cells = p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "Count5  text=\"8\"");   // 5 + 3 tonics
             Assert.Contains("Count7  text=\"3\"", cells);                                    // 2 + 1 whetstones
-            Detail(p, "Cell0", "Padded Knuckles");
-            p.Do("click Cell6");                                                            // the box is spent: an empty cell
+            Detail(p, "Cell6", "คัมภีร์สกิล Palm Strike");                                     // the box is spent: a primer from it in its cell
+        }
+
+        [Fact]
+        public void SkillBook_TheParcelsPrimerTeachesPalmStrike_ASecondCopyIsRefused()
+        {
+            const string Primer = "คัมภีร์สกิล Palm Strike";                                 // the client names a book by its skill
+            var p = Bag(m_game.InWorld("Scholar"));
+            Detail(p, "Cell6", "Traveller's Parcel");
+            p.Do("click DetailBtn0");                                                       // open: two primers come out
+            p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "Count5  text=\"8\"");
+            Assert.Contains("เรียนสกิล", Detail(p, "Cell6", Primer));
+            p.Do("click DetailBtn0");                                                       // learn
+            p.Do("key K");
+            Assert.Contains("PointsValue  text=\"3\"", p.Until("SkillWindow", "SetSlot"));   // learnt (it may go on the bar), no point spent
+            p.Do("click SkillWindow/TitleBar/Close");
+            Detail(Bag(p), "Cell0", "Padded Knuckles");
+            p.Do("click Cell6");                                                            // the primer is spent: an empty cell
             Assert.Contains("Padded Knuckles", p.Screen("RanInventoryWindow/Frame/Body/Detail"));
+            Detail(p, "Cell23", Primer);                                                    // the second copy
+            p.Do("click DetailBtn0");
+            p.Until("ChatPeek", "Palm Strike: เรียนสกิลนี้ไปแล้ว");
         }
 
         [Fact]
