@@ -102,6 +102,10 @@ namespace GameServer
             {
                 [1] = Array.Empty<Row>(),
             }),
+            new Npc(2, 117, "Clerk Wren", "clerk.ntk", -410f, 60f, false, new Dictionary<int, Row[]>
+            {
+                [1] = new[] { new Row(1, 1, KindBasic, IconTalk, ActBasic, Clubs.BasicMake), new Row(2, 2, KindBasic, IconStorage, ActBasic, Clubs.BasicStorage) },
+            }),
         };
 
         /// <summary>A bus stop: where on which map the bus sets the character down.</summary>

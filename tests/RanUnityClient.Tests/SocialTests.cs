@@ -246,5 +246,57 @@ namespace RanUnityClient.Tests
             Assert.Contains("Lv. 1", info);
             b.Do("click Ep7CharInfoViewWindow/Frame/Close");
         }
+
+        /// <summary>Taps the club clerk, picks its first choice (found a club) and makes a club of that name in the make window.</summary>
+        static void MakeClub(PlayerDriver p, string name)
+        {
+            for (int i = 0; i < 10 && p.Screen("RanNpcTalkWindow") == null; i++)
+            {
+                p.Process.Send("tap Mob_2000117_crow117");               // refused while something on the screen covers the clerk
+                p.Process.WaitFor("^(ok tap$|player: tap: )", 60);
+                p.Do("frames 30");
+            }
+            p.Until("RanNpcTalkWindow/Frame/Body/Rows", "Found a club");
+            p.Do("click RanNpcTalkWindow/Frame/Body/Rows/Content/Row");
+            p.Until("RanClubMakeWindow", "Name the club you want to found");
+            p.Do("type RanClubMakeWindow/Frame/Body/Field " + name);
+            p.Do("click RanClubMakeWindow/Frame/Body/Ok");
+        }
+
+        [Fact]
+        public void Club_MakeNameTakenInviteMembersNoticeLeaveDissolve()
+        {
+            MakeClub(a, "Lanterns");
+            a.Until("ChatPeek", "The club Lanterns is founded");
+            MakeClub(b, "lanterns");
+            b.Until("ChatPeek", "The name lanterns is taken by another club");
+
+            Card(a, "Bobbin", "ClubInvite");
+            b.Until("RanClubAskWindow", "Join the club Lanterns? (Alicia asks you)");
+            b.Do("click RanClubAskWindow/Frame/Body/Yes");
+            a.Until("ChatPeek", "Bobbin joined the club");
+            Open(a, "G", "RanClubWindow");
+            Assert.Contains("[หัวหน้า] Alicia", a.Until("RanClubWindow/Frame/Body/InfoPane", "M2"));
+            Open(b, "G", "RanClubWindow");
+            Assert.Contains("Bobbin", b.Until("RanClubWindow/Frame/Body/InfoPane", "[หัวหน้า] Alicia"));
+
+            a.Do("click RanClubWindow/Frame/Body/InfoPane/NoteCard/EditNotice");
+            a.Do("type Entry/Field Meet at the well at dusk");
+            a.Do("click Entry/Ok");
+            b.Until("RanClubWindow/Frame/Body/InfoPane/NoteCard/Notice", "Meet at the well at dusk");
+
+            b.Do("click RanClubWindow/Frame/Body/InfoPane/Head/Leave");
+            b.Do("click Sheet/Item");                                   // confirm
+            b.Until("RanClubWindow/Frame/Body/Empty", "ยังไม่ได้เข้าคลับ");
+            a.Until("RanClubWindow/Frame/Body/InfoPane/Head/Rank", "[1/15]");
+
+            a.Do("click RanClubWindow/Frame/Body/InfoPane/M1/Tap");     // her own row: dissolve, then confirm
+            a.Do("click Sheet/Item");
+            a.Do("click Sheet/Item");
+            a.Until("ChatPeek", "The club is dissolved");
+            a.Until("RanClubWindow/Frame/Body/Empty", "ยังไม่ได้เข้าคลับ");
+            a.Do("key G");
+            b.Do("key G");
+        }
     }
 }
