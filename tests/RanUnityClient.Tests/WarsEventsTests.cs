@@ -46,6 +46,9 @@ namespace RanUnityClient.Tests
             a.Do("click Btn_rejoin");
             a.Until("Ep1WarBoard", "School Wars · กำลังรบ");
             Assert.Contains("ฆ่า 0", a.Until("Ep1WarBoard", "ของคุณ: อันดับ 1"));
+            a.Until("", s => !s.Contains("LoadingCanvas"));                                          // the field shows
+            a.Do("tap Mob_5001_crow100");                                                        // a mob on the field: its kill scores
+            a.Until("Ep1WarBoard", s => s.Contains("คะแนน 2\""), 60);
         }
 
         [Fact]
