@@ -278,15 +278,16 @@ namespace GameServer
             return oddEvenTable;
         }
 
-        /// <summary>4117: i32 result, i32 case, i64 dividend, i64, u16 round.</summary>
+        /// <summary>4117: i32 result, i32 case (after the draw: what came up), i64 dividend, i64, u16 rounds won (the
+        /// window's next payout is the dividend times the rate at that index).</summary>
         private void OddEvenReply(int result, string note) =>
-            SendEnv(OddEvenFb, new Pw().I32(result).I32(oeGuess < 0 ? 1 : oeGuess).I64(oeDividend).I64(0).U16(oeWins + 1), note);
+            SendEnv(OddEvenFb, new Pw().I32(result).I32(oeGuess < 0 ? 1 : oeGuess).I64(oeDividend).I64(0).U16(oeWins), note);
 
         /// <summary>
         /// 4116: u32 npc, i32 step, i32 case (1 odd, 0 even), u32 stake. Steps: 0 the stake (refused 2 without the money,
-        /// 3 over the table's most; else paid, 0), 2 the guess, 4 the draw after the shuffle (5 won: the dividend is the
-        /// stake times the rate of the round; 6 lost: the stake is gone), 5 the win settled (8, with the next round),
-        /// 3 once more on the dividend (7; 4 past the last rate), 1 leave (1; a dividend held is paid out). Money by 9128.
+        /// 3 over the table's most; else paid, 0), 2 the guess, 4 the draw after the shuffle (5 won: the dividend (the stake
+        /// at first) times the rate of the round; 6 lost: the stake is gone), 5 the win settled (8, with the next round),
+        /// 3 once more on the dividend (7; past the last rate 4, the dividend paid out), 1 leave (1; a dividend held is paid out). Money by 9128.
         /// </summary>
         [Envelope(OddEvenReq)]
         private void OnOddEvenTable(byte[] p)
@@ -315,8 +316,9 @@ namespace GameServer
                     if (!oeOpen || oeGuess < 0) { OddEvenReply(1, "odd-even: no guess"); return; }
                     int d1 = Random.Shared.Next(1, 7), d2 = Random.Shared.Next(1, 7);
                     oeWon = (d1 + d2) % 2 == oeGuess;
-                    if (oeWon) oeDividend = (long)(oeStake * rates[Math.Min(oeWins, rates.Length - 1)]);
+                    if (oeWon) oeDividend = (long)((oeWins == 0 ? oeStake : oeDividend) * rates[Math.Min(oeWins, rates.Length - 1)]);
                     else { oeOpen = false; oeDividend = 0; }
+                    oeGuess = (d1 + d2) % 2;
                     OddEvenReply(oeWon ? 5 : 6, $"odd-even: dice {d1}+{d2}, {(oeWon ? "won " + oeDividend : "lost")}");
                     oeGuess = -1;
                     return;
@@ -324,12 +326,11 @@ namespace GameServer
                 case 5:
                     if (!oeOpen || !oeWon) return;
                     oeWins++;
-                    if (oeWins >= rates.Length) PayOddEven();
                     OddEvenReply(8, $"odd-even: round {oeWins} won");
                     return;
                 case 3:
                     if (!oeOpen) return;
-                    if (oeWins >= rates.Length) { OddEvenReply(4, "odd-even: no round left"); return; }
+                    if (oeWins >= rates.Length) { PayOddEven(); OddEvenReply(4, "odd-even: no round left"); return; }
                     OddEvenReply(7, $"odd-even: round {oeWins + 1}");
                     return;
                 default:
