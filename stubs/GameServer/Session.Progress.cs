@@ -531,6 +531,7 @@ namespace GameServer
                 case "/money" when int.TryParse(rest, out int money) && money >= 0:
                     ch.Money = money;
                     Store.Save();
+                    SendMoney();
                     SystemLine($"{ch.Name}: money {money}");
                     return;
             }
