@@ -52,7 +52,7 @@ namespace GameServer
         public const byte KindBasic = 5, KindStep = 2, KindStart = 3;
         public const byte IconTrade = 1, IconStorage = 3, IconBus = 6, IconQuestStart = 7, IconQuestIng = 8, IconTalk = 9;
         public const int ActNothing = 0, ActPage = 1, ActBasic = 2, ActQuestStart = 3, ActQuestStep = 4;
-        public const int BasicStorage = 0, BasicMarket = 1, BasicBus = 6;
+        public const int BasicStorage = 0, BasicMarket = 1, BasicBus = 6, BasicOddEven = 13;
 
         /// <summary>One choice of a page: what the client shows (kind, icon, the wording's talk id) and
         /// what choosing it does (action kind and number: a page, a basic service, a quest).</summary>
@@ -97,6 +97,10 @@ namespace GameServer
             new Npc(2, 113, "Driver Sol", "driver.ntk", -90f, 60f, false, new Dictionary<int, Row[]>
             {
                 [1] = new[] { new Row(1, 1, KindBasic, IconBus, ActBasic, BasicBus) },
+            }),
+            new Npc(2, 115, "Dealer Vex", "dealer.ntk", 150f, 60f, false, new Dictionary<int, Row[]>
+            {
+                [1] = new[] { new Row(1, 1, KindBasic, IconTalk, ActBasic, BasicOddEven) },   // the odd-even table (Session.Events.cs)
             }),
             new Npc(3, 114, "Ranger Tam", "ranger.ntk", -120f, 60f, false, new Dictionary<int, Row[]>
             {

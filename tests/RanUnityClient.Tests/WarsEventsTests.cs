@@ -3,10 +3,10 @@ using Xunit;
 namespace RanUnityClient.Tests
 {
     /// <summary>The stand-in with a schedule for these tests: Tyranny over, Capture the Flag and Party Battlegrounds
-    /// starting in 15 and 10 minutes, the lucky draw 45 s after the start, everything else running now.</summary>
+    /// starting in 15 and 10 minutes, the lucky draw 45 s after the start, everything else running now; Gambler a GM.</summary>
     public sealed class WarsEventsGame : Game
     {
-        public WarsEventsGame() : base("--schedule tyranny=-7200+3600,ctf=900+1800,pbg=600+1800,lucky=45") { }
+        public WarsEventsGame() : base("--schedule tyranny=-7200+3600,ctf=900+1800,pbg=600+1800,lucky=45 --gm gambler1") { }
     }
 
     /// <summary>Wars and events, driven through the player against the game server stand-in's schedule.</summary>
@@ -79,6 +79,30 @@ namespace RanUnityClient.Tests
             Assert.Contains("วางเดิมพัน (100)", game);
             Assert.Contains("Silver Luck Token", game);
             a.Do("click QuitBtn");
+        }
+
+        [Fact]
+        public void OddEvenTable_ARoundOnAStakeHeld_MoneyChangesByTheWinOrTheStake()
+        {
+            const string Body = "Ep1OddEvenWindow/Frame/Body";
+            var g = m_game.InWorld("Gambler");
+            g.Do("click Button_chat");
+            g.Do("type ChatInput /money 1000");
+            g.Do("click Button_chatsend");
+            g.Do("click Button_chat");
+            g.Until("", s => !s.Contains("LoadingCanvas"));                                          // the world shows
+            g.Do("tap Mob_2000115_crow115");                                                        // the dealer's table
+            g.Until("RanNpcTalkWindow", "Play odd or even");
+            g.Do("click RanNpcTalkWindow/Frame/Body/Rows/Content/Row");
+            g.Do("type " + Body + "/BetRow/Field 100");
+            Assert.Contains("V  text=\"200\"", g.Screen(Body + "/GetRow"));                           // the win: Data/minigame_oddeven's first rate
+            g.Do("click " + Body + "/Ok");
+            g.Until(Body, "Call it");
+            g.Do("click " + Body + "/Odd");
+            bool won = g.Until(Body + "/Info", s => s.Contains("You win!") || s.Contains("You lose.")).Contains("You win!");
+            if (won) { g.Until(Body, "cancel to take your winnings"); g.Do("click " + Body + "/Cancel"); }
+            g.Do("key I");
+            g.Until("RanInventoryWindow", won ? "Value  text=\"1,100\"" : "Value  text=\"900\"");
         }
 
         [Fact]
