@@ -68,7 +68,9 @@ namespace GameServer
         };
 
         /// <summary>Money exchange: money a locked point, and the most money a character exchanges a day.</summary>
-        public const long ExchangeRate = 1000, ExchangeDailyCap = 100000;
+        public const long ExchangeRate = 10, ExchangeDailyCap = 100000;
+        /// <summary>The NPC basic service that opens the exchange (9992): a number the client gives no other meaning.</summary>
+        public const int ExchangeService = 37;
         /// <summary>The point card the exchange window counts in the bag (RanMoneyExchangeWindow), and what it is worth.</summary>
         public const int PointCardMid = 900, PointCardSid = 424, PointCardPoints = 100;
 

@@ -33,6 +33,8 @@ namespace GameServer
         public const long PriceLimit = 99999999999L;
         /// <summary>The stall permit (typeId 21 in Data/items): a title and an open need it in the bag.</summary>
         public const int PermitMid = 130, PermitSid = 0;
+        /// <summary>The NPC basic service of the stall item search (RanQuestState.BasicItemSearch): the client opens its window.</summary>
+        public const int SearchService = 16;
 
         public sealed class Slot
         {

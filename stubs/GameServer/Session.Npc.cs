@@ -98,6 +98,14 @@ namespace GameServer
             {
                 [1] = new[] { new Row(1, 1, KindBasic, IconBus, ActBasic, BasicBus) },
             }),
+            new Npc(2, 118, "Broker Vey", "broker.ntk", -490f, 60f, false, new Dictionary<int, Row[]>
+            {
+                [1] = new[]
+                {
+                    new Row(1, 1, KindBasic, IconTrade, ActBasic, Market.SearchService),
+                    new Row(2, 2, KindBasic, IconTrade, ActBasic, Mall.ExchangeService),
+                },
+            }),
             new Npc(3, 114, "Ranger Tam", "ranger.ntk", -120f, 60f, false, new Dictionary<int, Row[]>
             {
                 [1] = Array.Empty<Row>(),
@@ -264,6 +272,7 @@ namespace GameServer
         private void OnBasic(NpcWorld.Npc npc, int service)
         {
             if (service == NpcWorld.BasicBus) SendBusStations(npc);
+            if (service == Mall.ExchangeService) OpenMoneyExchange();
             TalkAction(npc.GaeaId, service, 0, $"{npc.Name}: service {service}");
         }
 

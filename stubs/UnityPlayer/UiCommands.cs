@@ -48,6 +48,15 @@ namespace UnityPlayer
         static GameObject Find(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
+            int hash = name.LastIndexOf('#');   // A/B/C#N: the Nth (from 0) of C and its active siblings of that name
+            if (hash > 0 && int.TryParse(name.Substring(hash + 1), out int nth))
+            {
+                var first = Find(name.Substring(0, hash));
+                if (first == null || first.transform.parent == null) return nth == 0 ? first : null;
+                foreach (Transform s in first.transform.parent)
+                    if (s.gameObject.activeInHierarchy && s.name == first.name && nth-- == 0) return s.gameObject;
+                return null;
+            }
             var parts = name.Split(new[] { '/' }, 2);
             var pattern = new System.Text.RegularExpressions.Regex("^" + System.Text.RegularExpressions.Regex.Escape(parts[0]).Replace("\\*", ".*") + "$");
             GameObject found = null;

@@ -3,11 +3,13 @@ using Xunit;
 namespace RanUnityClient.Tests
 {
     /// <summary>The market and the mall, driven through the player against the game server stand-in: the personal stall,
-    /// the item mall and its top-ups, the item bank. Each new account finds a stall permit, a Glass Bead and a Copper
-    /// Lantern in its item bank and 500 mall points; a new character holds no money.</summary>
+    /// the stall search and the money exchange at the broker, the item mall and its top-ups, the item bank. Each new account
+    /// finds a stall permit, a Glass Bead and a Copper Lantern in its item bank and 500 mall points; a new character holds
+    /// no money.</summary>
     public sealed class MarketTests : IClassFixture<Game>
     {
         const string Setup = "RanStallSetupWindow/Frame/Body/", Bank = "Ep1ItemBankWindow/Frame/Body/", Mall = "RanItemMallWindow/Frame/Body/";
+        const string Broker = "Mob_2000118_crow118", Talk0 = "RanNpcTalkWindow/Frame/Body/Rows/Content/";
         const int Free = 23;   // the first free bag cell: 14 starting items (Session.Items.cs), then 9 pet and vehicle cells (Session.Pet.cs)
         readonly Game m_game;
 
@@ -16,25 +18,8 @@ namespace RanUnityClient.Tests
         [Fact]
         public void Stall_OtherPlayerBuysFromIt_ItemChangesHands_SaleLogShowsIt_TooLittleMoneyRefused()
         {
-            var a = InWorld("Alicia");
+            var a = StallOpen();
             var b = InWorld("Bruno");
-            Menu(a, "itembank");
-            a.Until(Bank, "Copper Lantern");
-            for (int left = 2; left >= 0; left--)                      // permit, bead, lantern: bag cells Free, Free + 1, Free + 2
-            {
-                a.Do($"click {Bank}List/Content/Row0/Btn_take");
-                a.Until(Bank + "Header", $"ของรอรับ {left} ชิ้น");
-            }
-            a.Do($"click {Bank}Footer/Btn_close");
-            Menu(a, "stall");
-            a.Do($"type {Setup}Left/TitleField Bead Corner");
-            a.Do($"click {Setup}Left/SetTitle");
-            a.Until("RanHudMobile/ChatPeek", "Stall title set");
-            ListForSale(a, Free + 1, 0);                                // the bead: free
-            ListForSale(a, Free + 2, 3000);
-            a.Do($"click {Setup}Left/Open");
-            a.Until(Setup + "Left/State", "กำลังขาย");
-
             b.Do("hold S 1");
             b.Until("RemotePlayer_*_Alicia", "StallSign");
             b.Do("tap RemotePlayer_*_Alicia");
@@ -50,6 +35,57 @@ namespace RanUnityClient.Tests
             string log = a.Until("RanStallSaleLogWindow", "Glass Bead");
             Assert.Contains("ผู้ซื้อ: Bruno", log);
             Assert.Contains("ขายไปแล้ว 1 รายการ", log);
+            b.Do("click RanStallWindow/Frame/Close");
+        }
+
+        [Fact]
+        public void Search_AtTheBroker_TheStallsItemFoundByName_ItsRowWalksToTheStall()
+        {
+            const string Search = "Ep1ItemSearchWindow/Frame/Body/";
+            var a = StallOpen();
+            var b = InWorld("Bruno");
+            b.Do("hold S 1");
+            b.Until("Player", s => PlayerDriver.Ground(s).z < -40f);
+            Talk(b, Broker, "Search the stalls");
+            b.Do($"click {Talk0}Row");
+            b.Do($"type {Search}Field Lantern");
+            b.Do($"click {Search}Footer/Btn_search_go");
+            string row = b.Until(Search + "List/Content/Row0", "Copper Lantern");   // sent after the window's 5 s wait
+            Assert.Contains("Bead Corner", row);
+            Assert.Contains("3,000", row);
+            b.Do($"click {Search}List/Content/Row0");
+            b.Until("Player", s => PlayerDriver.Ground(s).z > -20f);           // Alicia stands at the start
+            b.Do("tap RemotePlayer_*_Alicia");
+            b.Until("RanStallWindow/Frame/Body/Header", "Bead Corner - Alicia");
+            b.Do("click RanStallWindow/Frame/Close");
+        }
+
+        [Fact]
+        public void MoneyExchange_AtTheBroker_MoneyBecomesLockedPoints_BothShown()
+        {
+            const string Shop = "RanNpcShopWindow/Frame/Body/", Exchange = "RanMoneyExchangeWindow/Panel/";
+            var b = InWorld("Bruno");
+            Talk(b, "Mob_2000111_crow111", "Show me your goods");             // money: the other class's blade sold at the trader
+            b.Do($"click {Talk0}Row");
+            b.Until(Shop, "Tab3");
+            b.Do($"click {Shop}Tab3");
+            b.Do($"click {Shop}Grid/GridContent/SellCell_1");
+            b.Do($"click {Shop}DetailPane/ActionBtn");
+            b.Until(Shop + "DetailPane/Money", "20 Gold");
+            b.Do($"click {Shop}DetailPane/CloseBtn");
+
+            Talk(b, Broker, "Change money for points");
+            b.Do($"click {Talk0}Row#1");
+            b.Until(Exchange + "Info", "เงินของคุณ: 20");                    // 10 money a point
+            b.Do($"type {Exchange}Input 20");
+            b.Do($"click {Exchange}Ok");
+            b.Until(Exchange + "Status", "แลกสำเร็จ ได้รับ 2 พ้อยล็อค");
+            Assert.Contains("เงินของคุณ: 0", b.Screen(Exchange + "Info"));
+            b.Do($"click {Exchange}Close");
+            b.Do("click RanNpcTalkWindow/Frame/Body/CloseBtn");
+            b.Do("key Backslash");
+            b.Until(Mall + "LockChip", "พ้อยล็อค 2");
+            b.Do("click RanItemMallWindow/Frame/Close");
         }
 
         [Fact]
@@ -103,6 +139,41 @@ namespace RanUnityClient.Tests
             Assert.DoesNotContain("Glass Bead", c.Screen(Bank + "List"));
             c.Until("RanHudMobile/ItemGainFeed", "Glass Bead");
             c.Do($"click {Bank}Footer/Btn_close");
+        }
+
+        static bool s_stallOpen;
+
+        /// <summary>Alicia with her stall "Bead Corner" open, set up by the first test that needs it: the bank's permit,
+        /// bead (free) and lantern (3,000) taken, the title set, the two listed.</summary>
+        PlayerDriver StallOpen()
+        {
+            var a = InWorld("Alicia");
+            if (s_stallOpen) return a;
+            Menu(a, "itembank");
+            a.Until(Bank, "Copper Lantern");
+            for (int left = 2; left >= 0; left--)                      // permit, bead, lantern: bag cells Free, Free + 1, Free + 2
+            {
+                a.Do($"click {Bank}List/Content/Row0/Btn_take");
+                a.Until(Bank + "Header", $"ของรอรับ {left} ชิ้น");
+            }
+            a.Do($"click {Bank}Footer/Btn_close");
+            Menu(a, "stall");
+            a.Do($"type {Setup}Left/TitleField Bead Corner");
+            a.Do($"click {Setup}Left/SetTitle");
+            a.Until("RanHudMobile/ChatPeek", "Stall title set");
+            ListForSale(a, Free + 1, 0);                                // the bead: free
+            ListForSale(a, Free + 2, 3000);
+            a.Do($"click {Setup}Left/Open");
+            a.Until(Setup + "Left/State", "กำลังขาย");
+            s_stallOpen = true;
+            return a;
+        }
+
+        /// <summary>Taps the NPC; its talk window shows the text.</summary>
+        static void Talk(PlayerDriver p, string npc, string text)
+        {
+            p.Do("tap " + npc);
+            p.Until("RanNpcTalkWindow/Frame/Body", text);
         }
 
         /// <summary>The character in the world, once the loading screen is gone (a window opened before then lands on it).</summary>
