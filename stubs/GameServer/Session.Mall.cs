@@ -1,8 +1,9 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
 // Session.Mall.cs: the item bank (items held for the account, 9850-9854), the item mall (9920-9935:
 // catalog, point balance, buying) and its top-ups, which go to the billing stand-in (Billing.cs) and
-// so never credit anything. Layouts are those of the client's parsers (Ep1ItemBankWindow,
-// RanItemMallClient), by their names.
+// so never credit anything; the money exchange (9992-9995: money for locked points, opened at the broker
+// NPC). Layouts are those of the client's parsers (Ep1ItemBankWindow, RanItemMallClient,
+// RanMoneyExchangeWindow), by their names.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -42,7 +42,7 @@ namespace RanUnityClient.Tests
         public void Search_AtTheBroker_TheStallsItemFoundByName_ItsRowWalksToTheStall()
         {
             const string Search = "Ep1ItemSearchWindow/Frame/Body/";
-            var a = StallOpen();
+            StallOpen();
             var b = InWorld("Bruno");
             b.Do("hold S 1");
             b.Until("Player", s => PlayerDriver.Ground(s).z < -40f);
