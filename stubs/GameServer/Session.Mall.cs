@@ -1,8 +1,9 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
 // Session.Mall.cs: the item bank (items held for the account, 9850-9854), the item mall (9920-9935:
 // catalog, point balance, buying) and its top-ups, which go to the billing stand-in (Billing.cs) and
-// so never credit anything. Layouts are those of the client's parsers (Ep1ItemBankWindow,
-// RanItemMallClient), by their names.
+// so never credit anything; the money exchange (9992-9995: money for locked points, opened at the broker
+// NPC). Layouts are those of the client's parsers (Ep1ItemBankWindow, RanItemMallClient,
+// RanMoneyExchangeWindow), by their names.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -68,7 +69,9 @@ namespace GameServer
         };
 
         /// <summary>Money exchange: money a locked point, and the most money a character exchanges a day.</summary>
-        public const long ExchangeRate = 1000, ExchangeDailyCap = 100000;
+        public const long ExchangeRate = 10, ExchangeDailyCap = 100000;
+        /// <summary>The NPC basic service that opens the exchange (9992): a number the client gives no other meaning.</summary>
+        public const int ExchangeService = 37;
         /// <summary>The point card the exchange window counts in the bag (RanMoneyExchangeWindow), and what it is worth.</summary>
         public const int PointCardMid = 900, PointCardSid = 424, PointCardPoints = 100;
 
