@@ -11,7 +11,7 @@ namespace GameServer
     public sealed partial class Session
     {
         private const int ConfrontAgree = 1, ConfrontRefuse = 2, ConfrontFail = 0, ConfrontAlreadyMe = 7, ConfrontAlreadyTar = 8;
-        private const int EndDisWin = 5, EndDisLoss = 6;
+        private const int EndWin = 1, EndLoss = 2, EndDisWin = 5, EndDisLoss = 6;
         private const float DuelRadius = 140f;           // RanPvpClient.ConfrontBoundRadius for a one-to-one duel
         private const int DuelCountdownSeconds = 5;
 
@@ -21,6 +21,7 @@ namespace GameServer
             public Session Other;
             public float X, Y, Z;
             public bool Bound;
+            public bool Fighting;                         // after the countdown
         }
 
         private Duel duel;
@@ -85,6 +86,7 @@ namespace GameServer
                 lock (Store.Lock)
                 {
                     if (duel != mine) return;
+                    duel.Fighting = m.duel.Fighting = true;
                     Send(NetMsgType.NET_MSG_CONFRONT_FIGHT, new Pw(), "fight");
                     m.Send(NetMsgType.NET_MSG_CONFRONT_FIGHT, new Pw(), "fight");
                 }
@@ -108,6 +110,37 @@ namespace GameServer
                 s.Send(NetMsgType.NET_MSG_CONFRONT_END_BRD, new Pw().I32(ch.ChaNum).I32(EndDisLoss));
                 s.Send(NetMsgType.NET_MSG_CONFRONT_END_BRD, new Pw().I32(o.ch.ChaNum).I32(EndDisWin));
             }
+        }
+
+        /// <summary>A blow on the duel's other side once the fight is on: less the other's Stm / 2, at least 1;
+        /// PVP_DAMAGE to everyone as HandlePvpDamage reads it (attacker, victim, damage, hp, maxHp, u8 critical, u8 0,
+        /// i32 the attacker's school) and PLAYER_VITALS to the victim. At 0 HP the duel ends: 9571 1 to the winner, 2 to
+        /// the loser, 9572 for each to everyone; a duel kills nobody: the loser is back at 1 HP. False when the
+        /// target is no duel's other side.</summary>
+        private bool DuelHit(int target, int damage, bool critical)
+        {
+            if (duel == null || !duel.Fighting || duel.Other.ch.ChaNum != target) return false;
+            Session o = duel.Other;
+            Character v = o.ch;
+            damage = Math.Max(1, damage - v.Stats[Stm] / 2);
+            v.Hp = Math.Max(0, v.Hp - damage);
+            ToWorld(NetMsgType.NET_MSG_PVP_DAMAGE, new Pw().I32(ch.ChaNum).I32(v.ChaNum).I32(damage).I32(v.Hp).I32(v.MaxHp)
+                .U8(critical ? 1 : 0).U8(0).I32(ch.School), $"'{ch.Name}' hits '{v.Name}' for {damage}: {v.Hp}/{v.MaxHp}");
+            o.Send(NetMsgType.NET_MSG_PLAYER_VITALS, new Pw().I32(v.ChaNum).I32(v.Hp).I32(v.MaxHp).I32(0), $"HP {v.Hp}/{v.MaxHp}");
+            if (v.Hp > 0) { Store.Save(); return true; }
+            duel = null;
+            o.duel = null;
+            Send(NetMsgType.NET_MSG_CONFRONT_END, new Pw().I32(EndWin), $"duel won: '{v.Name}' fell");
+            o.Send(NetMsgType.NET_MSG_CONFRONT_END, new Pw().I32(EndLoss), "duel lost: fell");
+            foreach (var s in Program.Sessions.Where(s => s.inWorld))
+            {
+                s.Send(NetMsgType.NET_MSG_CONFRONT_END_BRD, new Pw().I32(ch.ChaNum).I32(EndWin));
+                s.Send(NetMsgType.NET_MSG_CONFRONT_END_BRD, new Pw().I32(v.ChaNum).I32(EndLoss));
+            }
+            v.Hp = 1;
+            Store.Save();
+            ToWorld(NetMsgType.NET_MSG_PLAYER_VITALS, new Pw().I32(v.ChaNum).I32(v.Hp).I32(v.MaxHp).I32(0), $"'{v.Name}' back at 1 HP");
+            return true;
         }
 
         /// <summary>9550 u8 on, u8 filter → 9551 u8 on, i32 reason 0.</summary>

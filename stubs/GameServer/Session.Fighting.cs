@@ -224,7 +224,7 @@ namespace GameServer
         }
 
         /// <summary>419: i32 target, i32 swing variant, i32 crow. A blow on a living mob: damage from the
-        /// attacker's Pow, the mob now fights back.</summary>
+        /// attacker's Pow, the mob now fights back; on a character (crow 0), the blow of a duel (DuelHit).</summary>
         [Handles(NetMsgType.NET_MSG_GCTRL_ATTACK)]
         private void OnAttack(byte[] p)
         {
@@ -233,9 +233,10 @@ namespace GameServer
             r.I32();
             int crow = r.I32();
             var m = crow == 2 ? FightWorld.Find(target) : null;
-            if (m == null || m.Dead || m.IsNpc || ch.Hp <= 0) { Log($"   attack on {target}: nothing to hit"); return; }
             bool critical = Dice.Next(10) == 0;
             int damage = (4 + ch.Stats[Pow] + Dice.Next(4)) * (critical ? 2 : 1);
+            if (crow == 0 && ch.Hp > 0 && DuelHit(target, damage, critical)) return;
+            if (m == null || m.Dead || m.IsNpc || ch.Hp <= 0) { Log($"   attack on {target}: nothing to hit"); return; }
             Hit(m, damage, critical);
         }
 

@@ -35,8 +35,6 @@ namespace GameServer
                           PostNotEnoughInven = 14, PostEmptyTitle = 20;
         private const int PostReturnDays = 30;
 
-        private static long I64At(Pr r) => BitConverter.ToInt64(r.Bytes(8), 0);
-
         private int Unread(Character c) => c.Letters.Count(l => l.State == 0);
 
         /// <summary>9470 i32 gaea id, i64 card → 9471 i32 1 (open), i32 letters, i32 unread.</summary>
@@ -85,9 +83,9 @@ namespace GameServer
             int req = r.I32(), to = r.I32();
             r.Str16();
             string title = r.Str16(), content = r.Str16();
-            long money = I64At(r);
-            I64At(r);
-            long guid = I64At(r);
+            long money = r.I64();
+            r.I64();
+            long guid = r.I64();
             int count = r.I32();
             HeldItem it = guid == 0 ? null : Find(guid);
             Character c = Store.FindCharacter(Store.NameOf(to));
@@ -117,14 +115,14 @@ namespace GameServer
             s?.Send(NetMsgType.NET_MSG_POST_NOTIFY, new Pw().I32(Unread(c)), $"new mail from '{ch.Name}'");
         }
 
-        private Letter LetterOf(byte[] p) { long id = I64At(new Pr(p)); return ch.Letters.FirstOrDefault(l => l.Id == id); }
+        private Letter LetterOf(byte[] p) { long id = new Pr(p).I64(); return ch.Letters.FirstOrDefault(l => l.Id == id); }
 
         /// <summary>9479 i64 id → 9480 i64 id, i32 result, str16 content; the letter is read.</summary>
         [Handles(NetMsgType.NET_MSG_POST_READ)]
         private void OnPostRead(byte[] p)
         {
             Letter l = LetterOf(p);
-            if (l == null) { Send(NetMsgType.NET_MSG_POST_READ_FB, new Pw().I64(I64At(new Pr(p))).I32(PostNotExist).Str16(""), "no such letter"); return; }
+            if (l == null) { Send(NetMsgType.NET_MSG_POST_READ_FB, new Pw().I64(new Pr(p).I64()).I32(PostNotExist).Str16(""), "no such letter"); return; }
             l.State = 1;
             Store.Save();
             Send(NetMsgType.NET_MSG_POST_READ_FB, new Pw().I64(l.Id).I32(PostOk).Str16(l.Content), $"letter {l.Id} read");
@@ -136,7 +134,7 @@ namespace GameServer
         private void OnPostTake(byte[] p)
         {
             var r = new Pr(p);
-            long id = I64At(r);
+            long id = r.I64();
             bool takeMoney = r.U8() != 0, takeItem = r.U8() != 0;
             Letter l = ch.Letters.FirstOrDefault(x => x.Id == id);
             if (l == null) { Send(NetMsgType.NET_MSG_POST_TAKE_FB, new Pw().I64(id).I32(PostNotExist).U8(0).U8(0), "no such letter"); return; }
@@ -162,7 +160,7 @@ namespace GameServer
         {
             Letter l = LetterOf(p);
             Character sender = l == null ? null : Store.FindCharacter(Store.NameOf(l.SenderChaNum));
-            if (l == null || sender == null) { Send(NetMsgType.NET_MSG_POST_RETURN_FB, new Pw().I64(l?.Id ?? I64At(new Pr(p))).I32(PostNotExist), "cannot return"); return; }
+            if (l == null || sender == null) { Send(NetMsgType.NET_MSG_POST_RETURN_FB, new Pw().I64(l?.Id ?? new Pr(p).I64()).I32(PostNotExist), "cannot return"); return; }
             ch.Letters.Remove(l);
             sender.Letters.Add(new Letter
             {
@@ -178,7 +176,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_POST_DELETE)]
         private void OnPostDelete(byte[] p)
         {
-            long id = I64At(new Pr(p));
+            long id = new Pr(p).I64();
             int n = ch.Letters.RemoveAll(l => l.Id == id);
             Store.Save();
             Send(NetMsgType.NET_MSG_POST_DELETE_FB, new Pw().I64(id).I32(n > 0 ? PostOk : PostNotExist), $"letter {id} deleted: {n}");

@@ -185,6 +185,23 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
+        public void Duel_HitsLandUntilTheOtherFalls()
+        {
+            Card(b, "Alicia", "Duel");
+            b.Until("RanDuelInviteWindow/Frame/Body/Text", "Alicia");
+            b.Do("click RanDuelInviteWindow/Frame/Body/Yes");
+            a.Until("RanDuelInviteWindow/Frame/Body/Text", "Bobbin");
+            a.Do("click RanDuelInviteWindow/Frame/Body/Yes");
+            a.Until("DuelBanner", "FIGHT!");
+            string hp = b.Screen("HPGroove/Label");
+            a.Do("key F");                                          // the attack key: Alicia swings at Bobbin till he falls
+            b.Until("HPGroove/Label", s => s != hp);
+            Assert.Contains("WIN", a.Until("DuelBanner/Big", s => s.Contains("LOSE") || s.Contains("WIN")));
+            b.Until("DuelBanner/Big", "LOSE");
+            b.Until("HPGroove/Label", "\"1/");                     // a duel kills nobody
+        }
+
+        [Fact]
         public void Emote_SentToTheOther()
         {
             Open(a, "J", "RanEmoteWindow");
@@ -202,6 +219,9 @@ namespace RanUnityClient.Tests
             a.Do("click CheckName");
             a.Do("type RanPostBoxWindow/Frame/Body/Compose/Title Hello Bobbin");
             a.Do("type ContentBox A letter for you.");
+            a.Do("click postbagView/Content/Cell7");                // her 2 Whetstones: the keypad offers the whole stack
+            a.Do("click NumOK");
+            a.Until("RanPostBoxWindow/Frame/Body/Compose/AttachLine", "Whetstone x2");
             a.Do("click RanPostBoxWindow/Frame/Body/Compose/Send");
             a.Until("RanPostBoxWindow/Frame/Body/Inbox", "Compose");
 
@@ -209,6 +229,9 @@ namespace RanUnityClient.Tests
             b.Until("RanPostBoxWindow/Frame/Body/Inbox", "Alicia - Hello Bobbin");
             b.Do("click RanPostBoxWindow/Frame/Body/Inbox/Row0");
             b.Until("RanPostBoxWindow/Frame/Body/Read/ContentBox", "A letter for you.");
+            b.Until("RanPostBoxWindow/Frame/Body/Read/Attach", "Whetstone x2");
+            b.Do("click RanPostBoxWindow/Frame/Body/Read/Take");
+            b.Until("RanPostBoxWindow/Frame/Body/Read/Attach", "(รับของแล้ว)");
             b.Do("click RanPostBoxWindow/Frame/Body/Read/Return");
             b.Until("RanPostBoxWindow/Frame/Body/Inbox", s => !s.Contains("Row0"));
 
@@ -221,6 +244,10 @@ namespace RanUnityClient.Tests
             a.Until("RanPostBoxWindow/Frame/Body/Inbox", s => !s.Contains("Row0"));
             a.Do("key O");
             b.Do("key O");
+            Assert.Contains("Count7  text=\"4\"", Open(b, "I", "RanInventoryWindow/Frame/Body/Right/invView/Content"));   // his 2 and hers
+            Assert.Contains("Count7  text=\"\"", Open(a, "I", "RanInventoryWindow/Frame/Body/Right/invView/Content"));
+            a.Do("key I");
+            b.Do("key I");
         }
     
 
