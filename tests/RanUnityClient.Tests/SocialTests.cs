@@ -187,6 +187,7 @@ namespace RanUnityClient.Tests
         [Fact]
         public void Duel_HitsLandUntilTheOtherFalls()
         {
+            b.Do("hold S 0.2");                                     // a step ends any swing he still holds (F, the friends key, is the attack key too)
             Card(b, "Alicia", "Duel");
             b.Until("RanDuelInviteWindow/Frame/Body/Text", "Alicia");
             b.Do("click RanDuelInviteWindow/Frame/Body/Yes");
@@ -199,6 +200,7 @@ namespace RanUnityClient.Tests
             Assert.Contains("WIN", a.Until("DuelBanner/Big", s => s.Contains("LOSE") || s.Contains("WIN")));
             b.Until("DuelBanner/Big", "LOSE");
             b.Until("HPGroove/Label", "\"1/");                     // a duel kills nobody
+            if (a.Screen("RanFriendWindow") != null) a.Do("click RanFriendWindow/Frame/Close");   // F is the friends key too
         }
 
         [Fact]
