@@ -162,14 +162,20 @@ namespace RanUnityClient.Tests
         }
     
 
-        [Fact]
-        public void Duel_AskAcceptFightAndLeavingTheCircleLoses()
+        /// <summary>Bobbin asks Alicia to a duel from her card; both say yes.</summary>
+        void AskAndAcceptADuel()
         {
             Card(b, "Alicia", "Duel");
             b.Until("RanDuelInviteWindow/Frame/Body/Text", "Alicia");
             b.Do("click RanDuelInviteWindow/Frame/Body/Yes");
             a.Until("RanDuelInviteWindow/Frame/Body/Text", "Bobbin");
             a.Do("click RanDuelInviteWindow/Frame/Body/Yes");
+        }
+
+        [Fact]
+        public void Duel_AskAcceptFightAndLeavingTheCircleLoses()
+        {
+            AskAndAcceptADuel();
             a.Until("DuelBanner", "Bobbin");
             b.Until("DuelBanner", "FIGHT!");
             float z0 = PlayerDriver.Ground(a.Screen("Player")).z;
@@ -188,11 +194,7 @@ namespace RanUnityClient.Tests
         public void Duel_HitsLandUntilTheOtherFalls()
         {
             b.Do("hold S 0.2");                                     // a step ends any swing he still holds (F, the friends key, is the attack key too)
-            Card(b, "Alicia", "Duel");
-            b.Until("RanDuelInviteWindow/Frame/Body/Text", "Alicia");
-            b.Do("click RanDuelInviteWindow/Frame/Body/Yes");
-            a.Until("RanDuelInviteWindow/Frame/Body/Text", "Bobbin");
-            a.Do("click RanDuelInviteWindow/Frame/Body/Yes");
+            AskAndAcceptADuel();
             a.Until("DuelBanner", "FIGHT!");
             string hp = b.Screen("HPGroove/Label");
             a.Do("key F");                                          // the attack key: Alicia swings at Bobbin till he falls
