@@ -196,6 +196,16 @@ namespace GameServer
             return Enumerable.Range(0, BagCells).First(c => !used.Contains(c));
         }
 
+        /// <summary>The bag item a request names (i32 mid, sid, i64 guid) and its item row; both null when it is not in the bag.</summary>
+        private (HeldItem it, ItemData.Row row) InBag(byte[] p)
+        {
+            var r = new Pr(p);
+            int mid = r.I32(), sid = r.I32();
+            long guid = r.Left >= 8 ? r.I64() : 0;
+            var it = Find(guid, mid, sid);
+            return it == null || it.Slot >= 0 ? (null, null) : (it, ItemData.Get(it.Mid, it.Sid));
+        }
+
         /// <summary>The held item by guid, else the first bag stack of that id.</summary>
         private HeldItem Find(long guid, int mid = -1, int sid = -1) =>
             ch.Items.FirstOrDefault(i => guid != 0 && i.Guid == guid)
@@ -308,11 +318,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_USE_ITEM)]
         private void OnUseItem(byte[] p)
         {
-            var r = new Pr(p);
-            int mid = r.I32(), sid = r.I32();
-            long guid = r.Left >= 8 ? r.I64() : 0;
-            var it = Find(guid, mid, sid);
-            var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
+            var (it, row) = InBag(p);
             if (row == null || row.DrugId == 0) { ItemAction(1, "nothing to use"); return; }
             int d = row.DrugId, v = row.CureVolume;
             if (d == 1 || d == 4 || d == 6) ch.Hp = Math.Min(ch.MaxHp, ch.Hp + v);
@@ -450,11 +456,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_OPEN_BOX)]
         private void OnOpenBox(byte[] p)
         {
-            var r = new Pr(p);
-            int mid = r.I32(), sid = r.I32();
-            long guid = r.Left >= 8 ? r.I64() : 0;
-            var it = Find(guid, mid, sid);
-            var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
+            var (it, row) = InBag(p);
             if (row == null) { ItemAction(11, "no such box in the bag"); return; }
             if (row.TypeId != 12 || row.Box.Count == 0) { ItemAction(12, $"'{row.Name}' is not a box"); return; }
             var before = ch.Items.Select(i => (i, i.Count, i.Cell)).ToList();
@@ -508,11 +510,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_LEARN_SKILL_BOOK)]
         private void OnLearnSkillBook(byte[] p)
         {
-            var r = new Pr(p);
-            int mid = r.I32(), sid = r.I32();
-            long guid = r.Left >= 8 ? r.I64() : 0;
-            var it = Find(guid, mid, sid);
-            var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
+            var (it, row) = InBag(p);
             var skill = row == null || row.TypeId != 3 ? null : SkillData.Get(row.BookMid, row.BookSid);
             if (skill == null) { ItemAction(1, "no skill book"); return; }
             int check = ch.Skills.Any(k => k[0] == skill.Main && k[1] == skill.Sub) ? 5
@@ -773,11 +771,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_FASHION_WEAR)]
         private void OnFashionWear(byte[] p)
         {
-            var r = new Pr(p);
-            int mid = r.I32(), sid = r.I32();
-            long guid = r.Left >= 8 ? r.I64() : 0;
-            var it = Find(guid, mid, sid);
-            var row = it == null || it.Slot >= 0 ? null : ItemData.Get(it.Mid, it.Sid);
+            var (it, row) = InBag(p);
             if (row == null || (row.TradeFlags & 0x10) == 0 || row.SuitSlot < 0 || row.SuitSlot > 4)
             { ItemAction(1, "no fashion item"); return; }
             int slot = SlotOf(row.SuitSlot);
