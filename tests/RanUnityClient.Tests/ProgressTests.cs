@@ -131,6 +131,7 @@ namespace RanUnityClient.Tests
             p.Do("click Ep7CodexWindow/Frame/Body/List/Content/Row0");
             p.Until("Ep7CodexWindow", "มี 1 / ต้องใช้ 1");
             p.Do("click Btn_cxreg0");
+            p.Until("RanConfirmDialog/Frame/Body/Buttons", "Ok");               // the confirm comes a frame or more later
             p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
             p.Until("Ep7CodexWindow", "สำเร็จ <b>1/2</b>");
             p.Do("click Btn_cxtab2");
