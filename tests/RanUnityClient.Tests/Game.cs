@@ -119,6 +119,35 @@ namespace RanUnityClient.Tests
             return sb.ToString();
         }
 
+        /// <summary>Opens the grid menu (the ` key) if it is closed and clicks that entry.</summary>
+        public void Menu(string entry)
+        {
+            for (int i = 0; i < 3 && Screen("RanMenuWindow") == null; i++)
+            {
+                Do("key Backquote");                                     // a press made while a frame is slow may be taken by the HUD
+                Do("frames 20");
+            }
+            Until("RanMenuWindow", "Cell_" + entry);
+            Do("click Cell_" + entry);
+        }
+
+        /// <summary>Taps the world object until the window shows that text (the first frames of the world may still hold
+        /// something over it that takes the tap); returns the window's dump.</summary>
+        public string TapUntil(string target, string window, string text)
+        {
+            for (int i = 0; ; i++)
+            {
+                // the player refuses a tap while something on the screen covers the object
+                Process.Send("tap " + target);
+                string answer = Process.WaitFor("^(ok \\w+$|player: \\w+: )", 60).Value;
+                Do("frames 20");
+                string screen = Screen(window);
+                if (screen != null && screen.Contains(text)) return screen;
+                Assert.True(i < 10, $"tapping {target} opened no {window} with '{text}' ({answer}):\n{screen}");
+                Do("frames 30");
+            }
+        }
+
         public string Until(string name, string text) => Until(name, s => s.Contains(text));
 
         /// <summary>Runs frames until the dump of NAME satisfies the check; returns that dump.</summary>

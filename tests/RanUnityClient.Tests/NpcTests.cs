@@ -28,23 +28,6 @@ namespace RanUnityClient.Tests
             return p;
         }
 
-        /// <summary>Taps the NPC until its talk window shows that text (the first frames of the world may still hold
-        /// something over it that takes the tap).</summary>
-        static string TapNpc(PlayerDriver p, string npc, string text)
-        {
-            for (int i = 0; ; i++)
-            {
-                // the player refuses a tap while something on the screen covers the NPC
-                p.Process.Send("tap " + npc);
-                string answer = p.Process.WaitFor("^(ok \\w+$|player: \\w+: )", 60).Value;
-                p.Do("frames 20");
-                string screen = p.Screen(Talk);
-                if (screen != null && screen.Contains(text)) return screen;
-                Assert.True(i < 10, $"tapping {npc} opened no talk window with '{text}' ({answer}):\n{screen}");
-                p.Do("frames 30");
-            }
-        }
-
         static void CloseTalk(PlayerDriver p)
         {
             p.Do("click " + Talk + "/CloseBtn");
@@ -54,7 +37,7 @@ namespace RanUnityClient.Tests
         /// <summary>Takes the guide's errand: the guide's first page, its choice to the second page, the quest row there.</summary>
         static void TakeErrand(PlayerDriver p)
         {
-            TapNpc(p, Guide, "Welcome to the school grounds");
+            p.TapUntil(Guide, Talk, "Welcome to the school grounds");
             p.Do("click " + FirstRow);
             p.Until(Talk, "[Quest] A first errand");
             p.Do("click " + FirstRow);
@@ -65,7 +48,7 @@ namespace RanUnityClient.Tests
         /// <summary>Buys the good in that cell at the trader's shop and closes it; the money left is shown there.</summary>
         static void Buy(PlayerDriver p, string cell, string moneyLeft)
         {
-            TapNpc(p, Trader, "Show me your goods");
+            p.TapUntil(Trader, Talk, "Show me your goods");
             p.Do("click " + FirstRow);
             p.Until("RanNpcShopWindow", cell);
             p.Do("click RanNpcShopWindow/Frame/Body/Grid/GridContent/" + cell);
@@ -79,7 +62,7 @@ namespace RanUnityClient.Tests
         public void Talk_TheNpcsTextAndChoices_AChoiceLeadsToItsPage_ThePromptNearAnNpcOpensItsTalk()
         {
             var p = World("Talker");
-            string page = TapNpc(p, Guide, "Welcome to the school grounds");
+            string page = p.TapUntil(Guide, Talk, "Welcome to the school grounds");
             Assert.Contains("NpcName  text=\"Guide Marlo\"", page);
             Assert.Contains("Label  text=\"What is there to do here?\"", page);
             Assert.Contains("Label  text=\"Goodbye\"", page);
@@ -103,7 +86,7 @@ namespace RanUnityClient.Tests
         static void FinishErrand(PlayerDriver p)
         {
             TakeErrand(p);
-            string trader = TapNpc(p, Trader, "Fresh goods");
+            string trader = p.TapUntil(Trader, Talk, "Fresh goods");
             Assert.Contains("[Step] The guide sent me", trader);
             p.Do("click " + FirstRow);
             p.Until(Talk, s => !s.Contains("The guide sent me"));
@@ -151,7 +134,7 @@ namespace RanUnityClient.Tests
             FinishErrand(p);
             p.Do("key T");
             p.Do("frames 30");
-            TapNpc(p, Trader, "Show me your goods");
+            p.TapUntil(Trader, Talk, "Show me your goods");
             p.Do("click " + FirstRow);
             p.Until(Shop, "BuyCell_1");
             Assert.Contains("1,000 Gold", p.Screen(Pane + "/Money"));
@@ -202,7 +185,7 @@ namespace RanUnityClient.Tests
             p.Do("key I");
             p.Do("frames 30");
 
-            TapNpc(p, Keeper, "I keep what you leave with me");
+            p.TapUntil(Keeper, Talk, "I keep what you leave with me");
             p.Do("click " + FirstRow);
             p.Until(Box + "/Left/State", "Open");
             p.Do("click " + Box + "/Left/Tab1");
@@ -240,7 +223,7 @@ namespace RanUnityClient.Tests
         /// <summary>Asks the driver for the bus to the second map's stop.</summary>
         static void RideToHilltop(PlayerDriver p)
         {
-            TapNpc(p, Driver, "The bus runs");
+            p.TapUntil(Driver, Talk, "The bus runs");
             p.Do("click " + FirstRow);
             p.Until("RanBusWindow", "Row1");
             p.Do("click RanBusWindow/Frame/Body/Left/Row1");
@@ -315,7 +298,7 @@ namespace RanUnityClient.Tests
             FinishErrand(p);
             p.Do("key T");
             p.Do("frames 30");
-            TapNpc(p, Trader, "Show me your goods");
+            p.TapUntil(Trader, Talk, "Show me your goods");
             p.Do("click " + FirstRow);
             p.Until("RanNpcShopWindow", "BuyCell_5");
             foreach (var (cell, left) in new[] { ("BuyCell_3", "900 Gold"), ("BuyCell_4", "800 Gold"), ("BuyCell_5", "700 Gold") })

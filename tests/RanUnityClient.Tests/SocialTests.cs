@@ -281,13 +281,7 @@ namespace RanUnityClient.Tests
         /// <summary>Taps the club clerk, picks its first choice (found a club) and makes a club of that name in the make window.</summary>
         static void MakeClub(PlayerDriver p, string name)
         {
-            for (int i = 0; i < 10 && p.Screen("RanNpcTalkWindow") == null; i++)
-            {
-                p.Process.Send("tap Mob_2000117_crow117");               // refused while something on the screen covers the clerk
-                p.Process.WaitFor("^(ok tap$|player: tap: )", 60);
-                p.Do("frames 30");
-            }
-            p.Until("RanNpcTalkWindow/Frame/Body/Rows", "Found a club");
+            p.TapUntil("Mob_2000117_crow117", "RanNpcTalkWindow/Frame/Body/Rows", "Found a club");
             p.Do("click RanNpcTalkWindow/Frame/Body/Rows/Content/Row");
             p.Until("RanClubMakeWindow", "Name the club you want to found");
             p.Do("type RanClubMakeWindow/Frame/Body/Field " + name);

@@ -18,16 +18,14 @@ namespace RanUnityClient.Tests
         PlayerDriver OpenMenu(string name, string cell)
         {
             var p = m_game.InWorld(name);
-            p.Do("key Backquote");
-            p.Until("RanMenuWindow", cell);
-            p.Do("click " + cell);
+            p.Menu(cell);
             return p;
         }
 
         [Fact]
         public void PvpHub_OverIsRefused_RunningIsEnteredWithItsBoard_RegistrationOnlyRegisters()
         {
-            var a = OpenMenu("Alicia", "Cell_pvp");
+            var a = OpenMenu("Alicia", "pvp");
             string hub = a.Until("Ep1WarWindow", "<b>Tyranny</b>");
             Assert.Contains("ยังไม่เริ่ม", hub);                                                    // over: not running
             Assert.Contains("Party Battlegrounds", hub);                                           // the Ep7 wars' tabs: they have a state
@@ -54,16 +52,14 @@ namespace RanUnityClient.Tests
         [Fact]
         public void EventListClubWarAndBossTimes_FollowTheSchedule()
         {
-            var a = OpenMenu("Alicia", "Cell_event");
+            var a = OpenMenu("Alicia", "event");
             string list = a.Until("RanEventWindow", "รอบละ 60 นาที");                               // the stand-in's School Wars setting
             Assert.Contains("Card_oddeven", list);
             a.Do("click Card_clubwar_eroom/Btn");
             Assert.Contains("กำลังศึก", a.Until("RanClubWarWindow", "Old Library"));                 // the club war room, running now
             a.Do("click RanClubWarWindow/Frame/Close");
 
-            a.Do("key Backquote");
-            a.Until("RanMenuWindow", "Cell_boss");
-            a.Do("click Cell_boss");
+            a.Menu("boss");
             string bosses = a.Until("RanBossInfoWindow", "Gloomwing");
             Assert.Matches("Rustjaw[^\\n]*\\n[^\\n]*\\n[^\\n]*เกิดแล้ว", bosses);                  // running now: up
             Assert.Matches("Gloomwing[^\\n]*\\n[^\\n]*\\n\\s*Clock  text=\"[23]\\d:\\d\\d\"", bosses);    // half an hour after the start
@@ -72,7 +68,7 @@ namespace RanUnityClient.Tests
         [Fact]
         public void OddEven_StakeNotHeld_IsRefused()
         {
-            var a = OpenMenu("Alicia", "Cell_event");
+            var a = OpenMenu("Alicia", "event");
             a.Until("RanEventWindow", "Card_oddeven");
             a.Do("click Card_oddeven/Btn");
             string game = a.Until("RanOddEvenWindow", "เงินไม่พอค่าเล่นรอบนี้ (100)");                 // a new character holds no money
