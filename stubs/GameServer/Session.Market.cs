@@ -77,9 +77,6 @@ namespace GameServer
         private void SendMarketMoney() =>
             Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(account.RealPoints + account.LockedPoints), $"money {ch.Money}");
 
-        private static Session SellerInWorld(int chaNum) => Program.Sessions.FirstOrDefault(s => s.inWorld && s.ch?.ChaNum == chaNum);
-
-
         /// <summary>The money and the open stalls on coming into the world. A stall of its own left from an earlier
         /// visit is gone.</summary>
         [OnEnterWorld]
@@ -87,7 +84,7 @@ namespace GameServer
         {
             Market.Stalls.Remove(ch.ChaNum);
             SendMarketMoney();
-            foreach (var kv in Market.Stalls.Where(kv => kv.Value.Open && SellerInWorld(kv.Key) != null))
+            foreach (var kv in Market.Stalls.Where(kv => kv.Value.Open && InWorldByChaNum(kv.Key) != null))
                 Send(NetMsgType.NET_MSG_PMARKET_OPEN_BRD, new Pw().I32(kv.Key).Str16(kv.Value.Title).U8(0), "open stall");
         }
 
@@ -176,7 +173,7 @@ namespace GameServer
         private void OnStallBrowse(byte[] p)
         {
             int seller = new Pr(p).I32();
-            if (!Market.Stalls.TryGetValue(seller, out var stall) || !stall.Open || SellerInWorld(seller) == null)
+            if (!Market.Stalls.TryGetValue(seller, out var stall) || !stall.Open || InWorldByChaNum(seller) == null)
             { Log($"   no open stall of {seller}"); return; }
             var rows = Enumerable.Range(0, Market.StallSlots).Where(i => stall.Slots[i] != null).ToList();
             var w = new Pw().I32(seller).Str16(stall.Title).U8(rows.Count);
@@ -205,7 +202,7 @@ namespace GameServer
         {
             var r = new Pr(p);
             int seller = r.I32(), pos = r.U8(), count = r.I32();
-            Session sellerSession = SellerInWorld(seller);
+            Session sellerSession = InWorldByChaNum(seller);
             Market.Stall stall = Market.Stalls.TryGetValue(seller, out var st) && st.Open ? st : null;
             Market.Slot slot = stall != null && pos < Market.StallSlots ? stall.Slots[pos] : null;
             HeldItem goods = slot == null || sellerSession == null ? null : sellerSession.BagItem(slot.Item.Guid);
@@ -251,7 +248,7 @@ namespace GameServer
             string text = r.Str16().Trim();
             bool filtered = r.I32() != 0 | r.I32() != 0 | r.I32() != 0 | r.U8() != 0 | r.U8() != 0 | r.U8() != 0;
             var rows = (from kv in Market.Stalls
-                        let seller = SellerInWorld(kv.Key)
+                        let seller = InWorldByChaNum(kv.Key)
                         where kv.Value.Open && seller != null && !filtered && text.Length > 0
                         from slot in kv.Value.Slots
                         where slot != null && slot.Left > 0 && Market.Names.TryGetValue((slot.Item.Mid, slot.Item.Sid), out var n)
