@@ -170,10 +170,6 @@ namespace GameServer
             Send(NetMsgType.NET_MSG_ODDEVEN_STATE, w, $"odd-even stage {oddStage} step {oddStep} reason {reason}");
         }
 
-        /// <summary>9128: i64 money, i64 points.</summary>
-        private void SendMoney(string note) =>
-            Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(0), note);
-
         /// <summary>9806 (empty): begin a round: the stake is paid and the guess is awaited. A round already paid
         /// for (or its boxes) is shown again.</summary>
         [Handles(NetMsgType.NET_MSG_ODDEVEN_START)]

@@ -522,7 +522,7 @@ namespace GameServer
             ch.Money = (int)Math.Min(int.MaxValue, ch.Money + earned);
             nextSale = DateTime.UtcNow.AddSeconds(8);
             SendItems("after auto-sell");
-            Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(0).I64(0), $"money {ch.Money}");
+            SendMoney();
             int sold = rows.Sum(x => x.count);
             Send(NetMsgType.NET_MSG_AUTO_SELL_FB, new Pw().I32(0).I32(sold).I64(earned), $"auto-sold {sold} item(s) for {earned}");
         }

@@ -494,7 +494,7 @@ namespace GameServer
             {
                 ch.Items.Remove(it);
                 if (card != null) Spend(card);
-                else { ch.Money -= 10000; Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(0), $"fee paid, {ch.Money} left"); }
+                else { ch.Money -= 10000; SendMoney($"fee paid, {ch.Money} left"); }
                 Store.Save();
             }
             Send(NetMsgType.NET_MSG_GARBAGE_FB, new Pw().I32(code), code == 1 ? $"'{row.Name}' destroyed" : $"refused ({code})");

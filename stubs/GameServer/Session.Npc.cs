@@ -763,7 +763,8 @@ namespace GameServer
         }
 
         /// <summary>9128 as HandlePlayerMoney reads it: i64 money, i64 points.</summary>
-        private void SendMoney() => Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(0), $"money {ch.Money}");
+        /// <summary>PLAYER_MONEY: i64 money, i64 points (0).</summary>
+        private void SendMoney(string note = null) => Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(0), note ?? $"money {ch.Money}");
 
         /// <summary>9103 as HandlePlayerExp reads it: chaNum, i64 exp, i64 max, level, stat and skill
         /// points, hp/max, mp/max, sp/max, u8 levelled.</summary>

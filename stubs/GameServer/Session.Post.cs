@@ -109,7 +109,7 @@ namespace GameServer
             if (it != null) { Spend(it, count); SendItems("after mail"); }
             c.Letters.Add(letter);
             Store.Save();
-            if (money > 0) Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(0), $"money {ch.Money}");
+            if (money > 0) SendMoney();
             Send(NetMsgType.NET_MSG_POST_SEND_FB, new Pw().I32(req).I32(PostOk).I64(letter.Id), $"mail {letter.Id} to '{c.Name}'");
             Session s = InWorldByChaNum(c.ChaNum);
             s?.Send(NetMsgType.NET_MSG_POST_NOTIFY, new Pw().I32(Unread(c)), $"new mail from '{ch.Name}'");
@@ -143,7 +143,7 @@ namespace GameServer
                 l.MoneyTaken = true;
                 ch.Money += (int)l.Money;
                 Store.Save();
-                Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(0), $"money {ch.Money}");
+                SendMoney();
             }
             int result = PostOk;
             if (takeItem && !l.ItemTaken && l.Item != null)

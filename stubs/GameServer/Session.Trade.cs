@@ -154,7 +154,7 @@ namespace GameServer
             Store.Save();
             foreach (Session s in new[] { this, o })
             {
-                s.Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(s.ch.Money).I64(0), $"money {s.ch.Money}");
+                s.SendMoney();
                 s.Send(NetMsgType.NET_MSG_TRADE_COMPLETE_TAR, new Pw(), "trade done");
             }
         }
