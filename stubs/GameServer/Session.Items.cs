@@ -206,6 +206,9 @@ namespace GameServer
             return it == null || it.Slot >= 0 ? (null, null) : (it, ItemData.Get(it.Mid, it.Sid));
         }
 
+        /// <summary>The bag item (not a worn one) of that guid, or null.</summary>
+        private HeldItem BagItem(long guid) => ch.Items.FirstOrDefault(i => i.Slot < 0 && i.Guid == guid);
+
         /// <summary>The held item by guid, else the first bag stack of that id.</summary>
         private HeldItem Find(long guid, int mid = -1, int sid = -1) =>
             ch.Items.FirstOrDefault(i => guid != 0 && i.Guid == guid)

@@ -71,8 +71,6 @@ namespace GameServer
     {
         // ---- money ------------------------------------------------------------------------------------
 
-        private HeldItem BagItem(long guid) => ch.Items.FirstOrDefault(i => i.Slot < 0 && i.Guid == guid);
-
         /// <summary>PLAYER_MONEY: i64 money, i64 points (the account's mall points).</summary>
         private void SendMarketMoney() =>
             Send(NetMsgType.NET_MSG_PLAYER_MONEY, new Pw().I64(ch.Money).I64(account.RealPoints + account.LockedPoints), $"money {ch.Money}");

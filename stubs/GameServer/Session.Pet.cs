@@ -64,7 +64,7 @@ namespace GameServer
         {
             GiveStarterItems();
             if (ch.Pet != null) ch.Pet.Out = false;
-            SendBag();
+            SendItems("bag");
             foreach (var other in Program.Sessions.Where(s => s != this && s.inWorld && s.ch?.Pet?.Out == true))
                 Send(NetMsgType.NET_MSG_PET_SPAWN_BRD, other.PetSpawnRecord(), $"'{other.ch.Name}''s pet");
         }
@@ -113,7 +113,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_PET_CARD_USE)]
         private void OnPetCardUse(byte[] p)
         {
-            var card = BagItemOf(new Pr(p).I64());
+            var card = BagItem(new Pr(p).I64());
             int fb = card == null ? 3 : card.Mid != PetRules.Card ? 2 : ch.Pet?.Out == true ? 1 : 0;
             if (fb == 0 && PetOfCard(card).Full < PetRules.MinFull) fb = 4;
             Send(NetMsgType.NET_MSG_PET_CARD_USE_FB, new Pw().U8(fb), fb == 0 ? "pet out" : $"refused ({fb})");
@@ -188,8 +188,8 @@ namespace GameServer
         private void OnPetGiveFood(byte[] p)
         {
             var r = new Pr(p);
-            var card = BagItemOf(r.I64());
-            var food = BagItemOf(r.I64());
+            var card = BagItem(r.I64());
+            var food = BagItem(r.I64());
             var pet = ch.Pet;
             int fb = card == null || card.Mid != PetRules.Card ? 3
                    : food == null || food.Mid != PetRules.Food ? 2
@@ -201,10 +201,10 @@ namespace GameServer
             {
                 pet.Full = Math.Min(pet.MaxFull, pet.Full + PetRules.FoodFull);
                 full = pet.Full;
-                UseUp(food);
+                Spend(food);
             }
             Send(NetMsgType.NET_MSG_PET_GIVE_FOOD_FB, new Pw().U8(fb).I32(pet?.DbNum ?? 0).I32(full), fb == 0 ? $"fed: full {full}" : $"refused ({fb})");
-            if (fb == 0) SendBag();
+            if (fb == 0) SendItems("bag");
         }
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace GameServer
         private void OnPetRename(byte[] p)
         {
             var r = new Pr(p);
-            var tag = BagItemOf(r.I64());
+            var tag = BagItem(r.I64());
             string name = r.Str16();
             int fb = ch.Pet?.Out != true ? 0
                    : tag == null ? 2
@@ -225,12 +225,12 @@ namespace GameServer
             if (fb == 1)
             {
                 ch.Pet.Name = name;
-                UseUp(tag);
+                Spend(tag);
             }
             Send(NetMsgType.NET_MSG_PET_RENAME_FB, new Pw().U8(fb).I32(ch.Pet?.Out == true ? PetGaeaId : 0).Str16(name),
                  fb == 1 ? $"pet renamed '{name}'" : $"refused '{name}' ({fb})");
             if (fb != 1) return;
-            SendBag();
+            SendItems("bag");
             foreach (var o in Others) o.Send(NetMsgType.NET_MSG_PET_SPAWN_BRD, PetSpawnRecord(), $"'{ch.Name}''s pet renamed");
         }
 
@@ -242,7 +242,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_PET_LEARN_SKILL)]
         private void OnPetLearnSkill(byte[] p)
         {
-            var book = BagItemOf(new Pr(p).I64());
+            var book = BagItem(new Pr(p).I64());
             var pet = ch.Pet;
             int fb = pet?.Out != true ? 0
                    : book == null ? 2
@@ -252,12 +252,12 @@ namespace GameServer
             if (fb == 1)
             {
                 pet.Learned.Add(new[] { PetRules.BookSkillMid, PetRules.BookSkillSid, 0 });
-                UseUp(book);
+                Spend(book);
             }
             Send(NetMsgType.NET_MSG_PET_LEARN_SKILL_FB, new Pw().U8(fb).I32(pet?.DbNum ?? 0).I32(PetRules.BookSkillMid),
                  fb == 1 ? $"pet learned {PetRules.BookSkillMid}/{PetRules.BookSkillSid}" : $"refused ({fb})");
             if (fb != 1) return;
-            SendBag();
+            SendItems("bag");
             SendPetInfo();
         }
 
@@ -294,7 +294,7 @@ namespace GameServer
         private void OnPetCardInfo(byte[] p)
         {
             long guid = new Pr(p).I64();
-            var card = BagItemOf(guid);
+            var card = BagItem(guid);
             bool ok = card != null && card.Mid == PetRules.Card;
             var pet = ok ? PetOfCard(card) : new PetState();
             var w = new Pw().I64(guid).U8(ok ? 1 : 0).I32(pet.DbNum).Str16(pet.Name).U8(0).I32(pet.Full).I32(pet.MaxFull).U8(1)
@@ -325,13 +325,6 @@ namespace GameServer
             foreach (int mid in PetRules.Starter) Give(mid, 0, 1);
             Store.Save();
         }
-
-        private HeldItem BagItemOf(long guid) => ch.Items.FirstOrDefault(b => b.Guid == guid && b.Slot < 0);
-
-        /// <summary>One of that item leaves the bag.</summary>
-        private void UseUp(HeldItem item) => Spend(item);
-
-        private void SendBag() => SendItems("bag");
 
         /// <summary>The first of that kind in the bag, or null.</summary>
         private HeldItem HeldOf(int mid) => ch.Items.FirstOrDefault(b => b.Slot < 0 && b.Mid == mid);

@@ -117,7 +117,7 @@ namespace GameServer
         private void OnVehicleBattery(byte[] p)
         {
             var r = new Pr(p);
-            var battery = BagItemOf(r.I64());
+            var battery = BagItem(r.I64());
             long vehicleGuid = r.I64();
             var v = VehicleOf();
             int fb = battery == null || battery.Mid != PetRules.Battery ? 3
@@ -127,11 +127,11 @@ namespace GameServer
             if (fb == 0)
             {
                 v.Full = Math.Min(VehicleRules.MaxFull, v.Full + VehicleRules.BatteryFull);
-                UseUp(battery);
+                Spend(battery);
             }
             Send(NetMsgType.NET_MSG_VEHICLE_GIVE_BATTERY_FB, new Pw().U8(fb).I32(v?.Full ?? 0).I32(PetRules.Vehicle).I32(0),
                  fb == 0 ? $"charged: full {v.Full}" : $"refused ({fb})");
-            if (fb == 0) SendBag();
+            if (fb == 0) SendItems("bag");
         }
 
         /// <summary>
@@ -142,7 +142,7 @@ namespace GameServer
         private void OnBoostLearn(byte[] p)
         {
             var r = new Pr(p);
-            var kit = BagItemOf(r.I64());
+            var kit = BagItem(r.I64());
             long vehicleGuid = r.I64();
             var v = VehicleOf();
             int fb = kit == null || kit.Mid != PetRules.BoostKit ? 2
@@ -152,10 +152,10 @@ namespace GameServer
             if (fb == 0)
             {
                 v.HasBooster = true;
-                UseUp(kit);
+                Spend(kit);
             }
             Send(NetMsgType.NET_MSG_BIKE_BOOST_LEARN_FB, new Pw().U8(fb).I32(ch.ChaNum * 10 + 2), fb == 0 ? "booster fitted" : $"refused ({fb})");
-            if (fb == 0) SendBag();
+            if (fb == 0) SendItems("bag");
         }
 
         /// <summary>
@@ -214,13 +214,13 @@ namespace GameServer
             if (code == 5)
             {
                 v.Colors = colors;
-                UseUp(card);
+                Spend(card);
             }
             var w = new Pw().U8(kind).U8(code);
             foreach (int c in v?.Colors ?? new int[VehicleRules.ColorSlots]) w.U16(c);
             Send(NetMsgType.NET_MSG_VEHICLE_COLOR_FB, w, code == 5 ? "painted" : $"refused ({code})");
             if (code != 5) return;
-            SendBag();
+            SendItems("bag");
             var brd = new Pw().I32(ch.ChaNum);
             foreach (int c in v.Colors) brd.U16(c);
             foreach (var o in Others) o.Send(NetMsgType.NET_MSG_VEHICLE_COLOR_BRD, brd, $"'{ch.Name}''s vehicle painted");
@@ -237,7 +237,7 @@ namespace GameServer
         {
             var r = new Pr(p);
             int act = r.U8(), suit = r.U8();
-            var part = act == 0 && r.Left >= 8 ? BagItemOf(r.I64()) : null;
+            var part = act == 0 && r.Left >= 8 ? BagItem(r.I64()) : null;
             var v = VehicleOf();
             int slot = suit - VehicleRules.FirstPartSuit;
             bool slotOk = slot >= 0 && slot < VehicleRules.PartSlots;
@@ -257,7 +257,7 @@ namespace GameServer
             if (holding) ItemRecord(w, v.PartMid[slot], v.PartSid[slot], 1, v.PartGuid[slot]);
             Send(NetMsgType.NET_MSG_VEHICLE_PART_FB, w, code == 1 ? (act == 0 ? "part fitted" : "part taken off") : $"refused ({code})");
             if (code != 1) return;
-            SendBag();
+            SendItems("bag");
             foreach (var o in Others)
                 o.Send(NetMsgType.NET_MSG_VEHICLE_PART_BRD, new Pw().I32(ch.ChaNum).U8(suit).I32(v.PartMid[slot]).I32(v.PartSid[slot]),
                        $"'{ch.Name}''s vehicle part");
