@@ -501,7 +501,7 @@ namespace GameServer
             var r = new Pr(p);
             int n = r.I32();
             var rows = new List<(int mid, int sid, int count, long guid)>();
-            for (int i = 0; i < n && r.Left >= 20; i++) rows.Add((r.I32(), r.I32(), r.I32(), BitConverter.ToInt64(r.Bytes(8), 0)));
+            for (int i = 0; i < n && r.Left >= 20; i++) rows.Add((r.I32(), r.I32(), r.I32(), r.I64()));
             if (rows.Any(x => lootedThisRun.Contains(x.guid))) rows.RemoveAll(x => !lootedThisRun.Contains(x.guid));   // the rest stays
             int code = !botRunning ? 3 : DateTime.UtcNow < nextSale ? 2 : 0;
             long earned = 0;

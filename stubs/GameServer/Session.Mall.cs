@@ -256,7 +256,7 @@ namespace GameServer
         [Handles((NetMsgType)MallMsg.PromptPayReq)]
         private void OnPromptPay(byte[] p)
         {
-            long thb = BitConverter.ToInt64(new Pr(p).Bytes(8), 0);
+            long thb = new Pr(p).I64();
             bool ok = thb >= 20 && thb <= 100000;
             string reference = ok ? "PP" + Market.NewKey().ToString("X16") : "";
             Send((NetMsgType)MallMsg.PromptPayFb, new Pw().I32(ok ? 0 : 2).Str16(reference).Str16(reference).I64(thb).I64(0)
@@ -279,7 +279,7 @@ namespace GameServer
         [Handles((NetMsgType)MallMsg.TopupWebReq)]
         private void OnTopupWeb(byte[] p)
         {
-            long thb = BitConverter.ToInt64(new Pr(p).Bytes(8), 0);
+            long thb = new Pr(p).I64();
             string packages = string.Join(",", Mall.TopupPackages);
             Send((NetMsgType)MallMsg.TopupWebFb, new Pw().I32(thb <= 0 ? 0 : 1).Str16("").Str16(packages).I64(thb),
                  thb <= 0 ? "packages" : $"web top-up of {thb} baht: billing takes no payment");

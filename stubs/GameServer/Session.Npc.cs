@@ -336,7 +336,7 @@ namespace GameServer
             var r = new Pr(p);
             var npc = NpcWorld.ByGaea(r.I32());
             int mid = r.I32(), sid = r.I32(), count = r.I32();
-            long guid = r.Left >= 8 ? BitConverter.ToInt64(r.Bytes(8), 0) : 0;
+            long guid = r.Left >= 8 ? r.I64() : 0;
             var item = ch.Items.FirstOrDefault(i => i.Slot < 0 && (guid != 0 ? i.Guid == guid : i.Mid == mid && i.Sid == sid));
             if (npc?.Goods == null) { ShopRefused(0, "no shop"); return; }
             if (item == null || count <= 0 || count > item.Count) { ShopRefused(6, $"({mid},{sid}) x{count} not in the bag"); return; }
@@ -379,7 +379,7 @@ namespace GameServer
         {
             var r = new Pr(p);
             r.I32();
-            long guid = BitConverter.ToInt64(r.Bytes(8), 0);
+            long guid = r.I64();
             int at = soldBack.FindIndex(s => s.item.Guid == guid);
             long price = at >= 0 ? soldBack[at].price : 0;
             int result = at < 0 ? 2 : ch.Money < price ? 1 : ch.Items.Count(i => i.Slot < 0) >= BagCells ? 3 : 5;
@@ -452,7 +452,7 @@ namespace GameServer
             var r = new Pr(p);
             r.I32();
             int channel = r.U8();
-            long guid = BitConverter.ToInt64(r.Bytes(8), 0);
+            long guid = r.I64();
             var item = ch.Items.FirstOrDefault(i => i.Slot < 0 && i.Guid == guid);
             if (!StorageUsable(channel)) { StorageFb(channel, 9, $"channel {channel} not usable"); return; }
             if (item == null) { StorageFb(channel, 7, $"no bag item {guid}"); return; }
@@ -475,7 +475,7 @@ namespace GameServer
             var r = new Pr(p);
             r.I32();
             int channel = r.U8();
-            long guid = BitConverter.ToInt64(r.Bytes(8), 0);
+            long guid = r.I64();
             var item = ch.Storage.FirstOrDefault(i => i.Slot == channel && i.Guid == guid);
             if (item == null) { StorageFb(channel, 7, $"no storage item {guid}"); return; }
             if (ch.Items.Count(i => i.Slot < 0) >= BagCells) { StorageFb(9204, 5, "no room in the bag"); return; }
@@ -497,7 +497,7 @@ namespace GameServer
         private void OnStorageCardUse(byte[] p)
         {
             var r = new Pr(p);
-            var card = CardOf(BitConverter.ToInt64(r.Bytes(8), 0), NpcWorld.TypeStorageCard);
+            var card = CardOf(r.I64(), NpcWorld.TypeStorageCard);
             int no = r.U8();
             int status = card == null ? 2 : no < 1 || no > 3 ? 3 : 1;
             if (status == 1)
@@ -524,7 +524,7 @@ namespace GameServer
         {
             var r = new Pr(p);
             r.I32();
-            long amount = BitConverter.ToInt64(r.Bytes(8), 0);
+            long amount = r.I64();
             if (amount <= 0 || amount > (save ? ch.Money : ch.StorageMoney)) { StorageFb(0, 8, $"cannot move {amount}"); return; }
             ch.Money -= (int)(save ? amount : -amount);
             ch.StorageMoney += save ? amount : -amount;
@@ -575,7 +575,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_TAXI_OPEN)]
         private void OnTaxiOpen(byte[] p)
         {
-            long guid = BitConverter.ToInt64(new Pr(p).Bytes(8), 0);
+            long guid = new Pr(p).I64();
             if (CardOf(guid, NpcWorld.TypeTaxi) == null) { Send(NetMsgType.NET_MSG_MOVEMAP_RESULT_FB, new Pw().U8(3).U8(2), "no taxi card"); return; }
             var maps = NpcWorld.TaxiStations.GroupBy(t => t.Map).ToList();
             var w = new Pw().I64(guid).I32(NpcWorld.TaxiBasicCharge).I32(maps.Count);
@@ -597,7 +597,7 @@ namespace GameServer
         private void OnTaxiRequest(byte[] p)
         {
             var r = new Pr(p);
-            long guid = BitConverter.ToInt64(r.Bytes(8), 0);
+            long guid = r.I64();
             int mapIdx = r.I32(), stationIdx = r.I32();
             var maps = NpcWorld.TaxiStations.GroupBy(t => t.Map).ToList();
             var station = mapIdx >= 0 && mapIdx < maps.Count ? maps[mapIdx].FirstOrDefault(t => t.Index == stationIdx) : null;
@@ -617,7 +617,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_INVEN_TELEPORT_REQ)]
         private void OnTeleport(byte[] p)
         {
-            var card = CardOf(BitConverter.ToInt64(new Pr(p).Bytes(8), 0), NpcWorld.TypeTeleport);
+            var card = CardOf(new Pr(p).I64(), NpcWorld.TypeTeleport);
             Send(NetMsgType.NET_MSG_MOVEMAP_RESULT_FB, new Pw().U8(0).U8(card == null ? 2 : 0), card == null ? "no teleport card" : "teleport");
             if (card == null) return;
             Consume(card);
@@ -633,7 +633,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_INVEN_RECALL_REQ)]
         private void OnRecall(byte[] p)
         {
-            var scroll = CardOf(BitConverter.ToInt64(new Pr(p).Bytes(8), 0), NpcWorld.TypeRecall);
+            var scroll = CardOf(new Pr(p).I64(), NpcWorld.TypeRecall);
             int fb = scroll == null ? 2 : ch.LastCallMap < 0 ? 4 : 0;
             Send(NetMsgType.NET_MSG_MOVEMAP_RESULT_FB, new Pw().U8(1).U8(fb), fb == 0 ? "recall" : $"no recall ({fb})");
             if (fb != 0) return;
