@@ -119,18 +119,6 @@ namespace RanUnityClient.Tests
             return sb.ToString();
         }
 
-        /// <summary>Opens the grid menu (the ` key) if it is closed and clicks that entry.</summary>
-        public void Menu(string entry)
-        {
-            for (int i = 0; i < 3 && Screen("RanMenuWindow") == null; i++)
-            {
-                Do("key Backquote");                                     // a press made while a frame is slow may be taken by the HUD
-                Do("frames 20");
-            }
-            Until("RanMenuWindow", "Cell_" + entry);
-            Do("click Cell_" + entry);
-        }
-
         /// <summary>Taps the world object until the window shows that text (the first frames of the world may still hold
         /// something over it that takes the tap); returns the window's dump.</summary>
         public string TapUntil(string target, string window, string text)

@@ -208,7 +208,9 @@ namespace RanUnityClient.Tests
         public void Craft_TheOreLeavesTheBagAndTheBarComesIn_WithoutOreItIsRefused()
         {
             var p = m_game.InWorld("Smith");
-            p.Menu("product");
+            p.Do("key Backquote");                                                          // the menu
+            p.Until("RanMenuWindow", "Cell_product");
+            p.Do("click Cell_product");
             Assert.Contains("Make  text=\"ทำได้ 1\"", p.Until("RanProductWindow/Frame/Body/List", "Name  text=\"Iron Bar\""));
             Assert.Contains("Have  text=\"3 / 2\"", p.Screen("RanProductWindow/Frame/Body/Detail"));
             p.Do("click Craft");

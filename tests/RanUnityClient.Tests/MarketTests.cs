@@ -130,7 +130,7 @@ namespace RanUnityClient.Tests
         public void ItemBank_HeldItemTakenIntoTheBag()
         {
             var c = InWorld("Carla");
-            c.Menu("itembank");
+            Menu(c, "itembank");
             string list = c.Until(Bank, "Copper Lantern");
             Assert.Contains("ของรอรับ 3 ชิ้น", list);
             Assert.Contains("Glass Bead", c.Screen(Bank + "List/Content/Row1"));
@@ -149,7 +149,7 @@ namespace RanUnityClient.Tests
         {
             var a = InWorld("Alicia");
             if (s_stallOpen) return a;
-            a.Menu("itembank");
+            Menu(a, "itembank");
             a.Until(Bank, "Copper Lantern");
             for (int left = 2; left >= 0; left--)                      // permit, bead, lantern: bag cells Free, Free + 1, Free + 2
             {
@@ -157,7 +157,7 @@ namespace RanUnityClient.Tests
                 a.Until(Bank + "Header", $"ของรอรับ {left} ชิ้น");
             }
             a.Do($"click {Bank}Footer/Btn_close");
-            a.Menu("stall");
+            Menu(a, "stall");
             a.Do($"type {Setup}Left/TitleField Bead Corner");
             a.Do($"click {Setup}Left/SetTitle");
             a.Until("RanHudMobile/ChatPeek", "Stall title set");
@@ -182,6 +182,14 @@ namespace RanUnityClient.Tests
             var p = m_game.InWorld(name);
             p.Until("", s => !s.Contains("LoadingCanvas"));
             return p;
+        }
+
+        /// <summary>Opens the menu (`) and picks the entry.</summary>
+        static void Menu(PlayerDriver p, string entry)
+        {
+            p.Do("key Backquote");
+            p.Until("RanMenuWindow", "Cell_" + entry);
+            p.Do("click Cell_" + entry);
         }
 
         /// <summary>Taps the bag cell in the stall setup, "put up for sale" in the item info, and the price on the numpad.</summary>

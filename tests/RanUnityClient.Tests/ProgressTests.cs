@@ -15,6 +15,18 @@ namespace RanUnityClient.Tests
 
         public ProgressTests(World game) { m_game = game; }
 
+        /// <summary>Opens the grid menu (the ` key) if it is closed and clicks that entry.</summary>
+        static void Menu(PlayerDriver p, string entry)
+        {
+            for (int i = 0; i < 3 && p.Screen("RanMenuWindow") == null; i++)
+            {
+                p.Do("key Backquote");                                   // a press made while a frame is slow may be taken by the HUD
+                p.Do("frames 20");
+            }
+            p.Until("RanMenuWindow", "Cell_" + entry);
+            p.Do("click Cell_" + entry);
+        }
+
         /// <summary>Types a PIN on the open number pad, whose keys are shuffled after each press, and confirms it.</summary>
         static void Pin(PlayerDriver p, string pin)
         {
@@ -31,7 +43,7 @@ namespace RanUnityClient.Tests
         public void DailyLogin_TodaysRewardReachesTheBagOnce_AttendanceChecksInOnce()
         {
             var p = m_game.InWorld("Alicia");
-            p.Menu("attendance");
+            Menu(p, "attendance");
             p.Until("Ep1AttendanceWindow", "ต่อเนื่อง 1 วัน");                 // opens on the daily tab: day 1 waiting
             p.Do("click Ep1AttendanceWindow/Frame/Body/Footer/Btn_claim");
             p.Until("RanHudMobile/ChatPeek", "ได้รับ Sunrise Coupon");
@@ -63,7 +75,7 @@ namespace RanUnityClient.Tests
         public void BattlePass_LevelsAndMissionsShown_FreeRewardClaimed_PremiumRefused()
         {
             var p = m_game.InWorld("Alicia");
-            p.Menu("battlepass");
+            Menu(p, "battlepass");
             p.Until("Ep1BattlePassWindow", "Btn_bp1n");                        // coming into the world made level 1
             p.Do("click Btn_bp1n");
             p.Until("RanHudMobile/ChatPeek", "ได้รับ Pass Medal");
@@ -79,7 +91,7 @@ namespace RanUnityClient.Tests
         public void Activities_ProgressShown_BadgeChosenShowsOverTheCharacter()
         {
             var p = m_game.InWorld("Alicia");
-            p.Menu("activity");
+            Menu(p, "activity");
             Assert.Contains("First steps", p.Until("Ep1ActivityWindow", "1 / 10"));
             p.Do("click Btn_actab1");
             p.Until("Ep1ActivityWindow", "Level 1 Student");
@@ -94,7 +106,7 @@ namespace RanUnityClient.Tests
         {
             var p = m_game.InWorld("Alicia");
             m_game.InWorld("Bobbin");
-            p.Menu("ranking");
+            Menu(p, "ranking");
             string board = p.Until("Ep1RankingWindow", "Bobbin");              // by level, then as made: Alicia before Bobbin
             Assert.True(board.IndexOf("Alicia", StringComparison.Ordinal) < board.IndexOf("Bobbin", StringComparison.Ordinal));
             Assert.True(int.Parse(Regex.Match(board, "- (\\d+) อันดับ").Groups[1].Value) >= 2);
@@ -108,13 +120,13 @@ namespace RanUnityClient.Tests
         public void Codex_ItemFromTheBagRegistered_StudentRecordShowsActivities()
         {
             var p = m_game.InWorld("Cassia");
-            p.Menu("attendance");                                             // the day's coupon into the bag
+            Menu(p, "attendance");                                             // the day's coupon into the bag
             p.Until("Ep1AttendanceWindow", "ต่อเนื่อง 1 วัน");
             p.Do("click Ep1AttendanceWindow/Frame/Body/Footer/Btn_claim");
             p.Until("RanHudMobile/ChatPeek", "ได้รับ Sunrise Coupon");
             p.Do("click Ep1AttendanceWindow/Frame/Body/Footer/Btn_close");
 
-            p.Menu("codex");
+            Menu(p, "codex");
             p.Until("Ep7CodexWindow", "สำเร็จ <b>0/2</b>");
             p.Do("click Ep7CodexWindow/Frame/Body/List/Content/Row0");
             p.Until("Ep7CodexWindow", "มี 1 / ต้องใช้ 1");
@@ -126,7 +138,7 @@ namespace RanUnityClient.Tests
             p.Until("Ep7CodexWindow", "+10");                                  // HP from the entry done
             p.Do("click Ep7CodexWindow/Frame/Body/Footer/Btn_close");
 
-            p.Menu("record");
+            Menu(p, "record");
             p.Until("Ep7StudentRecordWindow", "Btn_srtab1");
             p.Do("click Btn_srtab1");
             Assert.Contains("Growing up", p.Until("Ep7StudentRecordWindow", "First steps"));
@@ -137,7 +149,7 @@ namespace RanUnityClient.Tests
         public void PersonalLock_PinSet_Locked_WrongPinRefused_Unlocked()
         {
             var p = m_game.InWorld("Alicia");
-            p.Menu("lock");
+            Menu(p, "lock");
             p.Until("Ep7PersonalLockWindow", "Btn_req1");
             p.Do("click Btn_req1");                                            // the bag lock: no PIN yet
             p.Until("Ep7PersonalLockWindow", "Btn_pin1");
@@ -150,7 +162,7 @@ namespace RanUnityClient.Tests
 
             void Enter(string pin)
             {
-                p.Menu("lock");
+                Menu(p, "lock");
                 p.Until("Ep7PersonalLockWindow", "Btn_req1");
                 p.Do("click Btn_req1");
                 p.Until("Ep7PersonalLockWindow", "Btn_pin0");
@@ -162,7 +174,7 @@ namespace RanUnityClient.Tests
             p.Until("RanHudMobile/ChatPeek", "ล็อกกระเป๋า: เปิดใช้งานแล้ว");
             Enter("1111");
             p.Until("RanHudMobile/ChatPeek", "Wrong PIN.");
-            p.Menu("lock");
+            Menu(p, "lock");
             Assert.Contains("ล็อกอยู่", p.Until("Ep7PersonalLockWindow", "Btn_req1"));
             p.Do("click Ep7PersonalLockWindow/Frame/Body/Footer/Btn_close");
             Enter("2468");
@@ -173,10 +185,10 @@ namespace RanUnityClient.Tests
         public void NewsAndHelp_Shown_HelpTopicOpens()
         {
             var p = m_game.InWorld("Alicia");
-            p.Menu("news");
+            Menu(p, "news");
             p.Until("Ep1NewsWindow", "Welcome to the local test server.");
             p.Do("click Ep1NewsWindow/Frame/Body/Footer/Btn_close");
-            p.Menu("help");
+            Menu(p, "help");
             p.Until("Ep1HelpWindow", "Moving about");
             p.Do("click Ep1HelpWindow/Frame/Body/List/Content/Row1");
             p.Until("Ep1HelpWindow", "Press N for the large map");
@@ -218,12 +230,12 @@ namespace RanUnityClient.Tests
         {
             var p = m_game.InWorld("Evelyn");
             const string bloom = "แสงฟุ้ง (สกิลเรืองแสง)_Box";
-            p.Menu("options");
+            Menu(p, "options");
             p.Until("RanOptionWindow", bloom + "  toggle off");
             p.Do("click \"" + bloom + "\"");
             p.Until("RanOptionWindow", bloom + "  toggle on");
             p = Restart(p, "Evelyn");
-            p.Menu("options");
+            Menu(p, "options");
             p.Until("RanOptionWindow", bloom + "  toggle on");
             p.Do("click RanOptionWindow/TitleBar/XBtn");
         }
@@ -268,7 +280,7 @@ namespace RanUnityClient.Tests
             var p = m_game.InWorld("Gwenda");
             void Editor()
             {
-                p.Menu("options");
+                Menu(p, "options");
                 p.Until("RanOptionWindow", "อินเตอร์เฟสBtn");
                 p.Do("click อินเตอร์เฟสBtn");
                 p.Do("click \"ปรับแต่ง UIBtn\"");

@@ -18,14 +18,16 @@ namespace RanUnityClient.Tests
         PlayerDriver OpenMenu(string name, string cell)
         {
             var p = m_game.InWorld(name);
-            p.Menu(cell);
+            p.Do("key Backquote");
+            p.Until("RanMenuWindow", cell);
+            p.Do("click " + cell);
             return p;
         }
 
         [Fact]
         public void PvpHub_OverIsRefused_RunningIsEnteredWithItsBoard_RegistrationOnlyRegisters()
         {
-            var a = OpenMenu("Alicia", "pvp");
+            var a = OpenMenu("Alicia", "Cell_pvp");
             string hub = a.Until("Ep1WarWindow", "<b>Tyranny</b>");
             Assert.Contains("ยังไม่เริ่ม", hub);                                                    // over: not running
             Assert.Contains("Party Battlegrounds", hub);                                           // the Ep7 wars' tabs: they have a state
@@ -52,14 +54,16 @@ namespace RanUnityClient.Tests
         [Fact]
         public void EventListClubWarAndBossTimes_FollowTheSchedule()
         {
-            var a = OpenMenu("Alicia", "event");
+            var a = OpenMenu("Alicia", "Cell_event");
             string list = a.Until("RanEventWindow", "รอบละ 60 นาที");                               // the stand-in's School Wars setting
             Assert.Contains("Card_oddeven", list);
             a.Do("click Card_clubwar_eroom/Btn");
             Assert.Contains("กำลังศึก", a.Until("RanClubWarWindow", "Old Library"));                 // the club war room, running now
             a.Do("click RanClubWarWindow/Frame/Close");
 
-            a.Menu("boss");
+            a.Do("key Backquote");
+            a.Until("RanMenuWindow", "Cell_boss");
+            a.Do("click Cell_boss");
             string bosses = a.Until("RanBossInfoWindow", "Gloomwing");
             Assert.Matches("Rustjaw[^\\n]*\\n[^\\n]*\\n[^\\n]*เกิดแล้ว", bosses);                  // running now: up
             Assert.Matches("Gloomwing[^\\n]*\\n[^\\n]*\\n\\s*Clock  text=\"[23]\\d:\\d\\d\"", bosses);    // half an hour after the start
@@ -68,7 +72,7 @@ namespace RanUnityClient.Tests
         [Fact]
         public void OddEven_StakeNotHeld_IsRefused()
         {
-            var a = OpenMenu("Alicia", "event");
+            var a = OpenMenu("Alicia", "Cell_event");
             a.Until("RanEventWindow", "Card_oddeven");
             a.Do("click Card_oddeven/Btn");
             string game = a.Until("RanOddEvenWindow", "เงินไม่พอค่าเล่นรอบนี้ (100)");                 // a new character holds no money
