@@ -18,7 +18,6 @@ namespace RanUnityClient.Tests
         public void TapAMob_TargetsAndAttacksIt_ItsHpFallsItDies_ExpAndADrop()
         {
             var p = m_game.InWorld("Hunter");
-            p.Until("", s => !s.Contains("LoadingCanvas"));                        // the world shows
             p.Until("Mob_5001_crow100", "Mob_");                                   // the slime stands there (alive)
             p.Do("tap Mob_5001_crow100");
             m_game.Server.WaitFor("target Meadow Slime", 10);

@@ -194,6 +194,7 @@ namespace RanUnityClient.Tests
         {
             Do("click StartButton");
             Until("RanHudMobile/Layout_vitals", name);
+            Until("", s => !s.Contains("LoadingCanvas"));     // the HUD is up under the loading screen a while; a user waits
         }
 
         /// <summary>The x and z of the object's position in its dump line.</summary>

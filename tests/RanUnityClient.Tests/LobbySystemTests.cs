@@ -92,7 +92,6 @@ namespace RanUnityClient.Tests
             Menu(e, "เลือกตัวละครBtn");
             e.Until("CharacterListPanel/CharacterCards", "Name  text=\"Erin\"");
             e.Enter("Erin");
-            e.Until("", s => !s.Contains("LoadingCanvas"));
             Menu(e, "เลือกเซิร์ฟเวอร์Btn");
             e.Until("ServerPanel", "ServerButton1");
             e.Do("click ServerButton1");

@@ -130,14 +130,9 @@ namespace RanUnityClient.Tests
             p.Until("Ep7CodexWindow", "สำเร็จ <b>0/2</b>");
             p.Do("click Ep7CodexWindow/Frame/Body/List/Content/Row0");
             p.Until("Ep7CodexWindow", "มี 1 / ต้องใช้ 1");
-            for (int i = 0; ; i++)
-            {
-                p.Do("click Btn_cxreg0");
-                p.Until("RanConfirmDialog/Frame/Body/Buttons", "Ok");           // the confirm comes a frame or more later
-                p.Process.Send("click RanConfirmDialog/Frame/Body/Buttons/Ok");
-                if (p.Process.WaitFor("^(ok click$|player: click: )", 60).Value == "ok click") break;
-                Assert.True(i < 3, "the codex's confirm went each time before its Ok was clicked");   // in full runs it has gone once
-            }
+            p.Do("click Btn_cxreg0");
+            p.Until("RanConfirmDialog/Frame/Body/Buttons", "Ok");               // the confirm comes a frame or more later
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
             p.Until("Ep7CodexWindow", "สำเร็จ <b>1/2</b>");
             p.Do("click Btn_cxtab2");
             p.Until("Ep7CodexWindow", "+10");                                  // HP from the entry done
