@@ -73,8 +73,7 @@ namespace GameServer
         /// <summary>9297 to everyone in the world: chaNum, club (0 = none), str16 club name, str16 nickname.</summary>
         private static void ClubTag(Character c, Club club, string nick)
         {
-            byte[] b = new Pw().I32(c.ChaNum).I32(club?.Id ?? 0).Str16(club?.Name ?? "").Str16(nick ?? "").ToArray();
-            foreach (var s in Program.Sessions.Where(s => s.inWorld)) s.Send((uint)NetMsgType.NET_MSG_CLUB_BRD, b);
+            ToWorld(NetMsgType.NET_MSG_CLUB_BRD, new Pw().I32(c.ChaNum).I32(club?.Id ?? 0).Str16(club?.Name ?? "").Str16(nick ?? ""));
         }
 
         /// <summary>The member record as ReadMember reads it: chaNum, class, level, grade, map, u8 online, i64 last

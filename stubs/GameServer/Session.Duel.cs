@@ -105,11 +105,8 @@ namespace GameServer
             o.duel = null;
             Send(NetMsgType.NET_MSG_CONFRONT_END, new Pw().I32(EndDisLoss), "duel lost: out of the circle");
             o.Send(NetMsgType.NET_MSG_CONFRONT_END, new Pw().I32(EndDisWin), "duel won: the other left the circle");
-            foreach (var s in Program.Sessions.Where(s => s.inWorld))
-            {
-                s.Send(NetMsgType.NET_MSG_CONFRONT_END_BRD, new Pw().I32(ch.ChaNum).I32(EndDisLoss));
-                s.Send(NetMsgType.NET_MSG_CONFRONT_END_BRD, new Pw().I32(o.ch.ChaNum).I32(EndDisWin));
-            }
+            ToWorld(NetMsgType.NET_MSG_CONFRONT_END_BRD, new Pw().I32(ch.ChaNum).I32(EndDisLoss));
+            ToWorld(NetMsgType.NET_MSG_CONFRONT_END_BRD, new Pw().I32(o.ch.ChaNum).I32(EndDisWin));
         }
 
         /// <summary>A blow on the duel's other side once the fight is on: less the other's Stm / 2, at least 1;
@@ -132,11 +129,8 @@ namespace GameServer
             o.duel = null;
             Send(NetMsgType.NET_MSG_CONFRONT_END, new Pw().I32(EndWin), $"duel won: '{v.Name}' fell");
             o.Send(NetMsgType.NET_MSG_CONFRONT_END, new Pw().I32(EndLoss), "duel lost: fell");
-            foreach (var s in Program.Sessions.Where(s => s.inWorld))
-            {
-                s.Send(NetMsgType.NET_MSG_CONFRONT_END_BRD, new Pw().I32(ch.ChaNum).I32(EndWin));
-                s.Send(NetMsgType.NET_MSG_CONFRONT_END_BRD, new Pw().I32(v.ChaNum).I32(EndLoss));
-            }
+            ToWorld(NetMsgType.NET_MSG_CONFRONT_END_BRD, new Pw().I32(ch.ChaNum).I32(EndWin));
+            ToWorld(NetMsgType.NET_MSG_CONFRONT_END_BRD, new Pw().I32(v.ChaNum).I32(EndLoss));
             v.Hp = 1;
             Store.Save();
             ToWorld(NetMsgType.NET_MSG_PLAYER_VITALS, new Pw().I32(v.ChaNum).I32(v.Hp).I32(v.MaxHp).I32(0), $"'{v.Name}' back at 1 HP");

@@ -204,7 +204,7 @@ namespace GameServer
                 $"Lv.{ch.Level} exp {ch.Exp}/{ch.MaxExp} HP {ch.Hp}/{ch.MaxHp} MP {ch.Mp}/{ch.MaxMp}{(levelled ? " LEVEL UP" : "")}");
         }
 
-        private static void ToWorld(NetMsgType type, Pw w, string note)
+        private static void ToWorld(NetMsgType type, Pw w, string note = null)
         {
             byte[] b = w.ToArray();
             foreach (var s in InWorld) s.Send((uint)type, b, note);

@@ -276,7 +276,7 @@ namespace GameServer
             SendCombatStats();
             var look = new Pw().I32(ch.ChaNum).I32(ch.Sex).I32(ch.Face).I32(ch.Hair).I32(ch.HairColor)
                 .I32(ch.WeaponSid).I32(ch.UpperSid).I32(ch.LowerSid).I32(ch.FootSid);
-            foreach (var other in Program.Sessions.Where(s => s != this && s.inWorld))
+            foreach (var other in Others)
                 other.Send(NetMsgType.NET_MSG_PLAYER_APPEARANCE, look, $"'{ch.Name}' look");
         }
 
@@ -364,8 +364,7 @@ namespace GameServer
             Ground.Items[drop] = (ch.MapId, it.Mid, it.Sid, count, ch.X, ch.Y, ch.Z);
             Store.Save();
             var w = new Pw().I32(ch.ChaNum).I32(it.Mid).I32(it.Sid).I32(0).I32(drop).F32(ch.X).F32(ch.Y).F32(ch.Z).I32(ch.MapId);
-            foreach (var s in Program.Sessions.Where(s => s.inWorld))
-                s.Send(NetMsgType.NET_MSG_ITEM_DROP, w, $"'{row.Name}' x{count} dropped by '{ch.Name}' (drop {drop})");
+            ToWorld(NetMsgType.NET_MSG_ITEM_DROP, w, $"'{row.Name}' x{count} dropped by '{ch.Name}' (drop {drop})");
             SendItems("after drop");
         }
 

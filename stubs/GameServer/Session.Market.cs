@@ -152,8 +152,7 @@ namespace GameServer
             Send(NetMsgType.NET_MSG_PMARKET_OPEN_FB, new Pw().I32(fb).U8(0), fb == 1 ? "stall open" : $"refused ({fb})");
             if (fb != 1) return;
             stall.Open = true;
-            foreach (var s in Program.Sessions.Where(s => s.inWorld))
-                s.Send(NetMsgType.NET_MSG_PMARKET_OPEN_BRD, new Pw().I32(ch.ChaNum).Str16(stall.Title).U8(0), $"'{ch.Name}' opened '{stall.Title}'");
+            ToWorld(NetMsgType.NET_MSG_PMARKET_OPEN_BRD, new Pw().I32(ch.ChaNum).Str16(stall.Title).U8(0), $"'{ch.Name}' opened '{stall.Title}'");
         }
 
         /// <summary>9429 → 9430 to everyone in the world: i32 chaNum; the stall is gone.</summary>
@@ -161,8 +160,7 @@ namespace GameServer
         private void OnStallClose(byte[] p)
         {
             if (!Market.Stalls.Remove(ch.ChaNum)) { Log("   no stall to close"); return; }
-            foreach (var s in Program.Sessions.Where(s => s.inWorld))
-                s.Send(NetMsgType.NET_MSG_PMARKET_CLOSE_BRD, new Pw().I32(ch.ChaNum), $"'{ch.Name}' closed the stall");
+            ToWorld(NetMsgType.NET_MSG_PMARKET_CLOSE_BRD, new Pw().I32(ch.ChaNum), $"'{ch.Name}' closed the stall");
         }
 
         /// <summary>9431: i32 seller → 9432: i32 seller, str title, u8 count, then per slot u8 slot, i64 price,
@@ -228,8 +226,7 @@ namespace GameServer
             Store.Save();
             Send(NetMsgType.NET_MSG_PMARKET_BUY_FB, new Pw().I32(1).I32(seller).U8(pos).I32(left), $"bought {count} x ({goods.Mid},{goods.Sid}) for {total}");
             sellerSession.Send(NetMsgType.NET_MSG_PMARKET_BUY_FB, new Pw().I32(1).I32(seller).U8(pos).I32(slot.Listed - left), $"sold to '{ch.Name}'");
-            foreach (var s in Program.Sessions.Where(s => s.inWorld))
-                s.Send(NetMsgType.NET_MSG_PMARKET_ITEM_UPDATE_BRD, new Pw().I32(seller).U8(pos).I32(left).U8(left == 0 ? 1 : 0), $"slot {pos}: {left} left");
+            ToWorld(NetMsgType.NET_MSG_PMARKET_ITEM_UPDATE_BRD, new Pw().I32(seller).U8(pos).I32(left).U8(left == 0 ? 1 : 0), $"slot {pos}: {left} left");
             foreach (var s in new[] { this, sellerSession }) { s.SendItems("stall sale"); s.SendMarketMoney(); }
         }
 

@@ -58,8 +58,7 @@ namespace GameServer
         /// <summary>9190 to everyone in the world: chaNum, party (0 = none), master.</summary>
         private static void PartyTag(int chaNum, int party, int master)
         {
-            byte[] b = new Pw().I32(chaNum).I32(party).I32(master).ToArray();
-            foreach (var s in Program.Sessions.Where(s => s.inWorld)) s.Send((uint)NetMsgType.NET_MSG_PARTY_BRD, b);
+            ToWorld(NetMsgType.NET_MSG_PARTY_BRD, new Pw().I32(chaNum).I32(party).I32(master));
         }
 
         /// <summary>9170 i32 target, str16 name, i32 item, money, private → 9180 to the target: party, token, master,

@@ -275,7 +275,7 @@ namespace GameServer
             if (result != 2) return;
             ch.Badge = badge;
             Store.Save();
-            foreach (var other in Program.Sessions.Where(s => s != this && s.inWorld))
+            foreach (var other in Others)
                 other.Envelope(4691, new Pw().I32(ch.ChaNum).Str32(badge), $"'{ch.Name}' wears '{badge}'");
         }
 

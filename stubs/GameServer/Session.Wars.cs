@@ -518,8 +518,6 @@ namespace GameServer
             }, null, 1000, 1000);
         }
 
-        private static IEnumerable<Session> InWorldSessions => Program.Sessions.Where(s => s.inWorld && s.ch != null);
-
         /// <summary>A war that turns tells everyone in the world (its state message: f32 seconds left, and at the battle
         /// the players a side); a war that ends takes its field's fighters back and forgets its registrations. The lucky
         /// draw runs once while its slot runs, as soon as someone is in the world.</summary>
@@ -534,9 +532,9 @@ namespace GameServer
                              : war.Kind == 1 ? new[] { SwStateRegister, SwStateBattle, SwStateEnded }
                              : new[] { CtfStateRegister, CtfStateBattle, CtfStateEnded };
                 if (phase == 2)
-                    foreach (var s in InWorldSessions.Where(s => war.Fighters.TryGetValue(s.ch.ChaNum, out var f) && f.OnField).ToList())
+                    foreach (var s in InWorld.Where(s => war.Fighters.TryGetValue(s.ch.ChaNum, out var f) && f.OnField).ToList())
                         s.LeaveField(war);
-                foreach (var s in InWorldSessions)
+                foreach (var s in InWorld)
                 {
                     var w = new Pw();
                     if (phase != 2) w.F32(Schedule.Remain(war.Name));
@@ -547,10 +545,10 @@ namespace GameServer
                 if (phase == 2) war.Fighters.Clear();
                 if (war.Name != "schoolwars") continue;
                 if (phase == 2)
-                    foreach (var s in InWorldSessions.Where(s => PillarJoined.ContainsKey(s.ch.ChaNum)).ToList()) s.PillarLeave();
-                foreach (var s in InWorldSessions) s.SendPillarWar();
+                    foreach (var s in InWorld.Where(s => PillarJoined.ContainsKey(s.ch.ChaNum)).ToList()) s.PillarLeave();
+                foreach (var s in InWorld) s.SendPillarWar();
             }
-            if (!luckyDrawn && Schedule.Running("lucky") && InWorldSessions.Any()) { luckyDrawn = true; LuckyDraw(); }
+            if (!luckyDrawn && Schedule.Running("lucky") && InWorld.Any()) { luckyDrawn = true; LuckyDraw(); }
         }
 
         /// <summary>
@@ -559,12 +557,12 @@ namespace GameServer
         /// </summary>
         private static void LuckyDraw()
         {
-            var drawn = InWorldSessions.GroupBy(s => s.ch.School)
+            var drawn = InWorld.GroupBy(s => s.ch.School)
                 .Select(g => g.ElementAt(Random.Shared.Next(g.Count())).ch).OrderBy(c => c.School).ToList();
             if (drawn.Count == 0) return;
             lastLucky = drawn.Select(c => $"{c.Name}\tschool {c.School + 1}").ToList();
             string names = string.Join("\n", drawn.Select(c => $"{c.Name} (school {c.School + 1})"));
-            foreach (var s in InWorldSessions)
+            foreach (var s in InWorld)
                 s.Send(LuckyBanner, new Pw().U16(120).Str16("Lucky draw").Str16(names).U8(1).ToArray(), $"lucky draw: {drawn.Count} drawn");
         }
 
