@@ -208,10 +208,12 @@ namespace RanUnityClient.Tests
         public void AttendanceCountsTodayAndTheMinutesStillToBeOnline()
         {
             var yesterday = DateTime.Now.AddDays(-1);
-            Deliver(NetMsgType.NET_MSG_ATTENDANCE_SYNC, Ep1Wire.W().I64(Unix(DateTime.Now) - 600).I32(30).I32(1)
+            // A login of today: ten minutes ago, or at midnight when that is later (a login of an earlier day is the case below).
+            int online = (int)Math.Min(600, (DateTime.Now - DateTime.Now.Date).TotalSeconds);
+            Deliver(NetMsgType.NET_MSG_ATTENDANCE_SYNC, Ep1Wire.W().I64(Unix(DateTime.Now) - online).I32(30).I32(1)
                 .U8(1).I64(Unix(yesterday)).I32(1).U8(0));
             Assert.False(Ep1Progress.Attendance.TodayDone);
-            Assert.InRange(Ep1Progress.Attendance.SecondsLeft, 1198, 1200);
+            Assert.InRange(Ep1Progress.Attendance.SecondsLeft, 1798 - online, 1800 - online);
 
             // A check-in that went through adds today's row and its combo; one cut short adds nothing.
             Deliver(NetMsgType.NET_MSG_ATTENDANCE_TAKE_REWARD_FB, Ep1Wire.W().U8(0).I64(Unix(DateTime.Now)).I32(2).U8(1));
