@@ -307,6 +307,20 @@ namespace GameServer
                  $"stats {string.Join(" ", ch.Stats)}, {ch.StatPoints} point(s) left");
         }
 
+        /// <summary>A class's own stats before any point is placed, in the order of Stats, as the status window adds
+        /// them to the placed ones (the client's class table): the women's classes 6-9 have the men's 0-3; any other, the first's.</summary>
+        private static int[] ClassBase(int c) => (c >= 6 && c <= 9 ? c - 6 : c) switch
+        {
+            1 => new[] { 15, 10, 5, 5, 10, 10 },
+            2 => new[] { 10, 15, 10, 5, 5, 10 },
+            3 => new[] { 5, 10, 15, 15, 5, 5 },
+            4 => new[] { 15, 15, 15, 15, 15, 15 },
+            10 => new[] { 10, 10, 10, 15, 5, 5 },
+            12 => new[] { 10, 15, 5, 5, 15, 5 },
+            14 => new[] { 5, 5, 15, 20, 5, 5 },
+            _ => new[] { 15, 15, 5, 5, 5, 10 },
+        };
+
         /// <summary>What the status window's rows come to: attack min and max, defence, melee, shooting, energy,
         /// hit, avoid, max HP, MP, SP.</summary>
         private int[] Derived(int[] st) => new[]
@@ -328,7 +342,7 @@ namespace GameServer
         }
 
         /// <summary>9116: u8 stat (0-5). With a point left it goes into the stat (Stm +5 max HP, Spi +3 max MP,
-        /// Str +2 max SP); the stats and the progress are sent back. With none, nothing is spent.</summary>
+        /// Str +2 max SP); the stats, the progress and the combat sheet are sent back. With none, nothing is spent.</summary>
         [Handles(NetMsgType.NET_MSG_STAT_UP_REQ)]
         private void OnStatUp(byte[] p)
         {
@@ -343,6 +357,7 @@ namespace GameServer
             ch.Hp += after[8] - before[8]; ch.Mp += after[9] - before[9]; ch.Sp += after[10] - before[10];
             SendStats();
             SendProgress(false);
+            SendCombatStats();
             Store.Save();
         }
 

@@ -280,28 +280,34 @@ namespace GameServer
                 other.Send(NetMsgType.NET_MSG_PLAYER_APPEARANCE, look, $"'{ch.Name}' look");
         }
 
-        /// <summary>Coming into the world with gear on: its combat sheet.</summary>
+        /// <summary>Coming into the world: its combat sheet.</summary>
         [OnEnterWorld]
-        private void CombatStatsOnEnter()
-        {
-            if (ch.Items.Any(i => i.Slot >= 0)) SendCombatStats();
-        }
+        private void CombatStatsOnEnter() => SendCombatStats();
 
         /// <summary>
-        /// 9131 as HandlePlayerCombatStats reads it, 15 ints: damage low/high, defense, hit, avoid, the
-        /// three powers, five resists, body and item defense; 12 ints of sums (0, as a shorter sheet
-        /// gives them) and f32 the move rate (Session.Vehicle.cs). Plain rules: power adds to the worn
-        /// items' damage, stamina is the body's defense, the worn items' defense adds to it.
+        /// The combat sheet, 27 ints as HandlePlayerCombatStats reads them: damage low/high, defense, hit, avoid,
+        /// the three powers, five resists, body and item defense; the summed Pow, Str, Spi, Dex, Int, Sta and the
+        /// worn items' share of each. The sums are the class's own stats and the placed ones; the rows are what
+        /// the status rules (Derived) make of them; the worn items add their damage and defense. Nothing held
+        /// gives resists or stats by item, so those are 0.
         /// </summary>
-        private void SendCombatStats()
+        private int[] CombatSheet()
         {
             var worn = ch.Items.Where(i => i.Slot >= 0).Select(i => (i, row: ItemData.Get(i.Mid, i.Sid))).Where(x => x.row != null).ToList();
             int dmin = worn.Sum(x => x.row.DamageMin + x.i.GradeDamage), dmax = worn.Sum(x => x.row.DamageMax + x.i.GradeDamage);
             int itemDef = worn.Sum(x => x.row.Defense + x.i.GradeDefense);
-            Send(NetMsgType.NET_MSG_PLAYER_COMBAT_STATS, new Pw()
-                .I32(ch.Power + dmin).I32(ch.Power + dmax).I32(ch.Stamina + itemDef).I32(ch.Strength).I32(ch.Strength)
-                .I32(ch.Power).I32(ch.Strength).I32(ch.Spirit).I32(0).I32(0).I32(0).I32(0).I32(0)
-                .I32(ch.Stamina).I32(itemDef).Raw(new byte[12 * 4]).F32(MoveRate), $"damage {ch.Power + dmin}~{ch.Power + dmax}, defense {ch.Stamina + itemDef}");
+            int[] st = ch.Stats.Zip(ClassBase(ch.Class), (a, b) => a + b).ToArray(), d = Derived(st);
+            return new[] { d[0] + dmin, d[1] + dmax, d[2] + itemDef, d[6], d[7], d[3], d[4], d[5], 0, 0, 0, 0, 0, d[2], itemDef,
+                           st[Pow], st[Str], st[Spi], st[Dex], st[Int], st[Stm], 0, 0, 0, 0, 0, 0 };
+        }
+
+        /// <summary>9131: the combat sheet and f32 the move rate (Session.Vehicle.cs).</summary>
+        private void SendCombatStats()
+        {
+            int[] sheet = CombatSheet();
+            var w = new Pw();
+            foreach (int v in sheet) w.I32(v);
+            Send(NetMsgType.NET_MSG_PLAYER_COMBAT_STATS, w.F32(MoveRate), $"damage {sheet[0]}~{sheet[1]}, defense {sheet[2]}, pow {sheet[15]}");
         }
 
         // ---- use, drop, sort, move, split, boxes, throw away -------------------------------------

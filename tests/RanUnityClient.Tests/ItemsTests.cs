@@ -54,8 +54,9 @@ namespace RanUnityClient.Tests
             Assert.Contains("ถอด", Worn(p, "Wear8", "Padded Knuckles"));                      // the weapon slot: take off
             Worn(p, "Wear2", "Quilted Jacket");
             p.Do("key C");
-            p.Until("RanStatusWindow", "DerivedValue0  text=\"11\"");                    // 5 power + 6 of the knuckles
-            Assert.Contains("DerivedValue1  text=\"14\"", p.Screen("RanStatusWindow"));
+            string sheet = p.Until("RanStatusWindow", "DerivedValue0  text=\"30\"");   // 4 + 20 power (15 of the class, 5 placed) + 6 of the knuckles
+            Assert.Contains("DerivedValue1  text=\"36\"", sheet);
+            Assert.Contains("StatBase0  text=\"20\"", sheet);                           // the sheet's sums, not 0
             p.Do("key C");
 
             Detail(Bag(p), "Cell1", "Oak Blade");                                                // another class's weapon
@@ -67,7 +68,7 @@ namespace RanUnityClient.Tests
             p.Do("frames 10");
             Detail(p, "Cell0", "Padded Knuckles");
             p.Do("key C");
-            p.Until("RanStatusWindow", "DerivedValue0  text=\"5\"");
+            p.Until("RanStatusWindow", "DerivedValue0  text=\"24\"");
         }
 
         static string Cells(PlayerDriver p) => p.Screen("RanInventoryWindow/Frame/Body/Right/invView/Content");
