@@ -98,7 +98,7 @@ namespace GameServer
 
         public sealed class Drop
         {
-            public int DropNum, Owner, Mid, Sid;
+            public int DropNum, Owner, Mid, Sid, Count = 1;
             public float X, Y, Z;
             public int Map;
             public DateTime Gone;
@@ -192,7 +192,20 @@ namespace GameServer
         /// <summary>ITEM_DROP as HandleItemDrop hands it to RanGroundDrops.Add, by Add's names (the parser's own
         /// local names differ): dropId, mid, sid, count, money, x, y, z, owner chaNum, owner party, grade.</summary>
         private static Pw DropRecord(FightWorld.Drop d) =>
-            new Pw().I32(d.DropNum).I32(d.Mid).I32(d.Sid).I32(1).I32(0).F32(d.X).F32(d.Y).F32(d.Z).I32(d.Owner).I32(0).U8(0);
+            new Pw().I32(d.DropNum).I32(d.Mid).I32(d.Sid).I32(d.Count).I32(0).F32(d.X).F32(d.Y).F32(d.Z).I32(d.Owner).I32(0).U8(0);
+
+        /// <summary>Lays items on the ground of the character's map for the owner (0: anyone) to pick up until they go
+        /// (Tick): ITEM_DROP to everyone. The mobs' drops and what is dropped from the bag.</summary>
+        private void PutOnGround(int owner, int mid, int sid, int count, float x, float y, float z, string note)
+        {
+            var d = new FightWorld.Drop
+            {
+                DropNum = FightWorld.NextDropNum++, Owner = owner, Mid = mid, Sid = sid, Count = count,
+                X = x, Y = y, Z = z, Map = ch.MapId, Gone = DateTime.UtcNow.AddSeconds(FightWorld.DropSeconds),
+            };
+            FightWorld.Drops.Add(d);
+            ToWorld(NetMsgType.NET_MSG_ITEM_DROP, DropRecord(d), $"drop {d.DropNum} ({d.Mid}/{d.Sid}) {note}");
+        }
 
         /// <summary>PLAYER_EXP as HandlePlayerExp reads it: chaNum, i64 exp, i64 exp to the next level, level,
         /// stat points, skill points, hp, maxHp, mp, maxMp, sp, maxSp, u8 levelled.</summary>
@@ -262,14 +275,7 @@ namespace GameServer
             ToWorld(NetMsgType.NET_MSG_GM_MOB_DEL, new Pw().I32(m.GaeaId).I32(0), $"{m.Kind.Name} dies");
             GainExp((int)Math.Round(m.Kind.Exp * FightWorld.ExpRate(ch.Level, m.Kind.Level)));
             WarKill(ch, null);   // counts on a war's field, if the killer fights on one
-            if (m.Kind.DropMid == 0) return;
-            var d = new FightWorld.Drop
-            {
-                DropNum = FightWorld.NextDropNum++, Owner = ch.ChaNum, Mid = m.Kind.DropMid, Sid = m.Kind.DropSid,
-                X = m.X, Y = m.Y, Z = m.Z, Map = ch.MapId, Gone = DateTime.UtcNow.AddSeconds(FightWorld.DropSeconds),
-            };
-            FightWorld.Drops.Add(d);
-            ToWorld(NetMsgType.NET_MSG_ITEM_DROP, DropRecord(d), $"drop {d.DropNum} ({d.Mid}/{d.Sid}) for '{ch.Name}'");
+            if (m.Kind.DropMid != 0) PutOnGround(ch.ChaNum, m.Kind.DropMid, m.Kind.DropSid, 1, m.X, m.Y, m.Z, $"for '{ch.Name}'");
         }
 
         /// <summary>Exp in; each threshold passed is a level: +3 stat points, +1 skill point, +10 max HP,
@@ -474,7 +480,7 @@ namespace GameServer
             int dropNum = new Pr(p).I32();
             var d = FightWorld.Drops.FirstOrDefault(x => x.DropNum == dropNum);
             if (d == null || (d.Owner != 0 && d.Owner != ch.ChaNum)) { Log($"   pick-up of {dropNum}: not there or not yours"); return; }
-            if (!PutInBag(d.Mid, d.Sid, 1)) { Log($"   pick-up of {dropNum}: the bag is full"); return; }
+            if (!PutInBag(d.Mid, d.Sid, d.Count)) { Log($"   pick-up of {dropNum}: the bag is full"); return; }
             FightWorld.Drops.Remove(d);
             ToWorld(NetMsgType.NET_MSG_ITEM_DROP_GONE, new Pw().I32(d.DropNum).I32(ch.ChaNum), $"drop {d.DropNum} taken by '{ch.Name}'");
             Send(NetMsgType.NET_MSG_PICKUP_ITEM_ACK, new Pw().I32(d.Mid).I32(d.Sid).U8(0), $"picked up {d.Mid}/{d.Sid}");

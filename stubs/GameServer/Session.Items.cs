@@ -339,19 +339,10 @@ namespace GameServer
             SendItems("after use");
         }
 
-        /// <summary>Items thrown on the ground from the bag, by drop number (shared by the server; numbered
-        /// apart from the drops of mobs).</summary>
-        public static class Ground
-        {
-            public static int NextDrop = 500_000;
-            public static readonly Dictionary<int, (int mapId, int mid, int sid, int count, float x, float y, float z)> Items =
-                new Dictionary<int, (int, int, int, int, float, float, float)>();
-        }
-
         /// <summary>
         /// 9136: i32 mid, sid, i64 guid, i32 count. That many leave the bag (ITEM_ACTION_FB 4 if the
-        /// item may not be thrown) and lie at the character's feet: 9125 (HandleItemDrop: owner, mid,
-        /// sid, gfx id, drop number, x, y, z, map) to everyone in the world, and the bag.
+        /// item may not be thrown) and lie at the character's feet for anyone to pick up, as the drops
+        /// of mobs do (PutOnGround, Session.Fighting.cs), and the bag.
         /// </summary>
         [Handles(NetMsgType.NET_MSG_DROP_ITEM)]
         private void OnDropItem(byte[] p)
@@ -366,11 +357,8 @@ namespace GameServer
             if ((row.TradeFlags & 0x4) == 0) { ItemAction(4, $"'{row.Name}' may not be thrown"); return; }
             count = Math.Clamp(count, 1, it.Count);
             Spend(it, count);
-            int drop = Ground.NextDrop++;
-            Ground.Items[drop] = (ch.MapId, it.Mid, it.Sid, count, ch.X, ch.Y, ch.Z);
             Store.Save();
-            var w = new Pw().I32(ch.ChaNum).I32(it.Mid).I32(it.Sid).I32(0).I32(drop).F32(ch.X).F32(ch.Y).F32(ch.Z).I32(ch.MapId);
-            ToWorld(NetMsgType.NET_MSG_ITEM_DROP, w, $"'{row.Name}' x{count} dropped by '{ch.Name}' (drop {drop})");
+            PutOnGround(0, it.Mid, it.Sid, count, ch.X, ch.Y, ch.Z, $"'{row.Name}' x{count} dropped by '{ch.Name}'");
             SendItems("after drop");
         }
 

@@ -85,7 +85,7 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
-        public void DropAndThrowAway_TwoTonicsLieOnTheGround_TheOreIsDestroyedWithTheVoucher()
+        public void DropAndThrowAway_TwoTonicsLieOnTheGroundSpacePicksThemUp_TheOreIsDestroyedWithTheVoucher()
         {
             var p = Bag(m_game.InWorld("Dropper"));
             Detail(p, "Cell5", "Red Tonic");
@@ -95,7 +95,12 @@ namespace RanUnityClient.Tests
             p.Do("click Key1");                                                             // 2
             p.Do("click NumOK");
             p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "Count5  text=\"3\"");
-            Assert.Matches("\\n  +Drop\\d+", p.Screen("GroundDrops"));                       // on the ground
+            Assert.Contains("Red Tonic x2", p.Until("GroundDrops", "Drop"));                 // on the ground, as themselves
+            p.Do("key I");
+            p.Do("key Space");                                                              // and picked up again
+            p.Until("ChatPeek", "Picked up Red Tonic");
+            Bag(p);
+            p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "Count5  text=\"5\"");
 
             p.Do("click BagButton2");                                                       // throw away
             p.Do("click Cell8");
