@@ -39,8 +39,8 @@ namespace GameServer
                 .Where(w => w.Item3 >= 0).ToArray();
 
         /// <summary>Envelope 4977 u32 gaea id / 4978 u32 character id / 4979 str32 name → 9778 u16 4980, i32 status,
-        /// and with status 3 the character as Ep7CharInfoViewWindow.Read reads it; status 1 when the target is not
-        /// in the world or keeps its gear private.</summary>
+        /// and with status 3 the character as Ep7CharInfoViewWindow.Read reads it (its club, badge, and what its combat
+        /// sheet says); status 1 when the target is not in the world or keeps its gear private.</summary>
         [Envelope(InfoReqGaea)]
         [Envelope(InfoReqCharId)]
         [Envelope(InfoReqName)]
@@ -56,26 +56,27 @@ namespace GameServer
             }
             Character c = t.ch;
             byte[] name = Encoding.UTF8.GetBytes(c.Name);
+            int[] sheet = t.CombatSheet();
             var w = new Pw().U16(InfoFb).I32(InfoWear)
                 .I32(c.ChaNum).I32(c.ChaNum).I32(name.Length).Raw(name)
                 .I32(1 << c.Class).U16(c.School).U16(c.Hair).U16(c.HairColor).U16(c.Face).U16(c.Level).U16(0)
-                .I32(0)                                                            // no club
-                .U16(0).U16(0).U16(c.MaxHp).U16(c.MaxMp).U16(c.MaxSp);
+                .Str32(Clubs.Of(c.ChaNum)?.Name ?? "")
+                .U16(sheet[0]).U16(sheet[1]).U16(c.MaxHp).U16(c.MaxMp).U16(c.MaxSp);
             var worn = Worn(c);
             w.U8(worn.Length);
             foreach (var (slot, mid, sid) in worn)
                 w.U8(slot).I32(mid).I32(sid).I32(1).I64(0).U8(0).U8(0).U8(0).Raw(new byte[5]).I64(0).U8(0).U8(0);
-            w.U16(c.Power).U16(c.Strength).U16(c.Spirit).U16(c.Vitality).U16(0).U16(c.Stamina).U16(0).U16(0).U16(0)
-             .Raw(new byte[10])                                                    // five resistances
-             .I32(0).I32(0).I32(0)                                                 // defence, hit, avoid
+            for (int i = 15; i <= 20; i++) w.U16(sheet[i]);                       // Pow, Str, Spi, Dex, Int, Sta
+            for (int i = 5; i <= 12; i++) w.U16(sheet[i]);                        // three powers, five resistances
+            w.I32(sheet[2]).I32(sheet[3]).I32(sheet[4])                            // defence, hit, avoid
              .U8(0).U8(t.privateStats ? 1 : 0)
-             .I32(0)                                                               // no badge
+             .Str32(c.Badge)
              .F32(1f);
             Send(NetMsgType.NET_MSG_EP1_ENVELOPE_SC, w, $"info of '{c.Name}'");
         }
 
         /// <summary>9702 i32 chaNum → 9703 as HandleReferCharInfo reads it (chaNum, i32 name length, name, level,
-        /// class, school, sex, six stats, max HP/MP/SP, defence, three powers, then up to 4 worn rows of mid, sid,
+        /// class, school, sex, six stats, max HP/MP/SP, defence, three powers (by its combat sheet), then up to 4 worn rows of mid, sid,
         /// u8 grade); 9705 (i32 chaNum, u8 result) when logged out or private.</summary>
         [Handles(NetMsgType.NET_MSG_REFER_CHAR_REQ)]
         private void OnReferChar(byte[] p)
@@ -89,9 +90,10 @@ namespace GameServer
             }
             Character c = t.ch;
             byte[] name = Encoding.UTF8.GetBytes(c.Name);
-            var w = new Pw().I32(c.ChaNum).I32(name.Length).Raw(name).I32(c.Level).I32(c.Class).I32(c.School).I32(c.Sex)
-                .I32(c.Power).I32(c.Strength).I32(c.Spirit).I32(c.Vitality).I32(0).I32(c.Stamina)
-                .I32(c.MaxHp).I32(c.MaxMp).I32(c.MaxSp).I32(0).I32(0).I32(0).I32(0);
+            int[] sheet = t.CombatSheet();
+            var w = new Pw().I32(c.ChaNum).I32(name.Length).Raw(name).I32(c.Level).I32(c.Class).I32(c.School).I32(c.Sex);
+            for (int i = 15; i <= 20; i++) w.I32(sheet[i]);
+            w.I32(c.MaxHp).I32(c.MaxMp).I32(c.MaxSp).I32(sheet[2]).I32(sheet[5]).I32(sheet[6]).I32(sheet[7]);
             foreach (var (_, mid, sid) in Worn(c).Take(4)) w.I32(mid).I32(sid).U8(0);
             Send(NetMsgType.NET_MSG_REFER_CHAR_INFO, w, $"refer '{c.Name}'");
         }

@@ -194,7 +194,7 @@ namespace GameServer
             var rows = Parties.All.Where(x => x.Private == 0).Select(x => (x, m: InWorldByChaNum(x.Master))).Where(x => x.m != null).ToList();
             var w = new Pw().I32(rows.Count);
             foreach (var (x, m) in rows)
-                w.I32(x.Id).I32(x.Members.Count).I32(x.Item).I32(x.Money).I32(x.Master).I32(m.ch.School).I32(m.ch.Class).Str16(m.ch.Name).Str16("");
+                w.I32(x.Id).I32(x.Members.Count).I32(x.Item).I32(x.Money).I32(x.Master).I32(m.ch.School).I32(m.ch.Class).Str16(m.ch.Name).Str16(NpcWorld.MapNames.GetValueOrDefault(m.ch.MapId, ""));
             Send(NetMsgType.NET_MSG_PARTY_FINDER_LIST, w, $"finder: {rows.Count} part(ies)");
             Send(FinderResultDone, Array.Empty<byte>(), "finder done");
         }

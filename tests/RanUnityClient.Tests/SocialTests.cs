@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace RanUnityClient.Tests
@@ -79,7 +80,9 @@ namespace RanUnityClient.Tests
             a.Until("ChatPeek", "Party rules: items Free pick-up");
             b.Do("click RanPartyWindow/Frame/Body/Finder");
             b.Do("click RanPartyFinderWindow/Frame/Body/Search");
-            Assert.Contains("Bobbin", b.Until("RanPartyFinderWindow/Frame/Body/List", "R0"));
+            string found = b.Until("RanPartyFinderWindow/Frame/Body/List", "R0");
+            Assert.Contains("Bobbin", found);
+            Assert.Contains("School Grounds", found);                                       // the map its leader is on
             b.Do("click RanPartyFinderWindow/Frame/Close");
 
             b.Do("click RanPartyWindow/Frame/Body/Member1");
@@ -270,11 +273,19 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
-        public void Inspect_TheOthersCharacter()
+        public void Inspect_TheOthersCharacter_TheDamageAndDefenceOfHerSheet()
         {
+            a.Do("key C");
+            string sheet = a.Until("RanStatusWindow", "DerivedValue1");
+            a.Do("key C");
             Card(b, "Alicia", "Refer");
             string info = b.Until("Ep7CharInfoViewWindow", "Alicia");
             Assert.Contains("Lv. 1", info);
+            foreach (var (row, label) in new[] { (0, "ความแรงต่ำสุด"), (1, "ความแรงสูงสุด"), (2, "ป้องกัน") })   // her damage and defence, as her sheet says
+            {
+                string value = Regex.Match(sheet, $"DerivedValue{row}  text=\"(\\d+)\"").Groups[1].Value;
+                Assert.Matches($"\"{label}\"\\s+Text  text=\"{value}\"", info);
+            }
             b.Do("click Ep7CharInfoViewWindow/Frame/Close");
         }
 
