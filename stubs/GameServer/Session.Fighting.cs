@@ -487,11 +487,14 @@ namespace GameServer
         }
 
         /// <summary>Into the Items area's bag (Give), then the bag (9119) is sent; what a running bot picks up is
-        /// marked by the stack's guid.</summary>
+        /// counted by the stack's guid it went into (the stack may hold more from before the run).</summary>
         private bool PutInBag(int mid, int sid, int count)
         {
+            var stacks = ch.Items.Where(i => i.Slot < 0 && i.Mid == mid && i.Sid == sid).ToDictionary(i => i.Guid, i => i.Count);
             if (!Give(mid, sid, count)) return false;
-            if (botRunning) lootedThisRun.Add(ch.Items.Last(i => i.Slot < 0 && i.Mid == mid && i.Sid == sid).Guid);
+            if (botRunning)
+                foreach (var i in ch.Items.Where(i => i.Slot < 0 && i.Mid == mid && i.Sid == sid))
+                    lootedThisRun[i.Guid] = lootedThisRun.GetValueOrDefault(i.Guid) + i.Count - stacks.GetValueOrDefault(i.Guid);
             SendItems("after pick-up");
             Store.Save();
             return true;
@@ -500,7 +503,7 @@ namespace GameServer
         // ---- the hunting bot's auto-sell ----------------------------------------------------------
 
         private bool botRunning;
-        private readonly HashSet<long> lootedThisRun = new HashSet<long>();
+        private readonly Dictionary<long, int> lootedThisRun = new Dictionary<long, int>();   // stack guid → how many of it this run picked up
         private DateTime nextSale;
 
         /// <summary>AUTO_SELL_BOT_STATE: bool running. A start begins a new run: only what is picked up in it may be sold.</summary>
@@ -513,7 +516,7 @@ namespace GameServer
         }
 
         /// <summary>9633: u32 rows + (mid, sid, count, i64 guid) each. Refused (AUTO_SELL_FB code) when the bot is off (3),
-        /// within 8 s of the last sale (2), a row is not in the bag (5), none picked up in this run (4; rows not picked up in it are kept when others were), has no sale flag (bit 1, as RanAutoSellRules reads it: 6)
+        /// within 8 s of the last sale (2), a row is not in the bag (5), none picked up in this run (4; rows not picked up in it are kept when others were, and of a stack only as many as the run picked up are sold), has no sale flag (bit 1, as RanAutoSellRules reads it: 6)
         /// or no price (7); else each row's sell price × count is paid: the bag (9119), the money (PLAYER_MONEY: amount,
         /// points, gained) and AUTO_SELL_FB (0, items sold, earned).</summary>
         [Handles(NetMsgType.NET_MSG_AUTO_SELL_REMOTE)]
@@ -523,7 +526,8 @@ namespace GameServer
             int n = r.I32();
             var rows = new List<(int mid, int sid, int count, long guid)>();
             for (int i = 0; i < n && r.Left >= 20; i++) rows.Add((r.I32(), r.I32(), r.I32(), r.I64()));
-            if (rows.Any(x => lootedThisRun.Contains(x.guid))) rows.RemoveAll(x => !lootedThisRun.Contains(x.guid));   // the rest stays
+            if (rows.Any(x => lootedThisRun.GetValueOrDefault(x.guid) > 0))   // the rest stays
+                rows = rows.Where(x => lootedThisRun.GetValueOrDefault(x.guid) > 0).Select(x => (x.mid, x.sid, Math.Min(x.count, lootedThisRun[x.guid]), x.guid)).ToList();
             int code = !botRunning ? 3 : DateTime.UtcNow < nextSale ? 2 : 0;
             long earned = 0;
             foreach (var row in rows)
@@ -531,7 +535,7 @@ namespace GameServer
                 if (code != 0) break;
                 var held = ch.Items.FirstOrDefault(i => i.Slot < 0 && i.Guid == row.guid && i.Mid == row.mid && i.Sid == row.sid && i.Count >= row.count);
                 var item = SellRow(row.mid, row.sid);
-                code = held == null ? 5 : !lootedThisRun.Contains(held.Guid) ? 4 : item == null || (item.Value.tradeFlags & 1) == 0 ? 6
+                code = held == null ? 5 : lootedThisRun.GetValueOrDefault(held.Guid) <= 0 ? 4 : item == null || (item.Value.tradeFlags & 1) == 0 ? 6
                      : item.Value.sellPrice <= 0 ? 7 : 0;
                 earned += code == 0 ? item.Value.sellPrice * row.count : 0;
             }
@@ -539,6 +543,7 @@ namespace GameServer
             foreach (var row in rows)
             {
                 Spend(Find(row.guid), row.count);
+                lootedThisRun[row.guid] -= row.count;
             }
             ch.Money = (int)Math.Min(int.MaxValue, ch.Money + earned);
             nextSale = DateTime.UtcNow.AddSeconds(8);

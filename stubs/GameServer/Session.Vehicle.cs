@@ -128,6 +128,7 @@ namespace GameServer
             {
                 v.Full = Math.Min(VehicleRules.MaxFull, v.Full + VehicleRules.BatteryFull);
                 Spend(battery);
+                Store.Save();
             }
             Send(NetMsgType.NET_MSG_VEHICLE_GIVE_BATTERY_FB, new Pw().U8(fb).I32(v?.Full ?? 0).I32(PetRules.Vehicle).I32(0),
                  fb == 0 ? $"charged: full {v.Full}" : $"refused ({fb})");
@@ -153,6 +154,7 @@ namespace GameServer
             {
                 v.HasBooster = true;
                 Spend(kit);
+                Store.Save();
             }
             Send(NetMsgType.NET_MSG_BIKE_BOOST_LEARN_FB, new Pw().U8(fb).I32(ch.ChaNum * 10 + 2), fb == 0 ? "booster fitted" : $"refused ({fb})");
             if (fb == 0) SendItems("bag");
@@ -215,6 +217,7 @@ namespace GameServer
             {
                 v.Colors = colors;
                 Spend(card);
+                Store.Save();
             }
             var w = new Pw().U8(kind).U8(code);
             foreach (int c in v?.Colors ?? new int[VehicleRules.ColorSlots]) w.U16(c);
@@ -257,6 +260,7 @@ namespace GameServer
             if (holding) ItemRecord(w, v.PartMid[slot], v.PartSid[slot], 1, v.PartGuid[slot]);
             Send(NetMsgType.NET_MSG_VEHICLE_PART_FB, w, code == 1 ? (act == 0 ? "part fitted" : "part taken off") : $"refused ({code})");
             if (code != 1) return;
+            Store.Save();
             SendItems("bag");
             foreach (var o in Others)
                 o.Send(NetMsgType.NET_MSG_VEHICLE_PART_BRD, new Pw().I32(ch.ChaNum).U8(suit).I32(v.PartMid[slot]).I32(v.PartSid[slot]),

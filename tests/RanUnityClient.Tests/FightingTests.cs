@@ -118,7 +118,7 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
-        public void HuntingBot_FightsAndPicksUpByItself_AutoSellSellsTheLoot()
+        public void HuntingBot_FightsAndPicksUpByItself_AutoSellSellsTheLootOfThisRunOnly()
         {
             var p = m_game.InWorld("Botter");
             p.Do("click Button_auto");
@@ -130,12 +130,21 @@ namespace RanUnityClient.Tests
             p.Do("click \"RanBotWindow/Frame/Body/Button START\"");
             m_game.Server.WaitFor("hunting bot on", 10);
             m_game.Server.WaitFor("drop \\d+ taken by 'Botter'", 90);
+            p.Do("click \"RanBotWindow/Frame/Body/Button START\"");                     // stopped and started: a new run
+            m_game.Server.WaitFor("hunting bot off", 10);
+            p.Do("click \"RanBotWindow/Frame/Body/Button START\"");
+            m_game.Server.WaitFor("hunting bot on", 10);
+            m_game.Server.WaitFor("drop \\d+ taken by 'Botter'", 90);                      // onto the first run's stack
             p.Do("click RanBotWindow/Frame/TabStrip/Tab3");
             p.Do("click \"Check ขายอื่นๆ\"");                                  // sell what is in no other group
             p.Do("frames 20");
             p.Do("click \"Button ขายเดี๋ยวนี้\"");                             // sell now
             m_game.Server.WaitFor("auto-sold \\d+ item\\(s\\) for \\d+", 20);
             p.Until("ChatPeek", "ขายอัตโนมัติ: ขาย");
+            p.Do("key I");
+            p.Until("RanInventoryWindow", "Cell23");
+            p.Do("click Cell23");                                                // the first run's loot stays
+            Assert.Contains("Name  text=\"Slime Jelly\"", p.Until("RanInventoryWindow", "Detail"));
             Leave(p);
         }
     }
