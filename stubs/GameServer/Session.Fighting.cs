@@ -98,7 +98,7 @@ namespace GameServer
 
         public sealed class Drop
         {
-            public int DropNum, Owner, Mid, Sid;
+            public int DropNum, Owner, Mid, Sid, Count = 1;
             public float X, Y, Z;
             public int Map;
             public DateTime Gone;
@@ -192,7 +192,20 @@ namespace GameServer
         /// <summary>ITEM_DROP as HandleItemDrop hands it to RanGroundDrops.Add, by Add's names (the parser's own
         /// local names differ): dropId, mid, sid, count, money, x, y, z, owner chaNum, owner party, grade.</summary>
         private static Pw DropRecord(FightWorld.Drop d) =>
-            new Pw().I32(d.DropNum).I32(d.Mid).I32(d.Sid).I32(1).I32(0).F32(d.X).F32(d.Y).F32(d.Z).I32(d.Owner).I32(0).U8(0);
+            new Pw().I32(d.DropNum).I32(d.Mid).I32(d.Sid).I32(d.Count).I32(0).F32(d.X).F32(d.Y).F32(d.Z).I32(d.Owner).I32(0).U8(0);
+
+        /// <summary>Lays items on the ground of the character's map for the owner (0: anyone) to pick up until they go
+        /// (Tick): ITEM_DROP to everyone. The mobs' drops and what is dropped from the bag.</summary>
+        private void PutOnGround(int owner, int mid, int sid, int count, float x, float y, float z, string note)
+        {
+            var d = new FightWorld.Drop
+            {
+                DropNum = FightWorld.NextDropNum++, Owner = owner, Mid = mid, Sid = sid, Count = count,
+                X = x, Y = y, Z = z, Map = ch.MapId, Gone = DateTime.UtcNow.AddSeconds(FightWorld.DropSeconds),
+            };
+            FightWorld.Drops.Add(d);
+            ToWorld(NetMsgType.NET_MSG_ITEM_DROP, DropRecord(d), $"drop {d.DropNum} ({d.Mid}/{d.Sid}) {note}");
+        }
 
         /// <summary>PLAYER_EXP as HandlePlayerExp reads it: chaNum, i64 exp, i64 exp to the next level, level,
         /// stat points, skill points, hp, maxHp, mp, maxMp, sp, maxSp, u8 levelled.</summary>
@@ -262,14 +275,7 @@ namespace GameServer
             ToWorld(NetMsgType.NET_MSG_GM_MOB_DEL, new Pw().I32(m.GaeaId).I32(0), $"{m.Kind.Name} dies");
             GainExp((int)Math.Round(m.Kind.Exp * FightWorld.ExpRate(ch.Level, m.Kind.Level)));
             WarKill(ch, null);   // counts on a war's field, if the killer fights on one
-            if (m.Kind.DropMid == 0) return;
-            var d = new FightWorld.Drop
-            {
-                DropNum = FightWorld.NextDropNum++, Owner = ch.ChaNum, Mid = m.Kind.DropMid, Sid = m.Kind.DropSid,
-                X = m.X, Y = m.Y, Z = m.Z, Map = ch.MapId, Gone = DateTime.UtcNow.AddSeconds(FightWorld.DropSeconds),
-            };
-            FightWorld.Drops.Add(d);
-            ToWorld(NetMsgType.NET_MSG_ITEM_DROP, DropRecord(d), $"drop {d.DropNum} ({d.Mid}/{d.Sid}) for '{ch.Name}'");
+            if (m.Kind.DropMid != 0) PutOnGround(ch.ChaNum, m.Kind.DropMid, m.Kind.DropSid, 1, m.X, m.Y, m.Z, $"for '{ch.Name}'");
         }
 
         /// <summary>Exp in; each threshold passed is a level: +3 stat points, +1 skill point, +10 max HP,
@@ -307,6 +313,20 @@ namespace GameServer
                  $"stats {string.Join(" ", ch.Stats)}, {ch.StatPoints} point(s) left");
         }
 
+        /// <summary>A class's own stats before any point is placed, in the order of Stats, as the status window adds
+        /// them to the placed ones (the client's class table): the women's classes 6-9 have the men's 0-3; any other, the first's.</summary>
+        private static int[] ClassBase(int c) => (c >= 6 && c <= 9 ? c - 6 : c) switch
+        {
+            1 => new[] { 15, 10, 5, 5, 10, 10 },
+            2 => new[] { 10, 15, 10, 5, 5, 10 },
+            3 => new[] { 5, 10, 15, 15, 5, 5 },
+            4 => new[] { 15, 15, 15, 15, 15, 15 },
+            10 => new[] { 10, 10, 10, 15, 5, 5 },
+            12 => new[] { 10, 15, 5, 5, 15, 5 },
+            14 => new[] { 5, 5, 15, 20, 5, 5 },
+            _ => new[] { 15, 15, 5, 5, 5, 10 },
+        };
+
         /// <summary>What the status window's rows come to: attack min and max, defence, melee, shooting, energy,
         /// hit, avoid, max HP, MP, SP.</summary>
         private int[] Derived(int[] st) => new[]
@@ -328,7 +348,7 @@ namespace GameServer
         }
 
         /// <summary>9116: u8 stat (0-5). With a point left it goes into the stat (Stm +5 max HP, Spi +3 max MP,
-        /// Str +2 max SP); the stats and the progress are sent back. With none, nothing is spent.</summary>
+        /// Str +2 max SP); the stats, the progress and the combat sheet are sent back. With none, nothing is spent.</summary>
         [Handles(NetMsgType.NET_MSG_STAT_UP_REQ)]
         private void OnStatUp(byte[] p)
         {
@@ -343,6 +363,7 @@ namespace GameServer
             ch.Hp += after[8] - before[8]; ch.Mp += after[9] - before[9]; ch.Sp += after[10] - before[10];
             SendStats();
             SendProgress(false);
+            SendCombatStats();
             Store.Save();
         }
 
@@ -459,18 +480,21 @@ namespace GameServer
             int dropNum = new Pr(p).I32();
             var d = FightWorld.Drops.FirstOrDefault(x => x.DropNum == dropNum);
             if (d == null || (d.Owner != 0 && d.Owner != ch.ChaNum)) { Log($"   pick-up of {dropNum}: not there or not yours"); return; }
-            if (!PutInBag(d.Mid, d.Sid, 1)) { Log($"   pick-up of {dropNum}: the bag is full"); return; }
+            if (!PutInBag(d.Mid, d.Sid, d.Count)) { Log($"   pick-up of {dropNum}: the bag is full"); return; }
             FightWorld.Drops.Remove(d);
             ToWorld(NetMsgType.NET_MSG_ITEM_DROP_GONE, new Pw().I32(d.DropNum).I32(ch.ChaNum), $"drop {d.DropNum} taken by '{ch.Name}'");
             Send(NetMsgType.NET_MSG_PICKUP_ITEM_ACK, new Pw().I32(d.Mid).I32(d.Sid).U8(0), $"picked up {d.Mid}/{d.Sid}");
         }
 
         /// <summary>Into the Items area's bag (Give), then the bag (9119) is sent; what a running bot picks up is
-        /// marked by the stack's guid.</summary>
+        /// counted by the stack's guid it went into (the stack may hold more from before the run).</summary>
         private bool PutInBag(int mid, int sid, int count)
         {
+            var stacks = ch.Items.Where(i => i.Slot < 0 && i.Mid == mid && i.Sid == sid).ToDictionary(i => i.Guid, i => i.Count);
             if (!Give(mid, sid, count)) return false;
-            if (botRunning) lootedThisRun.Add(ch.Items.Last(i => i.Slot < 0 && i.Mid == mid && i.Sid == sid).Guid);
+            if (botRunning)
+                foreach (var i in ch.Items.Where(i => i.Slot < 0 && i.Mid == mid && i.Sid == sid))
+                    lootedThisRun[i.Guid] = lootedThisRun.GetValueOrDefault(i.Guid) + i.Count - stacks.GetValueOrDefault(i.Guid);
             SendItems("after pick-up");
             Store.Save();
             return true;
@@ -479,7 +503,7 @@ namespace GameServer
         // ---- the hunting bot's auto-sell ----------------------------------------------------------
 
         private bool botRunning;
-        private readonly HashSet<long> lootedThisRun = new HashSet<long>();
+        private readonly Dictionary<long, int> lootedThisRun = new Dictionary<long, int>();   // stack guid → how many of it this run picked up
         private DateTime nextSale;
 
         /// <summary>AUTO_SELL_BOT_STATE: bool running. A start begins a new run: only what is picked up in it may be sold.</summary>
@@ -492,7 +516,7 @@ namespace GameServer
         }
 
         /// <summary>9633: u32 rows + (mid, sid, count, i64 guid) each. Refused (AUTO_SELL_FB code) when the bot is off (3),
-        /// within 8 s of the last sale (2), a row is not in the bag (5), none picked up in this run (4; rows not picked up in it are kept when others were), has no sale flag (bit 1, as RanAutoSellRules reads it: 6)
+        /// within 8 s of the last sale (2), a row is not in the bag (5), none picked up in this run (4; rows not picked up in it are kept when others were, and of a stack only as many as the run picked up are sold), has no sale flag (bit 1, as RanAutoSellRules reads it: 6)
         /// or no price (7); else each row's sell price × count is paid: the bag (9119), the money (PLAYER_MONEY: amount,
         /// points, gained) and AUTO_SELL_FB (0, items sold, earned).</summary>
         [Handles(NetMsgType.NET_MSG_AUTO_SELL_REMOTE)]
@@ -502,7 +526,8 @@ namespace GameServer
             int n = r.I32();
             var rows = new List<(int mid, int sid, int count, long guid)>();
             for (int i = 0; i < n && r.Left >= 20; i++) rows.Add((r.I32(), r.I32(), r.I32(), r.I64()));
-            if (rows.Any(x => lootedThisRun.Contains(x.guid))) rows.RemoveAll(x => !lootedThisRun.Contains(x.guid));   // the rest stays
+            if (rows.Any(x => lootedThisRun.GetValueOrDefault(x.guid) > 0))   // the rest stays
+                rows = rows.Where(x => lootedThisRun.GetValueOrDefault(x.guid) > 0).Select(x => (x.mid, x.sid, Math.Min(x.count, lootedThisRun[x.guid]), x.guid)).ToList();
             int code = !botRunning ? 3 : DateTime.UtcNow < nextSale ? 2 : 0;
             long earned = 0;
             foreach (var row in rows)
@@ -510,7 +535,7 @@ namespace GameServer
                 if (code != 0) break;
                 var held = ch.Items.FirstOrDefault(i => i.Slot < 0 && i.Guid == row.guid && i.Mid == row.mid && i.Sid == row.sid && i.Count >= row.count);
                 var item = SellRow(row.mid, row.sid);
-                code = held == null ? 5 : !lootedThisRun.Contains(held.Guid) ? 4 : item == null || (item.Value.tradeFlags & 1) == 0 ? 6
+                code = held == null ? 5 : lootedThisRun.GetValueOrDefault(held.Guid) <= 0 ? 4 : item == null || (item.Value.tradeFlags & 1) == 0 ? 6
                      : item.Value.sellPrice <= 0 ? 7 : 0;
                 earned += code == 0 ? item.Value.sellPrice * row.count : 0;
             }
@@ -518,6 +543,7 @@ namespace GameServer
             foreach (var row in rows)
             {
                 Spend(Find(row.guid), row.count);
+                lootedThisRun[row.guid] -= row.count;
             }
             ch.Money = (int)Math.Min(int.MaxValue, ch.Money + earned);
             nextSale = DateTime.UtcNow.AddSeconds(8);

@@ -280,28 +280,34 @@ namespace GameServer
                 other.Send(NetMsgType.NET_MSG_PLAYER_APPEARANCE, look, $"'{ch.Name}' look");
         }
 
-        /// <summary>Coming into the world with gear on: its combat sheet.</summary>
+        /// <summary>Coming into the world: its combat sheet.</summary>
         [OnEnterWorld]
-        private void CombatStatsOnEnter()
-        {
-            if (ch.Items.Any(i => i.Slot >= 0)) SendCombatStats();
-        }
+        private void CombatStatsOnEnter() => SendCombatStats();
 
         /// <summary>
-        /// 9131 as HandlePlayerCombatStats reads it, 15 ints: damage low/high, defense, hit, avoid, the
-        /// three powers, five resists, body and item defense; 12 ints of sums (0, as a shorter sheet
-        /// gives them) and f32 the move rate (Session.Vehicle.cs). Plain rules: power adds to the worn
-        /// items' damage, stamina is the body's defense, the worn items' defense adds to it.
+        /// The combat sheet, 27 ints as HandlePlayerCombatStats reads them: damage low/high, defense, hit, avoid,
+        /// the three powers, five resists, body and item defense; the summed Pow, Str, Spi, Dex, Int, Sta and the
+        /// worn items' share of each. The sums are the class's own stats and the placed ones; the rows are what
+        /// the status rules (Derived) make of them; the worn items add their damage and defense. Nothing held
+        /// gives resists or stats by item, so those are 0.
         /// </summary>
-        private void SendCombatStats()
+        private int[] CombatSheet()
         {
             var worn = ch.Items.Where(i => i.Slot >= 0).Select(i => (i, row: ItemData.Get(i.Mid, i.Sid))).Where(x => x.row != null).ToList();
             int dmin = worn.Sum(x => x.row.DamageMin + x.i.GradeDamage), dmax = worn.Sum(x => x.row.DamageMax + x.i.GradeDamage);
             int itemDef = worn.Sum(x => x.row.Defense + x.i.GradeDefense);
-            Send(NetMsgType.NET_MSG_PLAYER_COMBAT_STATS, new Pw()
-                .I32(ch.Power + dmin).I32(ch.Power + dmax).I32(ch.Stamina + itemDef).I32(ch.Strength).I32(ch.Strength)
-                .I32(ch.Power).I32(ch.Strength).I32(ch.Spirit).I32(0).I32(0).I32(0).I32(0).I32(0)
-                .I32(ch.Stamina).I32(itemDef).Raw(new byte[12 * 4]).F32(MoveRate), $"damage {ch.Power + dmin}~{ch.Power + dmax}, defense {ch.Stamina + itemDef}");
+            int[] st = ch.Stats.Zip(ClassBase(ch.Class), (a, b) => a + b).ToArray(), d = Derived(st);
+            return new[] { d[0] + dmin, d[1] + dmax, d[2] + itemDef, d[6], d[7], d[3], d[4], d[5], 0, 0, 0, 0, 0, d[2], itemDef,
+                           st[Pow], st[Str], st[Spi], st[Dex], st[Int], st[Stm], 0, 0, 0, 0, 0, 0 };
+        }
+
+        /// <summary>9131: the combat sheet and f32 the move rate (Session.Vehicle.cs).</summary>
+        private void SendCombatStats()
+        {
+            int[] sheet = CombatSheet();
+            var w = new Pw();
+            foreach (int v in sheet) w.I32(v);
+            Send(NetMsgType.NET_MSG_PLAYER_COMBAT_STATS, w.F32(MoveRate), $"damage {sheet[0]}~{sheet[1]}, defense {sheet[2]}, pow {sheet[15]}");
         }
 
         // ---- use, drop, sort, move, split, boxes, throw away -------------------------------------
@@ -333,19 +339,10 @@ namespace GameServer
             SendItems("after use");
         }
 
-        /// <summary>Items thrown on the ground from the bag, by drop number (shared by the server; numbered
-        /// apart from the drops of mobs).</summary>
-        public static class Ground
-        {
-            public static int NextDrop = 500_000;
-            public static readonly Dictionary<int, (int mapId, int mid, int sid, int count, float x, float y, float z)> Items =
-                new Dictionary<int, (int, int, int, int, float, float, float)>();
-        }
-
         /// <summary>
         /// 9136: i32 mid, sid, i64 guid, i32 count. That many leave the bag (ITEM_ACTION_FB 4 if the
-        /// item may not be thrown) and lie at the character's feet: 9125 (HandleItemDrop: owner, mid,
-        /// sid, gfx id, drop number, x, y, z, map) to everyone in the world, and the bag.
+        /// item may not be thrown) and lie at the character's feet for anyone to pick up, as the drops
+        /// of mobs do (PutOnGround, Session.Fighting.cs), and the bag.
         /// </summary>
         [Handles(NetMsgType.NET_MSG_DROP_ITEM)]
         private void OnDropItem(byte[] p)
@@ -360,11 +357,8 @@ namespace GameServer
             if ((row.TradeFlags & 0x4) == 0) { ItemAction(4, $"'{row.Name}' may not be thrown"); return; }
             count = Math.Clamp(count, 1, it.Count);
             Spend(it, count);
-            int drop = Ground.NextDrop++;
-            Ground.Items[drop] = (ch.MapId, it.Mid, it.Sid, count, ch.X, ch.Y, ch.Z);
             Store.Save();
-            var w = new Pw().I32(ch.ChaNum).I32(it.Mid).I32(it.Sid).I32(0).I32(drop).F32(ch.X).F32(ch.Y).F32(ch.Z).I32(ch.MapId);
-            ToWorld(NetMsgType.NET_MSG_ITEM_DROP, w, $"'{row.Name}' x{count} dropped by '{ch.Name}' (drop {drop})");
+            PutOnGround(0, it.Mid, it.Sid, count, ch.X, ch.Y, ch.Z, $"'{row.Name}' x{count} dropped by '{ch.Name}'");
             SendItems("after drop");
         }
 

@@ -54,8 +54,9 @@ namespace RanUnityClient.Tests
             Assert.Contains("ถอด", Worn(p, "Wear8", "Padded Knuckles"));                      // the weapon slot: take off
             Worn(p, "Wear2", "Quilted Jacket");
             p.Do("key C");
-            p.Until("RanStatusWindow", "DerivedValue0  text=\"11\"");                    // 5 power + 6 of the knuckles
-            Assert.Contains("DerivedValue1  text=\"14\"", p.Screen("RanStatusWindow"));
+            string sheet = p.Until("RanStatusWindow", "DerivedValue0  text=\"30\"");   // 4 + 20 power (15 of the class, 5 placed) + 6 of the knuckles
+            Assert.Contains("DerivedValue1  text=\"36\"", sheet);
+            Assert.Contains("StatBase0  text=\"20\"", sheet);                           // the sheet's sums, not 0
             p.Do("key C");
 
             Detail(Bag(p), "Cell1", "Oak Blade");                                                // another class's weapon
@@ -67,7 +68,7 @@ namespace RanUnityClient.Tests
             p.Do("frames 10");
             Detail(p, "Cell0", "Padded Knuckles");
             p.Do("key C");
-            p.Until("RanStatusWindow", "DerivedValue0  text=\"5\"");
+            p.Until("RanStatusWindow", "DerivedValue0  text=\"24\"");
         }
 
         static string Cells(PlayerDriver p) => p.Screen("RanInventoryWindow/Frame/Body/Right/invView/Content");
@@ -84,7 +85,7 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
-        public void DropAndThrowAway_TwoTonicsLieOnTheGround_TheOreIsDestroyedWithTheVoucher()
+        public void DropAndThrowAway_TwoTonicsLieOnTheGroundSpacePicksThemUp_TheOreIsDestroyedWithTheVoucher()
         {
             var p = Bag(m_game.InWorld("Dropper"));
             Detail(p, "Cell5", "Red Tonic");
@@ -94,7 +95,12 @@ namespace RanUnityClient.Tests
             p.Do("click Key1");                                                             // 2
             p.Do("click NumOK");
             p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "Count5  text=\"3\"");
-            Assert.Matches("\\n  +Drop\\d+", p.Screen("GroundDrops"));                       // on the ground
+            Assert.Contains("Red Tonic x2", p.Until("GroundDrops", "Drop"));                 // on the ground, as themselves
+            p.Do("key I");
+            p.Do("key Space");                                                              // and picked up again
+            p.Until("ChatPeek", "Picked up Red Tonic");
+            Bag(p);
+            p.Until("RanInventoryWindow/Frame/Body/Right/invView/Content", "Count5  text=\"5\"");
 
             p.Do("click BagButton2");                                                       // throw away
             p.Do("click Cell8");
