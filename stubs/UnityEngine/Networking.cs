@@ -126,6 +126,11 @@ namespace UnityEngine.Networking
 
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
 
+        static readonly Dictionary<string, Uri> s_hosts = new Dictionary<string, Uri>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Sends the requests for that host name to this base (the player's --web), as a hosts-file line would:
+        /// the path and query stay; nothing else about the request changes.</summary>
+        internal static void MapHost(string name, string baseUrl) => s_hosts[name] = new Uri(baseUrl);
+
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET) { downloadHandler = new DownloadHandlerBuffer() };
 
         public void SetRequestHeader(string name, string value)
@@ -156,6 +161,8 @@ namespace UnityEngine.Networking
                     Finish(Result.ConnectionError, "Cannot connect to destination host", 0);
                     return;
                 }
+                if (!uri.IsFile && s_hosts.TryGetValue(uri.Host, out var to))
+                    uri = new UriBuilder(uri) { Scheme = to.Scheme, Host = to.Host, Port = to.Port }.Uri;
                 if (uri.IsFile)
                 {
                     var bytes = await File.ReadAllBytesAsync(uri.LocalPath, ct);

@@ -33,6 +33,11 @@ namespace UnityPlayer
                         if (eq <= 0) { Console.Error.WriteLine("--pref wants KEY=VALUE"); return 2; }
                         prefs.Add(new KeyValuePair<string, string>(kv.Substring(0, eq), kv.Substring(eq + 1)));
                         break;
+                    case "--web":
+                        var web = args[++i]; int at = web.IndexOf('=');
+                        if (at <= 0) { Console.Error.WriteLine("--web wants NAME=http://127.0.0.1:PORT"); return 2; }
+                        UnityEngine.Networking.UnityWebRequest.MapHost(web.Substring(0, at), web.Substring(at + 1));
+                        break;
                     // A single-dash argument (and its value) is the game's own, as the engine's player leaves it:
                     // the client reads it with Environment.GetCommandLineArgs.
                     case var game when game.StartsWith("-") && !game.StartsWith("--"):
