@@ -43,13 +43,23 @@ namespace RanUnityClient.Tests
             Server.WaitFor("^listening on 127\\.0\\.0\\.1:" + Port);
         }
 
+        /// <summary>How the players find the server: the address given as settings.</summary>
+        protected virtual string Settings => $"--pref Ran_ServerIP=127.0.0.1 --pref Ran_ServerPort={Port}";
+
+        /// <summary>A client started in the player, its first frame run (at the splash).</summary>
+        public PlayerDriver Launch(string name, string extraArgs = "")
+        {
+            var p = new PlayerDriver(Start("UnityPlayer", $"--quiet --data \"{Path.Combine(m_dir, name)}\" {Settings} " +
+                $"--pref ep9.bundleBasePc=http://127.0.0.1:{m_nothing}/ --pref Ran_ControlMode=1 {extraArgs}"));
+            p.Process.Send("frames 1");
+            p.Process.WaitFor("^ok frames$", 60);
+            return p;
+        }
+
         /// <summary>A client started in the player, at the login page (past the splash and the patch gate).</summary>
         public PlayerDriver Player(string name, string extraArgs = "")
         {
-            var p = new PlayerDriver(Start("UnityPlayer", $"--quiet --data \"{Path.Combine(m_dir, name)}\" --pref Ran_ServerIP=127.0.0.1 " +
-                $"--pref Ran_ServerPort={Port} --pref ep9.bundleBasePc=http://127.0.0.1:{m_nothing}/ --pref Ran_ControlMode=1 {extraArgs}"));
-            p.Process.Send("frames 1");
-            p.Process.WaitFor("^ok frames$", 60);
+            var p = Launch(name, extraArgs);
             p.Do("key Space");                                      // past the splash
             p.Until("Canvas/Box/Buttons", "Right");                 // the patch gate finds no update server: continue
             p.Do("click Canvas/Box/Buttons/Right");
@@ -76,7 +86,7 @@ namespace RanUnityClient.Tests
             return p;
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             foreach (var p in m_processes) p.Dispose();
             try { Directory.Delete(m_dir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }

@@ -15,12 +15,13 @@ namespace RanUnityClient.Tests
         readonly BlockingCollection<string> m_lines = new BlockingCollection<string>();
         readonly ConcurrentQueue<string> m_all = new ConcurrentQueue<string>();
 
+        static readonly DirectoryInfo s_tfm = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));   // …/tests/RanUnityClient.Tests/bin/<Configuration>/net10.0
+        /// <summary>The repository's folder.</summary>
+        public static readonly string Root = s_tfm.Parent.Parent.Parent.Parent.Parent.FullName;
+
         public RepoProcess(string project, string args)
         {
-            var testDir = AppContext.BaseDirectory;   // …/tests/RanUnityClient.Tests/bin/<Configuration>/net10.0/
-            var tfm = new DirectoryInfo(testDir.TrimEnd('/'));
-            var root = tfm.Parent.Parent.Parent.Parent.Parent.FullName;
-            var dll = Path.Combine(root, "stubs", project, "bin", tfm.Parent.Name, tfm.Name, project + ".dll");
+            var dll = Path.Combine(Root, "stubs", project, "bin", s_tfm.Parent.Name, s_tfm.Name, project + ".dll");
             var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + args)
             {
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
