@@ -50,7 +50,7 @@ namespace RanUnityClient.Tests
         public PlayerDriver Launch(string name, string extraArgs = "")
         {
             var p = new PlayerDriver(Start("UnityPlayer", $"--quiet --data \"{Path.Combine(m_dir, name)}\" {Settings} " +
-                $"--pref ep9.bundleBasePc=http://127.0.0.1:{m_nothing}/ --pref Ran_ControlMode=1 {extraArgs}"));
+                $"--pref ep9.bundleBasePc=http://127.0.0.1:{m_nothing}/ --pref ep9.pcPatchBaseThin=http://127.0.0.1:{m_nothing}/ --pref Ran_ControlMode=1 {extraArgs}"));
             p.Process.Send("frames 1");
             p.Process.WaitFor("^ok frames$", 60);
             return p;
