@@ -2,7 +2,8 @@
 // Session.Club.cs: clubs (CLUB_*), as RanClubClient reads the answers: made at the club clerk's
 // service (a name already taken refused), the club's info and members, members invited from the
 // player card (the other's ask window), the members' sub-master rights, notice, nickname, the
-// master's hand-over, leave, kick and dissolve, the club locker's money and the club mark (9791-9794).
+// master's hand-over, leave, kick and dissolve, the club locker's money, the club mark (9791-9794), the
+// rank raised at the clerk (9268) and the alliance of clubs (9280-9284: asked of the other master, ended).
 // The clubs are shared by the server (Clubs) and last while the server runs.
 using System;
 using System.Collections.Generic;
@@ -19,10 +20,11 @@ namespace GameServer
         public string Nick = "";
     }
 
-    /// <summary>A club: name, master, the holder of the join right (the deputy), notice, mark, locker money, members.</summary>
+    /// <summary>A club: name, master, the holder of the join right (the deputy), rank, the alliance's chief club (0: none),
+    /// notice, mark, locker money, members.</summary>
     public sealed class Club
     {
-        public int Id, Master, Deputy, MarkVersion;
+        public int Id, Master, Deputy, MarkVersion, Rank, AllianceChief;
         public string Name = "", Notice = "", NoticeBy = "";
         public long Organized, NoticeUnix, StorageMoney;
         public byte[] Mark;
@@ -32,21 +34,29 @@ namespace GameServer
 
     public static class Clubs
     {
-        /// <summary>The talk services that RanHudWindows.OnTalkAction opens: the make window and the club locker.</summary>
-        public const int BasicMake = 7, BasicStorage = 11;
+        /// <summary>The talk services that RanHudWindows.OnTalkAction opens: the make window, the rank-up prompt and the club locker.</summary>
+        public const int BasicMake = 7, BasicRankUp = 8, BasicStorage = 11;
         public static readonly List<Club> All = new List<Club>();
         public static int NextId = 1;
         public static Club Of(int chaNum) => All.FirstOrDefault(c => c.Member(chaNum) != null);
+        /// <summary>The clubs of the club's alliance, its chief first (none when it is in no alliance).</summary>
+        public static List<Club> Alliance(Club c) =>
+            c.AllianceChief == 0 ? new List<Club>() : All.Where(x => x.AllianceChief == c.AllianceChief).OrderBy(x => x.Id != c.AllianceChief).ToList();
     }
 
     public sealed partial class Session
     {
         // RanClubClient's feedback kinds, ask kinds and rights.
         private const int ClubKindNew = 0, ClubKindDis = 1, ClubKindMemberReq = 2, ClubKindMemberDel = 3, ClubKindSecede = 4,
-                          ClubKindAuthority = 5, ClubKindNick = 7, ClubKindNotice = 8, ClubKindSubMaster = 15;
-        private const int ClubAskJoin = 0, ClubAskAuthority = 1;
+                          ClubKindAuthority = 5, ClubKindRank = 6, ClubKindNick = 7, ClubKindNotice = 8, ClubKindSubMaster = 15,
+                          ClubKindAllianceReq = 10, ClubKindAllianceDel = 11, ClubKindAllianceSec = 12, ClubKindAllianceDis = 13;
+        private const int ClubAskJoin = 0, ClubAskAuthority = 1, ClubAskAlliance = 2;
         private const int ClubAuthJoin = 1, ClubAuthKick = 2, ClubAuthNotice = 4, ClubAuthMark = 16, ClubSubMasterAll = 63;
         private const int ClubMaxMembers = 15, ClubMarkBytes = 16 * 11 * 4;
+        /// <summary>Each rank holds this many members more and costs the master this much money a rank (the next rank's
+        /// number times it); the highest rank (CLUB_GRADE's last); the clubs an alliance takes besides its chief
+        /// (RanClubClient.AllianceMaxClubs).</summary>
+        private const int ClubRankMembers = 5, ClubRankPay = 1000, ClubRankMax = 9, ClubAllianceMax = 2;
         private const uint ClubMarkChange = 9791, ClubMarkChangeFb = 9792, ClubMarkInfoReq = 9793, ClubMarkInfoFb = 9794;
 
         /// <summary>The club ask waiting for this session's answer: its kind, the club and who asked.</summary>
@@ -56,6 +66,8 @@ namespace GameServer
 
         private static bool ClubHas(Club c, int chaNum, int right) =>
             c.Master == chaNum || ((c.Member(chaNum)?.Grade ?? 0) & right) != 0;
+
+        private static int ClubMax(Club c) => ClubMaxMembers + ClubRankMembers * c.Rank;
 
         private static IEnumerable<Session> ClubSessions(Club c) =>
             c.Members.Select(m => InWorldByChaNum(m.Ch.ChaNum)).Where(s => s != null);
@@ -92,12 +104,15 @@ namespace GameServer
             if (c == null) { Send(NetMsgType.NET_MSG_CLUB_INFO, new Pw().I32(0), "no club"); return; }
             Character master = c.Member(c.Master).Ch;
             ClubMember me = c.Member(ch.ChaNum);
-            Send(NetMsgType.NET_MSG_CLUB_INFO, new Pw().I32(c.Id).Str16(c.Name).I32(c.Master).Str16(master.Name).I32(master.Level)
-                .I32(c.Deputy).I32(0).I32(c.MarkVersion)                       // deputy, rank, mark version
-                .I64(c.Organized).I64(0).I64(0).I32(0).I32(ClubMaxMembers).I32(0)  // organized, dissolution, authority, -, max, -
+            var info = new Pw().I32(c.Id).Str16(c.Name).I32(c.Master).Str16(master.Name).I32(master.Level)
+                .I32(c.Deputy).I32(c.Rank).I32(c.MarkVersion)                   // deputy, rank, mark version
+                .I64(c.Organized).I64(0).I64(0).I32(0).I32(ClubMax(c)).I32(0)   // organized, dissolution, authority, -, max, -
                 .I64(c.NoticeUnix).Str16(c.Notice).Str16(c.NoticeBy).Str16("")
-                .I32(me.Grade).Str16(me.Nick).I32(0).I32(0)                     // grade, nickname, no alliance
-                .I32(0).I32(0).I32(0), $"club '{c.Name}'");                     // battles won, drawn, lost
+                .I32(me.Grade).Str16(me.Nick);                                  // grade, nickname
+            var alliance = Clubs.Alliance(c);                                   // the alliance: chief, count, (club, name, master)
+            info.I32(c.AllianceChief).I32(alliance.Count);
+            foreach (var a in alliance) info.I32(a.Id).Str16(a.Name).Str16(a.Member(a.Master).Ch.Name);
+            Send(NetMsgType.NET_MSG_CLUB_INFO, info.I32(0).I32(0).I32(0), $"club '{c.Name}'");   // battles won, drawn, lost
             var w = new Pw().I32(0).I32(c.Members.Count);
             foreach (var m in c.Members) ClubMemberRecord(w, m);
             w.U8(1);
@@ -137,7 +152,7 @@ namespace GameServer
             var r = new Pr(p);
             var npc = NpcWorld.ByGaea(r.I32());
             string name = r.Str16().Trim();
-            bool clerk = npc != null && npc.Pages.Values.Any(rows => rows.Any(x => x.Action == NpcWorld.ActBasic && x.No == Clubs.BasicMake));
+            bool clerk = ClubClerk(npc, Clubs.BasicMake);
             if (!clerk || name.Length == 0) { ClubFb(ClubKindNew, 0); return; }
             if (MyClub != null) { ClubFb(ClubKindNew, 2); return; }
             if (Clubs.All.Any(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase))) { ClubFb(ClubKindNew, 10, 0, name); return; }
@@ -162,7 +177,7 @@ namespace GameServer
             Session t = InWorldByChaNum(target);
             if (c == null || t == null || t == this || !ClubHas(c, ch.ChaNum, ClubAuthJoin)) { ClubFb(ClubKindMemberReq, 0, 0, name); return; }
             if (Clubs.Of(target) != null) { ClubFb(ClubKindMemberReq, 3, 0, t.ch.Name); return; }
-            if (c.Members.Count >= ClubMaxMembers) { ClubFb(ClubKindMemberReq, 4); return; }
+            if (c.Members.Count >= ClubMax(c)) { ClubFb(ClubKindMemberReq, 4); return; }
             t.clubAsk = (ClubAskJoin, c.Id, ch.ChaNum);
             t.Send(NetMsgType.NET_MSG_CLUB_ASK, new Pw().I32(ClubAskJoin).I32(ch.ChaNum).Str16(ch.Name).Str16(c.Name), $"club '{c.Name}' asks '{t.ch.Name}'");
         }
@@ -180,7 +195,7 @@ namespace GameServer
             clubAsk = null;
             Club c = Clubs.All.FirstOrDefault(x => x.Id == ask.Value.club);
             Session asker = InWorldByChaNum(from);
-            if (!yes || c == null || MyClub != null || c.Members.Count >= ClubMaxMembers)
+            if (!yes || c == null || MyClub != null || c.Members.Count >= ClubMax(c))
             {
                 asker?.ClubFb(ClubKindMemberReq, yes ? 0 : 2, 0, ch.Name);
                 return;
@@ -228,13 +243,14 @@ namespace GameServer
             SendClub();
         }
 
-        /// <summary>9261 u8 cancel: the master dissolves the club: 9291 kind 1 to it, 9296 to the members, the tags
-        /// cleared. The client offers no cancel, and the club ends at once.</summary>
+        /// <summary>9261 u8 cancel: the master dissolves the club: out of its alliance, 9291 kind 1 to it, 9296 to the
+        /// members, the tags cleared. The client offers no cancel, and the club ends at once.</summary>
         [Handles(NetMsgType.NET_MSG_CLUB_DISSOLVE_REQ)]
         private void OnClubDissolve(byte[] p)
         {
             Club c = MyClub;
             if (c == null || c.Master != ch.ChaNum) { ClubFb(ClubKindDis, 0); return; }
+            AllianceLeave(c);
             ClubFb(ClubKindDis, 1);
             ClubToAll(c, NetMsgType.NET_MSG_CLUB_DEL, new Pw(), $"club '{c.Name}' dissolved");
             Clubs.All.Remove(c);
@@ -335,8 +351,7 @@ namespace GameServer
         {
             var npc = NpcWorld.ByGaea(new Pr(p).I32());
             Club c = MyClub;
-            if (c == null || c.Master != ch.ChaNum || npc == null
-                || !npc.Pages.Values.Any(rows => rows.Any(x => x.Action == NpcWorld.ActBasic && x.No == Clubs.BasicStorage))) return;
+            if (c == null || c.Master != ch.ChaNum || !ClubClerk(npc, Clubs.BasicStorage)) return;
             Send(NetMsgType.NET_MSG_CLUB_STORAGE, new Pw().I64(c.StorageMoney).I64(0).I32(1).I32(0), $"club locker: {c.StorageMoney}");
         }
 
@@ -381,6 +396,126 @@ namespace GameServer
             Club c = Clubs.All.FirstOrDefault(x => x.Id == id);
             var w = c?.Mark == null ? new Pw().U8(0).I32(id).I32(0) : new Pw().U8(1).I32(id).I32(c.MarkVersion).Raw(c.Mark);
             Send(ClubMarkInfoFb, w.ToArray(), $"club {id} mark");
+        }
+
+        /// <summary>Whether the NPC's talk offers that club service.</summary>
+        private static bool ClubClerk(NpcWorld.Npc npc, int service) =>
+            npc != null && npc.Pages.Values.Any(rows => rows.Any(x => x.Action == NpcWorld.ActBasic && x.No == service));
+
+        /// <summary>9268 i32 npc: the master at the clerk raises the club a rank for ClubRankPay times the next rank, from its
+        /// purse (9128); 9291 kind 6: 1 raised (the club again to the members), 2 at the highest, 5 short of money (the
+        /// price), 0 not the master.</summary>
+        [Handles(NetMsgType.NET_MSG_CLUB_RANK_UP)]
+        private void OnClubRankUp(byte[] p)
+        {
+            var npc = NpcWorld.ByGaea(new Pr(p).I32());
+            Club c = MyClub;
+            if (c == null || c.Master != ch.ChaNum || !ClubClerk(npc, Clubs.BasicRankUp)) { ClubFb(ClubKindRank, 0); return; }
+            if (c.Rank >= ClubRankMax) { ClubFb(ClubKindRank, 2); return; }
+            long price = (long)ClubRankPay * (c.Rank + 1);
+            if (ch.Money < price) { ClubFb(ClubKindRank, 5, price); return; }
+            ch.Money -= (int)price;
+            c.Rank++;
+            Store.Save();
+            SendMoney();
+            ClubFb(ClubKindRank, 1);
+            foreach (var s in ClubSessions(c)) s.SendClub();
+        }
+
+        /// <summary>9280 i32 chaNum: a club master (its club the alliance's chief, or in none) asks the master of a club in no
+        /// alliance (9292 kind 2 to it: the asker, str16 asker's name, str16 club name); 9291 kind 10 refusals: 2 not a
+        /// master, 3 not the chief, 4 the other no master, 5 the other in an alliance, 6 the alliance full.</summary>
+        [Handles(NetMsgType.NET_MSG_CLUB_ALLIANCE_REQ)]
+        private void OnClubAllianceReq(byte[] p)
+        {
+            int target = new Pr(p).I32();
+            Club c = MyClub, o = Clubs.Of(target);
+            Session t = InWorldByChaNum(target);
+            if (c == null || c.Master != ch.ChaNum) { ClubFb(ClubKindAllianceReq, 2); return; }
+            if (c.AllianceChief != 0 && c.AllianceChief != c.Id) { ClubFb(ClubKindAllianceReq, 3); return; }
+            if (o == null || o == c || o.Master != target || t == null) { ClubFb(ClubKindAllianceReq, 4); return; }
+            if (o.AllianceChief != 0) { ClubFb(ClubKindAllianceReq, 5); return; }
+            if (Clubs.Alliance(c).Count > ClubAllianceMax) { ClubFb(ClubKindAllianceReq, 6); return; }
+            t.clubAsk = (ClubAskAlliance, c.Id, ch.ChaNum);
+            t.Send(NetMsgType.NET_MSG_CLUB_ASK, new Pw().I32(ClubAskAlliance).I32(ch.ChaNum).Str16(ch.Name).Str16(c.Name), $"'{c.Name}' asks '{o.Name}' to ally");
+        }
+
+        /// <summary>9281 i32 asker, u8 yes: yes allies the two clubs, the asker's the chief (the club again to the members of
+        /// the alliance, 9291 kind 10 code 1 to both masters); no answers the asker 9291 kind 10 code 7.</summary>
+        [Handles(NetMsgType.NET_MSG_CLUB_ALLIANCE_ANS)]
+        private void OnClubAllianceAns(byte[] p)
+        {
+            var r = new Pr(p);
+            int from = r.I32();
+            bool yes = r.U8() != 0;
+            var ask = clubAsk;
+            if (ask == null || ask.Value.kind != ClubAskAlliance || ask.Value.from != from) return;
+            clubAsk = null;
+            Club c = Clubs.All.FirstOrDefault(x => x.Id == ask.Value.club), mine = MyClub;
+            Session asker = InWorldByChaNum(from);
+            if (!yes) { asker?.ClubFb(ClubKindAllianceReq, 7); return; }
+            if (c == null || c.Master != from || c.AllianceChief != 0 && c.AllianceChief != c.Id || Clubs.Alliance(c).Count > ClubAllianceMax
+                || mine == null || mine.Master != ch.ChaNum || mine.AllianceChief != 0) { asker?.ClubFb(ClubKindAllianceReq, 0); return; }
+            c.AllianceChief = mine.AllianceChief = c.Id;
+            AllianceOut(c, new List<Club>());
+            asker?.ClubFb(ClubKindAllianceReq, 1);
+            ClubFb(ClubKindAllianceReq, 1);
+        }
+
+        /// <summary>Takes clubs out of the chief's alliance (which ends when the chief is left alone), then sends the club
+        /// again to the members of every club the alliance held.</summary>
+        private static void AllianceOut(Club chief, List<Club> leaving)
+        {
+            var held = Clubs.Alliance(chief);
+            foreach (var x in leaving) x.AllianceChief = 0;
+            if (Clubs.Alliance(chief).Count == 1) chief.AllianceChief = 0;
+            foreach (var x in held) foreach (var s in ClubSessions(x)) s.SendClub();
+        }
+
+        /// <summary>The club out of its alliance: the chief's ends the alliance, another's leaves it.</summary>
+        private static void AllianceLeave(Club c)
+        {
+            Club chief = Clubs.All.FirstOrDefault(x => x.Id == c.AllianceChief);
+            if (chief != null) AllianceOut(chief, chief == c ? Clubs.Alliance(c) : new List<Club> { c });
+        }
+
+        /// <summary>9282 i32 club: the chief's master takes a club out of the alliance; 9291 kind 11 (1 out, 2 not a master,
+        /// 3 not the chief, 0 no such ally).</summary>
+        [Handles(NetMsgType.NET_MSG_CLUB_ALLIANCE_DEL_REQ)]
+        private void OnClubAllianceDel(byte[] p)
+        {
+            int id = new Pr(p).I32();
+            Club c = MyClub;
+            Club o = c == null ? null : Clubs.Alliance(c).FirstOrDefault(x => x.Id == id && x != c);
+            if (c == null || c.Master != ch.ChaNum) { ClubFb(ClubKindAllianceDel, 2); return; }
+            if (c.AllianceChief != c.Id) { ClubFb(ClubKindAllianceDel, 3); return; }
+            if (o == null) { ClubFb(ClubKindAllianceDel, 0); return; }
+            AllianceOut(c, new List<Club> { o });
+            ClubFb(ClubKindAllianceDel, 1);
+        }
+
+        /// <summary>9283: the master of an allied club (not the chief's) leaves the alliance; 9291 kind 12 (1 left, 2 not a
+        /// master, 3 the chief's, 0 in no alliance).</summary>
+        [Handles(NetMsgType.NET_MSG_CLUB_ALLIANCE_SEC_REQ)]
+        private void OnClubAllianceSec(byte[] p)
+        {
+            Club c = MyClub;
+            if (c == null || c.Master != ch.ChaNum) { ClubFb(ClubKindAllianceSec, 2); return; }
+            if (c.AllianceChief == c.Id) { ClubFb(ClubKindAllianceSec, 3); return; }
+            if (c.AllianceChief == 0) { ClubFb(ClubKindAllianceSec, 0); return; }
+            AllianceLeave(c);
+            ClubFb(ClubKindAllianceSec, 1);
+        }
+
+        /// <summary>9284: the chief's master ends the alliance; 9291 kind 13 (1 ended, 2 not a master, 3 not the chief).</summary>
+        [Handles(NetMsgType.NET_MSG_CLUB_ALLIANCE_DIS_REQ)]
+        private void OnClubAllianceDis(byte[] p)
+        {
+            Club c = MyClub;
+            if (c == null || c.Master != ch.ChaNum) { ClubFb(ClubKindAllianceDis, 2); return; }
+            if (c.AllianceChief != c.Id) { ClubFb(ClubKindAllianceDis, 3); return; }
+            AllianceLeave(c);
+            ClubFb(ClubKindAllianceDis, 1);
         }
     }
 }

@@ -116,7 +116,8 @@ namespace GameServer
             }),
             new Npc(2, 117, "Clerk Wren", "clerk.ntk", -410f, 60f, false, new Dictionary<int, Row[]>
             {
-                [1] = new[] { new Row(1, 1, KindBasic, IconTalk, ActBasic, Clubs.BasicMake), new Row(2, 2, KindBasic, IconStorage, ActBasic, Clubs.BasicStorage) },
+                [1] = new[] { new Row(1, 1, KindBasic, IconTalk, ActBasic, Clubs.BasicMake), new Row(2, 2, KindBasic, IconStorage, ActBasic, Clubs.BasicStorage),
+                              new Row(3, 3, KindBasic, IconTalk, ActBasic, Clubs.BasicRankUp) },
             }),
         };
 

@@ -315,6 +315,34 @@ namespace RanUnityClient.Tests
             b.Until("RanClubWindow/Frame/Body/Empty", "ยังไม่ได้เข้าคลับ");
             a.Until("RanClubWindow/Frame/Body/InfoPane/Head/Rank", "[1/15]");
 
+            a.Do("key G");                                              // the rank at the clerk: her purse is short of it
+            a.TapUntil("Mob_2000117_crow117", "RanNpcTalkWindow/Frame/Body/Rows", "Raise the club's rank");
+            a.Do("click RanNpcTalkWindow/Frame/Body/Rows/Content/Row#2");
+            a.Until("RanClubMakeWindow", "Rank 2");
+            a.Do("click RanClubMakeWindow/Frame/Body/Ok");
+            a.Until("ChatPeek", "The next rank costs 1000");
+
+            b.Do("key G");                                              // his own club, allied to hers at her ask
+            MakeClub(b, "Embers");
+            b.Until("ChatPeek", "The club Embers is founded");
+            Card(a, "Bobbin", "Alliance");
+            b.Until("RanClubAskWindow", "Lanterns");
+            b.Do("click RanClubAskWindow/Frame/Body/Yes");
+            a.Until("ChatPeek", "The clubs are allied");
+            Open(a, "G", "RanClubWindow");
+            a.Until("RanClubWindow/Frame/Body/InfoPane/Head/Alliance", "Alliance 2");
+            Open(b, "G", "RanClubWindow");
+            b.Do("click RanClubWindow/Frame/Body/InfoPane/Head/Alliance");
+            b.Until("Sheet", "Lanterns, Embers");
+            b.Do("click Sheet/Item");                                   // leave the alliance, then confirm
+            b.Do("click Sheet/Item");
+            b.Until("ChatPeek", "Your club left the alliance");
+            a.Until("RanClubWindow/Frame/Body/InfoPane/Head/Alliance", s => !s.Contains("Alliance 2"));
+            b.Do("click RanClubWindow/Frame/Body/InfoPane/M2/Tap");     // his own row: his club dissolved
+            b.Do("click Sheet/Item");
+            b.Do("click Sheet/Item");
+            b.Until("RanClubWindow/Frame/Body/Empty", "ยังไม่ได้เข้าคลับ");
+
             a.Do("click RanClubWindow/Frame/Body/InfoPane/M1/Tap");     // her own row: dissolve, then confirm
             a.Do("click Sheet/Item");
             a.Do("click Sheet/Item");
