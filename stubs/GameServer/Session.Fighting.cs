@@ -252,7 +252,7 @@ namespace GameServer
             if (m.Hp == 0) Kill(m);
         }
 
-        /// <summary>GM_MOB_DEL (gaeaId, cause 0) to everyone; exp to the killer by the level gap (PLAYER_EXP),
+        /// <summary>GM_MOB_DEL (gaeaId, cause 0) to everyone; the killer's combat record; exp to the killer by the level gap (PLAYER_EXP),
         /// a level up at the threshold; a war's score (WarKill); the mob's item on the ground (ITEM_DROP), owned by the killer.</summary>
         private void Kill(FightWorld.Mob m)
         {
@@ -260,6 +260,8 @@ namespace GameServer
             m.Foe = 0;
             m.RespawnAt = DateTime.UtcNow.AddSeconds(FightWorld.RespawnSeconds);
             ToWorld(NetMsgType.NET_MSG_GM_MOB_DEL, new Pw().I32(m.GaeaId).I32(0), $"{m.Kind.Name} dies");
+            ch.MobKills++;
+            SendCombatRecord(UpdateCombatRecord);
             GainExp((int)Math.Round(m.Kind.Exp * FightWorld.ExpRate(ch.Level, m.Kind.Level)));
             WarKill(ch, null);   // counts on a war's field, if the killer fights on one
             if (m.Kind.DropMid == 0) return;
@@ -589,7 +591,7 @@ namespace GameServer
         private const int ReviveAtCheckpoint = 1;   // RanDeathClient.Nomal: the one way back offered here
 
         /// <summary>At 0 HP: the mobs let go; PLAYER_VITALS (chaNum, hp, maxHp, down 1) and ACTION_BRD (chaNum, 11
-        /// falling) to everyone; RESURRECT_INFO to the fallen as RanDeathClient reads it (chaNum, the ways back, forced
+        /// falling) to everyone; RESURRECT_INFO and its combat record to the fallen as RanDeathClient reads it (chaNum, the ways back, forced
         /// seconds, restore %, exp lost, exp back, cost, start map, start gate, auto seconds).</summary>
         private void GoDown(FightWorld.Mob killer)
         {
@@ -598,6 +600,8 @@ namespace GameServer
             ToWorld(NetMsgType.NET_MSG_ACTION_BRD, new Pw().I32(ch.ChaNum).I32(11).I32(0).I32(0), "falling");
             Send(NetMsgType.NET_MSG_RESURRECT_INFO, new Pw().I32(ch.ChaNum).I32(ReviveAtCheckpoint).F32(0f).F32(50f)
                 .I64(0).I64(0).I64(0).I32(ch.MapId).I32(ch.GateId).I32(0), "revive offer: checkpoint");
+            ch.MobDeaths++;
+            SendCombatRecord(UpdateCombatRecord);
             Store.Save();
         }
 

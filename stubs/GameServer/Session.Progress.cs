@@ -34,6 +34,11 @@ namespace GameServer
         public bool[] Locks { get; set; } = { false, false, false };
         public int Continent { get; set; }
         public int Country { get; set; }
+        /// <summary>The combat record (Ep7PkNet): by the wire's rows (all, Tyranny, club war, CTF, School Wars, CDM, PK map)
+        /// the players killed, the deaths and the revives, three a row; the mobs killed and the falls to mobs.</summary>
+        public int[] PvpRecord { get; set; } = new int[7 * 3];
+        public int MobKills { get; set; }
+        public int MobDeaths { get; set; }
     }
 
     public static partial class Store
@@ -62,6 +67,21 @@ namespace GameServer
             SendBattlePass();
             SendActivities();
             if (ch.Badge.Length > 0) Envelope(4690, new Pw().I32(2).Str32(ch.Badge), $"badge '{ch.Badge}'");
+            SendCombatRecord(LobbyCombatRecord);
+        }
+
+        // ---- combat record ----------------------------------------------------------------------
+
+        /// <summary>Ep7PkNet's combat record: at entry, and after each kill or fall counted.</summary>
+        private const ushort LobbyCombatRecord = 2559, UpdateCombatRecord = 5422;
+
+        /// <summary>The record as ReadCombatRecord reads it: u32 chaNum, 7 rows of (u32 kills, u32 deaths, u32 revives), u32 mobs
+        /// killed, u32 falls to mobs, i64 money from mobs (they drop none here).</summary>
+        private void SendCombatRecord(ushort id)
+        {
+            var w = new Pw().I32(ch.ChaNum);
+            foreach (int n in ch.PvpRecord) w.I32(n);
+            Envelope(id, w.I32(ch.MobKills).I32(ch.MobDeaths).I64(0), $"combat record: {ch.PvpRecord[0]} kill(s), {ch.MobKills} mob(s), {ch.MobDeaths} fall(s)");
         }
 
         // ---- attendance -------------------------------------------------------------------------

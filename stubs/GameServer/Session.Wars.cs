@@ -2,7 +2,7 @@
 // Session.Wars.cs: the wars, run by the plain schedule (Schedule.cs): each registers before its start,
 // fights while it runs, and is over after. The PvP hub's three (Tyranny, School Wars, Capture the Flag;
 // Ep1War, 9777/9778 envelope) with register, field, board and kills; the Ep7 wars' status (Ep7CdmNet,
-// Ep7WoePbg) and Party Battlegrounds' registration; the club war room (RanClubWarClient), the Club Death
+// Ep7WoePbg) and the registration of War of Emperium and Party Battlegrounds; the club war room (RanClubWarClient), the Club Death
 // Match lobby (RanCdmClient) and the event window's pillar School War (RanCtfWarClient); the turns told as
 // they come, the lucky draw and the last result (RanWarLuckyBanner, RanWarResultWindow).
 using System;
@@ -90,6 +90,7 @@ namespace GameServer
         // The Ep7 wars' status snapshots (Ep7CdmNet, Ep7WoePbg): Club Death Match, War of Emperium, Party Battlegrounds.
         private const ushort CdmBattleInfoPc = 5014, WoeBattleInfoPc = 7006, PbgBattleInfoPc = 7106;
         private const ushort PbgRegisterReq = 7107, PbgRegisterFb = 7108, WoeTowerInfoReq = 7013, WoeTowerInfo = 7014;
+        private const ushort WoeRegisterReq = 7007, WoeRegisterFb = 7008;
 
         /// <summary>7013 (i32 chaNum) → 7014: u16 tower, u32 holding club (0: none yet), u32 mark, str32 club, str32 leader.</summary>
         [Envelope(WoeTowerInfoReq)]
@@ -108,8 +109,8 @@ namespace GameServer
                 .I32((int)Schedule.Remain("cdm")).I64(next).Str16("Club Death Match").I32(0).I32(0), $"cdm lobby state {phase}");
         }
 
-        /// <summary>Party Battlegrounds registrations (chaNum).</summary>
-        private static readonly HashSet<int> PbgRegistered = new HashSet<int>();
+        /// <summary>Party Battlegrounds and War of Emperium registrations (chaNum).</summary>
+        private static readonly HashSet<int> PbgRegistered = new HashSet<int>(), WoeRegistered = new HashSet<int>();
 
         private static int Ep7State(string slot) => Schedule.Phase(slot) switch { 0 => 1, 1 => 2, _ => 0 };
 
@@ -126,7 +127,7 @@ namespace GameServer
 
             w = new Pw();
             Sched(w, "woe", false);
-            w.I32(Ep7State("woe")).F32(Schedule.Remain("woe")).U16(1).U16(50).U8(0);
+            w.I32(Ep7State("woe")).F32(Schedule.Remain("woe")).U16(1).U16(50).U8(WoeRegistered.Contains(ch.ChaNum) ? 1 : 0);
             SendEnv(WoeBattleInfoPc, w, $"woe state {Ep7State("woe")}");
 
             SendPbgInfo();
@@ -153,6 +154,20 @@ namespace GameServer
             if (fb == 9) PbgRegistered.Add(ch.ChaNum);
             if (fb == 10) PbgRegistered.Remove(ch.ChaNum);
             SendEnv(PbgRegisterFb, new Pw().I32(fb).U16(0), $"pbg register {(register ? "on" : "off")}: fb {fb}");
+        }
+
+        /// <summary>7007: i32 chaNum, u16 level, i32 register. Reply 7008 i32 fb: 1 not possible (only before or while it
+        /// runs), 4 in no club (a war of clubs), 9 registered (again: still 9), 10 cancelled, 11 cancel failed.</summary>
+        [Envelope(WoeRegisterReq)]
+        private void OnWoeRegister(byte[] p)
+        {
+            var r = new Pr(p, 2);
+            r.I32(); r.U16();
+            bool register = r.I32() != 0, had = WoeRegistered.Contains(ch.ChaNum);
+            int fb = register && Ep7State("woe") == 0 ? 1 : register && MyClub == null ? 4 : register ? 9 : had ? 10 : 11;
+            if (fb == 9) WoeRegistered.Add(ch.ChaNum);
+            if (fb == 10) WoeRegistered.Remove(ch.ChaNum);
+            SendEnv(WoeRegisterFb, new Pw().I32(fb), $"woe register {(register ? "on" : "off")}: fb {fb}");
         }
 
         /// <summary>The schedule block as ReadSched reads it (the Ep7 form adds the combat-record flag after the minute).</summary>
@@ -318,7 +333,7 @@ namespace GameServer
 
         /// <summary>A kill on a war's field, for the fighting area to call when one falls: of a player (the victim, who
         /// must stand on the same field) or of a mob (victim null). The killer's row and side gain, the victim's death
-        /// counts, and the field gets the new board. False when the killer fights on no running field.</summary>
+        /// counts (a player's kill in both combat records too), and the field gets the new board. False when the killer fights on no running field.</summary>
         public static bool WarKill(Character killer, Character victim)
         {
             foreach (var war in Wars.All)
@@ -327,11 +342,18 @@ namespace GameServer
                 Wars.Fighter v = null;
                 if (victim != null && (!war.Fighters.TryGetValue(victim.ChaNum, out v) || !v.OnField)) continue;
                 if (v == null) k.MobKill++;
-                else { k.Kill++; v.Death++; }
+                else { k.Kill++; v.Death++; PvpCount(killer, victim, war.Kind switch { 0 => 1, 1 => 4, _ => 3 }); }
                 Program.Sessions.FirstOrDefault(s => s.ch == killer)?.BoardToField(war);
                 return true;
             }
             return false;
+        }
+
+        /// <summary>A player's kill in the combat records (all, and the war's row) of the killer and the victim, sent to both.</summary>
+        private static void PvpCount(Character killer, Character victim, int row)
+        {
+            foreach (int i in new[] { 0, row * 3 }) { killer.PvpRecord[i]++; victim.PvpRecord[i + 1]++; }
+            foreach (var s in Program.Sessions.Where(s => s.ch == killer || s.ch == victim)) s.SendCombatRecord(UpdateCombatRecord);
         }
 
         /// <summary>Each side's kills and deaths: (side, kill, death).</summary>

@@ -139,7 +139,7 @@ namespace RanUnityClient.Tests
             p.Do("click Ep7CodexWindow/Frame/Body/Footer/Btn_close");
 
             Menu(p, "record");
-            p.Until("Ep7StudentRecordWindow", "Btn_srtab1");
+            p.Until("Ep7StudentRecordWindow", "ฆ่า 0  ตาย 0  ชุบ 0");                          // the combat record the server holds
             p.Do("click Btn_srtab1");
             Assert.Contains("Growing up", p.Until("Ep7StudentRecordWindow", "First steps"));
             p.Do("click Ep7StudentRecordWindow/Frame/Body/Footer/Btn_close");

@@ -34,6 +34,14 @@ namespace RanUnityClient.Tests
             a.Do("click Btn_reg");
             a.Until("NoticePill", "ทำรายการไม่สำเร็จ (รหัส 1)");                               // refused: not possible
 
+            a.Do("click Btn_wtab5");                                                             // War of Emperium, running: a war of clubs
+            a.Until("Ep7WoePbgWindow/Frame/Body/Footer", "Btn_reg");
+            a.Do("click Ep7WoePbgWindow/Frame/Body/Footer/Btn_reg");
+            a.Until("NoticePill", "ต้องมีคลับจึงลงทะเบียน War of Emperium ได้");                  // refused: she is in no club
+            a.Do("click Ep7WoePbgWindow/Frame/Close");
+            OpenMenu("Alicia", "Cell_pvp");
+            a.Until("Ep1WarWindow", "<b>Tyranny</b>");
+
             a.Do("click Btn_wtab2");
             Assert.DoesNotContain("Btn_rejoin", a.Until("Ep1WarWindow", "เปิดลงทะเบียน"));       // CTF: registration only
             a.Do("click Btn_regA");
