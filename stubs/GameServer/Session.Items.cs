@@ -1,6 +1,6 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
 // Session.Items.cs: the bag and the wear slots, and what is done with them (wear, use, drop, sort,
-// move, split, boxes, skill books, upgrade, remodel, crafting). Item rules come from the client's own
+// move, split, boxes, skill books, upgrade, remodel, crafting) and where an item comes from (9976). Item rules come from the client's own
 // Resources/Data/items.json (and product_recipes.json, random_options.json), read by the fields
 // its loader reads. Layouts by the client's parsers, named at each reply.
 using System;
@@ -106,6 +106,9 @@ namespace GameServer
             }
             return rows.TryGetValue((mid, sid), out var row) ? row : null;
         }
+
+        /// <summary>Every row of the item table.</summary>
+        public static IEnumerable<Row> All { get { Get(0, 0); return rows.Values; } }
     }
 
     public sealed partial class Session
@@ -802,5 +805,30 @@ namespace GameServer
 
 
         private void ItemAction(int code, string note) => Send(NetMsgType.NET_MSG_ITEM_ACTION_FB, new Pw().I32(code), note);
+
+        /// <summary>The map the mobs stand on: the start map, whose origin they are placed around.</summary>
+        private const int MobMap = 2;
+
+        /// <summary>9976: i32 mid, i32 sid → 9977 as HandleItemSourceFb reads it: mid, sid, u8 count + (str16 name, str16 map)
+        /// the kinds of mob that drop it and the boxes that hold it (no map), u8 count + (str16 NPC, str16 map) the NPCs that
+        /// sell it, then a spot a row (crow, map, f32 x, f32 z): where the first such mob, or the NPC, stands (a box: map -1).</summary>
+        [Handles(NetMsgType.NET_MSG_ITEM_SOURCE_REQ)]
+        private void OnItemSourceReq(byte[] p)
+        {
+            var r = new Pr(p);
+            int mid = r.I32(), sid = r.I32();
+            var mobs = FightWorld.Mobs.Where(m => !m.IsNpc && m.Kind.DropMid == mid && m.Kind.DropSid == sid).GroupBy(m => m.Kind).Select(g => g.First()).ToList();
+            var shops = NpcWorld.Npcs.Where(n => n.Goods != null && n.Goods.Any(g => g.Mid == mid && g.Sid == sid)).ToList();
+            var boxes = ItemData.All.Where(b => b.Box.Any(x => x.mid == mid && x.sid == sid)).ToList();
+            var w = new Pw().I32(mid).I32(sid).U8(mobs.Count + boxes.Count);
+            foreach (var m in mobs) w.Str16(m.Kind.Name).Str16(NpcWorld.MapNames[MobMap]);
+            foreach (var b in boxes) w.Str16(b.Name).Str16("");
+            w.U8(shops.Count);
+            foreach (var n in shops) w.Str16(n.Name).Str16(NpcWorld.MapNames[n.Map]);
+            foreach (var m in mobs) w.I32(m.CrowId).I32(MobMap).F32(m.X).F32(m.Z);
+            foreach (var b in boxes) w.I32(0).I32(-1).F32(0f).F32(0f);
+            foreach (var n in shops) w.I32(n.Crow).I32(n.Map).F32(n.X).F32(n.Z);
+            Send(NetMsgType.NET_MSG_ITEM_SOURCE_FB, w, $"({mid},{sid}) from {mobs.Count} mob(s), {boxes.Count} box(es), {shops.Count} shop(s)");
+        }
     }
 }

@@ -2,8 +2,8 @@
 // Session.Mall.cs: the item bank (items held for the account, 9850-9854), the item mall (9920-9935:
 // catalog, point balance, buying) and its top-ups, which go to the billing stand-in (Billing.cs) and
 // so never credit anything; the money exchange (9992-9995: money for locked points, opened at the broker
-// NPC). Layouts are those of the client's parsers (Ep1ItemBankWindow, RanItemMallClient,
-// RanMoneyExchangeWindow), by their names.
+// NPC); whether a product is a random box (9880). Layouts are those of the client's parsers (Ep1ItemBankWindow,
+// RanItemMallClient, RanMoneyExchangeWindow, RanWebBoxCatalog), by their names.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -283,6 +283,18 @@ namespace GameServer
             string packages = string.Join(",", Mall.TopupPackages);
             Send((NetMsgType)MallMsg.TopupWebFb, new Pw().I32(thb <= 0 ? 0 : 1).Str16("").Str16(packages).I64(thb),
                  thb <= 0 ? "packages" : $"web top-up of {thb} baht: billing takes no payment");
+        }
+
+        /// <summary>9880: i32 main (2000), i32 product → 9881 as RanWebBoxCatalog reads it: main, product, u8 valid (a random
+        /// box on sale). Every product of the catalog gives the items it lists, none draws from them: valid 0.</summary>
+        [Handles(NetMsgType.NET_MSG_WEB_BOX_INFO_REQ)]
+        private void OnWebBoxInfo(byte[] p)
+        {
+            var r = new Pr(p);
+            int mid = r.I32(), id = r.I32();
+            var product = Mall.Catalog.FirstOrDefault(x => x.Id == id);
+            Send(NetMsgType.NET_MSG_WEB_BOX_INFO_FB, new Pw().I32(mid).I32(id).U8(0),
+                 product == null ? $"web box {id}: no such product" : $"web box {id}: '{product.Name}' is no random box");
         }
     }
 }
