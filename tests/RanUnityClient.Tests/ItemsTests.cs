@@ -41,6 +41,13 @@ namespace RanUnityClient.Tests
             Assert.Contains("Count5  text=\"5\"", p.Screen("RanInventoryWindow/Frame/Body/Right/invView"));
             Assert.Contains("Plain practice knuckles.", Detail(p, "Cell0", "Padded Knuckles"));
             Detail(p, "Cell5", "Red Tonic");
+            p.Until("RanInventoryWindow/Frame/Body/Detail", s =>                                  // where it comes from: the box that
+            {                                                                                    // holds it, shown from the next view
+                if (s.Contains("Traveller's Parcel")) return true;
+                Detail(p, "Cell0", "Padded Knuckles");
+                Detail(p, "Cell5", "Red Tonic");
+                return false;
+            });
         }
 
         [Fact]

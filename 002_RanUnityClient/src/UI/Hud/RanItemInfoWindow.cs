@@ -912,6 +912,13 @@ namespace RanUnityClient.UI.Hud
 
         static readonly HashSet<(int, int)> sourceAsked = new HashSet<(int, int)>();
 
+        // Every answer is cached even while no window hears it: a docked window is never shown, so
+        // its host finds the sources on the item's next view.
+        static RanItemInfoWindow()
+        {
+            RanUnityClient.World.WorldNet.ItemSourceReceived += (mid, sid, drops, shops) => sourceCache[(mid, sid)] = (drops, shops);
+        }
+
         void OnEnable()
         {
             // Source and web-box answers are only heard while the window is enabled.
