@@ -810,7 +810,7 @@ namespace GameServer
         private const int MobMap = 2;
 
         /// <summary>9976: i32 mid, i32 sid → 9977 as HandleItemSourceFb reads it: mid, sid, u8 count + (str16 name, str16 map)
-        /// the kinds of mob that drop it and the boxes that hold it (no map), u8 count + (str16 NPC, str16 map) the NPCs that
+        /// the kinds of mob that drop it and the boxes that hold it (on no map: "box" in its place), u8 count + (str16 NPC, str16 map) the NPCs that
         /// sell it, then a spot a row (crow, map, f32 x, f32 z): where the first such mob, or the NPC, stands (a box: map -1).</summary>
         [Handles(NetMsgType.NET_MSG_ITEM_SOURCE_REQ)]
         private void OnItemSourceReq(byte[] p)
@@ -822,7 +822,7 @@ namespace GameServer
             var boxes = ItemData.All.Where(b => b.Box.Any(x => x.mid == mid && x.sid == sid)).ToList();
             var w = new Pw().I32(mid).I32(sid).U8(mobs.Count + boxes.Count);
             foreach (var m in mobs) w.Str16(m.Kind.Name).Str16(NpcWorld.MapNames[MobMap]);
-            foreach (var b in boxes) w.Str16(b.Name).Str16("");
+            foreach (var b in boxes) w.Str16(b.Name).Str16("box");
             w.U8(shops.Count);
             foreach (var n in shops) w.Str16(n.Name).Str16(NpcWorld.MapNames[n.Map]);
             foreach (var m in mobs) w.I32(m.CrowId).I32(MobMap).F32(m.X).F32(m.Z);
