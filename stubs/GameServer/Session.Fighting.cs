@@ -86,6 +86,7 @@ namespace GameServer
         {
             public int GaeaId;
             public Kind Kind;
+            public int Map;                 // the map it is placed on: only those there see it
             public float X, Y, Z;
             public int Hp;
             public bool Dead;
@@ -104,14 +105,14 @@ namespace GameServer
             public DateTime Gone;
         }
 
-        /// <summary>Around the start spot (the origin of the start map), a few character heights apart, on the camera's side of it.</summary>
+        /// <summary>On the start map, around the start spot (its origin), a few character heights apart, on the camera's side of it.</summary>
         public static readonly List<Mob> Mobs = new List<Mob>
         {
-            new Mob { GaeaId = 5001, Kind = Slime, X = 30f, Z = -50f, Hp = Slime.MaxHp },
-            new Mob { GaeaId = 5002, Kind = Slime, X = -50f, Z = -45f, Hp = Slime.MaxHp },
-            new Mob { GaeaId = 5003, Kind = Boar, X = 60f, Z = -20f, Hp = Boar.MaxHp },
-            new Mob { GaeaId = 5004, Kind = Brute, X = -60f, Z = 70f, Hp = Brute.MaxHp },
-            new Mob { GaeaId = 5005, Kind = Guide, X = 200f, Z = -100f, Hp = Guide.MaxHp },   // out of the talk prompt's reach of the start and of the way to the NPC area's driver
+            new Mob { GaeaId = 5001, Kind = Slime, Map = 2, X = 30f, Z = -50f, Hp = Slime.MaxHp },
+            new Mob { GaeaId = 5002, Kind = Slime, Map = 2, X = -50f, Z = -45f, Hp = Slime.MaxHp },
+            new Mob { GaeaId = 5003, Kind = Boar, Map = 2, X = 60f, Z = -20f, Hp = Boar.MaxHp },
+            new Mob { GaeaId = 5004, Kind = Brute, Map = 2, X = -60f, Z = 70f, Hp = Brute.MaxHp },
+            new Mob { GaeaId = 5005, Kind = Guide, Map = 2, X = 200f, Z = -100f, Hp = Guide.MaxHp },   // out of the talk prompt's reach of the start and of the way to the NPC area's driver
         };
 
         public static readonly List<Drop> Drops = new List<Drop>();
@@ -154,13 +155,13 @@ namespace GameServer
 
         private static IEnumerable<Session> InWorld => Program.Sessions.Where(s => s.inWorld && s.ch != null);
 
-        /// <summary>The character comes into the world: the crows (887) with their names (CROW_NAMES) and
-        /// levels (CROW_LEVELS), the items lying on the ground (ITEM_DROP), and where it stands (PLAYER_EXP).</summary>
+        /// <summary>The character comes into the world: the crows of its map (887) with their names (CROW_NAMES) and
+        /// levels (CROW_LEVELS), the items lying on its map's ground (ITEM_DROP), and where it stands (PLAYER_EXP).</summary>
         [OnEnterWorld]
         private void FightEnterWorld()
         {
             FightWorld.Ticker ??= new Timer(_ => { lock (Store.Lock) Tick(); }, null, 1000, 500);
-            var alive = FightWorld.Mobs.Where(m => !m.Dead).ToList();
+            var alive = FightWorld.Mobs.Where(m => !m.Dead && m.Map == ch.MapId).ToList();
             var names = new Pw().I32(FightWorld.Mobs.Count);
             foreach (var m in FightWorld.Mobs)
             {
@@ -172,7 +173,7 @@ namespace GameServer
             foreach (var m in FightWorld.Mobs) levels.I32(m.CrowId).U16(m.Kind.Level);
             Send(NetMsgType.NET_MSG_CROW_LEVELS, levels, "crow levels");
             Send(NetMsgType.NET_MSG_GM_MOB_GEN, MobRecords(alive, false), $"{alive.Count} crows");
-            foreach (var d in FightWorld.Drops) Send(NetMsgType.NET_MSG_ITEM_DROP, DropRecord(d), $"drop {d.DropNum} on the ground");
+            foreach (var d in FightWorld.Drops.Where(d => d.Map == ch.MapId)) Send(NetMsgType.NET_MSG_ITEM_DROP, DropRecord(d), $"drop {d.DropNum} on the ground");
             SendProgress(false);
             SendStats();
         }
@@ -210,6 +211,13 @@ namespace GameServer
             foreach (var s in InWorld) s.Send((uint)type, b, note);
         }
 
+        /// <summary>To everyone in the world on that map: who sees what is on it.</summary>
+        private static void ToMap(int map, NetMsgType type, Pw w, string note = null)
+        {
+            byte[] b = w.ToArray();
+            foreach (var s in InWorld.Where(s => s.worldMap == map)) s.Send((uint)type, b, note);
+        }
+
         // ---- target and attack -----------------------------------------------------------------
 
         /// <summary>448: i32 id, i32 crow (2 mob, 0 character). Kept; nothing is answered.</summary>
@@ -240,36 +248,36 @@ namespace GameServer
             Hit(m, damage, critical);
         }
 
-        /// <summary>CROW_DAMAGE to everyone as HandleMobDamage reads it: gaeaId, damage, hp left, attacker,
+        /// <summary>CROW_DAMAGE to everyone on its map as HandleMobDamage reads it: gaeaId, damage, hp left, attacker,
         /// u8 critical, u8 flags, u16 holdout. At 0 HP the mob dies.</summary>
         private void Hit(FightWorld.Mob m, int damage, bool critical)
         {
             m.Hp = Math.Max(0, m.Hp - damage);
             if (m.Foe == 0) m.NextBlow = DateTime.UtcNow.AddSeconds(m.Kind.BlowEvery);
             m.Foe = ch.ChaNum;
-            ToWorld(NetMsgType.NET_MSG_CROW_DAMAGE, new Pw().I32(m.GaeaId).I32(damage).I32(m.Hp).I32(ch.ChaNum)
+            ToMap(m.Map, NetMsgType.NET_MSG_CROW_DAMAGE, new Pw().I32(m.GaeaId).I32(damage).I32(m.Hp).I32(ch.ChaNum)
                 .U8(critical ? 1 : 0).U8(0).U16(0), $"{m.Kind.Name} takes {damage}{(critical ? " (critical)" : "")}: {m.Hp}/{m.Kind.MaxHp}");
             if (m.Hp == 0) Kill(m);
         }
 
-        /// <summary>GM_MOB_DEL (gaeaId, cause 0) to everyone; exp to the killer by the level gap (PLAYER_EXP),
+        /// <summary>GM_MOB_DEL (gaeaId, cause 0) to everyone on its map; exp to the killer by the level gap (PLAYER_EXP),
         /// a level up at the threshold; a war's score (WarKill); the mob's item on the ground (ITEM_DROP), owned by the killer.</summary>
         private void Kill(FightWorld.Mob m)
         {
             m.Dead = true;
             m.Foe = 0;
             m.RespawnAt = DateTime.UtcNow.AddSeconds(FightWorld.RespawnSeconds);
-            ToWorld(NetMsgType.NET_MSG_GM_MOB_DEL, new Pw().I32(m.GaeaId).I32(0), $"{m.Kind.Name} dies");
+            ToMap(m.Map, NetMsgType.NET_MSG_GM_MOB_DEL, new Pw().I32(m.GaeaId).I32(0), $"{m.Kind.Name} dies");
             GainExp((int)Math.Round(m.Kind.Exp * FightWorld.ExpRate(ch.Level, m.Kind.Level)));
             WarKill(ch, null);   // counts on a war's field, if the killer fights on one
             if (m.Kind.DropMid == 0) return;
             var d = new FightWorld.Drop
             {
                 DropNum = FightWorld.NextDropNum++, Owner = ch.ChaNum, Mid = m.Kind.DropMid, Sid = m.Kind.DropSid,
-                X = m.X, Y = m.Y, Z = m.Z, Map = ch.MapId, Gone = DateTime.UtcNow.AddSeconds(FightWorld.DropSeconds),
+                X = m.X, Y = m.Y, Z = m.Z, Map = m.Map, Gone = DateTime.UtcNow.AddSeconds(FightWorld.DropSeconds),
             };
             FightWorld.Drops.Add(d);
-            ToWorld(NetMsgType.NET_MSG_ITEM_DROP, DropRecord(d), $"drop {d.DropNum} ({d.Mid}/{d.Sid}) for '{ch.Name}'");
+            ToMap(d.Map, NetMsgType.NET_MSG_ITEM_DROP, DropRecord(d), $"drop {d.DropNum} ({d.Mid}/{d.Sid}) for '{ch.Name}'");
         }
 
         /// <summary>Exp in; each threshold passed is a level: +3 stat points, +1 skill point, +10 max HP,
@@ -451,7 +459,7 @@ namespace GameServer
         // ---- pick up -------------------------------------------------------------------------------
 
         /// <summary>9127: i32 dropId, u8 by the pet. The drop must lie there and be the picker's or no
-        /// one's: it goes into the bag, ITEM_DROP_GONE (dropId, taker) to everyone, PICKUP_ITEM_ACK (mid, sid,
+        /// one's: it goes into the bag, ITEM_DROP_GONE (dropId, taker) to everyone on its map, PICKUP_ITEM_ACK (mid, sid,
         /// grade) to the picker.</summary>
         [Handles(NetMsgType.NET_MSG_PICKUP_ITEM)]
         private void OnPickup(byte[] p)
@@ -461,7 +469,7 @@ namespace GameServer
             if (d == null || (d.Owner != 0 && d.Owner != ch.ChaNum)) { Log($"   pick-up of {dropNum}: not there or not yours"); return; }
             if (!PutInBag(d.Mid, d.Sid, 1)) { Log($"   pick-up of {dropNum}: the bag is full"); return; }
             FightWorld.Drops.Remove(d);
-            ToWorld(NetMsgType.NET_MSG_ITEM_DROP_GONE, new Pw().I32(d.DropNum).I32(ch.ChaNum), $"drop {d.DropNum} taken by '{ch.Name}'");
+            ToMap(d.Map, NetMsgType.NET_MSG_ITEM_DROP_GONE, new Pw().I32(d.DropNum).I32(ch.ChaNum), $"drop {d.DropNum} taken by '{ch.Name}'");
             Send(NetMsgType.NET_MSG_PICKUP_ITEM_ACK, new Pw().I32(d.Mid).I32(d.Sid).U8(0), $"picked up {d.Mid}/{d.Sid}");
         }
 
@@ -556,12 +564,12 @@ namespace GameServer
             {
                 m.Dead = false;
                 m.Hp = m.Kind.MaxHp;
-                ToWorld(NetMsgType.NET_MSG_GM_MOB_GEN, MobRecords(new[] { m }, true), $"{m.Kind.Name} back");
+                ToMap(m.Map, NetMsgType.NET_MSG_GM_MOB_GEN, MobRecords(new[] { m }, true), $"{m.Kind.Name} back");
             }
             foreach (var m in FightWorld.Mobs.Where(m => !m.Dead && m.Foe != 0 && now >= m.NextBlow))
             {
                 var s = InWorld.FirstOrDefault(x => x.ch.ChaNum == m.Foe);
-                bool away = s != null && Math.Sqrt((s.ch.X - m.X) * (s.ch.X - m.X) + (s.ch.Z - m.Z) * (s.ch.Z - m.Z)) > FightWorld.Leash;
+                bool away = s != null && (s.worldMap != m.Map || Math.Sqrt((s.ch.X - m.X) * (s.ch.X - m.X) + (s.ch.Z - m.Z) * (s.ch.Z - m.Z)) > FightWorld.Leash);
                 if (s == null || s.ch.Hp <= 0 || away) { m.Foe = 0; m.Hp = m.Kind.MaxHp; continue; }
                 m.NextBlow = now.AddSeconds(m.Kind.BlowEvery);
                 s.TakeBlow(m);
@@ -569,17 +577,17 @@ namespace GameServer
             foreach (var d in FightWorld.Drops.Where(d => now >= d.Gone).ToList())
             {
                 FightWorld.Drops.Remove(d);
-                ToWorld(NetMsgType.NET_MSG_ITEM_DROP_GONE, new Pw().I32(d.DropNum), $"drop {d.DropNum} gone");
+                ToMap(d.Map, NetMsgType.NET_MSG_ITEM_DROP_GONE, new Pw().I32(d.DropNum), $"drop {d.DropNum} gone");
             }
         }
 
-        /// <summary>A mob's blow: CROW_ATTACK to everyone as HandleMobAttack reads it (attacker, victim,
+        /// <summary>A mob's blow: CROW_ATTACK to everyone on its map as HandleMobAttack reads it (attacker, victim,
         /// damage, hp, maxHp, u8 flags); less the victim's Stm / 2, at least 1.</summary>
         private void TakeBlow(FightWorld.Mob m)
         {
             int damage = Math.Max(1, m.Kind.Blow + Dice.Next(3) - ch.Stats[Stm] / 2);
             ch.Hp = Math.Max(0, ch.Hp - damage);
-            ToWorld(NetMsgType.NET_MSG_CROW_ATTACK, new Pw().I32(m.GaeaId).I32(ch.ChaNum).I32(damage).I32(ch.Hp).I32(ch.MaxHp).U8(0),
+            ToMap(m.Map, NetMsgType.NET_MSG_CROW_ATTACK, new Pw().I32(m.GaeaId).I32(ch.ChaNum).I32(damage).I32(ch.Hp).I32(ch.MaxHp).U8(0),
                 $"{m.Kind.Name} hits '{ch.Name}' for {damage}: {ch.Hp}/{ch.MaxHp}");
             if (ch.Hp == 0) GoDown(m);
         }
@@ -589,20 +597,20 @@ namespace GameServer
         private const int ReviveAtCheckpoint = 1;   // RanDeathClient.Nomal: the one way back offered here
 
         /// <summary>At 0 HP: the mobs let go; PLAYER_VITALS (chaNum, hp, maxHp, down 1) and ACTION_BRD (chaNum, 11
-        /// falling) to everyone; RESURRECT_INFO to the fallen as RanDeathClient reads it (chaNum, the ways back, forced
+        /// falling) to everyone on its map; RESURRECT_INFO to the fallen as RanDeathClient reads it (chaNum, the ways back, forced
         /// seconds, restore %, exp lost, exp back, cost, start map, start gate, auto seconds).</summary>
         private void GoDown(FightWorld.Mob killer)
         {
             foreach (var m in FightWorld.Mobs.Where(m => m.Foe == ch.ChaNum)) { m.Foe = 0; m.Hp = m.Kind.MaxHp; }
-            ToWorld(NetMsgType.NET_MSG_PLAYER_VITALS, new Pw().I32(ch.ChaNum).I32(0).I32(ch.MaxHp).I32(1), $"'{ch.Name}' falls to {killer.Kind.Name}");
-            ToWorld(NetMsgType.NET_MSG_ACTION_BRD, new Pw().I32(ch.ChaNum).I32(11).I32(0).I32(0), "falling");
+            ToMap(worldMap, NetMsgType.NET_MSG_PLAYER_VITALS, new Pw().I32(ch.ChaNum).I32(0).I32(ch.MaxHp).I32(1), $"'{ch.Name}' falls to {killer.Kind.Name}");
+            ToMap(worldMap, NetMsgType.NET_MSG_ACTION_BRD, new Pw().I32(ch.ChaNum).I32(11).I32(0).I32(0), "falling");
             Send(NetMsgType.NET_MSG_RESURRECT_INFO, new Pw().I32(ch.ChaNum).I32(ReviveAtCheckpoint).F32(0f).F32(50f)
                 .I64(0).I64(0).I64(0).I32(ch.MapId).I32(ch.GateId).I32(0), "revive offer: checkpoint");
             Store.Save();
         }
 
         /// <summary>9241: i32 way back. Down and offered: back up with half the max HP: RESURRECT_FB (way, 1 ok, 0, 0),
-        /// PLAYER_VITALS (down 0) and ACTION_BRD (0 idle) to everyone, the progress with the HP. Else RESURRECT_FB 0.</summary>
+        /// PLAYER_VITALS (down 0) and ACTION_BRD (0 idle) to everyone on its map, the progress with the HP. Else RESURRECT_FB 0.</summary>
         [Handles(NetMsgType.NET_MSG_RESURRECT_REQ)]
         private void OnResurrect(byte[] p)
         {
@@ -611,8 +619,8 @@ namespace GameServer
             Send(NetMsgType.NET_MSG_RESURRECT_FB, new Pw().I32(way).I32(ok ? 1 : 0).I64(0).I64(0), ok ? "revived" : $"revive {way} refused");
             if (!ok) return;
             ch.Hp = Math.Max(1, ch.MaxHp / 2);
-            ToWorld(NetMsgType.NET_MSG_PLAYER_VITALS, new Pw().I32(ch.ChaNum).I32(ch.Hp).I32(ch.MaxHp).I32(0), $"'{ch.Name}' stands up");
-            ToWorld(NetMsgType.NET_MSG_ACTION_BRD, new Pw().I32(ch.ChaNum).I32(0).I32(0).I32(0), "idle");
+            ToMap(worldMap, NetMsgType.NET_MSG_PLAYER_VITALS, new Pw().I32(ch.ChaNum).I32(ch.Hp).I32(ch.MaxHp).I32(0), $"'{ch.Name}' stands up");
+            ToMap(worldMap, NetMsgType.NET_MSG_ACTION_BRD, new Pw().I32(ch.ChaNum).I32(0).I32(0).I32(0), "idle");
             SendProgress(false);
             Store.Save();
         }

@@ -649,13 +649,13 @@ namespace GameServer
 
         /// <summary>9106 as HandleMapChange reads it: map, gate, x, y, z, rotation. The client rebuilds
         /// its world there and asks again, so the world (the map's NPCs with it) is sent again on its first
-        /// request, as at the join.</summary>
+        /// request, as at the join; the old map's players see it go.</summary>
         private void MoveTo(int map, int gate, float x, float z)
         {
             ch.MapId = map; ch.GateId = gate; ch.X = x; ch.Y = 0f; ch.Z = z;
             Store.Save();
             Send(NetMsgType.NET_MSG_MAP_CHANGE, new Pw().I32(map).I32(gate).F32(x).F32(0f).F32(z).F32(0f), $"to map {map} gate {gate} at ({x}, {z})");
-            inWorld = false;
+            LeaveMap();
         }
 
         private int promptedGate = -1;

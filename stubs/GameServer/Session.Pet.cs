@@ -65,7 +65,7 @@ namespace GameServer
             GiveStarterItems();
             if (ch.Pet != null) ch.Pet.Out = false;
             SendItems("bag");
-            foreach (var other in Program.Sessions.Where(s => s != this && s.inWorld && s.ch?.Pet?.Out == true))
+            foreach (var other in Others.Where(s => s.ch?.Pet?.Out == true))
                 Send(NetMsgType.NET_MSG_PET_SPAWN_BRD, other.PetSpawnRecord(), $"'{other.ch.Name}''s pet");
         }
 
@@ -106,7 +106,8 @@ namespace GameServer
             new Pw().I32(PetGaeaId).I32(ch.ChaNum).Str16(ch.Pet.Name).I32(PetRules.CrowMid).I32(PetRules.CrowSid)
                 .U16(0).U16(0x7FFF).F32(ch.Pet.X).F32(ch.Pet.Y).F32(ch.Pet.Z).U8(0);
 
-        private IEnumerable<Session> Others => Program.Sessions.Where(s => s != this && s.inWorld);
+        /// <summary>Those who see the character: the others in the world on its channel and map.</summary>
+        private IEnumerable<Session> Others => Program.Sessions.Where(s => s != this && s.inWorld && s.channel == channel && s.worldMap == worldMap);
 
         /// <summary>9380: i64 card guid. Reply 9381 u8 (0 out, 2 not a pet card, 3 not in the bag,
         /// 4 too hungry, 1 a pet already out); then the pet's info, and its spawn to the others.</summary>

@@ -62,6 +62,11 @@ namespace GameServer
             SendBattlePass();
             SendActivities();
             if (ch.Badge.Length > 0) Envelope(4690, new Pw().I32(2).Str32(ch.Badge), $"badge '{ch.Badge}'");
+            foreach (var other in Others)   // the badges between it and those who see it
+            {
+                if (other.ch.Badge.Length > 0) BadgeOf(other.ch);
+                if (ch.Badge.Length > 0) other.BadgeOf(ch);
+            }
         }
 
         // ---- attendance -------------------------------------------------------------------------
@@ -262,7 +267,7 @@ namespace GameServer
         }
 
         /// <summary>Env 4689 i32 id (all ones: take it off) → 4690 i32 result (2 set, 1 already worn, 0 not earned),
-        /// str32 badge; 4691 (i32 chaNum, str32 badge) to the others in the world.</summary>
+        /// str32 badge; 4691 (BadgeOf) to those who see the character.</summary>
         [Envelope(4689)]
         private void OnBadge(byte[] p)
         {
@@ -275,9 +280,11 @@ namespace GameServer
             if (result != 2) return;
             ch.Badge = badge;
             Store.Save();
-            foreach (var other in Others)
-                other.Envelope(4691, new Pw().I32(ch.ChaNum).Str32(badge), $"'{ch.Name}' wears '{badge}'");
+            foreach (var other in Others) other.BadgeOf(ch);
         }
+
+        /// <summary>Env 4691: i32 chaNum, str32 the badge that character wears.</summary>
+        private void BadgeOf(Character c) => Envelope(4691, new Pw().I32(c.ChaNum).Str32(c.Badge), $"'{c.Name}' wears '{c.Badge}'");
 
         // ---- ranking -------------------------------------------------------------------------------
 

@@ -25,14 +25,14 @@ namespace GameServer
                     s.Send(NetMsgType.NET_MSG_FRIEND_STATE, new Pw().Str16(ch.Name).I32(f.Flag).U8(0).I32(0), $"'{ch.Name}' offline");
         }
 
-        /// <summary>9320 i32 gesture → 9321 (i32 chaNum, i32 gesture) to the others on the channel, which play it on
+        /// <summary>9320 i32 gesture → 9321 (i32 chaNum, i32 gesture) to the others on the channel and map, which play it on
         /// the player's character (HandleGestureBrd).</summary>
         [Handles(NetMsgType.NET_MSG_GESTURE_REQ)]
         private void OnGesture(byte[] p)
         {
             int gesture = new Pr(p).I32();
             byte[] b = new Pw().I32(ch.ChaNum).I32(gesture).ToArray();
-            foreach (var s in Program.Sessions.Where(s => s != this && s.inWorld && s.channel == channel))
+            foreach (var s in Others)
                 s.Send((uint)NetMsgType.NET_MSG_GESTURE_BRD, b, $"gesture {gesture} of '{ch.Name}' to '{s.ch.Name}'");
         }
     }

@@ -308,7 +308,7 @@ namespace GameServer
         {
             ch.X = x; ch.Y = y; ch.Z = z;
             Send(NetMsgType.NET_MSG_MAP_CHANGE, new Pw().I32(ch.MapId).I32(ch.GateId).F32(x).F32(y).F32(z).F32(0f), note);
-            inWorld = false;
+            LeaveMap();
         }
 
         private List<Session> FieldSessions(Wars.War war) =>
