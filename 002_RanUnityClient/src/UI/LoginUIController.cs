@@ -851,6 +851,9 @@ namespace RanUnityClient.UI
             // Expected mid-handshake close while switching to the game server: nothing to report.
             if (flowState == LoginFlowState.ConnectingAgent)
                 return;
+            // In the world (this object disabled) a drop is RanConnectionWatch's and RanReconnect's to handle.
+            if (!enabled)
+                return;
 
             // One disconnect inside the window is swallowed, and the window then closes, so a
             // second drop is reported.
