@@ -81,6 +81,7 @@ namespace RanUnityClient.Tests
         public void SystemMenu_OptionsKeysCharacterSelectServerSelectAndQuit()
         {
             var e = m_game.InWorld("Erin");
+            var a = m_game.InWorld("Alicia");
             e.Until("", s => !s.Contains("LoadingCanvas"));
             Menu(e, "ตัวเลือกBtn");
             Assert.Contains("การควบคุมBtn", e.Until("RanOptionWindow", "XBtn"));
@@ -89,8 +90,10 @@ namespace RanUnityClient.Tests
             Assert.Contains("เก็บของที่พื้น", e.Until("RanOptionWindow", "SPACE"));   // the key bindings page
             e.Do("click XBtn");
 
+            a.Until("RemotePlayer_*_Erin", "Erin");
             Menu(e, "เลือกตัวละครBtn");
             e.Until("CharacterListPanel/CharacterCards", "Name  text=\"Erin\"");
+            a.Until("Player", _ => a.Screen("RemotePlayer_*_Erin") == null);              // out of the world at the character list
             e.Enter("Erin");
             Menu(e, "เลือกเซิร์ฟเวอร์Btn");
             e.Until("ServerPanel", "ServerButton1");
@@ -130,6 +133,7 @@ namespace RanUnityClient.Tests
             game.StartServer();                                             // ... and starts again
             game.Server.WaitFor("'Gina' joins", 90);                        // the client came back by itself
             g.Until("Mob_*", "Mob_");
+            Assert.Null(g.Screen("RanLoginAlert"));                         // the drop's alert went with the reconnect
         }
 
         /// <summary>Esc, and the system menu's button once the menu is up.</summary>

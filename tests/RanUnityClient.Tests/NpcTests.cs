@@ -267,17 +267,24 @@ namespace RanUnityClient.Tests
         public void Gates_WalkingIntoTheGateTakesTheCharacterToTheSecondMapAndBack()
         {
             var p = World("Walker");
+            var o = World("Talker");                                                           // another player, at the start
+            p.Until("RemotePlayer_*_Talker", "Talker");
             WalkToGate(p, "Hill Road");
             p.Do("click GatePrompt/Move");
             p.Until("RanHudMobile", "Hill Road");
             p.Until("Mob_2000114_crow114", "at (-120, ");
             Assert.Null(p.Screen("Mob_2000110_crow110"));
+            Assert.Null(p.Screen("Mob_5001_crow100"));                                         // nor the start map's mobs
+            Assert.Null(p.Screen("RemotePlayer_*_Talker"));                                    // nor its players, who see him go
+            o.Until("Player", _ => o.Screen("RemotePlayer_*_Walker") == null);
 
             WalkToGate(p, "School Grounds");
             p.Do("click GatePrompt/Move");
             p.Until("RanHudMobile", "School Grounds");
             p.Until("Player", s => s.StartsWith("Player  at (0, ") && s.Contains(", 200)"));
             p.Until("Mob_2000110_crow110", "at (-330, ");
+            p.Until("RemotePlayer_*_Talker", "Talker");
+            o.Until("RemotePlayer_*_Walker", "Walker");
         }
 
         /// <summary>Uses the item in that bag cell from the inventory window's detail pane (its first button).</summary>

@@ -99,6 +99,14 @@ namespace RanUnityClient.Tests
             p.Until("Ep1ActivityWindow", "<b>Newcomer</b>");
             p.Until("Player/Overhead", "< Newcomer >");
             p.Do("click Ep1ActivityWindow/Frame/Body/Footer/Btn_close");
+
+            var b = m_game.InWorld("Bobbin");                                  // comes into the world (again) after it was chosen
+            b.Do("key Escape");
+            b.Until("RanEscMenu", "เลือกตัวละครBtn");
+            b.Do("click เลือกตัวละครBtn");
+            b.Until("CharacterListPanel/CharacterCards", "Name  text=\"Bobbin\"");
+            b.Enter("Bobbin");
+            b.Until("RemotePlayer_*_Alicia", "< Newcomer >");
         }
 
         [Fact]

@@ -31,6 +31,15 @@ namespace RanUnityClient.Tests
             p.Do("click RanPlayerTapWindow/Frame/Body/" + button);
         }
 
+        /// <summary>Sends a line from the chat box and closes it again.</summary>
+        static void Say(PlayerDriver p, string line)
+        {
+            p.Do("click Button_chat");
+            p.Do("type ChatInput " + line);
+            p.Do("click Button_chatsend");
+            p.Do("click Button_chat");
+        }
+
         [Fact]
         public void Trade_RefusedThenAgreed()
         {
@@ -72,6 +81,8 @@ namespace RanUnityClient.Tests
             b.Do("click dockParty");
             a.Until("RanPartyHudBar", "Bobbin");
             b.Until("RanPartyHudBar", "Alicia");
+            Say(b, "/p hello party");
+            a.Until("ChatPeek", "hello party");
 
             b.Do("key P");
             b.Until("RanPartyWindow/Frame/Body", "★ Bobbin");
@@ -132,10 +143,7 @@ namespace RanUnityClient.Tests
             a.Do("click RanFriendWindow/Frame/Body/Tab1");
             Assert.Contains("Bobbin", a.Until("RanFriendWindow/Frame/Body/FriendList", "บล็อกอยู่"));
             b.Do("key F");
-            b.Do("click Button_chat");
-            b.Do("type ChatInput /w Alicia are you there");
-            b.Do("click Button_chatsend");
-            b.Do("click Button_chat");
+            Say(b, "/w Alicia are you there");
             b.Until("ChatPeek", "Alicia บล็อกคุณอยู่");
             a.Do("click FRow0/Tap");
             a.Do("click Sheet/Item");
@@ -300,6 +308,8 @@ namespace RanUnityClient.Tests
             b.Until("RanClubAskWindow", "Join the club Lanterns? (Alicia asks you)");
             b.Do("click RanClubAskWindow/Frame/Body/Yes");
             a.Until("ChatPeek", "Bobbin joined the club");
+            Say(a, "/c hello club");
+            b.Until("ChatPeek", "hello club");
             Open(a, "G", "RanClubWindow");
             Assert.Contains("[หัวหน้า] Alicia", a.Until("RanClubWindow/Frame/Body/InfoPane", "M2"));
             Open(b, "G", "RanClubWindow");
