@@ -899,6 +899,8 @@ namespace RanUnityClient.UI
             // The controller may be disabled after entering the world. Enabling it brings back the
             // packet handler and the timeouts.
             enabled = true;  // may be re-entering a hidden login panel
+            // The old agent's close, queued for the main thread, lands inside this window.
+            ignoreDisconnectUntil = Time.realtimeSinceStartup + 3f;
             enterGameRequested = false;
             versionAccepted = false;
             loginRequestSent = false;
