@@ -31,12 +31,14 @@ namespace RanUnityClient.Tests
             p.Do("click RanPlayerTapWindow/Frame/Body/" + button);
         }
 
-        /// <summary>Sends a line from the chat box and closes it again.</summary>
+        /// <summary>Sends a line from the chat box (a prefix picks its channel, which it keeps), back to the all tab's plain chat,
+        /// and closes the box again.</summary>
         static void Say(PlayerDriver p, string line)
         {
             p.Do("click Button_chat");
             p.Do("type ChatInput " + line);
             p.Do("click Button_chatsend");
+            p.Do("click Button_chattab_all");
             p.Do("click Button_chat");
         }
 
