@@ -800,9 +800,6 @@ namespace GameServer
 
         private void ItemAction(int code, string note) => Send(NetMsgType.NET_MSG_ITEM_ACTION_FB, new Pw().I32(code), note);
 
-        /// <summary>The map the mobs stand on: the start map, whose origin they are placed around.</summary>
-        private const int MobMap = 2;
-
         /// <summary>9976: i32 mid, i32 sid → 9977 as HandleItemSourceFb reads it: mid, sid, u8 count + (str16 name, str16 map)
         /// the kinds of mob that drop it and the boxes that hold it (on no map: "box" in its place), u8 count + (str16 NPC, str16 map) the NPCs that
         /// sell it, then a spot a row (crow, map, f32 x, f32 z): where the first such mob, or the NPC, stands (a box: map -1).</summary>
@@ -815,11 +812,11 @@ namespace GameServer
             var shops = NpcWorld.Npcs.Where(n => n.Goods != null && n.Goods.Any(g => g.Mid == mid && g.Sid == sid)).ToList();
             var boxes = ItemData.All.Where(b => b.Box.Any(x => x.mid == mid && x.sid == sid)).ToList();
             var w = new Pw().I32(mid).I32(sid).U8(mobs.Count + boxes.Count);
-            foreach (var m in mobs) w.Str16(m.Kind.Name).Str16(NpcWorld.MapNames[MobMap]);
+            foreach (var m in mobs) w.Str16(m.Kind.Name).Str16(NpcWorld.MapNames[m.Map]);
             foreach (var b in boxes) w.Str16(b.Name).Str16("box");
             w.U8(shops.Count);
             foreach (var n in shops) w.Str16(n.Name).Str16(NpcWorld.MapNames[n.Map]);
-            foreach (var m in mobs) w.I32(m.CrowId).I32(MobMap).F32(m.X).F32(m.Z);
+            foreach (var m in mobs) w.I32(m.CrowId).I32(m.Map).F32(m.X).F32(m.Z);
             foreach (var b in boxes) w.I32(0).I32(-1).F32(0f).F32(0f);
             foreach (var n in shops) w.I32(n.Crow).I32(n.Map).F32(n.X).F32(n.Z);
             Send(NetMsgType.NET_MSG_ITEM_SOURCE_FB, w, $"({mid},{sid}) from {mobs.Count} mob(s), {boxes.Count} box(es), {shops.Count} shop(s)");

@@ -851,6 +851,9 @@ namespace RanUnityClient.UI
             // Expected mid-handshake close while switching to the game server: nothing to report.
             if (flowState == LoginFlowState.ConnectingAgent)
                 return;
+            // In the world (this object disabled) a drop is RanConnectionWatch's and RanReconnect's to handle.
+            if (!enabled)
+                return;
 
             // One disconnect inside the window is swallowed, and the window then closes, so a
             // second drop is reported.
@@ -896,6 +899,8 @@ namespace RanUnityClient.UI
             // The controller may be disabled after entering the world. Enabling it brings back the
             // packet handler and the timeouts.
             enabled = true;  // may be re-entering a hidden login panel
+            // The old agent's close, queued for the main thread, lands inside this window.
+            ignoreDisconnectUntil = Time.realtimeSinceStartup + 3f;
             enterGameRequested = false;
             versionAccepted = false;
             loginRequestSent = false;
