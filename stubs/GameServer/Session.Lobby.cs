@@ -2,6 +2,7 @@
 // Session.Lobby.cs: the account's PIN and mail, and the lobby's user panel (Ep1UserPanel's envelope requests):
 // each answered from the account held, each change kept, a wrong old value refused.
 using System;
+using System.Linq;
 using System.Security.Cryptography;
 using RanUnityClient.Network;
 
@@ -13,6 +14,8 @@ namespace GameServer
         public string PinHash { get; set; }
         public string Email { get; set; } = "";
         public int GameTimeMinutes { get; set; }
+        /// <summary>Seconds in the world not yet a whole minute of GameTimeMinutes.</summary>
+        public int GameTimeSeconds { get; set; }
     }
 
     public sealed partial class Session
@@ -23,6 +26,15 @@ namespace GameServer
                              ResetPassReq = 2121, ResetPass2Req = 2123, ResetPinReq = 2125;
         private const int MinutesPerPoint = 120;
         private Account resetting;   // the account whose password reset passed its first step on this link
+
+        /// <summary>The time since the character came into the world (worldSince, Session.Progress.cs) is added to the
+        /// account's play time; LeaveWorld saves it.</summary>
+        private void PlayTimeLeave()
+        {
+            int s = account.GameTimeSeconds + (int)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - worldSince);
+            account.GameTimeMinutes += s / 60;
+            account.GameTimeSeconds = s % 60;
+        }
 
         /// <summary>The registration form's PIN and mail are kept; 6 is the form's "made".</summary>
         private static int Registered(Account a, string pin, string mail)
@@ -57,11 +69,13 @@ namespace GameServer
             if (ok) Store.Save();
         }
 
-        /// <summary>2054 → u32 user points, u32 battle points, u32 play minutes, str32 mail, u16 slots left, i32 PIN mode.</summary>
+        /// <summary>2054 → u32 user points (the mall's, real and locked), u32 battle points (the wars' scores of the account's
+        /// characters), u32 play minutes, str32 mail, u16 slots left, i32 PIN mode.</summary>
         [Envelope(InfoReq, Lobby = true)]
         private void OnUserInfo(byte[] p)
         {
-            Send(NetMsgType.NET_MSG_EP1_ENVELOPE_SC, new Pw().U16(InfoReq).I32(0).I32(0).I32(account.GameTimeMinutes)
+            int battle = Wars.All.Sum(w => w.Fighters.Where(f => account.Characters.Any(c => c.ChaNum == f.Key)).Sum(f => f.Value.Score));
+            Send(NetMsgType.NET_MSG_EP1_ENVELOPE_SC, new Pw().U16(InfoReq).I32((int)(account.RealPoints + account.LockedPoints)).I32(battle).I32(account.GameTimeMinutes)
                 .Str32(account.Email).U16(Store.MaxCharacters - account.Characters.Count).I32(account.PinHash != null ? 1 : 0), "user info");
         }
 
@@ -98,16 +112,26 @@ namespace GameServer
             Answer(EmailReq, ok, ok ? $"mail now {mail}" : "wrong password or PIN");
         }
 
-        /// <summary>2113: a cash card is paid for with real money: the billing stand-in answers unpaid, so it is refused.</summary>
+        /// <summary>2113: card code, an empty string. A cash card is paid for with real money: done only where the billing
+        /// stand-in says the code was paid, which it never does.</summary>
         [Envelope(TopUpReq, Lobby = true)]
-        private void OnTopUpCard(byte[] p) => Answer(TopUpReq, false, "billing stand-in: unpaid");
+        private void OnTopUpCard(byte[] p)
+        {
+            string code = Form(p).Str32().Trim();
+            bool paid = Billing.IsPaid(code);
+            Answer(TopUpReq, paid, $"card '{code}': {(paid ? "paid" : "billing stand-in: unpaid")}");
+        }
 
-        /// <summary>2117: play time turns into points, 120 minutes a point; refused under 120.</summary>
+        /// <summary>2117: play time turns into points (locked mall points), 120 minutes a point; refused under 120.</summary>
         [Envelope(GameTimeReq, Lobby = true)]
         private void OnConvertGameTime(byte[] p)
         {
             bool ok = account.GameTimeMinutes >= MinutesPerPoint;
-            if (ok) account.GameTimeMinutes %= MinutesPerPoint;
+            if (ok)
+            {
+                account.LockedPoints += account.GameTimeMinutes / MinutesPerPoint;
+                account.GameTimeMinutes %= MinutesPerPoint;
+            }
             Answer(GameTimeReq, ok, ok ? "play time converted" : $"{account.GameTimeMinutes} minutes played");
         }
 

@@ -49,6 +49,8 @@ namespace GameServer
     public static class Mall
     {
         public const long WelcomePoints = 500;
+        /// <summary>Who the letters of a bought item come from.</summary>
+        public const string Sender = "Item Mall";
         /// <summary>What a new account finds in its item bank: a stall permit and two goods to sell.</summary>
         public static readonly (int mid, int sid)[] WelcomeItems = { (130, 0), (131, 0), (131, 1) };
 
@@ -162,8 +164,8 @@ namespace GameServer
         }
 
         /// <summary>9924: i32 product, i32 count, u8 wallet (0 either, 1 real, 3 locked) → 9925: i32 result
-        /// (0 bought, 2 no such product, 6 too few points, 99 bag full), str, u8 wallet, i64 balance; the
-        /// items into the bag.</summary>
+        /// (0 bought, 2 no such product, 6 too few points), str, u8 wallet, i64 balance; the items come by
+        /// mail, a letter an item.</summary>
         [Handles((NetMsgType)MallMsg.BuyReq)]
         private void OnMallBuy(byte[] p)
         {
@@ -173,19 +175,19 @@ namespace GameServer
             var pr = Mall.Catalog.FirstOrDefault(x => x.Id == id);
             long cost = pr == null ? 0 : pr.Price * count;
             long have = wallet == 1 ? account.RealPoints : wallet == 3 ? account.LockedPoints : account.RealPoints + account.LockedPoints;
-            int res = pr == null || count < 1 ? 2 : have < cost ? 6 : BagCells - ch.Items.Count(i => i.Slot < 0) < pr.Items.Length ? 99 : 0;
+            int res = pr == null || count < 1 ? 2 : have < cost ? 6 : 0;
             if (res == 0)
             {
                 long fromLocked = wallet == 3 ? cost : wallet == 1 ? 0 : Math.Max(0, cost - account.RealPoints);
                 account.LockedPoints -= fromLocked;
                 account.RealPoints -= cost - fromLocked;
-                foreach (var (mid, sid, n) in pr.Items) Give(mid, sid, n * count);
-                Store.Save();
+                foreach (var (mid, sid, n) in pr.Items)
+                    Mail(ch, 0, Mall.Sender, pr.Name, $"{count} x {pr.Name}, bought for {cost} point(s).", 0,
+                         new HeldItem { Guid = ch.NextGuid++, Mid = mid, Sid = sid, Count = n * count }, "mall item");
             }
             long total = account.RealPoints + account.LockedPoints;
             Send((NetMsgType)MallMsg.BuyFb, new Pw().I32(res).Str16("").U8(wallet).I64(total),
                  res == 0 ? $"bought {count} x '{pr.Name}' for {cost}" : $"refused ({res})");
-            if (res == 0) SendItems("mall");
         }
 
         // ---- money exchange: money for locked points --------------------------------------------------
@@ -275,14 +277,17 @@ namespace GameServer
         }
 
         /// <summary>9934: i64 baht → 9935: i32 result, str pay link, str packages ("100,300,500"), i64 baht.
-        /// Baht 0 asks for the packages only. Any amount: the billing stand-in opens no payment (1).</summary>
+        /// Baht 0 asks for the packages only. An amount is a top-up of its own reference, answered by the billing
+        /// stand-in: unpaid, so no link (1).</summary>
         [Handles((NetMsgType)MallMsg.TopupWebReq)]
         private void OnTopupWeb(byte[] p)
         {
             long thb = new Pr(p).I64();
             string packages = string.Join(",", Mall.TopupPackages);
-            Send((NetMsgType)MallMsg.TopupWebFb, new Pw().I32(thb <= 0 ? 0 : 1).Str16("").Str16(packages).I64(thb),
-                 thb <= 0 ? "packages" : $"web top-up of {thb} baht: billing takes no payment");
+            string reference = thb <= 0 ? "" : "WEB" + Market.NewKey().ToString("X16");
+            bool paid = thb > 0 && Billing.IsPaid(reference);
+            Send((NetMsgType)MallMsg.TopupWebFb, new Pw().I32(thb <= 0 || paid ? 0 : 1).Str16(paid ? reference : "").Str16(packages).I64(thb),
+                 thb <= 0 ? "packages" : $"web top-up {reference} of {thb} baht: {(paid ? "paid" : "unpaid")}");
         }
     }
 }

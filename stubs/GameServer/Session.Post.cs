@@ -74,8 +74,8 @@ namespace GameServer
         }
 
         /// <summary>9477 i32 request, i32 chaNum, str16 name, str16 title, str16 content, i64 money, i64 0, i64 item
-        /// guid, i32 count, i32 0 → 9478 i32 request, i32 result, i64 id; the letter goes into the receiver's box and
-        /// the receiver in the world gets 9487 i32 unread.</summary>
+        /// guid, i32 count, i32 0 → 9478 i32 request, i32 result, i64 id; the sender pays the money and the postage (9128),
+        /// the letter goes into the receiver's box.</summary>
         [Handles(NetMsgType.NET_MSG_POST_SEND)]
         private void OnPostSend(byte[] p)
         {
@@ -89,9 +89,10 @@ namespace GameServer
             int count = r.I32();
             HeldItem it = guid == 0 ? null : Find(guid);
             Character c = Store.FindCharacter(Store.NameOf(to));
+            long postage = Postage(guid, money);
             int result = c == null || c == ch ? PostRecverNotExist
                        : title.Trim().Length == 0 ? PostEmptyTitle
-                       : money < 0 || money > ch.Money ? PostNotEnoughMoney
+                       : money < 0 || money + postage > ch.Money ? PostNotEnoughMoney
                        : guid != 0 && (it == null || it.Slot >= 0 || count < 1 || count > it.Count) ? PostWrongAttach
                        : PostOk;
             if (result != PostOk)
@@ -99,20 +100,29 @@ namespace GameServer
                 Send(NetMsgType.NET_MSG_POST_SEND_FB, new Pw().I32(req).I32(result).I64(0), $"mail refused ({result})");
                 return;
             }
+            ch.Money -= (int)(money + postage);
+            if (it != null) { Spend(it, count); SendItems("after mail"); }
+            Letter letter = Mail(c, ch.ChaNum, ch.Name, title, content, money,
+                                 it == null ? null : new HeldItem { Guid = it.Guid, Mid = it.Mid, Sid = it.Sid, Count = count }, "new mail");
+            SendMoney();
+            Send(NetMsgType.NET_MSG_POST_SEND_FB, new Pw().I32(req).I32(PostOk).I64(letter.Id), $"mail {letter.Id} to '{c.Name}', postage {postage}");
+        }
+
+        /// <summary>The postage the compose page shows (RanPostBoxWindow): 1000, 1000 more with an item, and 0.2% of the money.</summary>
+        private static long Postage(long guid, long money) => 1000 + (guid != 0 ? 1000 : 0) + (long)(money * 0.002);
+
+        /// <summary>A letter into c's box, kept; c, when in the world, gets 9487 i32 unread.</summary>
+        private Letter Mail(Character c, int senderChaNum, string senderName, string title, string content, long money, HeldItem item, string note)
+        {
             var letter = new Letter
             {
-                Id = Store.NextLetterId(), SenderChaNum = ch.ChaNum, SenderName = ch.Name, SentUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-                Title = title, Content = content, Money = money,
-                Item = it == null ? null : new HeldItem { Guid = it.Guid, Mid = it.Mid, Sid = it.Sid, Count = count },
+                Id = Store.NextLetterId(), SenderChaNum = senderChaNum, SenderName = senderName, SentUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+                Title = title, Content = content, Money = money, Item = item,
             };
-            ch.Money -= (int)money;
-            if (it != null) { Spend(it, count); SendItems("after mail"); }
             c.Letters.Add(letter);
             Store.Save();
-            if (money > 0) SendMoney();
-            Send(NetMsgType.NET_MSG_POST_SEND_FB, new Pw().I32(req).I32(PostOk).I64(letter.Id), $"mail {letter.Id} to '{c.Name}'");
-            Session s = InWorldByChaNum(c.ChaNum);
-            s?.Send(NetMsgType.NET_MSG_POST_NOTIFY, new Pw().I32(Unread(c)), $"new mail from '{ch.Name}'");
+            InWorldByChaNum(c.ChaNum)?.Send(NetMsgType.NET_MSG_POST_NOTIFY, new Pw().I32(Unread(c)), $"{note} from '{senderName}'");
+            return letter;
         }
 
         private Letter LetterOf(byte[] p) { long id = new Pr(p).I64(); return ch.Letters.FirstOrDefault(l => l.Id == id); }
@@ -162,14 +172,8 @@ namespace GameServer
             Character sender = l == null ? null : Store.FindCharacter(Store.NameOf(l.SenderChaNum));
             if (l == null || sender == null) { Send(NetMsgType.NET_MSG_POST_RETURN_FB, new Pw().I64(l?.Id ?? new Pr(p).I64()).I32(PostNotExist), "cannot return"); return; }
             ch.Letters.Remove(l);
-            sender.Letters.Add(new Letter
-            {
-                Id = Store.NextLetterId(), SenderChaNum = ch.ChaNum, SenderName = ch.Name, SentUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-                Title = l.Title, Content = l.Content, Money = l.MoneyTaken ? 0 : l.Money, Item = l.ItemTaken ? null : l.Item,
-            });
-            Store.Save();
+            Mail(sender, ch.ChaNum, ch.Name, l.Title, l.Content, l.MoneyTaken ? 0 : l.Money, l.ItemTaken ? null : l.Item, "letter back");
             Send(NetMsgType.NET_MSG_POST_RETURN_FB, new Pw().I64(l.Id).I32(PostOk), $"letter {l.Id} back to '{sender.Name}'");
-            InWorldByChaNum(sender.ChaNum)?.Send(NetMsgType.NET_MSG_POST_NOTIFY, new Pw().I32(Unread(sender)), $"letter back from '{ch.Name}'");
         }
 
         /// <summary>9485 i64 id → 9486 i64 id, i32 result.</summary>
