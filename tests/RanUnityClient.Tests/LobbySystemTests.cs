@@ -91,6 +91,9 @@ namespace RanUnityClient.Tests
 
             Menu(e, "เลือกตัวละครBtn");
             e.Until("CharacterListPanel/CharacterCards", "Name  text=\"Erin\"");
+            e.Do("click UserPanelButton");
+            Assert.Contains("พอยต์: <b>500</b>", e.Until("Ep1UserPanel", "@example.com"));   // the mall's welcome points, held for the account
+            e.Do("click Ep1UserPanel/Frame/Body/Footer/Btn_close");
             e.Enter("Erin");
             Menu(e, "เลือกเซิร์ฟเวอร์Btn");
             e.Until("ServerPanel", "ServerButton1");

@@ -89,7 +89,7 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
-        public void Mall_BuysWithTheBalance_ItemReachesTheBag_TooSmallABalanceRefused()
+        public void Mall_BuysWithTheBalance_ItemComesByMail_TooSmallABalanceRefused()
         {
             var c = InWorld("Carla");
             c.Do("key Backslash");
@@ -105,9 +105,14 @@ namespace RanUnityClient.Tests
             c.Until(Mall + "Detail/Result", "พอยต์ไม่พอ");
             Assert.Contains("พ้อยจริง 380", c.Screen(Mall + "RealChip"));
             c.Do($"click RanItemMallWindow/Frame/Close");
-            c.Do("key I");
-            c.Do($"click RanInventoryWindow/Frame/Body/Right/invView/Content/Cell{Free}");
-            c.Until("RanInventoryWindow", "Name  text=\"Trail Tonic\"");
+            c.Do("key O");
+            c.Until("RanPostBoxWindow/Frame/Body/Inbox", "Item Mall - Trail Tonic");
+            c.Do("click RanPostBoxWindow/Frame/Body/Inbox/Row0");
+            c.Until("RanPostBoxWindow/Frame/Body/Read/Attach", "Trail Tonic x1");
+            c.Do("click RanPostBoxWindow/Frame/Body/Read/Take");
+            c.Until("RanPostBoxWindow/Frame/Body/Read/Attach", "(รับของแล้ว)");
+            c.Until("RanHudMobile/ItemGainFeed", "Trail Tonic");            // into the bag
+            c.Do("key O");
         }
 
         [Fact]

@@ -3,14 +3,20 @@ using Xunit;
 
 namespace RanUnityClient.Tests
 {
+    /// <summary>The stand-in with Alicia a GM: her money is set from the chat for the postage.</summary>
+    public sealed class SocialGame : Game
+    {
+        public SocialGame() : base("--gm alicia1") { }
+    }
+
     /// <summary>Between two players (Alicia and Bobbin, in one world for all these tests): trade, party, friends and block,
     /// mail, whisper, duel, inspect, emotes and quick chat, driven through both players against the game server stand-in.</summary>
-    public sealed class SocialTests : IClassFixture<Game>
+    public sealed class SocialTests : IClassFixture<SocialGame>
     {
         readonly PlayerDriver a, b;
         readonly Game game;
 
-        public SocialTests(Game game)
+        public SocialTests(SocialGame game)
         {
             this.game = game;
             a = game.InWorld("Alicia");
@@ -215,8 +221,16 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
-        public void Mail_SendReadReturnDelete()
+        public void Mail_SendReadReturnDelete_PostageCharged()
         {
+            if (a.Screen("ChatInput") == null) a.Do("click Button_chat");
+            a.Do("type ChatInput /money 5000");                     // the GM's command: money for the postage
+            a.Do("wait 2");                                         // the send button takes a line every two seconds
+            a.Do("click Button_chatsend");
+            a.Do("click Button_chattab_system");
+            a.Until("ChatScroll", "money 5000");
+            a.Do("click Button_chattab_all");
+            a.Do("click Button_chat");
             Open(a, "O", "RanPostBoxWindow/Frame/Body/Inbox/Compose");
             a.Do("click RanPostBoxWindow/Frame/Body/Inbox/Compose");
             a.Do("type Recver Bobbin");
@@ -226,6 +240,7 @@ namespace RanUnityClient.Tests
             a.Do("click postbagView/Content/Cell7");                // her 2 Whetstones: the keypad offers the whole stack
             a.Do("click NumOK");
             a.Until("RanPostBoxWindow/Frame/Body/Compose/AttachLine", "Whetstone x2");
+            Assert.Contains("ค่าส่ง ~2,000", a.Screen("RanPostBoxWindow/Frame/Body/Compose/Fee"));
             a.Do("click RanPostBoxWindow/Frame/Body/Compose/Send");
             a.Until("RanPostBoxWindow/Frame/Body/Inbox", "Compose");
 
@@ -250,6 +265,7 @@ namespace RanUnityClient.Tests
             b.Do("key O");
             Assert.Contains("Count7  text=\"4\"", Open(b, "I", "RanInventoryWindow/Frame/Body/Right/invView/Content"));   // his 2 and hers
             Assert.Contains("Count7  text=\"\"", Open(a, "I", "RanInventoryWindow/Frame/Body/Right/invView/Content"));
+            Assert.Contains("Value  text=\"3,000\"", a.Screen("RanInventoryWindow/Frame/Body/Right/Money"));   // 5,000 less the postage
             a.Do("key I");
             b.Do("key I");
         }
