@@ -48,7 +48,10 @@ namespace RanUnityClient.Tests
         {
             var p = m_game.InWorld("Caster");
             p.Do("key K");
-            Assert.Contains("PointsValue  text=\"3\"", p.Until("SkillWindow", "Palm Strike"));
+            string window = p.Until("SkillWindow", "Palm Strike");
+            Assert.Contains("PointsValue  text=\"3\"", window);
+            Assert.Contains("text=\"Skills\"", window);
+            Assert.Contains("Fist(", window);
             p.Do("click Skill_0_0/Steps/Up");
             p.Do("click SkillConfirm");
             p.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
@@ -108,7 +111,9 @@ namespace RanUnityClient.Tests
             p.Do("key F");
             m_game.Server.WaitFor("'Fallen' falls to Stone Brute", 40);
             p.Until("Layout_vitals/Vitals/HPGroove", "0/100");
-            p.Until("RanRebirthWindow", s => s.Contains("Revive here") && !s.Contains("กรุณารอ"));   // the offer, past its short lock
+            string offer = p.Until("RanRebirthWindow", s => s.Contains("Revive here") && !s.Contains("กรุณารอ"));   // the offer, past its short lock
+            Assert.Contains("text=\"Revive\"", offer);
+            Assert.Contains("You have fallen. Choose how to revive.", offer);
             p.Do("click RanRebirthWindow/Frame/Body/Checkpoint");
             p.Do("wait 6");                                          // the window's count-down before the request
             m_game.Server.WaitFor("'Fallen' stands up", 10);

@@ -83,7 +83,7 @@ namespace RanUnityClient.Tests
             var e = m_game.InWorld("Erin");
             e.Until("", s => !s.Contains("LoadingCanvas"));
             Menu(e, "ตัวเลือกBtn");
-            Assert.Contains("การควบคุมBtn", e.Until("RanOptionWindow", "XBtn"));
+            Assert.Contains("การควบคุมBtn", e.Until("RanOptionWindow", "Options"));
             e.Do("click XBtn");
             Menu(e, "ตั้งปุ่มลัดBtn");
             Assert.Contains("เก็บของที่พื้น", e.Until("RanOptionWindow", "SPACE"));   // the key bindings page

@@ -25,6 +25,7 @@ namespace RanUnityClient.Tests
             b.Do("tap RemotePlayer_*_Alicia");
             b.Until("RanStallWindow/Frame/Body/Header", "Bead Corner - Alicia");
             Buy(b, 1);                                                   // the lantern: 3,000, and Bruno holds no money
+            b.Until("RanStallWindow", "Price: 3,000");
             b.Until("RanHudMobile/ChatPeek", "Not enough money for that.");
             Buy(b, 0);                                                   // the bead
             b.Until("RanHudMobile/ChatPeek", "Bought from the stall.");

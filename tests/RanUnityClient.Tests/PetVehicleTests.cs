@@ -39,6 +39,7 @@ namespace RanUnityClient.Tests
             Rename(a, "Bad Dog");                                                  // a space: the client's rule refuses it
             Assert.Contains("ชื่อนี้ใช้ไม่ได้", a.Until("ChatPeek", "ชื่อนี้ใช้ไม่ได้"));
             Rename(a, "Biscuit");
+            a.Until("ChatPeek", "The pet is now called Biscuit.");
             a.Until("RanPetWindow", "\"Biscuit\"");
 
             UseFromBag(a, StartingBag + 3, "Pet Lesson: Fetch");
@@ -82,7 +83,7 @@ namespace RanUnityClient.Tests
             Assert.True(Walk(a) > walked * 1.3f, "the boost speeds the ride up");
 
             UseFromBag(a, StartingBag + 7, "Bike Paint Card");
-            a.Until("Ep1VehicleColorWindow", "Btn_color_save");
+            Assert.Contains("Bike paint", a.Until("Ep1VehicleColorWindow", "Btn_color_save"));
             a.Do("click Btn_c0p4");
             a.Do("click Btn_color_save");
             a.Until("RanConfirmDialog", "BodyText");

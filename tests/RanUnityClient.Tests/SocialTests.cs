@@ -79,6 +79,7 @@ namespace RanUnityClient.Tests
             a.Until("ChatPeek", "Party rules: items Free pick-up");
             b.Do("click RanPartyWindow/Frame/Body/Finder");
             b.Do("click RanPartyFinderWindow/Frame/Body/Search");
+            b.Until("ChatPeek", "Searching for parties...");                              // the search started: no failure
             Assert.Contains("Bobbin", b.Until("RanPartyFinderWindow/Frame/Body/List", "R0"));
             b.Do("click RanPartyFinderWindow/Frame/Close");
 
@@ -167,8 +168,10 @@ namespace RanUnityClient.Tests
         {
             Card(b, "Alicia", "Duel");
             b.Until("RanDuelInviteWindow/Frame/Body/Text", "Alicia");
+            Assert.Contains("Keep to the area", b.Screen("RanDuelInviteWindow"));
             b.Do("click RanDuelInviteWindow/Frame/Body/Yes");
             a.Until("RanDuelInviteWindow/Frame/Body/Text", "Bobbin");
+            Assert.Contains("Duel request", a.Screen("RanDuelInviteWindow"));
             a.Do("click RanDuelInviteWindow/Frame/Body/Yes");
         }
 

@@ -32,16 +32,18 @@ namespace RanUnityClient.Tests
             Assert.Contains("ยังไม่เริ่ม", hub);                                                    // over: not running
             Assert.Contains("Party Battlegrounds", hub);                                           // the Ep7 wars' tabs: they have a state
             a.Do("click Btn_reg");
-            a.Until("NoticePill", "ทำรายการไม่สำเร็จ (รหัส 1)");                               // refused: not possible
+            a.Until("NoticePill", "Tyranny is not taking registrations now");                  // refused: not possible
 
             a.Do("click Btn_wtab2");
             Assert.DoesNotContain("Btn_rejoin", a.Until("Ep1WarWindow", "เปิดลงทะเบียน"));       // CTF: registration only
             a.Do("click Btn_regA");
+            a.Until("NoticePill", "You are registered for Capture the Flag on the red team");
             a.Until("Ep1WarWindow", "ลงทะเบียนแล้ว (ทีมแดง)");
 
             a.Do("click Btn_wtab1");
             a.Until("Ep1WarWindow", "<b>School Wars</b>  กำลังรบ");
             a.Do("click Btn_reg");
+            a.Until("NoticePill", "You are registered for School Wars");
             a.Until("Ep1WarWindow", "Btn_unreg");
             a.Do("click Btn_rejoin");
             a.Until("Ep1WarBoard", "School Wars · กำลังรบ");
