@@ -23,7 +23,7 @@ namespace RanUnityClient.Tests
         /// <summary>Taps a wear slot until its item's info shows that name (the wear answer may still be on its way).</summary>
         static string Worn(PlayerDriver p, string wear, string name) => p.Until("RanInventoryWindow/Frame/Body/Detail", s =>
         {
-            if (s.Contains($"Name  text=\"{name}\"") && s.Contains("WEAR_ITEM")) return true;
+            if (s.Contains($"Name  text=\"{name}\"") && s.Contains("[Worn]")) return true;
             p.Do("click " + wear);
             return false;
         });
