@@ -39,7 +39,9 @@ namespace RanUnityClient.Tests
             p.Do("key I");
             p.Until("RanInventoryWindow", "Cell23");
             p.Do("click Cell23");                                                // after the 23 starting items
-            Assert.Matches("Name  text=\"(Slime Jelly|Boar Tusk)\"", p.Until("RanInventoryWindow", "Detail"));
+            string detail = p.Until("RanInventoryWindow", "Detail");
+            Assert.Matches("Name  text=\"(Slime Jelly|Boar Tusk)\"", detail);
+            Assert.DoesNotContain("Label  text=\"ใช้\"", detail);                   // a material: nothing to use
             Leave(p);
         }
 

@@ -247,7 +247,7 @@ namespace RanUnityClient.Tests
             p.Do("frames 15");
             Detail(p, "Cell2", "Gift: Quilted Jacket");
             p.Do("click DetailBtn0");                                                       // unwrap
-            p.Until("RanConfirmDialog", "ห่ออยู่  →  แกะออก");
+            Assert.Contains("\"Gift: Quilted Jacket\"", p.Until("RanConfirmDialog", "ห่ออยู่  →  แกะออก"));
             p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
             p.Do("frames 15");
             Detail(p, "Cell2", "Quilted Jacket");

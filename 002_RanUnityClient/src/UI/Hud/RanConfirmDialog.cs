@@ -322,7 +322,7 @@ namespace RanUnityClient.UI.Hud
                 if (r.ShowItem) { RanItemPeek.Set(icon, r.Item); }
                 nameText.text = !string.IsNullOrEmpty(r.Headline)
                     ? r.Headline
-                    : (item != null ? RanItemCustom.GradedName(item, r.Item) : string.Empty);
+                    : (item != null ? RanItemInfoWindow.NameOf(item, r.Item, out _) : string.Empty);
                 nameText.color = item != null ? RanItemColors.Rank(item.Level) : TextOn;
                 changeText.text = r.Change ?? string.Empty;
                 // Aligned with where the body reads from, so the header belongs to it.
