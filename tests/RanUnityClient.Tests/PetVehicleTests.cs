@@ -43,11 +43,11 @@ namespace RanUnityClient.Tests
             a.Until("RanPetWindow", "\"Biscuit\"");
 
             UseFromBag(a, StartingBag + 3, "Pet Lesson: Fetch");
-            a.Until("Pane/Learned", "60/1 Lv1");
+            a.Until("Pane/Learned", "Fetch Lv1");
             a.Do("click Pane/Slot0");                                             // into skill slot A
             a.Until("RanPetWindow", "Item0");
             a.Do("click Sheet/Item0");
-            a.Until("Pane/Slot0", "A: 60/1");
+            a.Until("Pane/Slot0", "A: Fetch");
 
             var from = PlayerDriver.Ground(a.Screen("Pet_2000001_Puppy"));
             a.Do("hold W 2");                                                     // the pet follows: goto, then stop
