@@ -33,9 +33,12 @@ namespace UnityEngine
         public float weight => m_Weight;
     }
 
-    /// <summary>A controller's states, parameters and clips are engine data that cannot be loaded here, so it knows none.</summary>
+    /// <summary>A controller's parameters and clips are engine data that cannot be loaded here, so it knows none; one read from a
+    /// Resources file knows the names of its states (layer 0).</summary>
     public class RuntimeAnimatorController : Object
     {
+        internal string[] m_states = Array.Empty<string>();
+        internal virtual string[] States => m_states;
         public virtual AnimationClip[] animationClips => Array.Empty<AnimationClip>();
     }
 
@@ -46,6 +49,7 @@ namespace UnityEngine
         public AnimatorOverrideController(RuntimeAnimatorController controller) { runtimeAnimatorController = controller; }
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        internal override string[] States => runtimeAnimatorController != null ? runtimeAnimatorController.States : Array.Empty<string>();
         AnimationClip[] Originals => runtimeAnimatorController != null ? runtimeAnimatorController.animationClips : Array.Empty<AnimationClip>();
 
         public AnimationClip this[AnimationClip original]
@@ -122,7 +126,9 @@ namespace UnityEngine
         public float speed { get => m_speed; set { Advance(); m_speed = value; } }
         public int layerCount => m_controller != null ? 1 : 0;
         public AnimatorControllerParameter[] parameters => Array.Empty<AnimatorControllerParameter>();
-        public bool HasState(int layerIndex, int stateID) => false;
+        public bool HasState(int layerIndex, int stateID) => layerIndex == 0 && m_controller != null && Array.Exists(m_controller.States, n => StringToHash(n) == stateID);
+        /// <summary>The name of the state last played, when the controller knows it (else null).</summary>
+        internal string StateName => m_controller != null ? Array.Find(m_controller.States, n => StringToHash(n) == m_state) : null;
 
         // ---- parameters ----
         public void SetFloat(string name, float value) => m_floats[StringToHash(name)] = value;

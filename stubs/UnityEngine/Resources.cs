@@ -1,7 +1,8 @@
 // Engine stand-in (not Unity): assets from the Resources/ folder beside the client's assembly. A path names a file
 // without its extension (case counts): .png/.jpg are textures (and sprites), .prefab a blank prefab, .asset a
 // ScriptableObject (JSON: "m_Script" names its class, the rest are its serialized fields; a Mesh field is written as
-// its vertices and triangles), any other file a TextAsset. A loaded asset is kept and handed out again until it is unloaded.
+// its vertices and triangles), .controller an animator controller (JSON: "states", the names of its states), .anim a
+// blank animation clip, any other file a TextAsset. A loaded asset is kept and handed out again until it is unloaded.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -95,6 +96,16 @@ namespace UnityEngine
                 if (type.IsAssignableFrom(typeof(GameObject))) return go;
                 return typeof(Component).IsAssignableFrom(type) ? go.GetComponent(type) : null;
             }
+            if (ext == ".controller")
+                return type.IsAssignableFrom(typeof(RuntimeAnimatorController)) ? Kept(file, typeof(RuntimeAnimatorController), () =>
+                {
+                    using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(file));
+                    var states = new List<string>();
+                    foreach (var n in doc.RootElement.GetProperty("states").EnumerateArray()) states.Add(n.GetString());
+                    return new RuntimeAnimatorController { m_states = states.ToArray() };
+                }) : null;
+            if (ext == ".anim")
+                return type.IsAssignableFrom(typeof(AnimationClip)) ? Kept(file, typeof(AnimationClip), () => new AnimationClip()) : null;
             return type.IsAssignableFrom(typeof(TextAsset)) ? Kept(file, typeof(TextAsset), () => new TextAsset(File.ReadAllBytes(file))) : null;
         }
 

@@ -101,6 +101,7 @@ namespace UnityPlayer
                     case Button b when b.enabled: sb.Append("  button ").Append(b.IsInteractable() ? "interactable" : "disabled"); break;
                     case Toggle g when g.enabled: sb.Append("  toggle ").Append(g.isOn ? "on" : "off").Append(g.IsInteractable() ? "" : " disabled"); break;
                     case TextMesh m: sb.Append("  text=").Append(Quote(m.text)); break;
+                    case Animator a when a.StateName != null: sb.Append("  animator=").Append(a.StateName); break;
                     case RawImage r when r.enabled:
                         if (r.uvRect != new Rect(0f, 0f, 1f, 1f))
                             sb.Append(FormattableString.Invariant($"  uv=({r.uvRect.x:0.###}, {r.uvRect.y:0.###}, {r.uvRect.width:0.###}, {r.uvRect.height:0.###})"));

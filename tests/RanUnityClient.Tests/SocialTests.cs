@@ -228,11 +228,13 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
-        public void Emote_SentToTheOther()
+        public void Emote_TheOtherSeesItPlayed()
         {
+            Assert.DoesNotContain("animator=Skill", b.Until("RemotePlayer_1_Alicia", "Model"));
             Open(a, "J", "RanEmoteWindow");
             a.Do("click Emote1");
             game.Server.WaitFor("gesture 1 of 'Alicia' to 'Bobbin'");
+            b.Until("RemotePlayer_1_Alicia", "Model  animator=Skill");          // Bobbin sees her play it: the gesture's state
             a.Do("key J");
         }
 
