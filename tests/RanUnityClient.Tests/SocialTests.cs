@@ -49,6 +49,19 @@ namespace RanUnityClient.Tests
             p.Do("click Button_chat");
         }
 
+        /// <summary>The GM's command sets Alicia's money (the tests of this class share her purse).</summary>
+        static void Money(PlayerDriver p, int money)
+        {
+            if (p.Screen("ChatInput") == null) p.Do("click Button_chat");
+            p.Do("type ChatInput /money " + money);
+            p.Do("wait 2");                                         // the send button takes a line every two seconds
+            p.Do("click Button_chatsend");
+            p.Do("click Button_chattab_system");
+            p.Until("ChatScroll", "money " + money);
+            p.Do("click Button_chattab_all");
+            p.Do("click Button_chat");
+        }
+
         [Fact]
         public void Trade_RefusedThenAgreed()
         {
@@ -241,14 +254,7 @@ namespace RanUnityClient.Tests
         [Fact]
         public void Mail_SendReadReturnDelete_PostageCharged()
         {
-            if (a.Screen("ChatInput") == null) a.Do("click Button_chat");
-            a.Do("type ChatInput /money 5000");                     // the GM's command: money for the postage
-            a.Do("wait 2");                                         // the send button takes a line every two seconds
-            a.Do("click Button_chatsend");
-            a.Do("click Button_chattab_system");
-            a.Until("ChatScroll", "money 5000");
-            a.Do("click Button_chattab_all");
-            a.Do("click Button_chat");
+            Money(a, 5000);                                         // for the postage
             Open(a, "O", "RanPostBoxWindow/Frame/Body/Inbox/Compose");
             a.Do("click RanPostBoxWindow/Frame/Body/Inbox/Compose");
             a.Do("type Recver Bobbin");
@@ -359,12 +365,19 @@ namespace RanUnityClient.Tests
             b.Until("RanClubWindow/Frame/Body/Empty", "ยังไม่ได้เข้าคลับ");
             a.Until("RanClubWindow/Frame/Body/InfoPane/Head/Rank", "[1/15]");
 
-            a.Do("key G");                                              // the rank at the clerk: her purse is short of it
-            a.TapUntil("Mob_2000117_crow117", "RanNpcTalkWindow/Frame/Body/Rows", "Raise the club's rank");
-            a.Do("click RanNpcTalkWindow/Frame/Body/Rows/Content/Row#2");
-            a.Until("RanClubMakeWindow", "Rank 2");
-            a.Do("click RanClubMakeWindow/Frame/Body/Ok");
-            a.Until("ChatPeek", "The next rank costs 1000");
+            a.Do("key G");                                              // the rank at the clerk: refused while her purse is short of it
+            foreach (int money in new[] { 0, 5000 })
+            {
+                Money(a, money);
+                a.TapUntil("Mob_2000117_crow117", "RanNpcTalkWindow/Frame/Body/Rows", "Raise the club's rank");
+                a.Do("click RanNpcTalkWindow/Frame/Body/Rows/Content/Row#2");
+                a.Until("RanClubMakeWindow", "Rank 2");
+                a.Do("click RanClubMakeWindow/Frame/Body/Ok");
+                a.Until("ChatPeek", money == 0 ? "The next rank costs 1000" : "The club rises a rank");
+            }
+            Open(a, "G", "RanClubWindow");
+            a.Until("RanClubWindow/Frame/Body/InfoPane/Head/Rank", "[1/20]");
+            a.Do("key G");
 
             b.Do("key G");                                              // his own club, allied to hers at her ask
             MakeClub(b, "Embers");
