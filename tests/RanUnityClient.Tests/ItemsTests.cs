@@ -4,7 +4,7 @@ using Xunit;
 namespace RanUnityClient.Tests
 {
     /// <summary>The bag and what is done with its items, driven through the player against the game server stand-in.</summary>
-    public sealed class ItemsTests : IClassFixture<ItemsTests.World>
+    public sealed partial class ItemsTests : IClassFixture<ItemsTests.World>
     {
         /// <summary>The shared stand-in (xunit wants a fixture with one public constructor).</summary>
         public sealed class World : Game { }
