@@ -345,14 +345,16 @@ namespace GameServer
         }
 
         /// <summary>9275 i32 npc: the master at the clerk gets the locker: 9298 (i64 money, i64 income, i32 channels,
-        /// i32 items a channel): the money only, one channel with no items.</summary>
+        /// i32 items a channel, item records): the money, one channel.</summary>
         [Handles(NetMsgType.NET_MSG_CLUB_STORAGE_REQ)]
         private void OnClubStorageReq(byte[] p)
         {
             var npc = NpcWorld.ByGaea(new Pr(p).I32());
             Club c = MyClub;
             if (c == null || c.Master != ch.ChaNum || !ClubClerk(npc, Clubs.BasicStorage)) return;
-            Send(NetMsgType.NET_MSG_CLUB_STORAGE, new Pw().I64(c.StorageMoney).I64(0).I32(1).I32(0), $"club locker: {c.StorageMoney}");
+            var w = new Pw().I64(c.StorageMoney).I64(0).I32(1).I32(ClubItems(c).Count);   // its items: Session.NpcServices.cs
+            foreach (var it in ClubItems(c)) Record(w, it);
+            Send(NetMsgType.NET_MSG_CLUB_STORAGE, w, $"club locker: {c.StorageMoney}, {ClubItems(c).Count} item(s)");
         }
 
         /// <summary>9278 i64 money into the club locker, 9279 out of it (the master): the purse (9128) and 9299 kind 2

@@ -64,12 +64,12 @@ namespace GameServer
             public int GaeaId => 2_000_000 + Crow;
         }
 
-        /// <summary>One good of a shop's first channel, at the shop's price.</summary>
-        public sealed record Good(int Mid, int Sid, long Price);
+        /// <summary>One good of a shop's first channel, at the shop's price, or (Needs) for the items it needs.</summary>
+        public sealed record Good(int Mid, int Sid, long Price, (int mid, int sid, int count)[] Needs = null);
 
         public sealed record Quest(int Id, int GiverCrow, int TalkCrow, int Money, int GiftMoney, long GiftExp);
 
-        /// <summary>Main ids 110-119, sub 0: the crow id is the main id.</summary>
+        /// <summary>Main ids 110-122, sub 0: the crow id is the main id.</summary>
         public static readonly Npc[] Npcs =
         {
             new Npc(2, 110, "Guide Marlo", "guide.ntk", -330f, 60f, false, new Dictionary<int, Row[]>
@@ -114,6 +114,41 @@ namespace GameServer
             {
                 [1] = Array.Empty<Row>(),
             }),
+            // The service NPCs (Session.NpcServices.cs), in a row beyond the dealer.
+            new Npc(2, 119, "Healer Ines", "healer.ntk", 230f, 100f, false, new Dictionary<int, Row[]>
+            {
+                [1] = new[]
+                {
+                    new Row(1, 1, KindBasic, NpcServices.IconHeal, ActBasic, NpcServices.Cure), new Row(2, 2, KindBasic, NpcServices.IconStartPoint, ActBasic, NpcServices.StartPoint),
+                    new Row(3, 3, KindBasic, IconTrade, ActBasic, NpcServices.ItemTrade), new Row(4, 4, KindBasic, IconTalk, ActBasic, NpcServices.BuffBaOnly),
+                    new Row(5, 5, KindBasic, IconTalk, ActBasic, NpcServices.BuffFull), new Row(6, 6, KindBasic, IconTalk, ActBasic, NpcServices.BuffFullNoBa),
+                },
+            }),
+            new Npc(2, 120, "Warden Osk", "warden.ntk", 310f, 100f, false, new Dictionary<int, Row[]>
+            {
+                [1] = new[]
+                {
+                    new Row(1, 1, KindBasic, NpcServices.IconResetPoint, ActBasic, NpcServices.CharReset), new Row(2, 2, KindBasic, IconTalk, ActBasic, NpcServices.Commission),
+                    new Row(4, 4, KindBasic, IconTalk, ActBasic, NpcServices.Hire), new Row(5, 5, KindBasic, IconTalk, ActBasic, NpcServices.Hire),
+                },
+            }),
+            new Npc(2, 121, "Smith Bram", "smith.ntk", 390f, 100f, false, new Dictionary<int, Row[]>
+            {
+                [1] = new[]
+                {
+                    new Row(1, 1, KindBasic, IconTalk, ActBasic, NpcServices.Rebuild), new Row(2, 2, KindBasic, IconTalk, ActBasic, NpcServices.ItemMix),
+                    new Row(3, 3, KindBasic, IconTalk, ActBasic, NpcServices.Chaos),
+                },
+            }),
+            new Npc(2, 122, "Merchant Lise", "merchant.ntk", 470f, 100f, true, new Dictionary<int, Row[]>
+            {
+                [1] = new[]
+                {
+                    new Row(1, 1, KindBasic, IconTrade, ActBasic, NpcServices.ShopEx), new Row(2, 2, KindBasic, IconTrade, ActBasic, NpcServices.Exchange),
+                    new Row(3, 3, KindBasic, IconTrade, ActBasic, NpcServices.ContributionShop),
+                },
+            }, new[] { new Good(260, 0, 40), new Good(261, 0, 100), new Good(262, 0, 30), new Good(264, 0, 200), new Good(170, 0, 100),
+                     new Good(271, 0, 0, new[] { (262, 0, 2) }) }),
             new Npc(2, 117, "Clerk Wren", "clerk.ntk", -410f, 60f, false, new Dictionary<int, Row[]>
             {
                 [1] = new[] { new Row(1, 1, KindBasic, IconTalk, ActBasic, Clubs.BasicMake), new Row(2, 2, KindBasic, IconStorage, ActBasic, Clubs.BasicStorage),
@@ -280,6 +315,7 @@ namespace GameServer
 
         private void OnBasic(NpcWorld.Npc npc, int service)
         {
+            if (NpcService(npc, service)) return;   // Session.NpcServices.cs
             if (service == NpcWorld.BasicBus) SendBusStations(npc);
             if (service == Mall.ExchangeService) OpenMoneyExchange();
             TalkAction(npc.GaeaId, service, 0, $"{npc.Name}: service {service}");
@@ -303,7 +339,11 @@ namespace GameServer
             var goods = channel == 0 ? npc.Goods : Array.Empty<NpcWorld.Good>();
             byte[] name = System.Text.Encoding.UTF8.GetBytes(channel == 0 ? "Goods" : "");
             var w = new Pw().I32(channel).I32(name.Length).Raw(name).I32(goods.Length);
-            foreach (var g in goods) w.I32(g.Mid).I32(g.Sid).I32(1).I64(g.Price).U8(0).I32(1).U8(0);
+            foreach (var g in goods)
+            {
+                w.I32(g.Mid).I32(g.Sid).I32(1).I64(g.Price).U8(g.Needs != null ? 1 : 0).I32(1).U8(g.Needs?.Length ?? 0);
+                foreach (var (mid, sid, count) in g.Needs ?? Array.Empty<(int, int, int)>()) w.I32(mid).I32(sid).I32(count);
+            }
             Send(NetMsgType.NET_MSG_NPC_SHOP_STOCK, w, $"{npc.Name} channel {channel}: {goods.Length} good(s)");
         }
 
@@ -367,9 +407,10 @@ namespace GameServer
         /// record) each.</summary>
         private void SendRebuyList()
         {
-            var w = new Pw().U8(0).I32(soldBack.Count);
-            foreach (var (price, item) in soldBack) Record(w.I64(price), item);
-            Send(NetMsgType.NET_MSG_REBUY_LIST, w, $"{soldBack.Count} to buy back");
+            var shown = soldBack.Where(s => RebuyShown(s.item)).ToList();   // the supplies pill (Session.NpcServices.cs)
+            var w = new Pw().U8(rebuySupplies ? 1 : 0).I32(shown.Count);
+            foreach (var (price, item) in shown) Record(w.I64(price), item);
+            Send(NetMsgType.NET_MSG_REBUY_LIST, w, $"{shown.Count} to buy back");
         }
 
         /// <summary>9338: gaeaId, i64 guid, i64 price. The item comes back for what it was sold for: 9339
