@@ -41,8 +41,9 @@ namespace GameServer
         };
         public const float BuffSeconds = 600f;
 
-        /// <summary>The reset item, and the crows a hire row (by its glob) offers.</summary>
-        public const int ResetTonic = 264;
+        /// <summary>The reset item and what each stat goes back to (a new character's), and the crows a hire row (by its
+        /// glob) offers.</summary>
+        public const int ResetTonic = 264, StartStat = 5;
         public static readonly Dictionary<int, FightWorld.Kind> Hires = new Dictionary<int, FightWorld.Kind>
         {
             [4] = FightWorld.Slime, [5] = FightWorld.Brute,
@@ -79,6 +80,8 @@ namespace GameServer
 
         /// <summary>The club-war tax each club's master set (club id → percent).</summary>
         public static readonly Dictionary<int, float> ClubCommission = new Dictionary<int, float>();
+
+        public const int FlagClubLocker = 0x10000;   // RanItemTable's trade flag of the items the club locker takes
 
         /// <summary>The club lockers' items, by club id (their Slot holds the locker channel).</summary>
         public static readonly Dictionary<int, List<HeldItem>> ClubLocker = new Dictionary<int, List<HeldItem>>();
@@ -195,12 +198,12 @@ namespace GameServer
             int stats = 0, skills = 0;
             if (fb == 1)
             {
-                int[] before = Derived(ch.Stats), zero = Derived(new int[ch.Stats.Length]);
-                stats = ch.Stats.Sum();
+                int[] start = ch.Stats.Select(_ => NpcServices.StartStat).ToArray(), before = Derived(ch.Stats), zero = Derived(start);
+                stats = ch.Stats.Sum() - start.Sum();
                 skills = ch.Skills.Sum(k => SkillData.Get(k[0], k[1]) is var row && row != null ? row.Steps.Take(k[2]).Sum(s => s.skp) : 0);
                 ch.MaxHp = zero[8]; ch.MaxMp = zero[9]; ch.MaxSp = zero[10];
                 ch.Hp = Math.Max(1, ch.Hp - (before[8] - zero[8])); ch.Mp = Math.Max(0, ch.Mp - (before[9] - zero[9])); ch.Sp = Math.Max(0, ch.Sp - (before[10] - zero[10]));
-                ch.Stats = new int[ch.Stats.Length];
+                ch.Stats = start;
                 ch.StatPoints += stats;
                 ch.SkillPoints += skills;
                 ch.Skills.Clear();
@@ -220,13 +223,13 @@ namespace GameServer
         // ---- club-war commission -------------------------------------------------------------------
 
         /// <summary>9945: f32 rate. The club's master sets the club's tax (0-10%): 9946 as OnCommissionFb reads it (i32 result,
-        /// f32 rate): 1 kept, 2 out of range, 3 not a club's master, 5 while the club war is fought.</summary>
+        /// f32 rate): 1 kept, 2 out of range, 3 not a club's master.</summary>
         [Handles(NetMsgType.NET_MSG_CLUBWAR_COMMISSION_REQ)]
         private void OnClubWarCommission(byte[] p)
         {
             float rate = new Pr(p).F32();
             var club = Clubs.Of(ch.ChaNum);
-            int res = club == null || club.Master != ch.ChaNum ? 3 : rate < 0f || rate > 10f ? 2 : Schedule.Phase("clubwar") == 1 ? 5 : 1;
+            int res = club == null || club.Master != ch.ChaNum ? 3 : rate < 0f || rate > 10f ? 2 : 1;
             if (res == 1) NpcServices.ClubCommission[club.Id] = rate;
             Send(NetMsgType.NET_MSG_CLUBWAR_COMMISSION_FB, new Pw().I32(res).F32(rate), $"commission {rate}: {res}");
         }
@@ -464,7 +467,7 @@ namespace GameServer
         private List<HeldItem> ClubItems(Club c) =>
             NpcServices.ClubLocker.TryGetValue(c.Id, out var l) ? l : NpcServices.ClubLocker[c.Id] = new List<HeldItem>();
 
-        /// <summary>9277: i32 channel, i64 guid, i32 count. The master's bag item goes into the club locker: 9299 kind 0
+        /// <summary>9277: i32 channel, i64 guid, i32 count. The master's bag item (one its row lets into the club locker) goes into the club locker: 9299 kind 0
         /// (i32 kind, i32 channel, the item record) and the bag.</summary>
         [Handles(NetMsgType.NET_MSG_CLUB_INVEN_TO_STORAGE)]
         private void OnClubLockerPut(byte[] p)
@@ -474,7 +477,8 @@ namespace GameServer
             long guid = r.I64();
             Club c = Clubs.Of(ch.ChaNum);
             var it = ch.Items.FirstOrDefault(i => i.Slot < 0 && i.Guid == guid);
-            if (c == null || c.Master != ch.ChaNum || it == null || channel != 0 || ClubItems(c).Count >= StorageCells) { Log($"   club locker: {guid} not put in"); return; }
+            bool allowed = it != null && ((ItemData.Get(it.Mid, it.Sid)?.TradeFlags ?? 0) & NpcServices.FlagClubLocker) != 0;
+            if (c == null || c.Master != ch.ChaNum || !allowed || channel != 0 || ClubItems(c).Count >= StorageCells) { Log($"   club locker: {guid} not put in"); return; }
             ch.Items.Remove(it);
             it.Slot = channel;
             it.Cell = Enumerable.Range(0, StorageCells).First(x => ClubItems(c).All(i => i.Cell != x));

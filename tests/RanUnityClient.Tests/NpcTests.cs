@@ -336,5 +336,252 @@ namespace RanUnityClient.Tests
             p.Do("key I");
             Assert.Contains("Value  text=\"490\"", p.Until("RanInventoryWindow/Frame/Body/Right/Money", "Value"));
         }
+    
+
+        // ---- the service NPCs (Session.NpcServices.cs): the healer, the warden, the smith and the merchant ----
+
+        const string Healer = "Mob_2000119_crow119", Warden = "Mob_2000120_crow120", Smith = "Mob_2000121_crow121", Merchant = "Mob_2000122_crow122";
+        const string Hp = "Layout_vitals/Vitals/HPGroove";
+
+        /// <summary>Taps the NPC until its talk shows that greeting and picks its choice of that index.</summary>
+        static void Choose(PlayerDriver p, string npc, string greeting, int row)
+        {
+            p.TapUntil(npc, Talk, greeting);
+            p.Do($"click {FirstRow}#{row}");
+            p.Do("frames 10");
+        }
+
+        /// <summary>Closes the talk where a refusal or a prompt left it open.</summary>
+        static void TalkDone(PlayerDriver p)
+        {
+            if (p.Screen(Talk) != null) CloseTalk(p);
+        }
+
+        /// <summary>Buys count of the good in that cell of the merchant's shop (its "Shop" row), the money left shown there.</summary>
+        static void BuyAtMerchant(PlayerDriver p, string cell, int count, string moneyLeft)
+        {
+            const string Pane = "RanNpcShopWindow/Frame/Body/DetailPane";
+            if (p.Screen("RanNpcShopWindow") == null)
+            {
+                p.TapUntil(Merchant, Talk, "Goods by the tab");
+                Assert.Contains("Label  text=\"Shop\"", p.Screen(FirstRow + "#0"));
+                p.Do("click " + FirstRow + "#0");
+                p.Until("RanNpcShopWindow", "BuyCell_5");
+            }
+            p.Do("click RanNpcShopWindow/Frame/Body/Grid/GridContent/" + cell);
+            for (int q; (q = int.Parse(System.Text.RegularExpressions.Regex.Match(p.Screen(Pane + "/QtyBtn"), "\"(\\d+)\"").Groups[1].Value)) != count;)
+                p.Do("click " + Pane + (q < count ? "/Plus" : "/Minus"));                     // the pane keeps the last count
+            p.Do("click " + Pane + "/ActionBtn");
+            p.Until(Pane + "/Money", moneyLeft);
+        }
+
+        [Fact]
+        public void HealerAndWarden_RefusedAsTheyCheck_ThenCureStartPointTradeBuffsResetHireAndTheClubsTaxAndLocker()
+        {
+            var p = World("Patient");
+            Choose(p, Healer, "Rest a moment", 0);                                              // cure at full HP: nothing to do
+            p.Until("ChatPeek", "There is nothing for it to restore.");
+            TalkDone(p);
+            p.Do("tap Mob_5001_crow100");                                                       // a slime's blows
+            p.Until(Hp, s => !s.Contains("100/100"));
+            m_game.Server.WaitFor("drop \\d+ \\(100/\\d\\) for 'Patient'", 40);
+            Choose(p, Healer, "Rest a moment", 0);
+            p.Until(Hp, "100/100");
+            Choose(p, Healer, "Rest a moment", 1);
+            p.Until("ChatPeek", "Your start point is set here.");
+            Choose(p, Healer, "Rest a moment", 2);                                              // no ember dust to trade
+            p.Until("ChatPeek", "You do not have the items for this exchange.");
+            TalkDone(p);
+            Choose(p, Healer, "Rest a moment", 4);
+            p.Until("ChatPeek", "Not enough money for the buff.");
+
+            Choose(p, Warden, "I keep the rolls", 0);                                           // no tonic
+            p.Until("RanEventPromptWindow", "รีเซ็ตสถานะและสกิล");
+            p.Do("click RanEventPromptWindow/Frame/Body/Ok");
+            p.Until("NoticePill", "ไม่มีไอเทมรีเซ็ตแบบเต็มกองในกระเป๋า");
+            TalkDone(p);
+            Choose(p, Warden, "I keep the rolls", 1);                                           // no club of hers
+            p.Do("type RanClubWarTaxWindow/Frame/Body/Field 4.5");
+            p.Do("click RanClubWarTaxWindow/Frame/Body/Ok");
+            p.Until("ChatPeek", "Your club does not hold this area.");
+            TalkDone(p);
+            Choose(p, Warden, "I keep the rolls", 3);                                           // a brute: above her level
+            p.Until("ChatPeek", "Its level is too high for you.");
+            Choose(p, Warden, "I keep the rolls", 2);
+            p.Until("HireSummonHud", "Meadow Slime");
+
+            FinishErrand(p);
+            p.Do("key T");
+            p.Do("frames 30");
+            BuyAtMerchant(p, "BuyCell_2", 4, "880 Gold");                                       // four ember dust
+            BuyAtMerchant(p, "BuyCell_3", 1, "680 Gold");                                       // the tonic
+            p.Do("click RanNpcShopWindow/Frame/Body/DetailPane/CloseBtn");
+            p.Do("frames 30");
+            Choose(p, Healer, "Rest a moment", 2);
+            p.Until("ChatPeek", "The exchange is done.");
+            Choose(p, Healer, "Rest a moment", 4);                                              // every blessing: three buffs
+            p.Until("NoticePill", "The buff is on you.");
+            Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(p.Until("RanBuffBar", "Unit"), "\\bUnit\\b").Count);
+
+            p.Do("key C");                                                                      // a stat point placed
+            p.Until("RanStatusWindow", "PointValue  text=\"3\"");
+            p.Do("click StatPlus0");
+            p.Do("click StatApply");
+            p.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
+            p.Until("RanStatusWindow", "PointValue  text=\"2\"");
+            p.Do("key C");
+            p.Do("key K");                                                                      // a skill learned
+            p.Until("SkillWindow", "Palm Strike");
+            p.Do("click Skill_0_0/Steps/Up");
+            p.Do("click SkillConfirm");
+            p.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
+            p.Until("SkillWindow", "PointsValue  text=\"2\"");
+            p.Do("click SkillWindow/TitleBar/Close");
+            Choose(p, Warden, "I keep the rolls", 0);
+            p.Do("click RanEventPromptWindow/Frame/Body/Ok");
+            p.Until("NoticePill", "คืนแต้มสถานะ 1 และแต้มสกิล 1");
+            TalkDone(p);
+
+            MakeClubHere(p, "Menders");                                                         // her club: its tax and its locker
+            Choose(p, Warden, "I keep the rolls", 1);
+            p.Do("type RanClubWarTaxWindow/Frame/Body/Field 4.5");
+            p.Do("click RanClubWarTaxWindow/Frame/Body/Ok");
+            p.Until("ChatPeek", "The tax rate is set.");
+            TalkDone(p);
+            const string Locker = "RanClubWindow/Frame/Body/LockerPane";
+            p.TapUntil("Mob_2000117_crow117", Talk, "Open the club locker");
+            p.Do("click " + FirstRow + "#1");
+            p.Until(Locker, "Deposit");
+            p.Do("click " + Locker + "/Deposit");
+            p.Until("SheetCatcher", "Ember Dust x1");
+            p.Do("click Item");
+            p.Until(Locker, "Ember Dust x1");
+            p.Do("click RanClubWindow/Frame/Close");
+            p.TapUntil("Mob_2000117_crow117", Talk, "Open the club locker");                   // kept: it is there again
+            p.Do("click " + FirstRow + "#1");
+            string kept = p.Until(Locker, "Ember Dust x1");
+            p.Do("click " + Locker + "/" + System.Text.RegularExpressions.Regex.Match(kept, "Item\\d+").Value);
+            p.Until(Locker, s => !s.Contains("Ember Dust"));
+            p.Do("click RanClubWindow/Frame/Close");
+        }
+
+        /// <summary>Founds a club of that name at the clerk.</summary>
+        static void MakeClubHere(PlayerDriver p, string name)
+        {
+            p.TapUntil("Mob_2000117_crow117", Talk, "Found a club");
+            p.Do("click " + FirstRow);
+            p.Until("RanClubMakeWindow", "Name the club you want to found");
+            p.Do("type RanClubMakeWindow/Frame/Body/Field " + name);
+            p.Do("click RanClubMakeWindow/Frame/Body/Ok");
+            p.Until("ChatPeek", $"The club {name} is founded");
+        }
+    
+
+        [Fact]
+        public void MerchantAndSmith_ExchangeGoodRebuySuppliesShopExSwapsContributionShopChaosMachine_ThenTheLockersDrugAndBook()
+        {
+            const string Shop = "RanNpcShopWindow/Frame/Body", Pane = Shop + "/DetailPane", Cells = Shop + "/Grid/GridContent/";
+            var p = World("Haggler");
+            FinishErrand(p);
+            p.Do("key T");
+            p.Do("frames 30");
+            BuyAtMerchant(p, "BuyCell_5", 1, "1,000 Gold");                                      // the key for two ember dust: none yet
+            p.Until("NoticePill", "You do not have the items for this exchange.");
+            BuyAtMerchant(p, "BuyCell_2", 4, "880 Gold");
+            BuyAtMerchant(p, "BuyCell_5", 1, "880 Gold");
+            p.Until("NoticePill", "Exchanged for Brass Key.");
+            BuyAtMerchant(p, "BuyCell_0", 1, "840 Gold");                                       // a draught: supplies
+            p.Do("click " + Shop + "/Tab3");
+            p.Until(Shop + "/Grid", "SellCell_" + (Bought + 2));
+            p.Do("click " + Cells + "SellCell_" + (Bought + 2));
+            Assert.Contains("Name  text=\"Mend Draught\"", p.Screen(Pane));
+            p.Do("click " + Pane + "/ActionBtn");
+            p.Until(Pane + "/Money", "850 Gold");
+            p.Do("click " + Shop + "/Tab4");
+            p.Until(Shop, "[  ] Supplies too");
+            Assert.DoesNotContain("RebuyCell_0", p.Screen(Shop + "/Grid"));
+            p.Do("click " + Shop + "/FilterRow/UsableToggle");
+            Assert.Contains("Price  text=\"10\"", p.Until(Shop + "/Grid", "RebuyCell_0"));
+            p.Do("click " + Cells + "RebuyCell_0");
+            p.Do("click " + Pane + "/ActionBtn");
+            p.Until(Pane + "/Money", "840 Gold");
+            p.Do("click " + Pane + "/CloseBtn");
+            p.Do("frames 30");
+
+            const string Ex = "Ep1NpcShopExWindow/Frame/Body", Swap = "Ep1ItemExchangeWindow/Frame/Body", Contri = "Ep7ContributionShopWindow/Frame/Body";
+            Choose(p, Merchant, "Goods by the tab", 1);
+            p.Until(Ex, "Rope Coil");
+            for (int i = 0; i < 2; i++)
+            {
+                p.Do("click " + Ex + "/List/Content/Row1/Btn_buy");
+                p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+                p.Until(Ex + "/Header", i == 0 ? "เงิน 760" : "เงิน 680");
+            }
+            p.Do("click Ep1NpcShopExWindow/Frame/Close");
+            Choose(p, Merchant, "Goods by the tab", 2);
+            p.Until(Swap, "Rope Coil 2/2");
+            p.Do("click " + Swap + "/List/Content/Row1/Btn_trade");                            // the blade needs a ribbon too
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            p.Until("NoticePill", "You do not have the items for this exchange.");
+            p.Do("click " + Swap + "/List/Content/Row0/Btn_trade");
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            p.Until(Swap, "Merchant Ribbon 1/1");
+            p.Do("click " + Swap + "/List/Content/Row1/Btn_trade");
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            p.Until(Swap, "Rope Coil 0/2");
+            p.Do("click Ep1ItemExchangeWindow/Frame/Close");
+            Choose(p, Merchant, "Goods by the tab", 3);
+            p.Until(Contri, "C: 500 / G: 0");
+            p.Do("click " + Contri + "/List/Content/Row1/Btn_buy");
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            p.Until("NoticePill", "Not enough contribution points.");
+            p.Do("click " + Contri + "/List/Content/Row0/Btn_buy");
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            p.Until(Contri + "/Header", "เงิน 530");
+            p.Do("click Ep7ContributionShopWindow/Frame/Close");
+
+            Choose(p, Smith, "Bring me steel", 0);
+            p.Until("Ep1RebuildWindow", "Btn_rebuild");
+            p.Do("click Ep1RebuildWindow/Frame/Close");
+            Choose(p, Smith, "Bring me steel", 1);
+            p.Until("RanProductWindow", "Iron Bar");
+            p.Do("click RanProductWindow/Frame/Close");
+            BuyAtMerchant(p, "BuyCell_1", 1, "430 Gold");                                       // a dull blade
+            BuyAtMerchant(p, "BuyCell_4", 1, "330 Gold");                                       // a primer
+            BuyAtMerchant(p, "BuyCell_2", 2, "270 Gold");
+            p.Do("click " + Pane + "/CloseBtn");
+            const string Chaos = "Ep7ChaosMachineWindow/Frame/Body";
+            Choose(p, Smith, "Bring me steel", 2);
+            p.Until(Chaos, "ใส่ไอเทม");
+            p.Do("click " + Chaos + "/Footer/Btn_ok");                                         // nothing put in
+            p.Until("NoticePill", "That item cannot go in the machine.");
+            p.Do("click " + Chaos + "/List/Content/Row0/Btn_pick");
+            p.Until("Ep1ChoiceWindow", "Dull Blade");
+            p.Do("click Ep1ChoiceWindow/Frame/Body/List/Content/Row0");
+            p.Do("click Ep1ChoiceWindow/Frame/Body/List/Content/Row0");
+            p.Until(Chaos, "วัตถุดิบครบแล้ว");
+            p.Do("click " + Chaos + "/Footer/Btn_ok");
+            Assert.Matches("The mix (worked|failed)\\.", p.Until("NoticePill", "The mix"));
+            p.Until(Chaos + "/Header", "เงิน 70");
+            p.Do("click Ep7ChaosMachineWindow/Frame/Close");
+
+            const string Box = "RanStorageWindow/Frame/Body", Bag = Box + "/Right/storebagView/Content/";
+            p.TapUntil(Keeper, Talk, "I keep what you leave with me");                          // the draught and the primer into the locker, used there
+            p.Do("click " + FirstRow);
+            p.Until(Box + "/Left/State", "Open");
+            p.Do("click " + Bag + "Cell" + (Bought + 2));
+            p.Do("click " + Bag + "Cell" + (Bought + 5));
+            p.Do("click " + Box + "/Right/SaveItems");
+            p.Until(Box + "/Left", "Cell1");
+            for (int i = 0; i < 2; i++)                                                         // the first cell each time: the used one leaves the list
+            {
+                p.Do("click " + Box + "/Left/Cell0");
+                p.Do("click " + Box + "/Left/UseItem");
+                p.Do("frames 20");
+            }
+            p.Do("click RanStorageWindow/Frame/Close");
+            p.Do("key K");
+            p.Until("SkillWindow", "SetSlot");
+        }
     }
 }
