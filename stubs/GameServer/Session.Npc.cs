@@ -811,7 +811,7 @@ namespace GameServer
         /// <summary>9103 as HandlePlayerExp reads it: chaNum, i64 exp, i64 max, level, stat and skill
         /// points, hp/max, mp/max, sp/max, u8 levelled.</summary>
         private void SendExp() =>
-            Send(NetMsgType.NET_MSG_PLAYER_EXP, new Pw().I32(ch.ChaNum).I64(ch.Exp).I64(ch.MaxExp).I32(ch.Level).I32(ch.StatPoint).I32(0)
+            Send(NetMsgType.NET_MSG_PLAYER_EXP, new Pw().I32(ch.ChaNum).I64(ch.Exp).I64(ch.MaxExp).I32(ch.Level).I32(ch.StatPoints).I32(ch.SkillPoints)
                 .I32(ch.Hp).I32(ch.MaxHp).I32(ch.Mp).I32(ch.MaxMp).I32(ch.Sp).I32(ch.MaxSp).U8(0), $"exp {ch.Exp}");
 
         /// <summary>ReadProg's record: id, step, count, i64 start, u8 talk, u8 qitem, u8 mob-all,
