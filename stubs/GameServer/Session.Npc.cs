@@ -328,7 +328,7 @@ namespace GameServer
 
         /// <summary>9137: i32 gaeaId, i32 channel → 9138 as HandleNpcShopStock reads it: i32 channel, i32 name
         /// length + UTF-8 sale type, i32 count, (mid, sid, turn number, i64 price, u8 exchange type, i32 give
-        /// count, u8 need count) each. An NPC without a shop gets 9141 reason 0.</summary>
+        /// count, u8 need count, (mid, sid, count) a need) each. An NPC without a shop gets 9141 reason 0.</summary>
         [Handles(NetMsgType.NET_MSG_NPC_SHOP_REQ)]
         private void OnNpcShopRequest(byte[] p)
         {
@@ -358,7 +358,7 @@ namespace GameServer
             var r = new Pr(p);
             var npc = NpcWorld.ByGaea(r.I32());
             int channel = r.I32(), mid = r.I32(), sid = r.I32(), count = r.I32();
-            var good = channel == 0 ? npc?.Goods?.FirstOrDefault(g => g.Mid == mid && g.Sid == sid) : null;
+            var good = channel == 0 ? npc?.Goods?.FirstOrDefault(g => g.Mid == mid && g.Sid == sid && g.Needs == null) : null;
             if (good == null || count <= 0) { ShopRefused(2, $"({mid},{sid}) not sold here"); return; }
             long cost = good.Price * count;
             if (ch.Money < cost) { ShopRefused(3, $"({mid},{sid}) x{count} costs {cost}, money {ch.Money}"); return; }
@@ -403,7 +403,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_REBUY_LIST_REQ)]
         private void OnRebuyListRequest(byte[] p) => SendRebuyList();
 
-        /// <summary>9337 as HandleRebuyList reads it: u8 supplies too (0), i32 count, (i64 price + item
+        /// <summary>9337 as HandleRebuyList reads it: u8 supplies too (the pill), i32 count, (i64 price + item
         /// record) each.</summary>
         private void SendRebuyList()
         {

@@ -141,7 +141,7 @@ namespace GameServer
         /// 9151 (3, 0).</summary>
         private void SetStartPoint(NpcWorld.Npc npc)
         {
-            ch.LastCallMap = npc.Map; ch.LastCallX = npc.X; ch.LastCallZ = npc.Z - 20f;
+            ch.LastCallMap = npc.Map; ch.LastCallX = npc.X; ch.LastCallZ = npc.Z - 100f;   // in front of the NPC, on the way it faces
             Store.Save();
             Send(NetMsgType.NET_MSG_LASTCALL_UPDATE, new Pw().I32(ch.LastCallMap).F32(ch.LastCallX).F32(0f).F32(ch.LastCallZ),
                  $"start point map {ch.LastCallMap} ({ch.LastCallX}, {ch.LastCallZ})");

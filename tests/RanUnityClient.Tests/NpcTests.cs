@@ -463,6 +463,10 @@ namespace RanUnityClient.Tests
             p.Do("click " + Locker + "/" + System.Text.RegularExpressions.Regex.Match(kept, "Item\\d+").Value);
             p.Until(Locker, s => !s.Contains("Ember Dust"));
             p.Do("click RanClubWindow/Frame/Close");
+
+            Buy(p, "BuyCell_5", "280 Gold");                                                    // a return scroll: to the healer's start point
+            UseFromBag(p, "Cell" + (Bought + 1), "Return Scroll");
+            p.Until("Player", s => PlayerDriver.Ground(s) == (230f, 0f));
         }
 
         /// <summary>Founds a club of that name at the clerk.</summary>
