@@ -32,12 +32,13 @@ namespace GameServer
 
         public static readonly Trade DustForToken = new Trade(262, 3, 265);
 
-        /// <summary>A self-buff: its price and the skill facts it puts on (main, sub, level), each for BuffSeconds.</summary>
+        /// <summary>A self-buff: its price and the skill facts it puts on (main, sub, level), each for BuffSeconds. The
+        /// blessings are skills 26/0-2 of their own, with no row in Data/skills: the buff bar shows them by their ids.</summary>
         public static readonly Dictionary<int, (long price, (int main, int sub, int level)[] facts)> Buffs = new Dictionary<int, (long, (int, int, int)[])>
         {
-            [BuffBaOnly] = (100, new[] { (0, 0, 0) }),
-            [BuffFull] = (300, new[] { (0, 0, 0), (1, 0, 1), (3, 0, 2) }),
-            [BuffFullNoBa] = (200, new[] { (1, 0, 1), (3, 0, 2) }),
+            [BuffBaOnly] = (100, new[] { (26, 0, 0) }),
+            [BuffFull] = (300, new[] { (26, 0, 0), (26, 1, 1), (26, 2, 2) }),
+            [BuffFullNoBa] = (200, new[] { (26, 1, 1), (26, 2, 2) }),
         };
         public const float BuffSeconds = 600f;
 
