@@ -13,7 +13,7 @@ using RanUnityClient.Network;
 namespace GameServer
 {
     /// <summary>One item the character holds: in the bag (Cell ≥ 0) or worn (Slot ≥ 0).</summary>
-    public sealed class HeldItem
+    public sealed partial class HeldItem
     {
         public long Guid { get; set; }
         public int Mid { get; set; }
@@ -163,7 +163,7 @@ namespace GameServer
         /// reader hands on as OwnedItem's wrapped, wrappedMid, wrappedSid).</summary>
         private static void Record(Pw w, HeldItem i)
         {
-            w.I32(i.Mid).I32(i.Sid).I32(i.Count).I64(0).U8(0).U8(i.GradeDamage).U8(i.GradeDefense).Raw(new byte[5]).I64(i.Guid);
+            w.I32(i.Mid).I32(i.Sid).I32(i.Count).I64(0).U8(i.Gen).U8(i.GradeDamage).U8(i.GradeDefense).Raw(new byte[5]).I64(i.Guid);
             w.U8(i.Options.Count);
             foreach (var o in i.Options) w.U8(o[0]).Raw(BitConverter.GetBytes((short)o[1]));
             if (i.WrappedMid == 0) w.U8(0);
@@ -234,6 +234,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_EQUIP_ITEM)]
         private void OnEquip(byte[] p)
         {
+            if (GearLocked("wear")) return;
             var r = new Pr(p);
             int mid = r.I32(), sid = r.I32(), slot = r.I32();
             long guid = r.Left >= 8 ? r.I64() : 0;
@@ -256,6 +257,7 @@ namespace GameServer
         [Handles(NetMsgType.NET_MSG_UNEQUIP_ITEM)]
         private void OnUnequip(byte[] p)
         {
+            if (GearLocked("take off")) return;
             int slot = new Pr(p).I32();
             var it = ch.Items.FirstOrDefault(i => i.Slot == slot);
             if (it == null) { ItemAction(1, $"nothing worn in slot {slot}"); return; }

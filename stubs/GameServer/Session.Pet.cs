@@ -9,7 +9,7 @@ using RanUnityClient.Network;
 namespace GameServer
 {
     /// <summary>The pet that lives in a pet card.</summary>
-    public sealed class PetState
+    public sealed partial class PetState
     {
         public int DbNum { get; set; }
         public long CardGuid { get; set; }
@@ -84,27 +84,25 @@ namespace GameServer
         /// u8 petType, i32 crowMid, crowSid, i16 style, color, f32 walk, run, i32 full, maxFull,
         /// u8 skill slots, 2 × (i32 mid, sid) active, u8 learned count + (i32 mid, sid, i16 level),
         /// f32 x, y, z, u8 sad, i32 skin mid, sid, f32 scale, i32 seconds, u8 styles, u8 colour
-        /// changeable, and per accessory slot u8 0 (none).
+        /// changeable, and per accessory slot u8 held + its record.
         /// </summary>
         private void SendPetInfo()
         {
             var pet = ch.Pet;
             var w = new Pw().I32(pet.DbNum).I32(pet.Out ? PetGaeaId : 0).I32(ch.ChaNum).Str16(pet.Name)
-                .U8(0).I32(PetRules.CrowMid).I32(PetRules.CrowSid).U16(0).U16(0x7FFF)
-                .F32(15f).F32(35f).I32(pet.Full).I32(pet.MaxFull).U8(1)
+                .U8(0).I32(PetRules.CrowMid).I32(PetRules.CrowSid).U16(pet.Style).U16(pet.Color)
+                .F32(15f).F32(35f).I32(pet.Full).I32(pet.MaxFull).U8(pet.SkillSlots)
                 .I32(pet.Active[0]).I32(pet.Active[1]).I32(pet.Active[2]).I32(pet.Active[3])
                 .U8(pet.Learned.Count);
             foreach (var l in pet.Learned) w.I32(l[0]).I32(l[1]).U16(l[2]);
-            w.F32(pet.X).F32(pet.Y).F32(pet.Z)
-             .U8(0).I32(-1).I32(-1).F32(1f).I32(0).U8(0).U8(0)
-             .U8(0).U8(0);
+            PetInfoTail(w.F32(pet.X).F32(pet.Y).F32(pet.Z).U8(0), pet);   // skin, looks, accessories: Session.PetCards.cs
             Send(NetMsgType.NET_MSG_PET_INFO, w, $"pet '{pet.Name}' {(pet.Out ? "out" : "in its card")}, full {pet.Full}/{pet.MaxFull}");
         }
 
         /// <summary>9383 as HandleSpawn reads it: i32 gaeaId, ownerNum, str name, i32 crowMid, crowSid, i16 style, color, f32 x, y, z, u8 sad.</summary>
         private Pw PetSpawnRecord() =>
             new Pw().I32(PetGaeaId).I32(ch.ChaNum).Str16(ch.Pet.Name).I32(PetRules.CrowMid).I32(PetRules.CrowSid)
-                .U16(0).U16(0x7FFF).F32(ch.Pet.X).F32(ch.Pet.Y).F32(ch.Pet.Z).U8(0);
+                .U16(ch.Pet.Style).U16(ch.Pet.Color).F32(ch.Pet.X).F32(ch.Pet.Y).F32(ch.Pet.Z).U8(0);
 
         /// <summary>Those who see the character: the others in the world on its channel and map.</summary>
         private IEnumerable<Session> Others => Program.Sessions.Where(s => s != this && s.inWorld && s.channel == channel && s.worldMap == worldMap);
@@ -275,10 +273,10 @@ namespace GameServer
             var pet = ch.Pet;
             bool clear = mid < 0 || sid < 0;
             int fb = pet?.Out != true ? 1
-                   : slot != 0 ? 2
+                   : slot < 0 || slot >= pet.SkillSlots ? 2
                    : clear ? 0
                    : !pet.Learned.Any(l => l[0] == mid && l[1] == sid) ? 3
-                   : pet.Active[2] == mid && pet.Active[3] == sid ? 4
+                   : pet.Active[2 - slot * 2] == mid && pet.Active[3 - slot * 2] == sid ? 4
                    : 0;
             if (fb == 0) { pet.Active[slot * 2] = clear ? -1 : mid; pet.Active[slot * 2 + 1] = clear ? -1 : sid; }
             Send(NetMsgType.NET_MSG_PET_CHANGE_ACTIVE_SKILL_FB, new Pw().U8(fb).U8(slot).I32(mid).I32(sid),
