@@ -14,11 +14,15 @@ namespace GameServer
     public sealed partial class HeldItem
     {
         public int Gen { get; set; }          // how the copy came to be (8: bound, it may not leave its owner)
+        public long Born { get; set; } = DateTimeOffset.UtcNow.ToUnixTimeSeconds();   // a timed item counts from here
+        public long PeriodEx { get; set; }    // seconds a costume extender added to a timed item
+        public int SetId { get; set; }        // the set option it holds, 0 none
     }
 
     public sealed partial class Character
     {
         public string EquipLockPin { get; set; } = "";
+        public int Reborn { get; set; }
     }
 
     /// <summary>The item kinds (typeId) of the gear cards, as the client's item table names them.</summary>
@@ -26,6 +30,9 @@ namespace GameServer
     {
         public const int Transfer = 81, RandomValue = 71, NonDrop = 72, LockEnable = -1921, LockRecover = -1920;
         public const int LockReset = 80, PinChange = 88, PinRecover = 89, Rebuild = 86, Seal = 85;
+        public const int SetInsert = 90, SetReroll = 91, RebornA = 92, RebornB = 93, CostumeExtender = 96;
+        public const int SetKinds = 4;        // the set options a set card draws from (ids 1-4)
+        public const int FlagDisguise = 0x10, FlagTimeLimit = 0x20;   // the item table's trade flags of a timed costume
         public const int Bound = 8;           // the gen of a non-drop copy (the client's IsBound)
     }
 
@@ -270,6 +277,134 @@ namespace GameServer
             Send((uint)NetMsgType.NET_MSG_EP7_RANDOM_OPTION_REBUILD, new Pw().U8(fb).ToArray(),
                  fb == 6 ? $"'{row.Name}' options {Opts(target)}" : $"rebuild refused ({fb})");
             if (fb == 6) SendItems("after the rebuild");
+        }
+
+        // ---- set options ------------------------------------------------------------------------------
+
+        /// <summary>
+        /// 10705 (insert) / 10706 (reroll): i64 card, i64 target. The card leaves the bag and the target (a suit in
+        /// the bag) takes a set option drawn from the stand-in's set kinds (a reroll: another than it held). Reply
+        /// the same id, u8 fb, u16 set id: insert 6 done, 5 a set option there already; reroll 5 done, 4 none there
+        /// to reroll; both 2 no such target, 3 not a suit, 1 not the card. Then the bag.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_EP7_SET_OPTION_INSERT)]
+        private void OnSetOptionInsert(byte[] p) => SetOption(p, true);
+
+        [Handles(NetMsgType.NET_MSG_EP7_SET_OPTION_REROLL)]
+        private void OnSetOptionReroll(byte[] p) => SetOption(p, false);
+
+        private void SetOption(byte[] p, bool insert)
+        {
+            var r = new Pr(p);
+            var card = BagItem(r.I64());
+            var target = BagItem(r.I64());
+            var row = target == null ? null : ItemData.Get(target.Mid, target.Sid);
+            int done = insert ? 6 : 5;
+            int fb = card == null || ItemData.Get(card.Mid, card.Sid)?.TypeId != (insert ? GearCards.SetInsert : GearCards.SetReroll) ? 1
+                   : row == null ? 2 : row.TypeId != 0 || row.SuitSlot < 0 ? 3
+                   : insert && target.SetId != 0 ? 5 : !insert && target.SetId == 0 ? 4 : done;
+            if (fb == done)
+            {
+                int id;
+                do id = Random.Shared.Next(1, GearCards.SetKinds + 1); while (id == target.SetId);
+                target.SetId = id;
+                Spend(card);
+                Store.Save();
+            }
+            Send((uint)(insert ? NetMsgType.NET_MSG_EP7_SET_OPTION_INSERT : NetMsgType.NET_MSG_EP7_SET_OPTION_REROLL),
+                 new Pw().U8(fb).U16(target?.SetId ?? 0).ToArray(), fb == done ? $"'{row.Name}' set option {target.SetId}" : $"set option refused ({fb})");
+            if (fb == done) SendItems("after the set card");
+        }
+
+        // ---- rebirth ----------------------------------------------------------------------------------
+
+        /// <summary>The row of Data/reborn for that many rebirths (as the client's reborn window reads it), or null.</summary>
+        private static JsonElement? RebornRow(int reborn)
+        {
+            if (!(ItemData.Load("reborn") is JsonElement f)) return null;
+            if (reborn >= (f.TryGetProperty("dwMaxReborn", out var m) ? m.GetInt32() : 0))
+                return f.TryGetProperty("rebornMax", out var max) && max.ValueKind == JsonValueKind.Object ? max : null;
+            foreach (var row in f.GetProperty("rows").EnumerateArray())
+                if (row.GetProperty("index").GetInt32() == reborn) return row;
+            return null;
+        }
+
+        /// <summary>
+        /// 10712 (card A, from its window) / 10713 (card B, at once): i64 card. With the level and the money its
+        /// row of Data/reborn asks, the card leaves the bag, the price is paid, and the character starts again at
+        /// the row's level with its stats and points, one rebirth more. Reply the same id, u8 fb (1 done, 0 no row,
+        /// 3 the card is not in the bag, 5 not that card, 6 too little money, 7 too low a level; B: 1 done, 0 not),
+        /// for B with i32 the rebirths; then the stats, the level, the money and the bag.
+        /// </summary>
+        [Handles(NetMsgType.NET_MSG_EP7_REBORN_A)]
+        private void OnRebornA(byte[] p) => Reborn(p, false);
+
+        [Handles(NetMsgType.NET_MSG_EP7_REBORN_B)]
+        private void OnRebornB(byte[] p) => Reborn(p, true);
+
+        private void Reborn(byte[] p, bool b)
+        {
+            var card = BagItem(new Pr(p).I64());
+            var row = RebornRow(ch.Reborn);
+            int Field(string k) => row.Value.TryGetProperty(k, out var v) ? v.GetInt32() : 0;
+            int fb = card == null ? 3 : ItemData.Get(card.Mid, card.Sid)?.TypeId != (b ? GearCards.RebornB : GearCards.RebornA) ? 5
+                   : row == null ? 0 : ch.Level < Field("wLevel") ? 7
+                   : ch.Money < (row.Value.TryGetProperty("dwPrice", out var pr) ? pr.GetInt64() : 0) ? 6 : 1;
+            if (fb == 1)
+            {
+                ch.Money -= (int)row.Value.GetProperty("dwPrice").GetInt64();
+                ch.Level = Math.Max(1, Field("wLevelAfter"));
+                ch.Exp = 0; ch.MaxExp = 100L * ch.Level;
+                ch.Stats = new[] { Field("pow"), Field("dex"), Field("spi"), Field("int"), Field("str"), Field("sta") };
+                ch.StatPoints = Field("wRemainStats");
+                ch.Reborn += Field("wRebornIncrease");
+                Spend(card);
+                Store.Save();
+            }
+            var w = new Pw().U8(b && fb != 1 ? 0 : fb);   // B's answer: 0 not done, else done
+            if (b) w.I32(ch.Reborn);
+            Send((uint)(b ? NetMsgType.NET_MSG_EP7_REBORN_B : NetMsgType.NET_MSG_EP7_REBORN_A), w.ToArray(),
+                 fb == 1 ? $"reborn ({ch.Reborn}): Lv.{ch.Level}, stats {string.Join(" ", ch.Stats)}" : $"rebirth refused ({fb})");
+            if (fb != 1) return;
+            SendStats();
+            SendProgress(false);
+            SendMoney();
+            SendItems("after the rebirth");
+        }
+
+        // ---- the costume extender ---------------------------------------------------------------------
+
+        /// <summary>The time limit (seconds) an item's row gives in Data/items (drug.timeLimitSec), 0 none.</summary>
+        private static long TimeLimitOf(int mid, int sid)
+        {
+            if (!(ItemData.Load("items") is JsonElement root)) return 0;
+            foreach (var j in root.GetProperty("items").EnumerateArray())
+                if (j.GetProperty("mainId").GetInt32() == mid && j.GetProperty("subId").GetInt32() == sid)
+                    return j.TryGetProperty("drug", out var d) && d.TryGetProperty("timeLimitSec", out var t) ? t.GetInt64() : 0;
+            return 0;
+        }
+
+        /// <summary>10704: i64 card, i64 target. A timed costume in the bag lasts the card's time (its row's time
+        /// limit) longer and the card leaves the bag. Reply 10704 u8 (1 done, 0 not done); then the bag.</summary>
+        [Handles(NetMsgType.NET_MSG_EP7_COSTUME_EXTEND)]
+        private void OnCostumeExtend(byte[] p)
+        {
+            var r = new Pr(p);
+            var card = BagItem(r.I64());
+            var target = BagItem(r.I64());
+            var row = target == null ? null : ItemData.Get(target.Mid, target.Sid);
+            int timed = GearCards.FlagDisguise | GearCards.FlagTimeLimit;
+            long more = card == null || ItemData.Get(card.Mid, card.Sid)?.TypeId != GearCards.CostumeExtender ? 0 : TimeLimitOf(card.Mid, card.Sid);
+            bool ok = more > 0 && row != null && (row.TradeFlags & timed) == timed;
+            if (ok)
+            {
+                target.PeriodEx += more;
+                Spend(card);
+                Store.Save();
+            }
+            Send((uint)NetMsgType.NET_MSG_EP7_COSTUME_EXTEND, new Pw().U8(ok ? 1 : 0).ToArray(),
+                 ok ? $"'{row.Name}' lasts {target.PeriodEx} s longer" : "costume extension refused");
+            if (ok) SendItems("after the costume extender");
         }
 
         // ---- the possible options (item info) ------------------------------------------------------

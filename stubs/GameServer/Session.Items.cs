@@ -159,15 +159,17 @@ namespace GameServer
 
         /// <summary>TryReadItemRecord: mid, sid, count, i64 born, u8 gen, u8 damage grade, u8 defense
         /// grade, 5 resist bytes, i64 guid, u8 option count + (u8 type, i16 value) each, u8 tail length:
-        /// 0, or for a wrapped item 17 (8 bytes, u8 flags 0x02, i32, i32 the packed item, which the
-        /// reader hands on as OwnedItem's wrapped, wrappedMid, wrappedSid).</summary>
+        /// 0, or for a wrapped item, an extended costume or a set option 38 (8 bytes, u8 flags 0x02 when
+        /// wrapped, i32, i32 the packed item, which the reader hands on as OwnedItem's wrapped, wrappedMid,
+        /// wrappedSid; i64 the added period, 9 bytes, u16 set id, u16).</summary>
         private static void Record(Pw w, HeldItem i)
         {
-            w.I32(i.Mid).I32(i.Sid).I32(i.Count).I64(0).U8(i.Gen).U8(i.GradeDamage).U8(i.GradeDefense).Raw(new byte[5]).I64(i.Guid);
+            w.I32(i.Mid).I32(i.Sid).I32(i.Count).I64(i.Born).U8(i.Gen).U8(i.GradeDamage).U8(i.GradeDefense).Raw(new byte[5]).I64(i.Guid);
             w.U8(i.Options.Count);
             foreach (var o in i.Options) w.U8(o[0]).Raw(BitConverter.GetBytes((short)o[1]));
-            if (i.WrappedMid == 0) w.U8(0);
-            else w.U8(17).Raw(new byte[8]).U8(0x02).I32(i.WrappedMid).I32(i.WrappedSid);
+            if (i.WrappedMid == 0 && i.PeriodEx == 0 && i.SetId == 0) w.U8(0);
+            else w.U8(38).Raw(new byte[8]).U8(i.WrappedMid == 0 ? 0 : 0x02).I32(i.WrappedMid).I32(i.WrappedSid)   // and (Session.GearCards.cs)
+                  .I64(i.PeriodEx).Raw(new byte[9]).U16(i.SetId).U16(0);                                     // period, set id
         }
 
         /// <summary>Puts count of an item in the bag: onto its own stacks first, then into free cells.

@@ -137,7 +137,7 @@ namespace GameServer
 
         /// <summary>
         /// 9357: i64 kit guid, i64 vehicle guid. Reply 9358 u8 result, i32 vehicle dbNum: 0 fitted
-        /// (the kit leaves the bag), 2 not a booster kit, 3 not the vehicle held, 5 fitted already.
+        /// (the kit or boost card leaves the bag), 2 not a booster kit, 3 not the vehicle held, 5 fitted already.
         /// </summary>
         [Handles(NetMsgType.NET_MSG_BIKE_BOOST_LEARN)]
         private void OnBoostLearn(byte[] p)
@@ -146,7 +146,7 @@ namespace GameServer
             var kit = BagItem(r.I64());
             long vehicleGuid = r.I64();
             var v = VehicleOf();
-            int fb = kit == null || kit.Mid != PetRules.BoostKit ? 2
+            int fb = kit == null || ItemData.Get(kit.Mid, kit.Sid)?.TypeId is not (63 or 83) ? 2   // the bike's kit, the boost card
                    : v == null || v.Guid != vehicleGuid ? 3
                    : v.HasBooster ? 5
                    : 0;
@@ -200,8 +200,8 @@ namespace GameServer
 
         /// <summary>
         /// 9727: u8 kind (0 bike: 12 × u16 colours; 1 car: 2). Reply 9728 u8 kind, u8 code, 12 × u16
-        /// colours: 5 painted (a paint card leaves the bag; the others get 9729: i32 chaNum, 12 × u16),
-        /// 1 no paint card, 2 no vehicle, 3 not that kind of vehicle.
+        /// colours: 5 painted (a paint card of that kind leaves the bag; the others get 9729: i32 chaNum,
+        /// 12 × u16), 1 no paint card, 2 no vehicle, 3 not that kind of vehicle (the car card on the bike).
         /// </summary>
         [Handles(NetMsgType.NET_MSG_VEHICLE_COLOR_REQ)]
         private void OnVehicleColor(byte[] p)
@@ -210,7 +210,7 @@ namespace GameServer
             int kind = r.U8();
             var colors = new int[VehicleRules.ColorSlots];
             for (int i = 0; i < VehicleRules.ColorSlots && r.Left >= 2; i++) colors[i] = r.U16();
-            var card = HeldOf(PetRules.PaintCard);
+            var card = CardOf(kind == VehicleRules.KindBike ? 62 : 82);   // the bike's or the car's paint card
             var v = VehicleOf();
             int code = card == null ? 1 : v == null ? 2 : kind != VehicleRules.KindBike ? 3 : 5;
             if (code == 5)
