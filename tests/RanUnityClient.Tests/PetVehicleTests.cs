@@ -103,6 +103,52 @@ namespace RanUnityClient.Tests
             Assert.True(Walk(a) < walked / 1.3f, "off the bike the walk is plain again");
         }
 
+        [Fact]
+        public void PetCardsChangeItsSlotsLookAndDress_CarCardsBoostTheBikeButPaintOnlyACar()
+        {
+            var a = m_game.InWorld("Petra");
+            ItemsTests.BuyFromTrader(a, "BuyCell_8");                             // the Pet Card Case (Data/items 250-253)
+            OpenBag(a);
+            UseFromBag(a, StartingBag + 0, "Puppy Card");
+            UseFromBag(a, 23, "Pet Card Case");                                   // twin skill 23, costume 24, dye 25, trim 26,
+            a.Do("key L");                                                        // ribbon 27, car booster 28, car paint 29
+            a.Until("Pane/Slot1", "ยังไม่เปิด");
+            a.Do("key L");
+            UseFromBag(a, 23, "Pet Twin Skill Card");
+            a.Do("key L");
+            a.Until("Pane/Slot1", s => s.Contains("B: ") && !s.Contains("ยังไม่เปิด"));
+            a.Do("key L");
+            UseFromBag(a, 24, "Pet Costume Pack");
+            a.Do("key L");
+            a.Until("RanPetWindow", "(เหลือ ");                                    // dressed as a crow for an hour
+            a.Do("key L");
+            UseFromBag(a, 26, "Pet Trim Card");
+            a.Until("Sheet", "Style3");
+            a.Do("click Sheet/Style2");
+            a.Until("RanHudMobile/NoticePill", "เปลี่ยนทรงสัตว์เลี้ยงแล้ว");
+            a.Do("key L");
+            UseFromBag(a, 25, "Pet Dye Card");
+            a.Until("Sheet", "Swatch5");
+            a.Do("click Sheet/Swatch5");
+            a.Until("RanHudMobile/NoticePill", "เปลี่ยนสีสัตว์เลี้ยงแล้ว");
+            a.Do("key L");
+            UseFromBag(a, 27, "Pet Ribbon");                                      // its button is Wear: on the pet
+            a.Do("key L");
+            a.Until("Pane/Acc0", "Pet Ribbon");
+            a.Do("click Pane/Acc0/Off");
+            a.Until("Pane/Acc0", "ว่าง");
+            a.Do("key L");
+
+            UseFromBag(a, 28, "Car Booster Card");                                // the bike takes the booster
+            a.Until("RanHudMobile/NoticePill", "Booster fitted.");
+            UseFromBag(a, 29, "Car Paint Card");
+            a.Until("Ep1VehicleColorWindow", "Btn_color_save");
+            a.Do("click Btn_color_save");
+            a.Until("RanConfirmDialog", "BodyText");
+            a.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            a.Until("RanHudMobile/NoticePill", "Only cars can be painted with this.");
+        }
+
         /// <summary>Whether the vehicle window's part slot A holds a part: a tap on it asks to take it off.</summary>
         static bool PartOn(PlayerDriver p)
         {
