@@ -1,8 +1,9 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
 // Session.GearCards.cs: the cards that act on gear (option transfer 9672, random values 9673, non-drop 9674,
-// option rebuild 10707), the equip lock (9667-9669, its state in 9660), the personal lock's cards (10718-10720)
-// and the item info's "possible options" (envelope 5357). Layouts by the client's readers (Ep1/Ep1CardState.cs,
-// World/Ep7Net.cs, UI/Hud/Ep7MaxRvPreview.cs); the options come from Data/random_options.
+// option rebuild 10707, set options 10705/10706, costume extender 10704), the equip lock (9667-9669, its state in
+// 9660), the personal lock's cards (10718-10720), rebirth (10712/10713, by Data/reborn) and the item info's
+// "possible options" (envelope 5357). Layouts by the client's readers (Ep1/Ep1CardState.cs, World/Ep7Net.cs,
+// UI/Hud/Ep7MaxRvPreview.cs); the options come from Data/random_options.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -55,7 +56,8 @@ namespace GameServer
         // ---- cards on a piece of gear (state 9660, then the bag) ---------------------------------
 
         /// <summary>9672: i64 source, i64 target (suits, worn or in the bag). An option transfer card leaves the bag and
-        /// the source's options and grades go to the target; the source keeps none. Then 9660 and the bag.</summary>
+        /// the source's options and grades go to the target; the source keeps none. Then 9660, the bag (and the combat
+        /// sheet, when one is worn).</summary>
         [Handles(NetMsgType.NET_MSG_EP1_ITEM_TRANSFER)]
         private void OnItemTransfer(byte[] p)
         {
@@ -71,6 +73,7 @@ namespace GameServer
             Store.Save();
             SendCardState($"options {Opts(to)} moved to {to.Mid}/{to.Sid}");
             SendItems("after the transfer");
+            if (from.Slot >= 0 || to.Slot >= 0) SendCombatStats();   // worn grades moved
         }
 
         /// <summary>9673: i64 card, i64 target. The random value card leaves the bag and the target's random options
@@ -334,7 +337,7 @@ namespace GameServer
         /// row of Data/reborn asks, the card leaves the bag, the price is paid, and the character starts again at
         /// the row's level with its stats and points, one rebirth more. Reply the same id, u8 fb (1 done, 0 no row,
         /// 3 the card is not in the bag, 5 not that card, 6 too little money, 7 too low a level; B: 1 done, 0 not),
-        /// for B with i32 the rebirths; then the stats, the level, the money and the bag.
+        /// for B with i32 the rebirths; then the stats, the combat sheet, the level, the money and the bag.
         /// </summary>
         [Handles(NetMsgType.NET_MSG_EP7_REBORN_A)]
         private void OnRebornA(byte[] p) => Reborn(p, false);
@@ -367,6 +370,7 @@ namespace GameServer
                  fb == 1 ? $"reborn ({ch.Reborn}): Lv.{ch.Level}, stats {string.Join(" ", ch.Stats)}" : $"rebirth refused ({fb})");
             if (fb != 1) return;
             SendStats();
+            SendCombatStats();
             SendProgress(false);
             SendMoney();
             SendItems("after the rebirth");

@@ -110,9 +110,8 @@ namespace RanUnityClient.Tests
             p.Do($"click {ReworkWin}Footer/Btn_ok");
             Confirm(p);
             Notice(p, "The item is rebuilt.");
-            p.Until(ReworkWin + "Header", "การ์ดรีบิลด์ในกระเป๋า: 0");
-            Assert.Contains($"text=\"{kept}\"", p.Screen(ReworkWin + "List"));
-            Assert.Contains("ไม่ใช้การ์ดผนึก", p.Screen(ReworkWin + "List"));                     // the seal is spent too
+            p.Until(ReworkWin + "List", s => s.Contains("ไม่ใช้การ์ดผนึก") && s.Contains($"text=\"{kept}\""));   // the seal is spent too
+            Assert.Contains("การ์ดรีบิลด์ในกระเป๋า: 0", p.Screen(ReworkWin + "Header"));
             p.Do($"click {ReworkWin}Footer/Btn_close");
 
             Use(p, SetCharm);                                                               // a set option, then another
