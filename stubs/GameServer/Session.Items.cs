@@ -331,6 +331,7 @@ namespace GameServer
         private void OnUseItem(byte[] p)
         {
             var (it, row) = InBag(p);
+            if (TryUseCard(it, row)) return;                       // the Ep1 stat reset card (Session.ItemCards.cs)
             if (row == null || row.DrugId == 0) { ItemAction(1, "nothing to use"); return; }
             int d = row.DrugId, v = row.CureVolume;
             if (d == 1 || d == 4 || d == 6) ch.Hp = Math.Min(ch.MaxHp, ch.Hp + v);

@@ -76,7 +76,7 @@ namespace GameServer
         {
             int battle = Wars.All.Sum(w => w.Fighters.Where(f => account.Characters.Any(c => c.ChaNum == f.Key)).Sum(f => f.Value.Score));
             Send(NetMsgType.NET_MSG_EP1_ENVELOPE_SC, new Pw().U16(InfoReq).I32((int)(account.RealPoints + account.LockedPoints)).I32(battle).I32(account.GameTimeMinutes)
-                .Str32(account.Email).U16(Store.MaxCharacters - account.Characters.Count).I32(account.PinHash != null ? 1 : 0), "user info");
+                .Str32(account.Email).U16(Slots - account.Characters.Count).I32(account.PinHash != null ? 1 : 0), "user info");
         }
 
         /// <summary>2119: old password, new password, PIN (the password where there is none).</summary>

@@ -110,7 +110,10 @@ namespace UnityPlayer
                 }
             }
             if (depth == 0 && !(t is RectTransform))
+            {
                 sb.Append(FormattableString.Invariant($"  at ({t.position.x:0.##}, {t.position.y:0.##}, {t.position.z:0.##})"));
+                if (t.localScale != Vector3.one) sb.Append(FormattableString.Invariant($"  scale={t.localScale.x:0.##}"));
+            }
             sb.Append('\n');
             foreach (Transform child in t) DumpTree(child, depth + 1, sb);
         }

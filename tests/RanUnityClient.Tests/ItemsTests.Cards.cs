@@ -1,0 +1,148 @@
+using Xunit;
+
+namespace RanUnityClient.Tests
+{
+    /// <summary>The cards that change the character (Session.ItemCards.cs), bought free at the trader and used from the bag.</summary>
+    public sealed partial class ItemsTests
+    {
+        const string Trader = "Mob_2000111_crow111", TraderTalk = "RanNpcTalkWindow/Frame/Body", TraderShop = "RanNpcShopWindow/Frame/Body/";
+        const string Choice = "Ep1ChoiceWindow/Frame/Body/List/Content/";
+
+        /// <summary>Buys the trader's goods in those cells, one each, in that order: they take the bag's first free cells,
+        /// from 23 (14 starting items, then 9 pet and vehicle cells); the server has sold the last once this returns.</summary>
+        void BuyCards(PlayerDriver p, string last, params int[] cells)
+        {
+            if (p.Screen("RanRosterDiag") != null) p.Do("click RanRosterDiag/Panel/Close");
+            p.TapUntil(Trader, TraderTalk, "Show me your goods");
+            p.Do("click " + TraderTalk + "/Rows/Content/Row");
+            p.Until("RanNpcShopWindow", "BuyCell_21");
+            foreach (int c in cells)
+            {
+                p.Do($"click {TraderShop}Grid/GridContent/BuyCell_{c}");
+                p.Do($"click {TraderShop}DetailPane/ActionBtn");
+            }
+            m_game.Server.WaitFor($"bought \\({last}\\) x1");
+            p.Do($"click {TraderShop}DetailPane/CloseBtn");
+        }
+
+        /// <summary>Uses the card in that bag cell from the item info.</summary>
+        static void Use(PlayerDriver p, string cell, string name)
+        {
+            Detail(Bag(p), cell, name);
+            p.Do("click DetailBtn0");
+        }
+
+        /// <summary>Picks a row of the card's choice window (a first tap selects, a second confirms).</summary>
+        static void Pick(PlayerDriver p, string row)
+        {
+            p.Until(Choice, row);
+            p.Do("click " + Choice + row);
+            p.Do("click " + Choice + row);
+        }
+
+        [Fact]
+        public void Cards_HairNameSizeNameColourKillFeedAndFirecracker_TheOtherSeesTheLookNameSizeAndBurst()
+        {
+            var a = m_game.InWorld("Carder");
+            var b = m_game.InWorld("Onlooker");
+            b.Log();
+            BuyCards(a, "206,3", 8, 11, 18, 20, 20, 21, 21, 16);   // hairstyle, name, stature, 2 name ink, 2 kill banner, popper
+
+            Use(a, "Cell23", "Hairstyle Card");
+            a.Until("RanLookCardWindow/Frame/Body/Grid", "Cell3");
+            a.Do("click RanLookCardWindow/Frame/Body/Grid/Cell3");
+            a.Do("click RanLookCardWindow/Frame/Body/Ok");
+            a.Until("NoticePill", "Your hair is changed.");
+            b.Until("RemotePlayer_*_Carder", s => b.Log().Contains("'Hair_m_03'"));              // rebuilt with the new hair
+
+            Use(a, "Cell24", "Name Card");
+            a.Do("type RanRenameWindow/Frame/Body/Field Cdr");                                     // too short: the window says so
+            a.Do("click RanRenameWindow/Frame/Body/Ok");
+            a.Until("NoticePill", "ชื่อต้องยาว 4-16 ตัวอักษร");
+            a.Do("type RanRenameWindow/Frame/Body/Field Onlooker");                                // taken: the server says so
+            a.Do("click RanRenameWindow/Frame/Body/Ok");
+            a.Until("NoticePill", "That name is taken.");
+            Use(a, "Cell24", "Name Card");                                                         // the card is still there
+            a.Do("type RanRenameWindow/Frame/Body/Field Cardella");
+            a.Do("click RanRenameWindow/Frame/Body/Ok");
+            a.Until("NoticePill", "เปลี่ยนชื่อเป็น 'Cardella' แล้ว");
+            a.Until("RanHudMobile/Layout_vitals", "Cardella");
+            b.Until("RemotePlayer_*_Cardella", "Name  text=\"Cardella\"");
+
+            Use(a, "Cell25", "Stature Card");
+            Pick(a, "Row12");                                                                       // 112%
+            b.Until("RemotePlayer_*_Cardella", "scale=1.12");
+
+            Use(a, "Cell26", "Name Ink Card");
+            Pick(a, "Row4");                                                                        // colour 5
+            a.Do("frames 20");
+            Use(a, "Cell27", "Name Ink Card");                                                      // the second card shows it as the current one
+            Assert.Contains("สีปัจจุบัน", a.Until(Choice + "Row4", "Text"));
+            a.Do("click Ep1ChoiceWindow/Frame/Close");
+
+            Use(a, "Cell28", "Kill Banner Card");
+            Pick(a, "Row3");
+            a.Do("frames 20");
+            Use(a, "Cell29", "Kill Banner Card");
+            Assert.Contains("ใช้อยู่", a.Until(Choice + "Row3", "Text"));
+            a.Do("click Ep1ChoiceWindow/Frame/Close");
+
+            Use(a, "Cell30", "Sky Popper");
+            b.Until("Firecracker", s => true);                                   // the burst where Cardella stands
+            Detail(Bag(a), "Cell0", "Padded Knuckles");
+            a.Do("click Cell30");                                                                   // spent: an empty cell
+            Assert.Contains("Padded Knuckles", a.Screen("RanInventoryWindow/Frame/Body/Detail"));
+        }
+
+        [Fact]
+        public void Cards_StatResetsSlotSchoolClassAndGender_PointsComeBack_TheListShowsTheNewClass()
+        {
+            var p = m_game.InWorld("Shifter");
+            BuyCards(p, "202,0", 14, 15, 17, 19, 13, 12);   // tonic, clean slate, slot, transfer, calling, mirror
+            p.Do("key C");
+            p.Until("RanStatusWindow", "PointValue  text=\"3\"");
+            p.Do("key C");
+
+            Use(p, "Cell23", "Fresh Start Tonic");                                                  // every placed point back
+            p.Until("RanStatsResetWindow", "5  →  -5");
+            p.Do("click RanStatsResetWindow/Frame/Body/Ok");
+            p.Until("NoticePill", "Your stat and skill points are given back.");
+            p.Do("key C");
+            p.Until("RanStatusWindow", "PointValue  text=\"33\"");
+            p.Do("click StatPlus0");                                                               // one placed again
+            p.Do("click StatApply");
+            p.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
+            p.Until("RanStatusWindow", "PointValue  text=\"32\"");
+            p.Do("key C");
+            Use(p, "Cell24", "Clean Slate Card");                                                   // asked first, then back
+            p.Until("RanConfirmDialog", "Ok");
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            p.Do("key C");
+            p.Until("RanStatusWindow", "PointValue  text=\"33\"");
+            p.Do("key C");
+
+            Use(p, "Cell25", "Slot Card");
+            p.Until("NoticePill", "เพิ่มช่องตัวละครแล้ว 1 ช่อง");
+
+            Use(p, "Cell26", "Transfer Letter");
+            Pick(p, "Row1");
+            m_game.Server.WaitFor("school 1");
+
+            Use(p, "Cell27", "Calling Card");
+            p.Until("RanClassChangeWindow", "Cell0");
+            p.Do("click RanClassChangeWindow/Frame/Body/Grid/Cell0");
+            p.Do("click RanClassChangeWindow/Frame/Body/Ok");
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            string list = p.Until("CharacterListPanel/ProfilePanel", "Class  text=\"นักดาบ (Male)\"");   // the class picked, back on the list
+            Assert.Contains("School  text=\"Hanbul Campus\"", list);                                      // and the school the letter gave
+
+            p.Enter("Shifter");
+            Use(p, "Cell28", "Mirror Card");
+            p.Until("RanLookCardWindow/Frame/Body/Grid", "Cell7");
+            p.Do("click RanLookCardWindow/Frame/Body/Grid/Cell1");                                  // face 1
+            p.Do("click RanLookCardWindow/Frame/Body/Grid/Cell7");                                  // hair 1
+            p.Do("click RanLookCardWindow/Frame/Body/Ok");
+            p.Until("CharacterListPanel/ProfilePanel", "Class  text=\"นักดาบ (Female)\"");
+        }
+    }
+}
