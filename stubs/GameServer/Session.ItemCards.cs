@@ -13,12 +13,14 @@ namespace GameServer
     {
         /// <summary>Character slots added by character cards, over Store.MaxCharacters.</summary>
         public int CardSlots { get; set; }
+        /// <summary>Until when (unix seconds) premium sets made the account premium.</summary>
+        public long PremiumUntil { get; set; }
     }
 
     public sealed partial class Session
     {
         // Envelope inner ids (Ep1ItemCards, Ep1Gaps1).
-        private const ushort CharCardReq = 3456, CharCardFb = 3457, ResetSkStReq = 3450, ResetSkStFb = 3451;
+        private const ushort CharCardReq = 3456, CharCardFb = 3457, PremiumReq = 3465, PremiumFb = 3466, ResetSkStReq = 3450, ResetSkStFb = 3451;
 
         /// <summary>The character slots of this account: the plain ones and those added by cards.</summary>
         private int Slots => Store.MaxCharacters + account.CardSlots;
@@ -348,6 +350,25 @@ namespace GameServer
             }
             Send(NetMsgType.NET_MSG_EP1_ENVELOPE_SC, new Pw().U16(CharCardFb).I32(e), e == 1 ? $"slots now {Slots}" : "no character card");
             if (card != null) SendItems("character card spent");
+        }
+
+        /// <summary>3465: i64 guid. A premium set (20) adds its days (its drug volume) to the account's premium, from now
+        /// or from when it ends, and is spent: 3466 as Ep1ItemCards reads it (i64 until, i64 seconds added, i32: 1 done,
+        /// 2 no such card), and the bag.</summary>
+        [Envelope(PremiumReq)]
+        private void OnPremiumSet(byte[] p)
+        {
+            var card = CardByGuid(new Pr(p, 2).I64(), 20);
+            long add = card == null ? 0 : ItemData.Get(card.Mid, card.Sid).CureVolume * 86400L;
+            if (card != null)
+            {
+                account.PremiumUntil = Math.Max(account.PremiumUntil, DateTimeOffset.UtcNow.ToUnixTimeSeconds()) + add;
+                Spend(card);
+                Store.Save();
+            }
+            Send(NetMsgType.NET_MSG_EP1_ENVELOPE_SC, new Pw().U16(PremiumFb).I64(account.PremiumUntil).I64(add).I32(card == null ? 2 : 1),
+                 card == null ? "no premium set" : $"premium +{add / 86400} day(s)");
+            if (card != null) SendItems("premium set spent");
         }
     }
 }

@@ -95,10 +95,10 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
-        public void Cards_StatResetsSlotSchoolClassAndGender_PointsComeBack_TheListShowsTheNewClass()
+        public void Cards_StatResetsSlotPremiumSchoolClassAndGender_PointsComeBack_TheListShowsTheNewClassSchoolAndSex()
         {
             var p = m_game.InWorld("Shifter");
-            BuyCards(p, "202,0", 14, 15, 17, 19, 13, 12);   // tonic, clean slate, slot, transfer, calling, mirror
+            BuyCards(p, "205,1", 14, 15, 17, 19, 13, 12, 22);   // tonic, clean slate, slot, transfer, calling, mirror, premium
             p.Do("key C");
             p.Until("RanStatusWindow", "PointValue  text=\"3\"");
             p.Do("key C");
@@ -123,6 +123,8 @@ namespace RanUnityClient.Tests
 
             Use(p, "Cell25", "Slot Card");
             p.Until("NoticePill", "เพิ่มช่องตัวละครแล้ว 1 ช่อง");
+            Use(p, "Cell29", "Premium Week");
+            p.Until("NoticePill", "พรีเมียม +7 วัน");
 
             Use(p, "Cell26", "Transfer Letter");
             Pick(p, "Row1");
