@@ -17,10 +17,17 @@ namespace GameServer
         public long PremiumUntil { get; set; }
     }
 
+    public sealed partial class Character
+    {
+        /// <summary>The colours costume colour cards gave worn pieces: [slot, colour 1, colour 2].</summary>
+        public System.Collections.Generic.List<int[]> ItemColors { get; set; } = new System.Collections.Generic.List<int[]>();
+    }
+
     public sealed partial class Session
     {
         // Envelope inner ids (Ep1ItemCards, Ep1Gaps1).
-        private const ushort CharCardReq = 3456, CharCardFb = 3457, PremiumReq = 3465, PremiumFb = 3466, ResetSkStReq = 3450, ResetSkStFb = 3451;
+        private const ushort CharCardReq = 3456, CharCardFb = 3457, PremiumReq = 3465, PremiumFb = 3466,
+            ItemColorReq = 4714, ItemColorFb = 4715, ItemColorBrd = 4716, ResetSkStReq = 3450, ResetSkStFb = 3451;
 
         /// <summary>The character slots of this account: the plain ones and those added by cards.</summary>
         private int Slots => Store.MaxCharacters + account.CardSlots;
@@ -369,6 +376,32 @@ namespace GameServer
             Send(NetMsgType.NET_MSG_EP1_ENVELOPE_SC, new Pw().U16(PremiumFb).I64(account.PremiumUntil).I64(add).I32(card == null ? 2 : 1),
                  card == null ? "no premium set" : $"premium +{add / 86400} day(s)");
             if (card != null) SendItems("premium set spent");
+        }
+
+        /// <summary>4714: u32 slot, u16 colour 1, u16 colour 2. With a costume colour card (65) in the bag and a dyeable
+        /// piece (its row's itemColor on) worn in that slot, the card is spent and the piece takes the colours: 4715 as
+        /// Ep7ItemColorNet reads it (u32 3 done, 1 no card, 2 not that slot; u32 slot, u16, u16), 4716 (u32 chaNum, then
+        /// the same) to the others on the map, and the bag.</summary>
+        [Envelope(ItemColorReq)]
+        private void OnItemColor(byte[] p)
+        {
+            var r = new Pr(p, 2);
+            int slot = (int)r.U32(), c1 = r.U16(), c2 = r.U16();
+            var card = CardOfType(65);
+            var worn = ch.Items.FirstOrDefault(i => i.Slot == slot);
+            uint fb = card == null ? 1u : worn == null || !ItemData.Get(worn.Mid, worn.Sid).ItemColorOn ? 2u : 3u;
+            if (fb == 3)
+            {
+                ch.ItemColors.RemoveAll(c => c[0] == slot);
+                ch.ItemColors.Add(new[] { slot, c1, c2 });
+                Spend(card);
+                Store.Save();
+            }
+            Send(NetMsgType.NET_MSG_EP1_ENVELOPE_SC, new Pw().U16(ItemColorFb).I32((int)fb).I32(slot).U16(c1).U16(c2), $"slot {slot} colours {c1},{c2}: {fb}");
+            if (fb != 3) return;
+            foreach (var other in Others)
+                other.Send(NetMsgType.NET_MSG_EP1_ENVELOPE_SC, new Pw().U16(ItemColorBrd).I32(ch.ChaNum).I32(slot).U16(c1).U16(c2), $"'{ch.Name}' slot {slot} colours");
+            SendItems("costume colour card spent");
         }
     }
 }

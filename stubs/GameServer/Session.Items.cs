@@ -47,6 +47,7 @@ namespace GameServer
             public int WrapBoxMid = -1, WrapBoxSid = -1;
             public int BookMid = -1, BookSid = -1;         // the skill a skill book teaches
             public string RandomOpt = "";
+            public bool ItemColorOn;                       // a piece costume colour cards may dye (Session.ItemCards.cs)
             public List<(int mid, int sid, int count)> Box = new List<(int, int, int)>();
         }
 
@@ -98,6 +99,7 @@ namespace GameServer
                         if (j.TryGetProperty("grinding", out var g)) r.GrindType = I(g, "type");
                         if (j.TryGetProperty("wrapperBox", out var wb)) { r.WrapBoxMid = I(wb, "mainId"); r.WrapBoxSid = I(wb, "subId"); }
                         if (j.TryGetProperty("skillBook", out var sb)) { r.BookMid = I(sb, "mainId", -1); r.BookSid = I(sb, "subId", -1); }
+                        if (j.TryGetProperty("itemColor", out var ic) && ic.TryGetProperty("on", out var on)) r.ItemColorOn = on.GetBoolean();
                         if (j.TryGetProperty("randomOpt", out var ro) && ro.TryGetProperty("name", out var ron)) r.RandomOpt = ron.GetString();
                         if (j.TryGetProperty("box", out var b))
                             foreach (var e in b.EnumerateArray()) r.Box.Add((I(e, "mainId"), I(e, "subId"), Math.Max(1, I(e, "count"))));

@@ -98,7 +98,7 @@ namespace RanUnityClient.Tests
         public void Cards_StatResetsSlotPremiumSchoolClassAndGender_PointsComeBack_TheListShowsTheNewClassSchoolAndSex()
         {
             var p = m_game.InWorld("Shifter");
-            BuyCards(p, "205,1", 14, 15, 17, 19, 13, 12, 22);   // tonic, clean slate, slot, transfer, calling, mirror, premium
+            BuyCards(p, "207,1", 14, 15, 17, 19, 13, 12, 22, 23, 24);   // tonic, clean slate, slot, transfer, calling, mirror, premium, smock, dye
             p.Do("key C");
             p.Until("RanStatusWindow", "PointValue  text=\"3\"");
             p.Do("key C");
@@ -125,6 +125,16 @@ namespace RanUnityClient.Tests
             p.Until("NoticePill", "เพิ่มช่องตัวละครแล้ว 1 ช่อง");
             Use(p, "Cell29", "Premium Week");
             p.Until("NoticePill", "พรีเมียม +7 วัน");
+
+            Use(p, "Cell31", "Dye Card");                                                           // nothing worn takes colour
+            p.Until("NoticePill", "ช่องที่เลือกเปลี่ยนสีไม่ได้");
+            Use(p, "Cell30", "Plain Smock");                                                        // worn
+            Use(p, "Cell31", "Dye Card");
+            p.Until("Ep7ItemColorWindow/Frame/Body/List/Content/Row1", "Plain Smock");
+            p.Do("click Ep7ItemColorWindow/Frame/Body/List/Content/Row4/Swatch3");
+            p.Do("click Ep7ItemColorWindow/Frame/Body/Footer/Btn_ok");
+            p.Until("NoticePill", "เปลี่ยนสีไอเทมแล้ว");
+            m_game.Server.WaitFor("slot 1 colours .*: 3");
 
             Use(p, "Cell26", "Transfer Letter");
             Pick(p, "Row1");
