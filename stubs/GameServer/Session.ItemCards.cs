@@ -17,6 +17,13 @@ namespace GameServer
         public long PremiumUntil { get; set; }
     }
 
+    public sealed partial class HeldItem
+    {
+        /// <summary>The costume a piece wears over its look (a disguise item put on it), 0 for none.</summary>
+        public int DisguiseMid { get; set; }
+        public int DisguiseSid { get; set; }
+    }
+
     public sealed partial class Character
     {
         /// <summary>The colours costume colour cards gave worn pieces: [slot, colour 1, colour 2].</summary>
@@ -27,7 +34,8 @@ namespace GameServer
     {
         // Envelope inner ids (Ep1ItemCards, Ep1Gaps1).
         private const ushort CharCardReq = 3456, CharCardFb = 3457, PremiumReq = 3465, PremiumFb = 3466,
-            ItemColorReq = 4714, ItemColorFb = 4715, ItemColorBrd = 4716, ResetSkStReq = 3450, ResetSkStFb = 3451;
+            ItemColorReq = 4714, ItemColorFb = 4715, ItemColorBrd = 4716,
+            DisguiseReq = 3394, DisguiseFb = 3395, CleanserReq = 3447, CleanserFb = 3448, DisjunctionReq = 3483, DisjunctionFb = 3484, ResetSkStReq = 3450, ResetSkStFb = 3451;
 
         /// <summary>The character slots of this account: the plain ones and those added by cards.</summary>
         private int Slots => Store.MaxCharacters + account.CardSlots;
@@ -402,6 +410,77 @@ namespace GameServer
             foreach (var other in Others)
                 other.Send(NetMsgType.NET_MSG_EP1_ENVELOPE_SC, new Pw().U16(ItemColorBrd).I32(ch.ChaNum).I32(slot).U16(c1).U16(c2), $"'{ch.Name}' slot {slot} colours");
             SendItems("costume colour card spent");
+        }
+
+        // ---- costumes: put on (the bag drag), washed off (cleanser), split off (disjunction) --------------
+
+        private void EnvelopeCode(ushort inner, int code, string note) => Send(NetMsgType.NET_MSG_EP1_ENVELOPE_SC, new Pw().U16(inner).I32(code), note);
+
+        /// <summary>3394 (a costume dropped on a piece in the bag): i64 piece guid, i64 costume guid. A costume (the
+        /// disguise flag 0x10) of the piece's slot goes onto a plain piece (typeId 0) that wears none: the costume leaves the
+        /// bag. 3395 as Ep1Gaps1 reads it: i32 1 done, 2 not in the bag, 3 no costume, 4 not a suit, 5 another slot, 6 one
+        /// worn already; the bag.</summary>
+        [Envelope(DisguiseReq)]
+        private void OnDisguise(byte[] p)
+        {
+            var r = new Pr(p, 2);
+            HeldItem target = BagItem(r.I64()), costume = BagItem(r.I64());
+            var t = target == null ? null : ItemData.Get(target.Mid, target.Sid);
+            var c = costume == null ? null : ItemData.Get(costume.Mid, costume.Sid);
+            int code = t == null || c == null || target == costume ? 2
+                     : (c.TradeFlags & 0x10) == 0 ? 3
+                     : t.TypeId != 0 || c.TypeId != 0 || t.SuitSlot < 0 || (t.TradeFlags & 0x10) != 0 ? 4
+                     : t.SuitSlot != c.SuitSlot ? 5
+                     : target.DisguiseMid != 0 ? 6 : 1;
+            if (code == 1)
+            {
+                (target.DisguiseMid, target.DisguiseSid) = (costume.Mid, costume.Sid);
+                Spend(costume);
+                Store.Save();
+            }
+            EnvelopeCode(DisguiseFb, code, code == 1 ? $"'{c.Name}' on '{t.Name}'" : $"costume refused ({code})");
+            if (code == 1) SendItems("costume on");
+        }
+
+        /// <summary>3447: i64 piece guid, i64 cleanser guid. A cleanser (13) washes the costume off a piece (the costume
+        /// is gone) and is spent. 3448: i32 1 done, 2 no cleanser, 3 no such piece, 4 no costume on it; the bag.</summary>
+        [Envelope(CleanserReq)]
+        private void OnCleanser(byte[] p)
+        {
+            var r = new Pr(p, 2);
+            var target = BagItem(r.I64());
+            var cleanser = CardByGuid(r.I64(), 13);
+            int code = cleanser == null ? 2 : target == null ? 3 : target.DisguiseMid == 0 ? 4 : 1;
+            if (code == 1)
+            {
+                target.DisguiseMid = target.DisguiseSid = 0;
+                Spend(cleanser);
+                Store.Save();
+            }
+            EnvelopeCode(CleanserFb, code, $"cleanser: {code}");
+            if (code == 1) SendItems("cleanser spent");
+        }
+
+        /// <summary>3483: i64 card guid, i64 piece guid. A disjunction card (23) splits the costume off a piece: the
+        /// costume comes back to the bag as itself and the card is spent. 3484 as Ep1ItemCards reads it: i32 1 done, 0
+        /// no card, 2 no such piece, 3 no bag room for the costume, 4 no costume on it; the bag.</summary>
+        [Envelope(DisjunctionReq)]
+        private void OnDisjunction(byte[] p)
+        {
+            var r = new Pr(p, 2);
+            var card = CardByGuid(r.I64(), 23);
+            var target = BagItem(r.I64());
+            int code = card == null ? 0 : target == null ? 2 : target.DisguiseMid == 0 ? 4
+                     : card.Count > 1 && ch.Items.Count(i => i.Slot < 0) >= BagCells ? 3 : 1;
+            if (code == 1)
+            {
+                Spend(card);
+                Give(target.DisguiseMid, target.DisguiseSid, 1);
+                target.DisguiseMid = target.DisguiseSid = 0;
+                Store.Save();
+            }
+            EnvelopeCode(DisjunctionFb, code, $"disjunction: {code}");
+            if (code == 1) SendItems("disjunction card spent");
         }
     }
 }

@@ -13,7 +13,7 @@ using RanUnityClient.Network;
 namespace GameServer
 {
     /// <summary>One item the character holds: in the bag (Cell ≥ 0) or worn (Slot ≥ 0).</summary>
-    public sealed class HeldItem
+    public sealed partial class HeldItem
     {
         public long Guid { get; set; }
         public int Mid { get; set; }
@@ -162,14 +162,17 @@ namespace GameServer
         /// <summary>TryReadItemRecord: mid, sid, count, i64 born, u8 gen, u8 damage grade, u8 defense
         /// grade, 5 resist bytes, i64 guid, u8 option count + (u8 type, i16 value) each, u8 tail length:
         /// 0, or for a wrapped item 17 (8 bytes, u8 flags 0x02, i32, i32 the packed item, which the
-        /// reader hands on as OwnedItem's wrapped, wrappedMid, wrappedSid).</summary>
+        /// reader hands on as OwnedItem's wrapped, wrappedMid, wrappedSid), or for an item with a costume
+        /// 34 (the same, 9 bytes, i32, i32 the costume: OwnedItem's disguiseMid, disguiseSid).</summary>
         private static void Record(Pw w, HeldItem i)
         {
             w.I32(i.Mid).I32(i.Sid).I32(i.Count).I64(0).U8(0).U8(i.GradeDamage).U8(i.GradeDefense).Raw(new byte[5]).I64(i.Guid);
             w.U8(i.Options.Count);
             foreach (var o in i.Options) w.U8(o[0]).Raw(BitConverter.GetBytes((short)o[1]));
-            if (i.WrappedMid == 0) w.U8(0);
-            else w.U8(17).Raw(new byte[8]).U8(0x02).I32(i.WrappedMid).I32(i.WrappedSid);
+            if (i.WrappedMid == 0 && i.DisguiseMid == 0) w.U8(0);
+            else if (i.DisguiseMid == 0) w.U8(17).Raw(new byte[8]).U8(0x02).I32(i.WrappedMid).I32(i.WrappedSid);
+            else w.U8(34).Raw(new byte[8]).U8(i.WrappedMid == 0 ? 0 : 0x02).I32(i.WrappedMid).I32(i.WrappedSid)
+                  .Raw(new byte[9]).I32(i.DisguiseMid).I32(i.DisguiseSid);                    // the costume (Session.ItemCards.cs)
         }
 
         /// <summary>Puts count of an item in the bag: onto its own stacks first, then into free cells.

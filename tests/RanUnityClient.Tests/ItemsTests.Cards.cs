@@ -40,6 +40,30 @@ namespace RanUnityClient.Tests
             p.Do("click " + Choice + row);
         }
 
+        /// <summary>The name of the list row whose dump holds that text.</summary>
+        static string RowOf(string list, string text)
+        {
+            string row = null;
+            foreach (string line in list.Split('\n'))
+            {
+                var m = System.Text.RegularExpressions.Regex.Match(line, "^\\s*(Row\\d+)");
+                if (m.Success) row = m.Groups[1].Value;
+                if (line.Contains(text)) return row;
+            }
+            return null;
+        }
+
+        /// <summary>Moves the Festival Hat (cell 13) onto the Straw Cap (cell 32) in the bag and confirms: the costume goes on.</summary>
+        static void PutOnCap(PlayerDriver p)
+        {
+            Bag(p).Do("click BagButton5");                                                          // move
+            p.Do("click Cell13");
+            p.Do("click Cell32");
+            Assert.Contains("Straw Cap", p.Until("RanConfirmDialog", "Festival Hat"));
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            p.Until("NoticePill", "The costume is on.");
+        }
+
         [Fact]
         public void Cards_HairNameSizeNameColourKillFeedAndFirecracker_TheOtherSeesTheLookNameSizeAndBurst()
         {
@@ -98,7 +122,8 @@ namespace RanUnityClient.Tests
         public void Cards_StatResetsSlotPremiumSchoolClassAndGender_PointsComeBack_TheListShowsTheNewClassSchoolAndSex()
         {
             var p = m_game.InWorld("Shifter");
-            BuyCards(p, "207,1", 14, 15, 17, 19, 13, 12, 22, 23, 24);   // tonic, clean slate, slot, transfer, calling, mirror, premium, smock, dye
+            BuyCards(p, "208,0", 14, 15, 17, 19, 13, 12, 22, 23, 24, 25, 26, 27);   // tonic, clean slate, slot, transfer, calling, mirror,
+                                                                                       // premium, smock, dye, cap, wash water, splitting card
             p.Do("key C");
             p.Until("RanStatusWindow", "PointValue  text=\"3\"");
             p.Do("key C");
@@ -135,6 +160,29 @@ namespace RanUnityClient.Tests
             p.Do("click Ep7ItemColorWindow/Frame/Body/Footer/Btn_ok");
             p.Until("NoticePill", "เปลี่ยนสีไอเทมแล้ว");
             m_game.Server.WaitFor("slot 1 colours .*: 3");
+
+            PutOnCap(p);                                                                           // the hat over the cap
+            Use(p, "Cell34", "Splitting Card");
+            Pick(p, RowOf(p.Until(Choice, "Quilted Jacket"), "Quilted Jacket"));                   // one with no costume: refused
+            p.Until("RanConfirmDialog", "Quilted Jacket");
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            p.Until("NoticePill", "ไอเทมนี้ไม่มีโฉมซ้อน");
+            Use(p, "Cell34", "Splitting Card");
+            Pick(p, RowOf(p.Until(Choice, "Straw Cap"), "Straw Cap"));
+            p.Until("RanConfirmDialog", "Straw Cap");
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            p.Until("NoticePill", "แยกโฉมสำเร็จ");
+            Detail(Bag(p), "Cell13", "Festival Hat");                                              // the hat back in its cell
+            PutOnCap(p);
+            Use(p, "Cell33", "Wash Water");
+            Assert.Contains("Festival Hat", p.Until(Choice + "Row0", "Straw Cap"));                  // only the piece with a costume
+            Pick(p, "Row0");
+            p.Until("RanConfirmDialog", "Straw Cap");
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            p.Until("NoticePill", "The costume is removed.");
+            Detail(Bag(p), "Cell0", "Padded Knuckles");
+            p.Do("click Cell13");                                                                  // the hat is gone
+            Assert.Contains("Padded Knuckles", p.Screen("RanInventoryWindow/Frame/Body/Detail"));
 
             Use(p, "Cell26", "Transfer Letter");
             Pick(p, "Row1");
