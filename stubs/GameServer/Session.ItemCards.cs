@@ -1,8 +1,10 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
 // Session.ItemCards.cs: the cards used from the bag that change the character: its look (hair, hair style, hair
-// colour, face), name, gender, class, school, placed stats, scale, name colour and kill feed, a firecracker, and a
-// character slot. Each card leaves the bag when it does its job; what the others see goes to them.
+// colour, face), name, gender, class, school, placed stats, scale, name colour and kill feed, a firecracker, a
+// character slot, premium days, a worn piece's colours, and the costume over a piece (put on, washed off, split off).
+// Each card leaves the bag when it does its job; what the others see goes to them.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using RanUnityClient.Network;
@@ -27,15 +29,15 @@ namespace GameServer
     public sealed partial class Character
     {
         /// <summary>The colours costume colour cards gave worn pieces: [slot, colour 1, colour 2].</summary>
-        public System.Collections.Generic.List<int[]> ItemColors { get; set; } = new System.Collections.Generic.List<int[]>();
+        public List<int[]> ItemColors { get; set; } = new List<int[]>();
     }
 
     public sealed partial class Session
     {
-        // Envelope inner ids (Ep1ItemCards, Ep1Gaps1).
-        private const ushort CharCardReq = 3456, CharCardFb = 3457, PremiumReq = 3465, PremiumFb = 3466,
-            ItemColorReq = 4714, ItemColorFb = 4715, ItemColorBrd = 4716,
-            DisguiseReq = 3394, DisguiseFb = 3395, CleanserReq = 3447, CleanserFb = 3448, DisjunctionReq = 3483, DisjunctionFb = 3484, ResetSkStReq = 3450, ResetSkStFb = 3451;
+        // Envelope inner ids (Ep1ItemCards, Ep1Gaps1, Ep7ItemColorNet).
+        private const ushort DisguiseReq = 3394, DisguiseFb = 3395, CleanserReq = 3447, CleanserFb = 3448, ResetSkStReq = 3450, ResetSkStFb = 3451,
+            CharCardReq = 3456, CharCardFb = 3457, PremiumReq = 3465, PremiumFb = 3466, DisjunctionReq = 3483, DisjunctionFb = 3484,
+            ItemColorReq = 4714, ItemColorFb = 4715, ItemColorBrd = 4716;
 
         /// <summary>The character slots of this account: the plain ones and those added by cards.</summary>
         private int Slots => Store.MaxCharacters + account.CardSlots;
