@@ -262,9 +262,18 @@ namespace GameServer
         /// the others on the map and to itself.</summary>
         private void CardLookToAll()
         {
-            var w = new Pw().I32(ch.ChaNum).F32(ch.CardScale).U16(ch.NameColorOn ? ch.NameColor : 0).U8(ch.KillFeed);
-            Send(NetMsgType.NET_MSG_EP1_LOOK_BRD, w, "card look");
-            foreach (var other in Others) other.Send(NetMsgType.NET_MSG_EP1_LOOK_BRD, w, $"'{ch.Name}' card look");
+            Send(NetMsgType.NET_MSG_EP1_LOOK_BRD, CardLook(), "card look");
+            foreach (var other in Others) other.Send(NetMsgType.NET_MSG_EP1_LOOK_BRD, CardLook(), $"'{ch.Name}' card look");
+        }
+
+        private Pw CardLook() => new Pw().I32(ch.ChaNum).F32(ch.CardScale).U16(ch.NameColorOn ? ch.NameColor : 0).U8(ch.KillFeed);
+
+        /// <summary>After its spawn to another that comes into the map or that it meets there: its card look, if the cards
+        /// changed it.</summary>
+        private void CardLookTo(Session other)
+        {
+            if (ch.CardScale != 1f || ch.NameColorOn || ch.KillFeed != 0)
+                other.Send(NetMsgType.NET_MSG_EP1_LOOK_BRD, CardLook(), $"'{ch.Name}' card look");
         }
 
         /// <summary>9662: f32 scale. With a scale card (75) in the bag and a scale of the picker's (88% to 112%), the card
