@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace RanUnityClient.Tests
@@ -8,17 +10,23 @@ namespace RanUnityClient.Tests
         const string Trader = "Mob_2000111_crow111", TraderTalk = "RanNpcTalkWindow/Frame/Body", TraderShop = "RanNpcShopWindow/Frame/Body/";
         const string Choice = "Ep1ChoiceWindow/Frame/Body/List/Content/";
 
-        /// <summary>Buys the trader's goods in those cells, one each, in that order: they take the bag's first free cells,
-        /// from 23 (14 starting items, then 9 pet and vehicle cells); the server has sold the last once this returns.</summary>
-        void BuyCards(PlayerDriver p, string last, params int[] cells)
+        /// <summary>Buys the trader's goods of those names, one each, in that order (found by their names, which a tap on a
+        /// cell shows): they take the bag's first free cells, from 23 (14 starting items, then 9 pet and vehicle cells); the
+        /// server has sold the last (its main, sub id) once this returns.</summary>
+        void BuyCards(PlayerDriver p, string last, params string[] names)
         {
             if (p.Screen("RanRosterDiag") != null) p.Do("click RanRosterDiag/Panel/Close");
             p.TapUntil(Trader, TraderTalk, "Show me your goods");
             p.Do("click " + TraderTalk + "/Rows/Content/Row");
-            p.Until("RanNpcShopWindow", "BuyCell_21");
-            foreach (int c in cells)
+            var cellOf = new Dictionary<string, string>();
+            foreach (Match m in Regex.Matches(p.Until("RanNpcShopWindow", "BuyCell_0"), "BuyCell_\\d+"))
             {
-                p.Do($"click {TraderShop}Grid/GridContent/BuyCell_{c}");
+                p.Do($"click {TraderShop}Grid/GridContent/{m.Value}");
+                cellOf[Regex.Match(p.Screen(TraderShop + "DetailPane/Name"), "text=\"(.*)\"").Groups[1].Value] = m.Value;
+            }
+            foreach (string name in names)
+            {
+                p.Do($"click {TraderShop}Grid/GridContent/{cellOf[name]}");
                 p.Do($"click {TraderShop}DetailPane/ActionBtn");
             }
             m_game.Server.WaitFor($"bought \\({last}\\) x1");
@@ -46,7 +54,7 @@ namespace RanUnityClient.Tests
             string row = null;
             foreach (string line in list.Split('\n'))
             {
-                var m = System.Text.RegularExpressions.Regex.Match(line, "^\\s*(Row\\d+)");
+                var m = Regex.Match(line, "^\\s*(Row\\d+)");
                 if (m.Success) row = m.Groups[1].Value;
                 if (line.Contains(text)) return row;
             }
@@ -70,7 +78,8 @@ namespace RanUnityClient.Tests
             var a = m_game.InWorld("Carder");
             var b = m_game.InWorld("Onlooker");
             b.Log();
-            BuyCards(a, "206,3", 8, 11, 18, 20, 20, 21, 21, 16);   // hairstyle, name, stature, 2 name ink, 2 kill banner, popper
+            BuyCards(a, "204,0", "Hairstyle Card", "Name Card", "Stature Card", "Name Ink Card", "Name Ink Card", "Kill Banner Card",
+                     "Kill Banner Card", "Sky Popper");
 
             Use(a, "Cell23", "Hairstyle Card");
             a.Until("RanLookCardWindow/Frame/Body/Grid", "Cell3");
@@ -119,11 +128,11 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
-        public void Cards_StatResetsSlotPremiumSchoolClassAndGender_PointsComeBack_TheListShowsTheNewClassSchoolAndSex()
+        public void Cards_StatsSlotPremiumDyeCostumesSchoolClassAndGender_EachDoesItsJob_TheListShowsTheNewClassSchoolAndSex()
         {
             var p = m_game.InWorld("Shifter");
-            BuyCards(p, "208,0", 14, 15, 17, 19, 13, 12, 22, 23, 24, 25, 26, 27);   // tonic, clean slate, slot, transfer, calling, mirror,
-                                                                                       // premium, smock, dye, cap, wash water, splitting card
+            BuyCards(p, "208,0", "Fresh Start Tonic", "Clean Slate Card", "Slot Card", "Transfer Letter", "Calling Card", "Mirror Card",
+                     "Premium Week", "Plain Smock", "Dye Card", "Straw Cap", "Wash Water", "Splitting Card");
             p.Do("key C");
             p.Until("RanStatusWindow", "PointValue  text=\"3\"");
             p.Do("key C");
