@@ -121,7 +121,7 @@ namespace RanUnityClient.Tests
             a.Do("click Ep1ChoiceWindow/Frame/Close");
 
             Use(a, "Cell30", "Sky Popper");
-            b.Until("Firecracker", s => true);                                   // the burst where Cardella stands
+            b.Until("Firecracker", s => true);                                                      // the burst where Cardella stands
             Detail(Bag(a), "Cell0", "Padded Knuckles");
             a.Do("click Cell30");                                                                   // spent: an empty cell
             Assert.Contains("Padded Knuckles", a.Screen("RanInventoryWindow/Frame/Body/Detail"));
