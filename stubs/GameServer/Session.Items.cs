@@ -47,6 +47,7 @@ namespace GameServer
             public int WrapBoxMid = -1, WrapBoxSid = -1;
             public int BookMid = -1, BookSid = -1;         // the skill a skill book teaches
             public string RandomOpt = "";
+            public bool ItemColorOn;                       // a piece costume colour cards may dye (Session.ItemCards.cs)
             public List<(int mid, int sid, int count)> Box = new List<(int, int, int)>();
         }
 
@@ -98,6 +99,7 @@ namespace GameServer
                         if (j.TryGetProperty("grinding", out var g)) r.GrindType = I(g, "type");
                         if (j.TryGetProperty("wrapperBox", out var wb)) { r.WrapBoxMid = I(wb, "mainId"); r.WrapBoxSid = I(wb, "subId"); }
                         if (j.TryGetProperty("skillBook", out var sb)) { r.BookMid = I(sb, "mainId", -1); r.BookSid = I(sb, "subId", -1); }
+                        if (j.TryGetProperty("itemColor", out var ic) && ic.TryGetProperty("on", out var on)) r.ItemColorOn = on.GetBoolean();
                         if (j.TryGetProperty("randomOpt", out var ro) && ro.TryGetProperty("name", out var ron)) r.RandomOpt = ron.GetString();
                         if (j.TryGetProperty("box", out var b))
                             foreach (var e in b.EnumerateArray()) r.Box.Add((I(e, "mainId"), I(e, "subId"), Math.Max(1, I(e, "count"))));
@@ -159,17 +161,18 @@ namespace GameServer
 
         /// <summary>TryReadItemRecord: mid, sid, count, i64 born, u8 gen, u8 damage grade, u8 defense
         /// grade, 5 resist bytes, i64 guid, u8 option count + (u8 type, i16 value) each, u8 tail length:
-        /// 0, or for a wrapped item, an extended costume or a set option 38 (8 bytes, u8 flags 0x02 when
-        /// wrapped, i32, i32 the packed item, which the reader hands on as OwnedItem's wrapped, wrappedMid,
-        /// wrappedSid; i64 the added period, 9 bytes, u16 set id, u16).</summary>
+        /// 0, or for a wrapped item, an extended costume, a set option or a costume 38 (8 bytes, u8 flags
+        /// 0x02 when wrapped, i32, i32 the packed item, which the reader hands on as OwnedItem's wrapped,
+        /// wrappedMid, wrappedSid; i64 the added period, a byte, i32, i32 the costume: OwnedItem's disguiseMid,
+        /// disguiseSid; u16 set id, u16).</summary>
         private static void Record(Pw w, HeldItem i)
         {
             w.I32(i.Mid).I32(i.Sid).I32(i.Count).I64(i.Born).U8(i.Gen).U8(i.GradeDamage).U8(i.GradeDefense).Raw(new byte[5]).I64(i.Guid);
             w.U8(i.Options.Count);
             foreach (var o in i.Options) w.U8(o[0]).Raw(BitConverter.GetBytes((short)o[1]));
-            if (i.WrappedMid == 0 && i.PeriodEx == 0 && i.SetId == 0) w.U8(0);
+            if (i.WrappedMid == 0 && i.PeriodEx == 0 && i.SetId == 0 && i.DisguiseMid == 0) w.U8(0);
             else w.U8(38).Raw(new byte[8]).U8(i.WrappedMid == 0 ? 0 : 0x02).I32(i.WrappedMid).I32(i.WrappedSid)   // and (Session.GearCards.cs)
-                  .I64(i.PeriodEx).Raw(new byte[9]).U16(i.SetId).U16(0);                                     // period, set id
+                  .I64(i.PeriodEx).U8(0).I32(i.DisguiseMid).I32(i.DisguiseSid).U16(i.SetId).U16(0);          // period, costume (Session.ItemCards.cs), set id
         }
 
         /// <summary>Puts count of an item in the bag: onto its own stacks first, then into free cells.
@@ -335,6 +338,7 @@ namespace GameServer
         private void OnUseItem(byte[] p)
         {
             var (it, row) = InBag(p);
+            if (TryUseCard(it, row)) return;                       // the Ep1 stat reset card (Session.ItemCards.cs)
             if (row == null || row.DrugId == 0) { ItemAction(1, "nothing to use"); return; }
             int d = row.DrugId, v = row.CureVolume;
             if (d == 1 || d == 4 || d == 6) ch.Hp = Math.Min(ch.MaxHp, ch.Hp + v);
