@@ -113,7 +113,6 @@ namespace GameServer
 
     public sealed partial class Session
     {
-        private const int BagCells = 60;   // GameSession.UsableCells before any line card
 
         // ---- the bag ---------------------------------------------------------------------------
 
@@ -331,6 +330,7 @@ namespace GameServer
         private void OnUseItem(byte[] p)
         {
             var (it, row) = InBag(p);
+            if (TryUseMore(it, row)) return;   // Session.ItemUse.cs
             if (row == null || row.DrugId == 0) { ItemAction(1, "nothing to use"); return; }
             int d = row.DrugId, v = row.CureVolume;
             if (d == 1 || d == 4 || d == 6) ch.Hp = Math.Min(ch.MaxHp, ch.Hp + v);
@@ -457,6 +457,7 @@ namespace GameServer
         {
             var (it, row) = InBag(p);
             if (row == null) { ItemAction(11, "no such box in the bag"); return; }
+            if (TryOpenMore(it, row)) return;   // Session.ItemUse.cs
             if (row.TypeId != 12 || row.Box.Count == 0) { ItemAction(12, $"'{row.Name}' is not a box"); return; }
             var before = ch.Items.Select(i => (i, i.Count, i.Cell)).ToList();
             long nextGuid = ch.NextGuid;

@@ -89,7 +89,8 @@ namespace GameServer
                     new Row(2, 2, KindBasic, IconTrade, ActBasic, BasicMarket),
                 },
             }, new[] { new Good(110, 0, 300), new Good(111, 0, 5000), new Good(112, 0, 50),
-                     new Good(113, 0, 100), new Good(114, 0, 100), new Good(115, 0, 100), new Good(116, 0, 200) }),
+                     new Good(113, 0, 100), new Good(114, 0, 100), new Good(115, 0, 100), new Good(116, 0, 200),
+                     new Good(220, 0, 20) }),   // the sampler crate of the items used from the bag (Session.ItemUse.cs)
             new Npc(2, 112, "Keeper Oda", "keeper.ntk", -170f, 60f, false, new Dictionary<int, Row[]>
             {
                 [1] = new[] { new Row(1, 1, KindBasic, IconStorage, ActBasic, BasicStorage) },
