@@ -8,28 +8,28 @@ namespace RanUnityClient.Tests
     /// trader's Sampler Crate holds, each used as a user does.</summary>
     public sealed partial class ItemsTests
     {
-        const string Trader = "Mob_2000111_crow111", Talk = "RanNpcTalkWindow/Frame/Body";
-        const string Chat = "ChatPeek", Choice = "Ep1ChoiceWindow", Shop = "RanNpcShopWindow/Frame/Body";
+        const string CrateTrader = "Mob_2000111_crow111", CrateTalk = "RanNpcTalkWindow/Frame/Body";
+        const string UseChat = "ChatPeek", UseChoice = "Ep1ChoiceWindow", CrateShop = "RanNpcShopWindow/Frame/Body";
 
         /// <summary>A new character with the crate bought at the trader and opened: its first stack in cell 1 (where the crate was bought, in place of the blade sold for it), the others from cell 23.</summary>
-        PlayerDriver Crate(string name)
+        PlayerDriver WithCrate(string name)
         {
             var p = m_game.InWorld(name);
             if (p.Screen("RanRosterDiag") != null) p.Do("click RanRosterDiag/Panel/Close");
-            p.TapUntil(Trader, Talk, "Show me your goods");
-            p.Do("click " + Talk + "/Rows/Content/Row");
-            p.Until(Shop, "BuyCell_7");
-            p.Do("click " + Shop + "/Tab3");                                                 // the other class's blade sold for 20
-            p.Until(Shop + "/Grid", "SellCell_1");
-            p.Do("click " + Shop + "/Grid/GridContent/SellCell_1");
-            p.Do("click " + Shop + "/DetailPane/ActionBtn");
-            p.Until(Shop + "/DetailPane/Money", "20 Gold");
-            p.Do("click " + Shop + "/Tab0");
-            p.Until(Shop + "/Grid", "BuyCell_7");
-            p.Do("click " + Shop + "/Grid/GridContent/BuyCell_7");                          // the crate, for 20, into the blade's cell
-            p.Do("click " + Shop + "/DetailPane/ActionBtn");
-            p.Until(Shop + "/DetailPane/Money", " 0 Gold");
-            p.Do("click " + Shop + "/DetailPane/CloseBtn");
+            p.TapUntil(CrateTrader, CrateTalk, "Show me your goods");
+            p.Do("click " + CrateTalk + "/Rows/Content/Row");
+            p.Until(CrateShop, "BuyCell_7");
+            p.Do("click " + CrateShop + "/Tab3");                                                 // the other class's blade sold for 20
+            p.Until(CrateShop + "/Grid", "SellCell_1");
+            p.Do("click " + CrateShop + "/Grid/GridContent/SellCell_1");
+            p.Do("click " + CrateShop + "/DetailPane/ActionBtn");
+            p.Until(CrateShop + "/DetailPane/Money", "20 Gold");
+            p.Do("click " + CrateShop + "/Tab0");
+            p.Until(CrateShop + "/Grid", "BuyCell_7");
+            p.Do("click " + CrateShop + "/Grid/GridContent/BuyCell_7");                          // the crate, for 20, into the blade's cell
+            p.Do("click " + CrateShop + "/DetailPane/ActionBtn");
+            p.Until(CrateShop + "/DetailPane/Money", " 0 Gold");
+            p.Do("click " + CrateShop + "/DetailPane/CloseBtn");
             p.Do("frames 30");
             Detail(Bag(p), "Cell1", "Sampler Crate");
             p.Do("click DetailBtn0");
@@ -38,26 +38,83 @@ namespace RanUnityClient.Tests
         }
 
         /// <summary>Uses the item in that cell and waits until the chat shows that text.</summary>
-        static string Use(PlayerDriver p, string cell, string name, string chat)
+        static string UseCell(PlayerDriver p, string cell, string name, string chat)
         {
             Detail(Bag(p), cell, name);
             p.Do("click DetailBtn0");
-            return chat == null ? null : p.Until(Chat, chat);
+            return chat == null ? null : p.Until(UseChat, chat);
+        }
+
+        /// <summary>Picks that row of the choice window: a tap picks it, a second confirms.</summary>
+        static void PickRow(PlayerDriver p, int row)
+        {
+            p.Do($"click {UseChoice}/Frame/Body/List/Content/Row{row}");
+            p.Do($"click {UseChoice}/Frame/Body/List/Content/Row{row}");
         }
 
         [Fact]
-        public void UseMore_TheCratesCardsAndBoxes_DrawByTheirRates_TheKeyWithNoChestIsRefused()
+        public void UseMore_TheCratesBoxesAndCards_DrawByTheirRates_ThePotionAndEmoteTrays_AKeyWithNoChestIsRefused()
         {
-            var p = Crate("Tinkerer");
-            Use(p, "Cell27", "Copper Luck Token", null);                                     // a draw: a tonic, a whetstone or nothing
-            p.Until(Chat, s => s.Contains("ได้รับ Red Tonic") || s.Contains("ได้รับ Whetstone") || s.Contains("เปิดกล่องพลาด"));
-            Use(p, "Cell29", "Bag Line Card", null);
+            var p = WithCrate("Tinkerer");
+            UseCell(p, "Cell27", "Copper Luck Token", null);                                     // a draw: a tonic, a whetstone or nothing
+            p.Until(UseChat, s => s.Contains("ได้รับ Red Tonic") || s.Contains("ได้รับ Whetstone") || s.Contains("เปิดกล่องพลาด"));
+            UseCell(p, "Cell29", "Bag Line Card", null);
             p.Until("NoticePill", "Your bag has grown by a row.");
-            Use(p, "Cell30", "Riddle Box", null);
-            p.Until(Chat, s => new[] { "Swift Feet", "Wild Time", "Strong Arm", "Quick Study", "Study Gift", "Good Luck", "Boom", "Oh No",
+            UseCell(p, "Cell30", "Riddle Box", null);
+            p.Until(UseChat, s => new[] { "Swift Feet", "Wild Time", "Strong Arm", "Quick Study", "Study Gift", "Good Luck", "Boom", "Oh No",
                                        "Swifter Feet", "Wild Madness", "Stronger Arm", "Mending" }.Any(s.Contains));
-            Use(p, "Cell28", "Locker Link Card", null);
+            UseCell(p, "Cell28", "Locker Link Card", null);
             Assert.NotNull(p.Until("RanStorageWindow", "Frame"));
+
+            UseCell(p, "Cell36", "Mystery Key", null);
+            p.Until(UseChoice, "Mystery Chest");
+            PickRow(p, 0);
+            p.Until(UseChat, s => s.Contains("ได้รับ Iron Ore") || s.Contains("ได้รับ Scrap Voucher"));
+            UseCell(p, "Cell37", "Mystery Key", "ไม่มีไอเทมที่ใช้กับบัตรนี้ได้");                     // the second key: no chest left
+            UseCell(p, "Cell38", "Gacha Ticket", null);
+            p.Until(UseChat, s => s.Contains("ได้รับ Gift Wrap") || s.Contains("ได้รับ Reshaping Card"));
+            UseCell(p, "Cell39", "Merit Card", null);
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            p.Until(UseChat, "Contribution points added.");
+            UseCell(p, "Cell40", "Swap Point Card", "Exchange points added: 15.");
+            UseCell(p, "Cell41", "Pick-One Box", null);
+            p.Until("Ep7BoxSpecificWindow", "Return Scroll");
+            p.Do("click Ep7BoxSpecificWindow/Frame/Body/List/Content/Row2");
+            p.Do("click Ep7BoxSpecificWindow/Frame/Body/Footer/Btn_ok");
+            p.Until(UseChat, "The item is in your bag.");
+
+            UseCell(p, "Cell32", "Pass Upgrade Card", null);
+            UseCell(p, "Cell33", "Pass Step Card", null);
+            p.Do("key I");
+            for (int i = 0; i < 3 && p.Screen("RanMenuWindow") == null; i++) { p.Do("key Backquote"); p.Do("frames 20"); }
+            p.Until("RanMenuWindow", "Cell_battlepass");
+            p.Do("click Cell_battlepass");
+            p.Until("Ep1BattlePassWindow", "Btn_bp2n");
+            p.Do("click Btn_bp2n");                                                         // the step card: level 2's reward
+            p.Until(UseChat, "ได้รับ Pass Medal");
+            p.Do("click Btn_bp1p");                                                         // the upgrade card: the premium reward
+            p.Until(UseChat, "ได้รับ Gold Pass Medal");
+            p.Do("click Ep1BattlePassWindow/Frame/Body/Footer/Btn_close");
+            UseCell(p, "Cell43", "Wayfarer Cloak Box", null);
+            p.Until("NoticePill", "เปิดกล่องแล้ว");
+            p.Do("key I");
+
+            p.Do("click Ep1PotionTray/Potion0");                                            // the potion tray: an empty cell picks
+            p.Until(UseChoice, "Mending Draught");
+            PickRow(p, 0);                                                                     // the first that fits: the two draughts
+            p.Until("Ep1PotionTray/Potion0", "Count  text=\"2\"");
+            p.Do("click Ep1PotionTray/Potion0");                                            // a bound cell uses it (drug 12)
+            p.Until("Ep1PotionTray/Potion0", "Count  text=\"1\"");
+
+            var o = m_game.InWorld("Onlooker");
+            p.Do("click Button_ep1EmoteBtn");                                               // the emote tray: the stickers
+            p.Do("click Ep1EmoteTray/Emote0");
+            p.Until(UseChoice, "Wave Sticker");
+            PickRow(p, 0);
+            p.Until("Ep1EmoteTray/Emote0", "Count  text=\"3\"");
+            p.Do("click Ep1EmoteTray/Emote0");
+            p.Until("Ep1EmoteTray/Emote0", "Count  text=\"2\"");
+            o.Until("RemotePlayer_*_Tinkerer", "Ep1EmoticonIcon");                          // the other sees it over her head
         }
     }
 }
