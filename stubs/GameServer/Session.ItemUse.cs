@@ -2,7 +2,8 @@
 // Session.ItemUse.cs: the items used from the bag beyond the plain drugs and boxes of Session.Items.cs: the other
 // drugs (cure, CP, size), random boxes and the mystery box with its key, the gacha ticket, the locker link card, the
 // bag line card, the question item, the food, battle pass and emoticon cards, the contribution and exchange-point
-// cards and the pick-one box. Each takes what its item row holds (Data/items: drug, box lists and their rates).
+// cards, the pick-one box, the lunch box and the buff card. Each takes what its item row holds (Data/items: drug, box
+// lists and their rates, the skill a lunch box or buff card gives).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,7 +25,8 @@ namespace GameServer
     {
         private const int TypeStorageConnect = 19, TypeInvenCard = 17, TypeQItem = 26, TypeRandomBox = 22, TypeFoodUnlock = 67,
                           TypeBpPremium = -1906, TypeBpLevelUp = -1905, TypeEmoticon = -1912, TypeMysteryBox = -1908, TypeMysteryKey = -1907,
-                          TypeGacha = 97, TypeContributionCard = 98, TypeExchangePointCard = 95, TypeSelectBox = 87;
+                          TypeGacha = 97, TypeContributionCard = 98, TypeExchangePointCard = 95, TypeSelectBox = 87,
+                          TypeLunchBox = 58, TypeBuffCard = -1903;
         private const int LinesMax = 40, CellsALine = 6;
 
         /// <summary>The bag's cells: 60, and six for each line a line card added.</summary>
@@ -134,6 +136,7 @@ namespace GameServer
                 case TypeQItem: UseQuestionItem(it, row); return true;
                 case TypeEmoticon: PlayEmoticon(it); return true;
                 case TypeFoodUnlock: case TypeBpPremium: case TypeBpLevelUp: UseCard(it, row); return true;
+                case TypeBuffCard: UseBuffCard(it, row); return true;
             }
             int d = row.DrugId, v = row.CureVolume;
             if (d != 7 && d != 12 && d != 13 && d != 15 && d != 18) return false;
@@ -222,6 +225,64 @@ namespace GameServer
             if (kind == 12) Send(NetMsgType.NET_MSG_PLAYER_VITALS, new Pw().I32(ch.ChaNum).I32(ch.Hp).I32(ch.MaxHp).I32(0), $"healed: HP {ch.Hp}");
             SendItems("after the question item");
             Task.Delay(Seconds * 1000).ContinueWith(_ => { lock (Store.Lock) if (inWorld) Send(NetMsgType.NET_MSG_QITEM_FACT_END, new Pw().I32(ch.ChaNum), $"kind {kind} over"); });
+        }
+
+        private readonly Dictionary<int, DateTime> factUntil = new Dictionary<int, DateTime>();   // the buff slots held, and till when
+
+        /// <summary>The buff of the skill an item's skillBook names, in the first free slot of the range (food slots
+        /// 14-17 only where the food mask opens them): SKILL_FACT_HOLD (i32 chaNum, main, sub, level 0 (the first), slot, f32 time
+        /// left, f32 life, i32 caster, i32 0, rev 0, no spec or addon rows), its life the skill level's life in
+        /// seconds. The slot, or -1 when none is free or there is no such skill.</summary>
+        private int HoldBuff(ItemData.Row row, int first, int last, bool food)
+        {
+            var skill = SkillData.Get(row.BookMid, row.BookSid);
+            float life = Lives().TryGetValue((row.BookMid, row.BookSid), out var l) ? l : 0f;
+            int slot = Enumerable.Range(first, last - first + 1).FirstOrDefault(s => (!food || (ch.FoodMask & (1 << (s - first))) != 0)
+                                                                                      && (!factUntil.TryGetValue(s, out var u) || u <= DateTime.UtcNow), -1);
+            if (skill == null || life <= 0 || slot < 0) return -1;
+            factUntil[slot] = DateTime.UtcNow.AddSeconds(life);
+            Send(NetMsgType.NET_MSG_SKILL_FACT_HOLD, new Pw().I32(ch.ChaNum).I32(skill.Main).I32(skill.Sub).I32(0).I32(slot).F32(life).F32(life)
+                .I32(ch.ChaNum).I32(0).U8(0).U8(0).U8(0), $"buff {skill.Main}/{skill.Sub} in slot {slot} for {life} s");
+            return slot;
+        }
+
+        private static Dictionary<(int, int), float> lives;
+
+        /// <summary>The first level's life (seconds) of each skill of Data/skills that has one.</summary>
+        private static Dictionary<(int, int), float> Lives()
+        {
+            if (lives != null) return lives;
+            lives = new Dictionary<(int, int), float>();
+            if (ItemData.Load("skills") is JsonElement root)
+                foreach (var j in root.GetProperty("skills").EnumerateArray())
+                    if (j.GetProperty("levels").EnumerateArray().FirstOrDefault() is var l && l.ValueKind == JsonValueKind.Object && l.TryGetProperty("life", out var v))
+                        lives[(j.GetProperty("mainId").GetInt32(), j.GetProperty("subId").GetInt32())] = v.GetSingle();
+            return lives;
+        }
+
+        /// <summary>9255: i32 mid, sid, i64 guid. A lunch box (typeId 58) is eaten for the buff its skillBook names, in
+        /// a food slot the food mask opens: LUNCHBOX_FB (i32 mid, sid, level 0, slot, fb 0) and the bag; fb 1 (nothing
+        /// eaten) when no food slot is open and free.</summary>
+        [Handles(NetMsgType.NET_MSG_LUNCHBOX_USE)]
+        private void OnLunchBox(byte[] p)
+        {
+            var (it, row) = InBag(p);
+            int slot = row?.TypeId == TypeLunchBox ? HoldBuff(row, 14, 17, true) : -1;
+            if (slot >= 0) { Spend(it); Store.Save(); }
+            Send(NetMsgType.NET_MSG_LUNCHBOX_FB, new Pw().I32(row?.MainId ?? 0).I32(row?.SubId ?? 0).I32(0).I32(slot).I32(slot >= 0 ? 0 : 1),
+                 slot >= 0 ? $"'{row.Name}' eaten: slot {slot}" : "no food slot open");
+            if (slot >= 0) SendItems("after the lunch box");
+        }
+
+        /// <summary>The buff card: its skill's buff in the first free of the slots 0-13, the card spent, then the card
+        /// state; ITEM_ACTION_FB 1 (the card kept) when no slot is free.</summary>
+        private void UseBuffCard(HeldItem it, ItemData.Row row)
+        {
+            if (HoldBuff(row, 0, 13, false) < 0) { ItemAction(1, $"'{row.Name}': no buff slot free"); return; }
+            Spend(it);
+            Store.Save();
+            SendCardState($"'{row.Name}' used");
+            SendItems("after the buff card");
         }
 
         /// <summary>10700: i64 guid. A contribution card adds its volume of points: 10700 u8 (1 done, 0 no card), then

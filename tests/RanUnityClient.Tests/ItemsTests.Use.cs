@@ -97,6 +97,12 @@ namespace RanUnityClient.Tests
             p.Do("click Ep1BattlePassWindow/Frame/Body/Footer/Btn_close");
             UseCell(p, "Cell43", "Wayfarer Cloak Box", null);
             p.Until("NoticePill", "เปิดกล่องแล้ว");
+            UseCell(p, "Cell44", "Picnic Basket", null);                                    // no food slot open yet: refused
+            p.Until("NoticePill", "ใช้อาหารไม่สำเร็จ (Picnic Basket)");
+            UseCell(p, "Cell31", "Pantry Key", null);                                       // opens the first
+            UseCell(p, "Cell44", "Picnic Basket", "Picnic Basket used: Hearty Meal for 10");
+            UseCell(p, "Cell45", "Vigour Card", null);                                      // a second buff on the bar
+            p.Until("RanBuffBar", s => s.Split("Remain  text=\"10").Length == 3);
             p.Do("key I");
 
             p.Do("click Ep1PotionTray/Potion0");                                            // the potion tray: an empty cell picks
