@@ -2,7 +2,7 @@
 // Session.ItemUse.cs: the items used from the bag beyond the plain drugs and boxes of Session.Items.cs: the other
 // drugs (cure, CP, size), random boxes and the mystery box with its key, the gacha ticket, the locker link card, the
 // bag line card, the question item, the food, battle pass and emoticon cards, the contribution and exchange-point
-// cards, the pick-one box, the lunch box and the buff card. Each takes what its item row holds (Data/items: drug, box
+// cards, the pick-one box, the lunch box, the buff card and the friend card (the friend window's move). Each takes what its item row holds (Data/items: drug, box
 // lists and their rates, the skill a lunch box or buff card gives).
 using System;
 using System.Collections.Generic;
@@ -26,7 +26,7 @@ namespace GameServer
         private const int TypeStorageConnect = 19, TypeInvenCard = 17, TypeQItem = 26, TypeRandomBox = 22, TypeFoodUnlock = 67,
                           TypeBpPremium = -1906, TypeBpLevelUp = -1905, TypeEmoticon = -1912, TypeMysteryBox = -1908, TypeMysteryKey = -1907,
                           TypeGacha = 97, TypeContributionCard = 98, TypeExchangePointCard = 95, TypeSelectBox = 87,
-                          TypeLunchBox = 58, TypeBuffCard = -1903;
+                          TypeLunchBox = 58, TypeBuffCard = -1903, TypeFriendCard = 28;
         private const int LinesMax = 40, CellsALine = 6;
 
         /// <summary>The bag's cells: 60, and six for each line a line card added.</summary>
@@ -283,6 +283,50 @@ namespace GameServer
             Store.Save();
             SendCardState($"'{row.Name}' used");
             SendItems("after the buff card");
+        }
+
+        private const int FriendMoveSeconds = 10;   // RanFriendClient.MoveWaitSeconds
+        private int friendMove;                      // the move under way (its number), 0 for none
+
+        /// <summary>9311: str16 name. To an online friend (a valid row of the list) with a friend card in the bag:
+        /// 9312 i32 13 (the wait starts); after its ten seconds the card is spent and the character set down where the
+        /// friend stands, 9312 i32 1. Refused at once: 2 no card, 10 the friend is not online, 0 no such friend.</summary>
+        [Handles(NetMsgType.NET_MSG_FRIEND_MOVE_REQ)]
+        private void OnFriendMove(byte[] p)
+        {
+            string name = new Pr(p).Str16();
+            var row = ch.Friends.FirstOrDefault(f => f.Flag == FriendValid && string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
+            Session friend = row == null ? null : InWorldByChaNum(row.ChaNum);
+            HeldItem Card() => ch.Items.FirstOrDefault(i => i.Slot < 0 && ItemData.Get(i.Mid, i.Sid)?.TypeId == TypeFriendCard);
+            int flag = row == null ? 0 : Card() == null ? 2 : friend == null ? 10 : 13;
+            Send(NetMsgType.NET_MSG_FRIEND_MOVE_FB, new Pw().I32(flag), flag == 13 ? $"going to '{name}' in {FriendMoveSeconds} s" : $"no move to '{name}' ({flag})");
+            if (flag != 13) return;
+            int move = ++friendMove;
+            Task.Delay(FriendMoveSeconds * 1000).ContinueWith(_ =>
+            {
+                lock (Store.Lock)
+                {
+                    if (friendMove != move || !inWorld) return;
+                    friendMove = 0;
+                    var card = Card();
+                    int done = card == null ? 2 : !friend.inWorld ? 10 : 1;
+                    Send(NetMsgType.NET_MSG_FRIEND_MOVE_FB, new Pw().I32(done), done == 1 ? $"went to '{friend.ch.Name}'" : $"move failed ({done})");
+                    if (done != 1) return;
+                    Spend(card);
+                    SendItems("after the friend card");
+                    if (friend.ch.MapId == ch.MapId) MoveTo(friend.ch.X, friend.ch.Y, friend.ch.Z, $"to '{friend.ch.Name}'");
+                    else MoveTo(friend.ch.MapId, friend.ch.GateId, friend.ch.X, friend.ch.Z);
+                }
+            });
+        }
+
+        /// <summary>10761 (no body): the move under way is called off, 9312 i32 14.</summary>
+        [Handles((NetMsgType)10761)]
+        private void OnFriendMoveCancel(byte[] p)
+        {
+            if (friendMove == 0) return;
+            friendMove = 0;
+            Send(NetMsgType.NET_MSG_FRIEND_MOVE_FB, new Pw().I32(14), "move to a friend called off");
         }
 
         /// <summary>10700: i64 guid. A contribution card adds its volume of points: 10700 u8 (1 done, 0 no card), then

@@ -121,6 +121,28 @@ namespace RanUnityClient.Tests
             p.Do("click Ep1EmoteTray/Emote0");
             p.Until("Ep1EmoteTray/Emote0", "Count  text=\"2\"");
             o.Until("RemotePlayer_*_Tinkerer", "Ep1EmoticonIcon");                          // the other sees it over her head
+
+            for (int i = 0; i < 15 && o.Screen("RanPlayerTapWindow") == null; i++)        // friends: the onlooker asks, she agrees
+            {
+                o.Process.Send("tap RemotePlayer_*_Tinkerer");
+                o.Process.WaitFor("^(ok tap$|player: tap: )", 60);
+                o.Do("frames 40");
+            }
+            o.Do("click RanPlayerTapWindow/Frame/Body/AddFriend");
+            for (int i = 0; i < 5 && p.Screen("RanFriendWindow") == null; i++) { p.Do("key F"); p.Do("frames 10"); }
+            p.Until("RanFriendWindow", "Onlooker wants to be your friend");
+            p.Do("click IncomingCatcher/Incoming/Yes");
+            p.Until("RanFriendWindow/Frame/Body/FriendList", "Onlooker");
+            p.Do("key F");
+            UseCell(p, "Cell46", "Friend Compass", null);                                   // the friend card: the friends window, Move
+            p.Until("RanFriendWindow/Frame/Body/FriendList", "Onlooker");
+            p.Do("click FRow0/Tap");
+            o.Do("hold W 2");                                                               // he walks off
+            static float Apart(string a, string b) =>
+                MathF.Max(MathF.Abs(PlayerDriver.Ground(a).x - PlayerDriver.Ground(b).x), MathF.Abs(PlayerDriver.Ground(a).z - PlayerDriver.Ground(b).z));
+            o.Until("Player", s => Apart(s, p.Screen("Player")) > 2f);
+            p.Do("click Sheet/Item");                                                       // move: after its wait, where he stands
+            p.Until("Player", s => Apart(s, o.Screen("Player")) < 1.5f, 60);
         }
     }
 }
