@@ -122,16 +122,14 @@ namespace RanUnityClient.Tests
             p.Until("Ep1EmoteTray/Emote0", "Count  text=\"2\"");
             o.Until("RemotePlayer_*_Tinkerer", "Ep1EmoticonIcon");                          // the other sees it over her head
 
-            for (int i = 0; i < 15 && o.Screen("RanPlayerTapWindow") == null; i++)        // friends: the onlooker asks, she agrees
-            {
-                o.Process.Send("tap RemotePlayer_*_Tinkerer");
-                o.Process.WaitFor("^(ok tap$|player: tap: )", 60);
-                o.Do("frames 40");
-            }
-            o.Do("click RanPlayerTapWindow/Frame/Body/AddFriend");
+            for (int i = 0; i < 5 && o.Screen("RanFriendWindow") == null; i++) { o.Do("key F"); o.Do("frames 10"); }
+            o.Do("click RanFriendWindow/Frame/Body/Add");                                   // friends: the onlooker asks by name,
+            o.Do("type NameEntry/Field Tinkerer");
+            o.Do("click NameEntry/Ok");
+            o.Do("key F");
             for (int i = 0; i < 5 && p.Screen("RanFriendWindow") == null; i++) { p.Do("key F"); p.Do("frames 10"); }
             p.Until("RanFriendWindow", "Onlooker wants to be your friend");
-            p.Do("click IncomingCatcher/Incoming/Yes");
+            p.Do("click IncomingCatcher/Incoming/Yes");                                     // she agrees
             p.Until("RanFriendWindow/Frame/Body/FriendList", "Onlooker");
             p.Do("key F");
             UseCell(p, "Cell46", "Friend Compass", null);                                   // the friend card: the friends window, Move
