@@ -91,6 +91,7 @@ namespace GameServer
             }, new[] { new Good(110, 0, 300), new Good(111, 0, 5000), new Good(112, 0, 50),
                      new Good(113, 0, 100), new Good(114, 0, 100), new Good(115, 0, 100), new Good(116, 0, 200),
                      new Good(240, 0, 0), new Good(250, 0, 0),
+                     new Good(220, 0, 20),   // the sampler crate of the items used from the bag (Session.ItemUse.cs)
                      // the character cards (Session.ItemCards.cs), free
                      new Good(200, 0, 0), new Good(200, 1, 0), new Good(200, 2, 0), new Good(200, 3, 0), new Good(201, 0, 0), new Good(202, 0, 0),
                      new Good(184, 3, 0), new Good(203, 0, 0), new Good(203, 1, 0), new Good(204, 0, 0), new Good(205, 0, 0), new Good(206, 0, 0),
