@@ -17,7 +17,6 @@ namespace GameServer
     {
         public int Cp { get; set; }
         public int InvenLines { get; set; }          // bag lines added by line cards, six cells each
-        public long Contribution { get; set; }
         public int ExchangePoints { get; set; }
     }
 
