@@ -245,7 +245,7 @@ namespace GameServer
         }
 
         /// <summary>419: i32 target, i32 swing variant, i32 crow. A blow on a living mob: damage from the
-        /// attacker's Pow, the mob now fights back; on a character (crow 0), the blow of a duel (DuelHit).</summary>
+        /// attacker's Pow, the mob now fights back; on a character (crow 0), the blow of a duel (DuelHit) or on a war's field (FieldHit).</summary>
         [Handles(NetMsgType.NET_MSG_GCTRL_ATTACK)]
         private void OnAttack(byte[] p)
         {
@@ -256,7 +256,7 @@ namespace GameServer
             var m = crow == 2 ? FightWorld.Find(target) : null;
             bool critical = Dice.Next(10) == 0;
             int damage = (4 + ch.Stats[Pow] + Dice.Next(4)) * (critical ? 2 : 1);
-            if (crow == 0 && ch.Hp > 0 && DuelHit(target, damage, critical)) return;
+            if (crow == 0 && ch.Hp > 0 && (DuelHit(target, damage, critical) || FieldHit(target, damage, critical))) return;
             if (m == null || m.Dead || m.IsNpc || ch.Hp <= 0) { Log($"   attack on {target}: nothing to hit"); return; }
             Hit(m, damage, critical);
         }

@@ -22,8 +22,8 @@ namespace GameServer
             public bool OnField;
             public int BackMap;
             public float BackX, BackY, BackZ;
-            public int Kill, Death, MobKill;
-            public int Score => Kill * Wars.KillPoints + MobKill * Wars.MobPoints;
+            public int Kill, Death, MobKill, Flags;
+            public int Score => Kill * Wars.KillPoints + MobKill * Wars.MobPoints + Flags * Wars.FlagPoints;
         }
 
         public sealed class War
@@ -42,11 +42,11 @@ namespace GameServer
         {
             new War { Name = "tyranny", Kind = 0, FieldMap = 222, FieldX = 0f, FieldZ = 0f },   // the client's Tyranny map
             new War { Name = "schoolwars", Kind = 1, FieldX = 30f, FieldZ = 30f },
-            new War { Name = "ctf", Kind = 2, FieldX = -30f, FieldZ = 30f },                       // blue stands opposite
+            new War { Name = "ctf", Kind = 2, FieldMap = 233, FieldX = -30f, FieldZ = 30f },       // blue stands opposite
         };
 
-        /// <summary>Points a kill of a player, and of a mob, is worth on the board.</summary>
-        public const int KillPoints = 10, MobPoints = 2;
+        /// <summary>Points a kill of a player, of a mob, and a flag brought home (CTF) are worth on the board.</summary>
+        public const int KillPoints = 10, MobPoints = 2, FlagPoints = 30;
     }
 
     public sealed partial class Session
@@ -109,25 +109,21 @@ namespace GameServer
                 .I32((int)Schedule.Remain("cdm")).I64(next).Str16("Club Death Match").I32(0).I32(0), $"cdm lobby state {phase}");
         }
 
-        /// <summary>Party Battlegrounds and War of Emperium registrations (chaNum).</summary>
-        private static readonly HashSet<int> PbgRegistered = new HashSet<int>(), WoeRegistered = new HashSet<int>();
-
-        private static int Ep7State(string slot) => Schedule.Phase(slot) switch { 0 => 1, 1 => 2, _ => 0 };
-
         /// <summary>5014, 7006, 7106 as ReadBattleInfo and the WoE/PBG readers read them: the schedule, i32 state,
         /// f32 seconds left, then each war's requirements and this character's registration.</summary>
         private void SendEp7WarInfo()
         {
             var w = new Pw();
             Sched(w, "cdm", true);
-            w.I32(Ep7State("cdm")).F32(Schedule.Remain("cdm")).U16(1).U16(1).U16(1).U16(10).U8(1)
-             .U16((int)Schedule.Of("cdm").Length).U8(0).U16(0);
+            Club club = MyClub;
+            w.I32(Ep7State("cdm")).F32(Ep7Remain("cdm")).U16(1).U16(1).U16(1).U16(10).U8(1)
+             .U16((int)Schedule.Of("cdm").Length).U8(club != null && Fields.CdmClubs.Contains(club.Id) ? 1 : 0).U16(club?.Members.Count ?? 0);
             for (int i = 0; i < 10; i++) w.U16(i < 3 ? i + 1 : 65535).U16(i < 3 ? 3 - i : 0).U16(0);   // ranks 1-3 rewarded
             SendEnv(CdmBattleInfoPc, w, $"cdm state {Ep7State("cdm")}");
 
             w = new Pw();
             Sched(w, "woe", false);
-            w.I32(Ep7State("woe")).F32(Schedule.Remain("woe")).U16(1).U16(50).U8(WoeRegistered.Contains(ch.ChaNum) ? 1 : 0);
+            w.I32(Ep7State("woe")).F32(Ep7Remain("woe")).U16(1).U16(50).U8(Fields.Woe.Fighters.ContainsKey(ch.ChaNum) ? 1 : 0);
             SendEnv(WoeBattleInfoPc, w, $"woe state {Ep7State("woe")}");
 
             SendPbgInfo();
@@ -137,8 +133,8 @@ namespace GameServer
         {
             var w = new Pw();
             Sched(w, "pbg", true);
-            w.I32(Ep7State("pbg")).F32(Schedule.Remain("pbg")).U16(1).I32(0).U16(20).U16((int)Schedule.Of("pbg").Length)
-             .I32(PbgRegistered.Contains(ch.ChaNum) ? 1 : 0).I32(0).U16(0);
+            w.I32(Ep7State("pbg")).F32(Ep7Remain("pbg")).U16(1).I32(0).U16(20).U16((int)Schedule.Of("pbg").Length)
+             .I32(Fields.Pbg.Fighters.ContainsKey(ch.ChaNum) ? 1 : 0).I32(0).U16(0);
             SendEnv(PbgBattleInfoPc, w, $"pbg state {Ep7State("pbg")}");
         }
 
@@ -149,10 +145,10 @@ namespace GameServer
         {
             var r = new Pr(p, 2);
             r.I32(); r.U16(); r.U32();
-            bool register = r.I32() != 0, had = PbgRegistered.Contains(ch.ChaNum);
+            bool register = r.I32() != 0, had = Fields.Pbg.Fighters.ContainsKey(ch.ChaNum);
             int fb = register && Ep7State("pbg") != 1 ? 1 : register && had ? 6 : register ? 9 : had ? 10 : 11;
-            if (fb == 9) PbgRegistered.Add(ch.ChaNum);
-            if (fb == 10) PbgRegistered.Remove(ch.ChaNum);
+            if (fb == 9) Fields.Pbg.Fighters[ch.ChaNum] = new Wars.Fighter();
+            if (fb == 10) Fields.Pbg.Fighters.Remove(ch.ChaNum);
             SendEnv(PbgRegisterFb, new Pw().I32(fb).U16(0), $"pbg register {(register ? "on" : "off")}: fb {fb}");
         }
 
@@ -163,10 +159,10 @@ namespace GameServer
         {
             var r = new Pr(p, 2);
             r.I32(); r.U16();
-            bool register = r.I32() != 0, had = WoeRegistered.Contains(ch.ChaNum);
-            int fb = register && Ep7State("woe") == 0 ? 1 : register && MyClub == null ? 4 : register ? 9 : had ? 10 : 11;
-            if (fb == 9) WoeRegistered.Add(ch.ChaNum);
-            if (fb == 10) WoeRegistered.Remove(ch.ChaNum);
+            bool register = r.I32() != 0, had = Fields.Woe.Fighters.ContainsKey(ch.ChaNum);
+            int fb = register && Ep7State("woe") is 0 or 3 ? 1 : register && MyClub == null ? 4 : register ? 9 : had ? 10 : 11;
+            if (fb == 9) Fields.Woe.Fighters.TryAdd(ch.ChaNum, new Wars.Fighter());
+            if (fb == 10 && !OnFieldOf(Fields.Woe)) Fields.Woe.Fighters.Remove(ch.ChaNum);
             SendEnv(WoeRegisterFb, new Pw().I32(fb), $"woe register {(register ? "on" : "off")}: fb {fb}");
         }
 
@@ -311,10 +307,12 @@ namespace GameServer
         private void LeaveField(Wars.War war)
         {
             if (!war.Fighters.TryGetValue(ch.ChaNum, out var me) || !me.OnField) return;
+            if (war.Kind == 2) DropFlag(FlagCarrierLeft);
             me.OnField = false;
             ch.MapId = me.BackMap;
+            if (ch.Hp <= 0) ch.Hp = ch.MaxHp;                              // a fall on the field is not carried off it
             MoveTo(me.BackX, me.BackY, me.BackZ, $"off the {war.Name} field");
-            BoardToField(war);
+            Board(war);
         }
 
         /// <summary>9106 as WorldGate reads it: i32 map, i32 gate, f32 x, y, z, dir. The client builds its world anew for
@@ -326,7 +324,7 @@ namespace GameServer
             LeaveMap();
         }
 
-        private List<Session> FieldSessions(Wars.War war) =>
+        private static List<Session> FieldSessions(Wars.War war) =>
             Program.Sessions.Where(s => s.ch != null && war.Fighters.TryGetValue(s.ch.ChaNum, out var f) && f.OnField).ToList();
 
         // ---- scores and boards -------------------------------------------------------------------
@@ -336,14 +334,14 @@ namespace GameServer
         /// counts (a player's kill in both combat records too), and the field gets the new board. False when the killer fights on no running field.</summary>
         public static bool WarKill(Character killer, Character victim)
         {
-            foreach (var war in Wars.All)
+            foreach (var war in Wars.All.Concat(Fields.Ep7))
             {
                 if (war.State != 2 || !war.Fighters.TryGetValue(killer.ChaNum, out var k) || !k.OnField) continue;
                 Wars.Fighter v = null;
                 if (victim != null && (!war.Fighters.TryGetValue(victim.ChaNum, out v) || !v.OnField)) continue;
                 if (v == null) k.MobKill++;
-                else { k.Kill++; v.Death++; PvpCount(killer, victim, war.Kind switch { 0 => 1, 1 => 4, _ => 3 }); }
-                Program.Sessions.FirstOrDefault(s => s.ch == killer)?.BoardToField(war);
+                else { k.Kill++; v.Death++; PvpCount(killer, victim, war.Kind switch { 0 => 1, 1 => 4, 2 => 3, _ => 0 }); }
+                Program.Sessions.FirstOrDefault(s => s.ch == killer)?.Board(war);
                 return true;
             }
             return false;
@@ -352,7 +350,7 @@ namespace GameServer
         /// <summary>A player's kill in the combat records (all, and the war's row) of the killer and the victim, sent to both.</summary>
         private static void PvpCount(Character killer, Character victim, int row)
         {
-            foreach (int i in new[] { 0, row * 3 }) { killer.PvpRecord[i]++; victim.PvpRecord[i + 1]++; }
+            foreach (int i in row == 0 ? new[] { 0 } : new[] { 0, row * 3 }) { killer.PvpRecord[i]++; victim.PvpRecord[i + 1]++; }
             foreach (var s in Program.Sessions.Where(s => s.ch == killer || s.ch == victim)) s.SendCombatRecord(UpdateCombatRecord);
         }
 
@@ -377,7 +375,7 @@ namespace GameServer
                 var sc = new Pw();
                 if (war.Kind == 2)
                 {
-                    foreach (var t in scores) sc.U16(t.side).U16(0).U16(t.kill).U16(t.death);
+                    foreach (var t in scores) sc.U16(t.side).U16(Fields.CtfCaptures[t.side]).U16(t.kill).U16(t.death);
                     s.SendEnv(CtfCaptureUpdate, sc.U16(0), "ctf scores");
                 }
                 else if (war.Kind == 1)
@@ -392,7 +390,7 @@ namespace GameServer
                     Str32(chunk.I32(cha), c.Name).U16(c.School).U16(c.Class);
                     if (war.Kind == 2) chunk.U16(f.Team);
                     chunk.U16(i + 1).U16(i + 1);                                     // rank overall, on the side
-                    if (war.Kind == 2) chunk.U16(0);                                 // flags
+                    if (war.Kind == 2) chunk.U16(f.Flags);                           // flags brought home
                     chunk.U16(f.Kill).U16(f.Death);
                     if (war.Kind != 1) chunk.I32(0);                                 // damage
                     chunk.I32(0).U16(0).I32(f.Score).U16(f.Kill + f.MobKill);        // heal, resurrections, total, reward points
@@ -417,13 +415,13 @@ namespace GameServer
             SendEnv(SwScoreInfo, w.U16(3).F32(0f).U8(0), "school wars score info");
         }
 
-        /// <summary>4810 → 4811: u16 winner (2 none), the two team rows, i32 flag holders (none).</summary>
+        /// <summary>4810 → 4811: u16 winner (2 none), the two team rows (captures from Fields), i32 each team's flag carrier (0 none).</summary>
         [Envelope(CtfScoreInfoReq)]
         private void OnCtfScoreInfo(byte[] p)
         {
             var w = new Pw().U16(2);
-            foreach (var t in SideScores(Wars.All[2])) w.U16(t.side).U16(0).U16(t.kill).U16(t.death);
-            SendEnv(CtfScoreInfo, w.I32(0).I32(0), "ctf score info");
+            foreach (var t in SideScores(Wars.All[2])) w.U16(t.side).U16(Fields.CtfCaptures[t.side]).U16(t.kill).U16(t.death);
+            SendEnv(CtfScoreInfo, w.I32(Fields.CtfCarrier[0]).I32(Fields.CtfCarrier[1]), "ctf score info");
         }
 
         // ---- club war rooms (RanClubWarClient) ------------------------------------------------------
@@ -541,7 +539,8 @@ namespace GameServer
         }
 
         /// <summary>A war that turns tells everyone in the world (its state message: f32 seconds left, and at the battle
-        /// the players a side); a war that ends takes its field's fighters back and forgets its registrations. The lucky
+        /// the players a side); at the battle its registered in the world are moved onto its field; a war that ends takes
+        /// its field's fighters back and forgets its registrations; then the Ep7 wars' turns (FieldsTick). The lucky
         /// draw runs once while its slot runs, as soon as someone is in the world.</summary>
         private static void ScheduleTick()
         {
@@ -553,6 +552,7 @@ namespace GameServer
                 ushort[] ids = war.Kind == 0 ? new[] { TyStateRegister, TyStateBattle, TyStateEnded }
                              : war.Kind == 1 ? new[] { SwStateRegister, SwStateBattle, SwStateEnded }
                              : new[] { CtfStateRegister, CtfStateBattle, CtfStateEnded };
+                if (phase == 2 && war.Kind == 2) CtfEnd();
                 if (phase == 2)
                     foreach (var s in InWorld.Where(s => war.Fighters.TryGetValue(s.ch.ChaNum, out var f) && f.OnField).ToList())
                         s.LeaveField(war);
@@ -563,6 +563,8 @@ namespace GameServer
                     if (phase == 1) foreach (int n in s.PerSide(war, false)) w.U16(n);
                     s.SendEnv(ids[phase], w, $"{war.Name}: {(phase == 0 ? "registration" : phase == 1 ? "battle" : "ended")}");
                 }
+                if (phase == 1)
+                    foreach (var s in InWorld.Where(s => war.Fighters.TryGetValue(s.ch.ChaNum, out var f) && !f.OnField).ToList()) s.Rejoin(war, 0);
                 if (phase == 2 && war.Kind == 1) KeepSchoolWarsResult(war);
                 if (phase == 2) war.Fighters.Clear();
                 if (war.Name != "schoolwars") continue;
@@ -570,6 +572,7 @@ namespace GameServer
                     foreach (var s in InWorld.Where(s => PillarJoined.ContainsKey(s.ch.ChaNum)).ToList()) s.PillarLeave();
                 foreach (var s in InWorld) s.SendPillarWar();
             }
+            FieldsTick();
             if (!luckyDrawn && Schedule.Running("lucky") && InWorld.Any()) { luckyDrawn = true; LuckyDraw(); }
         }
 

@@ -9,6 +9,92 @@ namespace RanUnityClient.Tests
         public WarsEventsGame() : base("--schedule tyranny=-7200+3600,ctf=900+1800,pbg=600+1800,lucky=45 --gm gambler1") { }
     }
 
+    /// <summary>The stand-in for the war fields: Party Battlegrounds taking registrations for its first 100 s, then fought
+    /// for 75 s (then its reward turn); the rest running now.</summary>
+    public sealed class WarFieldsGame : Game
+    {
+        public WarFieldsGame() : base("--schedule pbg=100+75") { }
+    }
+
+    /// <summary>The war fields after registration, with two characters, on a schedule of their own (the battle has to come
+    /// after the registration within the test).</summary>
+    public sealed class WarFieldsTests : IClassFixture<WarFieldsGame>
+    {
+        readonly WarFieldsGame m_game;
+        public WarFieldsTests(WarFieldsGame game) { m_game = game; }
+
+        const string PbgFooter = "Ep7WoePbgWindow/Frame/Body/Footer";
+
+        static void Hub(PlayerDriver p, string tab)
+        {
+            p.Do("key Backquote");
+            p.Until("RanMenuWindow", "Cell_pvp");
+            p.Do("click Cell_pvp");
+            p.Until("Ep1WarWindow", "Btn_" + tab);
+            p.Do("click Btn_" + tab);
+        }
+
+        [Fact]
+        public void PartyBattlegrounds_TheRegisteredAreMovedOn_AFallCountsAndIsRevived_TheRewardLetsThemLeave()
+        {
+            var a = m_game.InWorld("Alicia");
+            var b = m_game.InWorld("Bobbin");
+            foreach (var p in new[] { a, b })
+            {
+                Hub(p, "wtab6");
+                p.Until(PbgFooter, "Btn_reg");
+                p.Do("click " + PbgFooter + "/Btn_reg");
+                p.Until("Ep7WoePbgWindow", "ลงทะเบียนแล้ว");
+                p.Do("click Ep7WoePbgWindow/Frame/Close");
+            }
+            a.Until("Ep7WoePbgBoard", s => s.Contains("PBG · กำลังรบ"), 150);                                       // the battle: both on its field
+            b.Until("Ep7WoePbgBoard", "PBG · กำลังรบ");
+            a.Until("", s => !s.Contains("LoadingCanvas"));
+            a.Until("RemotePlayer_*_Bobbin", "Bobbin");
+            a.Do("tap RemotePlayer_*_Bobbin");                                                     // no party: foes
+            b.Until("Ep7WoePbgBoard", s => s.Contains("ฟื้นที่จุดเกิดในอีก"), 60);                                   // fallen: the war's revive counts down
+            Assert.Contains("ตาย 1", b.Until("Ep7WoePbgBoard", s => !s.Contains("ฟื้นที่จุดเกิด"), 30));   // revived, its fall on the board
+            Assert.Contains("อันดับ 1", a.Until("Ep7WoePbgBoard", "ฆ่า 1"));
+            a.Until("Ep7WoePbgBoard", s => s.Contains("PBG · แจกรางวัล"), 90);                                       // the battle over: the reward turn
+            foreach (var p in new[] { a, b })
+            {
+                p.Do("click Ep7WoePbgBoard/Board/Leave");
+                p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+                p.Until("", s => !s.Contains("PBG ·"));                                          // off the field
+            }
+
+            Hub(a, "wtab0");                                                                       // Tyranny, running: its field ranking
+            a.Until("Ep1WarWindow/Frame/Body/Footer", "Btn_reg");
+            a.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_reg");
+            a.Until("NoticePill", "You are registered for Tyranny");
+            a.Do("click Btn_wtab3");
+            a.Until("Ep1WarWindow", "(คุณ) Alicia");
+
+            a.Do("click Btn_wtab2");                                                               // CTF, running
+            a.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_rejoin");
+            a.Until("NoticePill", "You are not registered for Capture the Flag.");                 // not registered: refused
+            a.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_regA");
+            a.Until("Ep1WarWindow", "ลงทะเบียนแล้ว (ทีมแดง)");
+            a.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_rejoin");
+            a.Until("Ep1WarBoard", "ชิงธง");
+            Hub(b, "wtab2");
+            b.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_regB");
+            b.Until("Ep1WarWindow", "ลงทะเบียนแล้ว (ทีมน้ำเงิน)");
+            b.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_rejoin");
+            b.Until("Ep1WarBoard", "ชิงธง");
+            a.Until("", s => !s.Contains("LoadingCanvas"));
+            a.Do("tap Mob_5102_crow131");                                                          // the blue flag: taken
+            a.Until("ChatPeek", "Alicia took the blue flag.");
+            a.Do("tap Mob_5101_crow130");                                                          // home with it: a capture
+            a.Until("ChatPeek", "Alicia brought the blue flag home and scores.");
+            a.Until("RemotePlayer_*_Bobbin", "Bobbin");
+            a.Do("tap RemotePlayer_*_Bobbin");
+            b.Until("RanDeathOverlay", "RanDeathOverlay", 60);                                     // fallen: the war's revive counts down
+            b.Until("", s => !s.Contains("RanDeathOverlay"), 40);                                  // revived (3582)
+            Assert.Contains("ฆ่า 1", a.Screen("Ep1WarBoard"));
+        }
+    }
+
     /// <summary>Wars and events, driven through the player against the game server stand-in's schedule.</summary>
     public sealed class WarsEventsTests : IClassFixture<WarsEventsGame>
     {
