@@ -530,7 +530,7 @@ namespace GameServer
 
         /// <summary>
         /// A chat line that starts with '/': the GM panel's commands. Served: /who (who is in the world), /where (map and
-        /// place), /notice TEXT (to everyone in the world), /gm (the GM tag on or off), /money N (the character's money).
+        /// place), /notice TEXT (to everyone in the world), /gm (the GM tag on or off), /money N (the character's money), /warlucky (the lucky draw's settings window).
         /// Any other is answered as not served; a player who is no GM is refused.
         /// </summary>
         private void OnCommandLine(string text)
@@ -554,6 +554,9 @@ namespace GameServer
                     gmTag = !gmTag;
                     SendGmState();
                     SystemLine($"GM tag {(gmTag ? "on" : "off")}");
+                    return;
+                case "/warlucky":
+                    SendWarLucky("the war-lucky settings");
                     return;
                 case "/money" when int.TryParse(rest, out int money) && money >= 0:
                     ch.Money = money;

@@ -4,7 +4,8 @@
 // Ep1War, 9777/9778 envelope) with register, field, board and kills; the Ep7 wars' status (Ep7CdmNet,
 // Ep7WoePbg) and the registration of War of Emperium and Party Battlegrounds; the club war room (RanClubWarClient), the Club Death
 // Match lobby (RanCdmClient) and the event window's pillar School War (RanCtfWarClient); the turns told as
-// they come, the lucky draw and the last result (RanWarLuckyBanner, RanWarResultWindow).
+// they come, the lucky draw with its settings (the GM's RanWarLuckyWindow) and the last result (RanWarLuckyBanner,
+// RanWarResultWindow). The fields after registration are in Session.Fields.cs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -577,18 +578,57 @@ namespace GameServer
         }
 
         /// <summary>
-        /// The lucky draw: one character of each school among those in the world, drawn plainly, announced to everyone
-        /// by the banner (9886: u16 seconds shown, str16 title, str16 names, u8 kind 1 School War).
+        /// The lucky draw: as many characters of each school as the settings say (one at first) among those in the world,
+        /// drawn plainly, announced to everyone by the banner (9886: u16 seconds shown, str16 title, str16 names, u8 kind 1
+        /// School War); none while the settings have the draw or its School War part off.
         /// </summary>
         private static void LuckyDraw()
         {
+            if (!Lucky.All || !Lucky.School) return;
             var drawn = InWorld.GroupBy(s => s.ch.School)
-                .Select(g => g.ElementAt(Random.Shared.Next(g.Count())).ch).OrderBy(c => c.School).ToList();
+                .SelectMany(g => g.OrderBy(_ => Random.Shared.Next()).Take(Lucky.SchoolCount).Select(s => s.ch)).OrderBy(c => c.School).ToList();
             if (drawn.Count == 0) return;
             lastLucky = drawn.Select(c => $"{c.Name}\tschool {c.School + 1}").ToList();
             string names = string.Join("\n", drawn.Select(c => $"{c.Name} (school {c.School + 1})"));
             foreach (var s in InWorld)
-                s.Send(LuckyBanner, new Pw().U16(120).Str16("Lucky draw").Str16(names).U8(1).ToArray(), $"lucky draw: {drawn.Count} drawn");
+                s.Send(LuckyBanner, new Pw().U16(Lucky.Announce).Str16("Lucky draw").Str16(names).U8(1).ToArray(), $"lucky draw: {drawn.Count} drawn");
+        }
+
+        /// <summary>The lucky draw's settings as the GM's war-lucky window (RanWarLuckyWindow) edits them: the draw on, its
+        /// School War part on and how many a school, that war's round times, the Club War part on and how many, the least
+        /// minutes on the field, the banner's seconds; who saved them last, and when (unix).</summary>
+        private static class Lucky
+        {
+            public static bool All = true, School = true, Club;
+            public static int SchoolCount = 1, ClubCount = 1, Minutes = -1, Announce = 120;
+            public static string Times = "", By = "";
+            public static long At;
+        }
+
+        private const uint WarLuckyConfig = 9884, WarLuckySave = 9885;
+
+        /// <summary>9884 to a GM (its chat command /warlucky opens the window): u8 on, u8 School War on, i32 how many, str16
+        /// times, u8 Club War on, i32 how many, i32 minutes, i32 banner seconds, str16 saved by, i64 saved at.</summary>
+        private void SendWarLucky(string note) =>
+            Send(WarLuckyConfig, new Pw().U8(Lucky.All ? 1 : 0).U8(Lucky.School ? 1 : 0).I32(Lucky.SchoolCount).Str16(Lucky.Times)
+                .U8(Lucky.Club ? 1 : 0).I32(Lucky.ClubCount).I32(Lucky.Minutes).I32(Lucky.Announce).Str16(Lucky.By).I64(Lucky.At).ToArray(), note);
+
+        /// <summary>9885 from the window's save (9884's fields up to the banner seconds): kept, with the GM's name and the
+        /// time, and answered with 9884. Not a GM: refused, nothing kept.</summary>
+        [Handles((NetMsgType)WarLuckySave)]
+        private void OnWarLuckySave(byte[] p)
+        {
+            if (!IsGm) { Log("   war-lucky save: not a GM"); return; }
+            var r = new Pr(p);
+            bool all = r.U8() != 0, school = r.U8() != 0;
+            int count = r.I32();
+            string times = r.Str16();
+            bool club = r.U8() != 0;
+            int clubCount = r.I32(), minutes = r.I32(), announce = r.I32();
+            (Lucky.All, Lucky.School, Lucky.SchoolCount, Lucky.Times) = (all, school, Math.Max(0, count), times);
+            (Lucky.Club, Lucky.ClubCount, Lucky.Minutes, Lucky.Announce) = (club, Math.Max(0, clubCount), minutes, Math.Clamp(announce, 1, 65535));
+            (Lucky.By, Lucky.At) = (ch.Name, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            SendWarLucky($"war-lucky saved by '{ch.Name}': {(all ? "on" : "off")}, {Lucky.SchoolCount} a school, banner {Lucky.Announce} s");
         }
 
         // ---- the last result (RanWarResultWindow) ----------------------------------------------------

@@ -67,10 +67,16 @@ namespace RanUnityClient.Tests
             a.Until("Ep1WarWindow/Frame/Body/Footer", "Btn_reg");
             a.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_reg");
             a.Until("NoticePill", "You are registered for Tyranny");
-            a.Do("click Btn_wtab3");
+            a.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_rejoin");
+            a.Until("Ep1WarBoard", "Tyranny · กำลังรบ");                                          // on its field (map 222)
+            Hub(a, "wtab3");
             a.Until("Ep1WarWindow", "(คุณ) Alicia");
+            a.Do("click Ep1WarWindow/Frame/Close");
+            a.Do("click Ep1WarBoard/Board/Leave");
+            a.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            a.Until("", s => !s.Contains("Tyranny · "));
 
-            a.Do("click Btn_wtab2");                                                               // CTF, running
+            Hub(a, "wtab2");                                                                       // CTF, running
             a.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_rejoin");
             a.Until("NoticePill", "You are not registered for Capture the Flag.");                 // not registered: refused
             a.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_regA");
@@ -89,7 +95,7 @@ namespace RanUnityClient.Tests
             a.Until("ChatPeek", "Alicia brought the blue flag home and scores.");
             a.Until("RemotePlayer_*_Bobbin", "Bobbin");
             a.Do("tap RemotePlayer_*_Bobbin");
-            b.Until("RanDeathOverlay", "RanDeathOverlay", 60);                                     // fallen: the war's revive counts down
+            b.Until("RanDeathOverlay", s => s.Contains("RanDeathOverlay"), 60);                                     // fallen: the war's revive counts down
             b.Until("", s => !s.Contains("RanDeathOverlay"), 40);                                  // revived (3582)
             Assert.Contains("ฆ่า 1", a.Screen("Ep1WarBoard"));
         }
@@ -199,6 +205,27 @@ namespace RanUnityClient.Tests
             if (won) { g.Until(Body, "cancel to take your winnings"); g.Do("click " + Body + "/Cancel"); }
             g.Do("key I");
             g.Until("RanInventoryWindow", won ? "Value  text=\"1,100\"" : "Value  text=\"900\"");
+        }
+
+        [Fact]
+        public void WarLucky_TheGmSavesTheDrawsSettings_TheWindowShowsThemSavedByHer()
+        {
+            const string Body = "RanWarLuckyWindow/Frame/Body";
+            var g = m_game.InWorld("Gambler");
+            g.Do("click Button_chat");
+            g.Do("type ChatInput /warlucky");
+            g.Do("click Button_chatsend");
+            g.Until(Body + "/Footer", "ยังเป็นค่าตั้งต้น");                                           // nobody saved them yet
+            g.Do("type " + Body + "/Announce 90");
+            g.Do("click " + Body + "/Save");
+            g.Do("frames 30");
+            g.Do("click RanWarLuckyWindow/Frame/Close");
+            g.Do("type ChatInput /warlucky");                                                      // opened again: as saved
+            g.Do("click Button_chatsend");
+            g.Until(Body + "/Footer", "ตั้งล่าสุดโดย Gambler");
+            Assert.Contains("text=\"90\"", g.Screen(Body + "/Announce"));
+            g.Do("click RanWarLuckyWindow/Frame/Close");
+            g.Do("click Button_chat");
         }
 
         [Fact]
