@@ -26,10 +26,10 @@ namespace GameServer
 
         /// <summary>Capture the Flag's two flags (NPC crows 130 red, 131 blue) by each team's spot on its field (map 233), the
         /// carrier of each team's flag (0: at home) and each team's captures.</summary>
-        public static readonly FightWorld.Mob[] CtfFlags = { Flag(5101, 130, "Red Flag", -30f, 40f), Flag(5102, 131, "Blue Flag", 30f, -40f) };
+        public static readonly FightWorld.Mob[] CtfFlags = { Flag(5101, 130, "Red Flag", -30f, -15f), Flag(5102, 131, "Blue Flag", 30f, -15f) };
         public static readonly int[] CtfCarrier = new int[2], CtfCaptures = new int[2];
         /// <summary>How near the enemy flag a taker stands, and a carrier its own flag to score.</summary>
-        public const float FlagReach = 15f;
+        public const float FlagReach = 20f;
 
         private static FightWorld.Mob Flag(int gaeaId, int crow, string name, float x, float z)
         {
@@ -183,7 +183,7 @@ namespace GameServer
             _ => Clubs.Of(a.ChaNum) != Clubs.Of(b.ChaNum),
         };
 
-        /// <summary>A blow on a character (crow 0) that stands on the same running field as a foe: PVP_DAMAGE to everyone, its
+        /// <summary>A blow on a character (crow 0) that stands on the same running field as a foe: the hitter's hits count, PVP_DAMAGE to everyone, its
         /// HP to it; at 0 HP it falls (FallOnField) and the kill counts on the field (WarKill). False when no field holds both.</summary>
         private bool FieldHit(int target, int damage, bool critical)
         {
@@ -192,6 +192,7 @@ namespace GameServer
             Wars.War war = Wars.All.Concat(Fields.Ep7).FirstOrDefault(w => w.State == 2 && OnFieldOf(w) && o.OnFieldOf(w));
             if (war == null || !Foes(war, ch, o.ch)) return false;
             Character v = o.ch;
+            war.Fighters[ch.ChaNum].Hits++;
             damage = Math.Max(1, damage - v.Stats[Stm] / 2);
             v.Hp = Math.Max(0, v.Hp - damage);
             ToWorld(NetMsgType.NET_MSG_PVP_DAMAGE, new Pw().I32(ch.ChaNum).I32(v.ChaNum).I32(damage).I32(v.Hp).I32(v.MaxHp)
@@ -302,12 +303,12 @@ namespace GameServer
             w = new Pw().U16(rows.Count);
             for (int i = 0; i < rows.Count; i++)
                 w.I32(i).I32(rows[i].c.ChaNum).U16(i + 1).Str32(rows[i].c.Name).U16(rows[i].f.Kill).U16(rows[i].f.Death)
-                 .U16(rows[i].c.School).U16(rows[i].c.Class).I32(rows[i].f.Score);
+                 .U16(rows[i].c.School).U16(rows[i].c.Class).I32(rows[i].f.Hits);
             SendEnv(WoePlayerRanking, w, $"woe players, {rows.Count} row(s)");
             int me = rows.FindIndex(x => x.c == ch);
             if (me >= 0)
                 SendEnv(WoePlayerMyRank, new Pw().U16(me + 1).U16(rows[me].f.Kill).U16(rows[me].f.Death).U16(ch.School).U16(ch.Class)
-                    .Str32(ch.Name).I32(rows[me].f.Score), "woe my rank");
+                    .Str32(ch.Name).I32(rows[me].f.Hits), "woe my rank");
         }
 
         /// <summary>The clubs of the ranked fighters, with their members' kills, deaths and score, best first.</summary>

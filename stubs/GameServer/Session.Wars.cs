@@ -23,7 +23,7 @@ namespace GameServer
             public bool OnField;
             public int BackMap;
             public float BackX, BackY, BackZ;
-            public int Kill, Death, MobKill, Flags;
+            public int Kill, Death, MobKill, Flags, Hits;
             public int Score => Kill * Wars.KillPoints + MobKill * Wars.MobPoints + Flags * Wars.FlagPoints;
         }
 
@@ -43,7 +43,7 @@ namespace GameServer
         {
             new War { Name = "tyranny", Kind = 0, FieldMap = 222, FieldX = 0f, FieldZ = 0f },   // the client's Tyranny map
             new War { Name = "schoolwars", Kind = 1, FieldX = 30f, FieldZ = 30f },
-            new War { Name = "ctf", Kind = 2, FieldMap = 233, FieldX = -30f, FieldZ = 30f },       // blue stands opposite
+            new War { Name = "ctf", Kind = 2, FieldMap = 233, FieldX = -30f, FieldZ = 0f },        // blue stands opposite
         };
 
         /// <summary>Points a kill of a player, of a mob, and a flag brought home (CTF) are worth on the board.</summary>
@@ -348,7 +348,7 @@ namespace GameServer
             return false;
         }
 
-        /// <summary>A player's kill in the combat records (all, and the war's row) of the killer and the victim, sent to both.</summary>
+        /// <summary>A player's kill in the combat records (all, and the war's row; row 0: all only) of the killer and the victim, sent to both.</summary>
         private static void PvpCount(Character killer, Character victim, int row)
         {
             foreach (int i in row == 0 ? new[] { 0 } : new[] { 0, row * 3 }) { killer.PvpRecord[i]++; victim.PvpRecord[i + 1]++; }

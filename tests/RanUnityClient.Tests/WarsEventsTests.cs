@@ -34,6 +34,19 @@ namespace RanUnityClient.Tests
             p.Do("click Btn_" + tab);
         }
 
+        /// <summary>Taps the world object once nothing covers it (a name plate may, while the world settles).</summary>
+        static void TapWhenShown(PlayerDriver p, string target)
+        {
+            for (int i = 0; ; i++)
+            {
+                p.Process.Send("tap " + target);
+                string answer = p.Process.WaitFor("^(ok \\w+$|player: \\w+: )", 60).Value;
+                if (answer.StartsWith("ok ")) return;
+                Assert.True(i < 10, answer);
+                p.Do("frames 30");
+            }
+        }
+
         [Fact]
         public void PartyBattlegrounds_TheRegisteredAreMovedOn_AFallCountsAndIsRevived_TheRewardLetsThemLeave()
         {
@@ -89,15 +102,14 @@ namespace RanUnityClient.Tests
             b.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_rejoin");
             b.Until("Ep1WarBoard", "ชิงธง");
             a.Until("", s => !s.Contains("LoadingCanvas"));
-            a.Do("tap Mob_5102_crow131");                                                          // the blue flag: taken
-            a.Until("ChatPeek", "Alicia took the blue flag.");
-            a.Do("tap Mob_5101_crow130");                                                          // home with it: a capture
-            a.Until("ChatPeek", "Alicia brought the blue flag home and scores.");
+            a.Do("hold D 1.2");                                                                    // to the blue flag, by the blue team's spot
+            TapWhenShown(a, "Mob_5102_crow131");                                                   // taken
             a.Until("RemotePlayer_*_Bobbin", "Bobbin");
-            a.Do("tap RemotePlayer_*_Bobbin");
-            b.Until("RanDeathOverlay", s => s.Contains("RanDeathOverlay"), 60);                                     // fallen: the war's revive counts down
+            a.Do("tap RemotePlayer_*_Bobbin");                                                     // the other team: foes
+            b.Until("RanDeathOverlay", s => s.Contains("RanDeathOverlay"), 60);                    // fallen: the war's revive counts down
             b.Until("", s => !s.Contains("RanDeathOverlay"), 40);                                  // revived (3582)
-            Assert.Contains("ฆ่า 1", a.Screen("Ep1WarBoard"));
+            a.Do("hold A 1.2");                                                                    // home with the flag: a capture
+            Assert.Contains("ของคุณ: อันดับ 1  ฆ่า 1", a.Until("Ep1WarBoard", "ทีมแดง  ธง 1  ฆ่า 1"));
         }
     }
 
@@ -220,6 +232,7 @@ namespace RanUnityClient.Tests
             g.Do("click " + Body + "/Save");
             g.Do("frames 30");
             g.Do("click RanWarLuckyWindow/Frame/Close");
+            g.Do("wait 2");                                                                        // the chat's send cooldown
             g.Do("type ChatInput /warlucky");                                                      // opened again: as saved
             g.Do("click Button_chatsend");
             g.Until(Body + "/Footer", "ตั้งล่าสุดโดย Gambler");
