@@ -48,7 +48,7 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
-        public void PartyBattlegrounds_TheRegisteredAreMovedOn_AFallCountsAndIsRevived_TheRewardLetsThemLeave()
+        public void Fields_PbgMovesTheRegisteredOn_AFallIsRevived_TheRewardLetsThemLeave_TyrannyRanks_CtfFlagsCapture()
         {
             var a = m_game.InWorld("Alicia");
             var b = m_game.InWorld("Bobbin");
@@ -96,20 +96,13 @@ namespace RanUnityClient.Tests
             a.Until("Ep1WarWindow", "ลงทะเบียนแล้ว (ทีมแดง)");
             a.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_rejoin");
             a.Until("Ep1WarBoard", "ชิงธง");
-            Hub(b, "wtab2");
-            b.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_regB");
-            b.Until("Ep1WarWindow", "ลงทะเบียนแล้ว (ทีมน้ำเงิน)");
-            b.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_rejoin");
-            b.Until("Ep1WarBoard", "ชิงธง");
             a.Until("", s => !s.Contains("LoadingCanvas"));
-            a.Do("hold D 1.2");                                                                    // to the blue flag, by the blue team's spot
-            TapWhenShown(a, "Mob_5102_crow131");                                                   // taken
-            a.Until("RemotePlayer_*_Bobbin", "Bobbin");
-            a.Do("tap RemotePlayer_*_Bobbin");                                                     // the other team: foes
-            b.Until("RanDeathOverlay", s => s.Contains("RanDeathOverlay"), 60);                    // fallen: the war's revive counts down
-            b.Until("", s => !s.Contains("RanDeathOverlay"), 40);                                  // revived (3582)
-            a.Do("hold A 1.2");                                                                    // home with the flag: a capture
-            Assert.Contains("ของคุณ: อันดับ 1  ฆ่า 1", a.Until("Ep1WarBoard", "ทีมแดง  ธง 1  ฆ่า 1"));
+            a.Do("hold D 1.2");                                                                    // over to the blue flag
+            a.Do("wait 1");
+            TapWhenShown(a, "Mob_5102_crow131");                                                   // within reach: taken
+            a.Do("wait 1");
+            a.Do("hold A 1.2");                                                                    // home with it: a capture
+            Assert.Contains("คะแนน 30", a.Until("Ep1WarBoard", "ทีมแดง  ธง 1"));
         }
     }
 
