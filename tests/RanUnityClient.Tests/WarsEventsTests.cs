@@ -9,6 +9,103 @@ namespace RanUnityClient.Tests
         public WarsEventsGame() : base("--schedule tyranny=-7200+3600,ctf=900+1800,pbg=600+1800,lucky=45 --gm gambler1") { }
     }
 
+    /// <summary>The stand-in for the war fields: Party Battlegrounds taking registrations for its first 100 s, then fought
+    /// for 75 s (then its reward turn); the rest running now.</summary>
+    public sealed class WarFieldsGame : Game
+    {
+        public WarFieldsGame() : base("--schedule pbg=100+75") { }
+    }
+
+    /// <summary>The war fields after registration, with two characters, on a schedule of their own (the battle has to come
+    /// after the registration within the test).</summary>
+    public sealed class WarFieldsTests : IClassFixture<WarFieldsGame>
+    {
+        readonly WarFieldsGame m_game;
+        public WarFieldsTests(WarFieldsGame game) { m_game = game; }
+
+        const string PbgFooter = "Ep7WoePbgWindow/Frame/Body/Footer";
+
+        static void Hub(PlayerDriver p, string tab)
+        {
+            p.Do("key Backquote");
+            p.Until("RanMenuWindow", "Cell_pvp");
+            p.Do("click Cell_pvp");
+            p.Until("Ep1WarWindow", "Btn_" + tab);
+            p.Do("click Btn_" + tab);
+        }
+
+        /// <summary>Taps the world object once nothing covers it (a name plate may, while the world settles).</summary>
+        static void TapWhenShown(PlayerDriver p, string target)
+        {
+            for (int i = 0; ; i++)
+            {
+                p.Process.Send("tap " + target);
+                string answer = p.Process.WaitFor("^(ok \\w+$|player: \\w+: )", 60).Value;
+                if (answer.StartsWith("ok ")) return;
+                Assert.True(i < 10, answer);
+                p.Do("frames 30");
+            }
+        }
+
+        [Fact]
+        public void Fields_PbgMovesTheRegisteredOn_AFallIsRevived_TheRewardLetsThemLeave_TyrannyRanks_CtfFlagsCapture()
+        {
+            var a = m_game.InWorld("Alicia");
+            var b = m_game.InWorld("Bobbin");
+            foreach (var p in new[] { a, b })
+            {
+                Hub(p, "wtab6");
+                p.Until(PbgFooter, "Btn_reg");
+                p.Do("click " + PbgFooter + "/Btn_reg");
+                p.Until("Ep7WoePbgWindow", "ลงทะเบียนแล้ว");
+                p.Do("click Ep7WoePbgWindow/Frame/Close");
+            }
+            a.Until("Ep7WoePbgBoard", s => s.Contains("PBG · กำลังรบ"), 150);                                       // the battle: both on its field
+            b.Until("Ep7WoePbgBoard", "PBG · กำลังรบ");
+            a.Until("", s => !s.Contains("LoadingCanvas"));
+            a.Until("RemotePlayer_*_Bobbin", "Bobbin");
+            a.Do("tap RemotePlayer_*_Bobbin");                                                     // no party: foes
+            b.Until("Ep7WoePbgBoard", s => s.Contains("ฟื้นที่จุดเกิดในอีก"), 60);                                   // fallen: the war's revive counts down
+            Assert.Contains("ตาย 1", b.Until("Ep7WoePbgBoard", s => !s.Contains("ฟื้นที่จุดเกิด"), 30));   // revived, its fall on the board
+            Assert.Contains("อันดับ 1", a.Until("Ep7WoePbgBoard", "ฆ่า 1"));
+            a.Until("Ep7WoePbgBoard", s => s.Contains("PBG · แจกรางวัล"), 90);                                       // the battle over: the reward turn
+            foreach (var p in new[] { a, b })
+            {
+                p.Do("click Ep7WoePbgBoard/Board/Leave");
+                p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+                p.Until("", s => !s.Contains("PBG ·"));                                          // off the field
+            }
+
+            Hub(a, "wtab0");                                                                       // Tyranny, running: its field ranking
+            a.Until("Ep1WarWindow/Frame/Body/Footer", "Btn_reg");
+            a.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_reg");
+            a.Until("NoticePill", "You are registered for Tyranny");
+            a.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_rejoin");
+            a.Until("Ep1WarBoard", "Tyranny · กำลังรบ");                                          // on its field (map 222)
+            Hub(a, "wtab3");
+            a.Until("Ep1WarWindow", "(คุณ) Alicia");
+            a.Do("click Ep1WarWindow/Frame/Close");
+            a.Do("click Ep1WarBoard/Board/Leave");
+            a.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            a.Until("", s => !s.Contains("Tyranny · "));
+
+            Hub(a, "wtab2");                                                                       // CTF, running
+            a.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_rejoin");
+            a.Until("NoticePill", "You are not registered for Capture the Flag.");                 // not registered: refused
+            a.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_regA");
+            a.Until("Ep1WarWindow", "ลงทะเบียนแล้ว (ทีมแดง)");
+            a.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_rejoin");
+            a.Until("Ep1WarBoard", "ชิงธง");
+            a.Until("", s => !s.Contains("LoadingCanvas"));
+            a.Do("hold D 1.2");                                                                    // over to the blue flag
+            a.Do("wait 1");
+            TapWhenShown(a, "Mob_5102_crow131");                                                   // within reach: taken
+            a.Do("wait 1");
+            a.Do("hold A 1.2");                                                                    // home with it: a capture
+            Assert.Contains("คะแนน 30", a.Until("Ep1WarBoard", "ทีมแดง  ธง 1"));
+        }
+    }
+
     /// <summary>Wars and events, driven through the player against the game server stand-in's schedule.</summary>
     public sealed class WarsEventsTests : IClassFixture<WarsEventsGame>
     {
@@ -113,6 +210,28 @@ namespace RanUnityClient.Tests
             if (won) { g.Until(Body, "cancel to take your winnings"); g.Do("click " + Body + "/Cancel"); }
             g.Do("key I");
             g.Until("RanInventoryWindow", won ? "Value  text=\"1,100\"" : "Value  text=\"900\"");
+        }
+
+        [Fact]
+        public void WarLucky_TheGmSavesTheDrawsSettings_TheWindowShowsThemSavedByHer()
+        {
+            const string Body = "RanWarLuckyWindow/Frame/Body";
+            var g = m_game.InWorld("Gambler");
+            g.Do("click Button_chat");
+            g.Do("type ChatInput /warlucky");
+            g.Do("click Button_chatsend");
+            g.Until(Body + "/Footer", "ยังเป็นค่าตั้งต้น");                                           // nobody saved them yet
+            g.Do("type " + Body + "/Announce 90");
+            g.Do("click " + Body + "/Save");
+            g.Do("frames 30");
+            g.Do("click RanWarLuckyWindow/Frame/Close");
+            g.Do("wait 2");                                                                        // the chat's send cooldown
+            g.Do("type ChatInput /warlucky");                                                      // opened again: as saved
+            g.Do("click Button_chatsend");
+            g.Until(Body + "/Footer", "ตั้งล่าสุดโดย Gambler");
+            Assert.Contains("text=\"90\"", g.Screen(Body + "/Announce"));
+            g.Do("click RanWarLuckyWindow/Frame/Close");
+            g.Do("click Button_chat");
         }
 
         [Fact]
