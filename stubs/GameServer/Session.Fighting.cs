@@ -283,9 +283,9 @@ namespace GameServer
             ToMap(m.Map, NetMsgType.NET_MSG_GM_MOB_DEL, new Pw().I32(m.GaeaId).I32(0), $"{m.Kind.Name} dies");
             ch.MobKills++;
             SendCombatRecord(UpdateCombatRecord);
-            GainExp((int)Math.Round(m.Kind.Exp * FightWorld.ExpRate(ch.Level, m.Kind.Level)));
+            GainExp((int)Math.Round(m.Kind.Exp * FightWorld.ExpRate(ch.Level, m.Kind.Level) * ExpScale));
             WarKill(ch, null);   // counts on a war's field, if the killer fights on one
-            if (m.Kind.DropMid != 0) PutOnGround(ch.ChaNum, m.Kind.DropMid, m.Kind.DropSid, 1, m.X, m.Y, m.Z, $"for '{ch.Name}'");
+            if (m.Kind.DropMid != 0) PutOnGround(ch.ChaNum, m.Kind.DropMid, m.Kind.DropSid, Math.Max(1, (int)EventItem), m.X, m.Y, m.Z, $"for '{ch.Name}'");
         }
 
         /// <summary>Exp in; each threshold passed is a level: +3 stat points, +1 skill point, +10 max HP,

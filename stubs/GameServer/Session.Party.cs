@@ -1,6 +1,6 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
 // Session.Party.cs: parties (PARTY_*), as RanPartyClient reads the answers; the parties are shared
-// by the server (Parties) and last while the server runs.
+// by the server (Parties) and last while the server runs. Also the question-box option and joining from the finder.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -197,6 +197,63 @@ namespace GameServer
                 w.I32(x.Id).I32(x.Members.Count).I32(x.Item).I32(x.Money).I32(x.Master).I32(m.ch.School).I32(m.ch.Class).Str16(m.ch.Name).Str16(NpcWorld.MapNames.GetValueOrDefault(m.ch.MapId, ""));
             Send(NetMsgType.NET_MSG_PARTY_FINDER_LIST, w, $"finder: {rows.Count} part(ies)");
             Send(FinderResultDone, Array.Empty<byte>(), "finder done");
+        }
+
+        /// <summary>9193 party, u8 open (1) or closed (0): from the master, 9194 (the same) to the members.</summary>
+        [Handles(NetMsgType.NET_MSG_PARTY_QBOX_OPTION_REQ)]
+        private void OnQBoxOption(byte[] p)
+        {
+            var r = new Pr(p);
+            int id = r.I32(), open = r.U8();
+            Party party = Parties.Of(ch.ChaNum);
+            if (party == null || party.Id != id || party.Master != ch.ChaNum) return;
+            byte[] b = new Pw().I32(party.Id).U8(open).ToArray();
+            foreach (var s in PartySessions(party)) s.Send((uint)NetMsgType.NET_MSG_PARTY_QBOX_OPTION_BRD, b, $"party #{party.Id}: question boxes {(open != 0 ? "open" : "closed")}");
+        }
+
+        private const int JoinInvalidParty = 2, JoinPrivate = 4, JoinRequestSent = 5, JoinFull = 6, JoinInParty = 7, JoinDecline = 8;
+        /// <summary>The join requests waiting for this master's answer: the asker's chaNum → the party asked.</summary>
+        private readonly Dictionary<int, int> joinAsks = new Dictionary<int, int>();
+
+        /// <summary>9862 i32 party, from one in no party → 9863 to its master (party, chaNum, school, class, level, str16 name)
+        /// and 9865 i32 5 (sent) to the asker; refused with 9865 2 (no such party), 4 (private), 6 (full), 7 (in a party).</summary>
+        [Handles(NetMsgType.NET_MSG_PARTY_JOIN_ASK_REQ)]
+        private void OnPartyJoinAsk(byte[] p)
+        {
+            int id = new Pr(p).I32();
+            Party party = Parties.All.FirstOrDefault(x => x.Id == id);
+            Session m = party == null ? null : InWorldByChaNum(party.Master);
+            int fb = Parties.Of(ch.ChaNum) != null ? JoinInParty : m == null ? JoinInvalidParty : party.Private != 0 ? JoinPrivate
+                   : party.Members.Count >= PartyMax ? JoinFull : JoinRequestSent;
+            if (fb == JoinRequestSent)
+            {
+                m.joinAsks[ch.ChaNum] = party.Id;
+                m.Send(NetMsgType.NET_MSG_PARTY_JOIN_ASK_TO_MASTER, new Pw().I32(party.Id).I32(ch.ChaNum).I32(ch.School).I32(ch.Class)
+                    .I32(ch.Level).Str16(ch.Name), $"'{ch.Name}' asks to join party #{party.Id}");
+            }
+            Send(NetMsgType.NET_MSG_PARTY_JOIN_ASK_FB, new Pw().I32(fb), $"join ask: {fb}");
+        }
+
+        /// <summary>9864 party, asker, u8 accept, from the master asked: yes adds the asker (9183 to the members, the tags),
+        /// as an invite's yes does; no (or a party now full, or the asker now in one) answers the asker 9865 8 (declined).</summary>
+        [Handles(NetMsgType.NET_MSG_PARTY_JOIN_ASK_ANSWER)]
+        private void OnPartyJoinAnswer(byte[] p)
+        {
+            var r = new Pr(p);
+            int id = r.I32(), asker = r.I32();
+            bool accept = r.U8() != 0;
+            if (!joinAsks.Remove(asker, out int asked) || asked != id) return;
+            Session a = InWorldByChaNum(asker);
+            Party party = Parties.Of(ch.ChaNum);
+            if (a == null) return;
+            if (!accept || party == null || party.Id != id || party.Master != ch.ChaNum || party.Members.Count >= PartyMax || Parties.Of(asker) != null)
+            {
+                a.Send(NetMsgType.NET_MSG_PARTY_JOIN_ASK_FB, new Pw().I32(JoinDecline), $"join ask declined by '{ch.Name}'");
+                return;
+            }
+            party.Members.Add(asker);
+            PartyNew(party);
+            foreach (int c in party.Members) PartyTag(c, party.Id, party.Master);
         }
     }
 }

@@ -530,8 +530,9 @@ namespace GameServer
 
         /// <summary>
         /// A chat line that starts with '/': the GM panel's commands. Served: /who (who is in the world), /where (map and
-        /// place), /notice TEXT (to everyone in the world), /gm (the GM tag on or off), /money N (the character's money).
-        /// Any other is answered as not served; a player who is no GM is refused.
+        /// place), /notice TEXT (to everyone in the world), /gm (the GM tag on or off), /money N (the character's money),
+        /// and the others of GmCommand (a player's name, a number, the event rates). Any other is answered as not served;
+        /// a player who is no GM is refused.
         /// </summary>
         private void OnCommandLine(string text)
         {
@@ -562,8 +563,134 @@ namespace GameServer
                     SystemLine($"{ch.Name}: money {money}");
                     return;
             }
+            if (GmCommand(verb, rest, world)) return;
             Log($"   command '{text}' not served");
             SystemLine($"{verb}: not served by this server");
+        }
+
+        /// <summary>The chat-blocked characters: chaNum → until (unix seconds).</summary>
+        private static readonly Dictionary<int, long> ChatBlocks = new Dictionary<int, long>();
+        private static int nextSummon = 6001;
+
+        /// <summary>Called by OnChat: a line of a chat-blocked character is refused with CHAT_BLOCK_FB (i64 until).</summary>
+        private bool ChatBlocked()
+        {
+            if (!ChatBlocks.TryGetValue(ch.ChaNum, out long until) || until <= DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return false;
+            Send(NetMsgType.NET_MSG_CHAT_BLOCK_FB, new Pw().I64(until), $"'{ch.Name}' is chat-blocked");
+            return true;
+        }
+
+        /// <summary>
+        /// The GM panel's other commands, on the characters in the world (by name) and the mobs: /whois N, /goto N (the GM
+        /// to N), /bring N (N to the GM), /kick N (N's link closed), /chatblock N MINUTES|off, /warp MAP (to the map's first
+        /// spawn), /level N, /exp N, /item "mid sid count", /summon "mid sid count" (mobs of a kind by the GM), /kill (the
+        /// GM's target), /freepk SECONDS (env 3994 to everyone), /eventexp, /eventitem, /eventmoney N and /eventoff (the
+        /// rates, EVENT_RATE_INFO to everyone). A name no one in the world has, or a bad number, is answered so.
+        /// </summary>
+        private bool GmCommand(string verb, string rest, List<Session> world)
+        {
+            string[] a = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            int[] n = a.Select(x => int.TryParse(x, out int v) ? v : int.MinValue).ToArray();
+            bool named = verb is "/whois" or "/goto" or "/bring" or "/kick" or "/chatblock";
+            Session t = named && a.Length > 0 ? InWorldByName(a[0]) : null;
+            if (named && t == null) { SystemLine($"{verb}: no one named '{(a.Length > 0 ? a[0] : "")}' is in the world"); return true; }
+            if (!named && verb != "/kill" && verb != "/eventoff" && (n.Length == 0 || n.Any(v => v < 0)))
+            {
+                SystemLine($"{verb}: give a number");
+                return true;
+            }
+            switch (verb)
+            {
+                case "/whois":
+                    SystemLine(FormattableString.Invariant($"{t.ch.Name}: Lv.{t.ch.Level} class {t.ch.Class} school {t.ch.School}, map {t.ch.MapId} at ({t.ch.X:0.#}, {t.ch.Z:0.#}), channel {t.channel}, account {t.account.User}"));
+                    return true;
+                case "/goto":
+                    SystemLine($"to {t.ch.Name}");
+                    MoveTo(t.ch.MapId, t.ch.GateId, t.ch.X, t.ch.Z);
+                    return true;
+                case "/bring":
+                    SystemLine($"{t.ch.Name} brought here");
+                    t.SystemLine($"[GM] {ch.Name} brought you to map {ch.MapId}");
+                    t.MoveTo(ch.MapId, ch.GateId, ch.X, ch.Z);
+                    return true;
+                case "/kick":
+                    SystemLine($"{t.ch.Name} kicked");
+                    Log($"   '{t.ch.Name}' kicked by '{ch.Name}'");
+                    t.Close();
+                    return true;
+                case "/chatblock" when a.Length > 1 && a[1] == "off":
+                    ChatBlocks.Remove(t.ch.ChaNum);
+                    SystemLine($"{t.ch.Name}: chat open");
+                    return true;
+                case "/chatblock" when a.Length > 1 && int.TryParse(a[1], out int minutes) && minutes > 0:
+                    ChatBlocks[t.ch.ChaNum] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + minutes * 60L;
+                    SystemLine($"{t.ch.Name}: chat blocked {minutes} min");
+                    return true;
+                case "/chatblock":
+                    SystemLine("/chatblock: give minutes or off");
+                    return true;
+                case "/warp":
+                    var spawn = NpcWorld.Spawns.Where(x => x.Key.map == n[0]).OrderBy(x => x.Key.gate).ToList();
+                    if (spawn.Count == 0) { SystemLine($"/warp: no map {n[0]}"); return true; }
+                    SystemLine($"to map {n[0]}");
+                    MoveTo(n[0], spawn[0].Key.gate, spawn[0].Value.x, spawn[0].Value.z);
+                    return true;
+                case "/level" when n[0] >= 1 && n[0] <= 300:
+                    ch.Level = n[0];
+                    ch.Exp = 0;
+                    ch.MaxExp = 100L * ch.Level;
+                    Store.Save();
+                    SendProgress(true);
+                    SystemLine($"{ch.Name}: Lv.{ch.Level}");
+                    return true;
+                case "/level":
+                    SystemLine("/level: give a level of 1-300");
+                    return true;
+                case "/exp":
+                    GainExp(n[0]);
+                    SystemLine($"{ch.Name}: +{n[0]} exp");
+                    return true;
+                case "/item" when n.Length >= 2 && ItemData.Get(n[0], n[1]) != null:
+                    int count = Math.Max(1, n.Length > 2 ? n[2] : 1);
+                    if (!Give(n[0], n[1], count)) { SystemLine("/item: the bag has no room"); return true; }
+                    Store.Save();
+                    SendItems($"GM item {n[0]}/{n[1]} x{count}");
+                    SystemLine($"{ItemData.Get(n[0], n[1]).Name} x{count}");
+                    return true;
+                case "/item":
+                    SystemLine($"/item: no item {rest}");
+                    return true;
+                case "/summon":
+                    var kind = new[] { FightWorld.Slime, FightWorld.Boar, FightWorld.Brute }.FirstOrDefault(k => k.Main == n[0]);
+                    if (kind == null || n.Length > 1 && n[1] != 0) { SystemLine($"/summon: no mob {rest}"); return true; }
+                    var made = Enumerable.Range(0, Math.Clamp(n.Length > 2 ? n[2] : 1, 1, 10)).Select(i => new FightWorld.Mob
+                    {
+                        GaeaId = nextSummon++, Kind = kind, Map = ch.MapId, X = ch.X + 30f + 20f * i, Y = ch.Y, Z = ch.Z, Hp = kind.MaxHp,
+                    }).ToList();
+                    FightWorld.Mobs.AddRange(made);
+                    ToMap(ch.MapId, NetMsgType.NET_MSG_GM_MOB_GEN, MobRecords(made, true), $"{made.Count} {kind.Name} summoned");
+                    SystemLine($"{kind.Name} x{made.Count}");
+                    return true;
+                case "/kill":
+                    var m = FightWorld.Find(selectedTarget);
+                    if (m == null || m.Dead || m.IsNpc) { SystemLine("/kill: no mob targeted"); return true; }
+                    SystemLine($"{m.Kind.Name} killed");
+                    Hit(m, m.Hp, false);
+                    return true;
+                case "/freepk":
+                    foreach (var s in world) s.Envelope(3994, new Pw().I32(n[0]).U8(0), n[0] > 0 ? $"free PK {n[0]} s" : "free PK off");
+                    SystemLine(n[0] > 0 ? $"free PK for {n[0]} s" : "free PK off");
+                    return true;
+                case "/eventexp": case "/eventitem": case "/eventmoney": case "/eventoff":
+                    float rate = verb == "/eventoff" ? 1f : Math.Clamp(n[0], 1, 10);
+                    if (verb is "/eventexp" or "/eventoff") EventExp = rate;
+                    if (verb is "/eventitem" or "/eventoff") EventItem = rate;
+                    if (verb is "/eventmoney" or "/eventoff") EventMoney = rate;
+                    foreach (var s in world) s.SendEventRates();
+                    SystemLine($"event rates: exp x{EventExp}, drop x{EventItem}, money x{EventMoney}");
+                    return true;
+            }
+            return false;
         }
     }
 }

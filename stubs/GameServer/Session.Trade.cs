@@ -47,6 +47,7 @@ namespace GameServer
                 Send(NetMsgType.NET_MSG_TRADE_FB, new Pw().I32(target).I32(TradeBusy).Str16(t.ch.Name), $"trade: '{t.ch.Name}' is trading");
                 return;
             }
+            if (RefusesTrade(t)) return;
             t.tradeAsker = this;
             t.Send(NetMsgType.NET_MSG_TRADE_TAR, new Pw().I32(ch.ChaNum).Str16(ch.Name), $"trade asked by '{ch.Name}'");
         }
