@@ -630,6 +630,7 @@ namespace GameServer
         private void GoDown(FightWorld.Mob killer)
         {
             foreach (var m in FightWorld.Mobs.Where(m => m.Foe == ch.ChaNum)) { m.Foe = 0; m.Hp = m.Kind.MaxHp; }
+            LoseExpOnFall();
             ToMap(worldMap, NetMsgType.NET_MSG_PLAYER_VITALS, new Pw().I32(ch.ChaNum).I32(0).I32(ch.MaxHp).I32(1), $"'{ch.Name}' falls to {killer.Kind.Name}");
             ToMap(worldMap, NetMsgType.NET_MSG_ACTION_BRD, new Pw().I32(ch.ChaNum).I32(11).I32(0).I32(0), "falling");
             Send(NetMsgType.NET_MSG_RESURRECT_INFO, new Pw().I32(ch.ChaNum).I32(ReviveAtCheckpoint).F32(0f).F32(50f)
@@ -652,6 +653,7 @@ namespace GameServer
             ToMap(worldMap, NetMsgType.NET_MSG_PLAYER_VITALS, new Pw().I32(ch.ChaNum).I32(ch.Hp).I32(ch.MaxHp).I32(0), $"'{ch.Name}' stands up");
             ToMap(worldMap, NetMsgType.NET_MSG_ACTION_BRD, new Pw().I32(ch.ChaNum).I32(0).I32(0).I32(0), "idle");
             SendProgress(false);
+            OfferExpRecovery();
             Store.Save();
         }
     }

@@ -1,7 +1,8 @@
 // Stands in for the game server that the client talks to. It is NOT the real game server.
 // Session.Hud.cs: the HUD's and the options' small requests: the bonus-time gauge (9582), the MMR badge (env 7028),
-// the "refuse trade" option (9706), the idle/peace stance (env 3035), an item shown in chat (IREQ → ITEM chips, 9980)
-// and the arm swap of the Extreme classes (9986); with the GM's event rates (EVENT_RATE_INFO) the exp gained is scaled by.
+// the "refuse trade" option (9706), the idle/peace stance (env 3035), an item shown in chat (IREQ → ITEM chips, 9980),
+// the arm swap of the Extreme classes (9986) and the recovery of the exp lost by a fall (9586-9588); with the GM's event
+// rates (EVENT_RATE_INFO) the exp gained is scaled by.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,6 +16,8 @@ namespace GameServer
         public bool MmrBadge { get; set; }
         public bool RefuseTrade { get; set; }
         public bool UseArmSub { get; set; }
+        /// <summary>The exp the last fall took, that can be bought back.</summary>
+        public long LostExp { get; set; }
     }
 
     public sealed partial class Session
@@ -184,6 +187,42 @@ namespace GameServer
             if (extreme) { ch.UseArmSub = !ch.UseArmSub; Store.Save(); }
             Send(NetMsgType.NET_MSG_PUTON_CHANGE, new Pw().U8(ch.UseArmSub ? 1 : 0).U8(extreme ? 0 : 1),
                  extreme ? $"arm set {(ch.UseArmSub ? 2 : 1)}" : "arm swap refused: not an Extreme class");
+        }
+
+        // ---- exp recovery ---------------------------------------------------------------------------
+
+        /// <summary>A fall takes a tenth of the exp of the level; each point of it costs this much to buy back.</summary>
+        private const int FallExpShare = 10, RecoveryCostPerExp = 10;
+        private const int RecoveryOk = 0, RecoveryNoMoney = 1, RecoveryNoExp = 2;
+
+        /// <summary>Called by GoDown: the fall takes its share of the exp (kept as LostExp; the progress goes out at the revive).</summary>
+        private void LoseExpOnFall()
+        {
+            ch.LostExp = ch.Exp / FallExpShare;
+            ch.Exp -= ch.LostExp;
+        }
+
+        /// <summary>Called by OnResurrect: with exp lost, 9586 (i64 exp, i64 cost, i32 NPC 0) offers it back.</summary>
+        private void OfferExpRecovery()
+        {
+            if (ch.LostExp > 0)
+                Send(NetMsgType.NET_MSG_EXP_RECOVERY_NPC_INFO, new Pw().I64(ch.LostExp).I64(ch.LostExp * RecoveryCostPerExp).I32(0),
+                     $"exp recovery: {ch.LostExp} for {ch.LostExp * RecoveryCostPerExp}");
+        }
+
+        /// <summary>9587 i32 NPC → 9588 u8 fb, i64 exp: 0 the exp back for the money (the progress and the money sent), 1 the
+        /// purse short, 2 nothing lost.</summary>
+        [Handles(NetMsgType.NET_MSG_EXP_RECOVERY_NPC_REQ)]
+        private void OnExpRecovery(byte[] p)
+        {
+            long exp = ch.LostExp, cost = exp * RecoveryCostPerExp;
+            int fb = exp <= 0 ? RecoveryNoExp : ch.Money < cost ? RecoveryNoMoney : RecoveryOk;
+            Send(NetMsgType.NET_MSG_EXP_RECOVERY_NPC_FB, new Pw().U8(fb).I64(fb == RecoveryOk ? exp : 0), $"exp recovery: {fb}");
+            if (fb != RecoveryOk) return;
+            ch.Money -= (int)cost;
+            ch.LostExp = 0;
+            SendMoney();
+            GainExp((int)exp);
         }
     }
 }
