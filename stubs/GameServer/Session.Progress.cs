@@ -583,7 +583,7 @@ namespace GameServer
         /// <summary>
         /// The GM panel's other commands, on the characters in the world (by name) and the mobs: /whois N, /goto N (the GM
         /// to N), /bring N (N to the GM), /kick N (N's link closed), /chatblock N MINUTES|off, /warp MAP (to the map's first
-        /// spawn), /level N, /exp N, /item "mid sid count", /summon "mid sid count" (mobs of a kind by the GM), /kill (the
+        /// spawn), /level N, /exp N, /item "mid sid count", /summon "mid sid count" (mobs of a kind before the GM, on the camera's side), /kill (the
         /// GM's target), /freepk SECONDS (env 3994 to everyone), /eventexp, /eventitem, /eventmoney N and /eventoff (the
         /// rates, EVENT_RATE_INFO to everyone). A name no one in the world has, or a bad number, is answered so.
         /// </summary>
@@ -665,7 +665,7 @@ namespace GameServer
                     if (kind == null || n.Length > 1 && n[1] != 0) { SystemLine($"/summon: no mob {rest}"); return true; }
                     var made = Enumerable.Range(0, Math.Clamp(n.Length > 2 ? n[2] : 1, 1, 10)).Select(i => new FightWorld.Mob
                     {
-                        GaeaId = nextSummon++, Kind = kind, Map = ch.MapId, X = ch.X + 30f + 20f * i, Y = ch.Y, Z = ch.Z, Hp = kind.MaxHp,
+                        GaeaId = nextSummon++, Kind = kind, Map = ch.MapId, X = ch.X - 10f + 20f * i, Y = ch.Y, Z = ch.Z - 60f, Hp = kind.MaxHp,
                     }).ToList();
                     FightWorld.Mobs.AddRange(made);
                     ToMap(ch.MapId, NetMsgType.NET_MSG_GM_MOB_GEN, MobRecords(made, true), $"{made.Count} {kind.Name} summoned");

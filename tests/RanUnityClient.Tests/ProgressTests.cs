@@ -362,5 +362,89 @@ namespace RanUnityClient.Tests
             }
             finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
         }
+
+        // ---- issue 39: the GM panel's other commands, the MMR badge, the bonus time --------------------------------
+
+        /// <summary>Types into a GM panel field (when one is given), presses the button and waits for the server's answer in the
+        /// system tab.</summary>
+        static void Gm(PlayerDriver p, string field, string value, string button, string answer)
+        {
+            if (field != null) p.Do($"type {field} {value}");
+            p.Do("wait 2");                                                     // the chat takes a line every two seconds
+            p.Do("click " + button);
+            if (p.Screen("ChatScroll") == null) p.Do("click Button_chat");
+            p.Do("click Button_chattab_system");
+            p.Until("ChatScroll", answer);
+        }
+
+        [Fact]
+        public void GmPanel_TheOtherCommands_OnThePlayersAndMobs_ANameNoOneHasAnswered()
+        {
+            var p = m_game.InWorld("Hana");
+            var a = m_game.InWorld("Alicia");
+            Chat(p, "/uigm");
+            p.Until("RanGmWindow", "gm302_3");
+            p.Do("click Button_chattab_system");
+            Gm(p, "NameField", "Nobody", "gm70_2", "/whois: no one named 'Nobody' is in the world");
+            Gm(p, "NameField", "Alicia", "gm70_2", "Alicia: Lv.1 class");
+            Gm(p, "NameField", "Alicia", "gm70_4", "Alicia: chat blocked 10 min");
+            Chat(a, "hello from Alicia");
+            a.Until("NoticePill", "คุณถูกระงับการแชทถึง");
+            Gm(p, "NameField", "Alicia", "gm70_5", "Alicia: chat open");
+            Gm(p, "NameField", "Alicia", "gm70_1", "Alicia brought here");
+            m_game.Server.WaitFor("MAP_CHANGE .* to map 2", 20);
+            a.Until("", s => !s.Contains("LoadingCanvas") && s.Contains("Button_chat"));   // her world again, where the GM stands
+            Assert.Equal(PlayerDriver.Ground(p.Screen("Player")), PlayerDriver.Ground(a.Screen("Player")));
+
+            Gm(p, "NumField", "4", "gm154_1", "Hana: Lv.4");
+            p.Until("RanHudMobile/Layout_vitals", "Lv.4");
+            Gm(p, "NumField", "150", "gm154_2", "Hana: +150 exp");
+            Gm(p, "NumField", "100 0 3", "gm154_4", "Slime Jelly x3");
+            Gm(p, "NumField", "999 0 1", "gm154_4", "/item: no item 999 0 1");
+            Gm(p, "NumField", "100 0 1", "gm154_5", "Meadow Slime x1");
+            m_game.Server.WaitFor("-> 887 GM_MOB_GEN .* 1 Meadow Slime summoned", 20);
+            string name = Regex.Match(p.Until("Mob_60*_crow100", "crow100"), "Mob_60\\d+_crow100").Value;
+            p.Do("click RanGmWindow/Frame/Close");                             // the panel covers the mob: the mob is targeted, the panel opened again
+            p.Do("click Button_chat");
+            for (int i = 0; i < 10; i++)
+            {
+                p.Process.Send("tap " + name);
+                if (p.Process.WaitFor("^(ok tap$|player: tap: )", 60).Value == "ok tap") break;
+                p.Do("frames 30");
+            }
+            m_game.Server.WaitFor("target Meadow Slime", 20);
+            Chat(p, "/uigm");
+            p.Until("RanGmWindow", "gm302_3");
+            Gm(p, null, null, "gm218_5", "Meadow Slime killed");
+            m_game.Server.WaitFor("Meadow Slime dies", 20);
+
+            Gm(p, "NumField", "2", "gm218_0", "event rates: exp x2, drop x1, money x1");
+            a.Until("R75EventBanner", "text=\"x2\"");
+            Gm(p, null, null, "gm218_3", "event rates: exp x1, drop x1, money x1");
+            a.Until("R75EventBanner", "text=\"x1.5\"");                      // back to the bonus time's gauge
+            Gm(p, "NumField", "30", "gm218_4", "free PK for 30 s");
+            Gm(p, "NumField", "0", "gm218_4", "free PK off");
+            m_game.Server.WaitFor("free PK off", 20);
+            p.Do("click RanGmWindow/Frame/Close");
+            p.Do("click Button_chattab_all");
+            p.Do("click Button_chat");
+        }
+
+        [Fact]
+        public void MmrBadge_ShownOverHerAndOnTheOthersScreen_HiddenAgain_BonusTimeOnTheBanner()
+        {
+            var p = m_game.InWorld("Alicia");
+            var h = m_game.InWorld("Hana");
+            p.Until("R75EventBanner", "text=\"x1.5\"");                      // an hour of play earns the buster: the gauge charges
+            Menu(p, "activity");
+            p.Do("click Btn_actab2");
+            p.Do("click Btn_mmrbadge");
+            p.Until("Player/Overhead", "MMR");
+            h.Until("RemotePlayer_*_Alicia", "MMR");
+            p.Until("Btn_mmrbadge", s => s.Contains("ซ่อนป้าย MMR") || s.Contains("Hide MMR badge"));
+            p.Do("click Btn_mmrbadge");
+            h.Until("RemotePlayer_*_Alicia", s => !s.Contains("MMR"));
+            p.Do("click Ep1ActivityWindow/Frame/Body/Footer/Btn_close");
+        }
     }
 }

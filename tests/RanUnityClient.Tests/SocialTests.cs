@@ -408,5 +408,135 @@ namespace RanUnityClient.Tests
             a.Do("key G");
             b.Do("key G");
         }
+
+        // ---- issue 39: club battle, the join from the finder and the question-box option, refuse trade -------------------
+
+        /// <summary>Opens the club window (G) on its battle pane.</summary>
+        static string BattlePane(PlayerDriver p, string text)
+        {
+            Open(p, "G", "RanClubWindow");
+            p.Do("click RanClubWindow/Frame/Body/Tab3");
+            return p.Until("RanClubWindow/Frame/Body/BattlePane", text);
+        }
+
+        /// <summary>The master's own row in the club window: dissolve, then confirm.</summary>
+        static void Dissolve(PlayerDriver p)
+        {
+            Open(p, "G", "RanClubWindow");
+            p.Do("click RanClubWindow/Frame/Body/Tab0");
+            p.Do("click RanClubWindow/Frame/Body/InfoPane/M1/Tap");
+            p.Do("click Sheet/Item");
+            p.Do("click Sheet/Item");
+            p.Until("RanClubWindow/Frame/Body/Empty", "ยังไม่ได้เข้าคลับ");
+            p.Do("key G");
+        }
+
+        [Fact]
+        public void ClubBattle_TooShortRefused_AskedAndBegunOnBothScreens_ArmisticeAgreed_Submission()
+        {
+            MakeClub(a, "Sparks");
+            a.Until("ChatPeek", "The club Sparks is founded");
+            MakeClub(b, "Tides");
+            b.Until("ChatPeek", "The club Tides is founded");
+
+            Card(a, "Bobbin", "ClubBattle");
+            a.Until("RanClubBattleDeclareWindow/Frame/Body/ClubName", "Tides");
+            a.Do("type RanClubBattleDeclareWindow/Frame/Body/Min 5");
+            a.Do("click RanClubBattleDeclareWindow/Frame/Body/Ok");
+            a.Until("NoticePill", "ระยะเวลาท้าดวลที่น้อยที่สุดที่กำหนดได้ คือ 0 ชั่วโมง 10 นาที");
+            Assert.Null(b.Screen("RanClubBattleAskWindow"));
+
+            Card(a, "Bobbin", "ClubBattle");                                         // the ten minutes offered
+            a.Do("click RanClubBattleDeclareWindow/Frame/Body/Ok");
+            b.Until("RanClubBattleAskWindow", "สโมสร Sparks ได้ส่งคำขอเล่นคลับแบทเทิล");
+            b.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
+            b.Until("NoticePill", "คลับแบทเทิลระหว่างสโมสร Tides กับ Sparks เริ่มต้นแล้ว");
+            BattlePane(a, "[VS] Tides");
+            BattlePane(b, "[VS] Sparks");
+
+            a.Do("click RanClubWindow/Frame/Body/BattlePane/War0");
+            a.Do("click RanClubWindow/Frame/Body/BattlePane/Armistice");
+            a.Do("click RanClubBattleAskWindow/Frame/Body/Yes");                     // confirm the ask
+            b.Until("RanClubBattleAskWindow", "สโมสร Sparks ได้ขอพักรบ");
+            b.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
+            a.Until("RanClubWindow/Frame/Body/BattlePane", "ไม่มีศึกสโมสรที่กำลังดำเนินอยู่");
+            b.Until("NoticePill", "ได้ตกลงพักรบคลับแบทเทิลกับสโมสร Sparks");
+            a.Do("key G");
+
+            Card(a, "Bobbin", "ClubBattle");
+            a.Do("click RanClubBattleDeclareWindow/Frame/Body/Ok");
+            b.Until("RanClubBattleAskWindow", "Sparks");
+            b.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
+            b.Until("RanClubWindow/Frame/Body/BattlePane", "[VS] Sparks");
+            b.Do("click RanClubWindow/Frame/Body/BattlePane/War0");
+            b.Do("click RanClubWindow/Frame/Body/BattlePane/Submit");
+            b.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
+            b.Until("NoticePill", "ยอมแพ้คลับแบทเทิลกับสโมสร Sparks");
+            a.Until("NoticePill", "สโมสร Tides ได้ยอมแพ้คลับแบทเทิล");
+            b.Until("RanClubWindow/Frame/Body/BattlePane", "ไม่มีศึกสโมสรที่กำลังดำเนินอยู่");
+            b.Do("key G");
+            Dissolve(a);
+            Dissolve(b);
+        }
+
+        [Fact]
+        public void Party_AThirdAsksToJoinFromTheFinder_DeclinedThenTaken_TheMastersQuestionBoxOption()
+        {
+            var c = game.InWorld("Carol");
+            Card(a, "Bobbin", "Invite");
+            b.Until("RanPartyInviteWindow", "Alicia invites you to a party");
+            b.Do("click RanPartyInviteWindow/Frame/Body/Yes");
+            a.Until("RanPartyHudBar", "Bobbin");
+
+            foreach (bool yes in new[] { false, true })
+            {
+                Open(c, "P", "RanPartyWindow");
+                c.Do("click RanPartyWindow/Frame/Body/Finder");
+                c.Do("click RanPartyFinderWindow/Frame/Body/Search");
+                c.Until("RanPartyFinderWindow/Frame/Body/List", "Alicia");
+                c.Do("click RanPartyFinderWindow/Frame/Body/List/R0/Join");
+                a.Until("RanPartyJoinAskWindow", "Carol");
+                a.Do("click RanPartyJoinAskWindow/Frame/Body/" + (yes ? "Yes" : "No"));
+                if (!yes) game.Server.WaitFor("join ask declined by 'Alicia'", 20);
+                c.Do("click RanPartyFinderWindow/Frame/Close");
+                c.Do("key P");
+            }
+            Open(c, "P", "RanPartyWindow");
+            c.Until("RanPartyWindow/Frame/Body", "★ Alicia");
+            c.Do("key P");
+
+            a.Do("click RanQuestionItemDisplay/QBox/Icon");                           // the master closes the question boxes
+            game.Server.WaitFor("question boxes closed", 20);
+            a.Do("click RanQuestionItemDisplay/QBox/Icon");
+            game.Server.WaitFor("question boxes open", 20);
+
+            Open(a, "P", "RanPartyWindow");
+            a.Do("click RanPartyWindow/Frame/Body/Dissolve");
+            c.Until("ChatPeek", "ปาร์ตี้ถูกยุบแล้ว");
+            a.Do("key P");
+        }
+
+        [Fact]
+        public void RefuseTrade_TheOptionOn_ATradeAskedOfHerIsRefusedByTheServer()
+        {
+            const string refuse = "ปฏิเสธคำขอแลกเปลี่ยนอัตโนมัติ (Refuse Trade)_Box";
+            foreach (bool on in new[] { true, false })
+            {
+                for (int i = 0; i < 3 && a.Screen("RanMenuWindow") == null; i++) { a.Do("key Backquote"); a.Do("frames 20"); }
+                a.Do("click Cell_options");
+                a.Do("click เกมBtn");
+                a.Until("RanOptionWindow", refuse + "  toggle " + (on ? "off" : "on"));
+                a.Do("click \"" + refuse + "\"");
+                a.Until("RanOptionWindow", refuse + "  toggle " + (on ? "on" : "off"));
+                a.Do("click RanOptionWindow/TitleBar/XBtn");
+                if (!on) break;
+                game.Server.WaitFor("'Alicia' refuses trades", 20);
+                Card(b, "Alicia", "Trade");
+                b.Until("ChatPeek", "Alicia turned down the trade");
+                game.Server.WaitFor("trade: 'Alicia' refuses trades", 20);
+                Assert.Null(a.Screen("RanTradeInviteWindow"));
+            }
+            game.Server.WaitFor("'Alicia' takes trades", 20);
+        }
     }
 }
