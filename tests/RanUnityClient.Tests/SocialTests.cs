@@ -419,12 +419,13 @@ namespace RanUnityClient.Tests
             return p.Until("RanClubWindow/Frame/Body/BattlePane", text);
         }
 
-        /// <summary>The master's own row in the club window: dissolve, then confirm.</summary>
-        static void Dissolve(PlayerDriver p)
+        /// <summary>The master's own row (M1 Alicia's, M2 Bobbin's) in the club window: dissolve, then confirm.</summary>
+        static void Dissolve(PlayerDriver p, string row)
         {
             Open(p, "G", "RanClubWindow");
             p.Do("click RanClubWindow/Frame/Body/Tab0");
-            p.Do("click RanClubWindow/Frame/Body/InfoPane/M1/Tap");
+            p.Until("RanClubWindow/Frame/Body/InfoPane", row);
+            p.Do($"click RanClubWindow/Frame/Body/InfoPane/{row}/Tap");
             p.Do("click Sheet/Item");
             p.Do("click Sheet/Item");
             p.Until("RanClubWindow/Frame/Body/Empty", "ยังไม่ได้เข้าคลับ");
@@ -475,8 +476,8 @@ namespace RanUnityClient.Tests
             a.Until("NoticePill", "สโมสร Tides ได้ยอมแพ้คลับแบทเทิล");
             b.Until("RanClubWindow/Frame/Body/BattlePane", "ไม่มีศึกสโมสรที่กำลังดำเนินอยู่");
             b.Do("key G");
-            Dissolve(a);
-            Dissolve(b);
+            Dissolve(a, "M1");
+            Dissolve(b, "M2");
         }
 
         [Fact]
@@ -486,7 +487,9 @@ namespace RanUnityClient.Tests
             Card(a, "Bobbin", "Invite");
             b.Until("RanPartyInviteWindow", "Alicia invites you to a party");
             b.Do("click RanPartyInviteWindow/Frame/Body/Yes");
-            a.Until("RanPartyHudBar", "Bobbin");
+            Open(a, "P", "RanPartyWindow");
+            a.Until("RanPartyWindow/Frame/Body", "Bobbin");
+            a.Do("key P");
 
             foreach (bool yes in new[] { false, true })
             {
@@ -494,7 +497,7 @@ namespace RanUnityClient.Tests
                 c.Do("click RanPartyWindow/Frame/Body/Finder");
                 c.Do("click RanPartyFinderWindow/Frame/Body/Search");
                 c.Until("RanPartyFinderWindow/Frame/Body/List", "Alicia");
-                c.Do("click RanPartyFinderWindow/Frame/Body/List/R0/Join");
+                c.Do("click R0/Join");
                 a.Until("RanPartyJoinAskWindow", "Carol");
                 a.Do("click RanPartyJoinAskWindow/Frame/Body/" + (yes ? "Yes" : "No"));
                 if (!yes) game.Server.WaitFor("join ask declined by 'Alicia'", 20);
