@@ -517,6 +517,7 @@ namespace RanUnityClient.Tests
             a.Do("click RanPartyWindow/Frame/Body/Dissolve");
             c.Until("ChatPeek", "ปาร์ตี้ถูกยุบแล้ว");
             a.Do("key P");
+            c.Do("hold D 2");                                                  // off the start spot, where she would hide Alicia from the others' taps
         }
 
         [Fact]
