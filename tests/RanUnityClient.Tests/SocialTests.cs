@@ -419,12 +419,13 @@ namespace RanUnityClient.Tests
             return p.Until("RanClubWindow/Frame/Body/BattlePane", text);
         }
 
-        /// <summary>The master's own row (M1 Alicia's, M2 Bobbin's) in the club window: dissolve, then confirm.</summary>
-        static void Dissolve(PlayerDriver p, string row)
+        /// <summary>The master's own row in the club window: dissolve, then confirm.</summary>
+        static void Dissolve(PlayerDriver p, string master)
         {
             Open(p, "G", "RanClubWindow");
             p.Do("click RanClubWindow/Frame/Body/Tab0");
-            p.Until("RanClubWindow/Frame/Body/InfoPane", row);
+            string pane = p.Until("RanClubWindow/Frame/Body/InfoPane", "[หัวหน้า] " + master);
+            string row = Regex.Matches(pane.Substring(0, pane.IndexOf("[หัวหน้า] " + master)), "\\n  (M\\d+)\\r?\\n")[^1].Groups[1].Value;
             p.Do($"click RanClubWindow/Frame/Body/InfoPane/{row}/Tap");
             p.Do("click Sheet/Item");
             p.Do("click Sheet/Item");
@@ -476,8 +477,8 @@ namespace RanUnityClient.Tests
             a.Until("NoticePill", "สโมสร Tides ได้ยอมแพ้คลับแบทเทิล");
             b.Until("RanClubWindow/Frame/Body/BattlePane", "ไม่มีศึกสโมสรที่กำลังดำเนินอยู่");
             b.Do("key G");
-            Dissolve(a, "M1");
-            Dissolve(b, "M2");
+            Dissolve(a, "Alicia");
+            Dissolve(b, "Bobbin");
         }
 
         [Fact]
@@ -541,6 +542,55 @@ namespace RanUnityClient.Tests
                 Assert.Null(a.Screen("RanTradeInviteWindow"));
             }
             game.Server.WaitFor("'Alicia' takes trades", 20);
+        }
+
+        [Fact]
+        public void AllianceBattle_TheChiefDeclaresOnAThirdClub_AskedAndBegunOnAllSides_TheChiefSubmits()
+        {
+            var c = game.InWorld("Carol");
+            MakeClub(a, "Sparks");
+            a.Until("ChatPeek", "The club Sparks is founded");
+            MakeClub(b, "Tides");
+            b.Until("ChatPeek", "The club Tides is founded");
+            MakeClub(c, "Stones");
+            c.Until("ChatPeek", "The club Stones is founded");
+            c.Do("hold D 2");                                                  // off the start spot and the clerk, where the others tap her
+            Card(a, "Bobbin", "Alliance");
+            b.Until("RanClubAskWindow", "Sparks");
+            b.Do("click RanClubAskWindow/Frame/Body/Yes");
+            a.Until("ChatPeek", "The clubs are allied");
+
+            a.Until("RemotePlayer_3_Carol", "RemotePlayer_3_Carol");
+            for (int i = 0; i < 15 && a.Screen("RanPlayerTapWindow/Frame/Body/AllianceBattle") == null; i++)
+            {
+                if (a.Screen("RanPlayerTapWindow") != null) { a.Do("click RanPlayerTapWindow/Frame/Close"); a.Do("frames 20"); }
+                a.Process.Send("tap RemotePlayer_3_Carol");
+                a.Process.WaitFor("^(ok tap$|player: tap: )", 60);
+                a.Do("frames 40");
+            }
+            a.Do("click RanPlayerTapWindow/Frame/Body/AllianceBattle");
+            a.Until("Ep7AllianceBattleWindow", "Stones");
+            a.Do("click Ep7AllianceBattleWindow/Frame/Body/Footer/Btn_ok");
+            c.Until("Ep7AllianceBattleWindow", "'Sparks' ท้าศึกพันธมิตร");
+            c.Do("frames 5");
+            c.Do("click Ep7AllianceBattleWindow/Frame/Body/Footer/Btn_yes");
+            BattlePane(a, "[ศึกพันธมิตร] Stones");
+            BattlePane(b, "[ศึกพันธมิตร] Stones");                              // the chief's ally fights on her side
+            BattlePane(c, "[ศึกพันธมิตร] Sparks");
+            b.Do("key G");
+            c.Do("key G");
+
+            a.Do("click RanClubWindow/Frame/Body/BattlePane/War0");
+            a.Do("click RanClubWindow/Frame/Body/BattlePane/Submit");
+            a.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
+            a.Until("RanClubWindow/Frame/Body/BattlePane", "ไม่มีศึกสโมสรที่กำลังดำเนินอยู่");
+            game.Server.WaitFor("alliance battle of 'Stones' over \\(5\\)", 20);
+            a.Do("key G");
+            BattlePane(c, "ไม่มีศึกสโมสรที่กำลังดำเนินอยู่");
+            c.Do("key G");
+            Dissolve(b, "Bobbin");
+            Dissolve(a, "Alicia");
+            Dissolve(c, "Carol");
         }
     }
 }
