@@ -446,5 +446,31 @@ namespace RanUnityClient.Tests
             h.Until("RemotePlayer_*_Alicia", s => !s.Contains("MMR"));
             p.Do("click Ep1ActivityWindow/Frame/Body/Footer/Btn_close");
         }
+
+        [Fact]
+        public void ExpRecovery_TheExpAFallTookIsOfferedAtTheRevive_BoughtBack()
+        {
+            var p = m_game.InWorld("Hana");
+            Chat(p, "/exp 90");                                                 // the GM's own exp and purse, for the fall to take and the price
+            p.Do("wait 2");
+            Chat(p, "/money 1000");
+            p.Do("click Button_chat");
+            p.Do("click dockTarget");
+            p.Do("click RanTargetListPanel/Tab1");
+            var row = Regex.Match(p.Until("RanTargetListPanel", "Stone Brute"),
+                "(Row\\d+)  button interactable\\s+Lit\\s+FaceBack\\s+Face\\s+Initial  text=\"S\"\\s+Name  text=\"Stone Brute\"");
+            p.Do("click RanTargetListPanel/Viewport/Content/" + row.Groups[1].Value);
+            p.Do("key F");
+            m_game.Server.WaitFor("'Hana' falls to Stone Brute", 60);
+            p.Until("RanRebirthWindow", s => s.Contains("Revive here") && !s.Contains("กรุณารอ"));
+            p.Do("click RanRebirthWindow/Frame/Body/Checkpoint");
+            p.Do("wait 6");                                                     // the window's count-down before the request
+            var quote = m_game.Server.WaitFor("exp recovery: (\\d+) for (\\d+)", 20);
+            string offer = p.Until("RanEventPromptWindow", "EXP ที่ได้คืน</color> : " + quote.Groups[1].Value);
+            Assert.Contains("ค่าใช้จ่าย</color> : " + quote.Groups[2].Value, offer);
+            p.Do("click RanEventPromptWindow/Frame/Body/Ok");
+            p.Until("NoticePill", "กู้คืนค่าประสบการณ์ " + quote.Groups[1].Value + " แล้ว");
+            m_game.Server.WaitFor("money " + (1000 - int.Parse(quote.Groups[2].Value)), 20);
+        }
     }
 }
