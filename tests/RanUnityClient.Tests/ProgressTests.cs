@@ -391,6 +391,13 @@ namespace RanUnityClient.Tests
             Chat(a, "hello from Alicia");
             a.Until("NoticePill", "คุณถูกระงับการแชทถึง");
             Gm(p, "NameField", "Alicia", "gm70_5", "Alicia: chat open");
+            p.Do("wait 2");                                                     // the GM to her (her world reloads: the answer is read off the server),
+            p.Do("click gm70_0");                                               // then her to the GM: she stays where she was
+            m_game.Server.WaitFor("system: to Alicia", 20);
+            m_game.Server.WaitFor("MAP_CHANGE .* to map 2", 20);
+            p.Until("", s => !s.Contains("LoadingCanvas") && s.Contains("Button_chat"));
+            Assert.Equal(PlayerDriver.Ground(a.Screen("Player")), PlayerDriver.Ground(p.Screen("Player")));
+            if (p.Screen("RanGmWindow") == null) { Chat(p, "/uigm"); p.Until("RanGmWindow", "gm302_3"); }
             Gm(p, "NameField", "Alicia", "gm70_1", "Alicia brought here");
             m_game.Server.WaitFor("MAP_CHANGE .* to map 2", 20);
             a.Until("", s => !s.Contains("LoadingCanvas") && s.Contains("Button_chat"));   // her world again, where the GM stands
@@ -471,6 +478,7 @@ namespace RanUnityClient.Tests
             p.Do("click RanEventPromptWindow/Frame/Body/Ok");
             p.Until("NoticePill", "กู้คืนค่าประสบการณ์ " + quote.Groups[1].Value + " แล้ว");
             m_game.Server.WaitFor("money " + (1000 - int.Parse(quote.Groups[2].Value)), 20);
+            p.Do("click dockTarget");                                           // the target list closed again
         }
     }
 }
