@@ -283,9 +283,9 @@ namespace GameServer
             ToMap(m.Map, NetMsgType.NET_MSG_GM_MOB_DEL, new Pw().I32(m.GaeaId).I32(0), $"{m.Kind.Name} dies");
             ch.MobKills++;
             SendCombatRecord(UpdateCombatRecord);
-            GainExp((int)Math.Round(m.Kind.Exp * FightWorld.ExpRate(ch.Level, m.Kind.Level)));
+            GainExp((int)Math.Round(m.Kind.Exp * FightWorld.ExpRate(ch.Level, m.Kind.Level) * ExpScale));
             WarKill(ch, null);   // counts on a war's field, if the killer fights on one
-            if (m.Kind.DropMid != 0) PutOnGround(ch.ChaNum, m.Kind.DropMid, m.Kind.DropSid, 1, m.X, m.Y, m.Z, $"for '{ch.Name}'");
+            if (m.Kind.DropMid != 0) PutOnGround(ch.ChaNum, m.Kind.DropMid, m.Kind.DropSid, Math.Max(1, (int)EventItem), m.X, m.Y, m.Z, $"for '{ch.Name}'");
         }
 
         /// <summary>Exp in; each threshold passed is a level: +3 stat points, +1 skill point, +10 max HP,
@@ -630,6 +630,7 @@ namespace GameServer
         private void GoDown(FightWorld.Mob killer)
         {
             foreach (var m in FightWorld.Mobs.Where(m => m.Foe == ch.ChaNum)) { m.Foe = 0; m.Hp = m.Kind.MaxHp; }
+            LoseExpOnFall();
             ToMap(worldMap, NetMsgType.NET_MSG_PLAYER_VITALS, new Pw().I32(ch.ChaNum).I32(0).I32(ch.MaxHp).I32(1), $"'{ch.Name}' falls to {killer.Kind.Name}");
             ToMap(worldMap, NetMsgType.NET_MSG_ACTION_BRD, new Pw().I32(ch.ChaNum).I32(11).I32(0).I32(0), "falling");
             Send(NetMsgType.NET_MSG_RESURRECT_INFO, new Pw().I32(ch.ChaNum).I32(ReviveAtCheckpoint).F32(0f).F32(50f)
@@ -652,6 +653,7 @@ namespace GameServer
             ToMap(worldMap, NetMsgType.NET_MSG_PLAYER_VITALS, new Pw().I32(ch.ChaNum).I32(ch.Hp).I32(ch.MaxHp).I32(0), $"'{ch.Name}' stands up");
             ToMap(worldMap, NetMsgType.NET_MSG_ACTION_BRD, new Pw().I32(ch.ChaNum).I32(0).I32(0).I32(0), "idle");
             SendProgress(false);
+            OfferExpRecovery();
             Store.Save();
         }
     }

@@ -362,5 +362,123 @@ namespace RanUnityClient.Tests
             }
             finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
         }
+
+        // ---- issue 39: the GM panel's other commands, the MMR badge, the bonus time --------------------------------
+
+        /// <summary>Types into a GM panel field (when one is given), presses the button and waits for the server's answer in the
+        /// system tab.</summary>
+        static void Gm(PlayerDriver p, string field, string value, string button, string answer)
+        {
+            if (field != null) p.Do($"type {field} {value}");
+            p.Do("wait 2");                                                     // the chat takes a line every two seconds
+            p.Do("click " + button);
+            if (p.Screen("ChatScroll") == null) p.Do("click Button_chat");
+            p.Do("click Button_chattab_system");
+            p.Until("ChatScroll", answer);
+        }
+
+        [Fact]
+        public void GmPanel_TheOtherCommands_OnThePlayersAndMobs_ANameNoOneHasAnswered()
+        {
+            var p = m_game.InWorld("Hana");
+            var a = m_game.InWorld("Alicia");
+            Chat(p, "/uigm");
+            p.Until("RanGmWindow", "gm302_3");
+            p.Do("click Button_chattab_system");
+            Gm(p, "NameField", "Nobody", "gm70_2", "/whois: no one named 'Nobody' is in the world");
+            Gm(p, "NameField", "Alicia", "gm70_2", "Alicia: Lv.1 class");
+            Gm(p, "NameField", "Alicia", "gm70_4", "Alicia: chat blocked 10 min");
+            Chat(a, "hello from Alicia");
+            a.Until("NoticePill", "คุณถูกระงับการแชทถึง");
+            Gm(p, "NameField", "Alicia", "gm70_5", "Alicia: chat open");
+            p.Do("wait 2");                                                     // the GM to her (her world reloads: the answer is read off the server),
+            p.Do("click gm70_0");                                               // then her to the GM: she stays where she was
+            m_game.Server.WaitFor("system: to Alicia", 20);
+            m_game.Server.WaitFor("MAP_CHANGE .* to map 2", 20);
+            p.Until("", s => !s.Contains("LoadingCanvas") && s.Contains("Button_chat"));
+            Assert.Equal(PlayerDriver.Ground(a.Screen("Player")), PlayerDriver.Ground(p.Screen("Player")));
+            if (p.Screen("RanGmWindow") == null) { Chat(p, "/uigm"); p.Until("RanGmWindow", "gm302_3"); }
+            Gm(p, "NameField", "Alicia", "gm70_1", "Alicia brought here");
+            m_game.Server.WaitFor("MAP_CHANGE .* to map 2", 20);
+            a.Until("", s => !s.Contains("LoadingCanvas") && s.Contains("Button_chat"));   // her world again, where the GM stands
+            Assert.Equal(PlayerDriver.Ground(p.Screen("Player")), PlayerDriver.Ground(a.Screen("Player")));
+
+            Gm(p, "NumField", "4", "gm154_1", "Hana: Lv.4");
+            p.Until("RanHudMobile/Layout_vitals", "Lv.4");
+            Gm(p, "NumField", "150", "gm154_2", "Hana: +150 exp");
+            Gm(p, "NumField", "100 0 3", "gm154_4", "Slime Jelly x3");
+            Gm(p, "NumField", "999 0 1", "gm154_4", "/item: no item 999 0 1");
+            Gm(p, "NumField", "100 0 1", "gm154_5", "Meadow Slime x1");
+            m_game.Server.WaitFor("-> 887 GM_MOB_GEN .* 1 Meadow Slime summoned", 20);
+            string name = Regex.Match(p.Until("Mob_60*_crow100", "crow100"), "Mob_60\\d+_crow100").Value;
+            p.Do("click RanGmWindow/Frame/Close");                             // the panel covers the mob: the mob is targeted, the panel opened again
+            p.Do("click Button_chat");
+            for (int i = 0; i < 10; i++)
+            {
+                p.Process.Send("tap " + name);
+                if (p.Process.WaitFor("^(ok tap$|player: tap: )", 60).Value == "ok tap") break;
+                p.Do("frames 30");
+            }
+            m_game.Server.WaitFor("target Meadow Slime", 20);
+            Chat(p, "/uigm");
+            p.Until("RanGmWindow", "gm302_3");
+            Gm(p, null, null, "gm218_5", "Meadow Slime killed");
+            m_game.Server.WaitFor("Meadow Slime dies", 20);
+
+            Gm(p, "NumField", "2", "gm218_0", "event rates: exp x2, drop x1, money x1");
+            a.Until("R75EventBanner", "text=\"x2\"");
+            Gm(p, null, null, "gm218_3", "event rates: exp x1, drop x1, money x1");
+            a.Until("R75EventBanner", "text=\"x1.5\"");                      // back to the bonus time's gauge
+            Gm(p, "NumField", "30", "gm218_4", "free PK for 30 s");
+            Gm(p, "NumField", "0", "gm218_4", "free PK off");
+            m_game.Server.WaitFor("free PK off", 20);
+            p.Do("click RanGmWindow/Frame/Close");
+            p.Do("click Button_chattab_all");
+            p.Do("click Button_chat");
+        }
+
+        [Fact]
+        public void MmrBadge_ShownOverHerAndOnTheOthersScreen_HiddenAgain_BonusTimeOnTheBanner()
+        {
+            var p = m_game.InWorld("Alicia");
+            var h = m_game.InWorld("Hana");
+            p.Until("R75EventBanner", "text=\"x1.5\"");                      // an hour of play earns the buster: the gauge charges
+            Menu(p, "activity");
+            p.Do("click Btn_actab2");
+            p.Do("click Btn_mmrbadge");
+            p.Until("Player/Overhead", "MMR");
+            h.Until("RemotePlayer_*_Alicia", "MMR");
+            p.Until("Btn_mmrbadge", s => s.Contains("ซ่อนป้าย MMR") || s.Contains("Hide MMR badge"));
+            p.Do("click Btn_mmrbadge");
+            h.Until("RemotePlayer_*_Alicia", s => !s.Contains("MMR"));
+            p.Do("click Ep1ActivityWindow/Frame/Body/Footer/Btn_close");
+        }
+
+        [Fact]
+        public void ExpRecovery_TheExpAFallTookIsOfferedAtTheRevive_BoughtBack()
+        {
+            var p = m_game.InWorld("Hana");
+            Chat(p, "/exp 90");                                                 // the GM's own exp and purse, for the fall to take and the price
+            p.Do("wait 2");
+            Chat(p, "/money 1000");
+            p.Do("click Button_chat");
+            p.Do("click dockTarget");
+            p.Do("click RanTargetListPanel/Tab1");
+            var row = Regex.Match(p.Until("RanTargetListPanel", "Stone Brute"),
+                "(Row\\d+)  button interactable\\s+Lit\\s+FaceBack\\s+Face\\s+Initial  text=\"S\"\\s+Name  text=\"Stone Brute\"");
+            p.Do("click RanTargetListPanel/Viewport/Content/" + row.Groups[1].Value);
+            p.Do("key F");
+            m_game.Server.WaitFor("'Hana' falls to Stone Brute", 60);
+            p.Until("RanRebirthWindow", s => s.Contains("Revive here") && !s.Contains("กรุณารอ"));
+            p.Do("click RanRebirthWindow/Frame/Body/Checkpoint");
+            p.Do("wait 6");                                                     // the window's count-down before the request
+            var quote = m_game.Server.WaitFor("exp recovery: (\\d+) for (\\d+)", 20);
+            string offer = p.Until("RanEventPromptWindow", "EXP ที่ได้คืน</color> : " + quote.Groups[1].Value);
+            Assert.Contains("ค่าใช้จ่าย</color> : " + quote.Groups[2].Value, offer);
+            p.Do("click RanEventPromptWindow/Frame/Body/Ok");
+            p.Until("NoticePill", "กู้คืนค่าประสบการณ์ " + quote.Groups[1].Value + " แล้ว");
+            m_game.Server.WaitFor("money " + (1000 - int.Parse(quote.Groups[2].Value)), 20);
+            p.Do("click dockTarget");                                           // the target list closed again
+        }
     }
 }
