@@ -1,4 +1,4 @@
-// Stand-in for the engine's player (not Unity): the screen, pointer and keyboard commands: dump, click, tap, type, submit, key, hold.
+// Stand-in for the engine's player (not Unity): the screen, pointer and keyboard commands: dump, click, press, tap, type, submit, key, hold.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -20,7 +20,8 @@ namespace UnityPlayer
             string error = command switch
             {
                 "dump" => Dump(rest.Trim()),
-                "click" => Click(TakeName(ref rest)),
+                "click" => Click(TakeName(ref rest), 0f),
+                "press" => Click(TakeName(ref rest), float.TryParse(rest.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float held) ? held : -1f),
                 "tap" => Tap(TakeName(ref rest)),
                 "type" => Type(TakeName(ref rest), Unquote(rest)),
                 "submit" => Submit(TakeName(ref rest)),
@@ -120,9 +121,11 @@ namespace UnityPlayer
         static string Quote(string s) => "\"" + (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n") + "\"";
 
         // ---- pointer ----
-        /// <summary>A left click as the event system gives it: enter, down (up the hierarchy to the first handler), up, click.</summary>
-        static string Click(string name)
+        /// <summary>A left click as the event system gives it: enter, down (up the hierarchy to the first handler), up, click;
+        /// with seconds above 0 (press) the pointer stays down that long, frames running, before it comes up.</summary>
+        static string Click(string name, float seconds)
         {
+            if (seconds < 0f) return "bad SECONDS";
             var go = Find(name);
             if (go == null) return "no active object " + name;
             var es = EventSystem.current;
@@ -149,13 +152,23 @@ namespace UnityPlayer
             data.pointerPress = pressed;
             data.rawPointerPress = go;
 
-            bool handled = pressed != null;
-            ExecuteEvents.Execute(pressed, data, ExecuteEvents.pointerUpHandler);
-            if (pressed != null && pressed == ExecuteEvents.GetEventHandler<IPointerClickHandler>(go) && data.eligibleForClick)
-                ExecuteEvents.Execute(pressed, data, ExecuteEvents.pointerClickHandler);
-            data.eligibleForClick = false;
-            data.pointerPress = data.rawPointerPress = null;
-            return handled ? null : "nothing on or above " + name + " takes pointer events";
+            void Up()
+            {
+                ExecuteEvents.Execute(pressed, data, ExecuteEvents.pointerUpHandler);
+                if (pressed != null && pressed == ExecuteEvents.GetEventHandler<IPointerClickHandler>(go) && data.eligibleForClick)
+                    ExecuteEvents.Execute(pressed, data, ExecuteEvents.pointerClickHandler);
+                data.eligibleForClick = false;
+                data.pointerPress = data.rawPointerPress = null;
+            }
+            if (seconds == 0f) Up();
+            else
+            {
+                float upAt = Time.unscaledTime + seconds;
+                Action wait = null;
+                wait = () => { if (Time.unscaledTime >= upAt) { EngineHost.FrameStarting -= wait; Up(); } };
+                EngineHost.FrameStarting += wait;
+            }
+            return pressed != null ? null : "nothing on or above " + name + " takes pointer events";
         }
 
         /// <summary>A tap on a world object where the world camera shows it: the pointer moves to that screen point, the

@@ -47,6 +47,20 @@ namespace RanUnityClient.Tests
             }
         }
 
+        /// <summary>Walks in short steps (a slow frame walks less) until the player's x is there, then lets the move reach the server.</summary>
+        static void WalkUntil(PlayerDriver p, string key, System.Func<float, bool> there)
+        {
+            for (int i = 0; ; i++)
+            {
+                string at = p.Until("Player", s => s.StartsWith("Player  at ("));
+                if (there(float.Parse(at.Substring(12, at.IndexOf(',') - 12), System.Globalization.CultureInfo.InvariantCulture))) break;
+                Assert.True(i < 40, at);
+                p.Do("hold " + key + " 0.25");
+                p.Do("wait 0.3");
+            }
+            p.Do("wait 1");
+        }
+
         [Fact]
         public void Fields_PbgMovesTheRegisteredOn_AFallIsRevived_TheRewardLetsThemLeave_TyrannyRanks_CtfFlagsCapture()
         {
@@ -97,11 +111,10 @@ namespace RanUnityClient.Tests
             a.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_rejoin");
             a.Until("Ep1WarBoard", "ชิงธง");
             a.Until("", s => !s.Contains("LoadingCanvas"));
-            a.Do("hold D 1.2");                                                                    // over to the blue flag
-            a.Do("wait 1");
+            WalkUntil(a, "D", x => x >= 24f);                                                      // over to the blue flag (x 30)
             TapWhenShown(a, "Mob_5102_crow131");                                                   // within reach: taken
             a.Do("wait 1");
-            a.Do("hold A 1.2");                                                                    // home with it: a capture
+            WalkUntil(a, "A", x => x <= -24f);                                                     // home with it (x -30): a capture
             Assert.Contains("คะแนน 30", a.Until("Ep1WarBoard", "ทีมแดง  ธง 1"));
         }
     }
