@@ -13,7 +13,7 @@ namespace GameServer
         public int NameColor { get; set; }
         public long NameColorUntil { get; set; }
         public int KillFeed { get; set; }
-        public int FoodMask { get; set; }
+        public int FoodMask { get; set; } = 3;          // food slots 14 and 15 open, as the client starts (Ep1CardState.FoodMask)
         public bool EquipLockEnabled { get; set; }
         public bool EquipLockOn { get; set; }
         public int GachaPromise { get; set; }

@@ -153,12 +153,12 @@ namespace GameServer
         }
 
         /// <summary>The food, battle pass premium and battle pass level-up cards: the food card opens the next closed
-        /// food slot (9660's food mask, bits 0 and 1), the premium card makes the pass premium, the level-up card
+        /// food slot (9660's food mask, bits 0-3 for the food slots 14-17), the premium card makes the pass premium, the level-up card
         /// raises its level (9618). Refused (ITEM_ACTION_FB 1, the card kept) when nothing is left to open or raise.
         /// Used: the card leaves the bag, then the card state.</summary>
         private void UseCard(HeldItem it, ItemData.Row row)
         {
-            int closed = Enumerable.Range(0, 2).FirstOrDefault(b => (ch.FoodMask & (1 << b)) == 0, -1);
+            int closed = Enumerable.Range(0, 4).FirstOrDefault(b => (ch.FoodMask & (1 << b)) == 0, -1);
             bool can = row.TypeId == TypeFoodUnlock ? closed >= 0 : row.TypeId == TypeBpPremium ? !ch.PassPremium : ch.PassLevel < PassLevelMax;
             if (!can) { ItemAction(1, $"'{row.Name}': nothing left to change"); return; }
             if (row.TypeId == TypeFoodUnlock) ch.FoodMask |= 1 << closed;

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace RanUnityClient.Tests
@@ -52,6 +53,13 @@ namespace RanUnityClient.Tests
             p.Do($"click {UseChoice}/Frame/Body/List/Content/Row{row}");
         }
 
+        /// <summary>The row of the choice window that clears the tray cell (the last, shown for a bound cell only).</summary>
+        static int ClearRow(PlayerDriver p)
+        {
+            string s = p.Until(UseChoice, "ล้างช่องนี้");
+            return int.Parse(Regex.Matches(s[..s.IndexOf("ล้างช่องนี้")], @"Row(\d+)")[^1].Groups[1].Value);
+        }
+
         [Fact]
         public void UseMore_TheCratesBoxesAndCards_DrawByTheirRates_ThePotionAndEmoteTrays_AKeyWithNoChestIsRefused()
         {
@@ -97,12 +105,15 @@ namespace RanUnityClient.Tests
             p.Do("click Ep1BattlePassWindow/Frame/Body/Footer/Btn_close");
             UseCell(p, "Cell43", "Wayfarer Cloak Box", null);
             p.Until("NoticePill", "เปิดกล่องแล้ว");
-            UseCell(p, "Cell44", "Picnic Basket", null);                                    // no food slot open yet: refused
-            p.Until("NoticePill", "ใช้อาหารไม่สำเร็จ (Picnic Basket)");
-            UseCell(p, "Cell31", "Pantry Key", null);                                       // opens the first
-            UseCell(p, "Cell44", "Picnic Basket", "Picnic Basket used: Hearty Meal for 10");
-            UseCell(p, "Cell45", "Vigour Card", null);                                      // a second buff on the bar
+            UseCell(p, "Cell44", "Picnic Basket", "Picnic Basket used: Hearty Meal for 10"); // the two food slots a new character has
+            UseCell(p, "Cell44", "Picnic Basket", null);
             p.Until("RanBuffBar", s => s.Split("Remain  text=\"10").Length == 3);
+            UseCell(p, "Cell44", "Picnic Basket", null);                                    // both full: refused
+            p.Until("NoticePill", "ใช้อาหารไม่สำเร็จ (Picnic Basket)");
+            UseCell(p, "Cell31", "Pantry Key", null);                                       // opens a third
+            UseCell(p, "Cell44", "Picnic Basket", null);
+            UseCell(p, "Cell45", "Vigour Card", null);                                      // and a buff card's buff
+            p.Until("RanBuffBar", s => s.Split("Remain  text=\"10").Length == 5);
             p.Do("key I");
 
             p.Do("click Ep1PotionTray/Potion0");                                            // the potion tray: an empty cell picks
@@ -111,6 +122,12 @@ namespace RanUnityClient.Tests
             p.Until("Ep1PotionTray/Potion0", "Count  text=\"2\"");
             p.Do("click Ep1PotionTray/Potion0");                                            // a bound cell uses it (drug 12)
             p.Until("Ep1PotionTray/Potion0", "Count  text=\"1\"");
+            p.Do("press Ep1PotionTray/Potion0 0.6");                                        // held: the picker, with the clear
+            PickRow(p, ClearRow(p));
+            p.Until("Ep1PotionTray/Potion0", "Count  text=\"\"");
+            p.Do("click Ep1PotionTray/Potion1");                                            // another cell bound, to be restored
+            PickRow(p, 0);
+            p.Until("Ep1PotionTray/Potion1", "Count  text=\"1\"");
 
             var o = m_game.InWorld("Onlooker");
             p.Do("click Button_ep1EmoteBtn");                                               // the emote tray: the stickers
@@ -121,6 +138,9 @@ namespace RanUnityClient.Tests
             p.Do("click Ep1EmoteTray/Emote0");
             p.Until("Ep1EmoteTray/Emote0", "Count  text=\"2\"");
             o.Until("RemotePlayer_*_Tinkerer", "Ep1EmoticonIcon");                          // the other sees it over her head
+            p.Do("press Ep1EmoteTray/Emote0 0.6");
+            PickRow(p, ClearRow(p));
+            p.Until("Ep1EmoteTray/Emote0", "Count  text=\"\"");
 
             for (int i = 0; i < 5 && o.Screen("RanFriendWindow") == null; i++) { o.Do("key F"); o.Do("frames 10"); }
             o.Do("click RanFriendWindow/Frame/Body/Add");                                   // friends: the onlooker asks by name,
@@ -141,6 +161,16 @@ namespace RanUnityClient.Tests
             o.Until("Player", s => Apart(s, p.Screen("Player")) > 2f);
             p.Do("click Sheet/Item");                                                       // move: after its wait, where he stands
             p.Until("Player", s => Apart(s, o.Screen("Player")) < 1.5f, 60);
+
+            p.Do("key Escape");                                                             // the world entered again: the stand-in
+            p.Until("RanEscMenu", "เลือกตัวละครBtn");                                       // restores the bound cell, not the cleared
+            p.Do("click เลือกตัวละครBtn");
+            p.Until("CharacterListPanel/CharacterCards", "Name  text=\"Tinkerer\"");
+            p.Enter("Tinkerer");
+            p.Until("Ep1PotionTray/Potion1", "Count  text=\"1\"");
+            Assert.Contains("Count  text=\"\"", p.Screen("Ep1PotionTray/Potion0"));
+            p.Do("click Button_ep1EmoteBtn");
+            Assert.Contains("Count  text=\"\"", p.Until("Ep1EmoteTray/Emote0", "Count"));
         }
     }
 }
