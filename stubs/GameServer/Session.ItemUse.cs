@@ -226,22 +226,28 @@ namespace GameServer
             Task.Delay(Seconds * 1000).ContinueWith(_ => { lock (Store.Lock) if (inWorld) Send(NetMsgType.NET_MSG_QITEM_FACT_END, new Pw().I32(ch.ChaNum), $"kind {kind} over"); });
         }
 
-        private readonly Dictionary<int, DateTime> factUntil = new Dictionary<int, DateTime>();   // the buff slots held, and till when
+        private readonly Dictionary<int, (int main, int sub, DateTime until)> factUntil = new Dictionary<int, (int, int, DateTime)>();   // the buff slots held: the skill, till when
 
-        /// <summary>The buff of the skill an item's skillBook names, in the first free slot of the range (food slots
-        /// 14-17 only where the food mask opens them): SKILL_FACT_HOLD (i32 chaNum, main, sub, level 0 (the first), slot, f32 time
-        /// left, f32 life, i32 caster, i32 0, rev 0, no spec or addon rows), its life the skill level's life in
-        /// seconds. The slot, or -1 when none is free or there is no such skill.</summary>
+        /// <summary>The buff of the skill an item's skillBook names, its life the skill level's life in seconds (below).
+        /// The slot, or -1 when none is free or there is no such skill.</summary>
         private int HoldBuff(ItemData.Row row, int first, int last, bool food)
         {
             var skill = SkillData.Get(row.BookMid, row.BookSid);
             float life = Lives().TryGetValue((row.BookMid, row.BookSid), out var l) ? l : 0f;
+            return skill == null || life <= 0 ? -1 : HoldBuff(skill.Main, skill.Sub, 0, life, first, last, food);
+        }
+
+        /// <summary>A buff in the first free slot of the range (food slots 14-17 only where the food mask opens them):
+        /// SKILL_FACT_HOLD (i32 chaNum, main, sub, level, slot, f32 time left, f32 life, i32 caster, i32 0, rev 0, no spec
+        /// or addon rows). The slot, or -1 when none is free.</summary>
+        private int HoldBuff(int main, int sub, int level, float life, int first, int last, bool food)
+        {
             int slot = Enumerable.Range(first, last - first + 1).FirstOrDefault(s => (!food || (ch.FoodMask & (1 << (s - first))) != 0)
-                                                                                      && (!factUntil.TryGetValue(s, out var u) || u <= DateTime.UtcNow), -1);
-            if (skill == null || life <= 0 || slot < 0) return -1;
-            factUntil[slot] = DateTime.UtcNow.AddSeconds(life);
-            Send(NetMsgType.NET_MSG_SKILL_FACT_HOLD, new Pw().I32(ch.ChaNum).I32(skill.Main).I32(skill.Sub).I32(0).I32(slot).F32(life).F32(life)
-                .I32(ch.ChaNum).I32(0).U8(0).U8(0).U8(0), $"buff {skill.Main}/{skill.Sub} in slot {slot} for {life} s");
+                                                                                      && (!factUntil.TryGetValue(s, out var u) || u.until <= DateTime.UtcNow), -1);
+            if (slot < 0) return -1;
+            factUntil[slot] = (main, sub, DateTime.UtcNow.AddSeconds(life));
+            Send(NetMsgType.NET_MSG_SKILL_FACT_HOLD, new Pw().I32(ch.ChaNum).I32(main).I32(sub).I32(level).I32(slot).F32(life).F32(life)
+                .I32(ch.ChaNum).I32(0).U8(0).U8(0).U8(0), $"buff {main}/{sub} in slot {slot} for {life} s");
             return slot;
         }
 

@@ -155,7 +155,7 @@ namespace GameServer
                     new Row(3, 3, KindBasic, IconTrade, ActBasic, NpcServices.ContributionShop),
                 },
             }, new[] { new Good(260, 0, 40), new Good(261, 0, 100), new Good(262, 0, 30), new Good(264, 0, 200), new Good(170, 0, 100),
-                     new Good(271, 0, 0, new[] { (262, 0, 2) }) }),
+                     new Good(271, 0, 0, new[] { (262, 0, 2) }), new Good(222, 1, 30) }),
             new Npc(2, 117, "Clerk Wren", "clerk.ntk", -410f, 60f, false, new Dictionary<int, Row[]>
             {
                 [1] = new[] { new Row(1, 1, KindBasic, IconTalk, ActBasic, Clubs.BasicMake), new Row(2, 2, KindBasic, IconStorage, ActBasic, Clubs.BasicStorage),

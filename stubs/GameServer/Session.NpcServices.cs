@@ -164,9 +164,8 @@ namespace GameServer
             TalkAction(npc.GaeaId, NpcServices.ItemTrade, fb, $"{npc.Name}: item trade {fb}");
         }
 
-        /// <summary>Self-buff: its price is paid and its facts put on (9250 each, as RanBuffClient.HandleHold reads it:
-        /// chaNum, main, sub, level, slot, f32 age, f32 life, caster, fact type), then 10711 (u8 service, u8 1 done) and the
-        /// money; 10711 (service, 2) for too little money. 9151 (service, 0) closes the talk.</summary>
+        /// <summary>Self-buff: its price is paid and its facts put on, each in a free buff slot (HoldBuff, Session.ItemUse.cs),
+        /// then 10711 (u8 service, u8 1 done) and the money; 10711 (service, 2) for too little money. 9151 (service, 0) closes the talk.</summary>
         private void SelfBuff(NpcWorld.Npc npc, int service)
         {
             var (price, facts) = NpcServices.Buffs[service];
@@ -175,9 +174,7 @@ namespace GameServer
             {
                 ch.Money -= (int)price;
                 Store.Save();
-                for (int slot = 0; slot < facts.Length; slot++)
-                    Send(NetMsgType.NET_MSG_SKILL_FACT_HOLD, new Pw().I32(ch.ChaNum).I32(facts[slot].main).I32(facts[slot].sub).I32(facts[slot].level)
-                        .I32(slot).F32(NpcServices.BuffSeconds).F32(NpcServices.BuffSeconds).I32(ch.ChaNum).I32(0), $"buff {facts[slot].main}/{facts[slot].sub}");
+                foreach (var (main, sub, level) in facts) HoldBuff(main, sub, level, NpcServices.BuffSeconds, 0, 13, false);
                 SendMoney();
             }
             Send((uint)NetMsgType.NET_MSG_EP7_SELF_BUFF, new Pw().U8(service).U8(fb).ToArray(), fb == 1 ? $"self-buff {service} for {price}" : "self-buff: no money");

@@ -415,6 +415,7 @@ namespace RanUnityClient.Tests
             p.Do("frames 30");
             BuyAtMerchant(p, "BuyCell_2", 4, "880 Gold");                                       // four ember dust
             BuyAtMerchant(p, "BuyCell_3", 1, "680 Gold");                                       // the tonic
+            BuyAtMerchant(p, "BuyCell_6", 1, "650 Gold");                                       // a buff card
             p.Do("click RanNpcShopWindow/Frame/Body/DetailPane/CloseBtn");
             p.Do("frames 30");
             Choose(p, Healer, "Rest a moment", 2);
@@ -422,6 +423,13 @@ namespace RanUnityClient.Tests
             Choose(p, Healer, "Rest a moment", 4);                                              // every blessing: three buffs
             p.Until("NoticePill", "The buff is on you.");
             Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(p.Until("RanBuffBar", "Unit"), "\\bUnit\\b").Count);
+            UseFromBag(p, "Cell" + (Bought + 2), "Vigour Card");                                // the card after them: a fourth beside them
+            p.Do("key I");
+            p.Until("RanBuffBar", s => System.Text.RegularExpressions.Regex.Matches(s, "\\bUnit\\b").Count == 4);
+            p.Do("press RanBuffBar/Unit#3 1");                                                  // its icon held: asked, Yes, it is gone
+            p.Until("RanBuffCancelWindow", "Cancel Vigour?");
+            p.Do("click RanBuffCancelWindow/Frame/Body/Yes");
+            p.Until("RanBuffBar", s => System.Text.RegularExpressions.Regex.Matches(s, "\\bUnit\\b").Count == 3);
 
             p.Do("key C");                                                                      // a stat point placed
             p.Until("RanStatusWindow", "PointValue  text=\"3\"");
@@ -464,7 +472,7 @@ namespace RanUnityClient.Tests
             p.Until(Locker, s => !s.Contains("Ember Dust"));
             p.Do("click RanClubWindow/Frame/Close");
 
-            Buy(p, "BuyCell_5", "280 Gold");                                                    // a return scroll: to the healer's start point
+            Buy(p, "BuyCell_5", "250 Gold");                                                    // a return scroll: to the healer's start point
             UseFromBag(p, "Cell" + (Bought + 1), "Return Scroll");
             p.Until("Player", s => PlayerDriver.Ground(s) == (230f, 0f));
         }
