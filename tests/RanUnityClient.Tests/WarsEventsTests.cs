@@ -62,7 +62,7 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
-        public void Fields_PbgMovesTheRegisteredOn_AFallIsRevived_TheRewardLetsThemLeave_TyrannyRanks_CtfFlagsCapture()
+        public void Fields_PbgMovesTheRegisteredOn_AFallIsRevived_TheRewardLetsThemLeave_TyrannyRanks_CtfFlagsCapture_ACtfFoeFallsAndIsRevived()
         {
             var a = m_game.InWorld("Alicia");
             var b = m_game.InWorld("Bobbin");
@@ -116,6 +116,19 @@ namespace RanUnityClient.Tests
             a.Do("wait 1");
             WalkUntil(a, "A", x => x <= -24f);                                                     // home with it (x -30): a capture
             Assert.Contains("คะแนน 30", a.Until("Ep1WarBoard", "ทีมแดง  ธง 1"));
+
+            Hub(b, "wtab2");                                                                       // Bobbin on the blue team: a fall between players
+            b.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_regB");
+            b.Until("Ep1WarWindow", "ลงทะเบียนแล้ว (");
+            b.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_rejoin");
+            b.Until("Ep1WarBoard", "ชิงธง");
+            b.Until("", s => !s.Contains("LoadingCanvas"));
+            a.Until("RemotePlayer_*_Bobbin", "Bobbin");
+            TapWhenShown(a, "RemotePlayer_*_Bobbin");                                              // the other team: a foe
+            b.Until("DeathCanvas", s => s.Contains("จะคืนชีพในอีก"), 60);                          // fallen: the war's revive counts down
+            b.Until("", s => !s.Contains("DeathCanvas"), 30);                                      // revived (4805 → 3582)
+            Assert.Contains("ตาย 1  คะแนน 0", b.Until("Ep1WarBoard", "ทีมน้ำเงิน  ธง 0  ฆ่า 0  ตาย 1"));
+            a.Until("Ep1WarBoard", "ของคุณ: อันดับ 1  ฆ่า 1");
         }
     }
 
