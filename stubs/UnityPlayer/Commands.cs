@@ -23,7 +23,7 @@ namespace UnityPlayer
                     foreach (var l in UnityEngine.Debug.TakeLines()) Console.WriteLine("log: " + l);
                     Console.WriteLine("ok log");
                     break;
-                case "dump": case "click": case "press": case "tap": case "type": case "submit": case "key": case "hold":
+                case "dump": case "click": case "press": case "clicktext": case "tap": case "type": case "submit": case "key": case "hold":
                     UiCommands.Run(parts[0], line.Substring(parts[0].Length));
                     break;
                 case "quit":

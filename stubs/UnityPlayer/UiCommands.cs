@@ -1,4 +1,4 @@
-// Stand-in for the engine's player (not Unity): the screen, pointer and keyboard commands: dump, click, press, tap, type, submit, key, hold.
+// Stand-in for the engine's player (not Unity): the screen, pointer and keyboard commands: dump, click, press, clicktext, tap, type, submit, key, hold.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -22,6 +22,7 @@ namespace UnityPlayer
                 "dump" => Dump(rest.Trim()),
                 "click" => Click(TakeName(ref rest), 0f),
                 "press" => Click(TakeName(ref rest), float.TryParse(rest.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float held) ? held : -1f),
+                "clicktext" => Click(TakeName(ref rest), 0f, Unquote(rest.Trim())),
                 "tap" => Tap(TakeName(ref rest)),
                 "type" => Type(TakeName(ref rest), Unquote(rest)),
                 "submit" => Submit(TakeName(ref rest)),
@@ -122,8 +123,9 @@ namespace UnityPlayer
 
         // ---- pointer ----
         /// <summary>A left click as the event system gives it: enter, down (up the hierarchy to the first handler), up, click;
-        /// with seconds above 0 (press) the pointer stays down that long, frames running, before it comes up.</summary>
-        static string Click(string name, float seconds)
+        /// with seconds above 0 (press) the pointer stays down that long, frames running, before it comes up; with a text
+        /// (clicktext) the pointer is on the middle of the first such text in the object's Text, where its layout puts it.</summary>
+        static string Click(string name, float seconds, string text = null)
         {
             if (seconds < 0f) return "bad SECONDS";
             var go = Find(name);
@@ -136,6 +138,7 @@ namespace UnityPlayer
                 if (g.isActiveAndEnabled && g.ignoreParentGroups) break;
             }
             Vector2 pos = ScreenPoint(go);
+            if (text != null && TextPoint(go, text, ref pos) is string missing) return missing;
             InputFeed.MovePointer(pos);
             var canvas = go.GetComponentInParent<Canvas>();
             var hit = new RaycastResult { gameObject = go, module = canvas != null ? canvas.rootCanvas.GetComponent<GraphicRaycaster>() : null, screenPosition = pos };
@@ -169,6 +172,26 @@ namespace UnityPlayer
                 EngineHost.FrameStarting += wait;
             }
             return pressed != null ? null : "nothing on or above " + name + " takes pointer events";
+        }
+
+        /// <summary>The screen point of the middle character of the first TEXT in the object's Text (rich-text tags counted as
+        /// the layout counts them), in the middle of its line; an error when the object has no Text or no such text.</summary>
+        static string TextPoint(GameObject go, string text, ref Vector2 pos)
+        {
+            var t = go.GetComponent<Text>();
+            if (t == null) return go.name + " has no Text";
+            int at = string.IsNullOrEmpty(text) ? -1 : (t.text ?? "").IndexOf(text, StringComparison.Ordinal);
+            var gen = t.cachedTextGenerator;
+            int mid = at + text.Length / 2;
+            if (at < 0 || mid >= gen.characterCount) return "no \"" + text + "\" in " + go.name;
+            int row = 0;
+            while (row + 1 < gen.lineCount && gen.lines[row + 1].startCharIdx <= mid) row++;
+            var c = gen.characters[mid];
+            var local = new Vector2(c.cursorPos.x + c.charWidth * 0.5f, gen.lines[row].topY - gen.lines[row].height * 0.5f) / t.pixelsPerUnit;
+            var canvas = go.GetComponentInParent<Canvas>();
+            var cam = canvas != null && canvas.rootCanvas.renderMode == RenderMode.WorldSpace ? canvas.rootCanvas.worldCamera : null;
+            pos = RectTransformUtility.WorldToScreenPoint(cam, t.rectTransform.TransformPoint(local));
+            return null;
         }
 
         /// <summary>A tap on a world object where the world camera shows it: the pointer moves to that screen point, the

@@ -11,7 +11,7 @@ namespace RanUnityClient.Tests
     }
 
     /// <summary>Between two players (Alicia and Bobbin, in one world for all these tests): trade, party, friends and block,
-    /// mail, whisper, duel, inspect, emotes and quick chat, driven through both players against the game server stand-in.</summary>
+    /// mail, whisper, duel, inspect, emotes, quick chat and an item shown in chat, driven through both players against the game server stand-in.</summary>
     public sealed class SocialTests : IClassFixture<SocialGame>
     {
         readonly PlayerDriver a, b;
@@ -306,6 +306,26 @@ namespace RanUnityClient.Tests
             a.Do("key Digit6");
             b.Do("click Button_chat");
             Assert.Contains("Alicia", b.Until("ChatScroll", "meet at the gate"));
+            b.Do("click Button_chat");
+        }
+
+        [Fact]
+        public void ItemInChat_SharedFromTheBag_TheServersChipOpensItsInfoOnTheOthersScreen()
+        {
+            Open(a, "I", "RanInventoryWindow/Frame/Body/Right/invView/Content");
+            a.Do("click RanInventoryWindow/Frame/Body/Right/invView/Content/Cell0");
+            a.Until("RanInventoryWindow/Frame/Body/Detail", "Name  text=\"Padded Knuckles\"");
+            a.Do("click RanInventoryWindow/Frame/Body/Detail/DetailBtn3");           // Share: the chip goes into her chat line
+            a.Until("ChatInput", "input=\"[Padded Knuckles] \"");
+            a.Do("type ChatInput for sale");
+            a.Do("click Button_chatsend");
+            a.Do("key I");
+            a.Do("click Button_chat");
+            b.Do("click Button_chat");
+            b.Until("ChatScroll", "<color=#FFD84A>[Padded Knuckles]</color><color=#FFFFFF> for sale");   // the chip the server made
+            b.Do("clicktext ChatScroll/Viewport/Log [Padded Knuckles]");
+            b.Until("RanItemInfoWindow/Frame/Body/Viewed", "Name  text=\"Padded Knuckles\"");   // her item's record, asked of the server
+            b.Do("click RanItemInfoWindow/Frame/Close");
             b.Do("click Button_chat");
         }
 
