@@ -53,7 +53,7 @@ namespace RanUnityClient.Tests
             for (int i = 0; ; i++)
             {
                 string at = p.Until("Player", s => s.StartsWith("Player  at ("));
-                if (there(float.Parse(at.Substring(12, at.IndexOf(',') - 12), System.Globalization.CultureInfo.InvariantCulture))) break;
+                if (there(PlayerDriver.Ground(at).x)) break;
                 Assert.True(i < 40, at);
                 p.Do("hold " + key + " 0.25");
                 p.Do("wait 0.3");
