@@ -194,12 +194,9 @@ namespace RanUnityClient.Tests
             p.Until(Box + "/Left/State", "Locked");
             p.Do("click " + Box + "/Left/Tab0");
             Assert.Contains("Storage: 0", p.Screen(Box + "/Left/StoreMoney"));
-            p.Do("click " + Bag + "Cell0");
-            p.Until(Box + "/Right/SaveItems", "ฝากของ (1)");
+            Pick(p, Bag + "Cell0", Box + "/Right/SaveItems");
             p.Do("click " + Box + "/Right/SaveItems");
-            p.Do("frames 20");
-            p.Do("click " + Box + "/Left/Cell0");
-            p.Until(Box + "/Left/DrawItems", "ถอนของ (1)");
+            Pick(p, Box + "/Left/Cell0", Box + "/Left/DrawItems");
             p.Do("click " + Bag + "Cell0");
             Assert.DoesNotContain("(1)", p.Screen(Box + "/Right/SaveItems"));
 
@@ -211,14 +208,22 @@ namespace RanUnityClient.Tests
 
             p.Do("click " + Box + "/Left/DrawItems");
             p.Until(Box + "/Left/DrawItems", s => !s.Contains("(1)"));
-            p.Do("click " + Bag + "Cell0");
-            p.Until(Box + "/Right/SaveItems", "ฝากของ (1)");
+            Pick(p, Bag + "Cell0", Box + "/Right/SaveItems");
             p.Do("click " + Box + "/Left/DrawMoney");
             p.Do("click NumpadModal/NumpadCard/NumMax");
             p.Do("click NumpadModal/NumpadCard/NumOK");
             p.Until(Box + "/Left/StoreMoney", "Storage: 0");
             Assert.Contains("Bag: 500", p.Screen(Box + "/Right/BagMoney"));
         }
+
+        /// <summary>Taps a cell until its item is picked (the button counts one): a moved item shows only once the server's answer has come.</summary>
+        static void Pick(PlayerDriver p, string cell, string button) =>
+            p.Until(button, s =>
+            {
+                if (s.Contains("(1)")) return true;
+                p.Do("click " + cell);
+                return false;
+            });
 
         /// <summary>Asks the driver for the bus to the second map's stop.</summary>
         static void RideToHilltop(PlayerDriver p)
