@@ -48,6 +48,20 @@ namespace RanUnityClient.Tests
             p.Do("click " + Choice + row);
         }
 
+        /// <summary>Opens a second card's choice window until ROW carries MARK (the window is built from the card state the server sends), then closes it.</summary>
+        static void Marked(PlayerDriver p, string cell, string name, string row, string mark)
+        {
+            for (int i = 0; ; i++)
+            {
+                Use(p, cell, name);
+                bool marked = p.Until(Choice + row, "Text").Contains(mark);
+                p.Do("click Ep1ChoiceWindow/Frame/Close");
+                if (marked) return;
+                Assert.True(i < 10, $"{row} of {name}'s choices never showed '{mark}'");
+                p.Do("frames 30");
+            }
+        }
+
         /// <summary>The name of the list row whose dump holds that text.</summary>
         static string RowOf(string list, string text)
         {
@@ -108,17 +122,11 @@ namespace RanUnityClient.Tests
 
             Use(a, "Cell26", "Name Ink Card");
             Pick(a, "Row4");                                                                        // colour 5
-            a.Do("frames 20");
-            Use(a, "Cell27", "Name Ink Card");                                                      // the second card shows it as the current one
-            Assert.Contains("สีปัจจุบัน", a.Until(Choice + "Row4", "Text"));
-            a.Do("click Ep1ChoiceWindow/Frame/Close");
+            Marked(a, "Cell27", "Name Ink Card", "Row4", "สีปัจจุบัน");                                 // the second card shows it as the current one
 
             Use(a, "Cell28", "Kill Banner Card");
             Pick(a, "Row3");
-            a.Do("frames 20");
-            Use(a, "Cell29", "Kill Banner Card");
-            Assert.Contains("ใช้อยู่", a.Until(Choice + "Row3", "Text"));
-            a.Do("click Ep1ChoiceWindow/Frame/Close");
+            Marked(a, "Cell29", "Kill Banner Card", "Row3", "ใช้อยู่");
 
             Use(a, "Cell30", "Sky Popper");
             b.Until("Firecracker", s => true);                                                      // the burst where Cardella stands

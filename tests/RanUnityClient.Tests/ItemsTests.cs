@@ -260,8 +260,7 @@ namespace RanUnityClient.Tests
             Detail(p, "Cell13", "Festival Hat");
             p.Log();
             p.Do("click DetailBtn0");                                                       // wear as fashion
-            p.Do("frames 20");
-            Assert.Contains(",2/3,", p.Log());                                              // re-dressed with the hat's look on the head
+            p.Until("RanInventoryWindow", s => p.Log().Contains(",2/3,"));                 // re-dressed with the hat's look on the head
             Detail(p, "Cell0", "Padded Knuckles");
             p.Do("click Cell13");                                                           // an empty cell now
             Assert.Contains("Padded Knuckles", p.Screen("RanInventoryWindow/Frame/Body/Detail"));
