@@ -188,9 +188,7 @@ namespace UnityPlayer
             while (row + 1 < gen.lineCount && gen.lines[row + 1].startCharIdx <= mid) row++;
             var c = gen.characters[mid];
             var local = new Vector2(c.cursorPos.x + c.charWidth * 0.5f, gen.lines[row].topY - gen.lines[row].height * 0.5f) / t.pixelsPerUnit;
-            var canvas = go.GetComponentInParent<Canvas>();
-            var cam = canvas != null && canvas.rootCanvas.renderMode == RenderMode.WorldSpace ? canvas.rootCanvas.worldCamera : null;
-            pos = RectTransformUtility.WorldToScreenPoint(cam, t.rectTransform.TransformPoint(local));
+            pos = RectTransformUtility.WorldToScreenPoint(UiCamera(go), t.rectTransform.TransformPoint(local));
             return null;
         }
 
@@ -253,10 +251,16 @@ namespace UnityPlayer
         }
 
         /// <summary>The centre of the object's rectangle on the screen (overlay canvases: screen = world xy).</summary>
-        static Vector2 ScreenPoint(GameObject go)
+        /// <summary>The camera that shows the object's canvas: its world camera for a world-space canvas, else none (overlay).</summary>
+        static Camera UiCamera(GameObject go)
         {
             var canvas = go.GetComponentInParent<Canvas>();
-            var cam = canvas != null && canvas.rootCanvas.renderMode == RenderMode.WorldSpace ? canvas.rootCanvas.worldCamera : null;
+            return canvas != null && canvas.rootCanvas.renderMode == RenderMode.WorldSpace ? canvas.rootCanvas.worldCamera : null;
+        }
+
+        static Vector2 ScreenPoint(GameObject go)
+        {
+            var cam = UiCamera(go);
             if (!(go.transform is RectTransform rt)) return RectTransformUtility.WorldToScreenPoint(cam, go.transform.position);
             var corners = new Vector3[4];
             rt.GetWorldCorners(corners);
