@@ -194,9 +194,9 @@ namespace RanUnityClient.Tests
             p.Until(Box + "/Left/State", "Locked");
             p.Do("click " + Box + "/Left/Tab0");
             Assert.Contains("Storage: 0", p.Screen(Box + "/Left/StoreMoney"));
-            Pick(p, Bag + "Cell0", Box + "/Right/SaveItems");
+            Pick(p, Bag + "Cell0", Box + "/Right/SaveItems", "ฝากของ (1)");
             p.Do("click " + Box + "/Right/SaveItems");
-            Pick(p, Box + "/Left/Cell0", Box + "/Left/DrawItems");
+            Pick(p, Box + "/Left/Cell0", Box + "/Left/DrawItems", "ถอนของ (1)");
             p.Do("click " + Bag + "Cell0");
             Assert.DoesNotContain("(1)", p.Screen(Box + "/Right/SaveItems"));
 
@@ -208,7 +208,7 @@ namespace RanUnityClient.Tests
 
             p.Do("click " + Box + "/Left/DrawItems");
             p.Until(Box + "/Left/DrawItems", s => !s.Contains("(1)"));
-            Pick(p, Bag + "Cell0", Box + "/Right/SaveItems");
+            Pick(p, Bag + "Cell0", Box + "/Right/SaveItems", "ฝากของ (1)");
             p.Do("click " + Box + "/Left/DrawMoney");
             p.Do("click NumpadModal/NumpadCard/NumMax");
             p.Do("click NumpadModal/NumpadCard/NumOK");
@@ -216,11 +216,11 @@ namespace RanUnityClient.Tests
             Assert.Contains("Bag: 500", p.Screen(Box + "/Right/BagMoney"));
         }
 
-        /// <summary>Taps a cell until its item is picked (the button counts one): a moved item shows only once the server's answer has come.</summary>
-        static void Pick(PlayerDriver p, string cell, string button) =>
+        /// <summary>Taps a cell until the button reads PICKED (its item counted): a moved item shows only once the server's answer has come.</summary>
+        static void Pick(PlayerDriver p, string cell, string button, string picked) =>
             p.Until(button, s =>
             {
-                if (s.Contains("(1)")) return true;
+                if (s.Contains(picked)) return true;
                 p.Do("click " + cell);
                 return false;
             });
