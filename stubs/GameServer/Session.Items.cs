@@ -46,6 +46,7 @@ namespace GameServer
             public int SuitSlot = -1, DamageMin, DamageMax, Defense, DrugId, CureVolume, GrindType;
             public int WrapBoxMid = -1, WrapBoxSid = -1;
             public int BookMid = -1, BookSid = -1;         // the skill a skill book teaches
+            public int VehicleType = -1;                   // a vehicle's kind (its vehicle.type): 1 bike, 2 car
             public string RandomOpt = "";
             public bool ItemColorOn;                       // a piece costume colour cards may dye (Session.ItemCards.cs)
             public List<(int mid, int sid, int count)> Box = new List<(int, int, int)>();
@@ -99,6 +100,7 @@ namespace GameServer
                         if (j.TryGetProperty("grinding", out var g)) r.GrindType = I(g, "type");
                         if (j.TryGetProperty("wrapperBox", out var wb)) { r.WrapBoxMid = I(wb, "mainId"); r.WrapBoxSid = I(wb, "subId"); }
                         if (j.TryGetProperty("skillBook", out var sb)) { r.BookMid = I(sb, "mainId", -1); r.BookSid = I(sb, "subId", -1); }
+                        if (j.TryGetProperty("vehicle", out var ve)) r.VehicleType = I(ve, "type", -1);
                         if (j.TryGetProperty("itemColor", out var ic) && ic.TryGetProperty("on", out var on)) r.ItemColorOn = on.GetBoolean();
                         if (j.TryGetProperty("randomOpt", out var ro) && ro.TryGetProperty("name", out var ron)) r.RandomOpt = ron.GetString();
                         if (j.TryGetProperty("box", out var b))
@@ -156,6 +158,7 @@ namespace GameServer
             w.I32(bag.Count);
             foreach (var i in bag) Record(w.I32(i.Cell), i);
             Send(NetMsgType.NET_MSG_PLAYER_ITEMS, w, $"{note}: {worn.Count} worn, {bag.Count} in the bag");
+            VehicleChanged();   // a vehicle that came to the bag is the one held (Session.Vehicle.cs)
         }
 
         /// <summary>TryReadItemRecord: mid, sid, count, i64 born, u8 gen, u8 damage grade, u8 defense

@@ -96,7 +96,8 @@ namespace GameServer
                      new Good(200, 0, 0), new Good(200, 1, 0), new Good(200, 2, 0), new Good(200, 3, 0), new Good(201, 0, 0), new Good(202, 0, 0),
                      new Good(184, 3, 0), new Good(203, 0, 0), new Good(203, 1, 0), new Good(204, 0, 0), new Good(205, 0, 0), new Good(206, 0, 0),
                      new Good(206, 1, 0), new Good(206, 2, 0), new Good(206, 3, 0), new Good(205, 1, 0), new Good(207, 0, 0), new Good(207, 1, 0),
-                     new Good(207, 2, 0), new Good(207, 3, 0), new Good(208, 0, 0) }),
+                     new Good(207, 2, 0), new Good(207, 3, 0), new Good(208, 0, 0),
+                     new Good(144, 1, 0) }),   // the car (Session.Vehicle.cs), free
             new Npc(2, 112, "Keeper Oda", "keeper.ntk", -170f, 60f, false, new Dictionary<int, Row[]>
             {
                 [1] = new[] { new Row(1, 1, KindBasic, IconStorage, ActBasic, BasicStorage) },

@@ -325,9 +325,6 @@ namespace GameServer
             Store.Save();
         }
 
-        /// <summary>The first of that kind in the bag, or null.</summary>
-        private HeldItem HeldOf(int mid) => ch.Items.FirstOrDefault(b => b.Slot < 0 && b.Mid == mid);
-
         /// <summary>The whole item leaves the bag (it goes somewhere else, keeping its guid).</summary>
         private void TakeOut(HeldItem item) => ch.Items.Remove(item);
 

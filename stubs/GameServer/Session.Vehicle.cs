@@ -4,15 +4,19 @@
 // (9735): the client offers none (Ep1Vehicle.Passengers and RanPlayerTapWindow.PassengersEnabled are false,
 // Ep1Vehicle.InvitePassenger sends nothing; only its cancel, after a ride that cannot start, sends 9735).
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using RanUnityClient.Network;
 
 namespace GameServer
 {
-    /// <summary>The state of the vehicle the character holds.</summary>
+    /// <summary>The state of a vehicle the character holds (the item of that guid).</summary>
     public sealed class VehicleState
     {
         public long Guid { get; set; }
+        public int Mid { get; set; }
+        public int Sid { get; set; }
         public int Full { get; set; } = VehicleRules.StartFull;
         public bool HasBooster { get; set; }
         public int[] Colors { get; set; } = new int[VehicleRules.ColorSlots];
@@ -23,7 +27,7 @@ namespace GameServer
 
     public sealed partial class Character
     {
-        public VehicleState Vehicle { get; set; }
+        public List<VehicleState> Vehicles { get; set; } = new List<VehicleState>();
     }
 
     /// <summary>The stand-in's plain vehicle rules.</summary>
@@ -31,9 +35,9 @@ namespace GameServer
     {
         public const int ColorSlots = 12, PartSlots = 7, FirstPartSuit = 12, PartSuit = 13;
         public const int MaxFull = 1000, StartFull = 200, BatteryFull = 250, MinFull = 10;
-        public const int TypeBike = 1, KindBike = 0;
+        public const int ItemType = 45, TypeBike = 1, KindBike = 0;   // a vehicle item's typeId; the bike's vehicle.type; the paint kind
         public const float BoostSeconds = 10f, ChargeSeconds = 20f;
-        public const float RideRate = 1.5f;   // the move rate on the bike; the client adds its own boost factor
+        public const float RideRate = 1.5f;   // the move rate on a vehicle; the client adds its own boost factor
     }
 
     public sealed partial class Session
@@ -42,18 +46,31 @@ namespace GameServer
         private int boostState;            // 0 off, 1 boosting, 2 charging
         private int boostRun;              // the boost a timer belongs to
 
-        private HeldItem HeldVehicle => HeldOf(PetRules.Vehicle);
+        private long shownVehicle;         // the vehicle the client was last told of (9350)
 
-        /// <summary>The move rate the combat sheet (9131) carries: the bike's while riding.</summary>
+        /// <summary>The vehicle held: of the bag's vehicles (a bike, a car), the one that came to it last.</summary>
+        private HeldItem HeldVehicle => ch.Items.LastOrDefault(b => b.Slot < 0 && ItemData.Get(b.Mid, b.Sid)?.TypeId == VehicleRules.ItemType);
+
+        /// <summary>The vehicle's kind, from its item row: 1 bike, 2 car.</summary>
+        private static int TypeOf(VehicleState v) => ItemData.Get(v.Mid, v.Sid)?.VehicleType ?? VehicleRules.TypeBike;
+
+        /// <summary>The move rate the combat sheet (9131) carries: the vehicle's while riding.</summary>
         private float MoveRate => riding ? VehicleRules.RideRate : 1f;
 
         /// <summary>The state of the vehicle held, made on first use; null when none is held.</summary>
         private VehicleState VehicleOf()
         {
-            var bike = HeldVehicle;
-            if (bike == null) return null;
-            if (ch.Vehicle == null || ch.Vehicle.Guid != bike.Guid) ch.Vehicle = new VehicleState { Guid = bike.Guid };
-            return ch.Vehicle;
+            var held = HeldVehicle;
+            if (held == null) return null;
+            var v = ch.Vehicles.Find(s => s.Guid == held.Guid);
+            if (v == null) ch.Vehicles.Add(v = new VehicleState { Guid = held.Guid, Mid = held.Mid, Sid = held.Sid });
+            return v;
+        }
+
+        /// <summary>After a bag change: a vehicle that came to the bag is now the one held, and the client is told of it.</summary>
+        private void VehicleChanged()
+        {
+            if (inWorld && HeldVehicle is HeldItem held && held.Guid != shownVehicle) SendVehicleInfo();
         }
 
         [OnEnterWorld]
@@ -73,9 +90,10 @@ namespace GameServer
         private void SendVehicleInfo()
         {
             var v = VehicleOf();
-            var w = new Pw().I32(ch.ChaNum * 10 + 2).I32(PetRules.Vehicle).U8(VehicleRules.TypeBike)
+            shownVehicle = v.Guid;
+            var w = new Pw().I32(ch.ChaNum * 10 + 2).I32(v.Mid).U8(TypeOf(v))
                 .I32(v.Full).I32(VehicleRules.MaxFull).U8(v.HasBooster ? 1 : 0)
-                .I32(PetRules.Vehicle).I32(0).U8(riding ? 1 : 0).U8(boostState).F32(0f)
+                .I32(v.Mid).I32(v.Sid).U8(riding ? 1 : 0).U8(boostState).F32(0f)
                 .U8(0).U8(0);
             foreach (int c in v.Colors) w.U16(c);
             for (int i = 0; i < VehicleRules.PartSlots; i++) w.I32(v.PartMid[i]).I32(v.PartSid[i]);
@@ -104,7 +122,7 @@ namespace GameServer
             SendCombatStats();
             foreach (var o in Others)
                 o.Send(NetMsgType.NET_MSG_VEHICLE_ACTIVE_BRD,
-                       new Pw().I32(ch.ChaNum).U8(riding ? 1 : 0).U8(VehicleRules.TypeBike).I32(PetRules.Vehicle).I32(0),
+                       new Pw().I32(ch.ChaNum).U8(riding ? 1 : 0).U8(TypeOf(v)).I32(v.Mid).I32(v.Sid),
                        $"'{ch.Name}' {(riding ? "rides" : "walks")}");
         }
 
@@ -130,7 +148,7 @@ namespace GameServer
                 Spend(battery);
                 Store.Save();
             }
-            Send(NetMsgType.NET_MSG_VEHICLE_GIVE_BATTERY_FB, new Pw().U8(fb).I32(v?.Full ?? 0).I32(PetRules.Vehicle).I32(0),
+            Send(NetMsgType.NET_MSG_VEHICLE_GIVE_BATTERY_FB, new Pw().U8(fb).I32(v?.Full ?? 0).I32(v?.Mid ?? 0).I32(v?.Sid ?? 0),
                  fb == 0 ? $"charged: full {v.Full}" : $"refused ({fb})");
             if (fb == 0) SendItems("bag");
         }
@@ -201,7 +219,7 @@ namespace GameServer
         /// <summary>
         /// 9727: u8 kind (0 bike: 12 × u16 colours; 1 car: 2). Reply 9728 u8 kind, u8 code, 12 × u16
         /// colours: 5 painted (a paint card of that kind leaves the bag; the others get 9729: i32 chaNum,
-        /// 12 × u16), 1 no paint card, 2 no vehicle, 3 not that kind of vehicle (the car card on the bike).
+        /// 12 × u16), 1 no paint card, 2 no vehicle, 3 not that kind of vehicle (the car card on a bike, the bike card on a car).
         /// </summary>
         [Handles(NetMsgType.NET_MSG_VEHICLE_COLOR_REQ)]
         private void OnVehicleColor(byte[] p)
@@ -212,7 +230,7 @@ namespace GameServer
             for (int i = 0; i < VehicleRules.ColorSlots && r.Left >= 2; i++) colors[i] = r.U16();
             var card = CardOf(kind == VehicleRules.KindBike ? 62 : 82);   // the bike's or the car's paint card
             var v = VehicleOf();
-            int code = card == null ? 1 : v == null ? 2 : kind != VehicleRules.KindBike ? 3 : 5;
+            int code = card == null ? 1 : v == null ? 2 : (kind == VehicleRules.KindBike) != (TypeOf(v) == VehicleRules.TypeBike) ? 3 : 5;
             if (code == 5)
             {
                 v.Colors = colors;
