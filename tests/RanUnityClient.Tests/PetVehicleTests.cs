@@ -147,6 +147,31 @@ namespace RanUnityClient.Tests
             a.Until("RanConfirmDialog", "BodyText");
             a.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
             a.Until("RanHudMobile/NoticePill", "Only cars can be painted with this.");
+            a.Do("click Btn_color_close");
+            a.Do("click Button_bag");                                             // the bag closed: it would cover the trader
+
+            ItemsTests.BuyFromTrader(a, "BuyCell_31");                            // the Town Car: the vehicle come last is the one held
+            a.Do("key V");
+            Assert.Contains("รถยนต์", a.Until("RanVehicleWindow", "Town Car"));
+            a.Do("key V");
+            OpenBag(a);
+            UseFromBag(a, 29, "Car Paint Card");                                  // kept after the refusal: it paints the car
+            a.Until("Ep1VehicleColorWindow", "Btn_color_save");
+            a.Do("click Btn_c0p4");                                               // colour 1 R 4, colour 2 G 4
+            a.Do("click Btn_sw1");
+            a.Do("click Btn_c1p4");
+            a.Do("click Btn_color_save");
+            a.Until("RanConfirmDialog", "BodyText");
+            a.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            a.Until("ChatPeek", "The car is painted.");
+            UseFromBag(a, StartingBag + 7, "Bike Paint Card");                    // its editor starts from the colours the answer brought
+            a.Until("Ep1VehicleColorWindow/Frame/Body/Footer", "ช่องที่ 1  R 4  G 0  B 0");
+            a.Do("click Btn_sw1");
+            a.Until("Ep1VehicleColorWindow/Frame/Body/Footer", "ช่องที่ 2  R 0  G 4  B 0");
+            a.Do("click Btn_color_save");
+            a.Until("RanConfirmDialog", "BodyText");
+            a.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            a.Until("RanHudMobile/NoticePill", "Only bikes can be painted.");
         }
 
         /// <summary>Whether the vehicle window's part slot A holds a part: a tap on it asks to take it off.</summary>
