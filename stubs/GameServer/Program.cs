@@ -2,10 +2,11 @@
 // Program.cs: arguments, the listener on 127.0.0.1, and one Session per TCP connection.
 //
 //   dotnet run --project stubs/GameServer -- [--port 29001] [--data DIR] [--heartbeat SECONDS] [--channels N]
-//                                                [--schedule NAME=START[+LENGTH],…] [--gm USER]…
+//                                                [--first-channel 0] [--schedule NAME=START[+LENGTH],…] [--gm USER]…
 //
-// The login server and channel 1 share the port; channel N also takes agent logins on port + N (a channel change
-// and the server list's other channels go there).
+// The login server and the first channel share the port; the Nth channel also takes agent logins on port + N (a
+// channel change and the server list's other channels go there). The channels are numbered from 1, or from 0 with
+// --first-channel 0 (Club Death Match registers on channel 0 only).
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -21,6 +22,8 @@ namespace GameServer
         public static int Port { get; private set; } = 29001;
         public static double HeartbeatSeconds { get; private set; } = 30;
         public static int Channels { get; private set; } = 1;
+        /// <summary>The first channel's number (--first-channel); the Nth channel's is FirstChannel + N - 1.</summary>
+        public static int FirstChannel { get; private set; } = 1;
         /// <summary>Every open session; guarded by Store.Lock.</summary>
         public static readonly List<Session> Sessions = new List<Session>();
         /// <summary>The accounts that are game masters (--gm USER, once per account).</summary>
@@ -37,12 +40,13 @@ namespace GameServer
                     case "--port" when next != null: Port = int.Parse(next); i++; break;
                     case "--data" when next != null: dataDir = next; i++; break;
                     case "--channels" when next != null: Channels = Math.Max(1, int.Parse(next)); i++; break;
+                    case "--first-channel" when next != null: FirstChannel = Math.Max(0, int.Parse(next)); i++; break;
                     case "--heartbeat" when next != null:
                         HeartbeatSeconds = double.Parse(next, System.Globalization.CultureInfo.InvariantCulture); i++; break;
                     case "--schedule" when next != null && Schedule.Parse(next): i++; break;
                     case "--gm" when next != null: GmUsers.Add(next); i++; break;
                     default:
-                        Console.Error.WriteLine("usage: GameServer [--port 29001] [--data DIR] [--heartbeat SECONDS] [--channels N] [--schedule NAME=START[+LENGTH],…] [--gm USER]…");
+                        Console.Error.WriteLine("usage: GameServer [--port 29001] [--data DIR] [--heartbeat SECONDS] [--channels N] [--first-channel 0] [--schedule NAME=START[+LENGTH],…] [--gm USER]…");
                         return 2;
                 }
             }
@@ -58,7 +62,7 @@ namespace GameServer
             {
                 var agent = new TcpListener(IPAddress.Loopback, Port + channel);
                 agent.Start();
-                Console.WriteLine($"channel {channel}: agent logins on 127.0.0.1:{Port + channel}");
+                Console.WriteLine($"channel {FirstChannel - 1 + channel}: agent logins on 127.0.0.1:{Port + channel}");
                 accepting.Add(AcceptAsync(agent, channel));
             }
             await Task.WhenAll(accepting);
@@ -67,7 +71,7 @@ namespace GameServer
 
         private static int nextId = 1;
 
-        /// <summary>One Session per connection; channel 0 is the login port (channel 1 on the same socket).</summary>
+        /// <summary>One Session per connection; channel 0 is the login port (the first channel on the same socket), N the Nth.</summary>
         private static async Task AcceptAsync(TcpListener listener, int channel)
         {
             while (true)

@@ -15,7 +15,7 @@ namespace GameServer
         private void OnChannelList(byte[] p)
         {
             var w = new Pw().I32(Program.Channels);
-            for (int n = 1; n <= Program.Channels; n++)
+            for (int n = Program.FirstChannel; n < Program.FirstChannel + Program.Channels; n++)
                 w.I32(n).U8(0).I32(Program.Sessions.Count(s => s.inWorld && s.channel == n)).I32(1000).Str16("CH" + n).U8(n == channel ? 1 : 0).U8(0);
             Send(NetMsgType.NET_MSG_CHANNEL_LIST_FB, w, $"{Program.Channels} channel(s)");
         }
@@ -28,10 +28,11 @@ namespace GameServer
         {
             string ev = new Pr(p).Str16();
             if (!ev.StartsWith("ch:")) { OnEventHost(p); return; }
-            bool known = ev.StartsWith("ch:") && int.TryParse(ev.Substring(3), out int n) && n >= 1 && n <= Program.Channels && n != channel;
+            int first = Program.FirstChannel;
+            bool known = ev.StartsWith("ch:") && int.TryParse(ev.Substring(3), out int n) && n >= first && n < first + Program.Channels && n != channel;
             int to = known ? int.Parse(ev.Substring(3)) : 0;
             Send(NetMsgType.NET_MSG_CHANNEL_TRANSFER_FB, new Pw().I32(known ? TransferRedirect : TransferStopped)
-                .Str16(known ? "127.0.0.1" : "").I32(known ? Program.Port + to : 0).I32(to).U8(0).Str16("CH" + to).Str16(ev),
+                .Str16(known ? "127.0.0.1" : "").I32(known ? Program.Port + 1 + to - first : 0).I32(to).U8(0).Str16("CH" + to).Str16(ev),
                 known ? $"'{ch.Name}' moves to channel {to}" : $"no channel '{ev}'");
         }
     }
