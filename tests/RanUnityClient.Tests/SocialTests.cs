@@ -50,7 +50,7 @@ namespace RanUnityClient.Tests
         }
 
         /// <summary>The GM's command sets Alicia's money (the tests of this class share her purse).</summary>
-        static void Money(PlayerDriver p, int money)
+        internal static void Money(PlayerDriver p, int money)
         {
             if (p.Screen("ChatInput") == null) p.Do("click Button_chat");
             p.Do("type ChatInput /money " + money);
@@ -347,7 +347,7 @@ namespace RanUnityClient.Tests
         }
 
         /// <summary>Taps the club clerk, picks its first choice (found a club) and makes a club of that name in the make window.</summary>
-        static void MakeClub(PlayerDriver p, string name)
+        internal static void MakeClub(PlayerDriver p, string name)
         {
             p.TapUntil("Mob_2000117_crow117", "RanNpcTalkWindow/Frame/Body/Rows", "Found a club");
             p.Do("click RanNpcTalkWindow/Frame/Body/Rows/Content/Row");

@@ -9,11 +9,12 @@ namespace RanUnityClient.Tests
         public WarsEventsGame() : base("--schedule tyranny=-7200+3600,ctf=900+1800,pbg=600+1800,lucky=45 --gm gambler1") { }
     }
 
-    /// <summary>The stand-in for the war fields: Party Battlegrounds taking registrations for its first 100 s, then fought
-    /// for 75 s (then its reward turn); the rest running now.</summary>
+    /// <summary>The stand-in for the war fields: Club Death Match taking registrations for its first 90 s, then fought for
+    /// 50 s, Party Battlegrounds fought from 160 s for 75 s (each then its reward turn); the rest running now. Its channel is
+    /// numbered 0, where the client takes Club Death Match; Alicia and Bobbin GMs, their money set from the chat.</summary>
     public sealed class WarFieldsGame : Game
     {
-        public WarFieldsGame() : base("--schedule pbg=100+75") { }
+        public WarFieldsGame() : base("--schedule cdm=90+50,pbg=160+75 --first-channel 0 --gm alicia1 --gm bobbin1") { }
     }
 
     /// <summary>The war fields after registration, with two characters, on a schedule of their own (the battle has to come
@@ -23,7 +24,7 @@ namespace RanUnityClient.Tests
         readonly WarFieldsGame m_game;
         public WarFieldsTests(WarFieldsGame game) { m_game = game; }
 
-        const string PbgFooter = "Ep7WoePbgWindow/Frame/Body/Footer";
+        const string PbgFooter = "Ep7WoePbgWindow/Frame/Body/Footer", CdmFooter = "Ep7CdmWindow/Frame/Body/Footer";
 
         static void Hub(PlayerDriver p, string tab)
         {
@@ -61,19 +62,62 @@ namespace RanUnityClient.Tests
             p.Do("wait 1");
         }
 
+        /// <summary>Club Death Match's register button in its window (the hub's tab) until the notice says that, the window closed.</summary>
+        static void CdmRegister(PlayerDriver p, string notice)
+        {
+            Hub(p, "wtab4");
+            p.Until(CdmFooter, "Btn_reg");
+            p.Do("click " + CdmFooter + "/Btn_reg");
+            p.Until("NoticePill", notice);
+            p.Do("click Ep7CdmWindow/Frame/Close");
+        }
+
         [Fact]
-        public void Fields_PbgMovesTheRegisteredOn_AFallIsRevived_TheRewardLetsThemLeave_TyrannyRanks_CtfFlagsCapture_ACtfFoeFallsAndIsRevived()
+        public void Fields_CdmAndPbgMoveTheRegisteredOn_AFallIsRevived_TheRewardLetsThemLeave_TyrannyRanks_CtfFlagsCapture_ACtfFoeFallsAndIsRevived()
         {
             var a = m_game.InWorld("Alicia");
             var b = m_game.InWorld("Bobbin");
-            foreach (var p in new[] { a, b })
+            foreach (var (p, club) in new[] { (a, "Lanterns"), (b, "Embers") })                                   // a club each, on channel 0
             {
                 Hub(p, "wtab6");
                 p.Until(PbgFooter, "Btn_reg");
                 p.Do("click " + PbgFooter + "/Btn_reg");
                 p.Until("Ep7WoePbgWindow", "ลงทะเบียนแล้ว");
                 p.Do("click Ep7WoePbgWindow/Frame/Close");
+                SocialTests.MakeClub(p, club);
+                p.Until("ChatPeek", $"The club {club} is founded");
+                CdmRegister(p, "Your club's rank is too low.");                                   // below the rank: the client refuses
+                SocialTests.Money(p, 1000);
+                p.TapUntil("Mob_2000117_crow117", "RanNpcTalkWindow/Frame/Body/Rows", "Raise the club's rank");
+                p.Do("click RanNpcTalkWindow/Frame/Body/Rows/Content/Row#2");
+                p.Until("RanClubMakeWindow", "Rank 2");
+                p.Do("click RanClubMakeWindow/Frame/Body/Ok");
+                p.Until("ChatPeek", "The club rises a rank");
+                CdmRegister(p, "Your club is registered for the club death match.");
             }
+            a.Until("Ep7CdmBoard", s => s.Contains("(CDM) · ความคืบหน้าศึก"), 150);                                  // the battle: both on its field (map 232)
+            b.Until("Ep7CdmBoard", "(CDM) · ความคืบหน้าศึก");
+            a.Until("", s => !s.Contains("LoadingCanvas"));
+            a.Until("RemotePlayer_*_Bobbin", "Bobbin");
+            a.Do("tap RemotePlayer_*_Bobbin");                                                     // another club: a foe
+            b.Until("DeathCanvas", s => s.Contains("จะคืนชีพในอีก"), 60);                          // fallen: the war's revive counts down
+            b.Until("", s => !s.Contains("DeathCanvas"), 30);                                      // revived (5023 → 5024)
+            Assert.Contains("อันดับ <b>2</b>", b.Until("Ep7CdmBoard", "ฆ่า 0  ตาย 1"));
+            Assert.Contains("อันดับ <b>1</b>", a.Until("Ep7CdmBoard", "ฆ่า 1  ตาย 0"));
+            foreach (var p in new[] { a, b })
+            {
+                p.Do("click Ep7CdmBoard/Board/Rank");                                              // the ranking: both clubs
+                p.Until("Ep7CdmWindow", s => s.Contains("Lanterns") && s.Contains("Embers"));
+                p.Do("click Ep7CdmWindow/Frame/Close");
+            }
+            a.Until("Ep7CdmBoard", s => s.Contains("(CDM) · ความคืบหน้ารางวัล"), 60);                                // the battle over: the reward turn
+            foreach (var p in new[] { a, b })
+            {
+                p.Do("click Ep7CdmBoard/Board/Leave");
+                p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+                p.Until("", s => !s.Contains("(CDM) ·"));                                        // off the field
+            }
+
             a.Until("Ep7WoePbgBoard", s => s.Contains("PBG · กำลังรบ"), 150);                                       // the battle: both on its field
             b.Until("Ep7WoePbgBoard", "PBG · กำลังรบ");
             a.Until("", s => !s.Contains("LoadingCanvas"));
