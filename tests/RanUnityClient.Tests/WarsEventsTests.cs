@@ -9,12 +9,13 @@ namespace RanUnityClient.Tests
         public WarsEventsGame() : base("--schedule tyranny=-7200+3600,ctf=900+1800,pbg=600+1800,lucky=45 --gm gambler1") { }
     }
 
-    /// <summary>The stand-in for the war fields: Club Death Match taking registrations for its first 90 s, then fought for
-    /// 50 s, Party Battlegrounds fought from 160 s for 75 s (each then its reward turn); the rest running now. Its channel is
+    /// <summary>The stand-in for the war fields: Club Death Match taking registrations for its first 120 s (a slow machine
+    /// takes more than a minute to bring both players in and their clubs registered), then fought for 50 s, Party
+    /// Battlegrounds fought from 190 s for 75 s (each then its reward turn); the rest running now. Its channel is
     /// numbered 0, where the client takes Club Death Match; Alicia and Bobbin GMs, their money set from the chat.</summary>
     public sealed class WarFieldsGame : Game
     {
-        public WarFieldsGame() : base("--schedule cdm=90+50,pbg=160+75 --first-channel 0 --gm alicia1 --gm bobbin1") { }
+        public WarFieldsGame() : base("--schedule cdm=120+50,pbg=190+75 --first-channel 0 --gm alicia1 --gm bobbin1") { }
     }
 
     /// <summary>The war fields after registration, with two characters, on a schedule of their own (the battle has to come
