@@ -79,9 +79,6 @@ namespace GameServer
                 m.GetProperty("resultItems").EnumerateArray().Select(i => (i.GetProperty("mainId").GetInt32(), i.GetProperty("subId").GetInt32())).ToArray())).ToArray()
             : Array.Empty<Machine>();
 
-        /// <summary>The club-war tax each club's master set (club id → percent).</summary>
-        public static readonly Dictionary<int, float> ClubCommission = new Dictionary<int, float>();
-
         public const int FlagClubLocker = 0x10000;   // RanItemTable's trade flag of the items the club locker takes
 
         /// <summary>The club lockers' items, by club id (their Slot holds the locker channel).</summary>
@@ -220,15 +217,16 @@ namespace GameServer
 
         // ---- club-war commission -------------------------------------------------------------------
 
-        /// <summary>9945: f32 rate. The club's master sets the club's tax (0-10%): 9946 as OnCommissionFb reads it (i32 result,
-        /// f32 rate): 1 kept, 2 out of range, 3 not a club's master.</summary>
+        /// <summary>9945: f32 rate. The master of the club that holds the club-war room's area (ClubWarOwner, Session.Wars.cs)
+        /// sets its tax (0-10%): 9946 as OnCommissionFb reads it (i32 result, f32 rate): 1 kept, 2 out of range, 3 not the
+        /// holding club's master ("Your club does not hold this area"; no club holds it here).</summary>
         [Handles(NetMsgType.NET_MSG_CLUBWAR_COMMISSION_REQ)]
         private void OnClubWarCommission(byte[] p)
         {
             float rate = new Pr(p).F32();
             var club = Clubs.Of(ch.ChaNum);
-            int res = club == null || club.Master != ch.ChaNum ? 3 : rate < 0f || rate > 10f ? 2 : 1;
-            if (res == 1) NpcServices.ClubCommission[club.Id] = rate;
+            int res = club == null || club.Master != ch.ChaNum || club.Id != ClubWarOwner ? 3 : rate < 0f || rate > 10f ? 2 : 1;
+            if (res == 1) ClubWarTax = rate;
             Send(NetMsgType.NET_MSG_CLUBWAR_COMMISSION_FB, new Pw().I32(res).F32(rate), $"commission {rate}: {res}");
         }
 

@@ -528,6 +528,17 @@ namespace GameServer
         private void SystemLine(string text) =>
             Send(NetMsgType.NET_MSG_CHAT_LINK_FB, new Pw().I32(1).Str16("").Str16(text), $"system: {text}");
 
+        /// <summary>The lines of a GM's move (/goto, /bring, /warp), told once the moved character's client has built the
+        /// new map (its first world request there): the map change builds a new chat, which would lose them sent before.</summary>
+        private readonly List<string> linesOnArrival = new List<string>();
+
+        [OnEnterWorld]
+        private void TellOnArrival()
+        {
+            linesOnArrival.ForEach(SystemLine);
+            linesOnArrival.Clear();
+        }
+
         /// <summary>
         /// A chat line that starts with '/': the GM panel's commands. Served: /who (who is in the world), /where (map and
         /// place), /notice TEXT (to everyone in the world), /gm (the GM tag on or off), /money N (the character's money),
@@ -608,13 +619,13 @@ namespace GameServer
                     SystemLine(FormattableString.Invariant($"{t.ch.Name}: Lv.{t.ch.Level} class {t.ch.Class} school {t.ch.School}, map {t.ch.MapId} at ({t.ch.X:0.#}, {t.ch.Z:0.#}), channel {t.channel}, account {t.account.User}"));
                     return true;
                 case "/goto":
-                    SystemLine($"to {t.ch.Name}");
                     MoveTo(t.ch.MapId, t.ch.GateId, t.ch.X, t.ch.Z);
+                    linesOnArrival.Add($"to {t.ch.Name}");
                     return true;
                 case "/bring":
                     SystemLine($"{t.ch.Name} brought here");
-                    t.SystemLine($"[GM] {ch.Name} brought you to map {ch.MapId}");
                     t.MoveTo(ch.MapId, ch.GateId, ch.X, ch.Z);
+                    t.linesOnArrival.Add($"[GM] {ch.Name} brought you to map {ch.MapId}");
                     return true;
                 case "/kick":
                     SystemLine($"{t.ch.Name} kicked");
@@ -635,8 +646,8 @@ namespace GameServer
                 case "/warp":
                     var spawn = NpcWorld.Spawns.Where(x => x.Key.map == n[0]).OrderBy(x => x.Key.gate).ToList();
                     if (spawn.Count == 0) { SystemLine($"/warp: no map {n[0]}"); return true; }
-                    SystemLine($"to map {n[0]}");
                     MoveTo(n[0], spawn[0].Key.gate, spawn[0].Value.x, spawn[0].Value.z);
+                    linesOnArrival.Add($"to map {n[0]}");
                     return true;
                 case "/level" when n[0] >= 1 && n[0] <= 300:
                     ch.Level = n[0];

@@ -427,6 +427,10 @@ namespace GameServer
 
         // ---- club war rooms (RanClubWarClient) ------------------------------------------------------
 
+        // The club that holds the room's area (0: none, as no war of this stand-in hands it to a club) and the tax its master set (OnClubWarCommission).
+        private const int ClubWarOwner = 0;
+        private static float ClubWarTax;
+
         /// <summary>
         /// 9941 (empty) → 9940: u8 host channel, u8 any battle, u8 rooms, a room (i32 id, str16 name, i32 club map,
         /// i32 hall map, i32 owner club, str16 owner, f32 tax, u8 battle, i32 seconds left, i64 next start (unix),
@@ -438,8 +442,8 @@ namespace GameServer
         {
             int phase = Schedule.Phase("clubwar");
             long next = phase == 0 ? new DateTimeOffset(Schedule.StartAt("clubwar")).ToUnixTimeSeconds() : 0;
-            var w = new Pw().U8(1).U8(phase == 1 ? 1 : 0).U8(1).I32(1).Str16("Old Library").I32(0).I32(0).I32(0).Str16("")
-                .F32(0f).U8(phase == 1 ? 1 : 0).I32(phase == 1 ? (int)Schedule.Remain("clubwar") : 0).I64(next).U8(0).F32(0f)
+            var w = new Pw().U8(1).U8(phase == 1 ? 1 : 0).U8(1).I32(1).Str16("Old Library").I32(0).I32(0).I32(ClubWarOwner).Str16("")
+                .F32(ClubWarTax).U8(phase == 1 ? 1 : 0).I32(phase == 1 ? (int)Schedule.Remain("clubwar") : 0).I64(next).U8(0).F32(0f)
                 .I32(0).U8(0);
             Send(NetMsgType.NET_MSG_CLUBWAR_STATE, w, $"club war: {(phase == 1 ? "battle" : "no battle")}");
         }
