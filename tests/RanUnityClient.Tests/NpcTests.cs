@@ -455,11 +455,11 @@ namespace RanUnityClient.Tests
             p.Until("NoticePill", "คืนแต้มสถานะ 1 และแต้มสกิล 1");
             TalkDone(p);
 
-            MakeClubHere(p, "Menders");                                                         // her club: its tax and its locker
+            MakeClubHere(p, "Menders");                                                         // her club: its master, but the club war's area is no club's
             Choose(p, Warden, "I keep the rolls", 1);
             p.Do("type RanClubWarTaxWindow/Frame/Body/Field 4.5");
             p.Do("click RanClubWarTaxWindow/Frame/Body/Ok");
-            p.Until("ChatPeek", "The tax rate is set.");
+            p.Until("NoticePill", "Your club does not hold this area.");
             TalkDone(p);
             const string Locker = "RanClubWindow/Frame/Body/LockerPane";
             p.TapUntil("Mob_2000117_crow117", Talk, "Open the club locker");
@@ -594,7 +594,7 @@ namespace RanUnityClient.Tests
             {
                 p.Do("click " + Box + "/Left/Cell0");
                 p.Do("click " + Box + "/Left/UseItem");
-                p.Do("frames 20");
+                p.Until(Box + "/Left/DrawItems", s => !s.Contains("(1)"));                      // the tap's count, gone once the answer redraws the list
             }
             p.Do("click RanStorageWindow/Frame/Close");
             p.Do("key K");

@@ -372,9 +372,15 @@ namespace RanUnityClient.Tests
             if (field != null) p.Do($"type {field} {value}");
             p.Do("wait 2");                                                     // the chat takes a line every two seconds
             p.Do("click " + button);
+            SystemTab(p, answer);
+        }
+
+        /// <summary>Opens the chat's system tab and waits for that line.</summary>
+        static void SystemTab(PlayerDriver p, string line)
+        {
             if (p.Screen("ChatScroll") == null) p.Do("click Button_chat");
             p.Do("click Button_chattab_system");
-            p.Until("ChatScroll", answer);
+            p.Until("ChatScroll", line);
         }
 
         [Fact]
@@ -391,17 +397,20 @@ namespace RanUnityClient.Tests
             Chat(a, "hello from Alicia");
             a.Until("NoticePill", "คุณถูกระงับการแชทถึง");
             Gm(p, "NameField", "Alicia", "gm70_5", "Alicia: chat open");
-            p.Do("wait 2");                                                     // the GM to her (her world reloads: the answer is read off the server),
+            p.Do("wait 2");                                                     // the GM to her (his world reloads, the answer in its new chat),
             p.Do("click gm70_0");                                               // then her to the GM: she stays where she was
-            m_game.Server.WaitFor("system: to Alicia", 20);
             m_game.Server.WaitFor("MAP_CHANGE .* to map 2", 20);
             p.Until("", s => !s.Contains("LoadingCanvas") && s.Contains("Button_chat"));
             Assert.Equal(PlayerDriver.Ground(a.Screen("Player")), PlayerDriver.Ground(p.Screen("Player")));
+            SystemTab(p, "to Alicia");
             if (p.Screen("RanGmWindow") == null) { Chat(p, "/uigm"); p.Until("RanGmWindow", "gm302_3"); }
             Gm(p, "NameField", "Alicia", "gm70_1", "Alicia brought here");
             m_game.Server.WaitFor("MAP_CHANGE .* to map 2", 20);
             a.Until("", s => !s.Contains("LoadingCanvas") && s.Contains("Button_chat"));   // her world again, where the GM stands
             Assert.Equal(PlayerDriver.Ground(p.Screen("Player")), PlayerDriver.Ground(a.Screen("Player")));
+            SystemTab(a, "[GM] Hana brought you to map 2");
+            a.Do("click Button_chattab_all");
+            a.Do("click Button_chat");
 
             Gm(p, "NumField", "4", "gm154_1", "Hana: Lv.4");
             p.Until("RanHudMobile/Layout_vitals", "Lv.4");
