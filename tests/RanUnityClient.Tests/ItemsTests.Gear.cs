@@ -37,10 +37,11 @@ namespace RanUnityClient.Tests
             p.Do("frames 10");
         }
 
-        /// <summary>Picks the row of that text in the card's list (a tap picks, a second confirms).</summary>
+        /// <summary>Picks the row of that text in the card's list (a tap picks, a second confirms), once the old rows are gone: a list
+        /// shown again (Btn_target, Btn_stamp) keeps them beside the new ones, of the same names, until the end of the frame.</summary>
         static void Choose(PlayerDriver p, string text)
         {
-            string rows = p.Until("Ep1ChoiceWindow/Frame/Body/List", $"text=\"{text}\"");
+            string rows = p.Until("Ep1ChoiceWindow/Frame/Body/List", s => s.Contains($"text=\"{text}\"") && Regex.Matches(s, "(?m)^\\s*Row0$").Count == 1);
             string row = Regex.Match(rows, $"(Row\\d+)\\s*\\n(?:(?!\\s*Row\\d).*\\n)*?\\s*Text  text=\"{Regex.Escape(text)}\"").Groups[1].Value;
             p.Do("click Ep1ChoiceWindow/Frame/Body/List/Content/" + row);
             p.Do("frames 3");
