@@ -237,12 +237,15 @@ namespace GameServer
             return skill == null || life <= 0 ? -1 : HoldBuff(skill.Main, skill.Sub, 0, life, first, last, food);
         }
 
-        /// <summary>A buff in the first free slot of the range (food slots 14-17 only where the food mask opens them):
+        /// <summary>A buff in the slot of the range that holds its skill already (its time renewed), else in the first free
+        /// slot (food slots 14-17 only where the food mask opens them, a meal to each):
         /// SKILL_FACT_HOLD (i32 chaNum, main, sub, level, slot, f32 time left, f32 life, i32 caster, i32 0, rev 0, no spec
         /// or addon rows). The slot, or -1 when none is free.</summary>
         private int HoldBuff(int main, int sub, int level, float life, int first, int last, bool food)
         {
-            int slot = Enumerable.Range(first, last - first + 1).FirstOrDefault(s => (!food || (ch.FoodMask & (1 << (s - first))) != 0)
+            int slot = Enumerable.Range(first, last - first + 1).FirstOrDefault(s => !food && factUntil.TryGetValue(s, out var u)
+                                                                                      && u.until > DateTime.UtcNow && (u.main, u.sub) == (main, sub), -1);
+            if (slot < 0) slot = Enumerable.Range(first, last - first + 1).FirstOrDefault(s => (!food || (ch.FoodMask & (1 << (s - first))) != 0)
                                                                                       && (!factUntil.TryGetValue(s, out var u) || u.until <= DateTime.UtcNow), -1);
             if (slot < 0) return -1;
             factUntil[slot] = (main, sub, DateTime.UtcNow.AddSeconds(life));
@@ -279,8 +282,8 @@ namespace GameServer
             if (slot >= 0) SendItems("after the lunch box");
         }
 
-        /// <summary>The buff card: its skill's buff in the first free of the slots 0-13, the card spent, then the card
-        /// state; ITEM_ACTION_FB 1 (the card kept) when no slot is free.</summary>
+        /// <summary>The buff card: its skill's buff in the slots 0-13 (its own slot again when it holds it), the card spent,
+        /// then the card state; ITEM_ACTION_FB 1 (the card kept) when no slot is free.</summary>
         private void UseBuffCard(HeldItem it, ItemData.Row row)
         {
             if (HoldBuff(row, 0, 13, false) < 0) { ItemAction(1, $"'{row.Name}': no buff slot free"); return; }

@@ -164,7 +164,7 @@ namespace GameServer
             TalkAction(npc.GaeaId, NpcServices.ItemTrade, fb, $"{npc.Name}: item trade {fb}");
         }
 
-        /// <summary>Self-buff: its price is paid and its facts put on, each in a free buff slot (HoldBuff, Session.ItemUse.cs),
+        /// <summary>Self-buff: its price is paid and its facts put on, each in its buff slot (HoldBuff, Session.ItemUse.cs),
         /// then 10711 (u8 service, u8 1 done) and the money; 10711 (service, 2) for too little money. 9151 (service, 0) closes the talk.</summary>
         private void SelfBuff(NpcWorld.Npc npc, int service)
         {

@@ -428,6 +428,11 @@ namespace RanUnityClient.Tests
             Choose(p, Healer, "Rest a moment", 4);                                              // every blessing: three buffs
             p.Until("NoticePill", "The buff is on you.");
             Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(p.Until("RanBuffBar", "Unit"), "\\bUnit\\b").Count);
+            Choose(p, Healer, "Rest a moment", 3);                                              // the first blessing again: its own
+            p.Do("key I");                                                                      // slot renewed, once it is paid for
+            p.Until("RanInventoryWindow/Frame/Body/Right/Money", "Value  text=\"250\"");
+            p.Do("key I");
+            Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(p.Screen("RanBuffBar"), "\\bUnit\\b").Count);
             UseFromBag(p, "Cell" + (Bought + 2), "Vigour Card");                                // the card after them: a fourth beside them
             p.Do("key I");
             p.Until("RanBuffBar", s => System.Text.RegularExpressions.Regex.Matches(s, "\\bUnit\\b").Count == 4);
@@ -477,7 +482,7 @@ namespace RanUnityClient.Tests
             p.Until(Locker, s => !s.Contains("Ember Dust"));
             p.Do("click RanClubWindow/Frame/Close");
 
-            Buy(p, "BuyCell_5", "250 Gold");                                                    // a return scroll: to the healer's start point
+            Buy(p, "BuyCell_5", "150 Gold");                                                    // a return scroll: to the healer's start point
             UseFromBag(p, "Cell" + (Bought + 1), "Return Scroll");
             p.Until("Player", s => PlayerDriver.Ground(s) == (230f, 0f));
         }
