@@ -123,8 +123,8 @@ namespace GameServer
         /// <summary>
         /// 9121 for the kinds of this file. Drugs: 12 and 13 restore HP (13 also MP and SP) by the volume, 7 cures
         /// (the stand-in holds no bad state, so nothing more), 15 restores CP up to its maximum (9610 i32 cp, max),
-        /// 18 sets the size to the volume in percent (9660); each spends one and answers as the plain drugs do. The
-        /// cards answer below. False for what Session.Items.cs serves.
+        /// 18 sets the size to the volume in percent (9660, and 9663 to all as the scale card); each spends one and
+        /// answers as the plain drugs do. The cards answer below. False for what Session.Items.cs serves.
         /// </summary>
         private bool TryUseMore(HeldItem it, ItemData.Row row)
         {
@@ -146,7 +146,7 @@ namespace GameServer
             Spend(it);
             Store.Save();
             if (d == 15) Send(NetMsgType.NET_MSG_CP_UPDATE, new Pw().I32(ch.Cp).I32(ch.MaxCp), $"'{row.Name}': CP {ch.Cp}/{ch.MaxCp}");
-            else if (d == 18) SendCardState($"'{row.Name}': scale {ch.CardScale}");
+            else if (d == 18) { SendCardState($"'{row.Name}': scale {ch.CardScale}"); CardLookToAll(); }
             else Send(NetMsgType.NET_MSG_PLAYER_VITALS, new Pw().I32(ch.ChaNum).I32(ch.Hp).I32(ch.MaxHp).I32(0), $"'{row.Name}' used: HP {ch.Hp}/{ch.MaxHp}");
             SendItems("after use");
             return true;

@@ -130,6 +130,10 @@ namespace RanUnityClient.Tests
             p.Until("Ep1PotionTray/Potion1", "Count  text=\"1\"");
 
             var o = m_game.InWorld("Onlooker");
+            o.Until("RemotePlayer_*_Tinkerer", "RemotePlayer");                            // in his sight, the size drug:
+            UseCell(p, "Cell26", "Stretch Tonic", null);                                    // he sees her grow as she does
+            p.Do("key I");
+            o.Until("RemotePlayer_*_Tinkerer", "scale=1.08");
             p.Do("click Button_ep1EmoteBtn");                                               // the emote tray: the stickers
             p.Do("click Ep1EmoteTray/Emote0");
             p.Until(UseChoice, "Wave Sticker");
