@@ -205,7 +205,8 @@ namespace GameServer
         // ---- placed stats --------------------------------------------------------------------------
 
         /// <summary>Takes placed points off the stats, one a stat in turn (as the reset window shows), up to amount
-        /// (65535: all): they become stat points again, and what the stats made of max HP, MP and SP goes with them.</summary>
+        /// (65535: all), each stat down to a new character's (NpcServices.StartStat, as the NPC's reset): they become stat
+        /// points again, and what the stats made of max HP, MP and SP goes with them.</summary>
         private int ResetStats(int amount)
         {
             int[] st = ch.Stats;
@@ -214,7 +215,7 @@ namespace GameServer
             {
                 moved = false;
                 for (int i = 0; i < 6 && (amount == 65535 || taken < amount); i++)
-                    if (st[i] > 0) { st[i]--; taken++; moved = true; }
+                    if (st[i] > NpcServices.StartStat) { st[i]--; taken++; moved = true; }
             }
             int[] before = Derived(ch.Stats), after = Derived(st);
             ch.Stats = st;

@@ -143,24 +143,30 @@ namespace RanUnityClient.Tests
                      "Premium Week", "Plain Smock", "Dye Card", "Straw Cap", "Wash Water", "Splitting Card");
             p.Do("key C");
             p.Until("RanStatusWindow", "PointValue  text=\"3\"");
+            p.Do("click StatPlus0");                                                               // three placed: Pow +1, Sta +2
+            p.Do("click StatPlus5");
+            p.Do("click StatPlus5");
+            p.Do("click StatApply");
+            p.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
+            p.Until("RanStatusWindow", "PointValue  text=\"0\"");
             p.Do("key C");
 
-            Use(p, "Cell23", "Fresh Start Tonic");                                                  // every placed point back
+            Use(p, "Cell23", "Fresh Start Tonic");                                                  // every placed point back, and no more
             p.Until("RanStatsResetWindow", "5  →  -5");
             p.Do("click RanStatsResetWindow/Frame/Body/Ok");
             p.Until("NoticePill", "Your stat and skill points are given back.");
             p.Do("key C");
-            p.Until("RanStatusWindow", "PointValue  text=\"33\"");
+            p.Until("RanStatusWindow", "PointValue  text=\"3\"");
             p.Do("click StatPlus0");                                                               // one placed again
             p.Do("click StatApply");
             p.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
-            p.Until("RanStatusWindow", "PointValue  text=\"32\"");
+            p.Until("RanStatusWindow", "PointValue  text=\"2\"");
             p.Do("key C");
             Use(p, "Cell24", "Clean Slate Card");                                                   // asked first, then back
             p.Until("RanConfirmDialog", "Ok");
             p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
             p.Do("key C");
-            p.Until("RanStatusWindow", "PointValue  text=\"33\"");
+            p.Until("RanStatusWindow", "PointValue  text=\"3\"");
             p.Do("key C");
 
             Use(p, "Cell25", "Slot Card");
