@@ -92,8 +92,8 @@ namespace RanUnityClient.Tests
             var a = m_game.InWorld("Carder");
             var b = m_game.InWorld("Onlooker");
             b.Log();
-            BuyCards(a, "204,0", "Hairstyle Card", "Name Card", "Stature Card", "Name Ink Card", "Name Ink Card", "Kill Banner Card",
-                     "Kill Banner Card", "Sky Popper");
+            BuyCards(a, "200,0", "Hairstyle Card", "Name Card", "Stature Card", "Name Ink Card", "Name Ink Card", "Kill Banner Card",
+                     "Kill Banner Card", "Sky Popper", "Crop Card");
 
             Use(a, "Cell23", "Hairstyle Card");
             a.Until("RanLookCardWindow/Frame/Body/Grid", "Cell3");
@@ -101,6 +101,10 @@ namespace RanUnityClient.Tests
             a.Do("click RanLookCardWindow/Frame/Body/Ok");
             a.Until("NoticePill", "Your hair is changed.");
             b.Until("RemotePlayer_*_Carder", s => b.Log().Contains("'Hair_m_03'"));              // rebuilt with the new hair
+            Use(a, "Cell31", "Crop Card");                                                         // the hair card: the one hair of its row
+            a.Until("RanLookCardWindow/Frame/Body/Grid", s => s.Contains("Label  text=\"2\"") && !s.Contains("Cell1"));
+            a.Do("click RanLookCardWindow/Frame/Body/Ok");
+            b.Until("RemotePlayer_*_Carder", s => b.Log().Contains("'Hair_m_02'"));
 
             Use(a, "Cell24", "Name Card");
             a.Do("type RanRenameWindow/Frame/Body/Field Cdr");                                     // too short: the window says so
