@@ -123,8 +123,8 @@ namespace GameServer
         /// <summary>
         /// 9121 for the kinds of this file. Drugs: 12 and 13 restore HP (13 also MP and SP) by the volume, 7 cures
         /// (the stand-in holds no bad state, so nothing more), 15 restores CP up to its maximum (9610 i32 cp, max),
-        /// 18 sets the size to the volume in percent (9660); each spends one and answers as the plain drugs do. The
-        /// cards answer below. False for what Session.Items.cs serves.
+        /// 18 sets the size to the volume in percent (9660, and 9663 to all as the scale card); each spends one and
+        /// answers as the plain drugs do. The cards answer below. False for what Session.Items.cs serves.
         /// </summary>
         private bool TryUseMore(HeldItem it, ItemData.Row row)
         {
@@ -146,7 +146,7 @@ namespace GameServer
             Spend(it);
             Store.Save();
             if (d == 15) Send(NetMsgType.NET_MSG_CP_UPDATE, new Pw().I32(ch.Cp).I32(ch.MaxCp), $"'{row.Name}': CP {ch.Cp}/{ch.MaxCp}");
-            else if (d == 18) SendCardState($"'{row.Name}': scale {ch.CardScale}");
+            else if (d == 18) { SendCardState($"'{row.Name}': scale {ch.CardScale}"); CardLookToAll(); }
             else Send(NetMsgType.NET_MSG_PLAYER_VITALS, new Pw().I32(ch.ChaNum).I32(ch.Hp).I32(ch.MaxHp).I32(0), $"'{row.Name}' used: HP {ch.Hp}/{ch.MaxHp}");
             SendItems("after use");
             return true;
@@ -237,12 +237,15 @@ namespace GameServer
             return skill == null || life <= 0 ? -1 : HoldBuff(skill.Main, skill.Sub, 0, life, first, last, food);
         }
 
-        /// <summary>A buff in the first free slot of the range (food slots 14-17 only where the food mask opens them):
+        /// <summary>A buff in the slot of the range that holds its skill already (its time renewed), else in the first free
+        /// slot (food slots 14-17 only where the food mask opens them, a meal to each):
         /// SKILL_FACT_HOLD (i32 chaNum, main, sub, level, slot, f32 time left, f32 life, i32 caster, i32 0, rev 0, no spec
         /// or addon rows). The slot, or -1 when none is free.</summary>
         private int HoldBuff(int main, int sub, int level, float life, int first, int last, bool food)
         {
-            int slot = Enumerable.Range(first, last - first + 1).FirstOrDefault(s => (!food || (ch.FoodMask & (1 << (s - first))) != 0)
+            int slot = Enumerable.Range(first, last - first + 1).FirstOrDefault(s => !food && factUntil.TryGetValue(s, out var u)
+                                                                                      && u.until > DateTime.UtcNow && (u.main, u.sub) == (main, sub), -1);
+            if (slot < 0) slot = Enumerable.Range(first, last - first + 1).FirstOrDefault(s => (!food || (ch.FoodMask & (1 << (s - first))) != 0)
                                                                                       && (!factUntil.TryGetValue(s, out var u) || u.until <= DateTime.UtcNow), -1);
             if (slot < 0) return -1;
             factUntil[slot] = (main, sub, DateTime.UtcNow.AddSeconds(life));
@@ -279,8 +282,8 @@ namespace GameServer
             if (slot >= 0) SendItems("after the lunch box");
         }
 
-        /// <summary>The buff card: its skill's buff in the first free of the slots 0-13, the card spent, then the card
-        /// state; ITEM_ACTION_FB 1 (the card kept) when no slot is free.</summary>
+        /// <summary>The buff card: its skill's buff in the slots 0-13 (its own slot again when it holds it), the card spent,
+        /// then the card state; ITEM_ACTION_FB 1 (the card kept) when no slot is free.</summary>
         private void UseBuffCard(HeldItem it, ItemData.Row row)
         {
             if (HoldBuff(row, 0, 13, false) < 0) { ItemAction(1, $"'{row.Name}': no buff slot free"); return; }

@@ -92,8 +92,8 @@ namespace RanUnityClient.Tests
             var a = m_game.InWorld("Carder");
             var b = m_game.InWorld("Onlooker");
             b.Log();
-            BuyCards(a, "204,0", "Hairstyle Card", "Name Card", "Stature Card", "Name Ink Card", "Name Ink Card", "Kill Banner Card",
-                     "Kill Banner Card", "Sky Popper");
+            BuyCards(a, "200,0", "Hairstyle Card", "Name Card", "Stature Card", "Name Ink Card", "Name Ink Card", "Kill Banner Card",
+                     "Kill Banner Card", "Sky Popper", "Crop Card");
 
             Use(a, "Cell23", "Hairstyle Card");
             a.Until("RanLookCardWindow/Frame/Body/Grid", "Cell3");
@@ -101,6 +101,10 @@ namespace RanUnityClient.Tests
             a.Do("click RanLookCardWindow/Frame/Body/Ok");
             a.Until("NoticePill", "Your hair is changed.");
             b.Until("RemotePlayer_*_Carder", s => b.Log().Contains("'Hair_m_03'"));              // rebuilt with the new hair
+            Use(a, "Cell31", "Crop Card");                                                         // the hair card: the one hair of its row
+            a.Until("RanLookCardWindow/Frame/Body/Grid", s => s.Contains("Label  text=\"2\"") && !s.Contains("Cell1"));
+            a.Do("click RanLookCardWindow/Frame/Body/Ok");
+            b.Until("RemotePlayer_*_Carder", s => b.Log().Contains("'Hair_m_02'"));
 
             Use(a, "Cell24", "Name Card");
             a.Do("type RanRenameWindow/Frame/Body/Field Cdr");                                     // too short: the window says so
@@ -143,24 +147,30 @@ namespace RanUnityClient.Tests
                      "Premium Week", "Plain Smock", "Dye Card", "Straw Cap", "Wash Water", "Splitting Card");
             p.Do("key C");
             p.Until("RanStatusWindow", "PointValue  text=\"3\"");
+            p.Do("click StatPlus0");                                                               // three placed: Pow +1, Sta +2
+            p.Do("click StatPlus5");
+            p.Do("click StatPlus5");
+            p.Do("click StatApply");
+            p.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
+            p.Until("RanStatusWindow", "PointValue  text=\"0\"");
             p.Do("key C");
 
-            Use(p, "Cell23", "Fresh Start Tonic");                                                  // every placed point back
+            Use(p, "Cell23", "Fresh Start Tonic");                                                  // every placed point back, and no more
             p.Until("RanStatsResetWindow", "5  →  -5");
             p.Do("click RanStatsResetWindow/Frame/Body/Ok");
             p.Until("NoticePill", "Your stat and skill points are given back.");
             p.Do("key C");
-            p.Until("RanStatusWindow", "PointValue  text=\"33\"");
+            p.Until("RanStatusWindow", "PointValue  text=\"3\"");
             p.Do("click StatPlus0");                                                               // one placed again
             p.Do("click StatApply");
             p.Do("click RanClubBattleAskWindow/Frame/Body/Yes");
-            p.Until("RanStatusWindow", "PointValue  text=\"32\"");
+            p.Until("RanStatusWindow", "PointValue  text=\"2\"");
             p.Do("key C");
             Use(p, "Cell24", "Clean Slate Card");                                                   // asked first, then back
             p.Until("RanConfirmDialog", "Ok");
             p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
             p.Do("key C");
-            p.Until("RanStatusWindow", "PointValue  text=\"33\"");
+            p.Until("RanStatusWindow", "PointValue  text=\"3\"");
             p.Do("key C");
 
             Use(p, "Cell25", "Slot Card");
