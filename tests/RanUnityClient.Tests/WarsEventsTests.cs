@@ -149,6 +149,7 @@ namespace RanUnityClient.Tests
             a.Until("", s => !s.Contains("Tyranny · "));
 
             Hub(a, "wtab2");                                                                       // CTF, running
+            a.Until("Ep1WarWindow/Frame/Body/Footer", s => s.Split("Btn_rejoin").Length == 2);   // the last tab's buttons go at the frame's end
             a.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_rejoin");
             a.Until("NoticePill", "You are not registered for Capture the Flag.");                 // not registered: refused
             a.Do("click Ep1WarWindow/Frame/Body/Footer/Btn_regA");
