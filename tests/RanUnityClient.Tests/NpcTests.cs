@@ -595,11 +595,11 @@ namespace RanUnityClient.Tests
             p.Do("click " + Bag + "Cell" + (Bought + 5));
             p.Do("click " + Box + "/Right/SaveItems");
             p.Until(Box + "/Left", "Cell1");
-            for (int i = 0; i < 2; i++)                                                         // the first cell each time: the used one leaves the list
+            foreach (var cell in new[] { "Cell1", "Cell0" })                                   // the last first: the other is Cell0 before and after the answer
             {
-                p.Do("click " + Box + "/Left/Cell0");
+                Pick(p, Box + "/Left/" + cell, Box + "/Left/DrawItems", "ถอนของ (1)");           // picked once the deposit's answer has listed it
                 p.Do("click " + Box + "/Left/UseItem");
-                p.Until(Box + "/Left/DrawItems", s => !s.Contains("(1)"));                      // the tap's count, gone once the answer redraws the list
+                p.Until(Box + "/Left/DrawItems", s => !s.Contains("(1)"));                      // the used one unpicked, shown at the next redraw
             }
             p.Do("click RanStorageWindow/Frame/Close");
             p.Do("key K");
