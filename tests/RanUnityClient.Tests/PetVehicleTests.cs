@@ -85,9 +85,7 @@ namespace RanUnityClient.Tests
             UseFromBag(a, StartingBag + 7, "Bike Paint Card");
             Assert.Contains("Bike paint", a.Until("Ep1VehicleColorWindow", "Btn_color_save"));
             a.Do("click Btn_c0p4");
-            a.Do("click Btn_color_save");
-            a.Until("RanConfirmDialog", "BodyText");
-            a.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            SaveColours(a);
             a.Until("ChatPeek", "The bike has new colours.");
             Assert.Null(a.Screen("Ep1VehicleColorWindow"));
 
@@ -143,9 +141,7 @@ namespace RanUnityClient.Tests
             a.Until("RanHudMobile/NoticePill", "Booster fitted.");
             UseFromBag(a, 29, "Car Paint Card");
             a.Until("Ep1VehicleColorWindow", "Btn_color_save");
-            a.Do("click Btn_color_save");
-            a.Until("RanConfirmDialog", "BodyText");
-            a.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            SaveColours(a);
             a.Until("RanHudMobile/NoticePill", "Only cars can be painted with this.");
             a.Do("click Btn_color_close");
             a.Do("click Button_bag");                                             // the bag closed: it would cover the trader
@@ -160,18 +156,22 @@ namespace RanUnityClient.Tests
             a.Do("click Btn_c0p4");                                               // colour 1 R 4, colour 2 G 4
             a.Do("click Btn_sw1");
             a.Do("click Btn_c1p4");
-            a.Do("click Btn_color_save");
-            a.Until("RanConfirmDialog", "BodyText");
-            a.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            SaveColours(a);
             a.Until("ChatPeek", "The car is painted.");
             UseFromBag(a, StartingBag + 7, "Bike Paint Card");                    // its editor starts from the colours the answer brought
             a.Until("Ep1VehicleColorWindow/Frame/Body/Footer", "ช่องที่ 1  R 4  G 0  B 0");
             a.Do("click Btn_sw1");
             a.Until("Ep1VehicleColorWindow/Frame/Body/Footer", "ช่องที่ 2  R 0  G 4  B 0");
-            a.Do("click Btn_color_save");
-            a.Until("RanConfirmDialog", "BodyText");
-            a.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
+            SaveColours(a);
             a.Until("RanHudMobile/NoticePill", "Only bikes can be painted.");
+        }
+
+        /// <summary>The paint editor's save, confirmed.</summary>
+        static void SaveColours(PlayerDriver p)
+        {
+            p.Do("click Btn_color_save");
+            p.Until("RanConfirmDialog", "BodyText");
+            p.Do("click RanConfirmDialog/Frame/Body/Buttons/Ok");
         }
 
         /// <summary>Whether the vehicle window's part slot A holds a part: a tap on it asks to take it off.</summary>

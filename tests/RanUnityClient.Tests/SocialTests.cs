@@ -346,6 +346,17 @@ namespace RanUnityClient.Tests
             b.Do("click Ep7CharInfoViewWindow/Frame/Close");
         }
 
+        /// <summary>With that money set, asks the club clerk to raise the club to rank 2 until the chat gives that answer.</summary>
+        internal static void RaiseRank(PlayerDriver p, int money, string answer)
+        {
+            Money(p, money);
+            p.TapUntil("Mob_2000117_crow117", "RanNpcTalkWindow/Frame/Body/Rows", "Raise the club's rank");
+            p.Do("click RanNpcTalkWindow/Frame/Body/Rows/Content/Row#2");
+            p.Until("RanClubMakeWindow", "Rank 2");
+            p.Do("click RanClubMakeWindow/Frame/Body/Ok");
+            p.Until("ChatPeek", answer);
+        }
+
         /// <summary>Taps the club clerk, picks its first choice (found a club) and makes a club of that name in the make window.</summary>
         internal static void MakeClub(PlayerDriver p, string name)
         {
@@ -387,14 +398,7 @@ namespace RanUnityClient.Tests
 
             a.Do("key G");                                              // the rank at the clerk: refused while her purse is short of it
             foreach (int money in new[] { 0, 5000 })
-            {
-                Money(a, money);
-                a.TapUntil("Mob_2000117_crow117", "RanNpcTalkWindow/Frame/Body/Rows", "Raise the club's rank");
-                a.Do("click RanNpcTalkWindow/Frame/Body/Rows/Content/Row#2");
-                a.Until("RanClubMakeWindow", "Rank 2");
-                a.Do("click RanClubMakeWindow/Frame/Body/Ok");
-                a.Until("ChatPeek", money == 0 ? "The next rank costs 1000" : "The club rises a rank");
-            }
+                RaiseRank(a, money, money == 0 ? "The next rank costs 1000" : "The club rises a rank");
             Open(a, "G", "RanClubWindow");
             a.Until("RanClubWindow/Frame/Body/InfoPane/Head/Rank", "[1/20]");
             a.Do("key G");

@@ -88,12 +88,7 @@ namespace RanUnityClient.Tests
                 SocialTests.MakeClub(p, club);
                 p.Until("ChatPeek", $"The club {club} is founded");
                 CdmRegister(p, "Your club's rank is too low.");                                   // below the rank: the client refuses
-                SocialTests.Money(p, 1000);
-                p.TapUntil("Mob_2000117_crow117", "RanNpcTalkWindow/Frame/Body/Rows", "Raise the club's rank");
-                p.Do("click RanNpcTalkWindow/Frame/Body/Rows/Content/Row#2");
-                p.Until("RanClubMakeWindow", "Rank 2");
-                p.Do("click RanClubMakeWindow/Frame/Body/Ok");
-                p.Until("ChatPeek", "The club rises a rank");
+                SocialTests.RaiseRank(p, 1000, "The club rises a rank");
                 CdmRegister(p, "Your club is registered for the club death match.");
             }
             a.Until("Ep7CdmBoard", s => s.Contains("(CDM) · ความคืบหน้าศึก"), 150);                                  // the battle: both on its field (map 232)
