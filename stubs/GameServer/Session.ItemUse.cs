@@ -141,7 +141,7 @@ namespace GameServer
             if (d != 7 && d != 12 && d != 13 && d != 15 && d != 18) return false;
             if (d == 12 || d == 13) ch.Hp = Math.Min(ch.MaxHp, ch.Hp + v);
             if (d == 13) { ch.Mp = Math.Min(ch.MaxMp, ch.Mp + v); ch.Sp = Math.Min(ch.MaxSp, ch.Sp + v); }
-            if (d == 15) ch.Cp = Math.Min(ch.MaxCp, ch.Cp + v);
+            if (d == 15) ch.Cp = Math.Min(ch.MaxCp > 0 ? ch.MaxCp : 8000, ch.Cp + v);   // the client's maximum when none is set (GameSession.SetCp)
             if (d == 18) ch.CardScale = v / 100f;
             Spend(it);
             Store.Save();

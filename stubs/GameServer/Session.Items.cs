@@ -158,7 +158,7 @@ namespace GameServer
             w.I32(bag.Count);
             foreach (var i in bag) Record(w.I32(i.Cell), i);
             Send(NetMsgType.NET_MSG_PLAYER_ITEMS, w, $"{note}: {worn.Count} worn, {bag.Count} in the bag");
-            VehicleChanged();   // a vehicle that came to the bag is the one held (Session.Vehicle.cs)
+            VehicleChanged();   // a vehicle that came to the bag is the one held, or none is (Session.Vehicle.cs)
         }
 
         /// <summary>TryReadItemRecord: mid, sid, count, i64 born, u8 gen, u8 damage grade, u8 defense

@@ -67,10 +67,13 @@ namespace GameServer
             return v;
         }
 
-        /// <summary>After a bag change: a vehicle that came to the bag is now the one held, and the client is told of it.</summary>
+        /// <summary>After a bag change: a vehicle that came to the bag is now the one held, or none is, and the client is
+        /// told of it; the vehicle ridden having left the bag, she gets off first.</summary>
         private void VehicleChanged()
         {
-            if (inWorld && HeldVehicle is HeldItem held && held.Guid != shownVehicle) SendVehicleInfo();
+            if (!inWorld || (HeldVehicle?.Guid ?? 0) == shownVehicle) return;
+            if (riding) Ride(false, ch.Vehicles.Find(s => s.Guid == shownVehicle));
+            SendVehicleInfo();
         }
 
         [OnEnterWorld]
@@ -86,18 +89,21 @@ namespace GameServer
         /// 9350 as HandleInfo reads it: i32 dbNum, i32 vehicle mid, u8 type, i32 full, maxFull,
         /// u8 booster, i32 card mid, sid (the vehicle's ids), u8 riding, u8 boost state, f32 remain;
         /// then Ep1Vehicle's tail: u8 no parts, u8 sub type, 12 × u16 colours, 7 × (i32 mid, sid) parts.
+        /// With no vehicle held, dbNum 0 and the rest empty.
         /// </summary>
         private void SendVehicleInfo()
         {
             var v = VehicleOf();
-            shownVehicle = v.Guid;
-            var w = new Pw().I32(ch.ChaNum * 10 + 2).I32(v.Mid).U8(TypeOf(v))
+            shownVehicle = v?.Guid ?? 0;
+            int dbNum = v == null ? 0 : ch.ChaNum * 10 + 2;
+            v ??= new VehicleState { Full = 0 };
+            var w = new Pw().I32(dbNum).I32(v.Mid).U8(TypeOf(v))
                 .I32(v.Full).I32(VehicleRules.MaxFull).U8(v.HasBooster ? 1 : 0)
                 .I32(v.Mid).I32(v.Sid).U8(riding ? 1 : 0).U8(boostState).F32(0f)
                 .U8(0).U8(0);
             foreach (int c in v.Colors) w.U16(c);
             for (int i = 0; i < VehicleRules.PartSlots; i++) w.I32(v.PartMid[i]).I32(v.PartSid[i]);
-            Send(NetMsgType.NET_MSG_VEHICLE_INFO, w, $"vehicle: full {v.Full}/{VehicleRules.MaxFull}{(v.HasBooster ? ", booster" : "")}");
+            Send(NetMsgType.NET_MSG_VEHICLE_INFO, w, dbNum == 0 ? "vehicle: none held" : $"vehicle: full {v.Full}/{VehicleRules.MaxFull}{(v.HasBooster ? ", booster" : "")}");
         }
 
         /// <summary>
@@ -111,14 +117,16 @@ namespace GameServer
             bool on = new Pr(p).U8() != 0;
             var v = VehicleOf();
             int code = v == null ? 4 : on && v.Full < VehicleRules.MinFull ? 2 : 1;
-            if (code == 1)
-            {
-                riding = on;
-                if (!on) { boostState = 0; boostRun++; }
-            }
-            Send(NetMsgType.NET_MSG_VEHICLE_ACTIVE_FB, new Pw().U8(riding ? 1 : 0).U8(code),
-                 code == 1 ? (riding ? "gets on" : "gets off") : $"refused ({code})");
-            if (code != 1) return;
+            if (code == 1) Ride(on, v);
+            else Send(NetMsgType.NET_MSG_VEHICLE_ACTIVE_FB, new Pw().U8(riding ? 1 : 0).U8(code), $"refused ({code})");
+        }
+
+        /// <summary>She gets on or off that vehicle: 9352 done, the combat sheet with the move rate, 9353 to the others.</summary>
+        private void Ride(bool on, VehicleState v)
+        {
+            riding = on;
+            if (!on) { boostState = 0; boostRun++; }
+            Send(NetMsgType.NET_MSG_VEHICLE_ACTIVE_FB, new Pw().U8(riding ? 1 : 0).U8(1), riding ? "gets on" : "gets off");
             SendCombatStats();
             foreach (var o in Others)
                 o.Send(NetMsgType.NET_MSG_VEHICLE_ACTIVE_BRD,

@@ -217,7 +217,7 @@ namespace RanUnityClient.Tests
         }
 
         /// <summary>Taps a cell until the button reads PICKED (its item counted): a moved item shows only once the server's answer has come.</summary>
-        static void Pick(PlayerDriver p, string cell, string button, string picked) =>
+        internal static void Pick(PlayerDriver p, string cell, string button, string picked) =>
             p.Until(button, s =>
             {
                 if (s.Contains(picked)) return true;

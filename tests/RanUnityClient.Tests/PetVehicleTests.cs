@@ -102,7 +102,7 @@ namespace RanUnityClient.Tests
         }
 
         [Fact]
-        public void PetCardsChangeItsSlotsLookAndDress_CarCardsBoostTheBikeButPaintOnlyACar()
+        public void PetCardsChangeItsSlotsLookAndDress_CarCardsBoostTheBikeButPaintOnlyACar_TheLockerTakesTheRiddenCarThenTheBike()
         {
             var a = m_game.InWorld("Petra");
             ItemsTests.BuyFromTrader(a, "BuyCell_8");                             // the Pet Card Case (Data/items 250-253)
@@ -164,6 +164,31 @@ namespace RanUnityClient.Tests
             a.Until("Ep1VehicleColorWindow/Frame/Body/Footer", "ช่องที่ 2  R 0  G 4  B 0");
             SaveColours(a);
             a.Until("RanHudMobile/NoticePill", "Only bikes can be painted.");
+            a.Do("click Btn_color_close");
+            a.Do("click Button_bag");
+
+            const string Box = "RanStorageWindow/Frame/Body", Bag = Box + "/Right/storebagView/Content/", Talk = "RanNpcTalkWindow/Frame/Body";
+            a.Do("key V");
+            a.Do("click RanVehicleWindow/Frame/Body/Pane/Ride");
+            a.Until("RanVehicleWindow", "กำลังขี่");                              // on the car
+            a.Do("key V");
+            a.TapUntil("Mob_2000112_crow112", Talk, "I keep what you leave with me");
+            a.Do($"click {Talk}/Rows/Content/Row");
+            a.Until(Box + "/Left/State", "Open");
+            NpcTests.Pick(a, Bag + "Cell24", Box + "/Right/SaveItems", "ฝากของ (1)");   // the car, ridden, into the locker: off it, the bike held
+            a.Do($"click {Box}/Right/SaveItems");
+            a.Do("key V");
+            Assert.Contains("ไม่ได้ขี่", a.Until("RanVehicleWindow", "Street Bike"));
+            a.Do("key V");
+            NpcTests.Pick(a, Bag + "Cell18", Box + "/Right/SaveItems", "ฝากของ (1)");   // the bike too: no vehicle
+            a.Do($"click {Box}/Right/SaveItems");
+            a.Do("key V");
+            a.Until("RanVehicleWindow/Frame/Body/Empty", "Empty");
+            a.Do("key V");
+            NpcTests.Pick(a, Box + "/Left/Cell1", Box + "/Left/DrawItems", "ถอนของ (1)");  // the bike back out
+            a.Do($"click {Box}/Left/DrawItems");
+            a.Do("key V");
+            a.Until("RanVehicleWindow", "Street Bike");
         }
 
         /// <summary>The paint editor's save, confirmed.</summary>

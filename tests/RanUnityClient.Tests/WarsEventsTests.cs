@@ -93,6 +93,7 @@ namespace RanUnityClient.Tests
             }
             a.Until("Ep7CdmBoard", s => s.Contains("(CDM) · ความคืบหน้าศึก"), 150);                                  // the battle: both on its field (map 232)
             b.Until("Ep7CdmBoard", "(CDM) · ความคืบหน้าศึก");
+            a.Until("RanHudMobile", "[0] Club Death Match");                                     // the HUD's clock line names the field
             a.Until("", s => !s.Contains("LoadingCanvas"));
             a.Until("RemotePlayer_*_Bobbin", "Bobbin");
             a.Do("tap RemotePlayer_*_Bobbin");                                                     // another club: a foe
