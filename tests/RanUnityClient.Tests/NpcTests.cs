@@ -185,9 +185,7 @@ namespace RanUnityClient.Tests
             p.Do("key I");
             p.Do("frames 30");
 
-            p.TapUntil(Keeper, Talk, "I keep what you leave with me");
-            p.Do("click " + FirstRow);
-            p.Until(Box + "/Left/State", "Open");
+            OpenLocker(p);
             p.Do("click " + Box + "/Left/Tab1");
             p.Until(Box + "/Left/State", "29 d 23 h");
             p.Do("click " + Box + "/Left/Tab2");
@@ -214,6 +212,14 @@ namespace RanUnityClient.Tests
             p.Do("click NumpadModal/NumpadCard/NumOK");
             p.Until(Box + "/Left/StoreMoney", "Storage: 0");
             Assert.Contains("Bag: 500", p.Screen(Box + "/Right/BagMoney"));
+        }
+
+        /// <summary>Talks to the keeper and opens the locker (the talk's first choice).</summary>
+        internal static void OpenLocker(PlayerDriver p)
+        {
+            p.TapUntil(Keeper, Talk, "I keep what you leave with me");
+            p.Do("click " + FirstRow);
+            p.Until("RanStorageWindow/Frame/Body/Left/State", "Open");
         }
 
         /// <summary>Taps a cell until the button reads PICKED (its item counted): a moved item shows only once the server's answer has come.</summary>
@@ -588,9 +594,7 @@ namespace RanUnityClient.Tests
             p.Do("click Ep7ChaosMachineWindow/Frame/Close");
 
             const string Box = "RanStorageWindow/Frame/Body", Bag = Box + "/Right/storebagView/Content/";
-            p.TapUntil(Keeper, Talk, "I keep what you leave with me");                          // the draught and the primer into the locker, used there
-            p.Do("click " + FirstRow);
-            p.Until(Box + "/Left/State", "Open");
+            OpenLocker(p);                                                                      // the draught and the primer into the locker, used there
             p.Do("click " + Bag + "Cell" + (Bought + 2));
             p.Do("click " + Bag + "Cell" + (Bought + 5));
             p.Do("click " + Box + "/Right/SaveItems");

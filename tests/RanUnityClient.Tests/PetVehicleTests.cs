@@ -167,14 +167,12 @@ namespace RanUnityClient.Tests
             a.Do("click Btn_color_close");
             a.Do("click Button_bag");
 
-            const string Box = "RanStorageWindow/Frame/Body", Bag = Box + "/Right/storebagView/Content/", Talk = "RanNpcTalkWindow/Frame/Body";
+            const string Box = "RanStorageWindow/Frame/Body", Bag = Box + "/Right/storebagView/Content/";
             a.Do("key V");
             a.Do("click RanVehicleWindow/Frame/Body/Pane/Ride");
             a.Until("RanVehicleWindow", "กำลังขี่");                              // on the car
             a.Do("key V");
-            a.TapUntil("Mob_2000112_crow112", Talk, "I keep what you leave with me");
-            a.Do($"click {Talk}/Rows/Content/Row");
-            a.Until(Box + "/Left/State", "Open");
+            NpcTests.OpenLocker(a);
             NpcTests.Pick(a, Bag + "Cell24", Box + "/Right/SaveItems", "ฝากของ (1)");   // the car, ridden, into the locker: off it, the bike held
             a.Do($"click {Box}/Right/SaveItems");
             a.Do("key V");
