@@ -308,7 +308,7 @@ namespace RanUnityClient.Tests
         }
 
         /// <summary>Sends a line from the chat box, once the box takes one (it keeps a line typed within its send cooldown).</summary>
-        static void Chat(PlayerDriver p, string line)
+        internal static void Chat(PlayerDriver p, string line)
         {
             if (p.Screen("ChatInput") == null) p.Do("click Button_chat");
             p.Do("type ChatInput " + line);

@@ -42,9 +42,7 @@ namespace RanUnityClient.Tests
         /// and closes the box again.</summary>
         static void Say(PlayerDriver p, string line)
         {
-            p.Do("click Button_chat");
-            p.Do("type ChatInput " + line);
-            p.Do("click Button_chatsend");
+            ProgressTests.Chat(p, line);                            // sent once the box takes it (a line within its cooldown stays)
             p.Do("click Button_chattab_all");
             p.Do("click Button_chat");
         }
