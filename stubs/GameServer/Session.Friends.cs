@@ -50,9 +50,14 @@ namespace GameServer
             Send(NetMsgType.NET_MSG_FRIEND_INFO, w, note);
         }
 
-        /// <summary>9300 (the client's list request) → the whole list as 9305.</summary>
+        /// <summary>9300 (the client's list request, sent as its world is built) → the whole list as 9305, then a GM move's
+        /// lines (Session.Progress.cs).</summary>
         [Handles(NetMsgType.NET_MSG_FRIEND_LIST_REQ)]
-        private void OnFriendList(byte[] p) => FriendInfo(ch.Friends, $"{ch.Friends.Count} friend row(s)");
+        private void OnFriendList(byte[] p)
+        {
+            FriendInfo(ch.Friends, $"{ch.Friends.Count} friend row(s)");
+            TellOnArrival();
+        }
 
         /// <summary>Tells the players who list this character as a friend that it came online (9310: str16 name,
         /// i32 flag, u8 online, i32 channel).</summary>

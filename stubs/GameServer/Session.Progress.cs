@@ -529,10 +529,10 @@ namespace GameServer
             Send(NetMsgType.NET_MSG_CHAT_LINK_FB, new Pw().I32(1).Str16("").Str16(text), $"system: {text}");
 
         /// <summary>The lines of a GM's move (/goto, /bring, /warp), told once the moved character's client has built the
-        /// new map (its first world request there): the map change builds a new chat, which would lose them sent before.</summary>
+        /// new map, on its friend-list request (Session.Friends.cs), which only the world's build sends, with the new chat:
+        /// the map change builds a new chat, which loses them sent before, and the old world's moves and polls come after the change.</summary>
         private readonly List<string> linesOnArrival = new List<string>();
 
-        [OnEnterWorld]
         private void TellOnArrival()
         {
             linesOnArrival.ForEach(SystemLine);
