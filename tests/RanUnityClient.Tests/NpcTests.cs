@@ -393,7 +393,7 @@ namespace RanUnityClient.Tests
             Choose(p, Healer, "Rest a moment", 0);                                              // cure at full HP: nothing to do
             p.Until("ChatPeek", "There is nothing for it to restore.");
             TalkDone(p);
-            p.Do("tap Mob_5001_crow100");                                                       // a slime's blows
+            p.Do("tap Mob_5003_crow101");                                                       // a boar's blows: it outlives its first
             p.Until(Hp, s => !s.Contains("100/100"));
             m_game.Server.WaitFor("drop \\d+ \\(100/\\d\\) for 'Patient'", 40);
             Choose(p, Healer, "Rest a moment", 0);
