@@ -533,20 +533,25 @@ namespace RanUnityClient.Assets
 
         private IEnumerator FadeOutBgmRoutine(float duration)
         {
-            // Only the source that was active is faded and stopped.
+            // Both sources are faded and stopped, so a track caught mid cross-fade stops as well.
             AudioSource active = isPlayingSourceA ? bgmSourceA : bgmSourceB;
+            AudioSource other = isPlayingSourceA ? bgmSourceB : bgmSourceA;
             float startVol = active.volume;
+            float otherStartVol = other.volume;
             float elapsed = 0f;
 
             while (elapsed < duration)
             {
                 elapsed += Time.unscaledDeltaTime;
                 active.volume = Mathf.Lerp(startVol, 0f, elapsed / duration);
+                other.volume = Mathf.Lerp(otherStartVol, 0f, elapsed / duration);
                 yield return null;
             }
 
             active.Stop();
             active.volume = 0f;
+            other.Stop();
+            other.volume = 0f;
             bgmFadeCoroutine = null;
         }
         #endregion
