@@ -212,10 +212,9 @@ namespace RanUnityClient.Assets
                 {
                     foreach (MapBgmEntry entry in data.maps)
                     {
-                        // Rows with an empty bgm are never stored, so such a map goes through the
-                        // district switch in GetMapBgm instead of the silent branch.
-                        if (!string.IsNullOrEmpty(entry.bgm))
-                            mapBgmByMid[entry.mid] = entry.bgm;
+                        // Rows with an empty bgm are stored too, so such a map takes the silent
+                        // branch in GetMapBgm instead of the district switch.
+                        mapBgmByMid[entry.mid] = entry.bgm ?? string.Empty;
                     }
                     Debug.Log($"[RanSoundTable] Loaded {mapBgmByMid.Count} map BGM entries from map_bgm.json");
                 }
