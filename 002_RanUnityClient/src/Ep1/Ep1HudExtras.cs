@@ -69,7 +69,8 @@ namespace RanUnityClient.Ep1
 
             // Reuse the root's Ticker so a second Create doesn't add another one, which would fire
             // hold-to-bind twice.
-            Ticker ticker = root.gameObject.GetComponent<Ticker>() ?? root.gameObject.AddComponent<Ticker>();
+            Ticker ticker = root.gameObject.GetComponent<Ticker>();
+            if (ticker == null) { ticker = root.gameObject.AddComponent<Ticker>(); }
             ticker.enabled = true;
             Refresh();
         }
