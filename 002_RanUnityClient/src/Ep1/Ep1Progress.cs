@@ -488,10 +488,10 @@ namespace RanUnityClient.Ep1
                     foreach (var e in data.activities)
                     {
                         // รูปแบบเดิม ep7 แปลงเป็น ep1
-                        if (e.ep1 == null && e.ep7 is { id: >= 0 })
+                        if ((e.ep1 == null || e.ep1.id < 0) && e.ep7 is { id: >= 0 })
                             e.ep1 = new Ep1Json { id = e.ep7.id, type = e.ep7.type, notify = e.ep7.notify,
                                                    badge = e.ep7.badge, rewardBadge = e.ep7.rewardBadge != 0 };
-                        if (e.ep1 == null) continue;
+                        if (e.ep1 == null || e.ep1.id < 0) continue;
                         var d = new Def { Id = (uint)e.ep1.id, Type = e.ep1.type ?? string.Empty,
                             Title = e.title ?? string.Empty, Desc = e.desc ?? string.Empty,
                             Badge = e.ep1.badge ?? string.Empty,
@@ -615,7 +615,7 @@ namespace RanUnityClient.Ep1
             }
             [Serializable] sealed class Ep1Json
             {
-                public int id;
+                public int id = -1;
                 public string type;
                 public string notify;
                 public string badge;
