@@ -31,6 +31,7 @@ namespace RanUnityClient.Network
 
         public static void Capture()
         {
+            if (armed) return;
             armed = true;
             chaNum = GameSession.ChaNum;
             botWasRunning = RanBotSettings.Running;
@@ -73,10 +74,9 @@ namespace RanUnityClient.Network
         public static void OnBackInWorld()
         {
             if (!armed) return;
-            armed = false;
-            // armed is cleared before the character check, so a different character discards the
-            // snapshot for good.
-            if (GameSession.ChaNum != chaNum) return;
+            // A different character discards the snapshot for good. For the same character armed
+            // stays set until Restore has waited for the world, so a drop before then keeps it.
+            if (GameSession.ChaNum != chaNum) { armed = false; return; }
 
             if (host == null)
             {
@@ -94,6 +94,9 @@ namespace RanUnityClient.Network
             // After 30 s the restore proceeds even if the world never reports ready.
             while (Time.unscaledTime < until && !WorldReady())
                 yield return null;
+            // A drop while waiting leaves the snapshot armed for the next return to the world.
+            if (!armed || RanReconnect.Active) yield break;
+            armed = false;
 
             yield return null;
 
