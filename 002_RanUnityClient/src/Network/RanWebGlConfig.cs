@@ -30,7 +30,7 @@ namespace RanUnityClient.Network
             {
                 if (tcpPort < 29011 || tcpPort > 29099)
                     return "wss://" + Ep1Hosts.WsHost(1);
-                return "wss://" + Ep1Hosts.WsHost(tcpPort - 29010 + 1);
+                return "wss://" + Ep1Hosts.WsHost(tcpPort - 29010);
             }
 
             // The scheme follows the page, so a secure page gets wss.
