@@ -137,7 +137,7 @@ namespace RanUnityClient.Network
                 // A disposed stream and the listed socket errors end the read loop without raising
                 // Faulted or DisconnectRequested.
                 if (ex is ObjectDisposedException || ex.InnerException is SocketException se &&
-                    (se.ErrorCode == (int)SocketError.Interrupted || se.ErrorCode == 10054))
+                    se.ErrorCode == (int)SocketError.Interrupted)
                     return;
                 Faulted?.Invoke("Error receiving data: " + ex.Message);
                 DisconnectRequested?.Invoke();
@@ -230,7 +230,7 @@ namespace RanUnityClient.Network
                 PumpSendQueue();
                 return;
             }
-            // These are the same quiet errors as on the receive side. The queue is emptied whether
+            // These errors raise no fault on the send side. The queue is emptied whether
             // or not a fault is raised.
             if (!(error is ObjectDisposedException ||
                   (error.InnerException is SocketException se &&
