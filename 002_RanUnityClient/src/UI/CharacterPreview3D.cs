@@ -316,7 +316,9 @@ namespace RanUnityClient.UI
 
         private void PlayIdle(GameObject model, int weaponMid, int weaponSid)
         {
-            var animator = model.GetComponent<Animator>() ?? model.AddComponent<Animator>();
+            var animator = model.GetComponent<Animator>();
+            if (animator == null)
+                animator = model.AddComponent<Animator>();
             var controller = WorldSceneBuilder.LoadLocomotionController(sex, weaponMid, weaponSid, 0, 0, false, school, 0, 0);
             if (controller == null)
                 return;
