@@ -381,7 +381,8 @@ namespace RanUnityClient.UI
         private static Animator PlayIdle(GameObject model, int sex,
             int weaponMid, int weaponSid)
         {
-            Animator animator = model.GetComponent<Animator>() ?? model.AddComponent<Animator>();
+            Animator animator = model.GetComponent<Animator>();
+            if (animator == null) animator = model.AddComponent<Animator>();
             // Grip and draw-pose clip variants come from the equipped weapons.
             RuntimeAnimatorController locomotion = WorldSceneBuilder.LoadLocomotionController(
                 sex, weaponMid, weaponSid, 0, 0, false, -1, 0, 0);
