@@ -618,6 +618,9 @@ namespace RanUnityClient.UI.Hud
             var panelImg = panelRt.gameObject.AddComponent<Image>();
             panelImg.color = panelBack;
             panelImg.raycastTarget = true;
+            // A listener-less Button keeps clicks on the panel from reaching the catcher's dismiss.
+            var panelStop = panelRt.gameObject.AddComponent<Button>();
+            panelStop.transition = Selectable.Transition.None;
             RanPartyWindowParts.Outline(panelRt, panelEdge);
             catcher.SetAsLastSibling();
             return panelRt;
