@@ -1596,7 +1596,7 @@ namespace RanUnityClient.UI.Hud
                 Card captured = c;
                 c.Btn.Released += () =>
                 {
-                    (string Label, Color Face, bool Enabled) action = captured.Action();
+                    (string Label, Color Face, bool Enabled) action = ActionOf(captured);
                     if (!action.Enabled)
                     {
                         return;
