@@ -193,8 +193,8 @@ namespace RanUnityClient.UI.Hud
             row.Dot.color = Offline;
             row.Dot.raycastTarget = false;
 
-            // The name column is never narrower than 180, whatever the column width.
-            float nameW = Mathf.Max(180f, lW * 0.46f);
+            // The name column takes 46% of the column width, leaving the rest for the info text.
+            float nameW = lW * 0.46f;
             row.Name = TextAt(row.Root, "Name", new Vector4(Design.Pad + 18f, 0f, nameW, Design.RowH), string.Empty,
                 TextAnchor.MiddleLeft, TextOn);
             row.Name.fontSize = Mathf.Max(BodyFont, Mathf.RoundToInt(14f * Scale));
