@@ -53,7 +53,8 @@ namespace RanUnityClient.UI.Hud
         /// <summary>Give a Panel GameObject the glass fill + rounded sprite (adds an Image if it's a bare RectTransform).</summary>
         public static Image Panel(GameObject go, float radius, Color? color = null, Canvas canvas = null)
         {
-            var img = go.GetComponent<Image>() ?? go.AddComponent<Image>();
+            var img = go.GetComponent<Image>();
+            if (img == null) img = go.AddComponent<Image>();
             img.color = color ?? Back;
             // Panels are decoration only and must not catch clicks meant for controls beneath
             // them.
