@@ -243,7 +243,7 @@ namespace RanUnityClient.UI.Hud
             minimapDisc.anchorMax = minimapDisc.anchorMin = new Vector2(1, 0.5f);
             minimapDisc.pivot = new Vector2(1, 0.5f);
             // The disc is square from the smaller side so the circle mask is not stretched.
-            float discSize = Mathf.Min(Layout.MinimapSize.x, Layout.MinimapSize.y);
+            float discSize = Px(Mathf.Min(Layout.MinimapSize.x, Layout.MinimapSize.y));
             minimapDisc.sizeDelta = new Vector2(discSize, discSize);
             minimapDisc.anchoredPosition = Vector2.zero;
             var discImg = disc.GetComponent<Image>();
