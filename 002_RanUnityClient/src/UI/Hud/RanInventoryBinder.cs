@@ -195,6 +195,7 @@ namespace RanUnityClient.UI.Hud
                         return;
                     }
                     if (wearing[image].Count <= 0) return;
+                    shownFashion = false;
                     UnequipRequested(WearSlotOf(image));
                 };
                 inv.HoldCancelled += CancelHold;
