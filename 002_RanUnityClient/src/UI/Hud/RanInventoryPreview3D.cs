@@ -729,7 +729,7 @@ namespace RanUnityClient.UI.Hud
             float halfHeight = bodyHeight * 0.15f;
             float cameraY = headY + bodyHeight * 0.06f - halfHeight;
             previewCamera.orthographicSize = halfHeight;
-            previewCamera.transform.position = new Vector3(headX, cameraY + halfHeight, bounds.center.z + 30f);
+            previewCamera.transform.position = new Vector3(headX, cameraY, bounds.center.z + 30f);
             previewCamera.nearClipPlane = 0.05f;
             previewCamera.farClipPlane = 200f;
         }
