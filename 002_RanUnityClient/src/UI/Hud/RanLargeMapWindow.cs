@@ -608,6 +608,13 @@ namespace RanUnityClient.UI.Hud
             {
                 pan.sizeDelta = baseSize;
             }
+            foreach (Pin pin in pins)
+            {
+                if (pin.Rect != null)
+                {
+                    pin.Rect.anchoredPosition = UvToPan(pin.Uv);
+                }
+            }
         }
 
         /// <summary>สร้างหมุดวาป, NPC และชื่อพื้นที่ของแมพนี้</summary>
