@@ -897,6 +897,9 @@ namespace RanUnityClient.UI.Hud
             foreach (var cell in cells) Destroy(cell);
             cells.Clear();
             shownSell.Clear();
+            selectedSellIndices.Clear();
+            selected = -1;
+            quantity = 1;
 
             var bag = GameSession.Bag;
             // Empty stacks are skipped. From here on, cell positions index shownSell, not the bag.
