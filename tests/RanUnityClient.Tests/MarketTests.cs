@@ -49,6 +49,7 @@ namespace RanUnityClient.Tests
             b.Until("Player", s => PlayerDriver.Ground(s).z < -40f);
             Talk(b, Broker, "Search the stalls");
             b.Do($"click {Talk0}Row");
+            b.Until(Search, "Field");                                                               // the search window, open on the row's release
             b.Do($"type {Search}Field Lantern");
             b.Do($"click {Search}Footer/Btn_search_go");
             string row = b.Until(Search + "List/Content/Row0", "Copper Lantern");   // sent after the window's 5 s wait

@@ -269,6 +269,7 @@ namespace RanUnityClient.Tests
             g.Do("tap Mob_2000115_crow115");                                                        // the dealer's table
             g.Until("RanNpcTalkWindow", "Play odd or even");
             g.Do("click RanNpcTalkWindow/Frame/Body/Rows/Content/Row");
+            g.Until(Body + "/BetRow", "Field");                                                     // the table's window, open on the row's release
             g.Do("type " + Body + "/BetRow/Field 100");
             Assert.Contains("V  text=\"200\"", g.Screen(Body + "/GetRow"));                           // the win: Data/minigame_oddeven's first rate
             g.Do("click " + Body + "/Ok");

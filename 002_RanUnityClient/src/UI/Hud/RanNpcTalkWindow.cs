@@ -40,32 +40,6 @@ namespace RanUnityClient.UI.Hud
             public const float ButtonH = 28f, ButtonW = 100f;
         }
 
-        // A row armed on pointer down and fired once the pointer has been held past
-        // the press duration. Release, leaving the row, dragging, or firing resets it.
-        private sealed class LongPress : MonoBehaviour, IPointerDownHandler, IPointerUpHandler,
-            IPointerExitHandler, IDragHandler
-        {
-            private const float HoldSeconds = 0.55f;
-            private float downAt = -1f;
-            public event System.Action Fired;
-            public void OnPointerDown(PointerEventData e) { downAt = Time.unscaledTime; }
-            public void OnPointerUp(PointerEventData e) { downAt = -1f; }
-            public void OnPointerExit(PointerEventData e) { downAt = -1f; }
-            public void OnDrag(PointerEventData e) { downAt = -1f; }
-            private void Update()
-            {
-                // A negative downAt means not armed. Time.unscaledTime starts at zero and only
-                // grows, so -1 never collides with a real press time.
-                if (downAt < 0f) return;
-                // Unscaled time keeps the hold working while Time.timeScale is 0 or slowed.
-                if (Time.unscaledTime - downAt < HoldSeconds) return;
-                // Disarm before raising Fired so one hold fires exactly once. Even if a handler
-                // throws, the row is not left armed to fire again next frame.
-                downAt = -1f;
-                if (Fired != null) Fired();
-            }
-        }
-
         protected override string Title { get { return RanGameWord.Get("DIALOGUE_WINDOW_STATIC", 0); } }
         protected override Vector2 ClientSize { get { return new Vector2(Design.Width, Design.Height); } }
         protected override float HeightFraction { get { return 0.86f; } }
@@ -233,9 +207,10 @@ namespace RanUnityClient.UI.Hud
             // nothing if there is no page.
             RectTransform rowRoot = Row(label, colour, art,
                 () => { if (page != null) RanQuestState.SendNpcTalkSelect(page.GaeaId, captured.Glob); });
-            // Holding a quest-start row shows the quest's reward.
+            // Holding a quest-start row shows the quest's reward; the row's button then takes the
+            // release that ends the hold as no tap.
             if (row.Kind == 3 && row.QuestId0 >= 0)
-                rowRoot.gameObject.AddComponent<LongPress>().Fired +=
+                rowRoot.GetComponent<RanHudButton>().LongPressed +=
                     () => ShowGiftTooltip(captured.QuestId0);
         }
 
@@ -276,8 +251,8 @@ namespace RanUnityClient.UI.Hud
             RanHudButton button = rowObject.AddComponent<RanHudButton>();
             button.Id = "npctalk_row";
             button.Init(rowBack, null, label);
-            // Rows act on press, while the close button acts on release.
-            button.Pressed += () => { if (onTap != null) onTap(); };
+            // Rows act on release, like the close button.
+            button.Released += () => { if (onTap != null) onTap(); };
             return rowRect;
         }
 
