@@ -149,7 +149,7 @@ namespace RanUnityClient.UI.Hud
             if (root == null) return;
             bool left = root.position.x > Screen.width * 0.5f;  // past mid-screen the buffs flip to the left
             // Positions are only rewritten when the side changes. buffsOnLeft starts false,
-            // matching the right-side layout MakeRow builds.
+            // and MakeRow builds new rows on the side buffsOnLeft names.
             if (left == buffsOnLeft) return;
             buffsOnLeft = left;
             foreach (Row r in rows)
@@ -199,7 +199,7 @@ namespace RanUnityClient.UI.Hud
                 RectTransform brt = (RectTransform)bo.transform;
                 brt.pivot = new Vector2(0f, 1f);
                 brt.anchorMin = brt.anchorMax = new Vector2(0f, 1f);
-                brt.anchoredPosition = new Vector2(BuffX(b, false) * scale, BuffY(b) * scale);
+                brt.anchoredPosition = new Vector2(BuffX(b, buffsOnLeft) * scale, BuffY(b) * scale);
                 brt.sizeDelta = new Vector2(Design.BuffIcon, Design.BuffIcon) * scale;
                 Image icon = bo.GetComponent<Image>();
                 icon.preserveAspect = true;
