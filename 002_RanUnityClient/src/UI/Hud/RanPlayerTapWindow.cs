@@ -486,6 +486,7 @@ namespace RanUnityClient.UI.Hud
             if (clubDuelButton != null) clubDuelButton.gameObject.SetActive(false);
             if (clubBattleButton != null) clubBattleButton.gameObject.SetActive(false);
             if (allianceBattleButton != null) allianceBattleButton.gameObject.SetActive(false);
+            if (allianceButton != null) allianceButton.gameObject.SetActive(false);
             // Refer stays only when the info view can look a character up by name.
             if (referButton != null) referButton.gameObject.SetActive(Ep7CharInfoViewWindow.Enabled);
             if (gchatButton != null) gchatButton.gameObject.SetActive(false);
