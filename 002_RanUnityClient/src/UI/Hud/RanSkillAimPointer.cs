@@ -39,6 +39,7 @@ namespace RanUnityClient.UI.Hud
         public void OnPointerDown(PointerEventData eventData)
         {
             if (eventData == null || eventData.button != PointerEventData.InputButton.Left) return;
+            if (down) return;
             down = true;
             finger = eventData.pointerId;
             last = eventData.position;
