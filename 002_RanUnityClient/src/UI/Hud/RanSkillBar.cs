@@ -133,7 +133,8 @@ namespace RanUnityClient.UI.Hud
                 if (!usesPcLayout)
                 {
                     GameObject b = hud.SkillButtons[i].gameObject;
-                    bar.aimPointers[i] = b.GetComponent<RanSkillAimPointer>() ?? b.AddComponent<RanSkillAimPointer>();
+                    bar.aimPointers[i] = b.GetComponent<RanSkillAimPointer>();
+                    if (bar.aimPointers[i] == null) bar.aimPointers[i] = b.AddComponent<RanSkillAimPointer>();
                 }
                 hud.SkillButtons[i].Pressed += () => bar.OnSlotDown(slot);
                 hud.SkillButtons[i].Released += () => bar.OnSlotUp(slot);
@@ -865,13 +866,15 @@ namespace RanUnityClient.UI.Hud
             {
                 // Out of range: reserve the cast until the target is in reach instead of
                 // refusing it.
-                combat.ReserveSkill(combat.TargetGaeaId,
+                int reservedAlly = allyTarget;
+                combat.ReserveSkill(reservedAlly != 0 ? reservedAlly : combat.TargetGaeaId,
                     4f + skill.TarRange + 2f,
                     () =>
                     {
+                        allyTarget = reservedAlly;
                         Fire(skill, level);
                     },
-                    combat.TargetIsPlayer);
+                    reservedAlly != 0 || combat.TargetIsPlayer);
                 return;
             }
 
