@@ -23,7 +23,7 @@ namespace RanUnityClient.UI.Hud
         private RawImage icon;
         private RanSkillTable.Skill shownSkill;
         private int shownRank;
-        // Source spots per item, cached; each item is asked from the server only once.
+        // Source spots per item, cached; each item is asked from the server until it replies.
         private static readonly Dictionary<(int, int), List<WorldNet.ItemSourceSpot>> spotCache =
             new Dictionary<(int, int), List<WorldNet.ItemSourceSpot>>();
         private static readonly HashSet<(int, int)> spotAsked = new HashSet<(int, int)>();
@@ -216,6 +216,8 @@ namespace RanUnityClient.UI.Hud
         private void OnDisable()
         {
             WorldNet.ItemSourceSpotsReceived -= OnSpots;
+            // Replies are missed while unsubscribed, so unanswered keys are asked again on reopen.
+            spotAsked.RemoveWhere(k => !spotCache.ContainsKey(k));
         }
 
         private void OnSpots(int mid, int sid, List<WorldNet.ItemSourceSpot> spots)
@@ -272,8 +274,8 @@ namespace RanUnityClient.UI.Hud
                 if (!spotCache.TryGetValue(key, out found))
                 {
                     // HashSet.Add returns false for a known key, and the set is static, so each
-                    // book is requested at most once for the whole session, even across window
-                    // rebuilds.
+                    // book is requested once while the window stays open; unanswered keys are
+                    // cleared when it closes.
                     if (spotAsked.Add(key))
                         WorldNet.Instance?.SendItemSourceReq(item.MainId, item.SubId);
                     checking = true;
