@@ -275,7 +275,8 @@ namespace RanUnityClient.UI.Hud
                 if (hud != null) hud.SetFaceColor(here ? SlotHere : SlotBack);
 
                 // A cell already holding this skill also wears a mint rim.
-                Outline rim = slotFaces[i].GetComponent<Outline>() ?? slotFaces[i].gameObject.AddComponent<Outline>();
+                Outline rim = slotFaces[i].GetComponent<Outline>();
+                if (rim == null) rim = slotFaces[i].gameObject.AddComponent<Outline>();
                 rim.effectColor = RanGlass.MintBar;
                 rim.effectDistance = new Vector2(1.5f, -1.5f) * Scale;
                 rim.enabled = here;
