@@ -364,13 +364,21 @@ namespace RanUnityClient.UI.Hud
                             (RanSkillTable.Skill s) => !s.LearnView || IsLearned(s)),
                         (RanSkillTable.Skill s) => s.Grade),
                     (RanSkillTable.Skill s) => s.SubId));
-            // The rows are only rebuilt when the page, a learned rank or a promise changed,
-            // and not while a skill icon is being dragged.
+            // The rows are only rebuilt when the page, a learned rank, a promise or a row's
+            // next-tier check changed, and not while a skill icon is being dragged.
             var signature = new System.Text.StringBuilder();
             signature.Append(page).Append(':');
+            int signaturePoints = PromisedPoints();
+            long signatureMoney = PromisedMoney();
             foreach (RanSkillTable.Skill s in rows)
+            {
+                int planned = LearnedRank(s) + Promised(s);
+                RanSkillTable.LearnStep signatureStep;
                 signature.Append(s.SubId).Append('.')
-                    .Append(LearnedRank(s)).Append('.').Append(Promised(s)).Append(',');
+                    .Append(LearnedRank(s)).Append('.').Append(Promised(s)).Append('.')
+                    .Append(RanSkillLearn.CheckNext(s, planned, signaturePoints, signatureMoney, out signatureStep)).Append('.')
+                    .Append(RanSkillLearn.RequirementText(s, planned, signaturePoints)).Append(',');
+            }
             string signatureText = signature.ToString();
             // The skip needs existing children as well as an equal signature. An "Empty" label
             // counts as a child, so an unchanged empty page is not rebuilt.
@@ -795,10 +803,17 @@ namespace RanUnityClient.UI.Hud
             if (hud == null)
             {
                 WorldNet.Instance?.SendSkillUpRequest(batch);
+                pending.Clear();
+                Refresh();
                 return;
             }
-            // Pending is not cleared on send. It stays until the next SkillsChanged clears it.
-            hud.ClubBattleAsk.ShowConfirm(message, () => WorldNet.Instance?.SendSkillUpRequest(batch));
+            // Pending is cleared once the batch is sent, so it cannot be applied or sent twice.
+            hud.ClubBattleAsk.ShowConfirm(message, () =>
+            {
+                WorldNet.Instance?.SendSkillUpRequest(batch);
+                pending.Clear();
+                Refresh();
+            });
         }
 
         void OnSkillsChanged()
