@@ -226,9 +226,10 @@ namespace RanUnityClient.UI.Hud
             if (!Ep1Vehicle.NoAcc && !RanVehicleClient.IsBoard)
             {
                 Label(pane, "PartsLabel", new Vector4(0f, y, LabelW, PartIcon), Tr.Pick("ชิ้นส่วน", "Parts"), TextOff, TextAnchor.MiddleLeft);
-                float slot = PartIcon;
-                // The width left after seven slots is shared among the six gaps, at most 16 each.
-                float spare = Mathf.Min(16f, (R - LabelW - slot * PartSlotCount) / (PartSlotCount - 1));
+                // Slots shrink below PartIcon when seven of them would not fit beside the label.
+                float slot = Mathf.Min(PartIcon, (R - LabelW) / PartSlotCount);
+                // The width left after seven slots is shared among the six gaps, from 0 to 16 each.
+                float spare = Mathf.Clamp((R - LabelW - slot * PartSlotCount) / (PartSlotCount - 1), 0f, 16f);
                 for (int i = 0; i < PartSlotCount; i++)
                 {
                     // Slot i is suit 12 + i, so the slots cover suits 12 to 18.
