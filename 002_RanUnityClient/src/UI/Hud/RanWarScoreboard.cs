@@ -83,10 +83,10 @@ namespace RanUnityClient.UI.Hud
             var header = new GameObject("Header", typeof(RectTransform), typeof(Image));
             header.transform.SetParent(p, false);
             var h = header.GetComponent<RectTransform>();
-            h.anchorMax = h.anchorMin = new Vector2(0, 1);
+            h.anchorMin = new Vector2(0, 1); h.anchorMax = new Vector2(1, 1);
             h.pivot = new Vector2(0, 1);
             h.anchoredPosition = Vector2.zero;
-            h.sizeDelta = new Vector2(Width + Inset * 2f, HeaderH);
+            h.sizeDelta = new Vector2(0f, HeaderH);
             var hi = header.GetComponent<Image>();
             // The header image is fully transparent but still a raycast target, so it catches the
             // pointer for dragging.
