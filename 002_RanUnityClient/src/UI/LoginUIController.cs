@@ -1381,6 +1381,7 @@ namespace RanUnityClient.UI
                     // Registration rides its own version answer.
                     if (isRegistering)
                     {
+                        flowState = LoginFlowState.Idle;
                         if (pendingEp7 != null) SendEp7Register(); else SendRegisterRequest();
                         return;
                     }
