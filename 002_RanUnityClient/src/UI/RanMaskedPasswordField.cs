@@ -35,10 +35,10 @@ namespace RanUnityClient.UI
             field = GetComponent<InputField>();
             if (field == null || field.textComponent == null) return;
 
-            // Custom content with Standard input keeps the typed characters as they are. Hiding is
-            // done only by transparency.
+            // Custom content with Password input keeps the typed characters as they are, but the
+            // field itself treats them as secret. The mask label draws the visible stars.
             field.contentType = InputField.ContentType.Custom;
-            field.inputType = InputField.InputType.Standard;
+            field.inputType = InputField.InputType.Password;
             field.keyboardType = TouchScreenKeyboardType.Default;
             field.characterValidation = InputField.CharacterValidation.None;
             field.lineType = InputField.LineType.SingleLine;
@@ -64,7 +64,7 @@ namespace RanUnityClient.UI
             maskLabel.alignment = real.alignment;
             maskLabel.lineSpacing = real.lineSpacing;
             maskLabel.supportRichText = false;
-            maskLabel.horizontalOverflow = HorizontalWrapMode.Wrap;
+            maskLabel.horizontalOverflow = HorizontalWrapMode.Overflow;
             maskLabel.verticalOverflow = VerticalWrapMode.Overflow;
             maskLabel.raycastTarget = false;
             maskLabel.color = new Color(realColor.r, realColor.g, realColor.b, 1f);
@@ -82,6 +82,12 @@ namespace RanUnityClient.UI
             RanKeyboardLangBadge.Attach(field);
             ready = true;
             Refresh(field.text);
+        }
+
+        void LateUpdate()
+        {
+            // Follow the visible (scrolled) part of the real text, which password input draws as stars.
+            if (ready && maskLabel != null) maskLabel.text = field.textComponent.text;
         }
 
         void Refresh(string value)
