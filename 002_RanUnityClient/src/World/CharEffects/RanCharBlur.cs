@@ -200,6 +200,7 @@ namespace RanUnityClient.World.CharEffects
                             for (int i = 15; i >= 1; i--) Insert(i / 16f);
                             break;
                     }
+                    trail.Add(new BlurPoint { Up = keys[1].Up, Down = keys[1].Down, Life = fullLife });
                     break;
                 }
             }
