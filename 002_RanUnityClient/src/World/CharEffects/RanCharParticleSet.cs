@@ -514,7 +514,7 @@ namespace RanUnityClient.World.CharEffects
                         var q = Quaternion.LookRotation(viewDir, viewUp);
                         var qr = q * Quaternion.AngleAxis(p.TexRotate * Mathf.Rad2Deg, Vector3.forward);
                         var center = tri + sUp + sUp3;
-                        var centerDn = tri + sUp + sUp2;
+                        var centerDn = tri + sUp2 + sUp3;
                         v0 = center + qr * (Quaternion.Inverse(q) * (vUp + vRight * scaleXbase));
                         v1 = center + qr * (Quaternion.Inverse(q) * (vUp - vRight * scaleXbase));
                         v2 = centerDn + qr * (Quaternion.Inverse(q) * (-vUp + vRight * scaleXbase));
