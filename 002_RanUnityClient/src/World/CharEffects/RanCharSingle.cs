@@ -214,7 +214,7 @@ namespace RanUnityClient.World.CharEffects
         {
             if (particleSystems != null)
                 foreach (var ps in particleSystems) if (ps != null && ps.IsAlive(true)) return true;
-            foreach (var r in instance.GetComponentsInChildren<Renderer>(false)) if (r.enabled) return true;
+            foreach (var r in instance.GetComponentsInChildren<Renderer>(false)) if (r.enabled && !(r is ParticleSystemRenderer)) return true;
             return false;
         }
 
