@@ -259,7 +259,11 @@ namespace RanUnityClient.World.CharEffects
             // Destroy waits until the end of the frame. The old component's OnDestroy therefore
             // runs after the new one has put its materials on the renderers. Its ownership check
             // then finds none of its own materials in place and leaves the new ones alone.
-            if (kept != null) Destroy(kept);
+            if (kept != null)
+            {
+                kept.ShowHidden();
+                Destroy(kept);
+            }
 
             var fx = pieceObject.AddComponent<RanPieceEffect>();
             fx.inheritedOriginals = keptOriginals;
@@ -350,6 +354,18 @@ namespace RanUnityClient.World.CharEffects
         // Render textures baked by BakeOverlay, released when the component goes.
         private readonly List<RenderTexture> bakedOverlays = new List<RenderTexture>();
 
+        // Renderers hidden by a lone None row, shown again when the component goes.
+        private readonly List<Renderer> hiddenRenderers = new List<Renderer>();
+
+        private void ShowHidden()
+        {
+            foreach (Renderer r in hiddenRenderers)
+            {
+                if (r != null) r.enabled = true;
+            }
+            hiddenRenderers.Clear();
+        }
+
         private RanCharEffectManifest.Effect normalEffect;
         // Integrates glowAniSpeed.
         private float normalAniValue;
@@ -400,8 +416,8 @@ namespace RanUnityClient.World.CharEffects
             // chain order.
             foreach (Renderer r in GetComponentsInChildren<Renderer>(true))
             {
-                // On re-attach these are the previous component's effect materials, so the
-                // properties copied below come from them.
+                // On re-attach these are the previous component's effect materials; the
+                // properties copied below come from the remembered originals instead.
                 Material[] shared = r.sharedMaterials;
                 // On re-attach the renderer still holds the previous component's effect materials.
                 // The remembered originals are taken over instead of cloning those. Renderers
@@ -409,6 +425,7 @@ namespace RanUnityClient.World.CharEffects
                 originals[r] = inheritedOriginals != null && inheritedOriginals.TryGetValue(r, out Material[] remembered)
                     ? remembered
                     : (Material[])shared.Clone();
+                shared = originals[r];
                 Material[] replaced = new Material[shared.Length];
                 for (int i = 0; i < shared.Length; i++)
                 {
@@ -470,6 +487,7 @@ namespace RanUnityClient.World.CharEffects
 
         private void OnDestroy()
         {
+            ShowHidden();
             // Baked targets belong to this component alone. Each is released, then destroyed,
             // before the materials that point at them go below.
             foreach (RenderTexture paint in bakedOverlays)
@@ -699,7 +717,11 @@ namespace RanUnityClient.World.CharEffects
                 // Hides every child renderer, including inactive ones, not only the swapped slots.
                 foreach (Renderer r in GetComponentsInChildren<Renderer>(true))
                 {
-                    r.enabled = false;
+                    if (r.enabled)
+                    {
+                        r.enabled = false;
+                        hiddenRenderers.Add(r);
+                    }
                 }
 
                 return;
