@@ -146,7 +146,8 @@ namespace RanUnityClient.World
         public static void Attach(GameObject root, int key)
         {
             if (root == null) return;
-            var rider = root.GetComponent<RanAirborneLift>() ?? root.AddComponent<RanAirborneLift>();
+            var rider = root.GetComponent<RanAirborneLift>();
+            if (rider == null) rider = root.AddComponent<RanAirborneLift>();
             rider.Key = key;
         }
 
