@@ -683,7 +683,7 @@ namespace RanUnityClient.World
                 lastBaseBlurOn = baseBlurOn;
             }
 
-            if (vertices.Count == 0 || indices.Count == 0)
+            if (vertices.Count == 0 || (shapeChanged && indices.Count == 0))
             {
                 mesh.Clear();
                 // -1 forces the indices to be rebuilt the next time anything is drawn.
