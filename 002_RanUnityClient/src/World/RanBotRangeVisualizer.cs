@@ -105,6 +105,8 @@ namespace RanUnityClient.World
             
             line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             line.receiveShadows = false;
+            // The 90° X rotation with TransformZ alignment lays the ribbon flat, facing up.
+            transform.rotation = Quaternion.Euler(90f, 0f, 0f);
             line.alignment = LineAlignment.TransformZ;
             // Stays hidden until Show is called.
             line.enabled = false;
