@@ -43,6 +43,7 @@ namespace RanUnityClient.World
         {
             RanBuffClient.Changed -= Refresh;
             RanSkillFxOption.Changed -= ClearAll;
+            Ticker.Stop();
             ClearAll();
         }
 
@@ -196,6 +197,13 @@ namespace RanUnityClient.World
                 GameObject host = new GameObject("RanBuffAuraTicker");
                 DontDestroyOnLoad(host);
                 instance = host.AddComponent<Ticker>();
+            }
+
+            public static void Stop()
+            {
+                if (instance == null) return;
+                Destroy(instance.gameObject);
+                instance = null;
             }
 
             private void Update()
