@@ -74,11 +74,15 @@ namespace RanUnityClient.World
                 dst.SetColor("_BaseColor", src.GetColor("_BaseColor"));
 
             // _AlphaClip is a float used as a flag, so anything above 0.5 counts as on.
-            bool cutout = src.HasProperty("_AlphaClip") && src.GetFloat("_AlphaClip") > 0.5f;
+            // Standard has no _AlphaClip/_Surface; its _Mode is 0 opaque, 1 cutout, 2 fade, 3 transparent.
+            bool standardSrc = src.shader.name == "Standard" && src.HasProperty("_Mode");
+            bool cutout = (src.HasProperty("_AlphaClip") && src.GetFloat("_AlphaClip") > 0.5f)
+                          || (standardSrc && Mathf.Approximately(src.GetFloat("_Mode"), 1f));
             dst.SetFloat("_AlphaClip", cutout ? 1f : 0f);
             if (src.HasProperty("_Cutoff")) dst.SetFloat("_Cutoff", src.GetFloat("_Cutoff"));
             // Carry over the source render states
-            bool transparent = src.HasProperty("_Surface") && src.GetFloat("_Surface") > 0.5f;
+            bool transparent = (src.HasProperty("_Surface") && src.GetFloat("_Surface") > 0.5f)
+                               || (standardSrc && src.GetFloat("_Mode") > 1.5f);
             // Opaque sources get One/Zero blending with ZWrite on, while transparent sources keep
             // their own blend factors with ZWrite off.
             dst.SetFloat("_SrcBlend", transparent && src.HasProperty("_SrcBlend") ? src.GetFloat("_SrcBlend") : 1f);

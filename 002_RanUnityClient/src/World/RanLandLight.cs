@@ -563,7 +563,10 @@ namespace RanUnityClient.World
             {
                 mat.SetColor("_BaseColor", src.GetColor("_BaseColor"));
             }
-            var alphaClip = src.HasProperty("_AlphaClip") && src.GetFloat("_AlphaClip") > 0.5f;
+            // Standard has no _AlphaClip/_Surface; its _Mode is 0 opaque, 1 cutout, 2 fade, 3 transparent.
+            var standardSrc = src.shader.name == "Standard" && src.HasProperty("_Mode");
+            var alphaClip = (src.HasProperty("_AlphaClip") && src.GetFloat("_AlphaClip") > 0.5f)
+                            || (standardSrc && Mathf.Approximately(src.GetFloat("_Mode"), 1f));
             mat.SetFloat("_AlphaClip", alphaClip ? 1f : 0f);
             if (src.HasProperty("_Cutoff"))
             {
@@ -573,7 +576,8 @@ namespace RanUnityClient.World
             var blend = src.HasProperty("_SrcBlend") ? src.GetFloat("_SrcBlend") : 1f;
             var dstBlend = src.HasProperty("_DstBlend") ? src.GetFloat("_DstBlend") : 0f;
             // In URP, _Surface is 0 for opaque and 1 for transparent.
-            var transparent = src.HasProperty("_Surface") && src.GetFloat("_Surface") > 0.5f;
+            var transparent = (src.HasProperty("_Surface") && src.GetFloat("_Surface") > 0.5f)
+                              || (standardSrc && src.GetFloat("_Mode") > 1.5f);
             // Opaque sources always draw (One, Zero); a transparent premultiplied
             // source with SrcBlend One is switched to SrcAlpha
             if (!transparent)
