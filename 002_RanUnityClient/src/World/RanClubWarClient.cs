@@ -17,7 +17,7 @@ namespace RanUnityClient.World
     {
         /// <summary>
         /// Message ids for club war packets. Handle dispatches only the pushed ones: state, notice,
-        /// certify answer, commission answer and land info.
+        /// certify answer, commission answer, certify status and land info.
         /// </summary>
         public const uint MsgState = 9940;
         public const uint MsgStateReq = 9941;
@@ -281,6 +281,7 @@ namespace RanUnityClient.World
                 case MsgNotice: OnNotice(p); return true;
                 case MsgCertifyFb: OnCertifyFb(p); return true;
                 case MsgCommissionFb: OnCommissionFb(p); return true;
+                case MsgCertifyStatus: OnCertifyStatus(p); return true;
                 case MsgLandInfo: OnLandInfo(p); return true;
                 default: return false;
             }
