@@ -163,7 +163,7 @@ namespace RanUnityClient.World
             // A zero first byte means no battle is running. Everything is reset, and Changed is
             // raised here because OnWorldAttached raises none.
             if (p[0] == 0) { OnWorldAttached(); Changed?.Invoke(); return; }
-            const int Need = 37;
+            const int Need = 36;
             if (p.Length < Need) return;
             // Layout after the flag: phase (1), red, blue and seconds (4 each), two flags of 9
             // bytes, then win point at offset 32. Shorter packets are ignored whole, so no partial
