@@ -113,8 +113,8 @@ namespace RanUnityClient.World
             }
             Changed?.Invoke();
             // Changed has already fired with the old Joined/Queued. The reset and ReadyOpened
-            // happen only when the open byte is zero.
-            if (!open) { Queued = -2; Joined = false; ReadyOpened?.Invoke(); }
+            // happen only when the open byte is nonzero.
+            if (open) { Queued = -2; Joined = false; ReadyOpened?.Invoke(); }
         }
 
         public static void OnJoinResult(byte[] p)
