@@ -304,12 +304,12 @@ namespace RanUnityClient.World
 
         private void LateUpdate()
         {
-            // Once moving, each frame adds Accel * age to the velocity, then advances length by
+            // Once moving, each frame adds Accel * dt to the velocity, then advances length by
             // velocity * dt.
             age += Time.deltaTime;
             if (age > MovingDelay)
             {
-                currentVelocity += Accel * age;
+                currentVelocity += Accel * Time.deltaTime;
                 length += currentVelocity * Time.deltaTime;
             }
             if (view == null) view = Camera.main;
