@@ -89,7 +89,7 @@ namespace RanUnityClient.World
                 float d1 = AlphaRate1 == 0f ? 0f : (AlphaMid1 - AlphaStart) / time1;
                 float d2 = (AlphaRate2 - AlphaRate1) == 0f ? 0f : (AlphaMid2 - AlphaMid1) / (time2 - time1);
                 float d3 = AlphaRate2 == 100f || AlphaEnd == AlphaMid2 ? 0f : (AlphaEnd - AlphaMid2 - 0.1f) / (LifeTime - time2);
-                return Mathf.Clamp01(SizeStart + Integrate(t, time1, time2, d1, d2, d3));
+                return Mathf.Clamp01(AlphaStart + Integrate(t, time1, time2, d1, d2, d3));
             }
 
             /// <summary>
@@ -246,9 +246,10 @@ namespace RanUnityClient.World
                     // Frames run left to right, then row by row from the top of the sheet. For
                     // example, Col 4, Row 2, frame 5 gives tiling (0.25, 0.5) and offset (0.25,
                     // 0).
-                    int row = frame / p.Col % p.Row;
-                    st = new Vector4(1f / p.Col, 1f / p.Row,
-                        (float)(frame % p.Col) / p.Col, 1f - (float)(row + 1) / p.Row);
+                    int cols = Mathf.Max(1, p.Col), rows = Mathf.Max(1, p.Row);
+                    int row = frame / cols % rows;
+                    st = new Vector4(1f / cols, 1f / rows,
+                        (float)(frame % cols) / cols, 1f - (float)(row + 1) / rows);
                 }
                 else
                 {
