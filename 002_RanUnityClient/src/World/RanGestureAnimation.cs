@@ -47,7 +47,7 @@ namespace RanUnityClient.World
         {
             if (target == null) return false;
             // The target's own Animator is preferred, then any child, including inactive ones.
-            return Play(target.GetComponent<Animator>() ?? target.GetComponentInChildren<Animator>(true), sex, gestureId);
+            return Play(target.TryGetComponent<Animator>(out var own) ? own : target.GetComponentInChildren<Animator>(true), sex, gestureId);
         }
 
         public static bool Play(Component target, int sex, int gestureId)

@@ -145,8 +145,8 @@ namespace RanUnityClient.World.CharEffects
         private static float[] AblRootToMesh(Transform piece)
         {
             var tag = piece == null ? null
-                : piece.GetComponent<CharacterCreation.RanPieceTag>()
-                    ?? piece.GetComponentInParent<CharacterCreation.RanPieceTag>();
+                : piece.TryGetComponent<CharacterCreation.RanPieceTag>(out var own) ? own
+                    : piece.GetComponentInParent<CharacterCreation.RanPieceTag>();
             // Key precedence is the tag's Cps, then its Stem, then the transform name. With no
             // piece the key is empty.
             string key = (tag != null ? tag.Cps ?? tag.Stem : null) ?? (piece != null ? piece.name : string.Empty) ?? string.Empty;
