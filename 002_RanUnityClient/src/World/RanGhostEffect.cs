@@ -37,7 +37,7 @@ namespace RanUnityClient.World
         {
             var root = new GameObject("Ghost");
             root.transform.SetPositionAndRotation(who.position, who.rotation);
-            root.transform.localScale = who.lossyScale;
+            root.transform.localScale = Vector3.one;
 
             var fades = new System.Collections.Generic.List<Renderer>();
             foreach (var src in skin)
