@@ -11,6 +11,7 @@ namespace RanUnityClient.World
         public const float WidthScale = 3f;
 
         private static Texture2D curtainTex;
+        private static readonly HashSet<Material> appliedMaterials = new HashSet<Material>();
         private static Shader shader;
         private static bool additive;
 
@@ -138,8 +139,9 @@ namespace RanUnityClient.World
             if (line == null) return;
             var old = line.sharedMaterial;
             line.material = NewMaterial(LineTexture(tint));
-            // The previous material is destroyed so that repeated calls don't pile up materials.
-            if (old != null) Object.Destroy(old);
+            appliedMaterials.Add(line.sharedMaterial);
+            // A previous material made here is destroyed so that repeated calls don't pile up materials.
+            if (old != null && appliedMaterials.Remove(old)) Object.Destroy(old);
 
             // Stretch the texture over the whole line rather than tiling it per segment.
             line.textureMode = LineTextureMode.Stretch;
