@@ -107,7 +107,7 @@ namespace RanUnityClient.World
                     P(-hw, hh, 0), P(-hw, 0, 0), P(hw, hh, 0), P(hw, 0, 0),
                     P(0, hh, -hw), P(0, 0, -hw), P(0, hh, hw), P(0, 0, hw) };
                 var facing = new[] {
-                    new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 0), new Vector2(1, 1) };
+                    new Vector2(0, 1), new Vector2(0, 0), new Vector2(1, 1), new Vector2(1, 0) };
                 verts.AddRange(ends);
                 for (int pair = 0; pair < 2; pair++)
                     foreach (var u in facing) uvs.Add(u);
