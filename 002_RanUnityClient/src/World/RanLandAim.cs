@@ -343,6 +343,7 @@ namespace RanUnityClient.World
         {
             GameObject child = new GameObject(name);
             child.transform.SetParent(transform, false);
+            child.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
 
             LineRenderer line = child.AddComponent<LineRenderer>();
             // Shader.Find returns null for a missing shader, so each fallback is tried in turn.
