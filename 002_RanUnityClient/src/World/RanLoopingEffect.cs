@@ -528,10 +528,11 @@ namespace RanUnityClient.World
             Vector4 st;
             // Frames run across columns first. Example: Col 4, Row 2, sprite 5 gives tiling (0.25,
             // 0.5) and offset (0.25, 0.5). A sprite sheet takes precedence over texture scrolling.
+            int cols = Mathf.Max(1, p.Col), rows = Mathf.Max(1, p.Row);
             if ((p.Flag & UseSequence) != 0)
-                st = new Vector4(1f / p.Col, 1f / p.Row,
-                                 (s.NowSprite % p.Col) / (float)p.Col,
-                                 ((s.NowSprite / p.Col) % p.Row) / (float)p.Row);
+                st = new Vector4(1f / cols, 1f / rows,
+                                 (s.NowSprite % cols) / (float)cols,
+                                 ((s.NowSprite / cols) % rows) / (float)rows);
             else if ((p.Flag & UseTexMove) != 0) st = new Vector4(1f, 1f, s.TexVelSum.x, s.TexVelSum.y);
             else st = new Vector4(1f, 1f, 0f, 0f);
             // Reading the block first keeps the renderer's other values, including a ground
@@ -644,7 +645,7 @@ namespace RanUnityClient.World
                             if (axis.z == 0f) axis.z = 1f;
                             break;
                         case 3:       // TYPE_ZY.
-                            extra.y = axis.x; extra.z = axis.z;
+                            extra.y = axis.y; extra.z = axis.z;
                             if (axis.x == 0f) axis.x = 1f;
                             break;
                         default: return Quaternion.identity;
