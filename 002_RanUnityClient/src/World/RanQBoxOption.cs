@@ -23,6 +23,7 @@ namespace RanUnityClient.World
             // explicit Hook.
             if (hooked) return;
             hooked = true;
+            lastPartyId = RanPartyClient.PartyId;
             RanPartyClient.Changed += OnPartyChanged;
         }
 
