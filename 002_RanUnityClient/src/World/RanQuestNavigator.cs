@@ -1024,6 +1024,7 @@ namespace RanUnityClient.World
             {
                 lastProgressPos = player.position;
                 lastProgressTime = Time.time;
+                stuckCount = 0;
             }
             bool stuck = Time.time - lastProgressTime > StuckAfter;
 
@@ -1034,8 +1035,8 @@ namespace RanUnityClient.World
                 nextRepath = Time.time + RepathEvery;
                 if (stuck)
                 {
-                    // The third stuck repath in a row gives up. Any repath that is not stuck
-                    // resets the count.
+                    // The third stuck repath without real progress gives up. Moving more than
+                    // StuckDistance resets the count.
                     if (++stuckCount >= 3)
                     {
                         WalkGiveUp(Tr.T("ไปต่อไม่ได้ (navmesh)"));
@@ -1044,7 +1045,6 @@ namespace RanUnityClient.World
                     movement.HoldPosition();
                     lastProgressTime = Time.time;
                 }
-                else stuckCount = 0;
 
                 Vector3 dest = walkIsFallback ? walkTarget : target;
                 movement.MoveTo(dest, stop);
