@@ -477,7 +477,7 @@ namespace RanUnityClient.World
                 s.Alpha += s.AlphaDelta1 * elapsed;
             else if (s.Age >= s.AlphaTime1 && s.Age < s.AlphaTime2)
                 s.Alpha += s.AlphaDelta2 * elapsed;
-            else
+            else if (s.Play)
                 s.Alpha += s.AlphaDelta3 * elapsed;
             if (s.Alpha < 0) s.Alpha = 0;
             if (s.Alpha > 1) s.Alpha = 1;
@@ -643,9 +643,10 @@ namespace RanUnityClient.World
             // Row 0 is the top of the sheet because UV v runs upward. Col 4, Row 2 and sprite 5
             // give (0.25, 0.5, 0.25, 0).
             if ((p.Flag & UseAni) == 0) return new Vector4(1, 1, 0, 0);
-            int col = s.NowSprite % p.Col;
-            int row = (s.NowSprite / p.Col) % p.Row;
-            return new Vector4(1f / p.Col, 1f / p.Row, (float)col / p.Col, (float)(p.Row - 1 - row) / p.Row);
+            int cols = Mathf.Max(1, p.Col), rows = Mathf.Max(1, p.Row);
+            int col = s.NowSprite % cols;
+            int row = (s.NowSprite / cols) % rows;
+            return new Vector4(1f / cols, 1f / rows, (float)col / cols, (float)(rows - 1 - row) / rows);
         }
 
         /// <summary>
