@@ -73,7 +73,7 @@ namespace RanUnityClient
                     // เป็น UI ว่าง ต้องผูกกล้อง
                     const int W = 1280, H = 720;
                     var rt = new RenderTexture(W, H, 24);
-                    foreach (var cv in UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsInactive.Exclude))
+                    foreach (var cv in UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
                     {
                         // Only root overlay canvases are switched; nested canvases follow their
                         // root. The change is not undone, since the app quits afterwards.

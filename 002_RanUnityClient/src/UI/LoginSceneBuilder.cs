@@ -211,7 +211,7 @@ namespace RanUnityClient.UI
             if (camera == null)
             {
                 foreach (Camera candidate in UnityEngine.Object.FindObjectsByType<Camera>(
-                             FindObjectsInactive.Include))
+                             FindObjectsInactive.Include, FindObjectsSortMode.None))
                 {
                     if (candidate.targetTexture == null && PageCamera(candidate) != null)
                     {
@@ -3309,7 +3309,7 @@ namespace RanUnityClient.UI
             // Inactive event systems are included, so an existing one is kept rather than a second
             // one being made.
             EventSystem[] eventSystems = UnityEngine.Object.FindObjectsByType<EventSystem>(
-                FindObjectsInactive.Include);
+                FindObjectsInactive.Include, FindObjectsSortMode.None);
             if (eventSystems.Length == 0)
             {
                 GameObject eventSystemGO = new GameObject("EventSystem");

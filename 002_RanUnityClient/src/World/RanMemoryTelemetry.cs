@@ -121,7 +121,7 @@ namespace RanUnityClient.World
             RemotePlayerManager rpm = RemotePlayerManager.Instance;
             if (rpm == null) return 0;
             // Counts active RemotePlayer objects in the scene, not the manager's own list.
-            int spawned = UnityEngine.Object.FindObjectsByType<RemotePlayer>(FindObjectsInactive.Exclude).Length;
+            int spawned = UnityEngine.Object.FindObjectsByType<RemotePlayer>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Length;
             // Member lookup is resolved ONCE, so an absent member costs one
             // reflection call for the page's whole life rather than one per
             // sample.

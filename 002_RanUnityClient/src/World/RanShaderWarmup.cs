@@ -36,7 +36,7 @@ namespace RanUnityClient.World
             if (Warmed.Count > 20000) Warmed.Clear();
             // Inactive objects and disabled renderers are skipped, so their materials compile on
             // first use instead.
-            foreach (var renderer in Object.FindObjectsByType<Renderer>(FindObjectsInactive.Exclude))
+            foreach (var renderer in Object.FindObjectsByType<Renderer>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
             {
                 if (renderer == null || !renderer.enabled) continue;
                 foreach (var material in renderer.sharedMaterials)

@@ -441,7 +441,7 @@ namespace RanUnityClient.World
         /// </summary>
         static void ClearLobbyLeftovers()
         {
-            foreach (CP lingering in Object.FindObjectsByType<CP>(FindObjectsInactive.Include))
+            foreach (CP lingering in Object.FindObjectsByType<CP>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             {
                 // DestroyImmediate removes these now, so the name sweep below and the world built
                 // this frame never see them.
@@ -455,7 +455,7 @@ namespace RanUnityClient.World
                 "CharacterPreviewKeyLight",
                 "CharacterPreviewFillLight",
             };
-            foreach (GameObject go in Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include))
+            foreach (GameObject go in Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             {
                 if (leftoverNames.Contains(go.name)) { Object.DestroyImmediate(go); }
             }
