@@ -222,12 +222,12 @@ namespace RanUnityClient.World
             // Poses are filed under the m-/w- band first.
             string band = rig.StartsWith("w") ? "w" : "m";
             string path = $"Animations/Skills/{band}-Skill_{skill.AnimType}_{skill.AnimSubType}";
-            // The cache key is the band path even when the clip came from the rig-specific or
-            // fallback name. Every rig in a band therefore shares whichever clip the first request
-            // found.
-            if (Loaded.TryGetValue(path, out var cached))
+            // The cache key is the band path qualified by the rig, so each rig keeps whichever
+            // clip its own request found.
+            string key = $"{rig}|{path}";
+            if (Loaded.TryGetValue(key, out var cached))
             {
-                TouchPose(path);
+                TouchPose(key);
                 return cached;
             }
 
@@ -258,8 +258,8 @@ namespace RanUnityClient.World
 
             // A cached null makes later calls return null without loading, until the entry is
             // trimmed or the cache is flushed.
-            Loaded[path] = clip; // absence is cached too
-            TouchPose(path);
+            Loaded[key] = clip; // absence is cached too
+            TouchPose(key);
             TrimPoses();
             if (clip == null && Reported.Add(path))
                 Debug.Log($"[SkillFX] no cast pose '{path}' (first asked for by "
@@ -325,7 +325,7 @@ namespace RanUnityClient.World
         // Messages already logged once this session.
         static readonly HashSet<string> Reported = new();
 
-        // Pose clips by path (absence included), most recently used first in
+        // Pose clips by rig and path (absence included), most recently used first in
         // LoadedOrder and trimmed past MaxLoadedPoses.
         static readonly Dictionary<string, AnimationClip> Loaded = new();
         static readonly LinkedList<string> LoadedOrder = new();
