@@ -604,7 +604,7 @@ namespace RanUnityClient.World
             RanSkillTargeting.Result picked;
             try
             {
-                picked = RanSkillTargeting.Select(skill, level, primaryId, ctx.TargetCrow == CrowPc, casterPos, null);
+                picked = RanSkillTargeting.Select(skill, level, primaryId, ctx.TargetCrow == CrowPc, casterPos, RanLandAim.PendingPoint);
             }
             catch (Exception e)
             {

@@ -130,9 +130,10 @@ namespace RanUnityClient.World
                     return TarSpecZone(skill, level, side, selectedId, selectedIsPlayer, casterPos, r);
 
                 case TAR_LAND:                              // 4 พื้นที่ - ตัวเอง + วง
-                    // The ground point is only recorded. The circle is still centred on the caster
-                    // and always gathers the party side, whatever the skill's own side.
-                    if (landPoint.HasValue) r.LandPoint = landPoint;
+                    // With a ground point the circle is placed there for the skill's own side.
+                    // Without one it is centred on the caster and gathers the party side.
+                    if (landPoint.HasValue)
+                        return ZoneAtGround(skill, level, side, landPoint.Value, casterPos, r);
                     return SelfZone(skill, level, SIDE_PARTY, casterPos, r);
 
                 default:
