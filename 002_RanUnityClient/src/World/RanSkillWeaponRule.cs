@@ -177,11 +177,10 @@ namespace RanUnityClient.World
             if (useLeftItem != SkillNoCare)
             {
                 int leftHeld = leftAtt;
-                // An empty hand fails even a SkillNothing requirement, because HandEmpty is -1 and
-                // never equals ItemNothing.
+                // An empty hand counts as ItemNothing, so it meets a SkillNothing requirement.
                 if (leftHeld == HandEmpty)
                 {
-                    return Hand.Left;
+                    leftHeld = ItemNothing;
                 }
                 if (!CheckSkillItem(useLeftItem, leftHeld, hiddenWeapon))
                 {
@@ -194,7 +193,7 @@ namespace RanUnityClient.World
                 int rightHeld = rightAtt;
                 if (rightHeld == HandEmpty)
                 {
-                    return Hand.Right;
+                    rightHeld = ItemNothing;
                 }
                 if (!CheckSkillItem(useRightItem, rightHeld, hiddenWeapon))
                 {
