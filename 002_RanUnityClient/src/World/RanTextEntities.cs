@@ -87,6 +87,11 @@ namespace RanUnityClient.World
             {
                 return;
             }
+            if (code > 0xFFFF && code <= 0x10FFFF)
+            {
+                sb.Append(char.ConvertFromUtf32(code));
+                return;
+            }
             sb.Append((char)code);
         }
     }
