@@ -632,7 +632,7 @@ namespace RanUnityClient.World
             Redress(wornUpper, wornLower, wornFoot, wornWeapon,
                 wornUpperSid, wornLowerSid, wornFootSid, wornWeaponSid,
                 wornHeadMid, wornHeadSid, wornHandMid, wornHandSid,
-                wornLHandMid, wornLHandSid, 0, -1);
+                wornLHandMid, wornLHandSid, wornBeltMid, wornBeltSid);
             nameplate?.SetRidingBoard(r.Riding && r.Type == 0);
         }
 
