@@ -290,8 +290,8 @@ namespace RanUnityClient.World
                 yaw += keyTurn * keyTurnSpeed * Time.deltaTime;
             }
 
-            // Pitch changes only while a drag is in progress.
-            if (drag.sqrMagnitude > 0.0001f)
+            // Outside the flat view, pitch changes only while a drag is in progress.
+            if (drag.sqrMagnitude > 0.0001f || RanCameraPerspective.IsFlat)
             {
                 // Example: a 100 pixel mouse drag at 0.35 turns the camera 35 degrees; the same
                 // swipe by touch at 0.22 turns it 22 degrees.
@@ -321,7 +321,7 @@ namespace RanUnityClient.World
                         }
                     }
 
-                    // Ease towards the stored angle while dragging.
+                    // Ease towards the stored angle.
                     pitch = Mathf.MoveTowards(
                         pitch,
                         RanCameraPerspective.FlatPitch,
@@ -331,7 +331,7 @@ namespace RanUnityClient.World
                 {
                     // Up (positive delta.y) pitches the camera up, looking down
                     // at the character. Drag down sweeps the camera under them.
-                    pitch = Mathf.Clamp(pitch - drag.y * speedPerPixel, minPitch, maxPitch);
+                    pitch = Mathf.Clamp(pitch + drag.y * speedPerPixel, minPitch, maxPitch);
                 }
             }
         }
