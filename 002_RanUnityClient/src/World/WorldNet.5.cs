@@ -236,7 +236,7 @@ namespace RanUnityClient.World
             bool hasWorn = payload.Length >= 36;
             int weaponSid = hasWorn ? BitConverter.ToInt32(payload, 20) : -1;
             int upperSid = hasWorn ? BitConverter.ToInt32(payload, 24) : -1;
-            int lowerSid = hasWorn ? BitConverter.ToInt32(payload, MoveRecordSize) : -1;
+            int lowerSid = hasWorn ? BitConverter.ToInt32(payload, 28) : -1;
             int footSid = hasWorn ? BitConverter.ToInt32(payload, 32) : -1;
             // 46 bytes adds the class, the slot mask, the riding flag and one more byte
             // for the vehicle.
@@ -246,7 +246,7 @@ namespace RanUnityClient.World
                 int slotMask = BitConverter.ToInt32(payload, 40);
                 RanVehicleClient.SetRemote(
                     gaiaId, classIndex, slotMask,
-                    payload[MobRecordSize] != 0, payload[45]);
+                    payload[44] != 0, payload[45]);
             }
             // 54 bytes adds the head and gloves slots.
             int headSid = payload.Length >= 54 ? BitConverter.ToInt32(payload, 46) : 0;
