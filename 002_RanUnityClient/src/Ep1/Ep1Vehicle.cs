@@ -570,7 +570,8 @@ public sealed class Ep1VehicleColorWindow : Ep1ListWindow
 		{
 			if (swatches[i] == null) continue;
 			swatches[i].color = Ep1Vehicle.ToColor(work[i]);
-			var o = swatches[i].GetComponent<Outline>() ?? swatches[i].gameObject.AddComponent<Outline>();
+			var o = swatches[i].GetComponent<Outline>();
+			if (o == null) o = swatches[i].gameObject.AddComponent<Outline>();
 			o.effectColor = i == selected ? new Color(1f, 0.85f, 0.2f) : new Color(0f, 0f, 0f, 0.6f);
 			o.effectDistance = new Vector2(2, -2);
 		}

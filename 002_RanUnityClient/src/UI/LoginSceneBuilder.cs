@@ -655,8 +655,8 @@ namespace RanUnityClient.UI
             // controller's fields to the new controls.
             GameObject controllerGO = UnityGameObject.Find("LoginController")
                 ?? new GameObject("LoginController");
-            LoginUIController controller = controllerGO.GetComponent<LoginUIController>()
-                ?? controllerGO.AddComponent<LoginUIController>();
+            LoginUIController controller = controllerGO.GetComponent<LoginUIController>();
+            if (controller == null) controller = controllerGO.AddComponent<LoginUIController>();
 
             // Tells the controller the register page is closing before the login form comes back.
             void CloseRegisterPage()
@@ -3218,8 +3218,8 @@ namespace RanUnityClient.UI
                 background.raycastTarget = false;
                 // Reuses the cover component if present. Apply runs on every call, so a new sprite
                 // is refitted.
-                CoverParentImage cover = background.GetComponent<CoverParentImage>()
-                    ?? background.gameObject.AddComponent<CoverParentImage>();
+                CoverParentImage cover = background.GetComponent<CoverParentImage>();
+                if (cover == null) cover = background.gameObject.AddComponent<CoverParentImage>();
                 cover.Apply();
                 Debug.Log("[LoginSceneBuilder] " + what + " background loaded: " + sprite.name);
             }

@@ -83,7 +83,8 @@ namespace RanUnityClient.World
             go.transform.localPosition = Vector3.zero;
             go.name = ModelChildName;
 
-            var animator = go.GetComponent<Animator>() ?? go.AddComponent<Animator>();
+            var animator = go.GetComponent<Animator>();
+            if (animator == null) animator = go.AddComponent<Animator>();
             var controller = WorldSceneBuilder.LoadLocomotionController(sex, weaponMid, weaponSid,
                 leftMid, leftSid, riding, classIndex, vehicleMid, vehicleSid);
             // If no controller is found, the animator keeps whatever controller it already had.

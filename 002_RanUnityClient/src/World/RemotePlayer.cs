@@ -373,7 +373,8 @@ namespace RanUnityClient.World
                 model.name = "Model";
                 RanAirborneLift.Attach(gameObject, ChaNum);
 
-                animator = model.GetComponent<Animator>() ?? model.AddComponent<Animator>();
+                animator = model.GetComponent<Animator>();
+                if (animator == null) animator = model.AddComponent<Animator>();
                 RuntimeAnimatorController lc = WorldSceneBuilder.LoadLocomotionController(
                     sex,
                     wornWeapon,

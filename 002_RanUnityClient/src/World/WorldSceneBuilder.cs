@@ -1009,7 +1009,8 @@ namespace RanUnityClient.World
             controller.stepOffset = Mathf.Max(0.3f, height * 0.22f);
             controller.skinWidth = Mathf.Max(0.01f, height * 0.01f);
 
-            Animator animator = model.GetComponent<Animator>() ?? model.AddComponent<Animator>();
+            Animator animator = model.GetComponent<Animator>();
+            if (animator == null) animator = model.AddComponent<Animator>();
             GameSession.OwnedItem held = GameSession.HeldAt(6);
             RuntimeAnimatorController locomotion = LoadLocomotionController(sex, GameSession.WeaponMid,
                 GameSession.WeaponSid, held.MainId, held.SubId, RanVehicleClient.IsRiding, -1, 0, 0);

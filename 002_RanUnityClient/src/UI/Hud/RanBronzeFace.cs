@@ -15,7 +15,8 @@ namespace RanUnityClient.UI.Hud
         public static void Attach(Image face)
         {
             if (face == null) return;
-            RanBronzeFace b = face.GetComponent<RanBronzeFace>() ?? face.gameObject.AddComponent<RanBronzeFace>();
+            RanBronzeFace b = face.GetComponent<RanBronzeFace>();
+            if (b == null) b = face.gameObject.AddComponent<RanBronzeFace>();
             b.face = face;
             b.enabled = true;
             b.Skin();
