@@ -363,7 +363,7 @@ namespace RanUnityClient.Tests
             finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
         }
 
-        // ---- issue 39: the GM panel's other commands, the MMR badge, the bonus time --------------------------------
+        // ---- the GM panel's other commands, the MMR badge, the bonus time --------------------------------
 
         /// <summary>Types into a GM panel field (when one is given), presses the button and waits for the server's answer in the
         /// system tab.</summary>

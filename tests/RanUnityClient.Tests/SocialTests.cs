@@ -431,7 +431,7 @@ namespace RanUnityClient.Tests
             b.Do("key G");
         }
 
-        // ---- issue 39: club battle, the join from the finder and the question-box option, refuse trade -------------------
+        // ---- club battle, the join from the finder and the question-box option, refuse trade -------------------
 
         /// <summary>Opens the club window (G) on its battle pane.</summary>
         static string BattlePane(PlayerDriver p, string text)

@@ -322,7 +322,7 @@ namespace RanUnityClient.Ep1
             }
         }
 
-        // ---------------------------------------------------- detail tab (Phase 32-1c)
+        // ---------------------------------------------------- detail tab
 
         /// <summary>
         /// Conditions + rewards (1:1 with DxWndPVPCDMDetail / DxCDMDetailItem).
@@ -395,7 +395,7 @@ namespace RanUnityClient.Ep1
             }
         }
 
-        // ---------------------------------------------------- ranking tab (Phase 32-2)
+        // ---------------------------------------------------- ranking tab
 
         /// <summary>
         /// Reference CDM ranking tab (1:1 with DxCDMRankItem / DxCdmClubRankDlgn / MyClub items).

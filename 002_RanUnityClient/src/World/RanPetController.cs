@@ -5,10 +5,10 @@ using RanUnityClient.UI.Hud;
 
 namespace RanUnityClient.World
 {
-    //  own pet ~ the state machine (PET_CLIENT_PLAN.md §5)
+    //  own pet ~ the state machine
 
     /// <summary>
-    /// RanPetController.cs — the LOCAL owner's pet (PET_CLIENT_PLAN.md §5).
+    /// RanPetController.cs — the LOCAL owner's pet.
     ///
     /// Drives the owner's own crow through the <see cref="RanPetView"/> on the same object.
     /// </summary>
@@ -60,7 +60,6 @@ namespace RanUnityClient.World
             }
         }
 
-        // PET_CLIENT_PLAN.md §3.1 / §5.1
         private const float PickupInterval = 1.0f;
         private const float PickupSearch   = 50f;
         private const float PickupReach    = 6f;
@@ -80,8 +79,8 @@ namespace RanUnityClient.World
             Vector3 d = pos - opos;         d.y = 0f;
             float odist = d.magnitude;
 
-            // §3.1 — sFollowPos = pet - owner, y zeroed
-            // §5.1 — pet wants a pickup AND is within the leash
+            // sFollowPos = pet - owner, y zeroed
+            // pet wants a pickup AND is within the leash
             if (RanPetClient.AnyPickupSkill && RanGroundDrops.Instance != null && odist < PetLeash)
             {
                 // The pickup branch runs only with a pickup skill, a drop manager, and the pet
@@ -126,7 +125,7 @@ namespace RanUnityClient.World
                 pickupDropId = 0;
             }
 
-            // §5.2 — gate 40, run beyond 60; follow point 20 from the owner on the pet's side
+            // gate 40, run beyond 60; follow point 20 from the owner on the pet's side
             if (odist > 40f)
             {
                 // The follow gate is 40 and running starts beyond 60. At 50 the pet walks, and at
@@ -137,7 +136,7 @@ namespace RanUnityClient.World
                 bool run = odist > 60f;
                 view.GoTo(goal, run);
 
-                // §4.2 — do not flood the bus; resend is paced, and goes out after a stop
+                // do not flood the bus; resend is paced, and goes out after a stop
                 // or when the goal has moved
                 if (now >= nextSend)
                 {
@@ -205,7 +204,7 @@ namespace RanUnityClient.World
         /// Starts true, so no stop is sent before the first goto.
         /// </summary>
         private bool stoppedSent = true;
-        private readonly List<int> pending = new List<int>();    // own-sent moves awaiting ack (§4.2.1)
+        private readonly List<int> pending = new List<int>();    // own-sent moves awaiting ack
     }
 
     /// <summary>
