@@ -165,7 +165,6 @@ namespace UnityEngine
             return new Ray(a, (b - a).normalized);
         }
         public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
-        public Ray ScreenPointToRay(Vector2 position) => ScreenPointToRay((Vector3)position);
 
         public void Render() { }
     }

@@ -170,8 +170,6 @@ namespace UnityEngine
             Init(width, height, format, hasMipMap);
             return true;
         }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
 
         /// <summary>Copies from RenderTexture.active (what Graphics.Blit and GL.Clear left there) into this texture.</summary>
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)

@@ -100,7 +100,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
 
         // ---- local values ----
         public Vector3 localPosition { get => m_localPosition; set { m_localPosition = value; hasChanged = true; LocalPositionSet(); } }
