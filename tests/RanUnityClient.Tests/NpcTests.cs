@@ -72,6 +72,13 @@ namespace RanUnityClient.Tests
             Assert.Contains("Label  text=\"[Quest] A first errand\"", page);
             Assert.Contains("Label  text=\"Back\"", page);
             Assert.DoesNotContain("What is there to do here?", page);
+            p.Do("press " + FirstRow + " 1");                                                // the quest row held: its reward, the quest not taken
+            page = p.Until(Talk, "GiftTip");
+            Assert.Contains("L2  text=\"Money : 1000\"", page);
+            Assert.Contains("Label  text=\"[Quest] A first errand\"", page);
+            Assert.DoesNotContain("A First Errand", p.Screen("QuestTracker"));
+            p.Do("click " + Talk + "/GiftTipCatcher");
+            p.Until(Talk, s => !s.Contains("GiftTip"));
             CloseTalk(p);
 
             Assert.Null(p.Screen("NpcTalkPrompt"));
@@ -165,6 +172,16 @@ namespace RanUnityClient.Tests
             p.Until(Pane + "/Money", "700 Gold");
             p.Do("click " + Shop + "/Tab3");
             p.Until(Shop + "/Grid", "SellCell_" + Bought);
+            p.Do("click " + Cells + "SellCell_7");                                                // the whetstones ticked, then the jacket before them worn
+            Assert.Contains("Name  text=\"Whetstone\"", p.Screen(Pane));
+            UseFromBag(p, "Cell2", "Quilted Jacket");
+            p.Do("key I");
+            p.Until(Shop + "/Grid", s => !s.Contains("SellCell_" + Bought));
+            p.Do("click " + Pane + "/ActionBtn");                                                // nothing ticked now: the ore after them not sold
+            p.Until("NoticePill", "เลือกไอเทมที่จะขายก่อน");
+            p.Do("click " + Cells + "SellCell_7");
+            Assert.Contains("Name  text=\"Iron Ore\"", p.Screen(Pane));
+            Assert.Contains("700 Gold", p.Screen(Pane + "/Money"));
         }
 
         [Fact]
