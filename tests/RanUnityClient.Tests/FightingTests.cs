@@ -74,6 +74,10 @@ namespace RanUnityClient.Tests
             p.Do("wait 3.5");
             p.Do("key Digit1");
             p.Until("ChatPeek", "Not enough MP.");
+            p.Do("key K");
+            Assert.Contains("Why  text=\"เลเวล 2\"", p.Until("Skill_0_0", "Up  button disabled"));   // its next rank wants level 2
+            p.Until("Layout_vitals", s => { p.Do("key F"); return s.Contains("Lv.2"); }, 90);   // fights on, the window open
+            Assert.DoesNotContain("Why", p.Until("Skill_0_0", "Up  button interactable"));    // the row follows the level
             Leave(p);
         }
 
