@@ -148,10 +148,10 @@ namespace RanUnityClient.UI.Hud
                 lbl.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(13f * Scale));
                 tabLabels[i] = lbl;
 
-                RanHudButton seghud = seg.gameObject.AddComponent<RanHudButton>();
-                seghud.Id = "skillpick_tab" + i;
-                seghud.Init(segImg, null);
-                seghud.Released += delegate { page = captured; Redraw(); };
+                RanHudButton tabButton = seg.gameObject.AddComponent<RanHudButton>();
+                tabButton.Id = "skillpick_tab" + i;
+                tabButton.Init(segImg, null);
+                tabButton.Released += delegate { page = captured; Redraw(); };
             }
 
             // 2 x 5 grid of the ten cells, read left to right, top row first.
@@ -177,18 +177,18 @@ namespace RanUnityClient.UI.Hud
                 back.raycastTarget = true;
                 slotFaces[i] = back;
 
-                RectTransform siqon = Place(cell, "I", new Vector4(9f, 9f, Design.Cell - 18f, Design.Cell - 18f));
-                slotIcons[i] = siqon.gameObject.AddComponent<RawImage>();
+                RectTransform iconRect = Place(cell, "I", new Vector4(9f, 9f, Design.Cell - 18f, Design.Cell - 18f));
+                slotIcons[i] = iconRect.gameObject.AddComponent<RawImage>();
                 slotIcons[i].raycastTarget = false;
 
                 Text num = TextAt(cell, "N", new Vector4(4f, 2f, 24f, 18f),
                                   ((i + 1) % 10).ToString(), TextAnchor.UpperLeft, RanGlass.Faint);
                 num.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(11f * Scale));
 
-                RanHudButton chudbtn = cell.gameObject.AddComponent<RanHudButton>();
-                chudbtn.Id = "skillpick_slot" + i;
-                chudbtn.Init(back, null);
-                chudbtn.Released += delegate { Pick(captured); };
+                RanHudButton slotButton = cell.gameObject.AddComponent<RanHudButton>();
+                slotButton.Id = "skillpick_slot" + i;
+                slotButton.Init(back, null);
+                slotButton.Released += delegate { Pick(captured); };
             }
 
             // The hint: tap a cell to place the skill; tapping the cell that
