@@ -283,7 +283,7 @@ namespace RanUnityClient.UI.Hud
                 GameSession.OwnedItem? stack = RanPetClient.Accessories[i];
                 float xx = i * (slotW + 12f);
                 RectTransform slot = Place(pane, "Acc" + i, new Vector4(xx, y, slotW, 44f));
-                Image fong = slot.gameObject.AddComponent<Image>(); fong.color = new UnityEngine.Color(0.06f, 0.065f, 0.08f, 1f); fong.raycastTarget = false;
+                Image slotBack = slot.gameObject.AddComponent<Image>(); slotBack.color = new UnityEngine.Color(0.06f, 0.065f, 0.08f, 1f); slotBack.raycastTarget = false;
                 RanPartyWindowParts.Outline(slot, RowEdge);
                 Label(slot, "Cap", new Vector4(8f, 2f, slotW - 16f, 18f), i == 0 ? Tr.T("ช่อง A") : Tr.T("ช่อง B"), TextOff, TextAnchor.MiddleLeft);
                 // Items missing from the table show as "mainId/subId".
