@@ -326,7 +326,7 @@ namespace RanUnityClient.UI.Hud
                 rowBg[i].gameObject.SetActive(has);
                 if (!has) continue;
                 var e = top[i];
-                bool melmeVikw = IsMine(e, mine);
+                bool mineRow = IsMine(e, mine);
                 bool ownerRow = dead && e.ChaNum == ownerChaNum;
                 rank[i].text = (i + 1).ToString();
                 rank[i].color = ownerRow ? Gold : Dim;
@@ -338,18 +338,18 @@ namespace RanUnityClient.UI.Hud
                     whoRaw[i] = raw;
                     FitName(who[i], raw, NameW);
                 }
-                who[i].color = ownerRow ? Gold : melmeVikw ? Mine : Ink;
+                who[i].color = ownerRow ? Gold : mineRow ? Mine : Ink;
                 amount[i].text = Compact(e.Damage);
                 amount[i].color = who[i].color;
                 // A negative Dps means there is no reading, and the cell is left blank.
                 dps[i].text = e.Dps >= 0 ? Compact(e.Dps) + "/s" : string.Empty;
-                dps[i].color = ownerRow || melmeVikw ? who[i].color : Dim;
+                dps[i].color = ownerRow || mineRow ? who[i].color : Dim;
 
                 // Bar length is this entry's share of total damage. 2,500 of 10,000 gives 172 ×
                 // 0.25 = 43 px. The clamp keeps an entry larger than total within the name column.
                 float w = total > 0 ? NameW * Mathf.Clamp01(e.Damage / (float)total) : 0;
                 share[i].rectTransform.sizeDelta = new Vector2(w, 2);
-                share[i].color = ownerRow ? Gold : melmeVikw ? RanGlass.MintBar : new Color(1, 1, 1, .32f);
+                share[i].color = ownerRow ? Gold : mineRow ? RanGlass.MintBar : new Color(1, 1, 1, .32f);
             }
         }
 
