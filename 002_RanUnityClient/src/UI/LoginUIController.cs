@@ -2283,7 +2283,7 @@ namespace RanUnityClient.UI
             int spirit      = BitConverter.ToUInt16(payload, 54);
             int statPoint   = BitConverter.ToUInt16(payload, 56);
             int money       = BitConverter.ToUInt16(payload, 58);
-            int tALiving    = BitConverter.ToInt32(payload, 60);
+            int skillPoint  = BitConverter.ToInt32(payload, 60);
             long exp        = BitConverter.ToInt64(payload, 64);
             // A payload of 144 bytes or more carries a 64-bit max exp at 136. Otherwise the 32-bit
             // value at 72, just after the 8-byte exp at 64, is used.
@@ -2321,7 +2321,7 @@ namespace RanUnityClient.UI
                       $"HP={hp}/{maxHp} MP={mp}/{maxMp} SP={sp}/{maxSp} exp={exp}");
             GameSession.SetVitals(hp, maxHp, mp, maxMp, sp, maxSp,
                 str: strength, sta: stamina, dex: 0, intel: vitality, spirit: spirit, power: power,
-                statPoint: statPoint, skillPoint: tALiving,
+                statPoint: statPoint, skillPoint: skillPoint,
                 exp: exp,
                 money: money,
                 bright: maxCp);
