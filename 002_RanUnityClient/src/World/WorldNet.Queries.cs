@@ -299,9 +299,9 @@ namespace RanUnityClient.World
                 // The vehicle block is two ints, a flag byte and one more byte, 10 bytes in all.
                 if (payload.Length >= at + 10)
                 {
-                    int vitemw = BitConverter.ToInt32(payload, at);
-                    int vitems = BitConverter.ToInt32(payload, at + 4);
-                    RanVehicleClient.SetRemote(gaeaId, vitemw, vitems,
+                    int vehMid = BitConverter.ToInt32(payload, at);
+                    int vehSid = BitConverter.ToInt32(payload, at + 4);
+                    RanVehicleClient.SetRemote(gaeaId, vehMid, vehSid,
                         payload[at + 8] != 0, payload[at + 9]);
                     at += 10;
                 // This block sits inside the vehicle block, so stall, school, title, karma, grade,
