@@ -315,7 +315,7 @@ namespace RanUnityClient.World
             int chaNum = BitConverter.ToInt32(payload, 0);
             int emType = BitConverter.ToInt32(payload, 4);
             float keep = BitConverter.ToSingle(payload, 8);
-            int dealy = BitConverter.ToInt32(payload, 12);
+            int delay = BitConverter.ToInt32(payload, 12);
             int keepTime = BitConverter.ToInt32(payload, 16);
             // Type 0 carries nothing to show.
             if (emType == 0) return;
@@ -333,7 +333,7 @@ namespace RanUnityClient.World
                     qd.Play(emType);
                     // The kinds that hold for a while; their end comes from HandleQItemFactEnd.
                     switch (emType) { case 1: case 2: case 3: case 4: case 6: case 9: case 10: case 11:
-                        qd.KeepStart(emType, keep, dealy, keepTime); break; }
+                        qd.KeepStart(emType, keep, delay, keepTime); break; }
                 }
                 string label = RanUnityClient.UI.Hud.RanQuestionItemDisplay.TypeName(emType);
                 if (!string.IsNullOrEmpty(label)) RanUnityClient.UI.Hud.RanHudMobile.Instance?.AddChatLine(label);
