@@ -332,7 +332,7 @@ namespace GameServer
         private void PutBack(long guid, int mid, int sid) =>
             ch.Items.Add(new HeldItem { Guid = guid, Mid = mid, Sid = sid, Cell = FreeCell() });
 
-        /// <summary>An item record as TryReadItemRecord reads it: i32 mid, sid, count, i64 ugb, u8 sb, color,
+        /// <summary>An item record as TryReadItemRecord reads it: i32 mid, sid, count, i64 bornTime, u8 sb, color,
         /// grade, 5 random bytes, i64 guid, u8 option count (0), u8 tail length (0).</summary>
         private static Pw ItemRecord(Pw w, int mid, int sid, int count, long guid) =>
             w.I32(mid).I32(sid).I32(count).I64(0).U8(0).U8(0).U8(0).Raw(new byte[5]).I64(guid).U8(0).U8(0);

@@ -296,7 +296,7 @@ namespace RanUnityClient.World
             int mid = BitConverter.ToInt32(p, o); o += 4;
             int sid = BitConverter.ToInt32(p, o); o += 4;
             int count = BitConverter.ToInt32(p, o); o += 4;
-            long ugb = BitConverter.ToInt64(p, o); o += 8;
+            long bornTime = BitConverter.ToInt64(p, o); o += 8;
             byte sb = p[o++];
             byte color = p[o++];
             byte grade = p[o++];
@@ -315,7 +315,7 @@ namespace RanUnityClient.World
                 short value = BitConverter.ToInt16(p, o); o += 2;
                 opts[i] = new GC.ItemOption(type, value);
             }
-            item = new GC.OwnedItem(slot, mid, sid, count, guid, sb, color, grade, rands, ugb, opts);
+            item = new GC.OwnedItem(slot, mid, sid, count, guid, sb, color, grade, rands, bornTime, opts);
 
             // Extension tail: u8 len + blocks. Bit0 wrap flag · bit1 pet binding (u32 cardMid, u32 cardSid).
             if (o < p.Length)
