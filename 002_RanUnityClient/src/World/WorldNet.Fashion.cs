@@ -4,9 +4,6 @@ using System.IO;
 using System.Text;
 using RanUnityClient.Network;
 using UnityEngine;
-using NetMsgType = RanUnityClient.Network.NetMsgType;
-using PH = RanUnityClient.Network.PacketHandler;
-using GC = RanUnityClient.Network.GameSession;
 using Hud = RanUnityClient.UI.Hud;
 
 namespace RanUnityClient.World
@@ -183,7 +180,7 @@ namespace RanUnityClient.World
             o += 4;
             // The capacity is bounded by how many minimum-size rows the remaining bytes could
             // hold, so a large or negative count can't force a big allocation.
-            var equip = new List<GC.OwnedItem>(Mathf.Clamp(total, 0, (payload.Length - o) / (4 + ItemRecordMin)));
+            var equip = new List<GameSession.OwnedItem>(Mathf.Clamp(total, 0, (payload.Length - o) / (4 + ItemRecordMin)));
             for (int i = 0; i < total && o + 4 + ItemRecordMin <= payload.Length; i++)
             {
                 int slot = BitConverter.ToInt32(payload, o);
@@ -195,7 +192,7 @@ namespace RanUnityClient.World
             }
 
             // Bag block (u32 count) — optional.
-            var bag = new List<GC.OwnedItem>();
+            var bag = new List<GameSession.OwnedItem>();
             // Payloads without the bag block give an empty bag.
             if (o + 4 <= payload.Length)
             {
@@ -253,19 +250,19 @@ namespace RanUnityClient.World
         private static void RedressSelfIfLookChanged()
         {
             var (handSid, handColor) = WornLookColor(3);
-            var (lHandSid, lHandColor) = WornLookColor(GC.HandSlot(6));
+            var (lHandSid, lHandColor) = WornLookColor(GameSession.HandSlot(6));
             var (slot19Sid, slot19Color) = WornLookColor(19);
             var (headSid, headColor) = WornLookColor(0);
             var (upperSid, upperColor) = WornLookColor(1);
             var (lowerSid, lowerColor) = WornLookColor(2);
             var (footSid, footColor) = WornLookColor(4);
-            var (rHandSid, rHandColor) = WornLookColor(GC.HandSlot(5));
+            var (rHandSid, rHandColor) = WornLookColor(GameSession.HandSlot(5));
             // This string is the diff key. Any change in worn id or colour, riding state, vehicle,
             // hair, hair colour or face produces a new key.
             var look = $"{upperSid}/{upperColor},{lowerSid}/{lowerColor},{footSid}/{footColor},{rHandSid}/{rHandColor}," +
                        $"{headSid}/{headColor},{handSid}/{handColor},{lHandSid}/{lHandColor},{slot19Sid}/{slot19Color}" +
                        $",ride={(RanVehicleClient.IsRiding ? 1 : 0)}:{RanVehicleClient.VehMid}/{RanVehicleClient.VehSid}" +
-                       $",hair={GC.Hair}:{GC.HairColor},face={GC.Face}";
+                       $",hair={GameSession.Hair}:{GameSession.HairColor},face={GameSession.Face}";
             if (look == lastSelfLook) return;
             // The look is stored before the player lookup. If no player object exists yet, the
             // same look is not retried until ForceRedressSelf clears it.
@@ -274,8 +271,8 @@ namespace RanUnityClient.World
             var go = GameObject.FindWithTag("Player") ?? GameObject.Find("PlayerCharacter") ?? GameObject.Find("Player");
             if (go == null) return;
             var animator = RanCharacterDress.Redress(
-                go, GC.Sex, GC.ClassIndex, GC.Face, GC.Hair,
-                rHandSid, upperSid, lowerSid, footSid, GC.HairColor,
+                go, GameSession.Sex, GameSession.ClassIndex, GameSession.Face, GameSession.Hair,
+                rHandSid, upperSid, lowerSid, footSid, GameSession.HairColor,
                 rHandColor, upperColor, lowerColor, footColor,
                 0, 0,
                 RanVehicleClient.VehMid, RanVehicleClient.VehSid, RanVehicleClient.IsRiding,
@@ -289,7 +286,7 @@ namespace RanUnityClient.World
             Debug.Log($"[dress] worn list arrived - re-dressed the local character ({look}).");
         }
 
-        public static bool TryReadItemRecord(byte[] p, ref int o, int slot, out GC.OwnedItem item)
+        public static bool TryReadItemRecord(byte[] p, ref int o, int slot, out GameSession.OwnedItem item)
         {
             item = default;
             if (o + ItemRecordMin > p.Length) return false;
@@ -308,14 +305,14 @@ namespace RanUnityClient.World
             // them, and a shortfall fails the whole record so the caller's loop stops there.
             if (o + optCount * 3 + 1 > p.Length) return false;
             // When there are no options the item holds null rather than an empty array.
-            GC.ItemOption[] opts = optCount == 0 ? null : new GC.ItemOption[optCount];
+            GameSession.ItemOption[] opts = optCount == 0 ? null : new GameSession.ItemOption[optCount];
             for (int i = 0; i < optCount; i++)
             {
                 byte type = p[o++];
                 short value = BitConverter.ToInt16(p, o); o += 2;
-                opts[i] = new GC.ItemOption(type, value);
+                opts[i] = new GameSession.ItemOption(type, value);
             }
-            item = new GC.OwnedItem(slot, mid, sid, count, guid, sb, color, grade, rands, bornTime, opts);
+            item = new GameSession.OwnedItem(slot, mid, sid, count, guid, sb, color, grade, rands, bornTime, opts);
 
             // Extension tail: u8 len + blocks. Bit0 wrap flag · bit1 pet binding (u32 cardMid, u32 cardSid).
             if (o < p.Length)
@@ -407,7 +404,7 @@ namespace RanUnityClient.World
         private static void Send(NetMsgType type, byte[] body)
         {
             if (NetworkManager.Instance == null) return;
-            NetworkManager.Instance.SendData(PH.CreatePacket((uint)type, body));
+            NetworkManager.Instance.SendData(PacketHandler.CreatePacket((uint)type, body));
         }
 
         public void SendInvenLineCardUse(long guid)
@@ -450,7 +447,7 @@ namespace RanUnityClient.World
             Send(NetMsgType.NET_MSG_AUTO_SELL_BOT_STATE, Body(running));
         }
 
-        public void SendAutoSellRemote(IReadOnlyList<GC.OwnedItem> rows)
+        public void SendAutoSellRemote(IReadOnlyList<GameSession.OwnedItem> rows)
         {
             // An empty or null list sends nothing.
             if (NetworkManager.Instance == null || rows == null || rows.Count == 0) return;
@@ -470,7 +467,7 @@ namespace RanUnityClient.World
 
             // This packet is built directly rather than through Send, so the manager null check
             // above stands in for Send's.
-            NetworkManager.Instance.SendData(PH.CreatePacket(9633u, buf));
+            NetworkManager.Instance.SendData(PacketHandler.CreatePacket(9633u, buf));
         }
 
         // ---- Item money exchange ----
@@ -625,7 +622,7 @@ namespace RanUnityClient.World
             {
                 // The new look is stored in the session before the forced redress so that the
                 // redress reads it.
-                GC.SetLook(kind, value);
+                GameSession.SetLook(kind, value);
                 // Force redress regardless of the worn-list diff.
                 ForceRedressSelf();
             }
@@ -644,7 +641,7 @@ namespace RanUnityClient.World
             string newName = len > 0 && p.Length >= 6 + len ? Encoding.UTF8.GetString(p, 6, len) : string.Empty;
             if (num == 1)
             {
-                GC.SetChaName(newName);           // keep the HUD label in sync
+                GameSession.SetChaName(newName);           // keep the HUD label in sync
                 Hud.RanHudMobile.Instance?.ShowNotice(Tr.F("เปลี่ยนชื่อเป็น '{0}' แล้ว", newName));
             }
             else
