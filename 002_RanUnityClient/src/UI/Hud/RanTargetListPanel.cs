@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
-using WorldNetIO = RanUnityClient.World.WorldNet;
 
 namespace RanUnityClient.UI.Hud
 {
@@ -110,7 +109,7 @@ namespace RanUnityClient.UI.Hud
         bool litIsPlayer;
         readonly List<Row> rows = new List<Row>();
         readonly List<(RemotePlayer actor, float distSq)> players = new List<(RemotePlayer, float)>();
-        readonly List<WorldNetIO.MobListEntry> mobs = new List<WorldNetIO.MobListEntry>();
+        readonly List<WorldNet.MobListEntry> mobs = new List<WorldNet.MobListEntry>();
 
         // ---- construction ------------------------------------------------------------------
 
@@ -411,9 +410,9 @@ namespace RanUnityClient.UI.Hud
                 // 150 is the range used when there is no combat controller.
                 float range = combat != null ? combat.CycleRange : 150f;
                 CollectPlayers(from, range, cam);
-                if (WorldNetIO.Instance != null)
+                if (WorldNet.Instance != null)
                     // Visible enemies only.
-                    WorldNetIO.Instance.CollectAliveMobsSorted(from, range, true, mobs);
+                    WorldNet.Instance.CollectAliveMobsSorted(from, range, true, mobs);
             }
 
             int tab = Tab;
@@ -514,7 +513,7 @@ namespace RanUnityClient.UI.Hud
             row.Initial.text = tex != null ? "" : RanCharClassWord.Abbrev(cls);
         }
 
-        void FillMob(Row row, WorldNetIO.MobListEntry e, ref int faceBudget)
+        void FillMob(Row row, WorldNet.MobListEntry e, ref int faceBudget)
         {
             row.Id = e.GaeaId;
             row.IsPlayer = false;
