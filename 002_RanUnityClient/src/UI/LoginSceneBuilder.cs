@@ -6,9 +6,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.UI;
 using Camera = UnityEngine.Camera;
-using UnityGameObject = UnityEngine.GameObject;
-using UnityRenderMode = UnityEngine.RenderMode;
-using UnityTexture2D = UnityEngine.Texture2D;
 using Button = UnityEngine.UI.Button;
 using Font = UnityEngine.Font;
 using GameObject = UnityEngine.GameObject;
@@ -300,7 +297,7 @@ namespace RanUnityClient.UI
 
             // ApplyLoginLanguage renames the old canvas before destroying it, so this lookup does
             // not find a canvas that is only waiting for its deferred Destroy.
-            var existing = UnityGameObject.Find("LoginCanvas");
+            var existing = GameObject.Find("LoginCanvas");
             if (existing != null)
             {
                 var back = existing.transform.Find("Background");
@@ -313,7 +310,7 @@ namespace RanUnityClient.UI
                 return;
             }
 
-            UnityGameObject canvasGO = new UnityGameObject(
+            GameObject canvasGO = new GameObject(
                 "LoginCanvas",
                 typeof(Canvas),
                 typeof(CanvasScaler),
@@ -321,7 +318,7 @@ namespace RanUnityClient.UI
             Ep1ReadableText.Ensure();
 
             Canvas canvas = canvasGO.GetComponent<Canvas>();
-            canvas.renderMode = UnityRenderMode.ScreenSpaceOverlay;
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
 
             CanvasScaler scaler = canvasGO.GetComponent<CanvasScaler>();
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
@@ -653,7 +650,7 @@ namespace RanUnityClient.UI
 
             // Reused across rebuilds such as a language switch. Each build rewires the
             // controller's fields to the new controls.
-            GameObject controllerGO = UnityGameObject.Find("LoginController")
+            GameObject controllerGO = GameObject.Find("LoginController")
                 ?? new GameObject("LoginController");
             LoginUIController controller = controllerGO.GetComponent<LoginUIController>();
             if (controller == null) controller = controllerGO.AddComponent<LoginUIController>();
@@ -838,7 +835,7 @@ namespace RanUnityClient.UI
             Action onUserPanel = null)
         {
             // Does nothing without the login canvas, since every page hangs off it.
-            GameObject canvasGO = UnityGameObject.Find("LoginCanvas");
+            GameObject canvasGO = GameObject.Find("LoginCanvas");
             if (canvasGO == null)
             {
                 return;
@@ -1762,7 +1759,7 @@ namespace RanUnityClient.UI
             // Builds the two-step create page. Step one picks school, sex and class; step two
             // picks face, hair, hair colour and name. onCreateCharacter receives name, class
             // index, school, face, hair, sex and packed hair colour, in that order.
-            GameObject canvasGO = UnityGameObject.Find("LoginCanvas");
+            GameObject canvasGO = GameObject.Find("LoginCanvas");
             if (canvasGO == null)
             {
                 return;
@@ -2515,7 +2512,7 @@ namespace RanUnityClient.UI
         /// </summary>
         public static void ShowPinPad(string headerText, Action<string> onConfirm, Action onCancel = null)
         {
-            GameObject canvasGO = UnityGameObject.Find("LoginCanvas");
+            GameObject canvasGO = GameObject.Find("LoginCanvas");
             if (canvasGO == null)
             {
                 return;
@@ -2561,7 +2558,7 @@ namespace RanUnityClient.UI
         /// <summary>Closes the PIN pad if it is open.</summary>
         public static void HidePinPad()
         {
-            GameObject canvasGO = UnityGameObject.Find("LoginCanvas");
+            GameObject canvasGO = GameObject.Find("LoginCanvas");
             if (canvasGO != null)
             {
                 DestroyChildPanel(canvasGO.transform, "PinPanel");
@@ -2574,7 +2571,7 @@ namespace RanUnityClient.UI
         /// </summary>
         public static void ShowLoginPage()
         {
-            GameObject canvasGO = UnityGameObject.Find("LoginCanvas");
+            GameObject canvasGO = GameObject.Find("LoginCanvas");
             if (canvasGO == null)
             {
                 return;
@@ -2611,7 +2608,7 @@ namespace RanUnityClient.UI
         public static void ShowServerSelect(IReadOnlyList<WorldEntry> worlds, Action<int> onSelectServer,
             Action onBackToLogin = null)
         {
-            GameObject canvasGO = UnityGameObject.Find("LoginCanvas");
+            GameObject canvasGO = GameObject.Find("LoginCanvas");
             if (canvasGO == null)
             {
                 return;
@@ -2832,7 +2829,7 @@ namespace RanUnityClient.UI
         /// <summary>Shows the post-download patch history as a modal over the login canvas.</summary>
         public static void ShowPatchNotes(string title, string body, Action onClose)
         {
-            var canvas = UnityGameObject.Find("LoginCanvas");
+            var canvas = GameObject.Find("LoginCanvas");
             if (canvas == null) return;
             // Replaces any patch notes already open.
             DestroyChildPanel(canvas.transform, PatchNotesPanelName);
@@ -2880,7 +2877,7 @@ namespace RanUnityClient.UI
         /// <summary>Shows or hides the login page's update-notes button (hidden until history exists).</summary>
         public static void SetPatchNotesButton(bool visible)
         {
-            var canvas = UnityGameObject.Find("LoginCanvas");
+            var canvas = GameObject.Find("LoginCanvas");
             var btn = canvas != null ? canvas.transform.Find(PatchNotesButtonName) : null;
             if (btn != null) btn.gameObject.SetActive(visible); // null-safe: not built yet
         }
@@ -2891,7 +2888,7 @@ namespace RanUnityClient.UI
         /// </summary>
         public static bool LoginFormShowing()
         {
-            var canvas = UnityGameObject.Find("LoginCanvas");
+            var canvas = GameObject.Find("LoginCanvas");
             if (canvas == null) return false;
             var panel = canvas.transform.Find("LoginPanel");
             // activeInHierarchy means the form counts only when its whole parent chain is active.
@@ -2916,7 +2913,7 @@ namespace RanUnityClient.UI
         /// </summary>
         public static void ShowLoginWaitNotice(string message, Action onCancel)
         {
-            var canvasGO = UnityGameObject.Find("LoginCanvas");
+            var canvasGO = GameObject.Find("LoginCanvas");
             if (canvasGO == null) return;
             DestroyChildPanel(canvasGO.transform, LoginWaitNoticeName);
 
@@ -2957,7 +2954,7 @@ namespace RanUnityClient.UI
         /// <summary>Dismisses the login wait modal.</summary>
         public static void HideLoginWaitNotice()
         {
-            var canvasGO = UnityGameObject.Find("LoginCanvas");
+            var canvasGO = GameObject.Find("LoginCanvas");
             if (canvasGO == null) return;
             DestroyChildPanel(canvasGO.transform, LoginWaitNoticeName);
         }
@@ -2969,7 +2966,7 @@ namespace RanUnityClient.UI
         public static void ShowConfirmDialog(string title, string message, string confirmLabel,
             Action onConfirm, Action onCancel = null, int countdownSeconds = 0)
         {
-            var canvasGO = UnityGameObject.Find("LoginCanvas");
+            var canvasGO = GameObject.Find("LoginCanvas");
             if (canvasGO == null)
             {
                 return;
