@@ -241,72 +241,72 @@ namespace RanUnityClient.Ep1
 
     protected override void BuildContent()
     {
-      RectTransform transform1 = this.Place(this.Body, "Back", new Vector4(0.0f, 0.0f, 400f, 300f));
-      Image image1 = transform1.gameObject.AddComponent<Image>();
-      image1.color = Ep1OddEvenWindow.PanelBack;
-      ((Graphic) image1).raycastTarget = false;
-      RanPartyWindowParts.Outline(transform1, Ep1OddEvenWindow.PanelEdge);
-      float num1 = 372f;
-      this.info = this.TextAt(this.Body, "Info", new Vector4(14f, 8f, num1, 52f), string.Empty, TextAnchor.MiddleCenter, new Color?(Ep1OddEvenWindow.TextOn));
+      RectTransform backRect = this.Place(this.Body, "Back", new Vector4(0.0f, 0.0f, 400f, 300f));
+      Image back = backRect.gameObject.AddComponent<Image>();
+      back.color = Ep1OddEvenWindow.PanelBack;
+      ((Graphic) back).raycastTarget = false;
+      RanPartyWindowParts.Outline(backRect, Ep1OddEvenWindow.PanelEdge);
+      float innerW = 372f;
+      this.info = this.TextAt(this.Body, "Info", new Vector4(14f, 8f, innerW, 52f), string.Empty, TextAnchor.MiddleCenter, new Color?(Ep1OddEvenWindow.TextOn));
       this.info.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(14f * this.Scale));
       this.info.horizontalOverflow = HorizontalWrapMode.Wrap;
       RanAtlasWindow.WrapInside(this.info, 1);
-      this.betRow = this.Place(this.Body, "BetRow", new Vector4(14f, 66f, num1, 40f));
+      this.betRow = this.Place(this.Body, "BetRow", new Vector4(14f, 66f, innerW, 40f));
       this.betLabel = this.TextAt(this.betRow, "L", new Vector4(0.0f, 0.0f, 90f, 40f), RanGameWord.Get("GAMBLE_BETGET"), TextAnchor.MiddleLeft, new Color?(Ep1OddEvenWindow.Gold));
       this.betLabel.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(13f * this.Scale));
-      RectTransform transform2 = this.Place(this.betRow, "Field", new Vector4(96f, 0.0f, num1 - 96f, 40f));
-      Image image2 = transform2.gameObject.AddComponent<Image>();
-      image2.color = Ep1OddEvenWindow.FieldBack;
-      ((Graphic) image2).raycastTarget = true;
-      RanPartyWindowParts.Outline(transform2, Ep1OddEvenWindow.PanelEdge);
-      Text text = this.TextAt(transform2, "Text", new Vector4(8f, 0.0f, num1 - 96f - 16f, 40f), string.Empty, TextAnchor.MiddleRight, new Color?(Ep1OddEvenWindow.TextOn));
+      RectTransform fieldRect = this.Place(this.betRow, "Field", new Vector4(96f, 0.0f, innerW - 96f, 40f));
+      Image fieldBack = fieldRect.gameObject.AddComponent<Image>();
+      fieldBack.color = Ep1OddEvenWindow.FieldBack;
+      ((Graphic) fieldBack).raycastTarget = true;
+      RanPartyWindowParts.Outline(fieldRect, Ep1OddEvenWindow.PanelEdge);
+      Text text = this.TextAt(fieldRect, "Text", new Vector4(8f, 0.0f, innerW - 96f - 16f, 40f), string.Empty, TextAnchor.MiddleRight, new Color?(Ep1OddEvenWindow.TextOn));
       text.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(14f * this.Scale));
       // Typed digits are shown as is, never read as markup.
       text.supportRichText = false;
-      this.betField = ((Component) transform2).gameObject.AddComponent<InputField>();
+      this.betField = ((Component) fieldRect).gameObject.AddComponent<InputField>();
       this.betField.textComponent = text;
       // Ten digits hold the largest U32 limit, 4,294,967,295.
       this.betField.characterLimit = 10;
       this.betField.contentType = InputField.ContentType.IntegerNumber;
       this.betField.lineType = InputField.LineType.SingleLine;
       this.betField.onValueChanged.AddListener((UnityEngine.Events.UnityAction<string>) (_ => this.RefreshGet()));
-      this.getRow = this.Place(this.Body, "GetRow", new Vector4(14f, 112f, num1, 32f));
+      this.getRow = this.Place(this.Body, "GetRow", new Vector4(14f, 112f, innerW, 32f));
       this.getLabel = this.TextAt(this.getRow, "L", new Vector4(0.0f, 0.0f, 90f, 32f), RanGameWord.Get("GAMBLE_BETGET", 1), TextAnchor.MiddleLeft, new Color?(Ep1OddEvenWindow.Gold));
       this.getLabel.fontSize = this.betLabel.fontSize;
-      this.getValue = this.TextAt(this.getRow, "V", new Vector4(96f, 0.0f, num1 - 104f, 32f), string.Empty, TextAnchor.MiddleRight, new Color?(Ep1OddEvenWindow.TextOn));
+      this.getValue = this.TextAt(this.getRow, "V", new Vector4(96f, 0.0f, innerW - 104f, 32f), string.Empty, TextAnchor.MiddleRight, new Color?(Ep1OddEvenWindow.TextOn));
       this.getValue.fontSize = this.betLabel.fontSize;
-      this.result = this.TextAt(this.Body, "Result", new Vector4(14f, 66f, num1, 90f), string.Empty, TextAnchor.MiddleCenter, new Color?(Ep1OddEvenWindow.Gold));
+      this.result = this.TextAt(this.Body, "Result", new Vector4(14f, 66f, innerW, 90f), string.Empty, TextAnchor.MiddleCenter, new Color?(Ep1OddEvenWindow.Gold));
       this.result.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(44f * this.Scale));
       this.result.fontStyle = FontStyle.Bold;
-      this.barBack = this.Place(this.Body, "Bar", new Vector4(14f, 154f, num1, 10f));
-      Image image3 = this.barBack.gameObject.AddComponent<Image>();
-      image3.color = Ep1OddEvenWindow.FieldBack;
-      ((Graphic) image3).raycastTarget = false;
-      RectTransform transform3 = this.Place(this.barBack, "Fill", new Vector4(0.0f, 0.0f, num1, 10f));
-      this.barFill = transform3.gameObject.AddComponent<Image>();
+      this.barBack = this.Place(this.Body, "Bar", new Vector4(14f, 154f, innerW, 10f));
+      Image barBackImage = this.barBack.gameObject.AddComponent<Image>();
+      barBackImage.color = Ep1OddEvenWindow.FieldBack;
+      ((Graphic) barBackImage).raycastTarget = false;
+      RectTransform fillRect = this.Place(this.barBack, "Fill", new Vector4(0.0f, 0.0f, innerW, 10f));
+      this.barFill = fillRect.gameObject.AddComponent<Image>();
       this.barFill.color = Ep1OddEvenWindow.BarFill;
       ((Graphic) this.barFill).raycastTarget = false;
       this.barFill.sprite = RanHudSkin.RectButton;
       this.barFill.type = Image.Type.Filled;
       this.barFill.fillMethod = Image.FillMethod.Horizontal;
       this.barFill.fillOrigin = 0;
-      float x = 242f;
-      float num2 = 340f;
+      float buttonY = 242f;
+      float okRowW = 340f;
       // Centres the three 108-wide buttons with 8 gaps (340 total) in the 400 panel, giving 30 at
       // each side. Clear sits at 30 + 232.
-      float num3 = (float) ((400.0 - (double) num2) * 0.5);
-      this.okBtn = this.Button("Ok", RanGameWord.Get("GAMBLE_OKCANCEL"), new Vector4(num3, x, 108f, 44f), new Action(this.OnOk));
-      this.cancelBtn = this.Button("Cancel", RanGameWord.Get("GAMBLE_OKCANCEL", 1), new Vector4(num3 + 108f + 8f, x, 108f, 44f), new Action(this.OnCancel));
-      this.clearBtn = this.Button("Clear", RanGameWord.Get("GAMBLE_OKCANCEL", 2), new Vector4(num3 + 232f, x, 108f, 44f), () =>
+      float okRowX = (float) ((400.0 - (double) okRowW) * 0.5);
+      this.okBtn = this.Button("Ok", RanGameWord.Get("GAMBLE_OKCANCEL"), new Vector4(okRowX, buttonY, 108f, 44f), new Action(this.OnOk));
+      this.cancelBtn = this.Button("Cancel", RanGameWord.Get("GAMBLE_OKCANCEL", 1), new Vector4(okRowX + 108f + 8f, buttonY, 108f, 44f), new Action(this.OnCancel));
+      this.clearBtn = this.Button("Clear", RanGameWord.Get("GAMBLE_OKCANCEL", 2), new Vector4(okRowX + 232f, buttonY, 108f, 44f), () =>
       {
         if ((UnityEngine.Object) this.betField != (UnityEngine.Object) null)
           this.betField.text = string.Empty;
       });
-      float num4 = 240f;
+      float choiceRowW = 240f;
       // Centres the two choice buttons with a 24 gap (240 total), giving 80 at each side.
-      float num5 = (float) ((400.0 - (double) num4) * 0.5);
-      this.oddBtn = this.Button("Odd", Tr.Pick("คี่", "Odd"), new Vector4(num5, 96f, 108f, 56f), () => this.OnSelect(true));
-      this.evenBtn = this.Button("Even", Tr.Pick("คู่", "Even"), new Vector4(num5 + 108f + 24f, 96f, 108f, 56f), () => this.OnSelect(false));
+      float choiceRowX = (float) ((400.0 - (double) choiceRowW) * 0.5);
+      this.oddBtn = this.Button("Odd", Tr.Pick("คี่", "Odd"), new Vector4(choiceRowX, 96f, 108f, 56f), () => this.OnSelect(true));
+      this.evenBtn = this.Button("Even", Tr.Pick("คู่", "Even"), new Vector4(choiceRowX + 108f + 24f, 96f, 108f, 56f), () => this.OnSelect(false));
       // Closing in any stage but Wait tells the server the player cancelled. Every path that has
       // already sent its own event enters Wait first, so no second cancel goes out.
       this.Closed += () =>
@@ -325,22 +325,22 @@ namespace RanUnityClient.Ep1
     {
       this.stage = s;
       this.stageClock = 0.0f;
-      bool flag1 = s == Ep1OddEvenWindow.Stage.Bet;
-      bool flag2 = s == Ep1OddEvenWindow.Stage.Select;
+      bool inBet = s == Ep1OddEvenWindow.Stage.Bet;
+      bool inSelect = s == Ep1OddEvenWindow.Stage.Select;
       // Visibility rules: Ok shows in Bet and Again, Cancel and the timer bar show in Bet, Select
       // and Again, and the big result text shows in Shuffle and Result.
-      int num = s == Ep1OddEvenWindow.Stage.Again ? 1 : 0;
-      this.betRow.gameObject.SetActive(flag1);
-      this.getRow.gameObject.SetActive(flag1 || num != 0);
-      bool flag3 = flag1 || flag2 || num != 0;
-      this.barBack.gameObject.SetActive(flag3);
-      bool active = flag1 || num != 0;
+      int again = s == Ep1OddEvenWindow.Stage.Again ? 1 : 0;
+      this.betRow.gameObject.SetActive(inBet);
+      this.getRow.gameObject.SetActive(inBet || again != 0);
+      bool showBar = inBet || inSelect || again != 0;
+      this.barBack.gameObject.SetActive(showBar);
+      bool active = inBet || again != 0;
       this.okBtn.gameObject.SetActive(active);
-      bool flag4 = flag3;
+      bool flag4 = showBar;
       this.cancelBtn.gameObject.SetActive(flag4);
-      this.clearBtn.gameObject.SetActive(flag1);
-      this.oddBtn.gameObject.SetActive(flag2);
-      this.evenBtn.gameObject.SetActive(flag2);
+      this.clearBtn.gameObject.SetActive(inBet);
+      this.oddBtn.gameObject.SetActive(inSelect);
+      this.evenBtn.gameObject.SetActive(inSelect);
       this.result.gameObject.SetActive(s == Ep1OddEvenWindow.Stage.Shuffle || s == Ep1OddEvenWindow.Stage.Result);
       switch (s)
       {
@@ -389,16 +389,16 @@ namespace RanUnityClient.Ep1
       // The preview applies only while betting. Other stages write getValue themselves.
       if (this.stage != Ep1OddEvenWindow.Stage.Bet || (UnityEngine.Object) this.getValue == (UnityEngine.Object) null)
         return;
-      ulong num1 = this.BetMoney();
+      ulong bet = this.BetMoney();
       // Writing the capped value back fires onValueChanged again. That call sees a value at the
       // cap and does not rewrite, so it does not loop.
-      if (num1 >= (ulong) Ep1OddEvenWindow.maxBatting && (UnityEngine.Object) this.betField != (UnityEngine.Object) null && num1 > (ulong) Ep1OddEvenWindow.maxBatting)
+      if (bet >= (ulong) Ep1OddEvenWindow.maxBatting && (UnityEngine.Object) this.betField != (UnityEngine.Object) null && bet > (ulong) Ep1OddEvenWindow.maxBatting)
       {
         this.betField.text = Ep1OddEvenWindow.maxBatting.ToString();
-        num1 = (ulong) Ep1OddEvenWindow.maxBatting;
+        bet = (ulong) Ep1OddEvenWindow.maxBatting;
       }
       // The first-round rate shapes the preview, e.g. a bet of 1,000 at 1.5 shows 1,500.
-      this.getValue.text = num1 > 0UL ? ((ulong) ((double) num1 * (double) Ep1OddEvenWindow.returnRate[0])).ToString("N0") : string.Empty;
+      this.getValue.text = bet > 0UL ? ((ulong) ((double) bet * (double) Ep1OddEvenWindow.returnRate[0])).ToString("N0") : string.Empty;
     }
 
     private void OnOk()
