@@ -251,7 +251,7 @@ namespace RanUnityClient.World
         {
             // At most four spawns are built per call. Cancelled entries do not count against this
             // budget.
-            int budget = 4;
+            int budget = SpawnsPerFrame;
             while (budget > 0 && pendingSpawnHead < pendingSpawns.Count)
             {
                 // The head index moves forward instead of removing from the front. Consumed

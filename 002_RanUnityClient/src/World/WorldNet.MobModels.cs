@@ -755,7 +755,7 @@ namespace RanUnityClient.World
 
             // At most 4 swaps per pass. Leftovers keep the flag dirty so the next frame continues
             // instead of waiting a second.
-            int swapBudget = 4;
+            int swapBudget = ModelSwapsPerFrame;
 
             foreach (int gaeaId in awaitingScratch)
             {
