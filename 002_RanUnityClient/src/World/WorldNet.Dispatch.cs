@@ -360,13 +360,13 @@ namespace RanUnityClient.World
                 BodyHeight = unitScale * Mathf.Clamp(scale, 0.5f, 3f),
                 IsNpc = isNpc,
                 IsAlly = (flags & 2) != 0,
-                HideName = (flags & 4) != 0,
+                HideName = (flags & MobFlagHideName) != 0,
             };
             mob.Root = BuildMobVisual(gaeaId, crowId, level, pos, rotY, scale, mob);
 
             // no birth effect for mobs that arrive with a freshly built scene
             bool sceneJustBuilt = Time.realtimeSinceStartup - WorldSceneBuilder.LastBuiltRealtime < 5f;
-            if ((flags & 8) != 0 && mob.Root != null && !sceneJustBuilt)
+            if ((flags & MobFlagFresh) != 0 && mob.Root != null && !sceneJustBuilt)
             {
                 // The shared gem effect is used when the crow has no birth effect of its own. If
                 // both are empty, nothing is spawned.
