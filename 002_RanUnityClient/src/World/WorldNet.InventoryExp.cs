@@ -392,7 +392,7 @@ namespace RanUnityClient.World
             // Only the whole part pops. The fraction stays in the carry for the next pop, at most
             // one per second.
             petRegenCarry -= popped;
-            petRegenNextPop = now + 1f;
+            petRegenNextPop = now + PetRegenPopInterval;
             RanVitalPop.Pop(RanVitalPop.Pool.Hp, popped,
                 player.position + new Vector3(0f, unitScale * 1.55f, 0f));
         }

@@ -427,7 +427,7 @@ namespace RanUnityClient.World
                 if (now >= view.NextGroundProbe)
                 {
                     // Moving mobs probe at GroundProbeInterval, idle ones once a second.
-                    view.NextGroundProbe = now + (moving ? GroundProbeInterval : 1f);
+                    view.NextGroundProbe = now + (moving ? GroundProbeInterval : IdleGroundProbeInterval);
                     if (TrySampleGround(t.position, view.BodyHeight, out var gy))
                         view.GroundY = gy;
                 }
@@ -747,7 +747,7 @@ namespace RanUnityClient.World
 
             if (!modelSwapDirty && now < nextModelPoll) return;
             modelSwapDirty = false;
-            nextModelPoll = now + 1f;
+            nextModelPoll = now + ModelPollInterval;
 
             // Iterates a copy because entries are removed from awaitingModel inside the loop.
             awaitingScratch.Clear();

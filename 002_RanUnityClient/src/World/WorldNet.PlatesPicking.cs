@@ -377,7 +377,7 @@ namespace RanUnityClient.World
 
         IEnumerator HideCorpse(MobView view)
         {
-            yield return new WaitForSeconds(3f);
+            yield return new WaitForSeconds(CorpseLingerSeconds);
             // Hides only if the view is still dead and its root still exists when the wait ends.
             if (view.Dead && view.Root != null)
                 view.Root.SetActive(false);
