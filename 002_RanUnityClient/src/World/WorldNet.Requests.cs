@@ -81,12 +81,12 @@ namespace RanUnityClient.World
         // Asks again for the skill list while the world has none, up to three times.
         void PollForSkills(float now)
         {
-            if (skillRequests >= 3) return;
+            if (skillRequests >= SkillRequestTries) return;
             if (GameSession.Skills != null && GameSession.Skills.Count > 0)
             {
                 // Setting the counter to the limit stops polling for good once skills exist, even
                 // if fewer than three requests went out.
-                skillRequests = 3;
+                skillRequests = SkillRequestTries;
                 return;
             }
             if (now < nextSkillRequest) return;
@@ -95,7 +95,7 @@ namespace RanUnityClient.World
             SendSkillsRequest();
             // The warning is logged when the third request is sent, and no further requests
             // follow.
-            if (skillRequests == 3)
+            if (skillRequests == SkillRequestTries)
                 Debug.LogWarning("[skills] the world came up with no skills and the server did not answer the resend - the wheel will stay on its placeholder glyphs. If this character should know skills, check the server's '[skills] sent N skill(s)' line for this ChaNum.");
         }
 
