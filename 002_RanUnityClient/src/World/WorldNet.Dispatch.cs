@@ -414,7 +414,7 @@ namespace RanUnityClient.World
                     // Casts from MapCeiling straight down for 1000 units on layer 8, ignoring
                     // triggers, and lists every surface on that vertical.
                     RaycastHit[] hits = Physics.RaycastAll(new Vector3(pos.x, MapCeiling, pos.z), Vector3.down,
-                        1000f, 1 << 8, QueryTriggerInteraction.Ignore);
+                        1000f, 1 << GroundLayer, QueryTriggerInteraction.Ignore);
                     var heights = new List<string>();
                     foreach (RaycastHit hit in hits)
                     {

@@ -476,7 +476,7 @@ namespace RanUnityClient.World
         {
             var hits = Physics.RaycastAll(
                 new Vector3(x, MapCeiling, z), Vector3.down, 1000f,
-                256, QueryTriggerInteraction.Ignore);
+                1 << GroundLayer, QueryTriggerInteraction.Ignore);
             groundY = 0f;
             if (hits.Length == 0) { return false; }
             // Seeds with the first hit and keeps the lowest y, so a bridge or roof above the floor

@@ -617,7 +617,7 @@ namespace RanUnityClient.World
             // full bodyHeight. The half-height offset puts its base on the root.
             body.transform.localScale = new Vector3(bodyHeight * 0.4f, bodyHeight * 0.5f, bodyHeight * 0.4f);
             body.transform.localPosition = new Vector3(0f, bodyHeight * 0.5f, 0f);
-            body.layer = 9;                                                    body.AddComponent<MobClickTarget>().GaeaId = gaeaId;
+            body.layer = MobLayer;                                                    body.AddComponent<MobClickTarget>().GaeaId = gaeaId;
 
             var shader = Shader.Find("Universal Render Pipeline/Lit");
             if (shader == null) shader = Shader.Find("Standard");
@@ -642,7 +642,7 @@ namespace RanUnityClient.World
         {
             var hit = new GameObject("Hit");
             hit.transform.SetParent(root, false);
-            hit.layer = 9;
+            hit.layer = MobLayer;
             var col = hit.AddComponent<CapsuleCollider>();
             col.height = bodyHeight;
             col.radius = bodyHeight * 0.25f;

@@ -598,13 +598,13 @@ namespace RanUnityClient.World
             // never outlives it.
             if (lastPickFrame == Time.frameCount && lastPickRay.origin == ray.origin && lastPickRay.direction == ray.direction)
                 return lastPickCount;
-            int count = Physics.RaycastNonAlloc(ray, pickHits, 100000f, 512, QueryTriggerInteraction.Ignore);
+            int count = Physics.RaycastNonAlloc(ray, pickHits, 100000f, 1 << MobLayer, QueryTriggerInteraction.Ignore);
             // A full buffer may mean hits were dropped. RaycastAll then fetches every hit on mask
             // 512, sorts them with pickOrder and copies back only as many as the buffer holds.
             if (count >= pickHits.Length)
             {
                 // The buffer overflowed: take every hit and keep the nearest that fit.
-                var all = Physics.RaycastAll(ray, 100000f, 512, QueryTriggerInteraction.Ignore);
+                var all = Physics.RaycastAll(ray, 100000f, 1 << MobLayer, QueryTriggerInteraction.Ignore);
                 Array.Sort(all, pickOrder);
                 count = Mathf.Min(all.Length, pickHits.Length);
                 Array.Copy(all, pickHits, count);
