@@ -48,7 +48,7 @@ namespace RanUnityClient.UI.Hud
         public float MinimapZoom
         {
             get => minimapZoom;
-            set { minimapZoom = Mathf.Clamp(value, 1f, 8f); ApplyMinimapView(); }
+            set { minimapZoom = Mathf.Clamp(value, MinMinimapZoom, MaxMinimapZoom); ApplyMinimapView(); }
         }
 
         private void ApplyMinimapView()
@@ -166,7 +166,7 @@ namespace RanUnityClient.UI.Hud
                 Type = World.RanChatType.System,
                 Lang = World.RanChatLang.Any,
                 Announce = true,
-                Text = "<color=#FFD24A><b>" + text + "</b></color>",
+                Text = "<color=#" + AnnounceHex + "><b>" + text + "</b></color>",
             });
             // Only the newest ChatBacklog lines are kept; the oldest are dropped first.
             if (chatLines.Count > ChatBacklog)
@@ -281,7 +281,7 @@ namespace RanUnityClient.UI.Hud
                 if (b.gameObject.activeSelf != shown) b.gameObject.SetActive(shown);
                 if (!shown) continue;
                 ((RectTransform)b.transform).anchoredPosition = Px(new Vector2(top, x));
-                top += chatTabWidths[i] + 4f;
+                top += chatTabWidths[i] + ChatTabGap;
             }
             if (chatTabExpandButton != null)
             {
@@ -468,15 +468,15 @@ namespace RanUnityClient.UI.Hud
             if (chatInput != null)
             {
                 if (chatInput.textComponent != null)
-                    chatInput.textComponent.fontSize = F(23f);
-                if (chatInput.placeholder is Text ph) ph.fontSize = F(23f);
+                    chatInput.textComponent.fontSize = F(ChatSideInputFont);
+                if (chatInput.placeholder is Text ph) ph.fontSize = F(ChatSideInputFont);
             }
             if (chatTypeLabel != null) chatTypeLabel.fontSize = F(20f);
             foreach (var b in chatTabButtons)
                 if (b != null && b.Label != null)
                 {
                     b.Label.resizeTextForBestFit = false;
-                    b.Label.fontSize = F(23f);
+                    b.Label.fontSize = F(ChatSideTabFont);
                 }
         }
 
@@ -491,7 +491,7 @@ namespace RanUnityClient.UI.Hud
             // final width up to Px(460) when that is larger. For example, with W = 1000 and
             // Px(460) = 460, the delta is 160 and the width is 460; with W = 2000 the delta clamps
             // to 0 and the width stays 600.
-            float w = Mathf.Max(0f, Px(460f) - W * 0.3f);
+            float w = Mathf.Max(0f, Px(ChatSideMinWidth) - W * ChatSideWidthFrac);
             if (Mathf.Abs(chatPanelRect.sizeDelta.x - w) > 0.5f ||
                 chatPanelRect.sizeDelta.y != 0f)
                 chatPanelRect.sizeDelta = new Vector2(w, 0f);
