@@ -274,9 +274,8 @@ namespace RanUnityClient.UI.Hud
 
         private void BuildVitals(RectTransform root)
         {
-            const float vitalsWidth = 460f;
             var vitals = Node(root, "Vitals", TopLeft,
-                Layout.VitalsPos, new Vector2(vitalsWidth, VitalsDesignHeight));
+                Layout.VitalsPos, new Vector2(VitalsDesignWidth, VitalsDesignHeight));
             var panelGlass = RanGlass.Panel(vitals.gameObject, Px(14f));
             // The whole panel becomes the tap target; with no transition, a press shows no visual
             // change.
@@ -327,7 +326,7 @@ namespace RanUnityClient.UI.Hud
 
             // 154 is the 10 px portrait margin plus the 130 px portrait plus a 14 px gap; the bar
             // width is 460 - 154 - 10 = 296.
-            float barX = 154, barW = vitalsWidth - barX - 10f;
+            float barX = 154, barW = VitalsDesignWidth - barX - 10f;
             nameText = Label(vitals, string.Empty, 22, TextAnchor.MiddleLeft, RanGlass.Ink,
                 new Vector2(barX, -10f), new Vector2(barW, 32f), false, false, false,
                 TopLeft, TopLeft);
