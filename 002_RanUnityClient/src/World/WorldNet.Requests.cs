@@ -74,7 +74,7 @@ namespace RanUnityClient.World
                 }
             }
 
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             NetworkManager.Instance.SendData(PacketHandler.CreatePacket(9108u, body));
         }
 
@@ -113,7 +113,7 @@ namespace RanUnityClient.World
             itemRequests++;
             // Items reuse the skill spacing constant.
             nextItemRequest = now + SkillRequestGap;
-            if ((UnityEngine.Object)NetworkManager.Instance != null)
+            if (NetworkManager.Instance != null)
                 NetworkManager.Instance.SendData(PacketHandler.CreatePacket(9120u, null));
             if (itemRequests == 3)
                 Debug.LogWarning("[items] the world came up with no items and the server did not answer the resend - the inventory will stay empty. Check the server's '[items] sent N worn' line for this ChaNum.");
@@ -124,19 +124,19 @@ namespace RanUnityClient.World
         /// </summary>
         public void SendSkillsRequest()
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             NetworkManager.Instance.SendData(PacketHandler.CreatePacket(9118u, null));
         }
 
         public void SendSortInventory()
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             NetworkManager.Instance.SendData(PacketHandler.CreatePacket(9146u, null));
         }
 
         public void SendOpenBox(int mainId, int subId, long guid = 0)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             // Layout: main, sub, then an 8-byte guid (0 when not given).
             var b = new byte[16];
             Buffer.BlockCopy(BitConverter.GetBytes(mainId), 0, b, 0, 4);
@@ -149,14 +149,14 @@ namespace RanUnityClient.World
 
         public void SendCtfJoin(bool join)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             // One byte: 1 to join, 0 otherwise.
             NetworkManager.Instance.SendData(PacketHandler.CreatePacket(9901u, new byte[] { (byte)(join ? 1 : 0) }));
         }
 
         public void SendCtfQuit()
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             NetworkManager.Instance.SendData(PacketHandler.CreatePacket(9907u, Array.Empty<byte>()));
         }
 
@@ -164,7 +164,7 @@ namespace RanUnityClient.World
 
         public void SendFashionWear(int mainId, int subId, long guid = 0)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             var b = new byte[16];
             Buffer.BlockCopy(BitConverter.GetBytes(mainId), 0, b, 0, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(subId), 0, b, 4, 4);
@@ -174,7 +174,7 @@ namespace RanUnityClient.World
 
         public void SendFashionUnwear(int slot)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             NetworkManager.Instance.SendData(PacketHandler.CreatePacket(9896u, BitConverter.GetBytes(slot)));
         }
 
@@ -182,7 +182,7 @@ namespace RanUnityClient.World
 
         public void SendUseItem(int mainId, int subId, long guid = 0)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             // Still cooling down: nothing is sent.
             if (Ep1ItemCool.BlocksUse(mainId, subId)) return;
             var b = new byte[16];
@@ -194,7 +194,7 @@ namespace RanUnityClient.World
 
         public void SendGrindItem(long targetGuid, long stoneGuid)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             var b = new byte[16];
             // Two 8-byte guids: the item being worked on, then the stone.
             Buffer.BlockCopy(BitConverter.GetBytes(targetGuid), 0, b, 0, 8);
@@ -218,7 +218,7 @@ namespace RanUnityClient.World
             }
             // Returns true only when the request really went out. Callers can treat false as
             // "nothing changed".
-            if ((UnityEngine.Object)NetworkManager.Instance == null || !NetworkManager.Instance.IsConnected) return false;
+            if (NetworkManager.Instance == null || !NetworkManager.Instance.IsConnected) return false;
             // Empty body; the request itself asks for the swap.
             NetworkManager.Instance.SendData(PacketHandler.CreatePacket(9986u, new byte[0]));
             GameSession.ReqSwapArms = true;
@@ -247,7 +247,7 @@ namespace RanUnityClient.World
         // Hand-slot input: a kind byte plus a 16-bit slot.
         public static void SendHandInput(byte kind, int slot)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             var b = new byte[3];
             b[0] = kind;
             // The slot is cut to 16 bits and wraps outside -32768..32767. For example, 70000 is
@@ -303,7 +303,7 @@ namespace RanUnityClient.World
 
         public void SendItemSourceReq(int mainId, int subId)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             var b = new byte[8];
             Buffer.BlockCopy(BitConverter.GetBytes(mainId), 0, b, 0, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(subId), 0, b, 4, 4);
@@ -331,7 +331,7 @@ namespace RanUnityClient.World
         // nothing. The name is length-prefixed.
         public void SendCharLookReq(string name)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null || string.IsNullOrEmpty(name)) return;
+            if (NetworkManager.Instance == null || string.IsNullOrEmpty(name)) return;
             var nb = Encoding.UTF8.GetBytes(name);
             // The limit counts UTF-8 bytes, not characters, so a name of 22 three-byte characters
             // (66 bytes) is not sent. Nothing is sent and no notice is shown.
@@ -347,7 +347,7 @@ namespace RanUnityClient.World
         public static void SendClientGuard(byte kind, string detail)
         {
             // Unlike most sends here, this one also needs a live connection.
-            if ((UnityEngine.Object)NetworkManager.Instance == null || !NetworkManager.Instance.IsConnected) return;
+            if (NetworkManager.Instance == null || !NetworkManager.Instance.IsConnected) return;
             // A null detail goes out as a zero-length text. Layout: kind byte, 4-byte length, then
             // the bytes.
             byte[] txt = Encoding.UTF8.GetBytes(detail ?? string.Empty);
@@ -409,7 +409,7 @@ namespace RanUnityClient.World
 
         public void SendProductCraft(uint key, int count)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             var b = new byte[8];
             Buffer.BlockCopy(BitConverter.GetBytes(key), 0, b, 0, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(count), 0, b, 4, 4);
@@ -420,7 +420,7 @@ namespace RanUnityClient.World
 
         public void SendReferChar(int targetChaNum)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             NetworkManager.Instance.SendData(PacketHandler.CreatePacket(9702u, BitConverter.GetBytes(targetChaNum)));
         }
 
@@ -428,7 +428,7 @@ namespace RanUnityClient.World
 
         public void SendDropItem(int mainId, int subId, long guid = 0, int count = 1)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             // Zero or negative counts become 1.
             if (count < 1) count = 1;
             var b = new byte[20];
@@ -443,7 +443,7 @@ namespace RanUnityClient.World
 
         public void SendNpcShopRequest(int gaeaId, int channel)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             var b = new byte[8];
             Buffer.BlockCopy(BitConverter.GetBytes(gaeaId), 0, b, 0, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(channel), 0, b, 4, 4);
@@ -451,7 +451,7 @@ namespace RanUnityClient.World
         }
         public void SendBuyFromNpc(int gaeaId, int channel, int mainId, int subId, int count)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             // Layout: npc, channel, main, sub, count.
             var b = new byte[20];
             Buffer.BlockCopy(BitConverter.GetBytes(gaeaId), 0, b, 0, 4);
@@ -463,7 +463,7 @@ namespace RanUnityClient.World
         }
         public void SendSaleToNpc(int gaeaId, int mainId, int subId, int count, long guid = 0)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             // Unlike buying, there is no channel here and the guid comes last, at 16..23.
             var b = new byte[24];
             Buffer.BlockCopy(BitConverter.GetBytes(gaeaId), 0, b, 0, 4);
@@ -478,7 +478,7 @@ namespace RanUnityClient.World
 
         public void SendEquipItem(int mainId, int subId, int slot = -1, long guid = 0)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             var b = new byte[20];
             Buffer.BlockCopy(BitConverter.GetBytes(mainId), 0, b, 0, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(subId), 0, b, 4, 4);
@@ -495,7 +495,7 @@ namespace RanUnityClient.World
         // byPet asks for the pet to pick the item up.
         public void SendPickupItem(int dropId, bool byPet)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             var b = new byte[5];
             Buffer.BlockCopy(BitConverter.GetBytes(dropId), 0, b, 0, 4);
             // A single flag byte after the drop id: 1 for the pet, 0 for the player.
@@ -506,7 +506,7 @@ namespace RanUnityClient.World
         // Take off the item worn in a slot.
         public void SendUnequipItem(int slot)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             var b = new byte[4];
             Buffer.BlockCopy(BitConverter.GetBytes(slot), 0, b, 0, 4);
             NetworkManager.Instance.SendData(PacketHandler.CreatePacket(9123u, b));
@@ -516,7 +516,7 @@ namespace RanUnityClient.World
         public void SendStatPreviewRequest(int[] pending)
         {
             // Fewer than six values sends nothing. Values past the sixth are ignored.
-            if ((UnityEngine.Object)NetworkManager.Instance == null || pending == null || pending.Length < 6) return;
+            if (NetworkManager.Instance == null || pending == null || pending.Length < 6) return;
             var b = new byte[24];
             for (int i = 0; i < 6; i++) BitConverter.GetBytes(pending[i]).CopyTo(b, i * 4);
             NetworkManager.Instance.SendData(PacketHandler.CreatePacket(9134u, b));
@@ -557,14 +557,14 @@ namespace RanUnityClient.World
             var ui = UnityEngine.Object.FindAnyObjectByType<RanHudWindows>()?.StatusIfBuilt;
             // If the status window has not been built, the deltas are dropped and are not kept for
             // later.
-            if ((UnityEngine.Object)ui == null) return;
+            if (ui == null) return;
             for (int i = 0; i < 11; i++) ui.SetDerivedDelta(i, BitConverter.ToInt32(payload, i * 4));
         }
 
         // Skill learning: a count, then (skill, gain) pairs.
         public void SendSkillUpRequest(System.Collections.Generic.IList<(int skill, int gain)> wanted)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null || wanted == null || wanted.Count == 0) return;
+            if (NetworkManager.Instance == null || wanted == null || wanted.Count == 0) return;
             // Size is 4 + 8 per pair, so 3 pairs give 28 bytes. An empty or null list sends
             // nothing.
             var b = new byte[4 + wanted.Count * 8];
@@ -580,7 +580,7 @@ namespace RanUnityClient.World
         // Quick slot: [slot][main][sub].
         public void SendSkillQuickSet(int slot, int mainId, int subId)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             var b = new byte[12];
             BitConverter.GetBytes(slot).CopyTo(b, 0);
             BitConverter.GetBytes(mainId).CopyTo(b, 4);
@@ -616,7 +616,7 @@ namespace RanUnityClient.World
         // Spend one free stat point.
         public void SendStatUpRequest(int statType)
         {
-            if ((UnityEngine.Object)NetworkManager.Instance == null) return;
+            if (NetworkManager.Instance == null) return;
             var b = new byte[1];
             // Only the low byte is sent, so 258 goes out as 2.
             b[0] = (byte)statType;
