@@ -209,11 +209,10 @@ namespace RanUnityClient.Ep1
             if (tab == TabRank && !Ep1War.HasTyRanking) tab = 0;
             LayoutTabs();
             // wipe the footer's buttons before redrawing them
-            var body = buttonsRow;
             // Walk backwards over the children. Destroy takes effect at frame end, so the old
             // buttons linger until then.
-            for (int i = ((Transform)body).childCount - 1; i >= 0; i--)
-                UnityEngine.Object.Destroy(((Transform)body).GetChild(i).gameObject);
+            for (int i = buttonsRow.childCount - 1; i >= 0; i--)
+                UnityEngine.Object.Destroy(buttonsRow.GetChild(i).gameObject);
             ClearRows();
             // The ranking tab draws its own text, footer and rows.
             if (tab == TabRank) { DrawTyRanking(); return; }
