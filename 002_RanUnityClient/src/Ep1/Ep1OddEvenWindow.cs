@@ -81,7 +81,7 @@ namespace RanUnityClient.Ep1
       // and the defaults stay in force.
       Ep1OddEvenWindow.constsLoaded = true;
       TextAsset textAsset = Resources.Load<TextAsset>("Data/minigame_oddeven");
-      if ((UnityEngine.Object) textAsset == (UnityEngine.Object) null)
+      if (textAsset == null)
         return;
       try
       {
@@ -92,9 +92,9 @@ namespace RanUnityClient.Ep1
         // is ignored.
         if (constFile.returnRate != null && constFile.returnRate.Length >= 5)
           Ep1OddEvenWindow.returnRate = constFile.returnRate;
-        if ((double) constFile.timeLimit > 0.0)
+        if (constFile.timeLimit > 0f)
           Ep1OddEvenWindow.timeLimit = constFile.timeLimit;
-        if ((double) constFile.shuffleTime > 0.0)
+        if (constFile.shuffleTime > 0f)
           Ep1OddEvenWindow.shuffleTime = constFile.shuffleTime;
         // Zero or negative values keep the defaults. The limit is clamped to the U32 bet field on
         // the wire, e.g. 5,000,000,000 becomes 4,294,967,295.
@@ -123,11 +123,11 @@ namespace RanUnityClient.Ep1
     public static void OpenFor(Transform canvas, int npcGaeaId)
     {
       Ep1OddEvenWindow.LoadConsts();
-      if ((UnityEngine.Object) canvas == (UnityEngine.Object) null)
+      if (canvas == null)
         return;
-      if ((UnityEngine.Object) Ep1OddEvenWindow.instance == (UnityEngine.Object) null)
+      if (Ep1OddEvenWindow.instance == null)
         Ep1OddEvenWindow.instance = RanAtlasWindow.Create<Ep1OddEvenWindow>(canvas);
-      if ((UnityEngine.Object) Ep1OddEvenWindow.instance == (UnityEngine.Object) null)
+      if (Ep1OddEvenWindow.instance == null)
         return;
       Ep1OddEvenWindow.instance.npc = npcGaeaId;
       Ep1OddEvenWindow.instance.round = 0;
@@ -169,7 +169,7 @@ namespace RanUnityClient.Ep1
     {
       get
       {
-        return !((UnityEngine.Object) Ep1OddEvenWindow.instance != (UnityEngine.Object) null) ? 0 : Ep1OddEvenWindow.instance.npc;
+        return !(Ep1OddEvenWindow.instance != null) ? 0 : Ep1OddEvenWindow.instance.npc;
       }
     }
 
@@ -188,13 +188,13 @@ namespace RanUnityClient.Ep1
           break;
         case 2:
           Ep1Protocol.Say(RanGameText.Get("EMMGAME_ODDEVEN_FB_MONEY_FAIL"));
-          if ((UnityEngine.Object) this.betField != (UnityEngine.Object) null)
+          if (this.betField != null)
             this.betField.text = string.Empty;
           this.Enter(Ep1OddEvenWindow.Stage.Bet);
           break;
         case 3:
           Ep1Protocol.Say(RanItemCustom.Printf(RanGameText.Get("EMMGAME_ODDEVEN_FB_MAXBATTING"), (object) Ep1OddEvenWindow.maxBatting));
-          if ((UnityEngine.Object) this.betField != (UnityEngine.Object) null)
+          if (this.betField != null)
             this.betField.text = string.Empty;
           this.Enter(Ep1OddEvenWindow.Stage.Bet);
           break;
@@ -244,7 +244,7 @@ namespace RanUnityClient.Ep1
       RectTransform backRect = this.Place(this.Body, "Back", new Vector4(0.0f, 0.0f, 400f, 300f));
       Image back = backRect.gameObject.AddComponent<Image>();
       back.color = Ep1OddEvenWindow.PanelBack;
-      ((Graphic) back).raycastTarget = false;
+      back.raycastTarget = false;
       RanPartyWindowParts.Outline(backRect, Ep1OddEvenWindow.PanelEdge);
       float innerW = 372f;
       this.info = this.TextAt(this.Body, "Info", new Vector4(14f, 8f, innerW, 52f), string.Empty, TextAnchor.MiddleCenter, new Color?(Ep1OddEvenWindow.TextOn));
@@ -257,13 +257,13 @@ namespace RanUnityClient.Ep1
       RectTransform fieldRect = this.Place(this.betRow, "Field", new Vector4(96f, 0.0f, innerW - 96f, 40f));
       Image fieldBack = fieldRect.gameObject.AddComponent<Image>();
       fieldBack.color = Ep1OddEvenWindow.FieldBack;
-      ((Graphic) fieldBack).raycastTarget = true;
+      fieldBack.raycastTarget = true;
       RanPartyWindowParts.Outline(fieldRect, Ep1OddEvenWindow.PanelEdge);
       Text text = this.TextAt(fieldRect, "Text", new Vector4(8f, 0.0f, innerW - 96f - 16f, 40f), string.Empty, TextAnchor.MiddleRight, new Color?(Ep1OddEvenWindow.TextOn));
       text.fontSize = Mathf.Max(MinFont, Mathf.RoundToInt(14f * this.Scale));
       // Typed digits are shown as is, never read as markup.
       text.supportRichText = false;
-      this.betField = ((Component) fieldRect).gameObject.AddComponent<InputField>();
+      this.betField = fieldRect.gameObject.AddComponent<InputField>();
       this.betField.textComponent = text;
       // Ten digits hold the largest U32 limit, 4,294,967,295.
       this.betField.characterLimit = 10;
@@ -281,11 +281,11 @@ namespace RanUnityClient.Ep1
       this.barBack = this.Place(this.Body, "Bar", new Vector4(14f, 154f, innerW, 10f));
       Image barBackImage = this.barBack.gameObject.AddComponent<Image>();
       barBackImage.color = Ep1OddEvenWindow.FieldBack;
-      ((Graphic) barBackImage).raycastTarget = false;
+      barBackImage.raycastTarget = false;
       RectTransform fillRect = this.Place(this.barBack, "Fill", new Vector4(0.0f, 0.0f, innerW, 10f));
       this.barFill = fillRect.gameObject.AddComponent<Image>();
       this.barFill.color = Ep1OddEvenWindow.BarFill;
-      ((Graphic) this.barFill).raycastTarget = false;
+      this.barFill.raycastTarget = false;
       this.barFill.sprite = RanHudSkin.RectButton;
       this.barFill.type = Image.Type.Filled;
       this.barFill.fillMethod = Image.FillMethod.Horizontal;
@@ -299,7 +299,7 @@ namespace RanUnityClient.Ep1
       this.cancelBtn = this.Button("Cancel", RanGameWord.Get("GAMBLE_OKCANCEL", 1), new Vector4(okRowX + 108f + 8f, buttonY, 108f, 44f), new Action(this.OnCancel));
       this.clearBtn = this.Button("Clear", RanGameWord.Get("GAMBLE_OKCANCEL", 2), new Vector4(okRowX + 232f, buttonY, 108f, 44f), () =>
       {
-        if ((UnityEngine.Object) this.betField != (UnityEngine.Object) null)
+        if (this.betField != null)
           this.betField.text = string.Empty;
       });
       float choiceRowW = 240f;
@@ -336,8 +336,7 @@ namespace RanUnityClient.Ep1
       this.barBack.gameObject.SetActive(showBar);
       bool active = inBet || again != 0;
       this.okBtn.gameObject.SetActive(active);
-      bool flag4 = showBar;
-      this.cancelBtn.gameObject.SetActive(flag4);
+      this.cancelBtn.gameObject.SetActive(showBar);
       this.clearBtn.gameObject.SetActive(inBet);
       this.oddBtn.gameObject.SetActive(inSelect);
       this.evenBtn.gameObject.SetActive(inSelect);
@@ -346,7 +345,7 @@ namespace RanUnityClient.Ep1
       {
         case Ep1OddEvenWindow.Stage.Bet:
           this.info.text = RanGameText.Get("GAMBLE_START_INFO_TEXT");
-          if ((UnityEngine.Object) this.betField != (UnityEngine.Object) null)
+          if (this.betField != null)
           {
             this.betField.text = string.Empty;
             this.betField.ActivateInputField();
@@ -381,18 +380,18 @@ namespace RanUnityClient.Ep1
     private ulong BetMoney()
     {
       ulong result;
-      return !ulong.TryParse(!((UnityEngine.Object) this.betField != (UnityEngine.Object) null) ? string.Empty : this.betField.text.Trim(), out result) ? 0UL : result;
+      return !ulong.TryParse(!(this.betField != null) ? string.Empty : this.betField.text.Trim(), out result) ? 0UL : result;
     }
 
     private void RefreshGet()
     {
       // The preview applies only while betting. Other stages write getValue themselves.
-      if (this.stage != Ep1OddEvenWindow.Stage.Bet || (UnityEngine.Object) this.getValue == (UnityEngine.Object) null)
+      if (this.stage != Ep1OddEvenWindow.Stage.Bet || this.getValue == null)
         return;
       ulong bet = this.BetMoney();
       // Writing the capped value back fires onValueChanged again. That call sees a value at the
       // cap and does not rewrite, so it does not loop.
-      if (bet >= (ulong) Ep1OddEvenWindow.maxBatting && (UnityEngine.Object) this.betField != (UnityEngine.Object) null && bet > (ulong) Ep1OddEvenWindow.maxBatting)
+      if (bet >= (ulong) Ep1OddEvenWindow.maxBatting && this.betField != null && bet > (ulong) Ep1OddEvenWindow.maxBatting)
       {
         this.betField.text = Ep1OddEvenWindow.maxBatting.ToString();
         bet = (ulong) Ep1OddEvenWindow.maxBatting;
@@ -458,10 +457,10 @@ namespace RanUnityClient.Ep1
         case Ep1OddEvenWindow.Stage.Bet:
         case Ep1OddEvenWindow.Stage.Select:
         case Ep1OddEvenWindow.Stage.Again:
-          if ((UnityEngine.Object) this.barFill != (UnityEngine.Object) null)
+          if (this.barFill != null)
             this.barFill.fillAmount = Mathf.Clamp01(this.stageClock / Mathf.Max(0.1f, Ep1OddEvenWindow.timeLimit));
           // Running out of time counts as a cancel, the same as pressing Cancel.
-          if ((double) this.stageClock <= (double) Ep1OddEvenWindow.timeLimit)
+          if (this.stageClock <= Ep1OddEvenWindow.timeLimit)
             break;
           this.OnCancel();
           break;
@@ -469,7 +468,7 @@ namespace RanUnityClient.Ep1
           // The shown word flips every tenth of a second. It is only decoration, since the server
           // picks the real case.
           this.result.text = Mathf.FloorToInt(this.stageClock * 10f) % 2 == 0 ? Tr.Pick("คี่", "Odd") : Tr.Pick("คู่", "Even");
-          if ((double) this.stageClock <= (double) Ep1OddEvenWindow.shuffleTime)
+          if (this.stageClock <= Ep1OddEvenWindow.shuffleTime)
             break;
           // Enter(Wait) hides the result text, so it is shown again with a placeholder until the
           // server answers.
@@ -481,7 +480,7 @@ namespace RanUnityClient.Ep1
         case Ep1OddEvenWindow.Stage.Result:
           // This is ResultSeconds. A win then asks the server to settle or offer doubling, while a
           // loss just closes.
-          if ((double) this.stageClock < 3.0)
+          if (this.stageClock < 3f)
             break;
           if (this.lastWin)
           {
