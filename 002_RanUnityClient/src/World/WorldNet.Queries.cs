@@ -9,17 +9,9 @@ namespace RanUnityClient.World
 {
     public sealed partial class WorldNet : MonoBehaviour
     {
-        /// <summary>
-        /// This value also serves as the byte offset of y in the player spawn record, so changing
-        /// it moves that read.
-        /// </summary>
         private const int MobRecordSize = 44;
 
 
-        /// <summary>
-        /// This value also serves as the byte offset of face in the player spawn record, so
-        /// changing it moves that read.
-        /// </summary>
         private const int MoveRecordSize = 28;
 
         public List<string> VisibleCrowNames()
@@ -245,13 +237,11 @@ namespace RanUnityClient.World
             int sex = BitConverter.ToInt32(payload, 16);
             int school = BitConverter.ToInt32(payload, 20);
             int hair = BitConverter.ToInt32(payload, 24);
-            // MoveRecordSize is 28, which is the offset of face in the fixed part of the record.
-            int face = BitConverter.ToInt32(payload, MoveRecordSize);
+            int face = BitConverter.ToInt32(payload, 28);
             int level = BitConverter.ToInt32(payload, 32);
             int runSpeed = BitConverter.ToInt32(payload, 36);
             float x = BitConverter.ToSingle(payload, 40);
-            // MobRecordSize is 44, which is the offset of y, between x at 40 and z at 48.
-            float y = BitConverter.ToSingle(payload, MobRecordSize);
+            float y = BitConverter.ToSingle(payload, 44);
             float z = BitConverter.ToSingle(payload, 48);
             float rotY = BitConverter.ToSingle(payload, 52);
             int hp = BitConverter.ToInt32(payload, 56);
