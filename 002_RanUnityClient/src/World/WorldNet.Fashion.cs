@@ -347,7 +347,7 @@ namespace RanUnityClient.World
                             nutOffStamp = BitConverter.ToInt32(p, o + 26);
                             queuedNutOffGuid = BitConverter.ToInt32(p, o + 30);
                         }
-                        if (extLen >= ItemRecordMin)
+                        if (extLen >= 38)
                         {
                             hideMask = BitConverter.ToUInt16(p, o + 34);
                             acceGrade = BitConverter.ToUInt16(p, o + 36);
