@@ -259,7 +259,7 @@ namespace RanUnityClient.UI.Hud
                     GetComponentInParent<Canvas>()?.rootCanvas);
                 noticeText = Label(noticeRoot, string.Empty, 19, TextAnchor.MiddleCenter,
                     RanGlass.Ink, Vector2.zero,
-                    new Vector2(pillSize.x - ChatTabExpandW, 40f), new Vector2(0.5f, 0.5f));
+                    new Vector2(pillSize.x - 44f, 40f), new Vector2(0.5f, 0.5f));
                 noticeText.raycastTarget = false;
                 noticeText.horizontalOverflow = HorizontalWrapMode.Overflow;
                 RanGlass.Shade(noticeText);
@@ -296,7 +296,7 @@ namespace RanUnityClient.UI.Hud
             BuildPortrait(port, aspect: 1f);
 
             levelTag = Label(vitals, string.Empty, 16, TextAnchor.MiddleCenter, RanGlass.Ink,
-                new Vector2(15f, -135f), new Vector2(ChatSideTabH, 24f), false, false, false,
+                new Vector2(15f, -135f), new Vector2(58f, 24f), false, false, false,
                 Vector2.zero, TopLeft);
             {
                 var back = new GameObject("LvTagBack", typeof(RectTransform), typeof(Image));

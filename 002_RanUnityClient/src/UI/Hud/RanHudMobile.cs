@@ -341,7 +341,7 @@ namespace RanUnityClient.UI.Hud
             RanWarBoardHud.Create(root, scale);
             RanDominateHud.Create(root, scale);
             RanHudPanelDock.Create(root, scale);
-            RanVehicleBar.Create(root, scale, Layout.EnergyIconPos, ChatTabExpandW, ChatTabExpandW);
+            RanVehicleBar.Create(root, scale, Layout.EnergyIconPos, 44f, 44f);
             RanPetBar.Create(root, scale, Layout.PetIconPos);
             Ep1HudExtras.Create(root, scale);
 
