@@ -60,7 +60,7 @@ namespace RanUnityClient.Tests
             w.Write(0); w.Write(7); w.Write(2); w.Write(0); w.Write(2); w.Write((ushort)12);    // result, chaNum, map, gate, class, level
             foreach (int v in new[] { 90, 100, 40, 50, 30, 60 }) w.Write(v);                      // hp .. maxSp
             foreach (int v in new[] { 11, 12, 13, 14, 15, 6, 4321 }) w.Write((ushort)v);          // power, strength, stamina, vitality, spirit, statPoint, money
-            w.Write(3); w.Write(500L); w.Write(900); w.Write((ushort)0);                         // tALiving, exp, maxExp, maxCp
+            w.Write(3); w.Write(500L); w.Write(900); w.Write((ushort)0);                         // skillPoint, exp, maxExp, maxCp
             w.Write(new byte[136 - 78]);                                                          // gear, school, no saved position
             w.Write(900L);                                                                        // maxExp (64-bit)
             var login = new GameObject("LoginTest").AddComponent<LoginUIController>();
