@@ -478,9 +478,9 @@ namespace RanUnityClient.Ep1
           this.result.text = "...";
           break;
         case Ep1OddEvenWindow.Stage.Result:
-          // This is ResultSeconds. A win then asks the server to settle or offer doubling, while a
-          // loss just closes.
-          if (this.stageClock < 3f)
+          // After ResultSeconds a win asks the server to settle or offer doubling, while a loss
+          // just closes.
+          if (this.stageClock < ResultSeconds)
             break;
           if (this.lastWin)
           {

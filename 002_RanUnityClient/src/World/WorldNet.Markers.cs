@@ -500,7 +500,7 @@ namespace RanUnityClient.World
             // reaches at least three times its height below.
             float start = Mathf.Max(bodyHeight, 1f);
             Vector3 origin = new Vector3(pos.x, pos.y + start, pos.z);
-            if (Physics.Raycast(origin, Vector3.down, out RaycastHit local, start * 4f, 256, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(origin, Vector3.down, out RaycastHit local, start * 4f, 1 << GroundLayer, QueryTriggerInteraction.Ignore))
             {
                 groundY = local.point.y;
                 return true;

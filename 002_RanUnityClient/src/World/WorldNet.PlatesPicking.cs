@@ -427,7 +427,7 @@ namespace RanUnityClient.World
                         var from = player != null ? player.position : cameraPosition;
                         // 25600 is 160 squared. Unengaged names show only within 160 units of the
                         // player, or of the camera when there is no player, and only with a clear
-                        // line on mask 256.
+                        // line over the ground layer.
                         if ((from - view.Root.transform.position).sqrMagnitude <= 25600f)
                         {
                             // Line-of-sight checks are staggered per mob.
@@ -437,7 +437,7 @@ namespace RanUnityClient.World
                                 // eight slots so mobs don't all linecast in the same frame.
                                 // Between checks the last Sighted result is reused.
                                 view.NextSightCheck = now + NameSightCheckEvery + (view.GaeaId & 7) * 0.02f;
-                                view.Sighted = !Physics.Linecast(cameraPosition, view.BarPivot.position, 256, QueryTriggerInteraction.Ignore);
+                                view.Sighted = !Physics.Linecast(cameraPosition, view.BarPivot.position, 1 << GroundLayer, QueryTriggerInteraction.Ignore);
                             }
                             show = view.Sighted;
                         }
