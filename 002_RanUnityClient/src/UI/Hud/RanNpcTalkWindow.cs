@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using RanUnityClient.Ep1;
 using RanUnityClient.World;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace RanUnityClient.UI.Hud
