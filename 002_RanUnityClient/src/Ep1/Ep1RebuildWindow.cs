@@ -354,11 +354,11 @@ namespace RanUnityClient.Ep1
                 {
                     w.U8(OpRebuild).I32(npc);
                     // The message always holds two entries: opcode, NPC id (0 on the card path),
-                    // then 2 × (I32, U8, I16). An unused entry is -1, 0, 0, as is a tick past the
-                    // option array.
+                    // then 2 × (I32 ticked slot, U8, I16). An unused entry is -1, 0, 0, as is a
+                    // tick past the option array.
                     for (int i = 0; i < 2; i++)
                         if (i < picked.Count && picked[i] < opts.Length)
-                            w.I32(i).U8(opts[picked[i]].Type).I16(opts[picked[i]].Value);
+                            w.I32(picked[i]).U8(opts[picked[i]].Type).I16(opts[picked[i]].Value);
                         else
                             w.I32(-1).U8(0).I16(0);
                     Ep1Wire.Send(NetMsgType.NET_MSG_EP1_REBUILD_RESULT, w.Bytes());
