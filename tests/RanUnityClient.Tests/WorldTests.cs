@@ -590,5 +590,28 @@ namespace RanUnityClient.Tests
                 UnityEngine.Object.DestroyImmediate(root);
             }
         }
+
+        [Fact]
+        public void AClubBattleBoardFillsTheBoardOfTheWarWithThatEnemyClub()
+        {
+            using var wire = new ChatWire();
+            var root = new GameObject("World");
+            WorldNet.Attach(root.transform, null, 20f);
+            try
+            {
+                static byte[] Row(string name, int score, byte me) => Bytes(BitConverter.GetBytes((ushort)name.Length), Encoding.UTF8.GetBytes(name), score, new[] { me });
+                // 9891: a field the client skips, the enemy club, the row count, then name, score and "me" per row.
+                byte[] board = Bytes(0, 7702, new byte[] { 2 }, Row("Ana", 5, 0), Row("Bo", 3, 1));
+                wire.Receive(9891, board);
+                var war = RanClubBattleClient.Wars.Find(w => w.Club == 7702);
+                Assert.NotNull(war);
+                Assert.Equal(new[] { ("Ana", 5, false), ("Bo", 3, true) }, war.Board);
+            }
+            finally
+            {
+                RanClubBattleClient.OnWorldAttached();
+                UnityEngine.Object.DestroyImmediate(root);
+            }
+        }
     }
 }

@@ -222,6 +222,7 @@ namespace RanUnityClient.World
                 case NetMsgType.NET_MSG_CLUB_BATTLE_FB:         OnFb(p);        return true;
                 case NetMsgType.NET_MSG_CLUB_BATTLE_BEGIN:      OnBegin(p);     return true;
                 case NetMsgType.NET_MSG_CLUB_BATTLE_KILL:       OnKill(p);      return true;
+                case NetMsgType.NET_MSG_CLUB_BATTLE_BOARD:      OnBoard(p);     return true;
                 case NetMsgType.NET_MSG_CLUB_BATTLE_OVER:       OnOver(p);      return true;
                 case NetMsgType.NET_MSG_CLUB_BATTLE_ARMISTICE_ASK:  OnTruceAsk(p);   return true;
                 case NetMsgType.NET_MSG_CLUB_BATTLE_ARMISTICE_FB:   OnTruceFb(p);    return true;
