@@ -8,6 +8,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using RanUnityClient.Network;
+using RanUnityClient.UI.Hud;
 using RanUnityClient.World;
 using RanUnityClient.World.Character;
 using UnityEngine;
@@ -557,6 +558,34 @@ namespace RanUnityClient.Tests
                 Assert.Equal(new Vector3(11f, 0f, 21f), net.MobPosition(501).Value);
             }
             finally { UnityEngine.Object.DestroyImmediate(root); }
+        }
+
+        [Fact]
+        public void ALateSourceAnswerForTheViewedItemIsDrawnInTheViewedColumnNotTheWornOne()
+        {
+            using var wire = new ChatWire();
+            var root = new GameObject("World");
+            WorldNet.Attach(root.transform, null, 20f);
+            var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
+            try
+            {
+                var info = RanAtlasWindow.Create<RanItemInfoWindow>(canvas.transform);
+                info.Show();
+                // A Wayfarer Cloak viewed against a worn Plain Smock, both upper pieces.
+                info.Display(new GameSession.OwnedItem(3, 232, 0, 1), false, -1, false, new GameSession.OwnedItem(-1, 207, 0, 1));
+                // 9977: mid, sid, then one drop row and no shop rows, each string u16-prefixed.
+                byte[] crow = Encoding.UTF8.GetBytes("Crow"), field = Encoding.UTF8.GetBytes("Field");
+                wire.Receive(9977, Bytes(232, 0, new byte[] { 1, 4, 0 }, crow, new byte[] { 5, 0 }, field, new byte[] { 0 }));
+                string Column(string name) => string.Join("\n", Array.ConvertAll(Array.Find(info.GetComponentsInChildren<Transform>(true),
+                    t => t.name == name).GetComponentsInChildren<UnityEngine.UI.Text>(true), t => t.text));
+                Assert.Contains("Crow", Column("Viewed"));
+                Assert.DoesNotContain("Crow", Column("Worn"));
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(canvas);
+                UnityEngine.Object.DestroyImmediate(root);
+            }
         }
 
         [Fact]

@@ -260,7 +260,6 @@ namespace RanUnityClient.UI.Hud
             viewed.Caption.text = worn ? Tr.T("สวมใส่อยู่")
                                 : against != null ? Tr.T("กำลังดู") : Tr.T("รายละเอียด");
             viewed.Caption.color = worn ? RanItemColors.EquipCostum : CaptionOn;
-            Fill(viewed, item, owned, worn, against, compareWith);
             SetWide(against != null);
             if (against != null)
             {
@@ -269,6 +268,8 @@ namespace RanUnityClient.UI.Hud
                 // The worn piece is filled as worn and without a comparison of its own.
                 Fill(compare, against, compareWith, true, null);
             }
+            // The viewed column is filled last, so its source rows arriving late land in it.
+            Fill(viewed, item, owned, worn, against, compareWith);
             if (readOnly)
             {
                 // A catalogue entry is something to look at: every stat, nothing to act on.
@@ -816,7 +817,7 @@ namespace RanUnityClient.UI.Hud
             AppendAll(item, owned, worn, against, againstOwned);
             column.BoxItems.Clear();
             // This is a copy, not a reference: pendingBox is cleared by the next AppendAll, which
-            // runs again for the compare column and for DetailLines.
+            // runs again for the other column and for DetailLines.
             column.BoxItems.AddRange(pendingBox);
             column.BoxAfterRow = pendingBox.Count > 0 ? pendingBoxRow : -1;
             lastColumn = column;
