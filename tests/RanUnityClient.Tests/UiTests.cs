@@ -331,5 +331,33 @@ namespace RanUnityClient.Tests
             }
             finally { UnityEngine.Object.DestroyImmediate(canvas); }
         }
+
+        [Fact]
+        public void TheGroupChatWindowReopenedShowsTheRoomAndLinesThatCameWhileItWasClosed()
+        {
+            var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
+            try
+            {
+                // Created closed, opened, then closed again.
+                for (int i = 0; i < 3; i++) RanGroupChatWindow.Toggle(canvas.transform);
+                var ann = Encoding.UTF8.GetBytes("Ann");
+                // 9716 member sync: room, owner, count, then each member's cha num and name.
+                var p = new List<byte>();
+                p.AddRange(BitConverter.GetBytes(77)); p.AddRange(BitConverter.GetBytes((ushort)3)); p.AddRange(ann);
+                p.AddRange(BitConverter.GetBytes(1)); p.AddRange(BitConverter.GetBytes(77)); p.AddRange(BitConverter.GetBytes((ushort)3)); p.AddRange(ann);
+                Assert.True(RanGroupChatClient.Handle(9716, p.ToArray()));
+                // 9715 message: room, sender cha num, name, text.
+                p.Clear();
+                p.AddRange(BitConverter.GetBytes(77)); p.AddRange(BitConverter.GetBytes(77)); p.AddRange(BitConverter.GetBytes((ushort)3)); p.AddRange(ann);
+                p.AddRange(BitConverter.GetBytes((ushort)2)); p.AddRange(Encoding.UTF8.GetBytes("hi"));
+                Assert.True(RanGroupChatClient.Handle(9715, p.ToArray()));
+
+                RanGroupChatWindow.Toggle(canvas.transform);
+                var texts = canvas.GetComponentsInChildren<Text>(true);
+                Assert.Contains(texts, t => t.name == "Head" && t.text.Contains("Ann"));
+                Assert.Contains(texts, t => t.name == "LogContent" && t.text == "Ann: hi");
+            }
+            finally { UnityEngine.Object.DestroyImmediate(canvas); RanGroupChatClient.OnWorldAttached(); }
+        }
     }
 }

@@ -195,6 +195,14 @@ namespace RanUnityClient.UI.Hud
             if (instance == this) instance = null;
         }
 
+        public override void Show()
+        {
+            base.Show();
+            // Redraw skips a closed window, so a reopened window catches up on changes made while
+            // it was closed.
+            Redraw();
+        }
+
         private void BuildMemberList()
         {
             const float headH = 32;
