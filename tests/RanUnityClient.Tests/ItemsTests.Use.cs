@@ -94,9 +94,7 @@ namespace RanUnityClient.Tests
             UseCell(p, "Cell32", "Pass Upgrade Card", null);
             UseCell(p, "Cell33", "Pass Step Card", null);
             p.Do("key I");
-            for (int i = 0; i < 3 && p.Screen("RanMenuWindow") == null; i++) { p.Do("key Backquote"); p.Do("frames 20"); }
-            p.Until("RanMenuWindow", "Cell_battlepass");
-            p.Do("click Cell_battlepass");
+            ProgressTests.Menu(p, "battlepass");
             p.Until("Ep1BattlePassWindow", "Btn_bp2n");
             p.Do("click Btn_bp2n");                                                         // the step card: level 2's reward
             p.Until(UseChat, "ได้รับ Pass Medal");

@@ -15,13 +15,16 @@ namespace RanUnityClient.Tests
 
         public ProgressTests(World game) { m_game = game; }
 
-        /// <summary>Opens the grid menu (the ` key) if it is closed and clicks that entry.</summary>
-        static void Menu(PlayerDriver p, string entry)
+        /// <summary>Opens the grid menu (the ` key) if it is closed and clicks that entry. A press made while a frame is slow
+        /// may be taken by the HUD, so the key is pressed again only when the menu has not shown for five seconds: a second
+        /// press on a menu that was only slow would close it.</summary>
+        internal static void Menu(PlayerDriver p, string entry)
         {
             for (int i = 0; i < 3 && p.Screen("RanMenuWindow") == null; i++)
             {
-                p.Do("key Backquote");                                   // a press made while a frame is slow may be taken by the HUD
-                p.Do("frames 20");
+                p.Do("key Backquote");
+                for (var until = DateTime.UtcNow.AddSeconds(5); p.Screen("RanMenuWindow") == null && DateTime.UtcNow < until;)
+                    p.Do("frames 15");
             }
             p.Until("RanMenuWindow", "Cell_" + entry);
             p.Do("click Cell_" + entry);

@@ -549,8 +549,7 @@ namespace RanUnityClient.Tests
             const string refuse = "ปฏิเสธคำขอแลกเปลี่ยนอัตโนมัติ (Refuse Trade)_Box";
             foreach (bool on in new[] { true, false })
             {
-                for (int i = 0; i < 3 && a.Screen("RanMenuWindow") == null; i++) { a.Do("key Backquote"); a.Do("frames 20"); }
-                a.Do("click Cell_options");
+                ProgressTests.Menu(a, "options");
                 a.Do("click เกมBtn");
                 a.Until("RanOptionWindow", refuse + "  toggle " + (on ? "off" : "on"));
                 a.Do("click \"" + refuse + "\"");
