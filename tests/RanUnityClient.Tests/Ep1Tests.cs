@@ -101,9 +101,12 @@ namespace RanUnityClient.Tests
             Ep1Protocol.EnsureListening();
             listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
+            // OnConnected, not IsConnected: the socket reads as connected before the transport has the stream that sends.
+            bool connected = false;
+            manager.OnConnected += () => connected = true;
             manager.ConnectToServer("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
             peer = listener.AcceptSocket();
-            Pump(() => manager.IsConnected);
+            Pump(() => connected);
         }
 
         static byte[] Envelope(ushort id, byte[] body) => BitConverter.GetBytes(id).Concat(body).ToArray();

@@ -40,12 +40,15 @@ namespace RanUnityClient.Tests
                 EngineHost.RunFrame();
                 handler.OnPacketReceived += (t, p) => Got.Add((t, p));
                 Manager.OnPacketReceived += (d, n) => Reads++;
+                // OnConnected, not IsConnected: the socket reads as connected before the transport has the stream that sends.
+                bool connected = false;
+                Manager.OnConnected += () => connected = true;
                 Manager.ConnectToServer("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
                 server = listener.AcceptTcpClient();
                 server.NoDelay = true;
                 Server = server.GetStream();
                 Server.ReadTimeout = 5000;
-                Until(() => Manager.IsConnected);
+                Until(() => connected);
             }
 
             public void Send(string hex) { var b = Convert.FromHexString(hex.Replace(" ", "")); Server.Write(b, 0, b.Length); }

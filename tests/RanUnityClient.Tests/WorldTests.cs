@@ -420,10 +420,13 @@ namespace RanUnityClient.Tests
                 packets = new GameObject("PacketHandler");
                 packets.AddComponent<PacketHandler>().OnPacketReceived += (t, _) => Got.Add(t);
                 EngineHost.RunFrame();
+                // OnConnected, not IsConnected: the socket reads as connected before the transport has the stream that sends.
+                bool connected = false;
+                manager.OnConnected += () => connected = true;
                 manager.ConnectToServer("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
                 server = listener.AcceptTcpClient();
                 server.ReceiveTimeout = 2000;
-                for (int i = 0; i < 200 && !manager.IsConnected; i++) { Thread.Sleep(5); EngineHost.RunFrame(); }
+                NetworkTests.Wire.Until(() => connected);
                 chatGo = new GameObject("Chat");
                 Chat = chatGo.AddComponent<RanChatManager>();
             }
