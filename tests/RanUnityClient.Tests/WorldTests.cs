@@ -527,11 +527,18 @@ namespace RanUnityClient.Tests
     
         // ---- world messages ----
 
+        /// <summary>The fields in wire order; a string goes as its u16 UTF-8 length, then its bytes.</summary>
         static byte[] Bytes(params object[] fields)
         {
             var w = new BinaryWriter(new MemoryStream());
             foreach (var f in fields)
-                switch (f) { case int i: w.Write(i); break; case float x: w.Write(x); break; case byte[] b: w.Write(b); break; }
+                switch (f)
+                {
+                    case int i: w.Write(i); break;
+                    case float x: w.Write(x); break;
+                    case byte[] b: w.Write(b); break;
+                    case string t: var u = Encoding.UTF8.GetBytes(t); w.Write((ushort)u.Length); w.Write(u); break;
+                }
             return ((MemoryStream)w.BaseStream).ToArray();
         }
 
@@ -573,12 +580,10 @@ namespace RanUnityClient.Tests
             try
             {
                 var info = RanAtlasWindow.Create<RanItemInfoWindow>(canvas.transform);
-                info.Show();
                 // A Wayfarer Cloak viewed against a worn Plain Smock, both upper pieces.
                 info.Display(new GameSession.OwnedItem(3, 232, 0, 1), false, -1, false, new GameSession.OwnedItem(-1, 207, 0, 1));
-                // 9977: mid, sid, then one drop row and no shop rows, each string u16-prefixed.
-                byte[] crow = Encoding.UTF8.GetBytes("Crow"), field = Encoding.UTF8.GetBytes("Field");
-                wire.Receive(9977, Bytes(232, 0, new byte[] { 1, 4, 0 }, crow, new byte[] { 5, 0 }, field, new byte[] { 0 }));
+                // 9977: mid, sid, then one drop row (mob, map) and no shop rows.
+                wire.Receive(9977, Bytes(232, 0, new byte[] { 1 }, "Crow", "Field", new byte[] { 0 }));
                 string Column(string name) => string.Join("\n", Array.ConvertAll(Array.Find(info.GetComponentsInChildren<Transform>(true),
                     t => t.name == name).GetComponentsInChildren<UnityEngine.UI.Text>(true), t => t.text));
                 Assert.Contains("Crow", Column("Viewed"));
@@ -631,9 +636,8 @@ namespace RanUnityClient.Tests
             WorldNet.Attach(root.transform, null, 20f);
             try
             {
-                static byte[] Row(string name, int score, byte me) => Bytes(BitConverter.GetBytes((ushort)name.Length), Encoding.UTF8.GetBytes(name), score, new[] { me });
                 // 9891: a field the client skips, the enemy club, the row count, then name, score and "me" per row.
-                byte[] board = Bytes(0, 7702, new byte[] { 2 }, Row("Ana", 5, 0), Row("Bo", 3, 1));
+                byte[] board = Bytes(0, 7702, new byte[] { 2 }, "Ana", 5, new byte[] { 0 }, "Bo", 3, new byte[] { 1 });
                 wire.Receive(9891, board);
                 var war = RanClubBattleClient.Wars.Find(w => w.Club == 7702);
                 Assert.NotNull(war);
